@@ -1,0 +1,10 @@
+public enum ColorSchemeEnum
+{
+	/// <summary>
+	/// None is 0, the value an unset field holds.
+	/// </summary>
+	None,
+	OnWhite,
+	OnGray,
+	OnBlack
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Minimal read-only text accessor.
+/// </summary>
+public interface ITextElement5
+{
+	string GetText();
+}

@@ -1,0 +1,4 @@
+/// <summary>
+/// Same sender-plus-args shape as the click and gaze delegates.
+/// </summary>
+public delegate void PointerEventHandler(object sender, PointerEventArgs e);

@@ -1,0 +1,12 @@
+using UnityEngine;
+using iGUI;
+using aux;
+
+/// <summary>
+/// Forwards a button click to the minimap singleton.
+/// </summary>
+public class iGUIActionMinimapZoomOUT : iGUIAction {
+	public override void act(iGUIElement caller) {
+        Singleton<iGUIMinimap>.Instance.ZoomOUT();
+	}
+}
