@@ -3,7 +3,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using System.IO;
-using amazon.lib.SQlite;
 using amazon.lib;
 using vim;
 using System.Globalization;
@@ -146,8 +145,8 @@ namespace DorviLin
             Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-US");
             Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
 
-            HostApp.set(HostApp.Runtime.Service,
-                        HostApp.Id.EVVIREL,
+            HostApp.set(HostApp.Runtime.PC,
+                        HostApp.Id.DorviLin,
                         false);
             
             initUserCapsReadWriteCallbacks();
@@ -178,7 +177,7 @@ namespace DorviLin
 
             vim.MainThreadActions.Add(() =>
 	    {
-	        ServiceServer.Singleton.appShare.launchImportSheduler();
+	        ServiceServer.Singleton.appShare.launchImportSheduler(false);
 	    });
         }
 

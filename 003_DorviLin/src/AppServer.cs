@@ -110,7 +110,7 @@ namespace DorviLin
                     vim.SMarkerApi.SerializeToBytes(
                         new vim.SMarkerApi
                         {
-                            code = vim.SMarkerApi.Code.ON_DOCUMENT_ACTIVE,
+                            code = vim.SMarkerApi.Code.OnDocumentOpened,
                             file_name = documentActive,
                             result = 0,
                         }),
@@ -130,10 +130,10 @@ namespace DorviLin
                     var data = vim.SMarkerApi.Deserialize(msg.buf);
                     switch (data.code)
                     {
-                        case vim.SMarkerApi.Code.ON_DOCUMENT_ACTIVE:
+                        case vim.SMarkerApi.Code.OnDocumentOpened:
                             onDocumentActive(data.file_name, false);
                             break;
-                        case vim.SMarkerApi.Code.ON_DOCUMENT_RENAMED:
+                        case vim.SMarkerApi.Code.OnDocumentRenamed:
                             // A rename only moves the tracked document when the old name matches
                             // the active one. Renames of other documents are ignored.
                             if (String.Equals(documentActive, data.file_name_prev))
@@ -141,7 +141,7 @@ namespace DorviLin
                                 onDocumentActive(data.file_name, true);
                             }
                             break;
-                        case vim.SMarkerApi.Code.ON_DOCUMENT_CLOSED:
+                        case vim.SMarkerApi.Code.OnDocumentClosed:
                             // Closing a document clears the active one only if it is the document
                             // being tracked.
                             if (String.Equals(documentActive, data.file_name))

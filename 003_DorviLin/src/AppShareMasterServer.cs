@@ -169,7 +169,7 @@ namespace DorviLin
 			if(Web.IsConnected != true)
 			{
 				var res = Web.ShareOnlineGetMsg();
-				res.res = (int)Result.ServerForbidden;
+				res.res = (int)Result.Forbidden;
 				answer(MsgOnline.SerializeToBytes(res));
 				return;
 			}
@@ -514,7 +514,7 @@ namespace DorviLin
 					importSheduler.rpc.request("rpcRequestImportShedule", MsgArg.SerializeToBytes(new MsgArg { asBool = new MsgArgBool { val = activateGUI } }),
 						(res, _data) =>
 					{
-						if (res != RPC.Result.Ok)
+						if (res != RPC.Result.OK)
 							SLog.Write("ImportSheduler rpc.error: {0}", res);
 						// The reference is dropped when the long-running request ends, so the next
 						// activation launches a new instance.

@@ -266,22 +266,22 @@ namespace DorviLin
         public NetworkClient() : base()
         {
             // ApplicationId
-            LocalEvvirelPlayer.CustomProperties[(byte)vim.NetworkUser.ObjCode.ApplicationId].asInt.val = (int)vim.NetworkUser.ApplicationId.Ids.DORVILIN;
+            LocalEvvirelPlayer.CustomProperties[(int)amazon.lib.EPropertyKey.METACAM_WINDOW_ID].asInt.val = (int)vim.HostApp.Id.DorviLin;
 
             // TeleportCamera, BitsList
-            LocalEvvirelPlayer.Flags = ActorFlag.TeleportCamera;
+            LocalEvvirelPlayer.Flags = (ActorFlag)(1);
             // Eight 0xff bytes, so all 64 bits are set.
             byte[] bits = { 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
-            LocalEvvirelPlayer.CustomProperties.Add((byte)vim.NetworkUser.ObjCode.BritList, new Obj(bits));
+            LocalEvvirelPlayer.CustomProperties.Add((int)amazon.lib.EPropertyKey.METACAM_MASK_REMOTE_MODIFIER, new Obj(bits));
 
             // CameraParams
-            LocalEvvirelPlayer.CustomProperties.Add((byte)vim.NetworkUser.ObjCode.CameraParams, new Obj(60f));
-            LocalEvvirelPlayer.CustomProperties.Add((byte)vim.NetworkUser.ObjCode.CameraParams_1, new Obj(1000f));
-            LocalEvvirelPlayer.CustomProperties.Add((byte)vim.NetworkUser.ObjCode.CameraParams_2, new Obj(5.5f));
+            LocalEvvirelPlayer.CustomProperties.Add((int)amazon.lib.EPropertyKey.METACAM_SPEED_TURN, new Obj(60f));
+            LocalEvvirelPlayer.CustomProperties.Add((int)amazon.lib.EPropertyKey.METACAM_SPEED_ZOOM, new Obj(1000f));
+            LocalEvvirelPlayer.CustomProperties.Add((int)amazon.lib.EPropertyKey.METACAM_SPEED_ROLL, new Obj(5.5f));
 
             // ClientId, UserId
-            LocalEvvirelPlayer.CustomProperties.Add((byte)vim.NetworkUser.ObjCode.ClientId, new Obj(-1));
-            LocalEvvirelPlayer.CustomProperties.Add((byte)vim.NetworkUser.ObjCode.UserId, new Obj(0));
+            LocalEvvirelPlayer.CustomProperties.Add((int)amazon.lib.EPropertyKey.METACAM_INDEX, new Obj(-1));
+            LocalEvvirelPlayer.CustomProperties.Add((int)amazon.lib.EPropertyKey.METACAM_SUM_STEPS, new Obj(0));
         }
 
         #endregion

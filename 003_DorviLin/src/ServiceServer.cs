@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Threading;
 using amazon.lib;
-using amazon.lib.Notifier.protocol;
 
 namespace DorviLin
 {

@@ -749,7 +749,7 @@ namespace DorviLin
                 MsgViewer.SerializeToBytes(
                 new MsgViewer()
                 {
-                    code = MsgViewer.Code.AppViewerMirrorServer_hwnd,
+                    code = MsgViewer.Code.HWND,
                     hwnd = this.hwnd
                 }),
                 0, to, false);
@@ -760,7 +760,7 @@ namespace DorviLin
                     MsgViewer.SerializeToBytes(
                     new MsgViewer()
                     {
-                        code = MsgViewer.Code.OpenProject,
+                        code = MsgViewer.Code.ProjectOpened,
                         projectRef = new ProjectRef() { bucketName = projectReference.BucketName, filePath = projectReference.FilePath },
                         projectTitle = projectTitle
                     }),
@@ -791,13 +791,13 @@ namespace DorviLin
                     var arg = MsgViewer.Deserialize(msg.buf);
                     switch (arg.code)
                     {
-                        case MsgViewer.Code.OpenProject:
+                        case MsgViewer.Code.ProjectOpened:
                             onProjectOpen(arg.projectRef, arg.projectTitle);
                             break;
-                        case MsgViewer.Code.CloseProject:
+                        case MsgViewer.Code.ProjectClosed:
                             onProjectOpen(null, null);
                             break;
-                        case MsgViewer.Code.AppViewerMirrorServer_hwnd:
+                        case MsgViewer.Code.HWND:
                             hwnd = arg.hwnd;
                             break;
                     }
@@ -837,7 +837,7 @@ namespace DorviLin
             {
                 if (appGUI == null)
                 {
-                    answer(resInfoToMsgArg(new amazon.lib.ResultInfo(amazon.lib.Result.ERROR_AccessFail, "BribeRo not launch", null)));
+                    answer(resInfoToMsgArg(new amazon.lib.ResultInfo(amazon.lib.Result.AccessDenied, "BribeRo not launch", null)));
                     return;
                 }
 
@@ -856,7 +856,7 @@ namespace DorviLin
                         }
                         else
                         {
-                            answer(resInfoToMsgArg(new amazon.lib.ResultInfo(amazon.lib.Result.ERROR_AccessFail, "rpc error", null)));
+                            answer(resInfoToMsgArg(new amazon.lib.ResultInfo(amazon.lib.Result.AccessDenied, "rpc error", null)));
                         }
                     }
                     , progress);
@@ -883,7 +883,7 @@ namespace DorviLin
             }
             else
             {
-                answer(resInfoToMsgArg(new amazon.lib.ResultInfo(amazon.lib.Result.ERROR_AccessFail, "Unknown import type", null)));
+                answer(resInfoToMsgArg(new amazon.lib.ResultInfo(amazon.lib.Result.AccessDenied, "Unknown import type", null)));
                 return;
             }
 
@@ -891,7 +891,7 @@ namespace DorviLin
             var location = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_LOCAL_MACHINE, key, "Location");
             if (string.IsNullOrEmpty(location))
             {
-                answer(resInfoToMsgArg(new amazon.lib.ResultInfo(amazon.lib.Result.ERROR_AccessFail, String.Format("Location {0} not found", cad_id), null)));
+                answer(resInfoToMsgArg(new amazon.lib.ResultInfo(amazon.lib.Result.AccessDenied, String.Format("Location {0} not found", cad_id), null)));
                 return;
             }
 
@@ -915,7 +915,7 @@ namespace DorviLin
                         }
                         else
                         {
-                            answer(resInfoToMsgArg(new amazon.lib.ResultInfo(amazon.lib.Result.ERROR_AccessFail, String.Format("Error loading {0}", importFilePath), null)));
+                            answer(resInfoToMsgArg(new amazon.lib.ResultInfo(amazon.lib.Result.AccessDenied, String.Format("Error loading {0}", importFilePath), null)));
                         }
                         return;
                     }
@@ -925,7 +925,7 @@ namespace DorviLin
                         {
                             if (appGUI == null)
                             {
-                                answer(resInfoToMsgArg(new amazon.lib.ResultInfo(amazon.lib.Result.ERROR_AccessFail, "Error launch BribeRo", null)));
+                                answer(resInfoToMsgArg(new amazon.lib.ResultInfo(amazon.lib.Result.AccessDenied, "Error launch BribeRo", null)));
                                 return;
                             }
 
@@ -933,7 +933,7 @@ namespace DorviLin
                             // its project while the import was loading.
                             if (this.projectReference == null)
                             {
-                                answer(resInfoToMsgArg(new amazon.lib.ResultInfo(amazon.lib.Result.ERROR_AccessFail, "Viewer close project", null)));
+                                answer(resInfoToMsgArg(new amazon.lib.ResultInfo(amazon.lib.Result.AccessDenied, "Viewer close project", null)));
                                 return;
                             }
 
@@ -966,7 +966,7 @@ namespace DorviLin
                 {
                     if (appCad == null)
                     {
-                        answer(resInfoToMsgArg(new amazon.lib.ResultInfo(amazon.lib.Result.ERROR_AccessFail, String.Format("Error launch importer {0}", cad_id), null)));
+                        answer(resInfoToMsgArg(new amazon.lib.ResultInfo(amazon.lib.Result.AccessDenied, String.Format("Error launch importer {0}", cad_id), null)));
                         return;
                     }
 

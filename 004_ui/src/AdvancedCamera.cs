@@ -8,6 +8,7 @@ using UnityEngine;
 
 [RequireComponent(typeof(CharacterMotorAdvanced))]
 public class AdvancedCamera : MonoBehaviour {
+	public static AdvancedCamera Instance { get { return aux.Singleton<AdvancedCamera>.Instance; } }
 
 	public enum SceneNavigationSubModeEnum {
 		None,

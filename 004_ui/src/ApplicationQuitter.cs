@@ -9,6 +9,7 @@ using aux;
 /// </summary>
 public class ApplicationQuitter : MonoBehaviour
 {
+    public static ApplicationQuitter Instance { get { return aux.Singleton<ApplicationQuitter>.Instance; } }
     private Action ctr = null;
     public event Action OnQuit
     {

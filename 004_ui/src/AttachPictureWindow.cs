@@ -13,6 +13,7 @@ using UnityEngine;
 /// </summary>
 public class AttachPictureWindow : MonoBehaviour 
 {
+	public static AttachPictureWindow Instance { get { return aux.Singleton<AttachPictureWindow>.Instance; } }
 	private const string attachmentPictureLastPathKey = "attachmentPictureLastPathKey";
 
     public enum FilterMode

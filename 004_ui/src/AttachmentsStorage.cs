@@ -9,6 +9,7 @@ using vim;
 /// </summary>
 public class AttachmentsStorage : MonoBehaviour
 {
+    public static AttachmentsStorage Instance { get { return aux.Singleton<AttachmentsStorage>.Instance; } }
     #region Fields
 
     private Dictionary<Marker.AttachmentComment, Marker> attach2marker = new Dictionary<Marker.AttachmentComment, Marker>();

@@ -1,9 +1,6 @@
 using ralveto;
 using UnityEngine;
-using application.commands;
 using application.logic;
-using application.holders;
-using application.complexEntities;
 using vim;
 using aux;
 

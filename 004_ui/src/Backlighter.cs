@@ -5,6 +5,7 @@ using UnityEngine;
 
 public class Backlighter : MonoBehaviour
 {
+	public static Backlighter Instance { get { return aux.Singleton<Backlighter>.Instance; } }
 	private Renderer backlighted;
 	private Renderer target;
 

@@ -3,8 +3,7 @@ using UnityEngine;
 using iGUI;
 using MASH.UI;
 using aux;
-using Assets.ui.common;
-using SceneBuilder2;
+using static SceneBuilder2;
 using vim;
 
 

@@ -1,7 +1,7 @@
 using UnityEngine;
 
 using iGUI;
-using SceneBuilder2;
+using static SceneBuilder2;
 using aux;
 using System;
 using layers;

@@ -1,5 +1,6 @@
 using UnityEngine;
 using vim;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Scene marker for a clash; it hides itself while selected and shows a single or grouped texture

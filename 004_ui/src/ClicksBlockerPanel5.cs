@@ -1,10 +1,6 @@
 using aux;
 using application.logic;
-using common.gui;
 using iGUI;
-using iconstants;
-using iflags2;
-using ProjectWindow5;
 using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.UI;

@@ -6,5 +6,6 @@ public enum ColorSchemeEnum
 	None,
 	OnWhite,
 	OnGray,
-	OnBlack
+	OnBlack,
+	GrayBlack = OnGray, WhiteBlack = OnWhite, BlueBlue = OnBlack
 }

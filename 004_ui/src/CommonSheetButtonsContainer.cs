@@ -3,9 +3,10 @@ using iGUI;
 using aux;
 using aux.MarkupHelper;
 using amazon.lib;
-using ralveto.Project;
+using static ralveto.Project;
 using vim;
 using System.Xml.Serialization;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Overlay container for sheet markers. Subclasses handle only Click and DoubleClick; every other

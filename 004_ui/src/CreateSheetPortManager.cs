@@ -6,7 +6,8 @@ using iGUI;
 using ui.common;
 using markup;
 using aux;
-using vim.Marker;
+using static vim.Marker;
+using Vector2 = UnityEngine.Vector2;
 
 public partial class CreateSheetPortManager : MonoBehaviour, IGestureHandler, IVDPResizable
 {

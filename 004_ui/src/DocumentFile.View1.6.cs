@@ -1,5 +1,4 @@
 using iGUI;
-using iconstants;
 using ui5;
 using UnityEngine;
 using UnityEngine.UI;

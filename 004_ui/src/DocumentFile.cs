@@ -1,9 +1,8 @@
 using System;
-using ralveto.Project;
+using static ralveto.Project;
 using aux;
 using System.Collections.Generic;
 using System.Linq;
-using cstruct;
 
 /// <summary>
 /// Tree leaf for one sheet; its name comes from the last segment of the sheet's path.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using iGUI;
-using iconstants;
 using ui5;
 using UnityEngine;
 using UnityEngine.Assertions;

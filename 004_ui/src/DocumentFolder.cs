@@ -1,5 +1,4 @@
-using cstruct;
-using ralveto.Project;
+using static ralveto.Project;
 using System.Collections.Generic;
 using aux;
 using System.Linq;

@@ -1,8 +1,5 @@
 using System;
 using iGUI;
-using iconstants;
-using sheetnamespace;
-using sprite5;
 using ui5;
 using UnityEngine;
 using UnityEngine.Assertions;

@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using ralveto.Project;
+using static ralveto.Project;
 
 public class DocumentsRightPanel : MonoBehaviour
 {

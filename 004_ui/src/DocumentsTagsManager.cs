@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using aux;
-using ralveto.Project;
+using static ralveto.Project;
+using Project = ralveto.Project;
 
 /// <summary>
 /// Keeps the set of distinct tags over all sheets and rebuilds it fully on any project or document

@@ -7,10 +7,9 @@ using iGUI;
 using DorviLin;
 using UnityEngine;
 using ui.common;
-using vem;
 using ralveto;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using vim.Object;
 using vim.Query;
 

@@ -2,7 +2,7 @@ using UnityEngine;
 using aux;
 using vim;
 using system=aux.system;
-using geom;
+using Vector2 = UnityEngine.Vector2;
 
 ///<summary>
 ///   GestureRecognizer1차적인 제스쳐(동작) 분류

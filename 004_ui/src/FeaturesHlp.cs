@@ -9,6 +9,7 @@ using Object = UnityEngine.Object;
 /// </summary>
 public class FeaturesHlp : MonoBehaviour
 {
+    public static FeaturesHlp Instance { get { return aux.Singleton<FeaturesHlp>.Instance; } }
     private Action<bool> _areCollisionsPresentChanged;
     private Action<bool> _flyModeChanged;
     private Action<bool> _collisionsDetectorChanged;

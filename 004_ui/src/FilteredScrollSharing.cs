@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using ralveto.Project;
+using static ralveto.Project;
 using project.settings;
 using aux;
 using vim;

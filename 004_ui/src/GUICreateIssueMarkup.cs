@@ -5,7 +5,8 @@ using UnityEngine;
 using iGUI;
 using ui.common;
 using vim;
-using vim.Marker;
+using static vim.Marker;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Screen for drawing markups over a sheet or an attached picture. Open starts a session and Close
@@ -13,6 +14,7 @@ using vim.Marker;
 /// unless it is reopened.
 /// </summary>
 public class GUICreateIssueMarkup : MonoBehaviour, ISheetControl {
+	public static GUICreateIssueMarkup Instance { get { return aux.Singleton<GUICreateIssueMarkup>.Instance; } }
 	public class OpenData {
 		public enum Mode {
 			eCREATION = 1,

@@ -7,6 +7,7 @@ using UnityEngine;
 using vim;
 
 using Marker = vim.Marker;
+using Color = UnityEngine.Color;
 
 using aux;
 

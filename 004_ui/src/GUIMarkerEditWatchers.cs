@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using iGUI;
 using UnityEngine;
-using ralveto.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Panel for choosing several watchers; each team member gets one toggle button, and the ones

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using iGUI;
 using UnityEngine;
-using ralveto.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Panel for choosing one assignee or none; picking a user or clearing reports the choice at once.

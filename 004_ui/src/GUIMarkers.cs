@@ -17,6 +17,7 @@ using ralveto;
 [RequireComponent(typeof(GUIMarkersAnimation))]
 public class GUIMarkers : MonoBehaviour
 {
+    public static GUIMarkers Instance { get { return aux.Singleton<GUIMarkers>.Instance; } }
     [SerializeField]
     private iGUIElement topBar2;
     [SerializeField]

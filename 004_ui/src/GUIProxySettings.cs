@@ -5,7 +5,7 @@ using iGUI;
 using ui.common;
 using ui.proxy;
 using UnityEngine;
-using ralveto.Utils;
+using static ralveto.Utils;
 
 public class GUIProxySettings : MonoBehaviour
 {

@@ -2,6 +2,7 @@ using UnityEngine;
 using System.Collections.Generic;
 using vim;
 using aux;
+using Vector2 = UnityEngine.Vector2;
 
 public class GestureSystem : MonoBehaviour {
 	public bool IsActive { get; private set; }

@@ -2,6 +2,7 @@ using System;
 using iGUI;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Adds markup hosting to IBasicSheetView. SetMarkupContainer and PopMarkupContainer take the same

@@ -3,6 +3,7 @@ using UnityEngine;
 //Assign all UI controllers to this node.
 public class InputmodeSelector : MonoBehaviour 
 {	
+	public static InputmodeSelector Instance { get { return aux.Singleton<InputmodeSelector>.Instance; } }
 	public bool debugMouse;
 		
 	public GameObject[] controllers;

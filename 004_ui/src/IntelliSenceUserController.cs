@@ -1,7 +1,7 @@
 using UnityEngine;
 using aux;
 using vim;
-using ralveto.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Suggestion dropdown of licensed users for inviting. It hides itself whenever no user matches the

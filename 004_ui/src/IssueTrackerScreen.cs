@@ -11,6 +11,7 @@ using ui.screens;
 
 public class IssueTrackerScreen : MonoBehaviour
 {
+    public static IssueTrackerScreen Instance { get { return aux.Singleton<IssueTrackerScreen>.Instance; } }
     /// <summary>
     /// These references are fetched lazily from their singletons on first use.
     /// </summary>

@@ -8,8 +8,8 @@ using ui.text;
 using vim;
 using Statistics = aux.Statistics;
 using aux;
-using Assets.ui.common;
-using SceneBuilder2;
+using static SceneBuilder2;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Visual row for one scene object, with title and info toggle buttons.

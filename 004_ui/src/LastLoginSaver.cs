@@ -1,11 +1,9 @@
 using System;
 using amazon.lib;
 using aux;
-using aux.config;
 using config;
 using DorviLin;
 using ui.text;
-using ui.tutorials;
 using UnityEngine;
 using vim;
 
@@ -16,6 +14,7 @@ using vim;
 [RequireComponent(typeof(TextControl))]
 public class LastLoginSaver : MonoBehaviour
 {
+	public static LastLoginSaver Instance { get { return aux.Singleton<LastLoginSaver>.Instance; } }
 	public void SaveRememberMe()
 	{
         PlayerPrefs.SetInt(keyRememberMe, remember ? 1 : 0);

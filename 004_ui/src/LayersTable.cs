@@ -8,6 +8,8 @@ using UnityEngine;
 /// </summary>
 public class LayersTable : MonoBehaviour
 {
+    public static LayersTable Instance { get { return aux.Singleton<LayersTable>.Instance; } }
+    public enum LayersType { layers, rooms }
     /// <summary>
     /// Count of state kinds stored in a packet (visible and opaque).
     /// </summary>

@@ -3,8 +3,9 @@ using System;
 using UnityEngine;
 using aux;
 using UnityEngine.UI;
-using VectorDocUtilities;
 using ralveto;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Legacy tiled-image sheet view. It adapts gesture input to the tiles controller and image holder,

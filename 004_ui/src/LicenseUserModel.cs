@@ -1,8 +1,7 @@
 using System;
 using ui5;
-using ui5.license;
 using UnityEngine;
-using ralveto.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Row model for one licence user in the suggestion list; any change to User or IsHighlighted

@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System;
 using aux;
 using iGUI;
-using application.GUI;
 using amazon.lib;
 using amazon.lib.asset.cache;
 using services;
 using amazon.lib.ads;
 using vim;
-using unity_libs;
 
 /// <summary>
 /// Creates a list from objects with preloaded views - REFACTORED

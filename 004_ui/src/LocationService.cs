@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using UnityEngine;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Wraps Unity's location service: starts it, keeps the latest fix and maps it onto scene

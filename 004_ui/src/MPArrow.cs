@@ -5,7 +5,7 @@ using iGUI;
 using markup;
 using vim;
 using aux;
-using geometry;
+using Vector2 = UnityEngine.Vector2;
 
 public class MPArrow : MarkupShape
 {

@@ -5,11 +5,11 @@ using markup;
 using ui.markup;
 using UnityEngine;
 using vim;
-using VectorDocumentProcessor;
+using static VectorDocumentProcessor;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using vim.Marker;
+using static vim.Marker;
 using Type = vim.Marker.MarkupType;
 using Vector2 = UnityEngine.Vector2;
 

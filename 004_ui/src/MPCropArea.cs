@@ -5,9 +5,10 @@ using markup;
 using ui.markup;
 using UnityEngine;
 using vim;
-using VectorDocumentProcessor;
+using static VectorDocumentProcessor;
 using System.Collections.Generic;
 using System.Linq;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// An axis-aligned crop rectangle with corner and edge-midpoint handles only. It never rotates, and

@@ -5,7 +5,7 @@ using iGUI;
 using markup;
 using UnityEngine;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using Vector2 = UnityEngine.Vector2;
 
 /// <summary>

@@ -3,11 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using aux;
 using aux.MarkupHelper;
+using iGUI;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using ui.markup;
 using markup;
 using Vector2 = UnityEngine.Vector2;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Axis-aligned frame with the same corner and midpoint handle layout as MPRect, but with no

@@ -3,6 +3,8 @@ using aux;
 using System.Collections.Generic;
 using iGUI;
 using vim;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public partial class MapGrid : MonoBehaviour
 {

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-public class Marker : IssueGOBase 
+public class MarkerGameObject : IssueGOBase 
 {
 	#region public methods
 	/// <summary>

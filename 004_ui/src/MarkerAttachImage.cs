@@ -1,13 +1,13 @@
 using vim;
 using UnityEngine;
 using System;
-using unity_libs;
 using aux;
 using amazon.lib;
 
 using asset = amazon.lib.asset;
 using iGUI;
 using ui.common;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Attachment row showing an image preview; a click runs the action given to Init.

@@ -1,13 +1,12 @@
 using vim;
 using UnityEngine;
 using amazon.lib;
-using unity_libs;
 
 using asset = amazon.lib.asset;
 using aux;
 using iGUI;
 using ui.common;
-using session_sharing;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Attachment row for a PDF showing file name and size; clicking opens the document.

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System;
 using UnityEngine;
 using vim;
+using Color = UnityEngine.Color;
 
 public class MarkerElement2 : IViewLogic<MarkerElementView>
 {

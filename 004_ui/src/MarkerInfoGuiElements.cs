@@ -8,7 +8,7 @@ using ui.common;
 
 using aux;
 
-using ralveto.Project;
+using static ralveto.Project;
 
 
 /// <summary>

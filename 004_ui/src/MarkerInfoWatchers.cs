@@ -4,7 +4,7 @@ using iGUI;
 using ui.common;
 using System.Collections;
 using vim;
-using ralveto.Project;
+using static ralveto.Project;
 using aux;
 using System.Collections.Generic;
 using System.Linq;

@@ -28,6 +28,7 @@ using UserInfo = vim.UserInfo;
 
 public class Markers2 : MonoBehaviour
 {
+	public static Markers2 Instance { get { return aux.Singleton<Markers2>.Instance; } }
 	private static UnityEngine.Object markerPrefab = null;
 
 	private static UnityEngine.Object clashPrefab = null;
@@ -502,7 +503,7 @@ public class Markers2 : MonoBehaviour
 					}
 					GameObject gameObject = UnityEngine.Object.Instantiate(markerPrefab) as GameObject;
 					gameObject.transform.position = markerComponent.issuePos;
-					Marker marker = gameObject.AddComponent<Marker>();
+					MarkerGameObject marker = gameObject.AddComponent<MarkerGameObject>();
 					marker.name = "Marker" + markerData.Id;
 					issueGOBase = marker;
 				}

@@ -10,10 +10,9 @@ using ui.common;
 using ui.markup;
 using aux;
 
-using vim.Marker;
+using static vim.Marker;
 
 using markup;
-using PDF;
 
 using Vector2 = UnityEngine.Vector2;
 

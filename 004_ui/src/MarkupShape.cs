@@ -4,8 +4,10 @@ using iGUI;
 using markup;
 using UnityEngine;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using aux;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 
 public struct Edge

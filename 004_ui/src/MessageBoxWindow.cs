@@ -5,6 +5,7 @@ using ui.common;
 [RequireComponent(typeof(TransparencyAnimation))]
 [RequireComponent(typeof(Area))]
 public class MessageBoxWindow : MonoBehaviour {
+    public static MessageBoxWindow Instance { get { return aux.Singleton<MessageBoxWindow>.Instance; } }
     #region Subtypes
     /// <summary>
     /// Picks the title, the icon and the button layout in RefreshElemenents.

@@ -1,5 +1,5 @@
 using UnityEngine;
-using ralveto.Project;
+using static ralveto.Project;
 using vim;
 
 public class MySheetTiles

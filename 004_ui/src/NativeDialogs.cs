@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using AOT;
 using ui.screens;
 using UnityEngine;
-using vim4.udt;
 
 /// <summary>
 /// Static wrapper over the native dialogs plugin. Only one dialog may be open at a time, and

@@ -4,6 +4,7 @@ using amazon.lib.Notifier;
 
 public sealed class NetworkControl : MonoBehaviour
 {
+    public static NetworkControl Instance { get { return aux.Singleton<NetworkControl>.Instance; } }
     /// <summary>
     /// The as cast gives null when no shared instance exists or it is another type, so every call
     /// checks Client.

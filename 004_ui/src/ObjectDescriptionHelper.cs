@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using SceneBuilder2;
+using static SceneBuilder2;
 
 public class ObjectDescriptionHelper
 {

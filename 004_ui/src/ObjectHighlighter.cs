@@ -12,6 +12,7 @@ using layers;
 /// </summary>
 public class ObjectHighlighter : MonoBehaviour, ObjectHighlighterInterface 
 {
+		public static ObjectHighlighter Instance { get { return aux.Singleton<ObjectHighlighter>.Instance; } }
 		public class HighlightData
 		{
 				public SceneBuilder2.ObjectColliderMem obj;

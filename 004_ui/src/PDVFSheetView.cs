@@ -7,6 +7,7 @@ using System.Linq;
 using ui.common;
 using vim;
 using aux;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Vector-document sheet view. It renders the document into a shared texture each frame and follows

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using amazon.lib;
-using application.api.user.Handlers;
 using aux;
 using UnityEngine;
 using UnityEngine.UI;

@@ -26,7 +26,6 @@ using LitJson;
 using ICSharpCode.SharpZipLib.Core;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Net.Security;
-using ApplicationHostService.HostAPI.Tasks;
 using Amazon.Util;
 using AOT;
 using System.Runtime.InteropServices;
@@ -36,7 +35,6 @@ using Org.BouncyCastle.X509;
 
 using vim;
 using ralveto;
-using ProjectHostLib.Tracking;
 
 public class Platform: MonoBehaviour
 {

@@ -17,7 +17,6 @@ using application.logic;
 using DorviLin;
 
 using aux;
-using jsb;
 using ui.screens;
 using ui5;
 
@@ -26,6 +25,7 @@ using ui5;
 /// </summary>
 public sealed class ProjectOpener : MonoBehaviour
 {
+    public static ProjectOpener Instance { get { return aux.Singleton<ProjectOpener>.Instance; } }
     public System.Action<Project> AfterLoad;
     public enum LoadingStepEnum
     {

@@ -8,6 +8,7 @@ using aux;
 
 public class ProjectSaveAsMessage : MonoBehaviour
 {
+	public static ProjectSaveAsMessage Instance { get { return aux.Singleton<ProjectSaveAsMessage>.Instance; } }
 	[SerializeField]
 	private iGUIElement container;
 	[SerializeField]

@@ -3,6 +3,7 @@ using UnityEngine;
 
 public sealed class RevisionControl : MonoBehaviour, IDisposable
 {
+    public static RevisionControl Instance { get { return aux.Singleton<RevisionControl>.Instance; } }
     private vim.ServerNode _region;
     private amazon.lib.ITicket _ticket;
     private ralveto.ProgressAsync progressAsync;

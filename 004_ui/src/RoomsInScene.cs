@@ -12,6 +12,7 @@ using common;
 using vim;
 
 using UnityEngine;
+using Vector2 = UnityEngine.Vector2;
 
 public class RoomsInScene : SceneRoomsBase
 {

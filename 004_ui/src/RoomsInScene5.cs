@@ -12,6 +12,7 @@ using vim;
 
 using UnityEngine;
 using UnityEngine.UI;
+using Vector2 = UnityEngine.Vector2;
 
 public class RoomsInScene5 : SceneRoomsBase
 {

@@ -2,15 +2,14 @@ using UnityEngine;
 using System.Collections.Generic;
 using iGUI;
 using ui;
-using application.statistics;
 using System;
 using aux;
-using fenlanor;
 using vim;
 using settings;
 using ui.screens;
-using system.data;
 using ui.common;
+using Color = UnityEngine.Color;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Places and measures two endpoints in the 3D view, draws a cylinder between them and shows the
@@ -18,6 +17,7 @@ using ui.common;
 /// three placement modes.
 /// </summary>
 public class Ruler : MonoBehaviour {
+	public static Ruler Instance { get { return aux.Singleton<Ruler>.Instance; } }
 	
 	private RulerSharedData data;
 	private IRulerMode mode;

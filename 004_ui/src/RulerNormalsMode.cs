@@ -1,6 +1,7 @@
 using UnityEngine;
 using aux;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Laser mode: the dragged cone sits on the surface under the cursor and the other cone is placed

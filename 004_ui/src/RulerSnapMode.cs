@@ -1,6 +1,7 @@
 using UnityEngine;
 using aux;
 using vim;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Free placement mode: the dragged sphere snaps to the nearest of three vertices the raycast

@@ -7,6 +7,8 @@ using layers;
 using ui.screens;
 using ui;
 using ralveto.description;
+using Vector3 = UnityEngine.Vector3;
+using Environment = ralveto.description.Environment;
 
 /// <summary>
 /// Scene abstraction.

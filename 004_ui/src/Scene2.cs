@@ -7,6 +7,8 @@ using vim;
 using application.logic;
 using ui.screens;
 using ralveto;
+using Color = UnityEngine.Color;
+using Vector3 = UnityEngine.Vector3;
 
 public class Scene2 : Scene
 {

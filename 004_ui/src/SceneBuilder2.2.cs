@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder2
 {
@@ -159,6 +160,7 @@ public sealed partial class SceneBuilder2
        return m;
     }
 
+#if OLD_RAYCAST // older repeat of SceneBuilder2.RayCast (SceneBuilder2.9.cs); kept out of the build
     struct RayCast
     {
         public int originalTriIndex;
@@ -172,6 +174,7 @@ public sealed partial class SceneBuilder2
 
         public bool check4transparency;
     }
+#endif
 
     // https://stackoverflow.com/questions/42740765/intersection-between-line-and-triangle-in-3d
     static bool intersectRayTriangle(ref Ray ray, ref Vector3 v0, ref Vector3 v1, ref Vector3 v2, ref float t, ref bool backface)
@@ -875,12 +878,14 @@ public sealed partial class SceneBuilder2
 		return res.ToArray ();
     }
 
+#if OLD_RAYCAST // repeat of ClippingSegmentPlaneType (SceneBuilder2.10.cs); kept out of the build
     enum ClippingSegmentPlaneType
     {
         NO_CLIP,
         EMPTY,
         SEGMENT
     };
+#endif
 
 	/// <summary>
 	/// Clips the segment to the negative side of the plane. NO_CLIP means it lies wholly on the

@@ -9,7 +9,6 @@ using iGUI;
 
 
 
-using weather = shared.combined.weather;
 using ICSharpCode.SharpZipLib.Zip;
 
 using Object = UnityEngine.Object;
@@ -20,6 +19,7 @@ using Amazon.Util;
 using UnityEngine.UI;
 using aux;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 
 

@@ -3,10 +3,10 @@ using System;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using System.Threading;
-using unity;
 using UnityEngine;
 using vim;
 using MaterialBuilder = ralveto.MaterialBuilder;
+using Color = UnityEngine.Color;
 
 // ReSharper disable InconsistentNaming
 

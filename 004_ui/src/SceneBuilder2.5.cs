@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using ralveto;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 
 public sealed partial class SceneBuilder2

@@ -11,6 +11,7 @@ using TinyJSON;
 using vim;
 using vim.unity;
 using ralveto;
+using Vector3 = UnityEngine.Vector3;
 
 #pragma warning disable 0618
 

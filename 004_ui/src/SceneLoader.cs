@@ -2,6 +2,7 @@ using UnityEngine;
 using System;
 
 public sealed class SceneLoader : MonoBehaviour {
+	public static SceneLoader Instance { get { return aux.Singleton<SceneLoader>.Instance; } }
 	public string LoadedSceneName { get; private set; } // only to check current state by external and script functions
 
 	public Action<string> SceneLoaded;

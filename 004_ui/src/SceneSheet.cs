@@ -4,9 +4,12 @@ using System.Collections.Generic;
 using UnityEngine;
 using vim;
 using aux;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public class SceneSheet : MonoBehaviour
 {
+    public static SceneSheet Instance { get { return aux.Singleton<SceneSheet>.Instance; } }
     public ralveto.Project.Sheet currentSheetDoc { get; private set;}
     public SSheet currentSSheet { get { return currentSheetDoc == null ? null : currentSheetDoc.sheet;}}
     public SViewPort sheetPort { get; private set;}

@@ -7,6 +7,7 @@ using System;
 /// bake finishes.
 /// </summary>
 public class ScreenBaker : MonoBehaviour {
+    public static ScreenBaker Instance { get { return aux.Singleton<ScreenBaker>.Instance; } }
 
     /// <summary>
     /// Always bakes the full screen; the view is restored before onFinish runs.

@@ -7,9 +7,12 @@ using UnityEngine;
 using ralveto;
 using vim;
 using ui.common;
+using Color = UnityEngine.Color;
+using Vector3 = UnityEngine.Vector3;
 
 public class SectionCube : MonoBehaviour
 {
+	public static SectionCube Instance { get { return aux.Singleton<SectionCube>.Instance; } }
 	class SectionPlane
 	{		
 		public Transform tm;

@@ -5,6 +5,7 @@ using aux;
 using System.Linq;
 
 public class SectionCut : MonoBehaviour {
+    public static SectionCut Instance { get { return aux.Singleton<SectionCut>.Instance; } }
 
     /// <summary>
     /// Backing field for the drag state; assign through the dragging property, never this field, so

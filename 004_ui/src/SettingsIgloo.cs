@@ -7,6 +7,7 @@ using aux;
 /// toggles.
 /// </summary>
 public class SettingsIgloo : MonoBehaviour {
+    public static SettingsIgloo Instance { get { return aux.Singleton<SettingsIgloo>.Instance; } }
 
     [SerializeField]
     private iGUIToggleButtonController ViewerControlerMode;

@@ -7,6 +7,7 @@ using aux;
 /// </summary>
 public class SettingsService : MonoBehaviour
 {
+	public static SettingsService Instance { get { return aux.Singleton<SettingsService>.Instance; } }
 	public Camera[] cameras;
     private settings.Paramerters _currentSettings = new settings.Paramerters();
     public settings.Paramerters DefaultSettings { get; private set; }

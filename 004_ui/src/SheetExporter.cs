@@ -11,6 +11,7 @@ using vim;
 /// </summary>
 public class SheetExporter : MonoBehaviour
 {
+    public static SheetExporter Instance { get { return aux.Singleton<SheetExporter>.Instance; } }
     private enum state { idle, exporting }
 
     [SerializeField]

@@ -11,6 +11,7 @@ using System.Runtime.Remoting.Messaging;
 using System; 
 using ui.screens;
 using amazon.lib;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Full-size view of one drawing sheet: zoom, paging between sheets, placing viewports in 3D, and
@@ -18,6 +19,7 @@ using amazon.lib;
 /// </summary>
 public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, IZoomButtonsHandler
 {
+    public static SheetFullViewScreen Instance { get { return aux.Singleton<SheetFullViewScreen>.Instance; } }
     /// <summary>
     /// Static so it outlives screen switches; when this screen becomes visible with no view loaded,
     /// this sheet is reopened. Emptied whenever the loaded project changes.

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.Events;
-using ralveto.Project;
+using static ralveto.Project;
 
 public class SheetImportElementModel : ViewModelBase<SheetImportElementView>
 {

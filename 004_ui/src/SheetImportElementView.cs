@@ -1,7 +1,7 @@
 using UnityEngine;
 using ui5;
 using UnityEngine.UI;
-using ralveto.Project;
+using static ralveto.Project;
 using aux;
 using System.IO;
 using System;

@@ -1,5 +1,5 @@
 using UnityEngine;
-using ralveto.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Marker placement on a sheet, a port and in 3D, with the saved view.

@@ -1,9 +1,12 @@
 using ralveto.db;
-using vim.Marker;
+using static vim.Marker;
 using vim;
 using ralveto;
 using UnityEngine;
 using System.Collections.Generic;
+using Plane = UnityEngine.Plane;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 /// <summary>
 /// Static helpers mapping between sheet space (sheet outline units and 0..1 port UVs) and scene
 /// space through each viewport's crop box transform.

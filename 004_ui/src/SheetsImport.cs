@@ -18,6 +18,7 @@ using Sheet = ralveto.Project.Sheet;
 /// </summary>
 public class SheetsImport : MonoBehaviour
 {
+    public static SheetsImport Instance { get { return aux.Singleton<SheetsImport>.Instance; } }
     [SerializeField] Canvas canvas;
     [SerializeField] SheetImportListBuilder listBuilder;
     [SerializeField] SelectDocumentPanel selectDocumentPanel;

@@ -1,4 +1,3 @@
-using system;
 using application.logic;
 using ui.screens;
 using aux;

@@ -1,4 +1,3 @@
-using application.runtime;
 using System;
 using UnityEngine;
 

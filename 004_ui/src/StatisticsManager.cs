@@ -13,7 +13,6 @@ using ThreadPriority = System.Threading.ThreadPriority;
 using Thread = System.Threading.Thread;
 using Timer = System.Threading.Timer;
 using Debug = UnityEngine.Debug;
-using script;
 using vim;
 
 sealed class StatisticsManager : MonoBehaviour

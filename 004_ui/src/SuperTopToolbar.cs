@@ -8,7 +8,7 @@ using ui.screens;
 using ui5;
 using UnityEngine;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 /// <summary>
 /// Top toolbar that shows or hides itself from the screen state and several force-hide flags, and
@@ -17,6 +17,7 @@ using vim.Marker;
 [RequireComponent(typeof(iGUIElement))]
 public class SuperTopToolbar : MonoBehaviour
 {
+	public static SuperTopToolbar Instance { get { return aux.Singleton<SuperTopToolbar>.Instance; } }
 	[SerializeField]
 	ui.common.Area about;
 	[SerializeField]

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using iGUI;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 [RequireComponent(typeof (iGUIElement))]
 public class TiledImageHolder : MonoBehaviour {

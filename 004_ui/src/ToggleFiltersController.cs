@@ -4,7 +4,7 @@ using System.Linq;
 using iGUI;
 using ui.text;
 using UnityEngine;
-using ralveto.Project;
+using static ralveto.Project;
 using ralveto;
 using Daltalia.Localization;
 using aux;

@@ -10,6 +10,7 @@ using ralveto;
 /// </summary>
 public class ToggleIssueModes : MonoBehaviour
 {
+	public static ToggleIssueModes Instance { get { return aux.Singleton<ToggleIssueModes>.Instance; } }
 	[SerializeField]
 	Animatable transparencyAnimation;
 	public iGUIElement sheetsIndicator, sheetsIndicatorLines, sheetsIndicatorArrow;

@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using iGUI;
-using application.complexEntities;
-using application.localization;
 using application.logic;
 using ralveto;
 using vim;
@@ -18,6 +16,7 @@ using aux;
 /// </summary>
 public class ToolTip : MonoBehaviour
 {
+	public static ToolTip Instance { get { return aux.Singleton<ToolTip>.Instance; } }
 	/// <summary>
 	/// Value placed in a row's value slot to mark that row as a category heading rather than a
 	/// key/value pair.

@@ -8,7 +8,7 @@ using aux;
 using ICSharpCode.SharpZipLib.Core;
 using ThirdParty.Json.LitJson;
 using UnityEngine;
-using ralveto.Project;
+using static ralveto.Project;
 using Object = UnityEngine.Object;
 
 /// <summary>

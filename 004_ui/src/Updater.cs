@@ -9,14 +9,9 @@ using application.logic;
 using vim;
 using aux;
 using ui.screens;
-using ui.screens.viewer;
-using data;
 using ui.screens.gallery.mvc;
-using application.logic.components;
 using collaboration;
 using config;
-using ui.screens.components;
-using dataconv;
 
 public class Updater : MonoBehaviour
 {

@@ -1,10 +1,10 @@
 using UnityEngine;
 using UnityEngine.VR;
 using aux;
-using ui.screens.viewer;
 
 public class VRManager : MonoBehaviour
 {
+	public static VRManager Instance { get { return aux.Singleton<VRManager>.Instance; } }
 	public static string oculusFlag = "-force-oculus";
 	public static string viveFlag = "-force-htcvive";
 

@@ -13,15 +13,15 @@ using System.IO;
 
 using System.Collections;
 using VDPResolution = ResolutionChange;
+using Vector2 = UnityEngine.Vector2;
 using DocPageCache = System.Collections.Generic.Dictionary<string, VectorDocumentData>;
-using ralveto.Project;
+using static ralveto.Project;
 using vim;
 using System.Linq;
 using ralveto;
 using ralveto.db;
 using FileStream = System.IO.FileStream;
 
-using RetinaSupport = VDPUtils.RetinaSupport;
 
 #pragma warning disable 0618
 

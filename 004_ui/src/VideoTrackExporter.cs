@@ -3,7 +3,7 @@ using System;
 using System.Collections;
 using aux;
 using System.Collections.Generic;
-using settings.Paramerters;
+using static settings.Paramerters;
 
 /// <summary>
 /// Exports queued camera tracks one after another into video files, rendering each frame from the
@@ -11,6 +11,7 @@ using settings.Paramerters;
 /// </summary>
 public class VideoTrackExporter : MonoBehaviour
 {
+	public static VideoTrackExporter Instance { get { return aux.Singleton<VideoTrackExporter>.Instance; } }
 	/// <summary>
 	/// IDLE means no session; Start means a session was opened; Exporting means a track is running;
 	/// Waiting means between tracks.

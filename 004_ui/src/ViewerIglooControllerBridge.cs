@@ -11,6 +11,7 @@ using Debug = UnityEngine.Debug;
 /// When inactive it creates nothing and subscribes to nothing.
 /// </summary>
 public class ViewerIglooControllerBridge : MonoBehaviour {
+    public static ViewerIglooControllerBridge Instance { get { return aux.Singleton<ViewerIglooControllerBridge>.Instance; } }
     public enum state {
         ViewerControler,
         GyrController,

@@ -2,6 +2,7 @@ using UnityEngine;
 using vim;
 using vim.pools;
 using aux;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Lightweight placeholder for one tile; a pooled GameObject exists only while the tile is near the

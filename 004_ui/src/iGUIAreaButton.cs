@@ -9,6 +9,7 @@ using vim;
 using System;
 using aux;
 using DorviLin;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Clickable iGUI area that fires Click or DoubleClick events, callbacks and actions, telling

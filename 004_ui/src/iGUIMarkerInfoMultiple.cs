@@ -1,14 +1,14 @@
 using System.Collections.Generic;
 using System.Linq;
 using aux;
-using dataModelTypes.Validator;
 using iGUI;
 using ui.common;
 using UnityEngine;
 using ralveto;
-using ralveto.Project;
+using static ralveto.Project;
 using vim;
 using services;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Info panel for several selected markers. Edits are only collected here and shown with the

@@ -1,12 +1,11 @@
 using System.Collections.Generic;
 using System.Globalization;
 using aux;
-using dataModelTypes.Validator;
 using iGUI;
 using ui.common;
 using UnityEngine;
 using ralveto;
-using ralveto.Project;
+using static ralveto.Project;
 using vim;
 
 using Debug = UnityEngine.Debug;

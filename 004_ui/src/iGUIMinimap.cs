@@ -6,6 +6,7 @@ using ui.common;
 using Screen = ui.common.Screen;
 using aux;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 public class iGUIMinimap : Screen {
 

@@ -1,10 +1,7 @@
-using application.models;
 using iGUI;
 using iGUI.Tables;
 using UnityEngine;
 using UnityEngine.UI;
-using ui.filtering;
-using ui.tools.helpers.tooltip;
 using UnityEngine.Assertions;
 using Vectrosity;
 using Application = UnityEngine.Application;

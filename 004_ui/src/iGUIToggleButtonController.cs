@@ -3,6 +3,7 @@ using iGUI;
 using ui.common;
 using vim;
 using UnityEngine;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Two-state button that draws a panel and label from the colour set for the current state and

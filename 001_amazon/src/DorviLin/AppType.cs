@@ -23,5 +23,42 @@ namespace DorviLin
         , ImportFBX
         , ImportIFC
         , Rhino
+        // types named since by the service (003) and the service GUI (005)
+        , BimTracking
+        , BimTrackingWithOfflineSupport
+        , BluBeam
+        , Pds
+        , Seven
+        , AutodeskInventor
+        , MicrostationBentley
+        , AutocadCivil3D
+        , Tekla
+        , Solidworks
+        , AdvanceSteel
+        , Form_ITWO
+        , Archline_XP
+        , PlannerImport
+        , AutoCAD_Orbiter
+
+        // other names of the same values
+        , None = -1
+        , SHARE_MASTER = Share
+        , AppShareGUIMirror = ShareGUI
+        , AppConsoleMirror = Console
+        , AppEditorMirror = Editor
+        , AppViewerMirror = Viewer
+        , AppCadMirror = Revit
+        , AutodeskRevit = Revit
+        , AppAutoCadMirror = Autocad
+        , AutoCAD = Autocad
+        , AppNavisWorksMirror = Navisworks
+        , ArchiCAD = Archicad
+        , AppSketchupMirror = Sketchup
+        , SketchUp = Sketchup
+        , AppBimTrackingMirror = BimTracking
+        , AppBimTrackingWithOfflineSupportMirror = BimTrackingWithOfflineSupport
+        , AppBluBeamMirror = BluBeam
+        , AppPdsMirror = Pds
+        , AppSevenMirror = Seven
     }
 }

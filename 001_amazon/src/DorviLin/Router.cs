@@ -36,6 +36,12 @@ namespace DorviLin
             public const byte TYPE_BROADCAST_BIT = 0x40;
             public const byte TYPE_ROUTE_BIT = 0x80;
             public const byte TYPE_MASK = 0x3F;
+            public enum Types : byte
+            {
+                Default = TYPE_DEFAULT,
+                RPC = TYPE_RPC,
+                Connect = TYPE_CONNECT,
+            }
             public byte type;
             public byte peer_id;
             public byte src_peer_id;

@@ -8,7 +8,7 @@ namespace DorviLin
     {
         public enum Result
         {
-            Ok = 0,
+            OK = 0,
 
             //note:
             //если в инициаторе задачи нет статуса Disconnected в момент вызова обработчика, 
@@ -160,7 +160,7 @@ namespace DorviLin
                 {
                     var msgRPCAnswer = makeMsgRPC();
                     msgRPCAnswer.data = data;
-                    msgRPCAnswer.result = (int)Result.Ok;
+                    msgRPCAnswer.result = (int)Result.OK;
                     owner.Post(makeMsg(msgRPCAnswer));
                 };
 
@@ -440,7 +440,7 @@ namespace DorviLin
                 
                 var msgRPCAnser = makeMsgRPC();
                 msgRPCAnser.data = data;
-                msgRPCAnser.result = (int)Result.Ok;
+                msgRPCAnser.result = (int)Result.OK;
                 owner.Post(makeMsg(msgRPCAnser));
             };
             try
@@ -591,7 +591,7 @@ namespace DorviLin
                     string info;
                     var pos = prs.Get(out info);
                     if (string.Equals("lock", info))
-                        do_lock(Result.Ok);
+                        do_lock(Result.OK);
                 }
             }, false);
 

@@ -53,6 +53,8 @@ namespace LightWeightSaga
         /// Unsuccessfull completion but work can't continue.
         /// </summary>
         Skipped,
+
+        Failed = Error,
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ namespace async
 	using vim;
 	using vim.Console;
 	using vim.Help;
-	using vim.Marker;
+	using static vim.Marker;
 	using vim.PathLineEditing;
 	using vim.ProjectExport;
 

@@ -9,11 +9,11 @@ using System.Text;
 using settings;
 using UnityEngine;
 using vim;
-using vio.controller;
 using Vector3 = UnityEngine.Vector3;
 using AttachmentComment = vim.Marker.AttachmentComment;
 using BaseAttachmentComment = vim.Marker.BaseAttachmentComment;
 using Comment = vim.Marker.Comment;
+using Vector2 = UnityEngine.Vector2;
 
 
 namespace aux

@@ -1,5 +1,4 @@
 using System;
-using ObjectCommander;
 
 namespace aux
 {

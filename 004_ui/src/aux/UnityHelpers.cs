@@ -7,10 +7,11 @@ using System.Threading;
 using System.Text;
 using iGUI;
 using vim;
-using ui.common.dialog;
 using System.Linq;
 
 using Debug = DebugConsole;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 namespace aux
 {

@@ -22,6 +22,7 @@ namespace collaboration
     [RequireComponent(typeof(ListOfUsersBuilder))]
     public class CollaborationListOfUsers : PanelChild
     {
+        public static CollaborationListOfUsers Instance { get { return aux.Singleton<CollaborationListOfUsers>.Instance; } }
         public Element closeWindowButton;
         public iGUIScrollViewExtented scrollView;
         public Element AddAll;

@@ -4,8 +4,6 @@ using ui.screens;
 using aux;
 using application.logic;
 using vim;
-using ui.popups;
-using ui.popups.settings;
 
 namespace collaboration
 {

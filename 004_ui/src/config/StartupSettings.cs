@@ -1,5 +1,4 @@
 using UnityEngine;
-using settings = config.environment.settings;
 
 namespace config
 {

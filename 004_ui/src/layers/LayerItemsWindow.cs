@@ -10,6 +10,7 @@ namespace layers
 
     using iGUI;
 
+    using ui;
     using ui.common;
 
     using Daltalia.Localization;
@@ -22,6 +23,7 @@ namespace layers
     /// </summary>
     public class LayerItemsWindow : ui.screens.PanelChild
     {
+        public static LayerItemsWindow Instance { get { return aux.Singleton<LayerItemsWindow>.Instance; } }
         # region Assigned in Inspector
 
         public ExpandableComboBox sortingComboBox;

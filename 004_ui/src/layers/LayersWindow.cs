@@ -8,6 +8,7 @@ using ui.common;
 using ui.screens;
 using UnityEngine;
 using vim;
+using TextureAnimation = ui.common.TextureAnimation;
 
 namespace layers
 {
@@ -17,6 +18,7 @@ namespace layers
     /// </summary>
     public class LayersWindow : ui.screens.PanelChild
     {
+        public static LayersWindow Instance { get { return aux.Singleton<LayersWindow>.Instance; } }
         /// <summary>
         /// Only dirty lets StartLoadingObjects rebuild; scene load or close resets it, and a
         /// finished build sets loaded.

@@ -8,6 +8,7 @@ using iGUI;
 using ui;
 using ui.common;
 using ui.screens;
+using TextureAnimation = ui.common.TextureAnimation;
 using UnityEngine;
 
 
@@ -19,6 +20,7 @@ namespace layers
 	/// </summary>
 	public class RoomsWindow : PanelChild
 	{
+		public static RoomsWindow Instance { get { return aux.Singleton<RoomsWindow>.Instance; } }
 		private enum InnerState {loading , loaded , dirty};
 		private enum sortingType
 		{

@@ -9,6 +9,7 @@ namespace licenses {
     using Web = amazon.lib.Web;
 
     public sealed class LicensesHelper : MonoBehaviour {
+        public static LicensesHelper Instance { get { return aux.Singleton<LicensesHelper>.Instance; } }
         /// <summary>
         /// Flags, so IsVerifying can be set alongside Valid or Invalid and the last known result
         /// stays readable while a new check runs.

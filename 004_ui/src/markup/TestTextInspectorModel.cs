@@ -1,14 +1,10 @@
 using System;
 
-using com.adobe.utils;
 
-using network;
 
-using service;
 
 using UnityEngine;
 
-using vim4;
 
 
 namespace markup

@@ -5,7 +5,7 @@ namespace services
 	using System.Collections;
 	using System.Collections.Generic;
 	using UnityEngine;
-	using vim.Marker;
+	using static vim.Marker;
 	using vim.SummaryExport;
 	using TeamUser = ralveto.Project.TeamUser;
 	using UserInfo = vim.UserInfo;

@@ -3,7 +3,7 @@ namespace services
 	using System;
 	using System.Collections.Generic;
 	using UnityEngine;
-	using vim.Marker;
+	using static vim.Marker;
 	using vim.SummaryExport;
 	using TeamUser = ralveto.Project.TeamUser;
 	using ProjectReference = ralveto.ProjectReference;
@@ -15,6 +15,7 @@ namespace services
 	/// </summary>
 	public sealed class FullTeamController : MonoBehaviour
 	{
+		public static FullTeamController Instance { get { return aux.Singleton<FullTeamController>.Instance; } }
 		#region Properties and Fields
 		/// <summary>Getter for full team</summary>
 		public List<TeamUser> FullTeam { get { return team; } }

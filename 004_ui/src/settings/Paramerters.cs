@@ -4,7 +4,6 @@ using System.Linq;
 using UnityEngine;
 
 using aux;
-using chosen;
 using ralveto.description;
 
 namespace settings {

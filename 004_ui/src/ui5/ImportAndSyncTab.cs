@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 
-using UnityExtension;
 using aux;
 using threading;
 using ImportAndSync;

@@ -9,7 +9,7 @@ using services;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using ralveto.Project;
+using static ralveto.Project;
 
 #endregion
 

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using services;
 using UnityEngine;
 using UnityEngine.UI;
-using ralveto.Project;
+using static ralveto.Project;
 
 #endregion
 

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 
 using application.logic;
 using aux;
-using asset.bundles;
 using iGUI;
 using services;
 using vim;

@@ -5,7 +5,6 @@ using aux;
 using project;
 using project.settings;
 using threading;
-using ui5.main;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -2,7 +2,6 @@ using application.logic;
 using ui.screens;
 using ImportAndSync;
 using UnityEngine;
-using action;
 
 namespace ui5
 {

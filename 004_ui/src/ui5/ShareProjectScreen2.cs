@@ -4,7 +4,7 @@ using System.Collections;
 using System; 
 using System.Linq;   
 using ui5;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using project.settings;  
 
 namespace ui5

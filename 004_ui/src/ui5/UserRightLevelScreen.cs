@@ -1,12 +1,13 @@
 using application.logic;
 using threading;
 using UnityEngine;
-using ralveto.Project;
+using static ralveto.Project;
 
 namespace ui5
 {
 	public sealed class UserRightLevelScreen : EditProjectScreen
 	{
+		public static UserRightLevelScreen Instance { get { return aux.Singleton<UserRightLevelScreen>.Instance; } }
 		[SerializeField]
 		private RightLevelInfoController controller;
 

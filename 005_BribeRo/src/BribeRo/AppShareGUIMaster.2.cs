@@ -4,9 +4,8 @@ using System.Windows.Threading;
 using System.Windows;
 using System.Collections.Generic;
 using DorviLin;
-using DorviLin.RPC;
-using BSON = amazon.System_Util.BSON;
-using amazon.utils.SystemOperation;
+using static DorviLin.RPC;
+using Result = DorviLin.RPC.Result;
 using amazon.lib;
 using vim;
 using System.IO;
@@ -231,7 +230,7 @@ namespace BribeRo {
 						if( res==Result.Error ) {
 							// When the window cannot show errors, it is left open rather than
 							// closed, so the failure is not hidden.
-							if( App.THIS.markersWindow.isShowError ) {
+							if( App.THIS.markersWindow.error_show ) {
 								App.THIS.markersWindow.set_progress( 1.0f,1 );
 								App.THIS.markersWindow.show_content( "Error", warning,_error:1 );
 							}

@@ -1,7 +1,6 @@
 using amazon.lib;
 using Microsoft.Win32;
 using DorviLin;
-using DorviLin.Properties;
 using System;
 using System.Collections.Generic;
 using System.IO.Compression;
@@ -10,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using ralveto;
-using ralveto.marker;
 using vim;
 
 namespace BribeRo
@@ -301,13 +299,13 @@ namespace BribeRo
 			{
 				// A stop record is written only if a start record exists; otherwise EmptyResult is
 				// returned and nothing is inserted.
-				if (dbc.Table<ralveto.db.Import>().Where(row => ralveto.db.ImportRecordType.start == row.type).FirstOrDefault() == null)
+				if (dbc.Table<ralveto.db.Import>().Where(row => ralveto.db.ImportRecordType.marker == row.type).FirstOrDefault() == null)
 				{
 					return new ResultInfo(Result.EmptyResult);
 				}
 				ralveto.db.Import endMarker = new ralveto.db.Import()
 				{
-					type = ralveto.db.ImportRecordType.stop,
+					type = ralveto.db.ImportRecordType.ended,
 					date = DateTime.Now,
 					result = -6,
 					result_info = "Not login"
@@ -317,14 +315,14 @@ namespace BribeRo
 			}
 			private ResultInfo readMarker(SQLite.SQLiteConnection dbc)
 			{
-				importMarker = dbc.Table<ralveto.db.Import>().Where(row => ralveto.db.ImportRecordType.start == row.type).FirstOrDefault();
+				importMarker = dbc.Table<ralveto.db.Import>().Where(row => ralveto.db.ImportRecordType.marker == row.type).FirstOrDefault();
 				return ResultInfo.Ok;
 			}
 			private ResultInfo writeMarker(SQLite.SQLiteConnection dbc)
 			{
 				// Only one start record is kept: the old one is deleted before the current marker
 				// is inserted.
-				ralveto.db.Import Old = dbc.Table<ralveto.db.Import>().Where(row => ralveto.db.ImportRecordType.start == row.type).FirstOrDefault();
+				ralveto.db.Import Old = dbc.Table<ralveto.db.Import>().Where(row => ralveto.db.ImportRecordType.marker == row.type).FirstOrDefault();
 				if (Old != null)
 				{
 					dbc.Delete<ralveto.db.Import>(Old.id);

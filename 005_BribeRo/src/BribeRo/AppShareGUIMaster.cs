@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Xml.Serialization;
-using vim = DorviLin.vim;
 using DorviLin;
-using ralveto = DorviLin.ralveto;
 using amazon.lib;
 
 
@@ -353,7 +351,7 @@ namespace BribeRo
             {
                 using(ralveto.WorkingFolderDB ff = new ralveto.WorkingFolderDB())
                 {
-                    ff.UpdateCadLink(import, ref relink);
+                    ff.UpdateCadLink(import, out relink);
                 }
             }
             catch(Exception ex)
@@ -454,7 +452,7 @@ namespace BribeRo
             answerClashesParts = null;
 
             appCad.rpc.request("rpcRequestClashes",
-                               vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi() { code = vim.SMarkerApi.Code.SET_CLASHES_GET_PREVIEW }),
+                               vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi() { code = vim.SMarkerApi.Code.ClashesGetPreview }),
                                (rpcRes, data) =>
             {
                 vim.MainThreadActions.Add(() =>
@@ -500,7 +498,7 @@ namespace BribeRo
             answerClashesParts = null;
 
             appCad.rpc.request("rpcRequestClashes",
-                               vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi() { code = vim.SMarkerApi.Code.SET_CLASHES_GET, markers = clashes, small = import_xml }),
+                               vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi() { code = vim.SMarkerApi.Code.ClashesGet, markers = clashes, small = import_xml }),
                                (rpcRes, data) =>
             {
                 vim.MainThreadActions.Add(() =>

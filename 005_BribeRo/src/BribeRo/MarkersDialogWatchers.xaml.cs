@@ -9,7 +9,6 @@ using System.ComponentModel;
 using System.Windows.Controls;
 using vim;
 using DorviLin;
-using ModernUI;
 using System.Windows.Documents;
 using System.Runtime.CompilerServices;
 

@@ -1113,6 +1113,28 @@ namespace BribeRo
         }
         
         /// <summary>
+        /// The export task has ended in the CAD host: its progress is no longer followed or
+        /// cancelled from here.
+        /// </summary>
+        public void completed() {
+            if (progressa != null) {
+                ((ralveto.ProgressAsyncBase)progressa).update -= OnUpdate;
+                progressa = null;
+            }
+        }
+
+        /// <summary>
+        /// Shows how an export ended: the error page when _error is set, else the warning page.
+        /// </summary>
+        public void show_content(string title, string message, int _error = 0) {
+            if (_error != 0) {
+                show_error(message);
+            } else {
+                show_warning(title, message);
+            }
+        }
+
+        /// <summary>
         /// Lets several stages share one bar. For example, (0, 0.5) then (0.5, 0.5) fills each half
         /// in turn.
         /// </summary>

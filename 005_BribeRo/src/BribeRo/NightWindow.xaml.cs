@@ -13,7 +13,7 @@ using amazon;
 using vim;
 using ralveto;
 using ralveto.db;
-using ralveto.Utils;
+using static ralveto.Utils;
 using DorviLin;
 using System.Windows.Threading;
 using System.Windows.Controls.Primitives;

@@ -71,6 +71,35 @@ namespace BribeRo {
 
         }
 
+        /// <summary>
+        /// Sends one export action at once, in the form Post sends a batch, with its properties.
+        /// </summary>
+        public static void Add(vim.StatActionType type, float duration, IDictionary<string, string> properties = null) {
+            if (vim.HostApp.IsEnterprise) {
+                return;
+            }
+            var sb = new StringBuilder();
+            var writer = new JsonWriter(sb);
+            writer.WriteArrayStart();
+            writer.WriteObjectStart();
+            writer.WritePropertyName("id");
+            writer.Write(type.ToString());
+            writer.WritePropertyName("duration");
+            writer.Write(Convert.ToUInt64(Convert.ToDouble(duration)));
+            if (properties != null) {
+                writer.WritePropertyName("event_properties");
+                writer.WriteObjectStart();
+                foreach (var property in properties) {
+                    writer.WritePropertyName(property.Key);
+                    writer.Write(property.Value);
+                }
+                writer.WriteObjectEnd();
+            }
+            writer.WriteObjectEnd();
+            writer.WriteArrayEnd();
+            new Statistic().post(sb.ToString());
+        }
+
         public void addStat(ActionType type) {
             addStat(type, 0);
         }

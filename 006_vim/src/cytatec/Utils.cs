@@ -63,7 +63,7 @@ namespace cytatec
                 hi >>= 8;
             }
 
-            return new Guid(guidBytes);
+            return new System.Guid(guidBytes);
         }    
     }
 }

@@ -156,6 +156,12 @@ namespace norrodex
                 WriteVector2(v, writer);
         }
 
+        private static void WriteListIntWithoutCount(IList<int> array, BinaryWriter writer)
+        {
+            foreach (int v in array)
+                writer.Write(v);
+        }
+
         private static void WriteEnv(ralveto.scene.Environment value, BinaryWriter writer)
         {
             WriteGuide(value.Id, writer);

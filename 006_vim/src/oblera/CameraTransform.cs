@@ -1,4 +1,4 @@
-namespace oblera
+namespace vim
 {
 	using System;
 	using System.IO;

@@ -7,7 +7,7 @@ using global::System.Text;
 using global::System.IO;
 using SilentOrbit.ProtocolBuffers;
 
-namespace oblera
+namespace vim
 {
 	public partial class SMarker
 	{
@@ -66,13 +66,13 @@ namespace oblera
 					switch (keyByte)
 					{
 						case 10:
-							global::oblera.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.position);
+							global::vim.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.position);
 							continue;
 						case 18:
-							global::oblera.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.forward);
+							global::vim.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.forward);
 							continue;
 						case 26:
-							global::oblera.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.up);
+							global::vim.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.up);
 							continue;
 						case 37:
 							// A fixed32 float is little-endian on the wire, which matches what
@@ -85,7 +85,7 @@ namespace oblera
 						case 48:
 							// Any varint is accepted. A number outside the enum is stored as an
 							// undefined CameraType value rather than rejected.
-							instance.type = (global::oblera.SMarker.CameraTransform.CameraType)global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
+							instance.type = (global::vim.SMarker.CameraTransform.CameraType)global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
 							continue;
 					default:
 						// Unknown or multi-byte keys are decoded in full and their payload is
@@ -133,13 +133,13 @@ namespace oblera
 					switch (keyByte)
 					{
 						case 10:
-							global::oblera.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.position);
+							global::vim.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.position);
 							continue;
 						case 18:
-							global::oblera.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.forward);
+							global::vim.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.forward);
 							continue;
 						case 26:
-							global::oblera.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.up);
+							global::vim.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.up);
 							continue;
 						case 37:
 							instance.fov = br.ReadSingle();
@@ -148,7 +148,7 @@ namespace oblera
 							instance.viewToWorldScale = br.ReadSingle();
 							continue;
 						case 48:
-							instance.type = (global::oblera.SMarker.CameraTransform.CameraType)global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
+							instance.type = (global::vim.SMarker.CameraTransform.CameraType)global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
 							continue;
 					default:
 						Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
@@ -185,13 +185,13 @@ namespace oblera
 					switch (keyByte)
 					{
 						case 10:
-							global::oblera.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.position);
+							global::vim.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.position);
 							continue;
 						case 18:
-							global::oblera.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.forward);
+							global::vim.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.forward);
 							continue;
 						case 26:
-							global::oblera.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.up);
+							global::vim.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.up);
 							continue;
 						case 37:
 							instance.fov = br.ReadSingle();
@@ -200,7 +200,7 @@ namespace oblera
 							instance.viewToWorldScale = br.ReadSingle();
 							continue;
 						case 48:
-							instance.type = (global::oblera.SMarker.CameraTransform.CameraType)global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
+							instance.type = (global::vim.SMarker.CameraTransform.CameraType)global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
 							continue;
 					default:
 						Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
@@ -224,7 +224,7 @@ namespace oblera
 				// serialized into a scratch stream, and its length becomes the prefix.
 				using (var ms = new MemoryStream())
 				{
-					global::oblera.SMarker.Vector3.Serialize(ms, instance.position);
+					global::vim.SMarker.Vector3.Serialize(ms, instance.position);
 					uint size = (uint)ms.Length;
 					global::SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, size);
 					// GetBuffer can return an array longer than the data in it. Only the first
@@ -234,7 +234,7 @@ namespace oblera
 				stream.WriteByte(18);
 				using (var ms = new MemoryStream())
 				{
-					global::oblera.SMarker.Vector3.Serialize(ms, instance.forward);
+					global::vim.SMarker.Vector3.Serialize(ms, instance.forward);
 					uint size = (uint)ms.Length;
 					global::SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, size);
 					stream.Write(ms.GetBuffer(), 0, (int)size);
@@ -242,7 +242,7 @@ namespace oblera
 				stream.WriteByte(26);
 				using (var ms = new MemoryStream())
 				{
-					global::oblera.SMarker.Vector3.Serialize(ms, instance.up);
+					global::vim.SMarker.Vector3.Serialize(ms, instance.up);
 					uint size = (uint)ms.Length;
 					global::SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, size);
 					stream.Write(ms.GetBuffer(), 0, (int)size);
@@ -254,7 +254,7 @@ namespace oblera
 				bw.Write((float)instance.viewToWorldScale);
 				// Perspective is the default that readers assume when the field is missing, so it
 				// is not written, which saves two bytes.
-				if (instance.type != global::oblera.SMarker.CameraTransform.CameraType.Perspective)
+				if (instance.type != global::vim.SMarker.CameraTransform.CameraType.Perspective)
 				{
 					stream.WriteByte(48);
 					global::SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt64(stream, (ulong)instance.type);
@@ -350,10 +350,10 @@ namespace oblera
 							instance.color = (int)global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
 							continue;
 						case 18:
-							global::oblera.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.start);
+							global::vim.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.start);
 							continue;
 						case 26:
-							global::oblera.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.end);
+							global::vim.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.end);
 							continue;
 					default:
 						Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
@@ -388,10 +388,10 @@ namespace oblera
 							instance.color = (int)global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
 							continue;
 						case 18:
-							global::oblera.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.start);
+							global::vim.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.start);
 							continue;
 						case 26:
-							global::oblera.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.end);
+							global::vim.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.end);
 							continue;
 					default:
 						Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
@@ -425,10 +425,10 @@ namespace oblera
 							instance.color = (int)global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
 							continue;
 						case 18:
-							global::oblera.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.start);
+							global::vim.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.start);
 							continue;
 						case 26:
-							global::oblera.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.end);
+							global::vim.SMarker.Vector3.DeserializeLengthDelimited(stream, ref instance.end);
 							continue;
 					default:
 						Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
@@ -451,7 +451,7 @@ namespace oblera
 				stream.WriteByte(18);
 				using (var ms = new MemoryStream())
 				{
-					global::oblera.SMarker.Vector3.Serialize(ms, instance.start);
+					global::vim.SMarker.Vector3.Serialize(ms, instance.start);
 					uint size = (uint)ms.Length;
 					global::SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, size);
 					stream.Write(ms.GetBuffer(), 0, (int)size);
@@ -459,7 +459,7 @@ namespace oblera
 				stream.WriteByte(26);
 				using (var ms = new MemoryStream())
 				{
-					global::oblera.SMarker.Vector3.Serialize(ms, instance.end);
+					global::vim.SMarker.Vector3.Serialize(ms, instance.end);
 					uint size = (uint)ms.Length;
 					global::SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, size);
 					stream.Write(ms.GetBuffer(), 0, (int)size);
@@ -754,7 +754,7 @@ namespace oblera
 						case 10:
 							// Passed by ref so that the struct field on this instance is filled
 							// directly.
-							global::oblera.SMarker.Snapshot.LinksStruct.DeserializeLengthDelimited(stream, ref instance.links);
+							global::vim.SMarker.Snapshot.LinksStruct.DeserializeLengthDelimited(stream, ref instance.links);
 							continue;
 						case 18:
 							instance.filename = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
@@ -798,7 +798,7 @@ namespace oblera
 					switch (keyByte)
 					{
 						case 10:
-							global::oblera.SMarker.Snapshot.LinksStruct.DeserializeLengthDelimited(stream, ref instance.links);
+							global::vim.SMarker.Snapshot.LinksStruct.DeserializeLengthDelimited(stream, ref instance.links);
 							continue;
 						case 18:
 							instance.filename = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
@@ -838,7 +838,7 @@ namespace oblera
 					switch (keyByte)
 					{
 						case 10:
-							global::oblera.SMarker.Snapshot.LinksStruct.DeserializeLengthDelimited(stream, ref instance.links);
+							global::vim.SMarker.Snapshot.LinksStruct.DeserializeLengthDelimited(stream, ref instance.links);
 							continue;
 						case 18:
 							instance.filename = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
@@ -866,7 +866,7 @@ namespace oblera
 				stream.WriteByte(10);
 				using (var ms = new MemoryStream())
 				{
-					global::oblera.SMarker.Snapshot.LinksStruct.Serialize(ms, instance.links);
+					global::vim.SMarker.Snapshot.LinksStruct.Serialize(ms, instance.links);
 					uint size = (uint)ms.Length;
 					global::SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, size);
 					stream.Write(ms.GetBuffer(), 0, (int)size);

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-namespace oblera
+namespace vim
 {
 	/// <summary>
 	/// Markup, an optionally shared item containing a text plus snapshot (image) and camera position

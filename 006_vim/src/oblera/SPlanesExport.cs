@@ -3,7 +3,7 @@
 #pragma warning disable CS0127, CS1591, CS8981
 #nullable disable
 
-namespace oblera {
+namespace vim {
 
 	public class SPlanesExport {
 		public SPlanesExport() {

@@ -3,12 +3,12 @@
 #pragma warning disable CS0127, CS1591, CS8981
 #nullable disable
 
-namespace oblera {
+namespace vim {
 
 	public class SViewpointApi {
 		public SViewpointApi() {
 		}
-		public oblera.SViewpointApi.Code code { get; set; }
+		public vim.SViewpointApi.Code code { get; set; }
 
 		public SViewPoint view { get; set; }
 
@@ -24,7 +24,7 @@ namespace oblera {
 
 		public bool cacheChanged { get; set; }
 
-		public oblera.SMiscFileOperation.FileType type { get; set; }
+		public vim.SMiscFileOperation.FileType type { get; set; }
 		public enum Code {
 			GetLoaded = 0, // 0x00000000
 			GetAllLoaded = 1, // 0x00000001

@@ -3,7 +3,7 @@ using System.IO;
 using System.Text;
 using System.Collections.Generic;
 using SilentOrbit.ProtocolBuffers;
-namespace oblera{
+namespace vim{
 	public class LevelDef
 	{
 		public Vector3 aabbMin;
@@ -12,43 +12,43 @@ namespace oblera{
 		public string name { get; set; }
 		public float elevation { get; set; }
 
-		public static global::oblera.LevelDef Deserialize(global::System.IO.Stream stream)
+		public static global::vim.LevelDef Deserialize(global::System.IO.Stream stream)
 		{
-			global::oblera.LevelDef instance = new global::oblera.LevelDef();
+			global::vim.LevelDef instance = new global::vim.LevelDef();
 			Deserialize(stream, instance);
 			return instance;
 		}
 
-		public static global::oblera.LevelDef DeserializeLengthDelimited(System.IO.Stream stream)
+		public static global::vim.LevelDef DeserializeLengthDelimited(System.IO.Stream stream)
 		{
-			global::oblera.LevelDef instance = new global::oblera.LevelDef();
+			global::vim.LevelDef instance = new global::vim.LevelDef();
 			DeserializeLengthDelimited(stream, instance);
 			return instance;
 		}
 
-		public static global::oblera.LevelDef DeserializeLength(System.IO.Stream stream, int length)
+		public static global::vim.LevelDef DeserializeLength(System.IO.Stream stream, int length)
 		{
-			global::oblera.LevelDef instance = new global::oblera.LevelDef();
+			global::vim.LevelDef instance = new global::vim.LevelDef();
 			DeserializeLength(stream, length, instance);
 			return instance;
 		}
 
-		public static global::oblera.LevelDef Deserialize(byte[] buffer)
+		public static global::vim.LevelDef Deserialize(byte[] buffer)
 		{
-			global::oblera.LevelDef instance = new global::oblera.LevelDef();
+			global::vim.LevelDef instance = new global::vim.LevelDef();
 			using (var ms = new global::System.IO.MemoryStream(buffer))
 				Deserialize(ms, instance);
 			return instance;
 		}
 
-		public static global::oblera.LevelDef Deserialize(byte[] buffer, global::oblera.LevelDef instance)
+		public static global::vim.LevelDef Deserialize(byte[] buffer, global::vim.LevelDef instance)
 		{
 			using (var ms = new global::System.IO.MemoryStream(buffer))
 				Deserialize(ms, instance);
 			return instance;
 		}
 
-		public static global::oblera.LevelDef Deserialize(System.IO.Stream stream, global::oblera.LevelDef instance)
+		public static global::vim.LevelDef Deserialize(System.IO.Stream stream, global::vim.LevelDef instance)
 		{
 			// Without a length, reading stops only at end of stream. This form must therefore get
 			// a stream holding exactly one record.
@@ -135,7 +135,7 @@ Vector3.DeserializeLengthDelimited(stream, ref instance.aabbMax);
 			return instance;
 		}
 		
-		public static global::oblera.LevelDef DeserializeLengthDelimited(System.IO.Stream stream, global::oblera.LevelDef instance)
+		public static global::vim.LevelDef DeserializeLengthDelimited(System.IO.Stream stream, global::vim.LevelDef instance)
 		{
 			var br = new BinaryReader(stream);
 			// The limit is the length prefix plus the position just after it. The stream must
@@ -215,7 +215,7 @@ Vector3.DeserializeLengthDelimited(stream, ref instance.aabbMax);
 			return instance;
 		}
 		
-		public static global::oblera.LevelDef DeserializeLength(System.IO.Stream stream, int length, global::oblera.LevelDef instance)
+		public static global::vim.LevelDef DeserializeLength(System.IO.Stream stream, int length, global::vim.LevelDef instance)
 		{
 			var br = new BinaryReader(stream);
 			// The caller supplies the length, so no prefix is read. The record ends exactly length
@@ -292,7 +292,7 @@ Vector3.DeserializeLengthDelimited(stream, ref instance.aabbMax);
 			return instance;
 		}
 		
-		public static void Serialize(global::System.IO.Stream stream, global::oblera.LevelDef instance)
+		public static void Serialize(global::System.IO.Stream stream, global::vim.LevelDef instance)
 		{
 			var bw = new BinaryWriter(stream);
 
@@ -358,7 +358,7 @@ using (var msField_aabbMax = new global::System.IO.MemoryStream())
 
 		}
 		
-		public static byte[] SerializeToBytes(global::oblera.LevelDef instance)
+		public static byte[] SerializeToBytes(global::vim.LevelDef instance)
 		{
 			using (var ms = new global::System.IO.MemoryStream())
 			{
@@ -372,7 +372,7 @@ using (var msField_aabbMax = new global::System.IO.MemoryStream())
 	public class EnvironmentDef
 	{
 		public Color sketchBackColor;
-		public global::oblera.EnvironmentDef.LightingType type { get; set; }
+		public global::vim.EnvironmentDef.LightingType type { get; set; }
 		public int month { get; set; }
 		public int day { get; set; }
 		public int hour { get; set; }
@@ -384,50 +384,50 @@ using (var msField_aabbMax = new global::System.IO.MemoryStream())
 		public bool sketchMode { get; set; }
 		public bool sketchThickLine { get; set; }
 		public int watermarkTexture_index { get; set; }
-		public global::oblera.SiteLocation siteLocation { get; set; }
+		public global::vim.SiteLocation siteLocation { get; set; }
 
-		public static global::oblera.EnvironmentDef Deserialize(global::System.IO.Stream stream)
+		public static global::vim.EnvironmentDef Deserialize(global::System.IO.Stream stream)
 		{
-			global::oblera.EnvironmentDef instance = new global::oblera.EnvironmentDef();
+			global::vim.EnvironmentDef instance = new global::vim.EnvironmentDef();
 			Deserialize(stream, instance);
 			return instance;
 		}
 
-		public static global::oblera.EnvironmentDef DeserializeLengthDelimited(System.IO.Stream stream)
+		public static global::vim.EnvironmentDef DeserializeLengthDelimited(System.IO.Stream stream)
 		{
-			global::oblera.EnvironmentDef instance = new global::oblera.EnvironmentDef();
+			global::vim.EnvironmentDef instance = new global::vim.EnvironmentDef();
 			DeserializeLengthDelimited(stream, instance);
 			return instance;
 		}
 
-		public static global::oblera.EnvironmentDef DeserializeLength(System.IO.Stream stream, int length)
+		public static global::vim.EnvironmentDef DeserializeLength(System.IO.Stream stream, int length)
 		{
-			global::oblera.EnvironmentDef instance = new global::oblera.EnvironmentDef();
+			global::vim.EnvironmentDef instance = new global::vim.EnvironmentDef();
 			DeserializeLength(stream, length, instance);
 			return instance;
 		}
 
-		public static global::oblera.EnvironmentDef Deserialize(byte[] buffer)
+		public static global::vim.EnvironmentDef Deserialize(byte[] buffer)
 		{
-			global::oblera.EnvironmentDef instance = new global::oblera.EnvironmentDef();
+			global::vim.EnvironmentDef instance = new global::vim.EnvironmentDef();
 			using (var ms = new global::System.IO.MemoryStream(buffer))
 				Deserialize(ms, instance);
 			return instance;
 		}
 
-		public static global::oblera.EnvironmentDef Deserialize(byte[] buffer, global::oblera.EnvironmentDef instance)
+		public static global::vim.EnvironmentDef Deserialize(byte[] buffer, global::vim.EnvironmentDef instance)
 		{
 			using (var ms = new global::System.IO.MemoryStream(buffer))
 				Deserialize(ms, instance);
 			return instance;
 		}
 
-		public static global::oblera.EnvironmentDef Deserialize(System.IO.Stream stream, global::oblera.EnvironmentDef instance)
+		public static global::vim.EnvironmentDef Deserialize(System.IO.Stream stream, global::vim.EnvironmentDef instance)
 		{
 			// These defaults are applied before the first key is read, so a missing field in the
 			// input yields NONE, -1 or an empty list rather than leftover values. Other scalar
 			// fields are not reset and keep whatever the instance held.
-			instance.type = global::oblera.EnvironmentDef.LightingType.NONE;
+			instance.type = global::vim.EnvironmentDef.LightingType.NONE;
 			// An existing list is reused, not cleared. Decoding into a populated instance appends
 			// the new indices after the old ones.
 			if(instance.skyBoxTextures_index == null)
@@ -451,7 +451,7 @@ case 8:
 #region Standard value
 // The varint is cast straight to the enum without a range check, so unknown numbers survive as
 // undefined LightingType values.
-instance.type = ((global::oblera.EnvironmentDef.LightingType) ProtocolParser.ReadUInt64(stream));
+instance.type = ((global::vim.EnvironmentDef.LightingType) ProtocolParser.ReadUInt64(stream));
 #endregion
 
 	continue;
@@ -584,9 +584,9 @@ case 114:
 // An existing SiteLocation is merged into rather than replaced, so fields absent from this record
 // keep their prior values.
 if(instance.siteLocation == null)
-	instance.siteLocation = global::oblera.SiteLocation.DeserializeLengthDelimited(stream);
+	instance.siteLocation = global::vim.SiteLocation.DeserializeLengthDelimited(stream);
 else
-	global::oblera.SiteLocation.DeserializeLengthDelimited(stream, instance.siteLocation);
+	global::vim.SiteLocation.DeserializeLengthDelimited(stream, instance.siteLocation);
 #endregion
 
 	continue;
@@ -602,9 +602,9 @@ else
 			return instance;
 		}
 		
-		public static global::oblera.EnvironmentDef DeserializeLengthDelimited(System.IO.Stream stream, global::oblera.EnvironmentDef instance)
+		public static global::vim.EnvironmentDef DeserializeLengthDelimited(System.IO.Stream stream, global::vim.EnvironmentDef instance)
 		{
-			instance.type = global::oblera.EnvironmentDef.LightingType.NONE;
+			instance.type = global::vim.EnvironmentDef.LightingType.NONE;
 			if(instance.skyBoxTextures_index == null)
 				instance.skyBoxTextures_index = new List<int>();
 			instance.watermarkTexture_index = -1;
@@ -625,7 +625,7 @@ case 8:
 	
 
 #region Standard value
-instance.type = ((global::oblera.EnvironmentDef.LightingType) ProtocolParser.ReadUInt64(stream));
+instance.type = ((global::vim.EnvironmentDef.LightingType) ProtocolParser.ReadUInt64(stream));
 #endregion
 
 	continue;
@@ -754,9 +754,9 @@ case 114:
 	
 #region MessageObject
 if(instance.siteLocation == null)
-	instance.siteLocation = global::oblera.SiteLocation.DeserializeLengthDelimited(stream);
+	instance.siteLocation = global::vim.SiteLocation.DeserializeLengthDelimited(stream);
 else
-	global::oblera.SiteLocation.DeserializeLengthDelimited(stream, instance.siteLocation);
+	global::vim.SiteLocation.DeserializeLengthDelimited(stream, instance.siteLocation);
 #endregion
 
 	continue;
@@ -774,9 +774,9 @@ else
 			return instance;
 		}
 		
-		public static global::oblera.EnvironmentDef DeserializeLength(System.IO.Stream stream, int length, global::oblera.EnvironmentDef instance)
+		public static global::vim.EnvironmentDef DeserializeLength(System.IO.Stream stream, int length, global::vim.EnvironmentDef instance)
 		{
-			instance.type = global::oblera.EnvironmentDef.LightingType.NONE;
+			instance.type = global::vim.EnvironmentDef.LightingType.NONE;
 			if(instance.skyBoxTextures_index == null)
 				instance.skyBoxTextures_index = new List<int>();
 			instance.watermarkTexture_index = -1;
@@ -796,7 +796,7 @@ case 8:
 	
 
 #region Standard value
-instance.type = ((global::oblera.EnvironmentDef.LightingType) ProtocolParser.ReadUInt64(stream));
+instance.type = ((global::vim.EnvironmentDef.LightingType) ProtocolParser.ReadUInt64(stream));
 #endregion
 
 	continue;
@@ -925,9 +925,9 @@ case 114:
 	
 #region MessageObject
 if(instance.siteLocation == null)
-	instance.siteLocation = global::oblera.SiteLocation.DeserializeLengthDelimited(stream);
+	instance.siteLocation = global::vim.SiteLocation.DeserializeLengthDelimited(stream);
 else
-	global::oblera.SiteLocation.DeserializeLengthDelimited(stream, instance.siteLocation);
+	global::vim.SiteLocation.DeserializeLengthDelimited(stream, instance.siteLocation);
 #endregion
 
 	continue;
@@ -949,7 +949,7 @@ else
 		/// Every scalar is written unconditionally, including defaults, so -1 for
 		/// watermarkTexture_index is explicitly emitted.
 		/// </summary>
-		public static void Serialize(global::System.IO.Stream stream, global::oblera.EnvironmentDef instance)
+		public static void Serialize(global::System.IO.Stream stream, global::vim.EnvironmentDef instance)
 		{
 			
 #region Field id
@@ -1067,7 +1067,7 @@ ProtocolParser.WriteUInt64(stream, (ulong)instance.watermarkTexture_index);
 stream.WriteByte(114);
 using (var msField_siteLocation = new global::System.IO.MemoryStream())
 {
-	global::oblera.SiteLocation.Serialize(msField_siteLocation, instance.siteLocation);
+	global::vim.SiteLocation.Serialize(msField_siteLocation, instance.siteLocation);
 	var data = msField_siteLocation.GetBuffer();
 	var len = (uint)msField_siteLocation.Length;
 	ProtocolParser.WriteUInt32(stream, len);
@@ -1078,7 +1078,7 @@ using (var msField_siteLocation = new global::System.IO.MemoryStream())
 			}
 		}
 		
-		public static byte[] SerializeToBytes(global::oblera.EnvironmentDef instance)
+		public static byte[] SerializeToBytes(global::vim.EnvironmentDef instance)
 		{
 			using (var ms = new global::System.IO.MemoryStream())
 			{
@@ -1102,52 +1102,52 @@ using (var msField_siteLocation = new global::System.IO.MemoryStream())
 	public class BlobDef
 	{
 		public string path { get; set; }
-		public global::oblera.BlobDef.Format format { get; set; }
+		public global::vim.BlobDef.Format format { get; set; }
 		public ulong hash { get; set; }
 		public float CompressedRatio { get; set; }
 
-		public static global::oblera.BlobDef Deserialize(global::System.IO.Stream stream)
+		public static global::vim.BlobDef Deserialize(global::System.IO.Stream stream)
 		{
-			global::oblera.BlobDef instance = new global::oblera.BlobDef();
+			global::vim.BlobDef instance = new global::vim.BlobDef();
 			Deserialize(stream, instance);
 			return instance;
 		}
 
-		public static global::oblera.BlobDef DeserializeLengthDelimited(System.IO.Stream stream)
+		public static global::vim.BlobDef DeserializeLengthDelimited(System.IO.Stream stream)
 		{
-			global::oblera.BlobDef instance = new global::oblera.BlobDef();
+			global::vim.BlobDef instance = new global::vim.BlobDef();
 			DeserializeLengthDelimited(stream, instance);
 			return instance;
 		}
 
-		public static global::oblera.BlobDef DeserializeLength(System.IO.Stream stream, int length)
+		public static global::vim.BlobDef DeserializeLength(System.IO.Stream stream, int length)
 		{
-			global::oblera.BlobDef instance = new global::oblera.BlobDef();
+			global::vim.BlobDef instance = new global::vim.BlobDef();
 			DeserializeLength(stream, length, instance);
 			return instance;
 		}
 
-		public static global::oblera.BlobDef Deserialize(byte[] buffer)
+		public static global::vim.BlobDef Deserialize(byte[] buffer)
 		{
-			global::oblera.BlobDef instance = new global::oblera.BlobDef();
+			global::vim.BlobDef instance = new global::vim.BlobDef();
 			using (var ms = new global::System.IO.MemoryStream(buffer))
 				Deserialize(ms, instance);
 			return instance;
 		}
 
-		public static global::oblera.BlobDef Deserialize(byte[] buffer, global::oblera.BlobDef instance)
+		public static global::vim.BlobDef Deserialize(byte[] buffer, global::vim.BlobDef instance)
 		{
 			using (var ms = new global::System.IO.MemoryStream(buffer))
 				Deserialize(ms, instance);
 			return instance;
 		}
 
-		public static global::oblera.BlobDef Deserialize(System.IO.Stream stream, global::oblera.BlobDef instance)
+		public static global::vim.BlobDef Deserialize(System.IO.Stream stream, global::vim.BlobDef instance)
 		{
 			var br = new BinaryReader(stream);
 			// format and hash are reset first, so records lacking tags 16 or 25 decode as
 			// UNCOMPRESSED and 0. path is not reset.
-			instance.format = global::oblera.BlobDef.Format.UNCOMPRESSED;
+			instance.format = global::vim.BlobDef.Format.UNCOMPRESSED;
 			instance.hash = (ulong)0;
 			while(true)
 			{
@@ -1174,7 +1174,7 @@ case 16:
 	
 
 #region Standard value
-instance.format = ((global::oblera.BlobDef.Format) ProtocolParser.ReadUInt64(stream));
+instance.format = ((global::vim.BlobDef.Format) ProtocolParser.ReadUInt64(stream));
 #endregion
 
 	continue;
@@ -1201,10 +1201,10 @@ instance.hash = br.ReadUInt64();
 			return instance;
 		}
 		
-		public static global::oblera.BlobDef DeserializeLengthDelimited(System.IO.Stream stream, global::oblera.BlobDef instance)
+		public static global::vim.BlobDef DeserializeLengthDelimited(System.IO.Stream stream, global::vim.BlobDef instance)
 		{
 			var br = new BinaryReader(stream);
-			instance.format = global::oblera.BlobDef.Format.UNCOMPRESSED;
+			instance.format = global::vim.BlobDef.Format.UNCOMPRESSED;
 			instance.hash = (ulong)0;
 			long limit = ProtocolParser.ReadUInt32(stream);
 			limit += stream.Position;
@@ -1233,7 +1233,7 @@ case 16:
 	
 
 #region Standard value
-instance.format = ((global::oblera.BlobDef.Format) ProtocolParser.ReadUInt64(stream));
+instance.format = ((global::vim.BlobDef.Format) ProtocolParser.ReadUInt64(stream));
 #endregion
 
 	continue;
@@ -1261,10 +1261,10 @@ instance.hash = br.ReadUInt64();
 			return instance;
 		}
 		
-		public static global::oblera.BlobDef DeserializeLength(System.IO.Stream stream, int length, global::oblera.BlobDef instance)
+		public static global::vim.BlobDef DeserializeLength(System.IO.Stream stream, int length, global::vim.BlobDef instance)
 		{
 			var br = new BinaryReader(stream);
-			instance.format = global::oblera.BlobDef.Format.UNCOMPRESSED;
+			instance.format = global::vim.BlobDef.Format.UNCOMPRESSED;
 			instance.hash = (ulong)0;
 			long limit = stream.Position + length;
 			while(stream.Position < limit)
@@ -1292,7 +1292,7 @@ case 16:
 	
 
 #region Standard value
-instance.format = ((global::oblera.BlobDef.Format) ProtocolParser.ReadUInt64(stream));
+instance.format = ((global::vim.BlobDef.Format) ProtocolParser.ReadUInt64(stream));
 #endregion
 
 	continue;
@@ -1320,7 +1320,7 @@ instance.hash = br.ReadUInt64();
 			return instance;
 		}
 		
-		public static void Serialize(global::System.IO.Stream stream, global::oblera.BlobDef instance)
+		public static void Serialize(global::System.IO.Stream stream, global::vim.BlobDef instance)
 		{
 			var bw = new BinaryWriter(stream);
 			if (instance.path != null)
@@ -1335,7 +1335,7 @@ ProtocolParser.WriteBytes(stream, global::System.Text.Encoding.UTF8.GetBytes(ins
 			}
 			// UNCOMPRESSED is the reader's default, so it is left out of the output and restored
 			// on read.
-			if(instance.format != global::oblera.BlobDef.Format.UNCOMPRESSED)
+			if(instance.format != global::vim.BlobDef.Format.UNCOMPRESSED)
 			{
 				
 #region Field id
@@ -1358,7 +1358,7 @@ bw.Write(instance.hash);
 
 		}
 		
-		public static byte[] SerializeToBytes(global::oblera.BlobDef instance)
+		public static byte[] SerializeToBytes(global::vim.BlobDef instance)
 		{
 			using (var ms = new global::System.IO.MemoryStream())
 			{

@@ -19,7 +19,7 @@ namespace ralveto {
             if (isMainThreadUpdate) {
 				// The lambda reads the live object when it runs, so it may see a newer value than
 				// the one recorded.
-				oblera.MainThreadActions.Add(() => {
+				vim.MainThreadActions.Add(() => {
 					update(this);
 				});
 			} else {

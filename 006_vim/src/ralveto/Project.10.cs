@@ -138,6 +138,9 @@ namespace ralveto
                 None = 0,
                 Path = 1,
                 Body = 2,
+                Added = 4,
+                Updated = 8,
+                Deleted = 16,
             }
         }
 

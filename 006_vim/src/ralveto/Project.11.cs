@@ -6,22 +6,12 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using vim;
-using vim2unity;
 using amazon.lib;
-using Amazon.S3;
-using Amazon;
-using Amazon.Util;
-using Amazon.S3.Model;
 using System.Security.Cryptography;
 using SQLite;
 using ralveto;
 using ralveto.db;
-using ralveto.auth;
 using System.Linq;
-using System.Security.Cryptography.Xml;
-using Evvirel.ExternalData;
-using Evvirel.Data;
-using rt = Evvirel.Translate;
 
 namespace ralveto
 {
@@ -508,6 +498,11 @@ namespace ralveto
             public Cad (Project project, Responce responce) : this (project)
             {
                 this.responce = responce;
+            }
+
+            public Cad(Project project, Responce path_responce, Responce body_responce) : this(project, path_responce)
+            {
+                this.body_responce = body_responce;
             }
 
             public Cad(Project project) : base(project)

@@ -3,11 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using amazon;
 using amazon.lib;
-using Ionic.Zip;
-using oblera;
+using vim;
 using ralveto.db;
-using Wintellect.PowerCollections;
-using dir = amazon.lib.dir;
 using SQLite;
 using System.Linq.Expressions;
 using System.Reflection.Emit;
@@ -15,7 +12,6 @@ using System.Reflection.Emit;
 using LocalPath=System.String;
 using RemotePath=System.String;
 
-using ProjSynkByCloudState = ralveto.db.Settings.ProjSynkByCloudState;
 
 using ContentId = System.Int32;
 using Obj3DPropId=System.Int32;

@@ -36,6 +36,13 @@ namespace ralveto
                 base(project)
             {
             }
+
+            public ViewPoint(Project project, db.Document doc, DocumentContent path, DocumentContent body) : this(project)
+            {
+                responce = new Responce { id = doc.id, uuid = doc.uuid, external_uuid = doc.external_uuid, created_project_revision_id = doc.created_project_revision_id,
+                    document_type = doc.type, project_revision_id = path.project_revision_id, content_id = path.id, location = path.location };
+                body_responce = new Responce { id = doc.id, project_revision_id = body.project_revision_id, content_id = body.id, location = body.location };
+            }
             public bool IsReadOnly{get{ return !IsPart;}}
             public int content_id{get;protected set;}
             public vim.SViewPoint sViewPoint{get;set;}

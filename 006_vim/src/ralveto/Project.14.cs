@@ -6,15 +6,7 @@ using System.Linq.Expressions;
 using amazon.lib;
 using vim;
 using ralveto.db;
-using Fbx = amazon.fbx.fbxsdk;
 using SQLite;
-using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.SceneManagement;
-using org.mathdotnet.numerics.algebra;
-using org.mathdotnet.numerics.linearequations;
-using org.mathdotnet.numerics.leastsquares;
-using vim.math;
 
 namespace ralveto {
     public partial class Project : IEnumerable<ProjectEntry>, IDisposable {

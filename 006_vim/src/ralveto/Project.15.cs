@@ -23,7 +23,7 @@ namespace ralveto
                 // `First()` throws if no editor-branch revision has this number, so the caller
                 // must pass an existing editor revision.
                 ralveto.db.ProjectRev from = dbc.Table<ralveto.db.ProjectRev>().Where(
-            row => (row.number == rev_number) && (row.branch_type == ralveto.db.BranchType.editor)
+            row => (row.number == rev_number) && (row.branch_type == ralveto.db.ProjectBranchType.editor)
             ).First();
                 // The branch must be deleted before any row is written. On failure this returns
                 // `SQLError` and leaves the database untouched.
@@ -316,6 +316,7 @@ namespace ralveto
                         (ralveto.db.ContentType)idx, resp.location, null);
                     if (_content != null)
                     {
+                        ((Content)_content).content_type = (ralveto.db.ContentType)idx;
                         copy_contents.Add(_content);
                     }
                 }
@@ -386,10 +387,10 @@ namespace ralveto
                     {
                         foreach (IContent content in copy_contents)
                         {
-                            ResultInfo contentMoveRes = target.copyContentLocation(content.getId(), from.work_directory, null);
-                            if (content == null || contentMoveRes.code != Result.Ok)
+                            ResultInfo contentMoveRes = target.copyContentLocation(content, from.Prj4_FolderPath(), null);
+                            if (content == null || contentMoveRes.res != Result.Ok)
                             {
-                                return new ResultInfo(Result.ErrorFS_UnableToCreateDir, "file move/copy fault", null);
+                                return new ResultInfo(Result.IOError, "file move/copy fault", null);
                             }
 
                             // Each copied content gets a fresh uuid under `cur`. The source row id
@@ -398,8 +399,8 @@ namespace ralveto
                             {
                                 uuid = Guid.NewGuid().ToString("N"),
                                 project_revision_id = cur.id,
-                                content_type = content.getContentType(),
-                                location = content.getLocation(),
+                                content_type = ((Content)content).content_type,
+                                location = ((Content)content).responce.location,
                             };
                             dbc.Insert(row);
                         }

@@ -88,7 +88,8 @@ namespace ralveto
             Track,
             Sound,
             Sheets,
-            Views
+            Views,
+            Scene = VimTable
         }
 
         public delegate ralveto.difference.Changes GetChangesDelegate(IEnumerable lst1, IEnumerable lst2);
@@ -161,7 +162,7 @@ namespace ralveto
                 return updateMonitor;
             }
         }
-        public virtual void AddUpdateEventHandler(ICSharpCode.SharpZipLib.Zip.ZipFile.UpdateEventHandler handler)
+        public virtual void AddUpdateEventHandler(ICSharpCode.SharpZipLib.Zip.UpdateEventHandler handler)
         {
 
         }
@@ -359,6 +360,7 @@ namespace ralveto
             s.dbc.CreateTable<DocumentPartContent>();
 
             s.dbc.CreateTable<CloudFileFingerprint>();
+            s.dbc.Insert(new CloudFileFingerprint()); // the schema check wants at least one row
 
             s.dbc.CreateTable<CloudContent>();
 

@@ -7,10 +7,9 @@ using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Checksums;
 
 using amazon.lib;
-using Utils;
 
 using LitJson;
-using oblera;
+using vim;
 
 namespace ralveto
 {
@@ -249,7 +248,7 @@ namespace ralveto
                     var sheets2 = cache.sheets;
                     // The descriptor is serialized into memory first. This gives a checksum to
                     // compare against the archive entry before anything is written.
-                    oblera.SSheets.Serialize(stream, sheets2);
+                    vim.SSheets.Serialize(stream, sheets2);
                     UpdateCRC(ref sheetsCrc32, stream);
 
                     // The descriptor is recorded in the list only when the cache reports the
@@ -386,7 +385,7 @@ namespace ralveto
 
         public void LogSheets()
         {
-            using (new LogStopwatch($"========{this.Name} : LogSheets========"))
+            using (new Utils.LogStopwatch($"========{this.Name} : LogSheets========"))
             {
                 PrintParams(FileType.Sheets);
                 Log.Write("entries:");

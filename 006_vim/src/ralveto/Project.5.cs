@@ -554,7 +554,7 @@ namespace ralveto
 			
 			ResultInfo res = try_transaction_commit((dbc) =>
 			{				
-				return removeDocumentPart(dbc, part_id);
+				return removeDocumentPart(dbc, part_id, idoc);
 			});
 			return res.IsOk;
 		}

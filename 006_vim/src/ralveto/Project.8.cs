@@ -595,7 +595,7 @@ namespace ralveto {
          partId                              = rPath.part_id;
        }
        else {
-         DocumentPart             docPart = new DocumentPart() { 
+         db.DocumentPart          docPart = new db.DocumentPart() { 
            uuid = Guid.NewGuid().ToString( "N" ), 
                                 external_uuid = view.guid,
                                 type = ralveto.db.DocumentPartType.view,
@@ -639,7 +639,7 @@ namespace ralveto {
        return  null;
      if( Prj4_currentProjectRevIsMain() )
        return  null;
-     Document                doc     = new Document() {
+     db.Document             doc     = new db.Document() {
                                         uuid = Guid.NewGuid().ToString( "N" ),
                                         external_uuid = sViewPoint.guid,
                                         type = ralveto.db.DocumentType.view,
@@ -705,9 +705,9 @@ namespace ralveto {
         string          csp = cp.ToLowerInvariant();
         Fingerprint     fp  = new Fingerprint();
         fp.cloud_fingerprint
-                        = vim.Hash.Long( csp );
-        fp.cloud_param      = vim.Hash.Long1( csp );
-        fp.fingerprint      = vim.Hash.Long( cp );
+                        = (long)vim.Hash.Long( csp );
+        fp.cloud_param      = (long)vim.Hash.Long1( csp );
+        fp.fingerprint      = (long)vim.Hash.Long( cp );
         if( !string.IsNullOrEmpty( cp ) ) {
           CloudContent  cc  = dbc.Table< CloudContent >().Where( row => row.hash == fp.cloud_fingerprint 
                                                                      ).OrderBy( row => row.id ).FirstOrDefault();
@@ -750,18 +750,18 @@ namespace ralveto {
      //
      // Content
      //
-     var                  conqry   = from row in dbc.Table< Content >() select row;
+     var                  conqry   = from row in dbc.Table< db.Content >() select row;
 
-     foreach( Content p in conqry ) {
+     foreach( db.Content p in conqry ) {
        p.uuid                      = Guid.NewGuid().ToString( "N" );
        dbc.Update( p );
      }
      //
      // Document
      //
-     var                  docqry   = from row in dbc.Table< Document >() select row;
+     var                  docqry   = from row in dbc.Table< db.Document >() select row;
 
-     foreach( Document p in docqry ) {
+     foreach( db.Document p in docqry ) {
        p.uuid                      = Guid.NewGuid().ToString( "N" );
        dbc.Update( p );
      }
@@ -777,9 +777,9 @@ namespace ralveto {
      //
      // DocumentPart
      //
-     var                  dcpart   = from row in dbc.Table< DocumentPart >() select row;
+     var                  dcpart   = from row in dbc.Table< db.DocumentPart >() select row;
 
-     foreach( DocumentPart p in dcpart ) {
+     foreach( db.DocumentPart p in dcpart ) {
        p.uuid                      = Guid.NewGuid().ToString( "N" );
        dbc.Update( p );
      }

@@ -206,7 +206,7 @@ namespace ralveto
 
         #region "Content"
 
-        public abstract class Content:IContent
+        public abstract partial class Content:IContent
         {
             public Content(Project project)
             {

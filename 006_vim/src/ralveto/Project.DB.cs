@@ -4,19 +4,11 @@ using System.Collections.Generic;
 using System.IO;
 using amazon;
 using amazon.lib;
-using LibGit2Sharp;
 using SQLite;
-using oblera;
+using vim;
 using ralveto.db;
-using Wintellect.PowerCollections;
-using FS = amazon.lib.FS;
-using dir = amazon.lib.dir;
-using GitObject = LibGit2Sharp.GitObject;
-using Ionic.Zip;
-using AJ = System.Json.Fast;
 using System.Linq;
 using System.Linq.Expressions;
-using oblera.pack;
 
 using LocalPath=System.String;
 using RemotePath=System.String;
@@ -59,7 +51,7 @@ namespace ralveto
             /// </summary>
             VimedTreeNode findVimedTreeNodeTr(VimedTreeNode node, string sceneId, Transform_d trans)
             {
-                if (node.source_id == sceneId && oblera.Transform_d.transformsEqual(node.transform, trans))
+                if (node.source_id == sceneId && vim.Transform_d.transformsEqual(node.transform, trans))
                 {
                     return node;
                 }
@@ -164,7 +156,7 @@ namespace ralveto
             public void InsertDoc()
             {
                 Log.Write("InsertDoc");
-                var doc = new Document
+                var doc = new db.Document
                 {
                     uuid = Guid.NewGuid().ToString("N"),
                     external_uuid = Guid.NewGuid().ToString("N"),
@@ -417,7 +409,7 @@ namespace ralveto
                     // The getter writes the current sheet into the location before serializing, so
                     // sheet changes made via _setSSheet reach the stored bytes.
                     location.sheet = sheet;
-                    res.location = oblera.SheetLocation.SerializeToBytes(location);
+                    res.location = vim.SheetLocation.SerializeToBytes(location);
                     return res;
                 }
                 set
@@ -425,7 +417,7 @@ namespace ralveto
                     base.responce = value;
                     // Setting replaces both location and sheet from the bytes; null or malformed
                     // bytes surface as an exception from Deserialize.
-                    location = oblera.SheetLocation.Deserialize(value.location);
+                    location = vim.SheetLocation.Deserialize(value.location);
                     sheet = location.sheet;
                 }
             }
@@ -452,10 +444,10 @@ namespace ralveto
             {
                 switch (bodyType)
                 {
-                    case BodyTypeEnum.Tiles: return oblera.SSheet.SheetType.Tiles;
-                    case BodyTypeEnum.PDF: return oblera.SSheet.SheetType.Pdf;
-                    case BodyTypeEnum.DWF: return oblera.SSheet.SheetType.Dwf;
-                    default: return oblera.SSheet.SheetType.UNKNOWN;
+                    case BodyTypeEnum.Tiles: return vim.SSheet.SheetType.Tiles;
+                    case BodyTypeEnum.PDF: return vim.SSheet.SheetType.Pdf;
+                    case BodyTypeEnum.DWF: return vim.SSheet.SheetType.Dwf;
+                    default: return vim.SSheet.SheetType.UNKNOWN;
                 }
             }
 

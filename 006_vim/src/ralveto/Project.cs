@@ -1065,7 +1065,7 @@ namespace ralveto
         #endregion
 
 
-        public bool ReplaceFileInZIP( string entryName, Stream stream, DateTime? date,
+        public bool ReplaceFileInZIP( string entryName, Stream stream, DateTime? date = null,
             bool disposeStream = false, Action<Stream> writeFunc = null, Func<long> getLength = null)
         {
             return storage.ReplaceFileInZIP(entryName, stream, date, disposeStream, writeFunc, getLength);

@@ -13,11 +13,8 @@ using amazon.lib;
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Checksums;
 using ICSharpCode.SharpZipLib.Core;
-using vim.MarkerAPI.Cache;
-using amazon.vim;
+using static vim.MarkerAPI.Cache;
 using System.Linq;
-using amazon.vim.lib;
-using vim.Pools;
 
 
 namespace ralveto
@@ -70,7 +67,7 @@ namespace ralveto
 		/// reported as false; other exceptions propagate. The stream is disposed in every case when
 		/// disposeStream is set.
 		/// </summary>
-		public bool CreateNewZIPWithFile(string entryName, string destinationZIP, Stream stream, bool disposeStream, DateTime? date, bool compress=true)
+		public bool CreateNewZIPWithFile(string entryName, string destinationZIP, Stream stream, bool disposeStream = true, DateTime? date = null, bool compress=true)
 		{
 			try
 			{
@@ -95,7 +92,7 @@ namespace ralveto
 		/// Closing first keeps only one storage open; the previous archive or folder is released
 		/// before the new one is created.
 		/// </summary>
-		public void CreateZIPStorage(string destinationZIP, DateTime? date, bool compress = true)
+		public void CreateZIPStorage(string destinationZIP, DateTime? date = null, bool compress = true)
 		{
 			if (this.storage != null)
 			{

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using SQLite;
-using place=vp5;
-using vp5;
 using amazon.lib;
 using ICSharpCode.SharpZipLib.Zip;
 using ralveto.db;

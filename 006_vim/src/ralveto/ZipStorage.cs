@@ -30,7 +30,7 @@ namespace ralveto
 			get { return zipManager.zipFile.UpdateMonitor; }
 		}
 
-        public override void AddUpdateEventHandler(ZipFile.UpdateEventHandler handler)
+        public override void AddUpdateEventHandler(ICSharpCode.SharpZipLib.Zip.UpdateEventHandler handler)
         {
             zipManager.zipFile.updateEvent += handler;
         }

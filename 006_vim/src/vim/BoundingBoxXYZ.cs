@@ -7,7 +7,7 @@ using SilentOrbit.ProtocolBuffers;
 
 namespace vim
 {
-	public class BoundingBoxXYZ
+	public partial class BoundingBoxXYZ
 	{
 		public bool isBig=false;
 
@@ -367,22 +367,6 @@ namespace vim
 		{
 			minPt.Set(other.minPt.x, other.minPt.y, other.minPt.z);
 			maxPt.Set(other.maxPt.x, other.maxPt.y, other.maxPt.z);
-		}
-
-	
-		/// <summary>
-		/// A null pos adds nothing and returns the default value. With a mesh, the mesh box's
-		/// center is moved by the absolute transform; without one, only the transform's position is
-		/// added.
-		/// </summary>
-		public cytatec.Vector3d AddPoint(Cytatec2.vMesh mesh, Cytatec2.vPos_component pos)
-		{
-			if (pos == null)
-				return default(cytatec.Vector3d);
-			
-			var p = mesh != null ? pos.AbsTransform().MultVector3d(mesh.bbox.GetCenter()) : pos.AbsTransform().data_position;
-			AddPoint(p.x, p.y, p.z);
-			return p;
 		}
 	}
 

@@ -42,7 +42,7 @@ namespace vim
 		public virtual object UpdateMonitor { get { return updateMonitor; } }
 		object updateMonitor = new object();
 
-		public virtual void AddUpdateEventHandler(ICSharpCode.SharpZipLib.Zip.ZipFile.UpdateEventHandler handler)
+		public virtual void AddUpdateEventHandler(ICSharpCode.SharpZipLib.Zip.UpdateEventHandler handler)
 		{
 		}
 
@@ -212,7 +212,7 @@ namespace vim
 
 		public override object UpdateMonitor { get { return project.zipFile.UpdateMonitor; } }
 
-		public override void AddUpdateEventHandler(ICSharpCode.SharpZipLib.Zip.ZipFile.UpdateEventHandler handler)
+		public override void AddUpdateEventHandler(ICSharpCode.SharpZipLib.Zip.UpdateEventHandler handler)
 		{
 			project.zipFile.updateEvent += handler;
 		}

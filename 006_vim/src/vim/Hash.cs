@@ -21,6 +21,12 @@ namespace vim
 			return incInt(0, obj);
 		}
 
+		/// <summary>A second full hash of the string, from another seed, to tell apart strings whose Long collides.</summary>
+		public static ulong Long1(string obj)
+		{
+			return incLong(0x9E3779B97F4A7C15UL, obj);
+		}
+
 		public static ulong Long(byte[] obj)
 		{
 			if (null == obj) return 0;

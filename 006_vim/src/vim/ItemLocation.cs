@@ -15,6 +15,15 @@ namespace vim
 		{
 		}
 
+		/// <summary>Bit of cloud_flags: the item is a copy kept for mobile devices.</summary>
+		public const int FLAG_MOBILE_COPY = 8;
+
+		public ItemLocation(bool mobileCopy)
+		{
+			if (mobileCopy)
+				cloud_flags |= FLAG_MOBILE_COPY;
+		}
+
 		public static List<ItemLocation> CreateEmptyList(int count) {
 			List<ItemLocation> itemLocations = new List<ItemLocation>(count);
 			for (int i = 0; i < count; i++) {

@@ -11,6 +11,9 @@ namespace vim
 	/// </summary>
 	public class ItemsLocation
 	{
+        /// <summary>Order of the items of a picture location (a thumbnail holds one item).</summary>
+        public enum LocationOrder { Thumbnail = 0 }
+
         public ItemsLocation()
         {
         }

@@ -7,7 +7,7 @@ namespace vim
 {
     public partial class MarkerAPI
     {
-        public void RequestSnapshot(Marker marker, bool small, Action<amazon.lib.ResultInfo, string> answer, ralveto.ProgressAsyncInterface progress = null)
+        public void RequestSnapshot(Marker marker, bool small, Action<amazon.lib.ResultInfo, string> answer = null, ralveto.ProgressAsyncInterface progress = null)
         {
             // Every early exit still calls the callback once with an error, so callers waiting on
             // it are never left hanging.
@@ -185,12 +185,12 @@ namespace vim
                     if (op.out_comments != null)
                     {
                         int newComments = 0;
-                        foreach (SMarker.Comment c in op.out_comments) if (!string.Equals(ralveto.UserInfo.CurrentUserEMail, c.author, StringComparison.InvariantCultureIgnoreCase)) ++newComments;
+                        foreach (SMarker.Comment c in op.out_comments) if (!string.Equals(UserInfo.CurrentUserEMail, c.author, StringComparison.InvariantCultureIgnoreCase)) ++newComments;
                         mr.UnreadComments += newComments;
                         sm.unread_comments += newComments;
                         sm.changed = true;
                         cache.changed = true;
-                        if (enable_events && pv != null) pv(mr, Marker.Field.Header);
+                        if (enable_events && OnMarkerChanged != null) OnMarkerChanged(mr, Marker.Field.Header);
                     }
                     return;
                 }
@@ -227,9 +227,9 @@ namespace vim
                     mr.isPosted = true;
                     markersMap.Add(mr.GUID, mr);
                     markersList.Add(mr);
-                    if (addTags(mr.Tags) && enable_events && pj != null)
+                    if (addTags(mr.Tags) && enable_events && OnTagsChanged != null)
                     {
-                        try { pj(); }
+                        try { OnTagsChanged(); }
                         catch (Exception ex) { amazon.lib.Log.Write("{0}", ex.ToString()); }
                     }
                     addClash(mr);
@@ -252,9 +252,9 @@ namespace vim
                             // The marker counts as posted only when no pending local change is
                             // left in the cache log for it.
                             mr.isPosted = !cache.existLogMarkerChange(mr.GUID);
-                            if (addTags(mr.Tags) && enable_events && pj != null)
+                            if (addTags(mr.Tags) && enable_events && OnTagsChanged != null)
                             {
-                                try { pj(); }
+                                try { OnTagsChanged(); }
                                 catch (Exception ex) { amazon.lib.Log.Write("{0}", ex.ToString()); }
                             }
                             break;
@@ -265,9 +265,9 @@ namespace vim
                             if (op.src == SMarkerOperation.Src.Remote) mrc |= mr.from(op.in_marker, true, false, false, false);
                             if (op.out_marker != null) mrc |= mr.from(op.out_marker, true, false, false, false);
                             mr.isPosted = !cache.existLogMarkerChange(mr.GUID);
-                            if (addTags(mr.Tags) && enable_events && pj != null)
+                            if (addTags(mr.Tags) && enable_events && OnTagsChanged != null)
                             {
-                                try { pj(); }
+                                try { OnTagsChanged(); }
                                 catch (Exception ex) { amazon.lib.Log.Write("{0}", ex.ToString()); }
                             }
                             break;
@@ -288,7 +288,7 @@ namespace vim
                             if (op.src == SMarkerOperation.Src.Remote && cmnts != null)
                             {
                                 int newComments = 0;
-                                foreach (Marker.Comment c in cmnts) if (!string.Equals(ralveto.UserInfo.CurrentUserEMail, c.Author, StringComparison.InvariantCultureIgnoreCase)) ++newComments;
+                                foreach (Marker.Comment c in cmnts) if (!string.Equals(UserInfo.CurrentUserEMail, c.Author, StringComparison.InvariantCultureIgnoreCase)) ++newComments;
                                 mr.UnreadComments += newComments;
                             }
                             break;
@@ -305,21 +305,21 @@ namespace vim
                         {
                             case SMarkerOperation.Code.Add:
                             case SMarkerOperation.Code.Get:
-                                if (enable_events && pu != null)
+                                if (enable_events && OnMarkersAdded != null)
                                 {
                                     List<Marker> list = new List<Marker>(1);
                                     list.Add(mr);
-                                    pu(list);
+                                    OnMarkersAdded(list);
                                 }
                                 break;
                             case SMarkerOperation.Code.Change:
-                                if (enable_events && pv != null) pv(mr, mrc);
+                                if (enable_events && OnMarkerChanged != null) OnMarkerChanged(mr, mrc);
                                 break;
                             case SMarkerOperation.Code.Delete:
-                                if (enable_events && pw != null) pw(mr);
+                                if (enable_events && OnMarkerDeleted != null) OnMarkerDeleted(mr);
                                 break;
                             case SMarkerOperation.Code.AddComments:
-                                if (enable_events && px != null) px(mr, cmnts);
+                                if (enable_events && OnMarkerAddedComments != null) OnMarkerAddedComments(mr, cmnts);
                                 break;
                         }
                         // Unread counters are recomputed only for remote operations, because local
@@ -332,15 +332,15 @@ namespace vim
                 else if (op.code == SMarkerOperation.Code.AddTags)
                 {
                     addTags(op.tags);
-                    if (enable_events && pj != null)
+                    if (enable_events && OnTagsChanged != null)
                     {
-                        try { pj(); }
+                        try { OnTagsChanged(); }
                         catch (Exception ex) { amazon.lib.Log.Write("{0}", ex.ToString()); }
                     }
                 }
 
 // information about local operation
-                if (enable_events && pz != null && op.src != SMarkerOperation.Src.Remote)
+                if (enable_events && OnMarkerOperation != null && op.src != SMarkerOperation.Src.Remote)
                 {
                     try
                     {
@@ -351,7 +351,7 @@ namespace vim
                             case SMarkerOperation.Code.Delete:
                             case SMarkerOperation.Code.AddComments:
                             case SMarkerOperation.Code.AddTags:
-                                pz(op);
+                                OnMarkerOperation(op);
                                 break;
                         }
                     }
@@ -362,7 +362,7 @@ namespace vim
                 // one newly relevant. The first case removes it locally and the second fetches it.
                 if (op.code == SMarkerOperation.Code.Change) // проверка измененного на доступность или необходимость перезагрузить когда измененное подходит по фильтру
                 {
-                    string cr_uemail = ralveto.UserInfo.CurrentUserEMail;
+                    string cr_uemail = UserInfo.CurrentUserEMail;
                     bool public_allow = IsEnable(null, Marker.OP.ViewPublicIssue);
                     if (mr != null)
                     {
@@ -399,7 +399,7 @@ namespace vim
                         {
                             // A private issue becomes relevant when the user may view public
                             // issues. This follows the check exactly as written.
-                            if (public_allow && mr.Visibility == Marker.VisibilityITEM._private) cloaded = true;
+                            if (public_allow && mr.Visibility == Marker.VisibilityEnum.Watchers) cloaded = true;
                         }
                         if ((mrc & Marker.Field.Assigned) != 0)
                         {
@@ -441,12 +441,12 @@ namespace vim
                 if (mr != null)
                 {
                     mr.removeComments(op.in_comments);
-                    if (enable_events && px != null)
+                    if (enable_events && OnMarkerAddedComments != null)
                     {
                         try
                         {
                             List<Marker.Comment> cmnts = new List<Marker.Comment>(0);
-                            px(mr, cmnts);
+                            OnMarkerAddedComments(mr, cmnts);
                         }
                         catch (Exception ex) { amazon.lib.Log.Write("{0}", ex.ToString()); }
                     }
@@ -740,13 +740,13 @@ namespace vim
                         // itself does.
                         Marker mr = new Marker(op.in_marker, false, false, false, false);
                         Add(mr, op.src);
-                        if (enable_events && pu != null)
+                        if (enable_events && OnMarkersAdded != null)
                         {
                             try
                             {
                                 List<Marker> list = new List<Marker>(1);
                                 list.Add(mr);
-                                pu(list);
+                                OnMarkersAdded(list);
                             }
                             catch (Exception ex) { amazon.lib.Log.Write("{0}", ex.ToString()); }
                         }

@@ -35,15 +35,6 @@ namespace vim
 		private Guid background_marker = Guid.Empty;
 		private int background_currentComment;
 
-		private enum BackgroundState
-		{
-			Start,
-			SnapshotSmall,
-			Snapshot,
-			Comment,
-			AttachmentSmall,
-			Attachment
-		};
 
 		private BackgroundState background_state;
 
@@ -471,6 +462,8 @@ namespace vim
 			// reversed, translating before rotating, so the two directions undo each other.
 			// Example: with Angle 0 and EastWest 10, a center with x 1 becomes 11 toward world,
 			// and 11 becomes 1 from world.
+			if(mprojectLocation == null)
+				return;
 			int k = fromWorld ? -1 : 1;
 			double x = k, y = k, z = k, a = k;
 

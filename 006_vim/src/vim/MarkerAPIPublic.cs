@@ -34,8 +34,8 @@ namespace vim
 				progress = 1f;
 				IsEnded = true;
 
-				if(qi != null)
-					qi(result);
+				if(on_end != null)
+					on_end(result);
 			}
 
 			private void reportProgress()
@@ -48,7 +48,7 @@ namespace vim
 				{
 					progress = p;
 
-					if(qh != null && !qh(progress))
+					if(on_progress != null && !on_progress(progress))
 						Cancel();
 				}
 			}
@@ -126,7 +126,7 @@ namespace vim
 				result = ResultInfo.Ok;
 				progress = 0f;
 
-				if(qh != null && !qh(progress))
+				if(on_progress != null && !on_progress(progress))
 				{
 					Cancel();
 					reportEnd(result);

@@ -32,11 +32,11 @@ namespace vim
             clash_or =  new bool[7];
             // True means a marker needs only one listed value for that property; false means it
             // needs all of them. Slots not set here start as false.
-            clash_or[(int)Marker.ClashProp.Model] = true;
-            clash_or[(int)Marker.ClashProp.Item] = true;
+            clash_or[(int)Marker.ClashProp.SourceFile] = true;
+            clash_or[(int)Marker.ClashProp.Test] = true;
             clash_or[(int)Marker.ClashProp.Category] = true;
-            clash_or[(int)Marker.ClashProp.Modeldata] = true;
-            clash_or[(int)Marker.ClashProp.Layer] = true;
+            clash_or[(int)Marker.ClashProp.Discipline] = true;
+            clash_or[(int)Marker.ClashProp.Level] = true;
             for (int i = 0; i < clash_lists.Length; ++i )
                 clash_lists[i] = new List<string>();
 		}

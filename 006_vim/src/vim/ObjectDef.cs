@@ -10,11 +10,11 @@ namespace vim {
     /// objectType, mesh_index, rotation, position, scale, ambientCube, lightMaps and semanticType.
     /// </summary>
     public class ObjectDef {
-        public Matrix3x3 rotation = null;
+        public Matrix3x3 rotation;
     
-        public Vector3 position = null;
+        public Vector3 position;
     
-        public Vector3 scale = null;
+        public Vector3 scale;
     
         /// <summary>
         /// Filled by field 6. Each record in the stream appends one Color, in stream order.

@@ -26,7 +26,8 @@ namespace vim
 			ReadedComments = 6,
 			GetChanges = 7,
 			GetComments = 8,
-            AddTags = 9
+            AddTags = 9,
+            AddMarker = Add
 		}
 
         public enum Src
@@ -41,7 +42,9 @@ namespace vim
 
 			ClashImport = 4,
 
-            Convert = 5
+            Convert = 5,
+
+            Clash = ClashImport
 		}
 
         public Code code { get; set; }

@@ -1,5 +1,4 @@
 namespace vim {
-using Marker = global::vim.Marker;
 
 using System;
 using System.IO;

@@ -96,10 +96,10 @@ namespace vim
       }
       stream.WriteByte(112);
       pb::ProtocolParser.WriteUInt64(stream, ((ulong)instance.t_title.Ticks));
-      // Status is written only when it differs from New. A reader that finds no field 15 has to
-      // treat the status as New, and changing the default on one side alone would change what an
+      // Status is written only when it differs from Open. A reader that finds no field 15 has to
+      // treat the status as Open, and changing the default on one side alone would change what an
       // absent field means.
-      if(instance.status != vim.SMarker.StatusEnum.New)
+      if(instance.status != vim.SMarker.StatusEnum.Open)
       {
         stream.WriteByte(120);
         pb::ProtocolParser.WriteUInt64(stream, ((ulong)instance.status));
@@ -133,9 +133,9 @@ namespace vim
       stream.WriteByte(160);
       stream.WriteByte(1);
       pb::ProtocolParser.WriteUInt64(stream, ((ulong)instance.t_watchers.Ticks));
-      // Visibility follows the same rule as status. It is left out when it is Public, so a reader
-      // must take a missing field 21 to mean Public.
-      if(instance.visibility != vim.SMarker.VisibilityEnum.Public)
+      // Visibility follows the same rule as status. It is left out when it is All, so a reader
+      // must take a missing field 21 to mean All.
+      if(instance.visibility != vim.SMarker.VisibilityEnum.All)
       {
         stream.WriteByte(168);
         stream.WriteByte(1);

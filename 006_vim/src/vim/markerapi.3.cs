@@ -355,9 +355,9 @@ namespace vim
           if (this.changed != value)
           {
             this.changed = value;
-            if (Marker.api.pq != null)
+            if (Marker.api.OnCacheChanged != null)
             {
-              Marker.api.pq(this.changed);
+              Marker.api.OnCacheChanged(this.changed);
             }
           }
         }

@@ -71,8 +71,8 @@ namespace vim {
                         team = list;
                         team_changed = true;
 
-                        if (enable_events && pi != null) {
-                            try { pi(); }
+                        if (enable_events && OnTeamChanged != null) {
+                            try { OnTeamChanged(); }
                             catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
                         }
                     }
@@ -109,8 +109,8 @@ namespace vim {
 
             if (restrict) updateVisibility(true);
 
-            if (enable_events && pn != null) {
-                try { pn(); }
+            if (enable_events && OnPermissionsChanged != null) {
+                try { OnPermissionsChanged(); }
                 catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
             }
         }
@@ -141,8 +141,8 @@ namespace vim {
             foreach (var m in delmark) {
                 markersMap.Remove(m.GUID);
                 markersList.Remove(m);
-                if (fire_events && enable_events && pw != null) {
-                    try { pw(m); }
+                if (fire_events && enable_events && OnMarkerDeleted != null) {
+                    try { OnMarkerDeleted(m); }
                     catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
                 }
                 delClash(m, fire_events);
@@ -225,8 +225,8 @@ namespace vim {
         /// </summary>
         public void CloseProject() {
             if (projectReference != null) {
-                if (enable_events && pg != null) {
-                    try { pg(); }
+                if (enable_events && OnProjectBeforeClose != null) {
+                    try { OnProjectBeforeClose(); }
                     catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
                 }
                 cache.CloseProject();
@@ -255,8 +255,8 @@ namespace vim {
                 upload_ops.Clear();
                 SetProjectLocation(null);
                 background_clear();
-                if (enable_events && ph != null) {
-                    try { ph(); }
+                if (enable_events && OnProjectAfterClose != null) {
+                    try { OnProjectAfterClose(); }
                     catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
                 }
                 postMarkersUnreadedComments(0);
@@ -291,9 +291,9 @@ namespace vim {
         /// </summary>
         public void PostAllLoaded() {
             if (projectReference == null) return;
-            if (enable_events && pu != null) {
+            if (enable_events && OnMarkersAdded != null) {
                 var result = new List<Marker>(markersList);
-                pu(result);
+                OnMarkersAdded(result);
             }
         }
 
@@ -335,8 +335,8 @@ namespace vim {
             if (!m.IsExistClash()) return;
             clashesCount++;
             if (clashesCount == 1) {
-                if (enable_events && pm != null) {
-                    try { pm(); }
+                if (enable_events && OnClashesExistChanged != null) {
+                    try { OnClashesExistChanged(); }
                     catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
                 }
             }
@@ -355,11 +355,11 @@ namespace vim {
                         new_common_values = true;
                     }
                 }
-                if (new_common_values && enable_events && pl != null) {
+                if (new_common_values && enable_events && OnClashPropChanged != null) {
                     // Sorting happens only when the event is raised, so with events off the lists
                     // keep their insertion order.
                     clashPropsLists[i].Sort();
-                    try { pl((Marker.ClashProp) i); }
+                    try { OnClashPropChanged((Marker.ClashProp) i); }
                     catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
                 }
             }
@@ -372,8 +372,8 @@ namespace vim {
             if (!m.IsExistClash()) return;
             clashesCount--;
             if (clashesCount == 0) {
-                if (fire_events && enable_events && pm != null) {
-                    try { pm(); }
+                if (fire_events && enable_events && OnClashesExistChanged != null) {
+                    try { OnClashesExistChanged(); }
                     catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
                 }
             }
@@ -395,8 +395,8 @@ namespace vim {
                         }
                     }
                 }
-                if (clear_props && fire_events && enable_events && pl != null) {
-                    try { pl((Marker.ClashProp) i); }
+                if (clear_props && fire_events && enable_events && OnClashPropChanged != null) {
+                    try { OnClashPropChanged((Marker.ClashProp) i); }
                     catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
                 }
             }
@@ -432,8 +432,8 @@ namespace vim {
             uploading = _uploading;
             if (enable_events) {
                 amazon.lib.Log.Write("Markers Uploading: {0}", uploading);
-                if (pt != null) {
-                    try { pt(uploading); }
+                if (OnUploading != null) {
+                    try { OnUploading(uploading); }
                     catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
                 }
             }
@@ -666,8 +666,8 @@ namespace vim {
                 catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
             }
             if (enable_events) {
-                if (pr != null) {
-                    try { pr(res, progress); }
+                if (OnSyncList != null) {
+                    try { OnSyncList(res, progress); }
                     catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
                 }
                 // The resync runs only when events are enabled, and is posted to MainThreadActions
@@ -775,8 +775,8 @@ namespace vim {
                 syncList_execute = false;
                 if (res.IsOk) {
                     if (op.tags != null && addTags(op.tags)) {
-                        if (enable_events && pj != null) {
-                            try { pj(); }
+                        if (enable_events && OnTagsChanged != null) {
+                            try { OnTagsChanged(); }
                             catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
                         }
                     }
@@ -808,8 +808,8 @@ namespace vim {
                                     // into the marker.
                                     fixUnread(m, sm);
                                     var f = m.from(sm, true, true, false, false);
-                                    if (enable_events && pv != null && f != 0) {
-                                        try { pv(m, f); }
+                                    if (enable_events && OnMarkerChanged != null && f != 0) {
+                                        try { OnMarkerChanged(m, f); }
                                         catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
                                     }
                                 } else {
@@ -824,8 +824,8 @@ namespace vim {
                                     addClash(m);
                                 }
                                 if (addTags(m.Tags)) {
-                                    if (enable_events && pj != null) {
-                                        try { pj(); }
+                                    if (enable_events && OnTagsChanged != null) {
+                                        try { OnTagsChanged(); }
                                         catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
                                     }
                                 }
@@ -855,15 +855,15 @@ namespace vim {
                     foreach (var m in delmark) {
                         markersMap.Remove(m.GUID);
                         markersList.Remove(m);
-                        if (enable_events && pw != null) {
-                            try { pw(m); }
+                        if (enable_events && OnMarkerDeleted != null) {
+                            try { OnMarkerDeleted(m); }
                             catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
                         }
                         delClash(m);
                     }
 
-                    if (enable_events && pu != null) {
-                        try { pu(newbies); }
+                    if (enable_events && OnMarkersAdded != null) {
+                        try { OnMarkersAdded(newbies); }
                         catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
                     }
 
@@ -878,8 +878,8 @@ namespace vim {
                     updateMarkersUnreadedComments();
                 }
                 cacheOpInExecSyncList = null;
-                if (enable_events && po != null) {
-                    try { po(); }
+                if (enable_events && OnMarkersChanged != null) {
+                    try { OnMarkersChanged(); }
                     catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
                 }
                 doSyncListEvent(res, 100, answer);

@@ -120,5 +120,6 @@ namespace Notifier.protocol
         Master              = 0x00000008,
         DisableCameraShare  = 0x00000010,
         DisableIssues       = 0x00000020,
+        IsSlave             = 0x00000040,   // the actor's camera follows a master (camera share)
     }
 }

@@ -8,7 +8,7 @@ using LitJson;
 using ralveto;
 using ralveto.scene;
 using ralveto.difference;
-using ralveto.Utils;
+using static ralveto.Utils;
 using Diff = difference.Diff;
 
 namespace amazon.lib

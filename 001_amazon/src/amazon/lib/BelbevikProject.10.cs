@@ -7,7 +7,6 @@ using Amazon.S3.Model;
 using SQLite;
 
 using amazon.lib.db;
-using Json;
 
 
 namespace amazon.lib

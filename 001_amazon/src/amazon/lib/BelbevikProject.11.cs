@@ -6,9 +6,7 @@ using System.IO;
 using ICSharpCode.SharpZipLib.Zip;
 using SQLite;
 using vim;
-using VimService40;
 using ralveto;
-using ralveto.threed;
 using ralveto.db;
 using amazon.lib.db;
 
@@ -38,7 +36,12 @@ namespace amazon.lib
 			Campos = 0x04,
 			Sky = 0x08,
 			Watermark = 0x10,
-			Settings = 0x20
+			Settings = 0x20,
+			Params = 0x40,
+			Chunks = 0x80,
+			MiscFiles = 0x100,
+			VimFile = 0x200,
+			VimDiff = 0x400,
 		}
 		private delegate ResultInfo delegateCompress(UploadItem it);
 		private struct ScreenshotInfo

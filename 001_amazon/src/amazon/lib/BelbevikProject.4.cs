@@ -14,8 +14,6 @@ using ralveto.db;
 
 namespace amazon.lib
 {
-	using Filesys = vim.Filesys;
-	using Cache = vim.Cache;
     using ItemLocation = vim.ItemLocation;
 
     partial class BelbevikProject : Project

@@ -17,9 +17,6 @@ using ICSharpCode.SharpZipLib.Zip.Compression;
 using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 
 using amazon.lib.db;
-using amazon.lib.zip;
-using amazon.lib.gdrive;
-using amazon.lib.google.storage;
 
 using ralveto;
 using vim;

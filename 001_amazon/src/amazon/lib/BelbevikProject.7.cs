@@ -11,8 +11,8 @@ using LitJson;
 using System.Threading;
 using difference;
 using amazon;
-using amazon.Implementation;
 using System.Globalization;
+using scene = ralveto.scene;
 
 namespace amazon.lib {
 	partial class BelbevikProject : ralveto.Project {

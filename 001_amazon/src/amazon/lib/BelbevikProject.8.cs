@@ -12,7 +12,7 @@ using ralveto.db;
 using ralveto.scene;
 using vim;
 
-using S3Sample;
+using static amazon.lib.S3Sample;
 using Amazon.Util;
 using SQLite;
 

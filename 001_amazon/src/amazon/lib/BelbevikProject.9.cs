@@ -15,8 +15,6 @@ using SQLite;
 using ralveto;
 using ralveto.db;
 using vim;
-using vim.Render;
-using vim.RenderLib;
 using difference;
 
 namespace amazon.lib
@@ -93,7 +91,7 @@ namespace amazon.lib
 
 		private class difff
 		{
-			public difference.Diff.Item item;
+			public global::difference.Diff.Item item;
 			public string[] inserted;
 		}
 

@@ -6,8 +6,6 @@ using System.Linq;
 using Amazon.S3.IO;
 using Amazon.S3.Model;
 using Amazon.S3.Transfer;
-using AmazonInterfaces;
-using Common.Serialization;
 using LitJson;
 using ralveto;
 using ralveto.difference;
@@ -371,7 +369,7 @@ namespace amazon.lib
 
 		#endregion
 
-		public override MemoryStream[] DownloadItems(IList<string> names, out Result res, FileType fileType = FileType.None, int start = 0, int count = -1)
+		public override MemoryStream[] DownloadItems(IList<string> names, out Result res, FileType fileType = FileType.Unknown, int start = 0, int count = -1)
 		{
 			res = Result.InternalError;
 			if (count < 0) count = names.Count;

@@ -40,7 +40,7 @@ namespace amazon.lib
         long totalTransfered;
         int numElements;
         ScoreCounter.objType category;
-        public Counter(long size, float compressRatio, ScoreCounter instance, long currentTimeMs, int numElements = 1, ScoreCounter.objType category = ScoreCounter.objType.Unknown) {
+        public Counter(long size, float compressRatio, ScoreCounter instance, long currentTimeMs, int numElements = 1, ScoreCounter.objType category = ScoreCounter.objType.unknown) {
             scoreCounter = instance;
             this.size = size;
             this.size2 = ToUncompressedSize(size, compressRatio);
@@ -48,7 +48,7 @@ namespace amazon.lib
             startTimeMs = currentTimeMs;
             this.category = category;
         }
-        public Counter(ScoreCounter instance, long startTransfered, long totalTransfered, float compressRatio, long currentTimeMs, int numElements = 1, ScoreCounter.objType category = ScoreCounter.objType.Unknown) {
+        public Counter(ScoreCounter instance, long startTransfered, long totalTransfered, float compressRatio, long currentTimeMs, int numElements = 1, ScoreCounter.objType category = ScoreCounter.objType.unknown) {
             this.scoreCounter = instance;
             this.startTransfered = startTransfered;
             this.beginTransfered = this.startTransfered;

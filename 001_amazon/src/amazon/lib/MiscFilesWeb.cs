@@ -171,7 +171,7 @@ namespace amazon.lib
 				JsonData viewsData = jData["entities"];
 				op.out_items = new List<SMiscFileItem>();
 				//parse view entities
-				foreach(var item in viewsData)
+				foreach(JsonData item in viewsData)
 				{
 					int cloudId;
 					var viewpoint = parseViewpoint(item, out cloudId);
@@ -201,7 +201,7 @@ namespace amazon.lib
 				bool items_empty = true;
 				Result res = Result.Unhandled;
 				string res_messsage = string.Empty;
-				foreach (var pr in view_data)
+				foreach (JsonData pr in view_data)
 				{
 					int jres = (int)pr["result"];
 					var r = Web.convertResult(jres);
@@ -458,7 +458,7 @@ namespace amazon.lib
 									if (info.res == Result.Ok)
 									{
 										op.out_items = new List<SMiscFileItem>();
-										foreach (var screenshot in jData)
+										foreach (JsonData screenshot in jData)
 										{
 											string title = (string)screenshot["title"];
 											//skip preview video frame

@@ -2,7 +2,6 @@ using System;
 using LitJson;
 using ralveto;
 using ralveto.scene;
-using ralveto.sys;
 
 namespace amazon.lib {
 	/// <summary>
@@ -31,7 +30,7 @@ namespace amazon.lib {
 			// The first state comes from the caller's keys, so no access request is made until the
 			// given expiration passes.
 			this.currentUser = currentUser;
-			this._currentState = new CredentialsRefreshState(
+			this.currentState = new CredentialsRefreshState(
 				new Amazon.Runtime.ImmutableCredentials(awsAccessKeyId,
 					awsSecretAccessKey, token), expiration);
 		}

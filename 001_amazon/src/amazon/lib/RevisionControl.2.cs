@@ -233,7 +233,7 @@ namespace amazon.lib
                     return new ResultInfo(res, null, null);
                 }, S3Sample.ProcessFlags.ConnectBoth, true, null, "ShowDiff").res;
                 foreach (var s in categoryMap) {
-                    Utils.PrintCatDiffs (s.Key, s.Value);
+                    difference.Utils.PrintCatDiffs (s.Key, s.Value);
                 }
                 return Result.OK;
             });
@@ -277,8 +277,8 @@ namespace amazon.lib
 
                 var localp = new List<string> ();
                 var strs2 = new List<string> ();
-                string localStr = Utils.chunk2string (dstItem);
-                localp.AddRange (Utils.Split (dstItem));
+                string localStr = difference.Utils.chunk2string (dstItem);
+                localp.AddRange (difference.Utils.Split (dstItem));
                 string strRemote = null;
 
                 /// Scene
@@ -291,8 +291,8 @@ namespace amazon.lib
                         res = S3Sample.ProcessExisting(user, belbevikProject, () => {
                             ralveto.scene.Material mat;
                             S3Sample.DBClient.GetChunk<ralveto.scene.Material>(sceneChunkLocalCopy.ToString(CultureInfo.InvariantCulture), out mat, "Materials");
-                            strRemote = Utils.chunk2string (mat);
-                            strs2.AddRange (Utils.Split (mat));
+                            strRemote = difference.Utils.chunk2string (mat);
+                            strs2.AddRange (difference.Utils.Split (mat));
                             return new ResultInfo(Result.OK, null, null);
                         }, S3Sample.ProcessFlags.ConnectDB, true, null, null).res;
                     }
@@ -302,8 +302,8 @@ namespace amazon.lib
                         res = S3Sample.ProcessExisting(user, belbevikProject, () => {
                             ralveto.scene.Object mat;
                             S3Sample.DBClient.GetChunk<ralveto.scene.Object>(sceneChunkLocalCopy.ToString(CultureInfo.InvariantCulture), out mat, "Objects");
-                            strRemote = Utils.chunk2string (mat);
-                            strs2.AddRange (Utils.Split (mat));
+                            strRemote = difference.Utils.chunk2string (mat);
+                            strs2.AddRange (difference.Utils.Split (mat));
                             return new ResultInfo(Result.OK, null, null);
                         }, S3Sample.ProcessFlags.ConnectDB, true, null, null).res;
                     }
@@ -313,8 +313,8 @@ namespace amazon.lib
                         res = S3Sample.ProcessExisting(user, belbevikProject, () => {
                             ralveto.scene.Light mat;
                             S3Sample.DBClient.GetChunk<ralveto.scene.Light>(sceneChunkLocalCopy.ToString(CultureInfo.InvariantCulture), out mat, "Lights");
-                            strRemote = Utils.chunk2string (mat);
-                            strs2.AddRange (Utils.Split (mat));
+                            strRemote = difference.Utils.chunk2string (mat);
+                            strs2.AddRange (difference.Utils.Split (mat));
                             return new ResultInfo(Result.OK, null, null);
                         }, S3Sample.ProcessFlags.ConnectDB, true, null, null).res;
                     }
@@ -409,7 +409,7 @@ namespace amazon.lib
                          
                 ralveto.scene.Chunk srcItem = scene2.chunksHashMap[chunkId];
 
-                string localStr = Utils.chunk2string (dstItem);
+                string localStr = difference.Utils.chunk2string (dstItem);
 
                 string strRemote = null;
 
@@ -421,19 +421,19 @@ namespace amazon.lib
                     {
                         var src = srcItem as ralveto.scene.Material;
                         vimName2 = " Material";
-                        strRemote = Utils.chunk2string (src);
+                        strRemote = difference.Utils.chunk2string (src);
                     }
                     else if (dstItem is ralveto.scene.Object)
                     {
                         var src = srcItem as ralveto.scene.Object;
                         vimName2 = " Object";
-                        strRemote = Utils.chunk2string (src);
+                        strRemote = difference.Utils.chunk2string (src);
                     }
                     else if (dstItem is ralveto.scene.Light)
                     {
                         var src = srcItem as ralveto.scene.Light;
                         vimName2 = " Light";
-                        strRemote = Utils.chunk2string (src);
+                        strRemote = difference.Utils.chunk2string (src);
                     }
                     else if (dstItem is ralveto.scene.Mesh)
                     {

@@ -7,7 +7,6 @@ using System.Globalization;
 using Amazon.S3;
 using Amazon.S3.Model;
 using ralveto;
-using ralveto.Projects;
 using ralveto.Extensions;
 using ralveto.difference;
 using vim;
@@ -83,7 +82,7 @@ public static partial class RevisionControl {
     
 
     private static Result CheckProjectVersion(string version) {
-        string[] ver_cur = ProjectParams.ClassVersion.Split('.');
+        string[] ver_cur = ralveto.ProjectParams.ClassVersion.Split('.');
         string[] ver_rem = version.Split('.');
 
         // Compares only the major component, ordinally as strings, so a project whose major part

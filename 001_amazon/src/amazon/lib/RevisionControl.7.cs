@@ -6,10 +6,8 @@ using System.IO;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Threading;
 using ralveto;
-using ralveto.IO;
 using static ralveto.Project;
 using vim;
-using vim.UI;
 using ralveto.db;
 using LitJson;
 using amazon.lib.Notifier;
@@ -258,7 +256,7 @@ namespace amazon.lib
             }
         }
 
-        public class UserCancelException : Exception, AWSSDKUtils.IUserCancelException
+        public class UserCancelException : Exception
         {
         }
 
@@ -272,7 +270,7 @@ namespace amazon.lib
         {
             // проверка, что всё есть в локальном кеше - не нужно выполнять операции с сервером
             {
-                Content[] list = { cad.property, cad.user_property, cad.body };
+                ralveto.Project.Content[] list = { cad.property, cad.user_property, cad.body };
                 bool isLocaExist = true;
                 foreach (var it in list)
                 {
@@ -310,7 +308,7 @@ namespace amazon.lib
                 long total_size = 0;
 
                 {
-                    Content[] list = { cad.property, cad.user_property, cad.body };
+                    ralveto.Project.Content[] list = { cad.property, cad.user_property, cad.body };
                     foreach (var it in list)
                     {
                         if (it == null) continue;

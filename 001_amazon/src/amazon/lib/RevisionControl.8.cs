@@ -9,8 +9,6 @@ using Amazon.S3.Util;
 using ICSharpCode.SharpZipLib.Zip;
 
 using Aliyun.OSS;
-using Aliyun.OSS.Util;
-using Aliyun.OSS.Common;
 
 
 namespace amazon.lib

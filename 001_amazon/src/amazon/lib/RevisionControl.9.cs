@@ -1117,7 +1117,7 @@ namespace amazon.lib
             }
         }
 
-        private delegate Result Delegate_EditThumbnail(MemoryStream screenshotStream, string contentType, ProjectParams Params);
+        private delegate Result Delegate_EditThumbnail(MemoryStream screenshotStream, string contentType, ralveto.ProjectParams Params);
         private delegate ResultInfo Delegate_LicenseRole(int licenseId, int role_id, EdAccessRole role);
         private delegate ResultInfo Delegate_LicenseRoleCreate(int licenseId, EdAccessRole role);
         private delegate ResultInfo Delegate_LicenseRoleDelete(int licenseId, int role_id, int migrate_id);

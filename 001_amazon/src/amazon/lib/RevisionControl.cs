@@ -903,9 +903,9 @@ namespace amazon.lib
 			// In the viewer runtime, a project with an older version keeps that version when
 			// saved, so it is not raised to the class version. String comparison here is
 			// culture-based and not numeric.
-			if (UnityHelper.UnityRuntime && string.Compare(ProjectParams.ClassVersion, project.Params.version) > 0)
+			if (UnityHelper.UnityRuntime && string.Compare(ralveto.ProjectParams.ClassVersion, project.Params.version) > 0)
 				return project.Params.version;
-			return ProjectParams.ClassVersion;
+			return ralveto.ProjectParams.ClassVersion;
 		}
 	}
 }

@@ -12,6 +12,12 @@ using ralveto.difference;
 using ralveto.scene;
 using ICSharpCode.SharpZipLib.Core;
 using Object = ralveto.scene.Object;
+using Texture = ralveto.scene.Texture;
+using Material = ralveto.scene.Material;
+using Mesh = ralveto.scene.Mesh;
+using Light = ralveto.scene.Light;
+using Lod = ralveto.scene.Lod;
+using Surface = ralveto.scene.Surface;
 
 namespace amazon.lib
 {

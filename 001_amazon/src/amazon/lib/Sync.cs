@@ -1,13 +1,13 @@
 using System.Collections.Concurrent;
 
 using LitJson;
-using vim.scene;
+using ralveto.scene;
 
 using Amazon.S3;
 using Amazon.S3.Transfer;
 using Amazon.S3.Model;
 
-using S3Sample;
+using static amazon.lib.S3Sample;
 using ICSharpCode.SharpZipLib.Zip;
 using vim;
 
@@ -71,6 +71,11 @@ namespace amazon.lib
         Replace,                // replace the current local file with a newly downloaded version
         ReplaceLocalCopy,
         RevertToRevision,
+        SyncTimestamp,          // update, then stamp the sync date
+        ConflictUseMine,
+        ConflictUseYours,
+
+        Normal = Default,
     }
 
 }

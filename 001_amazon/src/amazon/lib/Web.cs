@@ -20,7 +20,7 @@ using ICSharpCode.SharpZipLib.Core;
 using ICSharpCode.SharpZipLib.Zip;
 
 using ralveto;
-using ralveto.ProjectParams;
+using static ralveto.ProjectParams;
 using amazon.lib.v2;
 using vim;
 
@@ -3011,7 +3011,7 @@ namespace amazon.lib
                 if (string.IsNullOrEmpty(deviceId))
                 {
                     ralvetoUtils.SystemInfo sysInfo;
-                    deviceId = RevisionControl.TryReadDeviceId(out sysInfo);
+                    deviceId = v2.RevisionControl.TryReadDeviceId(out sysInfo);
                 }
                 return deviceId; }
         }
@@ -3965,8 +3965,8 @@ namespace amazon.lib
 
 				private static void addCommonProps(JsonData jdata)
 				{
-				    if (!string.IsNullOrEmpty(RevisionControl.SessionId))
-				        jdata["session_id"] = RevisionControl.SessionId;
+				    if (!string.IsNullOrEmpty(v2.RevisionControl.SessionId))
+				        jdata["session_id"] = v2.RevisionControl.SessionId;
 					jdata["user_id"] = UserInfo.CurrentUserEMail;
 					jdata["device_id"] = Web.DeviceId;
 					var version = global::Revision.revisionN;
@@ -4082,8 +4082,8 @@ namespace amazon.lib
 
 				private static void addCommonProps(JsonData jdata, bool sendInfo)
 				{
-                    if (!string.IsNullOrEmpty(RevisionControl.SessionId))
-						jdata["session_id"] = RevisionControl.SessionId;
+                    if (!string.IsNullOrEmpty(v2.RevisionControl.SessionId))
+						jdata["session_id"] = v2.RevisionControl.SessionId;
 					jdata["user_id"] = UserInfo.CurrentUserEMail;
 					jdata["device_id"] = Web.DeviceId;
 					if(sendInfo)

@@ -12,6 +12,7 @@ namespace Daltalia.Localization
 	/// </summary>
     public sealed class LocalizationImpl : MonoBehaviour, Localization
 	{
+		public static LocalizationImpl Instance { get { return aux.Singleton<LocalizationImpl>.Instance; } }
 		/// <summary>
 		/// Folder under Resources from which every TextAsset is parsed as a language file.
 		/// </summary>

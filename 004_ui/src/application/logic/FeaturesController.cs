@@ -13,6 +13,7 @@ namespace application.logic {
     /// refuses.
     /// </summary>
     public sealed class FeaturesController : MonoBehaviour, IFiniteStateMachine<ScreensEnum> {
+		public static FeaturesController Instance { get { return aux.Singleton<FeaturesController>.Instance; } }
 		////////////////////////////////////////////////////
 		///===      EVENTS     ====///
 		////////////////////////////////////////////////////

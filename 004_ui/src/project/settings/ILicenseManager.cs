@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using threading;
 using ralveto;
-using ralveto.Project;
+using static ralveto.Project;
 
 namespace project.settings
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using threading;
 using ralveto;
-using ralveto.Project;
+using static ralveto.Project;
 
 namespace project.settings
 {

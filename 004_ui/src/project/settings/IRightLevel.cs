@@ -1,4 +1,4 @@
-using ralveto.Project;
+using static ralveto.Project;
 
 namespace project.settings
 {

@@ -5,7 +5,6 @@ using aux;
 using ralveto;
 using ralveto.db;
 using vim;
-using project.file;
 using LitJson;
 using amazon.lib;
 using threading;

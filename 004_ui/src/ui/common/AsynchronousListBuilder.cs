@@ -1,6 +1,6 @@
 using UnityEngine;
 using aux;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 
 namespace ui.common
 {

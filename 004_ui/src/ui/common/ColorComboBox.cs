@@ -1,6 +1,5 @@
 using iGUI;
 using UnityEngine;
-using vim4;
 
 namespace ui.common
 {

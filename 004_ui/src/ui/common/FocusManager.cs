@@ -10,6 +10,7 @@ namespace ui.common
 	/// </summary>
 	public sealed class FocusManager : MonoBehaviour
 	{
+	    public static FocusManager Instance { get { return aux.Singleton<FocusManager>.Instance; } }
 	    private int _hotControl = -1;
 
 	    private TextControl _focusedControl;

@@ -8,6 +8,7 @@ namespace ui.common
 	[RequireComponent(typeof(iGUIRoot))]
 	public sealed class LayoutManager : MonoBehaviour
 	{
+		public static LayoutManager Instance { get { return aux.Singleton<LayoutManager>.Instance; } }
 		private string message;
 
 		/// <summary>

@@ -43,7 +43,8 @@ namespace ui.common
 			/// <summary>
 			/// Hide on the right side.
 			/// </summary>
-			Right
+			Right,
+			NONE = None, FROM_BOTTOM = Down, Vertical = Down, GO_AWAY = Up, Fade, SmallSmooth, MINIMIZATION, SCALE
 		}
 
 		/// <summary>

@@ -3,8 +3,9 @@ using System.Collections.Generic;
 using aux;
 using iGUI;
 using UnityEngine;
-using ralveto.Project;
+using static ralveto.Project;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 namespace ui.panel
 {

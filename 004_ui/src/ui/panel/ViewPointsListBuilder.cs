@@ -1,9 +1,8 @@
-using id.unity;
 using System;
 using System.Linq;
 using System.Collections.Generic;
 using ralveto;
-using ralveto.Project;
+using static ralveto.Project;
 using UnityEngine;
 using ui.common;
 using aux;

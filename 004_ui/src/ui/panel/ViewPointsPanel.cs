@@ -7,7 +7,6 @@ using UnityEngine;
 using aux;
 using iGUI;
 using iGUISkinExtensions;
-using ui.app;
 using ui.screens;
 using ui.common;
 using JsonFx.Json;

@@ -12,7 +12,6 @@ using UnityEngine;
 using vim;
 using Action = System.Action;
 using Application = UnityEngine.Application;
-using settings_enterprise;
 
 namespace ui.screens
 {
@@ -23,6 +22,7 @@ namespace ui.screens
     /// </summary>
     public class LoginScreen : ui.common.Screen
     {
+        public static LoginScreen Instance { get { return aux.Singleton<LoginScreen>.Instance; } }
 
         [SerializeField]
         private GUIProxySettings proxyContent;

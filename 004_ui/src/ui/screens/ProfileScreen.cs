@@ -10,7 +10,6 @@ using iGUI;
 using services;
 using ui.common;
 using vim;
-using vim4;
 using Config = ralveto.Utils.GlobalConfig;
 
 
@@ -18,6 +17,7 @@ namespace ui.screens
 {
     public class ProfileScreen : ui.common.Screen
     {
+        public static ProfileScreen Instance { get { return aux.Singleton<ProfileScreen>.Instance; } }
         [SerializeField] private ProfileAnimator animator;
         [SerializeField] private Element close;
         [SerializeField] private Element logout;

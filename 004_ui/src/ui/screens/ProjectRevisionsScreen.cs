@@ -1,6 +1,6 @@
 using UnityEngine;
 using System;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using aux;
 using ralveto;
 using ui.common;

@@ -8,6 +8,7 @@ namespace ui.screens
 	// Right panel of the application, holds different screens.
 	public sealed class RightPanel : ChildHolderPanel
 	{
+		public static RightPanel Instance { get { return aux.Singleton<RightPanel>.Instance; } }
 		// Toggle minimized state
 		[SerializeField] private ToggleButton minimizeButton;
 

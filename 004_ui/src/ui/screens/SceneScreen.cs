@@ -5,18 +5,12 @@ using System.Collections.Generic;
 
 using UnityEngine;
 using iGUI;
-using vim = vim4cs;
 using aux;
 using application.logic;
-using drawer4;
 using ralveto;
-using ui.common.notifications;
 using amazon.lib;
 using Features = application.logic.FeaturesController;
-using ui.controllers;
-using ApplicationState;
-using utils.dtask2;
-using gui;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ui.screens
 {
@@ -26,6 +20,7 @@ namespace ui.screens
     /// </summary>
     public class SceneScreen : ui.common.Screen, ITHandler
     {
+        public static SceneScreen Instance { get { return aux.Singleton<SceneScreen>.Instance; } }
         [SerializeField]
         private iGUI.iGUIElement commonContent;
 

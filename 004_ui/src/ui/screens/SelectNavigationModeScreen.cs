@@ -9,6 +9,7 @@ namespace ui.screens
 {
     public class SelectNavigationModeScreen : ui.common.Screen
     {
+        public static SelectNavigationModeScreen Instance { get { return aux.Singleton<SelectNavigationModeScreen>.Instance; } }
         [SerializeField]
         private Area nextButton = null;
 

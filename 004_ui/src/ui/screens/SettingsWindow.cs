@@ -14,6 +14,7 @@ namespace ui.screens
     /// </summary>
     public sealed class SettingsWindow : ui.common.Screen
     {
+        public static SettingsWindow Instance { get { return aux.Singleton<SettingsWindow>.Instance; } }
         public enum WindowStateEnum
         {
             None = -1,

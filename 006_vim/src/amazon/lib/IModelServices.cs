@@ -58,6 +58,7 @@ namespace amazon.lib
         NoRemoteProject = -2,
         NeedsUpdate = -1,
         Ok = 0,
+        OK = Ok,
         /// <summary>
         /// Outcomes above zero are not failures but do not mean the work was done as asked.
         /// </summary>

@@ -29,6 +29,13 @@ namespace amazon.lib
 		/// empty stream gives Ok back.
 		/// </summary>
 		public static readonly ResultInfo Ok = new ResultInfo(){ res = amazon.lib.Result.Ok, info=null, user_info=null };
+
+		/// <summary>Keeps the first failure: a succeeded result takes other when other failed.</summary>
+		public void Merge(ResultInfo other)
+		{
+			if (IsSucceeded && !other.IsSucceeded)
+				this = other;
+		}
 		public System.Exception ex;
 		
 		public string UserInfo {
@@ -624,7 +631,9 @@ namespace vim
 			COLLABORATOR,
 			CREATOR,
 			ADMIN,
-			SUPER_ADMIN
+			SUPER_ADMIN,
+			img_painter = SUPER_ADMIN,
+			nans = NONE,
 		}
 
 		public enum UserState {
@@ -973,7 +982,7 @@ namespace vim
 			}
 		}
 		[Flags]
-		public enum Runtime {PC = 0x00, Unity = 0x01, Web = 0x02|0x01, Mac = 0x04|0x01, IPad = 0x08|0x01, Android = 0x10|0x01, Linux = 0x20|0x01 };
+		public enum Runtime {PC = 0x00, DontKnown = PC, Native = PC, Windows = PC, Windows64 = PC, Unity = 0x01, Web = 0x02|0x01, Mac = 0x04|0x01, IPad = 0x08|0x01, Android = 0x10|0x01, Linux = 0x20|0x01 };
 
 		public enum Id {
 			Unknown = 0,

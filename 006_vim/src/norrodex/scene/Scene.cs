@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ralveto.core;
 using ralveto.scene;
 
 namespace norrodex.scene

@@ -103,12 +103,27 @@ namespace ralveto.db
     public class CloudFileFingerprint {
         [PrimaryKey]
         public long hash { get; set; }
+        public int Id { get; set; }
+
+        public CloudFileFingerprint() { }
+
+        public CloudFileFingerprint(Fingerprint fp) { hash = fp.cloud_fingerprint; }
     }
 
     public class CloudContent {
         [PrimaryKey]
         public long hash { get; set; }
         public byte[] location { get; set; }
+        public int id { get; set; }
+        public long fingerprint { get; set; }
+        public long cloud_param { get; set; }
+    }
+
+    /// <summary>Hashes that identify a cloud file: of its lower-case path (cloud_fingerprint, cloud_param) and of the path as written.</summary>
+    public class Fingerprint {
+        public long cloud_fingerprint;
+        public long cloud_param;
+        public long fingerprint;
     }
 
     public class ImportLocal {

@@ -36,6 +36,9 @@ namespace ralveto.db
         /// Shares its value with v_scene_SIZE and scene_desc.
         /// </summary>
         scene_desc_import = v_scene_SIZE, //overlaped name for SDK
+        m_scene_import = scene_desc_import,
+        m_scene_description = scene_desc,
+        e_settings_import = SIZE + 1,
     }
 
     public enum DocumentType
@@ -44,6 +47,8 @@ namespace ralveto.db
         sheet, //2D sheet container
         track,
         cad,
+        m_view = view,
+        dimension_viewer_view = sheet,
 
         /// <summary>
         /// Count of document types; add new ones above it.
@@ -70,7 +75,8 @@ namespace ralveto.db
         body,
         path,
 
-        SIZE
+        SIZE,
+        thumb = SIZE,
     }
 
     public enum DocumentContentSubType

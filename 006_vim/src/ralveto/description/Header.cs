@@ -1,6 +1,4 @@
 using System;
-using DataScript;
-using VimRawHandler;
 
 namespace ralveto.description
 {

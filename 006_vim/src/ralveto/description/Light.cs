@@ -1,4 +1,3 @@
-using DataScript;
 
 namespace ralveto.description
 {

@@ -1,5 +1,3 @@
-using DataScript;
-using VimRawHandler;
 
 namespace ralveto.description
 {

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using TsdDataBase;
 using System.IO;
 using System.Threading;
-using vim.Limitations;
 
 namespace vim.Cytatec2
 {

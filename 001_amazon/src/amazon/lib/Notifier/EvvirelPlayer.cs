@@ -76,7 +76,7 @@ namespace amazon.lib.Notifier {
                 Client.OpProps(properties);
             } catch (Exception e) {
                 if (Client != null) {
-                    Client.DebugMsg(LogLevel.ERROR, $"{e.ToString()}");
+                    Client.DebugMsg(LogLevel.Error, $"{e.ToString()}");
                 } else {
                     Log.Write("EvvirelPlayer.Client == null: {0}", e.ToString());
                 }
@@ -181,7 +181,7 @@ namespace amazon.lib.Notifier {
                 }
             } catch (Exception e) {
                 if (Client != null) {
-                    Client.DebugMsg(LogLevel.ERROR, $"{e.ToString()}");
+                    Client.DebugMsg(LogLevel.Error, $"{e.ToString()}");
                 } else {
                     Log.Write("EvvirelPlayer.Client == null: {0}", e.ToString());
                 }

@@ -170,7 +170,7 @@ namespace amazon.lib.Notifier {
     {
       try
       {
-        if (e.Type == Opcode.Binary)
+        if (e.IsBinary)
         {
           Msg msg = Msg.Deserialize(e.RawData);
 

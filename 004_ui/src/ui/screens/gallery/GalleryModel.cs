@@ -2,7 +2,7 @@ namespace ui.screens.gallery
 {
     using System;
     using iGUI;
-    using vim.Marker;
+    using static vim.Marker;
     using ralveto;
 
     public class AttachGalleryWrapper : IGalleryData

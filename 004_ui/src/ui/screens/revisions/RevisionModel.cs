@@ -188,7 +188,7 @@ namespace ui.screens.revisions {
 		}
 	}
 
-	public sealed class RevisionModelSearchRequest : ui.common.SearchRequest<RevisionModel> {
+	public sealed class RevisionModelSearchRequest : SearchRequest<RevisionModel> {
 		public RevisionModelSearchRequest(SimpleFilterViewImpl search, int order = 0) : base(search, order) {
 		}
 

@@ -3,12 +3,14 @@ using ui.common;
 using application.logic;
 using ui.screens.gallery;
 using UnityEngine;
+using Screen = ui.common.Screen;
 
 namespace ui.screens.gallery.mvc {
     /// <summary>
     /// Full-screen image viewer with zoom, previous/next navigation, export and jump to marker.
     /// </summary>
     public sealed class AttachmentFullViewScreen : Screen {
+        public static AttachmentFullViewScreen Instance { get { return aux.Singleton<AttachmentFullViewScreen>.Instance; } }
         #region Inspector-Constants
         [SerializeField]
         Area

@@ -1,5 +1,4 @@
 using aux;
-using vim4.commands;
 
 using ui.common;
 
@@ -11,6 +10,7 @@ namespace ui.screens.gallery.mvc
 	/// </summary>
 	public sealed class AttachmentsScreen : ImageGalleryScreen
 	{
+		public static AttachmentsScreen Instance { get { return aux.Singleton<AttachmentsScreen>.Instance; } }
 		#region [ private fields ]
 
 		private bool restrictStateChange;

@@ -10,6 +10,7 @@ using application.logic;
 
 
 using ScreensEnum	= application.logic.ScreensEnum;
+using Screen = ui.common.Screen;
 
 namespace ui.screens.gallery.mvc
 {

@@ -8,7 +8,6 @@ using UnityEngine;
 using aux;
 using iGUI;
 using ui.common;
-using vil3d;
 using vim;
 using ralveto;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using aux;
-using Core.Helpers;
 using amazon.lib;
 using ProjectItem = amazon.lib.RevisionControl.ProjectItem;
 using application.logic;

@@ -4,8 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using amazon.lib.RevisionControl;
-using aux.ta;
+using static amazon.lib.RevisionControl;
 
 namespace ui.screens.gallery.mvc
 {

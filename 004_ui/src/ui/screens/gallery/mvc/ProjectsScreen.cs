@@ -4,13 +4,10 @@ using UnityEngine;
 using iGUI;
 using amazon.lib;
 using aux;
-using application.screens.login;
 using application.logic;
 using ui.common;
-using ui.screens.file_selection;
 
 using ralveto;
-using vml;
 namespace ui.screens.gallery.mvc {
 	/// <summary>
 	/// Gallery screen for local and cloud projects with an edit mode; it rebuilds on login and

@@ -9,13 +9,13 @@ namespace ui.screens.gallery.mvc
     using ui.common;
 
     using vim;
-    using vim.Marker;
+    using static vim.Marker;
     using ralveto;
     using ralveto.core;
-    using ThirdParty.Json.LitJson;
 
     using aux;
     using application.logic;
+    using Vector3 = UnityEngine.Vector3;
 
     /// <summary>
     /// Full-screen player for one track. It saves the scene camera before playback and restores it

@@ -1,0 +1,17 @@
+// Stand-in for the part of the AWS SDK copy the engine build carried (Amazon.Util.UnityHelper): the
+// platform the program runs on, as the storage layer asks it. The programs here are desktop ones
+// that run outside the engine, which is what the defaults say.
+namespace Amazon.Util
+{
+    public static class UnityHelper
+    {
+        /// <summary>The platform of the program.</summary>
+        public static Runtime Runtime = Runtime.PC;
+
+        /// <summary>The texture format the platform's renderer takes.</summary>
+        public static NativeTextureFormat nativeTextureFormat = NativeTextureFormat.DEFAULT;
+
+        /// <summary>Whether the program runs inside the engine (the viewer).</summary>
+        public static bool UnityRuntime = false;
+    }
+}

@@ -1,0 +1,82 @@
+using System;
+using amazon.lib;
+
+namespace DorviLin
+{
+    // the parts of the app model that rest on amazon.lib.Web and vim's marker API
+
+    public partial class AppMasterClient
+    {
+        //ask the share app for the online state (connection, proxy, login) and take it over, then call 'done'
+        public void webShareOnlineRequestState(Action done)
+        {
+            var share = appShare;
+            if (share == null)
+            {
+                if (done != null)
+                    done();
+                return;
+            }
+            rpc.request(share, "rpcRequestOnlineState", null, (RPC.Result res, byte[] data) =>
+            {
+                if (res == RPC.Result.OK && data != null)
+                    Web.OnSharedOnlineState(MsgOnline.Deserialize(data));
+                if (done != null)
+                    done();
+            });
+        }
+
+        //when the share app connects, the online state of this process follows it
+        public void webShareOnlineOnConnected(AppClient app)
+        {
+            if (app is AppShareMirrorClient)
+                webShareOnlineRequestState(null);
+        }
+    }
+
+    public partial class AppShareMirrorClient
+    {
+        public void rpcActionOnline(AppCommon from, byte[] data)
+        {
+            Web.OnSharedOnlineState(MsgOnline.Deserialize(data));
+        }
+    }
+
+    public partial class AppCadMirrorClient
+    {
+        /// <summary>Every marker API message of a CAD host, after its document was followed.</summary>
+        public static event Action<AppCadMirrorClient, vim.SMarkerApi> OnMarkerApi;
+
+        public override void OnInputMsg(AppCommon from, Router.Msg msg)
+        {
+            base.OnInputMsg(from, msg);
+            if ((msg.type & Router.Msg.TYPE_MASK) != Router.Msg.TYPE_DEFAULT)
+                return;
+            try
+            {
+                var data = vim.SMarkerApi.Deserialize(msg.buf);
+                switch (data.code)
+                {
+                    case vim.SMarkerApi.Code.OnDocumentOpened:
+                        onDocumentActive(data.file_name, false);
+                        break;
+                    case vim.SMarkerApi.Code.OnDocumentRenamed:
+                        if (String.Equals(documentActive, data.file_name_prev))
+                            onDocumentActive(data.file_name, true);
+                        break;
+                    case vim.SMarkerApi.Code.OnDocumentClosed:
+                        if (String.Equals(documentActive, data.file_name))
+                            onDocumentActive(null, false);
+                        break;
+                }
+                var onMarkerApi = OnMarkerApi;
+                if (onMarkerApi != null)
+                    onMarkerApi(this, data);
+            }
+            catch (Exception e)
+            {
+                SLog.Write("{0}", e.ToString());
+            }
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+
+/// <summary>
+/// A text search over a list, fed by the search field of an iGUI panel: active while the field
+/// holds text; subclasses decide how an item matches StringRequest.
+/// </summary>
+public abstract class SearchRequest<T> : FilterRequest<T>
+{
+	private readonly SimpleFilterViewImpl view;
+
+	public event Action OnFilterValueChanged;
+
+	protected SearchRequest(SimpleFilterViewImpl view, int orderId = 0)
+	{
+		this.view = view;
+		OrderID = orderId;
+		if (view != null)
+			view.OnFilterValueChanged += FireOnFilterValueChanged;
+	}
+
+	public int OrderID { get; set; }
+
+	public string StringRequest
+	{
+		get { return view == null ? string.Empty : view.Value; }
+	}
+
+	public bool IsActive
+	{
+		get { return !string.IsNullOrEmpty(StringRequest); }
+	}
+
+	public abstract bool MatchFilter(T item);
+
+	private void FireOnFilterValueChanged()
+	{
+		if (OnFilterValueChanged != null)
+			OnFilterValueChanged();
+	}
+}

@@ -1,0 +1,63 @@
+using System;
+using UnityEngine;
+
+namespace ui.common
+{
+	/// <summary>
+	/// Button with numbered states: the current state picks the background image (stateImages)
+	/// and which of the state views is shown; CurrentStateChanged tells the style controllers.
+	/// </summary>
+	public class MultistateButton : Element
+	{
+		/// <summary>
+		/// The state numbers by the names the screens use.
+		/// </summary>
+		public static class State
+		{
+			public const int Up = 0, Over = 1, Down = 2;
+			public const int NotPressed0 = 0, Pressed1 = 1;
+			public const int Off = 0, On = 1, NORMAL = 0, CHECKED = 1, Clear = 0, Check = 1;
+		}
+
+		[SerializeField]
+		private Texture2D[] stateImages;
+
+		[SerializeField]
+		private iGUI.iGUIElement[] stateViews;
+
+		[SerializeField]
+		private int currentState;
+
+		public event Action<int> CurrentStateChanged;
+
+		public int CurrentState
+		{
+			get { return currentState; }
+			set
+			{
+				if (currentState == value)
+					return;
+				currentState = value;
+				RefreshState();
+				if (CurrentStateChanged != null)
+					CurrentStateChanged(currentState);
+			}
+		}
+
+		public override void onCreate()
+		{
+			base.onCreate();
+			RefreshState();
+		}
+
+		private void RefreshState()
+		{
+			if (stateImages != null && currentState >= 0 && currentState < stateImages.Length && Style != null)
+				Image = stateImages[currentState];
+			if (stateViews != null)
+				for (int i = 0; i < stateViews.Length; i++)
+					if (stateViews[i] != null)
+						stateViews[i].setEnabled(i == currentState);
+		}
+	}
+}

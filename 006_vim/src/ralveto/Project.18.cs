@@ -1,0 +1,414 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using amazon.lib;
+using ralveto.db;
+using SQLite;
+using vim;
+
+namespace ralveto
+{
+	/// <summary>Cache key of the project settings in the documents cache.</summary>
+	public static class ProjectSettingsDefines
+	{
+		public const string ExternalUUID = "project_settings";
+	}
+
+	/// <summary>Told when a branch was merged to main (set by the program that owns the project).</summary>
+	public interface IProjectExternalInterface
+	{
+		void prj4_onMergedToMain(int from_revision_id);
+	}
+
+	public partial class Project
+	{
+		public IProjectExternalInterface externalInterface;
+
+		// cached query of queryLastRevision
+		private Func<SQLiteConnection, Responce> np;
+
+		private sealed partial class bv
+		{
+			internal Project vo;
+			internal ProjectRev cur;
+			internal bool empty;
+			internal bool no_sync_vimed;
+		}
+
+		partial class ds
+		{
+			internal Project yt;
+			internal int part_id;
+			internal IDocument idoc;
+		}
+
+		/// <summary>A branch is empty when none of its revision rows holds content (see bv.vq).</summary>
+		bool Prj4_IsEmptyBranch(ProjectRev cur)
+		{
+			if (cur.branch_type == ProjectBranchType.none)
+				return true;
+			if (IsLocal && cur.branch_type == ProjectBranchType.viewer)
+				return true;
+			var q = new bv { vo = this, cur = cur, no_sync_vimed = Params != null && Params.noSyncVimed == true };
+			try_transaction_rollback(q.vq);
+			return q.empty;
+		}
+
+		/// <summary>
+		/// Adds a revision row for a branch of the given type, based on the last revision (or the current one), and makes it
+		/// current when isChangeCurrent. True at once when that revision already has the type; false for none, for projects
+		/// older than v4.00 or when the branch folder can't be made. Branches other than viewer get their own folder.
+		/// </summary>
+		public bool Prj4_createRevisionBranch(ProjectBranchType branchType, bool isChangeCurrent = true, bool useMainLastRevision = true)
+		{
+			if (branchType == ProjectBranchType.none)
+				return false;
+			ProjectRev main_revision = _currentProjectRev;
+			if (useMainLastRevision)
+			{
+				try_transaction_rollback((dbc) => {
+					main_revision = dbc.Table<ProjectRev>().Where(pr => pr.branch_type == ProjectBranchType.main).OrderBy(pr => pr.number).LastOrDefault() ?? main_revision;
+					return ResultInfo.Ok;
+				});
+			}
+			if (main_revision != null)
+			{
+				if (string.Compare(main_revision.project_version, "v4.00") < 0)
+					return false;
+				if (main_revision.branch_type == branchType)
+					return true;
+			}
+			var uuid = Guid.NewGuid().ToString("N");
+			string folderName = null;
+			if (branchType != ProjectBranchType.viewer)
+			{
+				folderName = ".branch_" + vim.Hash.Long(uuid);
+				try
+				{
+					var folderPath = Path.Combine(Prj4_FolderPath(), folderName);
+					if (Directory.Exists(folderPath))
+						Directory.Delete(folderPath, true);
+					Directory.CreateDirectory(folderPath);
+				}
+				catch (Exception exc)
+				{
+					Log.Write(exc.ToString());
+					return false;
+				}
+			}
+			var rev = new ProjectRev {
+				branch_type = branchType,
+				uuid = uuid,
+				branch_folder = folderName,
+				number = main_revision == null ? 0 : main_revision.number,
+				project_version = main_revision == null ? "v4.00" : main_revision.project_version,
+				author = main_revision == null ? null : main_revision.author,
+				created = DateTime.UtcNow,
+				home_viewpoint_uuid = main_revision == null ? null : main_revision.home_viewpoint_uuid,
+			};
+			var res = try_transaction_commit((dbc) => {
+				dbc.Insert(rev);
+				return ResultInfo.Ok;
+			});
+			if (res.IsOk && isChangeCurrent)
+				_currentProjectRev = rev;
+			return res.IsOk;
+		}
+
+		/// <summary>Deletes the rows of a branch revision (see bw.vr) and, after the commit, its folder.</summary>
+		public bool Prj4_deleteBranch(ProjectRev cur, bool deleteBranchRecord = true)
+		{
+			if (cur == null || cur.branch_type == ProjectBranchType.none)
+				return true;
+			var r = try_transaction_commit(new bw { cur = cur, deleteBranchRecord = deleteBranchRecord }.vr);
+			if (!r.IsOk)
+				return false;
+			if (!string.IsNullOrEmpty(cur.branch_folder))
+			{
+				try
+				{
+					var branch_folder = Path.Combine(Prj4_FolderPath(), cur.branch_folder);
+					if (Directory.Exists(branch_folder))
+						Directory.Delete(branch_folder, true);
+				}
+				catch (Exception exc)
+				{
+					Log.Write(exc.ToString());
+				}
+			}
+			return true;
+		}
+
+		public bool Prj4_deleteBranches(ProjectBranchType branchType)
+		{
+			return try_transaction_commit(new bx { branchType = branchType, vs = this }.vt).IsOk;
+		}
+
+		/// <summary>
+		/// Removes a document as seen from the current revision: one created in it is erased with its rows, an older one
+		/// gets a path content without location in this revision.
+		/// </summary>
+		protected ResultInfo removeDocument(SQLiteConnection dbc, int id)
+		{
+			var cur = currentProjectRev;
+			var doc = dbc.Table<db.Document>().Where(row => row.id == id).FirstOrDefault();
+			if (doc == null)
+				return new ResultInfo(Result.MissingObject);
+			foreach (var c in dbc.Table<DocumentContent>().Where(row => row.document_id == id && row.project_revision_id == cur.id).ToList())
+				dbc.Delete<DocumentContent>(c.id);
+			if (doc.created_project_revision_id == cur.id)
+			{
+				foreach (var part in dbc.Table<db.DocumentPart>().Where(row => row.document_id == id).ToList())
+				{
+					foreach (var pc in dbc.Table<DocumentPartContent>().Where(row => row.document_part_id == part.id).ToList())
+						dbc.Delete<DocumentPartContent>(pc.id);
+					dbc.Delete<db.DocumentPart>(part.id);
+				}
+				dbc.Delete<db.Document>(id);
+			}
+			else
+			{
+				dbc.Insert(new DocumentContent { uuid = Guid.NewGuid().ToString("N"), document_id = id, project_revision_id = cur.id, type = DocumentContentType.path, location = null });
+			}
+			documentsCacheRemove(doc.external_uuid, null, true);
+			return ResultInfo.Ok;
+		}
+
+		protected ResultInfo removeDocumentPart(SQLiteConnection dbc, int part_id, IDocument idoc)
+		{
+			return new ds { yt = this, part_id = part_id, idoc = idoc }.RemovePart(dbc);
+		}
+
+		/// <summary>Calls action for every content of the current revision (the newest row of each content type).</summary>
+		void enum_content(SQLiteConnection dbc, Action<Content> action)
+		{
+			for (int i = 0; i < (int)ContentType.SIZE; i++)
+			{
+				var r = queryContent((ContentType)i);
+				if (r == null || r.location == null)
+					continue;
+				var c = createContent(r.content_id, (ContentType)i, r.location, r.branch_folder) as Content;
+				if (c != null)
+					action(c);
+			}
+		}
+
+		bool exist_local_content(SQLiteConnection dbc, ContentType type, out Responce responce)
+		{
+			responce = queryContent(type);
+			return responce != null && responce.location != null;
+		}
+
+		/// <summary>True when the content's files are kept on the cloud (flag CLOUD_EXIST or a URL as name).</summary>
+		static bool UriOrPathIsRemote(Responce responce)
+		{
+			if (responce == null || responce.location == null)
+				return false;
+			List<ItemLocation> items;
+			try { items = ItemsLocation.Deserialize(responce.location).items; }
+			catch (Exception) { return false; }
+			if (items == null)
+				return false;
+			foreach (var it in items)
+			{
+				if (it == null)
+					continue;
+				if ((it.cloud_flags & (int)ItemLocation.Flags.CLOUD_EXIST) != 0)
+					return true;
+				if (it.file_name != null && (it.file_name.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || it.file_name.StartsWith("https://", StringComparison.OrdinalIgnoreCase)))
+					return true;
+			}
+			return false;
+		}
+
+		/// <summary>Main revisions after fromNumber whose author is not exclude (an empty exclude keeps all).</summary>
+		List<ProjectRev> revisionsAfter(SQLiteConnection dbc, int fromNumber, string exclude)
+		{
+			return dbc.Table<ProjectRev>().Where(r => r.branch_type == ProjectBranchType.main && r.number > fromNumber).ToList()
+				.Where(r => string.IsNullOrEmpty(exclude) || r.author != exclude).ToList();
+		}
+
+		/// <summary>
+		/// What happened to the content of a type in the main revisions after fromNumber: a combination of
+		/// DocumentChange.Field.Added (first row), Updated (a later row) and Deleted (a row without location).
+		/// </summary>
+		int whatInRevisionHistory(ContentType type, int id, int fromNumber, string exclude)
+		{
+			int res = 0;
+			var dbc = sqliteConnection;
+			var revs = revisionsAfter(dbc, fromNumber, exclude);
+			bool existedBefore = queryContentBefore(dbc, type, fromNumber);
+			foreach (var rev in revs.OrderBy(r => r.number))
+			{
+				foreach (var c in dbc.Table<db.Content>().Where(row => row.project_revision_id == rev.id && row.content_type == type).ToList())
+				{
+					if (id != 0 && c.id != id)
+						continue;
+					if (c.location == null)
+						res |= (int)DocumentChange.Field.Deleted;
+					else
+						res |= existedBefore ? (int)DocumentChange.Field.Updated : (int)DocumentChange.Field.Added;
+					existedBefore = c.location != null;
+				}
+			}
+			return res;
+		}
+
+		bool queryContentBefore(SQLiteConnection dbc, ContentType type, int number)
+		{
+			var ids = dbc.Table<ProjectRev>().Where(r => r.branch_type == ProjectBranchType.main && r.number <= number).ToList().Select(r => r.id).ToList();
+			return dbc.Table<db.Content>().Where(row => row.content_type == type).ToList().Any(row => ids.Contains(row.project_revision_id) && row.location != null);
+		}
+
+		/// <summary>Same for the documents of a type (id 0: all of them).</summary>
+		int whatInRevisionHistory(DocumentType type, int id, int fromNumber, string exclude)
+		{
+			int res = 0;
+			foreach (var kv in documentChangesAfter(type, id, fromNumber, exclude))
+				res |= kv.Value;
+			return res;
+		}
+
+		/// <summary>External uuids of the documents of a type changed in the main revisions after fromNumber.</summary>
+		List<string> documentUUIDsInRevisionHistory(DocumentType type, int id, int fromNumber, string exclude)
+		{
+			return documentChangesAfter(type, id, fromNumber, exclude).Keys.ToList();
+		}
+
+		Dictionary<string, int> documentChangesAfter(DocumentType type, int id, int fromNumber, string exclude)
+		{
+			var res = new Dictionary<string, int>();
+			var dbc = sqliteConnection;
+			var revs = revisionsAfter(dbc, fromNumber, exclude);
+			var revIds = revs.Select(r => r.id).ToList();
+			foreach (var doc in dbc.Table<db.Document>().Where(d => d.type == type).ToList())
+			{
+				if (id != 0 && doc.id != id)
+					continue;
+				int f = 0;
+				foreach (var c in dbc.Table<DocumentContent>().Where(row => row.document_id == doc.id).ToList())
+				{
+					if (!revIds.Contains(c.project_revision_id))
+						continue;
+					if (c.type == DocumentContentType.path && c.location == null)
+						f |= (int)DocumentChange.Field.Deleted;
+					else
+						f |= revIds.Contains(doc.created_project_revision_id) ? (int)DocumentChange.Field.Added : (int)DocumentChange.Field.Updated;
+				}
+				if (f != 0)
+					res[doc.external_uuid ?? doc.uuid] = f;
+			}
+			return res;
+		}
+
+		/// <summary>Replaces the settings content of the current revision by content (none when content is null).</summary>
+		void updateLocationAndSubType(Scene.VisibilityMapMetric metric, db.Content content)
+		{
+			var dbc = sqliteConnection;
+			var cur = currentProjectRev;
+			var type = content != null ? content.content_type : ContentType.e_settings;
+			foreach (var c in dbc.Table<db.Content>().Where(row => row.project_revision_id == cur.id && row.content_type == type).ToList())
+				dbc.Delete<db.Content>(c.id);
+			if (content != null && content.location != null)
+				dbc.Insert(content);
+		}
+
+		public partial class Scene
+		{
+			/// <summary>The scene description a settings content was written from (null: no description).</summary>
+			public class VisibilityMapMetric
+			{
+				public vim.SceneDescContent desc { get; private set; }
+
+				public VisibilityMapMetric(vim.SceneDescContent desc)
+				{
+					this.desc = desc;
+				}
+			}
+		}
+
+		ResultInfo prj4_AddViewPoint(SQLiteConnection dbc, db.Document doc, DocumentContent path_content, DocumentContent body_content)
+		{
+			dbc.Insert(doc);
+			path_content.document_id = doc.id;
+			body_content.document_id = doc.id;
+			dbc.Insert(path_content);
+			dbc.Insert(body_content);
+			return ResultInfo.Ok;
+		}
+
+		/// <summary>Copies the files of a content from another project folder into this project.</summary>
+		ResultInfo copyContentLocation(IContent content, string fromFolder, string branchFolder)
+		{
+			try
+			{
+				for (int i = 0; i < content.Pathes(); i++)
+				{
+					if (content.IsEmpty(i))
+						continue;
+					var src = Path.Combine(fromFolder, content.LocalPathByIndex(i));
+					var dst = Path.Combine(Prj4_FolderPath(), content.LocalPathByIndex(i, branchFolder));
+					if (!File.Exists(src))
+						continue;
+					Utils.EnsureDirectory(dst);
+					File.Copy(src, dst, true);
+				}
+				return ResultInfo.Ok;
+			}
+			catch (Exception e)
+			{
+				return new ResultInfo(Result.IOError, e.Message, e);
+			}
+		}
+
+		public partial class Content
+		{
+			/// <summary>Type of the content row it was read from, where known.</summary>
+			public ContentType content_type { get; set; }
+
+			/// <summary>A content is broken when one of its locations can't be read.</summary>
+			public virtual ResultInfo checkDB(SQLiteConnection dbc)
+			{
+				try
+				{
+					for (int i = 0; i < Pathes(); i++)
+						GetLocation(i);
+					return ResultInfo.Ok;
+				}
+				catch (Exception e)
+				{
+					return new ResultInfo(Result.DBError, e.Message, e);
+				}
+			}
+		}
+
+		/// <summary>A document known only by its uuid (a view of the viewer that is not cached).</summary>
+		public class ExternalDocumentEntity : IDocument
+		{
+			public DocumentType type { get; private set; }
+			public string UUID { get; private set; }
+
+			public ExternalDocumentEntity(DocumentType type, string uuid)
+			{
+				this.type = type;
+				UUID = uuid;
+			}
+
+			public List<string> path { get { return null; } }
+			public IContent Body { get { return null; } }
+			public string author { get { return null; } }
+			public DateTime created { get { return DateTime.MinValue; } }
+			public bool removed { get; set; }
+			public bool Remove() { return false; }
+			public bool SaveChanges() { return false; }
+			public bool IsChanged() { return false; }
+			public ProjectRev Revision() { return null; }
+			public List<ProjectRev> Revisions() { return new List<ProjectRev>(); }
+			public IDocument SelectRevision(ProjectRev revision) { return null; }
+			public bool RestoreRevision(ProjectRev revision) { return false; }
+			public bool RemoveViewerRevision() { return false; }
+			public void UpdateAfterSynk() { }
+		}
+	}
+}

@@ -1,0 +1,187 @@
+// Stand-in for the game engine's API: Rect, RectOffset and Resolution.
+using System;
+using System.Globalization;
+
+namespace UnityEngine {
+	[Serializable]
+	public struct Rect : IEquatable<Rect> {
+		private float m_XMin;
+		private float m_YMin;
+		private float m_Width;
+		private float m_Height;
+
+		public Rect(float x, float y, float width, float height) {
+			m_XMin = x;
+			m_YMin = y;
+			m_Width = width;
+			m_Height = height;
+		}
+
+		public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) {
+		}
+
+		public Rect(Rect source) : this(source.x, source.y, source.width, source.height) {
+		}
+
+		public static Rect zero { get { return new Rect(0f, 0f, 0f, 0f); } }
+
+		public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) {
+			return new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
+		}
+
+		public void Set(float x, float y, float width, float height) {
+			m_XMin = x;
+			m_YMin = y;
+			m_Width = width;
+			m_Height = height;
+		}
+
+		public float x { get { return m_XMin; } set { m_XMin = value; } }
+		public float y { get { return m_YMin; } set { m_YMin = value; } }
+		public float width { get { return m_Width; } set { m_Width = value; } }
+		public float height { get { return m_Height; } set { m_Height = value; } }
+
+		public Vector2 position {
+			get { return new Vector2(m_XMin, m_YMin); }
+			set { m_XMin = value.x; m_YMin = value.y; }
+		}
+
+		public Vector2 size {
+			get { return new Vector2(m_Width, m_Height); }
+			set { m_Width = value.x; m_Height = value.y; }
+		}
+
+		public Vector2 center {
+			get { return new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f); }
+			set { m_XMin = value.x - m_Width / 2f; m_YMin = value.y - m_Height / 2f; }
+		}
+
+		public Vector2 min {
+			get { return new Vector2(xMin, yMin); }
+			set { xMin = value.x; yMin = value.y; }
+		}
+
+		public Vector2 max {
+			get { return new Vector2(xMax, yMax); }
+			set { xMax = value.x; yMax = value.y; }
+		}
+
+		public float xMin {
+			get { return m_XMin; }
+			set { float old = xMax; m_XMin = value; m_Width = old - m_XMin; }
+		}
+
+		public float yMin {
+			get { return m_YMin; }
+			set { float old = yMax; m_YMin = value; m_Height = old - m_YMin; }
+		}
+
+		public float xMax {
+			get { return m_Width + m_XMin; }
+			set { m_Width = value - m_XMin; }
+		}
+
+		public float yMax {
+			get { return m_Height + m_YMin; }
+			set { m_Height = value - m_YMin; }
+		}
+
+		public bool Contains(Vector2 point) {
+			return point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
+		}
+
+		public bool Contains(Vector3 point) {
+			return Contains((Vector2)point);
+		}
+
+		public bool Contains(Vector3 point, bool allowInverse) {
+			if(!allowInverse) {
+				return Contains(point);
+			}
+			Rect r = MinMaxRect(Mathf.Min(xMin, xMax), Mathf.Min(yMin, yMax), Mathf.Max(xMin, xMax), Mathf.Max(yMin, yMax));
+			return r.Contains(point);
+		}
+
+		public bool Overlaps(Rect other) {
+			return other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
+		}
+
+		public bool Overlaps(Rect other, bool allowInverse) {
+			if(allowInverse) {
+				return Normalized(this).Overlaps(Normalized(other));
+			}
+			return Overlaps(other);
+		}
+
+		private static Rect Normalized(Rect r) {
+			return MinMaxRect(Mathf.Min(r.xMin, r.xMax), Mathf.Min(r.yMin, r.yMax), Mathf.Max(r.xMin, r.xMax), Mathf.Max(r.yMin, r.yMax));
+		}
+
+		public static Vector2 NormalizedToPoint(Rect rectangle, Vector2 normalizedRectCoordinates) {
+			return new Vector2(Mathf.Lerp(rectangle.x, rectangle.xMax, normalizedRectCoordinates.x), Mathf.Lerp(rectangle.y, rectangle.yMax, normalizedRectCoordinates.y));
+		}
+
+		public static Vector2 PointToNormalized(Rect rectangle, Vector2 point) {
+			return new Vector2(Mathf.InverseLerp(rectangle.x, rectangle.xMax, point.x), Mathf.InverseLerp(rectangle.y, rectangle.yMax, point.y));
+		}
+
+		public static bool operator ==(Rect a, Rect b) {
+			return a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
+		}
+
+		public static bool operator !=(Rect a, Rect b) {
+			return !(a == b);
+		}
+
+		public bool Equals(Rect other) { return this == other; }
+		public override bool Equals(object other) { return other is Rect && Equals((Rect)other); }
+		public override int GetHashCode() { return x.GetHashCode() ^ (width.GetHashCode() << 2) ^ (y.GetHashCode() >> 2) ^ (height.GetHashCode() >> 1); }
+
+		public override string ToString() {
+			return string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
+		}
+	}
+
+	[Serializable]
+	public class RectOffset {
+		public RectOffset() {
+		}
+
+		public RectOffset(int left, int right, int top, int bottom) {
+			this.left = left;
+			this.right = right;
+			this.top = top;
+			this.bottom = bottom;
+		}
+
+		public int left { get; set; }
+		public int right { get; set; }
+		public int top { get; set; }
+		public int bottom { get; set; }
+
+		public int horizontal { get { return left + right; } }
+		public int vertical { get { return top + bottom; } }
+
+		public Rect Add(Rect rect) {
+			return new Rect(rect.x - left, rect.y - top, rect.width + horizontal, rect.height + vertical);
+		}
+
+		public Rect Remove(Rect rect) {
+			return new Rect(rect.x + left, rect.y + top, rect.width - horizontal, rect.height - vertical);
+		}
+
+		public override string ToString() {
+			return string.Format("RectOffset (l:{0} r:{1} t:{2} b:{3})", left, right, top, bottom);
+		}
+	}
+
+	public struct Resolution {
+		public int width { get; set; }
+		public int height { get; set; }
+		public int refreshRate { get; set; }
+
+		public override string ToString() {
+			return width + " x " + height + " @ " + refreshRate + "Hz";
+		}
+	}
+}

@@ -1,0 +1,422 @@
+// Stand-in for the game engine's API: Input, whose state a start program or a test sets (keys, mouse, axes, touches).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine {
+	public enum TouchPhase { Began = 0, Moved = 1, Stationary = 2, Ended = 3, Canceled = 4 }
+
+	public enum IMECompositionMode { Auto = 0, On = 1, Off = 2 }
+
+	public enum LocationServiceStatus { Stopped = 0, Initializing = 1, Running = 2, Failed = 3 }
+
+	public struct Touch {
+		public int fingerId { get; set; }
+		public Vector2 position { get; set; }
+		public Vector2 rawPosition { get; set; }
+		public Vector2 deltaPosition { get; set; }
+		public float deltaTime { get; set; }
+		public int tapCount { get; set; }
+		public TouchPhase phase { get; set; }
+		public float pressure { get; set; }
+	}
+
+	public struct LocationInfo {
+		public float latitude { get; set; }
+		public float longitude { get; set; }
+		public float altitude { get; set; }
+		public float horizontalAccuracy { get; set; }
+		public float verticalAccuracy { get; set; }
+		public double timestamp { get; set; }
+	}
+
+	/// <summary>No location device: a start reports Failed.</summary>
+	public class LocationService {
+		public bool isEnabledByUser {
+			get { return false; }
+		}
+
+		public LocationServiceStatus status { get; private set; }
+
+		public LocationInfo lastData { get; private set; }
+
+		public void Start() {
+			Start(10f, 10f);
+		}
+
+		public void Start(float desiredAccuracyInMeters) {
+			Start(desiredAccuracyInMeters, 10f);
+		}
+
+		public void Start(float desiredAccuracyInMeters, float updateDistanceInMeters) {
+			status = LocationServiceStatus.Failed;
+		}
+
+		public void Stop() {
+			status = LocationServiceStatus.Stopped;
+		}
+	}
+
+	public static class Input {
+		private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
+		private static readonly HashSet<KeyCode> pendingDown = new HashSet<KeyCode>();
+		private static readonly HashSet<KeyCode> pendingUp = new HashSet<KeyCode>();
+		private static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
+		private static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
+		private static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
+		private static readonly HashSet<string> buttonsHeld = new HashSet<string>();
+		private static readonly HashSet<string> buttonsPendingDown = new HashSet<string>();
+		private static readonly HashSet<string> buttonsPendingUp = new HashSet<string>();
+		private static readonly HashSet<string> buttonsDown = new HashSet<string>();
+		private static readonly HashSet<string> buttonsUp = new HashSet<string>();
+		private static readonly List<Event> events = new List<Event>();
+		private static Vector3 mouse;
+		private static Vector3 lastFrameMouse;
+		private static Vector3 mouseDelta;
+		private static Touch[] touchList = new Touch[0];
+		private static string pendingInput = string.Empty;
+
+		/// <summary>In screen pixels from the bottom-left; moving it queues a MouseMove (or, with a button held, MouseDrag) GUI event.</summary>
+		public static Vector3 mousePosition {
+			get { return mouse; }
+			set {
+				if(mouse == value) {
+					return;
+				}
+				Vector3 old = mouse;
+				mouse = value;
+				int held = HeldMouseButton();
+				Event e = Queue(held >= 0 ? EventType.MouseDrag : EventType.MouseMove, KeyCode.None, Math.Max(0, held), '\0');
+				e.delta = new Vector2(value.x - old.x, old.y - value.y);
+			}
+		}
+
+		private static int HeldMouseButton() {
+			for(int b = 0; b < 7; b++) {
+				if(held.Contains(KeyCode.Mouse0 + b)) {
+					return b;
+				}
+			}
+			return -1;
+		}
+
+		private static Vector2 scrollDelta;
+
+		/// <summary>The wheel movement of this frame (y up is positive); setting it queues a ScrollWheel GUI event.</summary>
+		public static Vector2 mouseScrollDelta {
+			get { return scrollDelta; }
+			set {
+				scrollDelta = value;
+				if(value != Vector2.zero) {
+					Event e = Queue(EventType.ScrollWheel, KeyCode.None, 0, '\0');
+					e.delta = new Vector2(value.x, -value.y) * 3f;
+				}
+			}
+		}
+
+		public static bool mousePresent {
+			get { return true; }
+		}
+
+		public static bool touchSupported { get; set; }
+
+		public static bool multiTouchEnabled { get; set; } = true;
+
+		public static bool simulateMouseWithTouches { get; set; } = true;
+
+		public static IMECompositionMode imeCompositionMode { get; set; }
+
+		public static string compositionString { get; set; } = string.Empty;
+
+		public static Vector2 compositionCursorPos { get; set; }
+
+		public static string inputString { get; private set; } = string.Empty;
+
+		public static LocationService location { get; } = new LocationService();
+
+		public static Touch[] touches {
+			get { return (Touch[])touchList.Clone(); }
+		}
+
+		public static int touchCount {
+			get { return touchList.Length; }
+		}
+
+		public static Touch GetTouch(int index) {
+			return touchList[index];
+		}
+
+		/// <summary>Sets the touches the scripts see from now on.</summary>
+		public static void SetTouches(params Touch[] value) {
+			touchList = value ?? new Touch[0];
+		}
+
+		public static bool anyKey {
+			get { return held.Count > 0; }
+		}
+
+		public static bool anyKeyDown {
+			get { return down.Count > 0; }
+		}
+
+		public static bool GetKey(KeyCode key) {
+			return held.Contains(key);
+		}
+
+		public static bool GetKeyDown(KeyCode key) {
+			return down.Contains(key);
+		}
+
+		public static bool GetKeyUp(KeyCode key) {
+			return up.Contains(key);
+		}
+
+		public static bool GetKey(string name) {
+			return GetKey(KeyFromName(name));
+		}
+
+		public static bool GetKeyDown(string name) {
+			return GetKeyDown(KeyFromName(name));
+		}
+
+		public static bool GetKeyUp(string name) {
+			return GetKeyUp(KeyFromName(name));
+		}
+
+		public static bool GetMouseButton(int button) {
+			return GetKey(KeyCode.Mouse0 + button);
+		}
+
+		public static bool GetMouseButtonDown(int button) {
+			return GetKeyDown(KeyCode.Mouse0 + button);
+		}
+
+		public static bool GetMouseButtonUp(int button) {
+			return GetKeyUp(KeyCode.Mouse0 + button);
+		}
+
+		public static float GetAxis(string axisName) {
+			float v;
+			if(axes.TryGetValue(axisName, out v)) {
+				return v;
+			}
+			switch(axisName) {
+			case "Mouse X":
+				return mouseDelta.x * 0.1f;
+			case "Mouse Y":
+				return mouseDelta.y * 0.1f;
+			case "Mouse ScrollWheel":
+				return mouseScrollDelta.y * 0.1f;
+			case "Horizontal":
+				return (GetKey(KeyCode.RightArrow) || GetKey(KeyCode.D) ? 1f : 0f) - (GetKey(KeyCode.LeftArrow) || GetKey(KeyCode.A) ? 1f : 0f);
+			case "Vertical":
+				return (GetKey(KeyCode.UpArrow) || GetKey(KeyCode.W) ? 1f : 0f) - (GetKey(KeyCode.DownArrow) || GetKey(KeyCode.S) ? 1f : 0f);
+			}
+			return 0f;
+		}
+
+		public static float GetAxisRaw(string axisName) {
+			float v = GetAxis(axisName);
+			return v > 0f ? 1f : v < 0f ? -1f : 0f;
+		}
+
+		public static bool GetButton(string buttonName) {
+			return buttonsHeld.Contains(buttonName);
+		}
+
+		public static bool GetButtonDown(string buttonName) {
+			return buttonsDown.Contains(buttonName);
+		}
+
+		public static bool GetButtonUp(string buttonName) {
+			return buttonsUp.Contains(buttonName);
+		}
+
+		public static string[] GetJoystickNames() {
+			return new string[0];
+		}
+
+		public static void ResetInputAxes() {
+			held.Clear();
+			axes.Clear();
+			buttonsHeld.Clear();
+		}
+
+		// ---- feeding input (start program, tests) ----
+
+		/// <summary>Presses or releases a key (or a mouse button, KeyCode.Mouse0..); GetKeyDown/Up report it in the next frame, OnGUI gets the event.</summary>
+		public static void SetKey(KeyCode key, bool pressed) {
+			if(pressed == held.Contains(key)) {
+				return;
+			}
+			if(pressed) {
+				held.Add(key);
+				pendingDown.Add(key);
+			} else {
+				held.Remove(key);
+				pendingUp.Add(key);
+			}
+			if(key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6) {
+				int button = key - KeyCode.Mouse0;
+				Event e = Queue(pressed ? EventType.MouseDown : EventType.MouseUp, KeyCode.None, button, '\0');
+				if(pressed) {
+					float now = Time.realtimeSinceStartup;
+					bool repeat = button == lastClickButton && now - lastClickTime < 0.3f && (mouse - lastClickPosition).sqrMagnitude < 16f;
+					clickCount = repeat ? clickCount + 1 : 1;
+					lastClickTime = now;
+					lastClickButton = button;
+					lastClickPosition = mouse;
+				}
+				e.clickCount = clickCount;
+			} else {
+				Queue(pressed ? EventType.KeyDown : EventType.KeyUp, key, 0, '\0');
+			}
+		}
+
+		public static void SetMouseButton(int button, bool pressed) {
+			SetKey(KeyCode.Mouse0 + button, pressed);
+		}
+
+		/// <summary>Types text: inputString in the next frame and KeyDown events carrying the characters for OnGUI.</summary>
+		public static void TypeText(string text) {
+			pendingInput += text;
+			foreach(char ch in text) {
+				Queue(EventType.KeyDown, KeyCode.None, 0, ch);
+			}
+		}
+
+		/// <summary>Sets a virtual axis (e.g. "Horizontal", "Mouse X"); null clears it.</summary>
+		public static void SetAxis(string axisName, float? value) {
+			if(value.HasValue) {
+				axes[axisName] = value.Value;
+			} else {
+				axes.Remove(axisName);
+			}
+		}
+
+		public static void SetButton(string buttonName, bool pressed) {
+			if(pressed == buttonsHeld.Contains(buttonName)) {
+				return;
+			}
+			if(pressed) {
+				buttonsHeld.Add(buttonName);
+				buttonsPendingDown.Add(buttonName);
+			} else {
+				buttonsHeld.Remove(buttonName);
+				buttonsPendingUp.Add(buttonName);
+			}
+		}
+
+		/// <summary>Queues a GUI event for the next frame's OnGUI calls.</summary>
+		public static void QueueEvent(Event e) {
+			events.Add(e);
+		}
+
+		private static int clickCount;
+		private static float lastClickTime = -1f;
+		private static int lastClickButton = -1;
+		private static Vector3 lastClickPosition;
+
+		private static Event Queue(EventType type, KeyCode key, int button, char character) {
+			Event e = new Event();
+			e.type = type;
+			e.keyCode = key;
+			e.button = button;
+			e.character = character;
+			e.mousePosition = new Vector2(mouse.x, Screen.height - mouse.y);
+			e.modifiers = CurrentModifiers();
+			e.clickCount = 1;
+			events.Add(e);
+			return e;
+		}
+
+		private static EventModifiers CurrentModifiers() {
+			EventModifiers m = EventModifiers.None;
+			if(GetKey(KeyCode.LeftShift) || GetKey(KeyCode.RightShift)) {
+				m |= EventModifiers.Shift;
+			}
+			if(GetKey(KeyCode.LeftControl) || GetKey(KeyCode.RightControl)) {
+				m |= EventModifiers.Control;
+			}
+			if(GetKey(KeyCode.LeftAlt) || GetKey(KeyCode.RightAlt) || GetKey(KeyCode.AltGr)) {
+				m |= EventModifiers.Alt;
+			}
+			if(GetKey(KeyCode.LeftCommand) || GetKey(KeyCode.RightCommand)) {
+				m |= EventModifiers.Command;
+			}
+			return m;
+		}
+
+		internal static bool ShiftHeld {
+			get { return (CurrentModifiers() & EventModifiers.Shift) != 0; }
+		}
+
+		internal static List<Event> TakeEvents() {
+			List<Event> taken = new List<Event>(events);
+			events.Clear();
+			return taken;
+		}
+
+		internal static void BeginFrame() {
+			Swap(pendingDown, down);
+			Swap(pendingUp, up);
+			buttonsDown.Clear();
+			buttonsDown.UnionWith(buttonsPendingDown);
+			buttonsPendingDown.Clear();
+			buttonsUp.Clear();
+			buttonsUp.UnionWith(buttonsPendingUp);
+			buttonsPendingUp.Clear();
+			inputString = pendingInput;
+			pendingInput = string.Empty;
+			mouseDelta = mouse - lastFrameMouse;
+			lastFrameMouse = mouse;
+		}
+
+		private static void Swap(HashSet<KeyCode> pending, HashSet<KeyCode> current) {
+			current.Clear();
+			current.UnionWith(pending);
+			pending.Clear();
+		}
+
+		internal static void EndFrame() {
+			down.Clear();
+			up.Clear();
+			scrollDelta = Vector2.zero;
+		}
+
+		private static KeyCode KeyFromName(string name) {
+			switch(name) {
+			case "left shift":
+				return KeyCode.LeftShift;
+			case "right shift":
+				return KeyCode.RightShift;
+			case "left ctrl":
+				return KeyCode.LeftControl;
+			case "right ctrl":
+				return KeyCode.RightControl;
+			case "left alt":
+				return KeyCode.LeftAlt;
+			case "right alt":
+				return KeyCode.RightAlt;
+			case "return":
+				return KeyCode.Return;
+			case "escape":
+				return KeyCode.Escape;
+			case "space":
+				return KeyCode.Space;
+			case "up":
+				return KeyCode.UpArrow;
+			case "down":
+				return KeyCode.DownArrow;
+			case "left":
+				return KeyCode.LeftArrow;
+			case "right":
+				return KeyCode.RightArrow;
+			}
+			KeyCode k;
+			if(name != null && name.Length == 1) {
+				return (KeyCode)char.ToLowerInvariant(name[0]);
+			}
+			return Enum.TryParse(name, true, out k) ? k : KeyCode.None;
+		}
+	}
+}

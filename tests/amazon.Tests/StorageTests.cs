@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Amazon.S3;
+using Amazon.S3.Model;
+using amazon.lib;
+using Xunit;
+
+namespace amazon.Tests
+{
+	public class StorageTests : IDisposable
+	{
+		const string Bucket = "projects";
+		readonly string folder = Path.Combine(Path.GetTempPath(), "amazon_tests_" + Guid.NewGuid().ToString("N"));
+
+		public void Dispose()
+		{
+			if (Directory.Exists(folder))
+				Directory.Delete(folder, true);
+		}
+
+		static void put(IAmazonS3 client, string key, string text, string hash = null)
+		{
+			var request = new PutObjectRequest { BucketName = Bucket, Key = key, InputStream = new MemoryStream(Encoding.UTF8.GetBytes(text)) };
+			if (hash != null)
+				request.Metadata.Add("Hash", hash);
+			client.PutObject(request);
+		}
+
+		[Fact]
+		public void LocalStorageStoresListsReadsAndDeletesAProjectsObjects()
+		{
+			using (IAmazonS3 client = new S3Sample.LocalClient(folder))
+			{
+				put(client, "p1/vims/1", "scene one", "11");
+				put(client, "p1/vims/2", "scene two");
+				put(client, "p1/settings", "{}");
+				put(client, "p2/vims/1", "other project");
+
+				// the objects sit in the project's folder of the local storage path
+				Assert.True(File.Exists(Path.Combine(folder, "p1", "vims", "1")));
+
+				var listed = client.ListObjects(new ListObjectsRequest { BucketName = Bucket, Prefix = "p1/vims/" });
+				Assert.Equal(new[] { "p1/vims/1", "p1/vims/2" }, listed.S3Objects.Select(o => o.Key).ToArray());
+				Assert.Equal(9, listed.S3Objects[0].Size);
+
+				using (var got = client.GetObject(new GetObjectRequest { BucketName = Bucket, Key = "p1/vims/1" }))
+				{
+					Assert.Equal("scene one", new StreamReader(got.ResponseStream).ReadToEnd());
+					Assert.Equal("11", got.Metadata["Hash"]);
+				}
+
+				var deleted = client.DeleteObjects(new DeleteObjectsRequest
+				{
+					BucketName = Bucket,
+					Objects = { new KeyVersion { Key = "p1/vims/1" }, new KeyVersion { Key = "p1/vims/2" } },
+				});
+				Assert.Equal(2, deleted.DeletedObjects.Count);
+				Assert.Empty(client.ListObjects(new ListObjectsRequest { BucketName = Bucket, Prefix = "p1/vims/" }).S3Objects);
+				Assert.Single(client.ListObjects(new ListObjectsRequest { BucketName = Bucket, Prefix = "p2/" }).S3Objects);
+
+				var missing = Assert.Throws<AmazonS3Exception>(() => client.GetObject(new GetObjectRequest { BucketName = Bucket, Key = "p1/vims/1" }));
+				Assert.Equal(System.Net.HttpStatusCode.NotFound, missing.StatusCode);
+
+				// a link to an object of the local storage is a file URL
+				var url = client.GetPreSignedURL(new GetPreSignedUrlRequest { BucketName = Bucket, Key = "p1/settings", Expires = DateTime.UtcNow.AddMinutes(5) });
+				Assert.Equal("{}", File.ReadAllText(new Uri(url).LocalPath));
+			}
+		}
+	}
+}

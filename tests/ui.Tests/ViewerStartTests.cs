@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml;
+using Xunit;
+
+namespace ui.Tests
+{
+	/// <summary>
+	/// The viewer as a user starts it: Viewer.exe run by mono in its own program folder (Data/StreamingAssets beside it),
+	/// watched through its console.
+	/// </summary>
+	public class ViewerStartTests
+	{
+		[Fact]
+		public void StartedWithoutProject_ShowsProjectsListAndLogin()
+		{
+			var run = Viewer.Run(null, new string[0], "LoginScreen shown");
+
+			Assert.Contains(run.Lines, l => l.Contains("INITIALIZATiON => PROJECTS_GALLERY_SCREEN"));
+			Assert.Contains("LoginScreen shown", run.Lines);
+			Assert.True(run.StillRunning);
+		}
+
+		[Fact]
+		public void StartedWithLocalProject_OpensItToTheScene()
+		{
+			string project = Path.Combine(Viewer.NewFolder(), "project");
+			ViewerStart.DemoProject.Make(project);
+
+			var run = Viewer.Run(project, new[] { "afterLoadingSceneMode=Mode3d" }, "Scene loaded");
+
+			Assert.Contains(run.Lines, l => l.Contains("=> SCENE_SCREEN"));
+			Assert.Contains(run.Lines, l => l == "Scene loaded: scene, root VIM (Scene2)");
+		}
+
+		[Fact]
+		public void StartedWithMissingProject_ReportsErrorAndStaysUsable()
+		{
+			string missing = Path.Combine(Viewer.NewFolder(), "no such project");
+
+			var run = Viewer.Run(missing, new string[0], "=> MEASSAGE_BOX");
+
+			Assert.Contains(run.Lines, l => l.Contains("=> MEASSAGE_BOX"));
+			Assert.DoesNotContain(run.Lines, l => l.StartsWith("Scene loaded"));
+			Assert.True(run.StillRunning);
+		}
+	}
+
+	class Viewer
+	{
+		public List<string> Lines = new List<string>();
+		public bool StillRunning;
+
+		static readonly string programFolder = Path.GetDirectoryName(typeof(ViewerStart.Program).Assembly.Location);
+
+		public static string NewFolder()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "ui.Tests", Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			return folder;
+		}
+
+		/// <summary>
+		/// Starts Viewer.exe from a copy of its program folder whose viewer.config names the project to open at start
+		/// (ProjectToOpen, when given), with its own home, cache and data folders; stops it once a console line holds
+		/// the expected text, or after two minutes.
+		/// </summary>
+		public static Viewer Run(string projectToOpen, string[] args, string expected)
+		{
+			string folder = NewFolder();
+			foreach (string file in Directory.GetFiles(programFolder))
+				File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+			string assets = Path.Combine(folder, "Data", "StreamingAssets");
+			Directory.CreateDirectory(assets);
+			var config = new XmlDocument();
+			config.Load(Path.Combine(programFolder, "Data", "StreamingAssets", "viewer.config"));
+			if (projectToOpen != null)
+			{
+				XmlElement setting = config.CreateElement("setting");
+				setting.SetAttribute("name", "ProjectToOpen");
+				setting.InnerText = projectToOpen;
+				config.DocumentElement.AppendChild(setting);
+			}
+			config.Save(Path.Combine(assets, "viewer.config"));
+
+			var start = new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(folder, "Viewer.exe") }.Concat(args).Select(a => "\"" + a + "\"")))
+			{
+				UseShellExecute = false,
+				RedirectStandardOutput = true,
+				RedirectStandardError = true,
+				WorkingDirectory = folder,
+			};
+			foreach (string name in new[] { "HOME", "TMPDIR", "EVVIREL_PERSISTENT_DATA" })
+			{
+				string path = Path.Combine(folder, "." + name.ToLowerInvariant());
+				Directory.CreateDirectory(path);
+				start.EnvironmentVariables[name] = path;
+			}
+
+			var viewer = new Viewer();
+			var seen = new ManualResetEventSlim();
+			DataReceivedEventHandler onLine = (sender, e) =>
+			{
+				if (e.Data == null)
+					return;
+				lock (viewer.Lines)
+					viewer.Lines.Add(e.Data);
+				if (e.Data.Contains(expected))
+					seen.Set();
+			};
+			using (Process process = Process.Start(start))
+			{
+				process.OutputDataReceived += onLine;
+				process.ErrorDataReceived += onLine;
+				process.BeginOutputReadLine();
+				process.BeginErrorReadLine();
+				seen.Wait(TimeSpan.FromMinutes(2));
+				// one more second: an error that follows the expected line must not end the program
+				Thread.Sleep(1000);
+				viewer.StillRunning = !process.HasExited;
+				if (viewer.StillRunning)
+					process.Kill();
+				process.WaitForExit();
+			}
+			lock (viewer.Lines)
+				viewer.Lines = new List<string>(viewer.Lines);
+			return viewer;
+		}
+	}
+}

@@ -1,0 +1,88 @@
+using System;
+using System.IO;
+using System.Text;
+using ralveto;
+using ralveto.db;
+using Xunit;
+
+namespace vim.Tests
+{
+	public class ProjectTests
+	{
+		const string TrackJson = "{\"frames\":[{\"uuid\":\"f1\",\"time\":0},{\"uuid\":\"f2\",\"time\":1500}]}";
+
+		static MemoryStream Bytes(string s)
+		{
+			return new MemoryStream(Encoding.UTF8.GetBytes(s));
+		}
+
+		[Fact]
+		public void FolderProjectKeepsRevisionContentAfterReopen()
+		{
+			using (var dir = new TestDir())
+			{
+				var path = dir.File("house.vimproj");
+				using (var prj = Project.OpenOrCreateFolderStorage(path))
+				{
+					Assert.True(prj.IsOpened);
+					Assert.NotNull(prj.initProjectV4("House"));
+					Assert.True(prj.Prj4_AddTrack("walk", Bytes(TrackJson), Bytes("preview"), null));
+				}
+				using (var prj = Project.OpenFolderStorage(path))
+				{
+					Assert.True(prj.IsOpened);
+					Assert.Equal("House", prj.Params.title);
+					var tracks = prj.Prj4_GetTracks();
+					Assert.Single(tracks);
+					Assert.Equal(new[] { "walk" }, tracks[0].path.ToArray());
+					using (var reader = new StreamReader(tracks[0].Body.GetStreamByIndex((int)amazon.lib.TrackItemsOrder.Track)))
+						Assert.Equal(TrackJson, reader.ReadToEnd());
+				}
+			}
+		}
+
+		[Fact]
+		public void MainRevisionRefusesContent()
+		{
+			using (var dir = new TestDir())
+			using (var prj = Project.OpenOrCreateFolderStorage(dir.File("p.vimproj")))
+			{
+				prj.initProjectV4("P");
+				Assert.True(prj.Prj4_createRevisionBranch(ProjectBranchType.main));
+				Assert.True(prj.Prj4_currentProjectRevIsMain());
+				Assert.False(prj.Prj4_AddTrack("walk", Bytes(TrackJson), Bytes("preview"), null));
+			}
+		}
+
+		[Fact]
+		public void FolderProjectWithoutDatabaseDoesNotOpen()
+		{
+			using (var dir = new TestDir())
+			using (var prj = Project.OpenFolderStorage(dir.File("missing.vimproj")))
+				Assert.False(prj.IsOpened);
+		}
+
+		[Fact]
+		public void ZipProjectKeepsEntriesAfterReopen()
+		{
+			using (var dir = new TestDir())
+			{
+				var path = dir.File("plan.vimproj");
+				using (var prj = Project.CreateZIP(path))
+				{
+					Assert.True(prj.ReplaceFileInZIP("notes/a.txt", Bytes("first")));
+					prj.FlushAndSave();
+					Assert.True(prj.ReplaceFileInZIP("notes/a.txt", Bytes("second")));
+					prj.FlushAndSave();
+				}
+				using (var prj = Project.Open(path))
+				{
+					DateTime date;
+					using (var s = prj.ExtractFileToStream("notes/a.txt", out date))
+					using (var reader = new StreamReader(s))
+						Assert.Equal("second", reader.ReadToEnd());
+				}
+			}
+		}
+	}
+}
