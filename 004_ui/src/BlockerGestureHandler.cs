@@ -1,7 +1,6 @@
 using UnityEngine;
 using aux;
 using vim;
-using system=aux.system;
 using Vector2 = UnityEngine.Vector2;
 
 ///<summary>

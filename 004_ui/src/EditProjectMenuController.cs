@@ -10,8 +10,6 @@ using ui.common;
 using ralveto;
 using vim;
 using static vim.Marker;
-using vim.Object;
-using vim.Query;
 
 [Serializable]
 public sealed class EditProjectMenuController

@@ -1,7 +1,6 @@
 using vim;
 using UnityEngine;
 using iGUI;
-using vim.Measurement;
 
 /// <summary>
 /// Measurement mode contract. OnEnabled and OnDisabled pair around the period the mode is active.

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using iGUI;
-using debug=aux.debug;
 using aux;
 
 

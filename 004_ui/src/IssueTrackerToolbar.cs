@@ -1,7 +1,6 @@
 using System;
 using amazon.lib;
 using aux;
-using asset = amazon.lib.asset;
 using iGUI;
 using services;
 using ui.common;

@@ -6,7 +6,6 @@ using iGUI;
 using ui.common;
 using ui.text;
 using vim;
-using Statistics = aux.Statistics;
 using aux;
 using static SceneBuilder2;
 using Color = UnityEngine.Color;

@@ -4,9 +4,7 @@ using System;
 using aux;
 using iGUI;
 using amazon.lib;
-using amazon.lib.asset.cache;
 using services;
-using amazon.lib.ads;
 using vim;
 
 /// <summary>

@@ -4,7 +4,6 @@ using System;
 using aux;
 using amazon.lib;
 
-using asset = amazon.lib.asset;
 using iGUI;
 using ui.common;
 using Color = UnityEngine.Color;

@@ -2,7 +2,6 @@ using vim;
 using UnityEngine;
 using amazon.lib;
 
-using asset = amazon.lib.asset;
 using aux;
 using iGUI;
 using ui.common;

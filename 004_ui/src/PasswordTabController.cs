@@ -8,7 +8,6 @@ using amazon.lib;
 using iGUI;
 using ui.text;
 using Screen = ui.screens.ProfileScreen;
-using UInputs = vim.Input;
 
 [Serializable]
 public sealed class PasswordTabController

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using amazon.lib;
-using amazon.lib.Driver;
 using aux;
 using iGUI;
 using JetBrains.Annotations;

@@ -8,7 +8,6 @@ using UnityEngine;
 using vim;
 using ralveto;
 using ralveto.db;
-using ralveto.platform;
 using amazon;
 using amazon.lib;
 using amazon.lib.Notifier;

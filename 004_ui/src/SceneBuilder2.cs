@@ -9,7 +9,6 @@ using UnityEngine.Profiling;
 using System.Runtime.InteropServices;
 using TinyJSON;
 using vim;
-using vim.unity;
 using ralveto;
 using Vector3 = UnityEngine.Vector3;
 

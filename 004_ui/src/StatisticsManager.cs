@@ -8,7 +8,7 @@ using aux;
 using config;
 using JsonFx.Json;
 using UnityEngine;
-using RevisionControl = amazon.lib.v2.RevisionControl;
+using RevisionControl = amazon.lib.RevisionControl;
 using ThreadPriority = System.Threading.ThreadPriority;
 using Thread = System.Threading.Thread;
 using Timer = System.Threading.Timer;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using vim;
-using vim.pools;
 using aux;
 using Vector2 = UnityEngine.Vector2;
 

@@ -1,8 +1,6 @@
 using UnityEngine;
 using vim;
-using vim.Unit;
 using iGUI;
-using vim.Measurement;
 using System.IO.Compression;
 using aux;
 

@@ -31,10 +31,11 @@ namespace ui.Tests
 			string project = Path.Combine(Viewer.NewFolder(), "project");
 			ViewerStart.DemoProject.Make(project);
 
-			var run = Viewer.Run(project, new[] { "afterLoadingSceneMode=Mode3d" }, "Scene loaded");
+			// a user who opens the 3D view at once and has turned off the navigation mode question
+			var run = Viewer.Run(project, new[] { "afterLoadingSceneMode=Mode3d" }, "=> SCENE_SCREEN", "ShowNavigationModeOn3D");
 
-			Assert.Contains(run.Lines, l => l.Contains("=> SCENE_SCREEN"));
 			Assert.Contains(run.Lines, l => l == "Scene loaded: scene, root VIM (Scene2)");
+			Assert.Contains(run.Lines, l => l.Contains("=> SCENE_SCREEN"));
 		}
 
 		[Fact]
@@ -66,10 +67,10 @@ namespace ui.Tests
 
 		/// <summary>
 		/// Starts Viewer.exe from a copy of its program folder whose viewer.config names the project to open at start
-		/// (ProjectToOpen, when given), with its own home, cache and data folders; stops it once a console line holds
-		/// the expected text, or after two minutes.
+		/// (ProjectToOpen, when given), with its own home, cache and data folders (the settings turned off saved in its
+		/// PlayerPrefs); stops it once a console line holds the expected text, or after two minutes.
 		/// </summary>
-		public static Viewer Run(string projectToOpen, string[] args, string expected)
+		public static Viewer Run(string projectToOpen, string[] args, string expected, params string[] settingsOff)
 		{
 			string folder = NewFolder();
 			foreach (string file in Directory.GetFiles(programFolder))
@@ -100,6 +101,18 @@ namespace ui.Tests
 				Directory.CreateDirectory(path);
 				start.EnvironmentVariables[name] = path;
 			}
+
+			var prefs = new XmlDocument();
+			prefs.AppendChild(prefs.CreateElement("prefs"));
+			foreach (string key in settingsOff)
+			{
+				XmlElement pref = prefs.CreateElement("pref");
+				pref.SetAttribute("key", key);
+				pref.SetAttribute("type", "int");
+				pref.InnerText = "0";
+				prefs.DocumentElement.AppendChild(pref);
+			}
+			prefs.Save(Path.Combine(start.EnvironmentVariables["EVVIREL_PERSISTENT_DATA"], "PlayerPrefs.xml"));
 
 			var viewer = new Viewer();
 			var seen = new ManualResetEventSlim();

@@ -22,6 +22,8 @@ namespace vim.Tests
 				api.Add(m);
 				api.AddComments(m, new List<Marker.Comment> { new Marker.TextComment("ann@example.com", "stairs, level 2") });
 				api.AddTags(new List<string> { "safety" });
+				m.Title = "Missing handrail";
+				api.Change(m, true);
 				Assert.True(api.getCache().Changed);
 				api.FlushCache(null, true);
 				api.CloseProject();
@@ -30,9 +32,12 @@ namespace vim.Tests
 				Assert.True(api.OpenProject(reference, null, false, true, false).IsOk);
 				var back = api.GetLoaded(m.GUID);
 				Assert.NotNull(back);
-				Assert.Equal("Missing railing", back.Title);
-				Assert.Single(back.Comments);
+				Assert.Equal("Missing handrail", back.Title);
+				Assert.Equal(2, back.Comments.Count);
 				Assert.Equal("stairs, level 2", ((Marker.TextComment)back.Comments[0]).Text);
+				var diff = (Marker.DiffComment)back.Comments[1];
+				Assert.Equal("Missing railing", diff.Prev.Title);
+				Assert.Equal("Missing handrail", diff.New.Title);
 				List<string> tags;
 				api.GetTags(out tags);
 				Assert.Contains("safety", tags);

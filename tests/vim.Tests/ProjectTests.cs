@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using ralveto;
 using ralveto.db;
+using vim;
 using Xunit;
 
 namespace vim.Tests
@@ -82,6 +83,54 @@ namespace vim.Tests
 					using (var reader = new StreamReader(s))
 						Assert.Equal("second", reader.ReadToEnd());
 				}
+			}
+		}
+
+		[Fact]
+		public void DeletedBranchTakesItsContentAlong()
+		{
+			using (var dir = new TestDir())
+			using (var prj = Project.OpenOrCreateFolderStorage(dir.File("p.vimproj")))
+			{
+				prj.initProjectV4("P");
+				prj.Prj4_selectViewerRevision();
+				Assert.True(prj.Prj4_AddTrack("viewer track", Bytes(TrackJson), Bytes("preview"), null));
+				Assert.True(prj.Prj4_createRevisionBranch(ProjectBranchType.editor));
+				var editor = prj.currentProjectRev;
+				Assert.Equal(ProjectBranchType.editor, editor.branch_type);
+				Assert.True(prj.Prj4_AddTrack("editor track", Bytes(TrackJson), Bytes("preview"), null));
+				Assert.Equal(2, prj.Prj4_GetTracks().Count);
+
+				Assert.True(prj.Prj4_deleteBranch(editor));
+				Assert.Equal(0, prj.sqliteConnection.Table<DocumentContent>().Where(c => c.project_revision_id == editor.id).Count());
+				prj.Prj4_selectViewerRevision();
+				Assert.True(prj.Prj4_createRevisionBranch(ProjectBranchType.editor));
+				Assert.NotEqual(editor.id, prj.currentProjectRev.id);
+				var tracks = prj.Prj4_GetTracks();
+				Assert.Equal("viewer track", Assert.Single(tracks).path[0]);
+			}
+		}
+
+		[Fact]
+		public void ImportRevisionMovesIntoTheViewer()
+		{
+			using (var dir = new TestDir())
+			using (var prj = Project.OpenOrCreateFolderStorage(dir.File("p.vimproj")))
+			{
+				prj.initProjectV4("P");
+				prj.Prj4_selectViewerRevision();
+				Assert.True(prj.Prj4_createRevisionBranch(ProjectBranchType.import));
+				var import = prj.currentProjectRev;
+				Assert.True(prj.Prj4_AddTrack("imported", Bytes(TrackJson), Bytes("preview"), null));
+
+				Assert.True(prj.Prj4_moveImportToViewer(new MoveImportToViewerArgs { import_revision_id = import.id }).IsOk);
+				Assert.Equal(ProjectBranchType.viewer, prj.currentProjectRev.branch_type);
+				var track = Assert.Single(prj.Prj4_GetTracks());
+				using (var reader = new StreamReader(track.Body.GetStreamByIndex((int)amazon.lib.TrackItemsOrder.Track)))
+					Assert.Equal(TrackJson, reader.ReadToEnd());
+				Assert.False(Directory.Exists(Path.Combine(prj.Prj4_FolderPath(), import.branch_folder)));
+
+				Assert.False(prj.Prj4_moveImportToViewer(new MoveImportToViewerArgs { import_revision_id = import.id }).IsOk);
 			}
 		}
 	}

@@ -26,6 +26,26 @@ namespace DorviLin
             });
         }
 
+        //asks the service to convert a project of version 2 to version 4 in place; answer gets the result
+        public void requestConvert2to4(ralveto.ProjectReference reference, bool convertViewer, Action<ResultInfo> answer)
+        {
+            var arg = new MsgArg
+            {
+                asStrings = new MsgStrings { list = new System.Collections.Generic.List<string> { reference.BucketName ?? string.Empty, reference.FilePath } },
+                asBool = new MsgArgBool { val = convertViewer },
+            };
+            rpc.task(appShare, "rpcTaskConvert2to4", MsgArg.SerializeToBytes(arg), (RPC.Result res, byte[] data) =>
+            {
+                if (res != RPC.Result.OK || data == null)
+                {
+                    answer(new ResultInfo(Result.EConnect, string.Format("DorviLin rpc.error {0}", res)));
+                    return;
+                }
+                var msg = MsgArg.Deserialize(data);
+                answer(new ResultInfo((Result)msg.asInt.val, msg.asString));
+            }, null);
+        }
+
         //when the share app connects, the online state of this process follows it
         public void webShareOnlineOnConnected(AppClient app)
         {

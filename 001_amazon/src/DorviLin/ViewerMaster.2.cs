@@ -188,7 +188,11 @@ namespace DorviLin
 
 		#region issue tracker
 
+		// the project the viewer shows (handed in when its issues open)
+		Project loadedProject;
+
 		public ResultInfo DoMarkersApi_OpenProject( ProjectReference projectReference, Project project, bool keepProjectPtr, bool enable_events, bool read_only ) {
+			loadedProject = project;
 			return vim.Marker.api.OpenProject( projectReference, project, keepProjectPtr, enable_events, read_only );
 		}
 
@@ -262,6 +266,63 @@ namespace DorviLin
 				cadAnswers.Remove( answer.code );
 			}
 			onAnswer( answer );
+		}
+
+		#endregion
+
+		#region requests of the service GUI
+
+		/// <summary>The service GUI asks the viewer to show the issues of the CAD host (its peer id).</summary>
+		public static event Action<int> OnActivateMarkers;
+
+		public void rpcActivateMarkers( AppCommon from, byte[] data ) {
+			int cadPeerId = MsgArg.Deserialize( data ).asInt.val;
+			vim.MainThreadActions.Add( () => {
+				var e = OnActivateMarkers;
+				if (e != null)
+					e( cadPeerId );
+			} );
+		}
+
+		/// <summary>The viewer takes the newest revision of its project (the service GUI changed it).</summary>
+		public void rpcRequestUpdateViewerRevizionBranch( AppCommon from, byte[] data, Action<byte[]> answer ) {
+			vim.MainThreadActions.Add( () => {
+				var project = loadedProject;
+				bool ok = project != null && project.Prj4_updateViewerRevizionBranch( true );
+				answer( MsgArg.SerializeToBytes( new MsgArg {
+					asInt = new MsgArgInt { val = (int)(ok ? Result.OK : Result.UnexpectedError) },
+					asString = ok ? null : "no project to update",
+				} ) );
+			} );
+		}
+
+		// the viewer's issues, held still while the service GUI reads or writes them
+		readonly RPC.LockHost markersHost = new RPC.LockHost();
+
+		/// <summary>Writes the viewer's issues to its project, then holds them until the service GUI lets go.</summary>
+		public void rpcFlushMarkesCache( AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress ) {
+			vim.MainThreadActions.Add( () => {
+				var project = loadedProject;
+				if (project != null)
+					vim.Marker.api.FlushCache( project, false );
+				markersHost.requestLock( from, () => answer( null ), progress );
+			} );
+		}
+
+		/// <summary>Holds the viewer's issues while the service GUI sends it changed ones.</summary>
+		public void rpcImportClashes( AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress ) {
+			markersHost.requestLock( from, () => answer( null ), progress );
+		}
+
+		/// <summary>A batch of issue changes from the service GUI; null data ends the transfer.</summary>
+		public void rpcImportClashes( AppCommon from, byte[] data ) {
+			if (data == null)
+				return;
+			var batch = SMarkerOperations.Deserialize( data );
+			vim.MainThreadActions.Add( () => {
+				foreach (var op in batch.operations)
+					vim.Marker.api.getCache().OperationExec( op );
+			} );
 		}
 
 		#endregion

@@ -4,7 +4,6 @@ using vim;
 using aux;
 using iGUI;
 using iGUI.Utils;
-using InputMgr = vim.Input;
 using ui.text;
 
 

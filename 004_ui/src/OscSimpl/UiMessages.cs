@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.Events;
-using Debug = aux.Debug;
 
 namespace OscSimpl {
     // Types of events

@@ -14,13 +14,8 @@ namespace async
 	using ui.screens;
 	using ralveto;
 	using ralveto.db;
-	using ralveto.project;
 	using vim;
-	using vim.Console;
-	using vim.Help;
 	using static vim.Marker;
-	using vim.PathLineEditing;
-	using vim.ProjectExport;
 
 	/// <summary>
 	/// Copies the working folder into an empty destination, stores the new path, then quits so the

@@ -12,6 +12,7 @@ namespace layers
 
     using ui;
     using ui.common;
+    using TextureAnimation = ui.common.TextureAnimation;
 
     using Daltalia.Localization;
 

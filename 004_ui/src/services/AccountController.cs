@@ -6,7 +6,6 @@ namespace services
 	using System.Collections.Generic;
 	using UnityEngine;
 	using static vim.Marker;
-	using vim.SummaryExport;
 	using TeamUser = ralveto.Project.TeamUser;
 	using UserInfo = vim.UserInfo;
 

@@ -4,7 +4,6 @@ namespace services
 	using System.Collections.Generic;
 	using UnityEngine;
 	using static vim.Marker;
-	using vim.SummaryExport;
 	using TeamUser = ralveto.Project.TeamUser;
 	using ProjectReference = ralveto.ProjectReference;
 	using UserInfo = vim.UserInfo;

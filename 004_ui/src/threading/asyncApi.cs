@@ -5,7 +5,7 @@ using System.Threading;
 using amazon.lib;
 using aux;
 using UnityEngine;
-using RevisionControl = amazon.lib.v2.RevisionControl;
+using RevisionControl = amazon.lib.RevisionControl;
 using ThreadPriority = System.Threading.ThreadPriority;
 using Thread = System.Threading.Thread;
 using Timer = System.Threading.Timer;

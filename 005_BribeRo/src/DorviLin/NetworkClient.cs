@@ -305,7 +305,7 @@ namespace DorviLin
             }
         }
 
-        protected override void OnCameraShare_LocalUser_State(CameraShareState state)
+        protected override void OnCameraShare_LocalUser_State(NetworkUser.CameraShareState state)
         {
             NetworkUserExt u = LocalUser as NetworkUserExt;
 

@@ -429,7 +429,7 @@ namespace ralveto
                     row => row.id == cur.id
                     ).First();
 
-                cur.project_version = "v4.00";
+                cur.project_version = found.project_version = "v4.00";
 
                 dbc.Update(found);
 

@@ -145,6 +145,197 @@ namespace ralveto
 			return try_transaction_commit(new bx { branchType = branchType, vs = this }.vt).IsOk;
 		}
 
+		/// <summary>Makes the viewer revision show the editor revision rev_number again (see cc.replaceCurrentRevision).</summary>
+		public ResultInfo prj4_restore_revision(int rev_number)
+		{
+			var cur = _currentProjectRev;
+			if (cur == null || cur.branch_type != ProjectBranchType.viewer)
+				return new ResultInfo(Result.WrongParameters, null, null);
+			return try_transaction_commit(new cc { rev_number = rev_number, cur = cur, wc = this }.replaceCurrentRevision);
+		}
+
+		/// <summary>Copies the contents of the viewer revision of another project into this project's viewer revision.</summary>
+		public ResultInfo prj4_37copy_to_viewer(Project from)
+		{
+			var cur = _currentProjectRev;
+			if (cur == null || cur.branch_type != ProjectBranchType.viewer)
+				return new ResultInfo(Result.WrongParameters, null, null);
+			from.Prj4_selectViewerRevision();
+			var from_rev = from._currentProjectRev;
+			if (from_rev == null)
+				return new ResultInfo(Result.UnexpectedError, null, null);
+			var copier = new ContentCopier { from = from, from_rev = from_rev, copy_contents = new List<IContent>(), cur = cur, target = this };
+			var r = from.try_transaction_rollback(copier.collectContents);
+			if (!r.IsOk)
+				return r;
+			return try_transaction_commit(copier.copyContents);
+		}
+
+		/// <summary>Forgets the cloud copies: every location of the current revision loses its cloud hash, size and flag.</summary>
+		public void Prj4_ClearCloudFlags()
+		{
+			try_transaction_commit(new CloudFlagClearer { clearCloudFlag = clearCloudFlag, project = this }.clearAll);
+		}
+
+		static void clearCloudFlag(IContent cnt)
+		{
+			if (cnt == null)
+				return;
+			for (int i = 0; i < cnt.Pathes(); i++)
+			{
+				ItemLocation loc = cnt.GetLocation(i);
+				if (loc == null)
+					continue;
+				loc.cloud_hash = 0;
+				loc.cloud_size = 0;
+				loc.cloud_flags &= ~(int)ItemLocation.Flags.CLOUD_EXIST;
+				cnt.UpdateLocation(i, loc);
+			}
+		}
+
+		/// <summary>
+		/// Turns a cloud project's revision (the viewer revision when revision is negative) into a local one: older
+		/// projects are stamped v4.00, editor content is dropped on request, and the cloud flags are cleared.
+		/// </summary>
+		public ResultInfo prj4_cloud_to_local(int revision, bool exclude_editor_content = false)
+		{
+			var cur_number = Prj4_selectViewerRevision();
+			if (revision >= 0)
+			{
+				if (cur_number != revision)
+					cur_number = Prj4_selectRevisonByNumber(revision);
+				if (cur_number != revision)
+					return new ResultInfo(Result.WrongParameters, null, null);
+			}
+			var cur = _currentProjectRev;
+			if (cur == null)
+				return new ResultInfo(Result.WrongParameters, null, null);
+			ResultInfo res;
+			if (string.Compare(cur.project_version, "v4.00") < 0)
+				res = try_transaction_commit(new RevisionVersionMarker { cur = cur, exclude_editor_content = exclude_editor_content, project = this }.markVersion);
+			else
+				res = try_transaction_commit((dbc) => {
+					if (exclude_editor_content)
+						prj4_remove_editor_content(dbc);
+					return ResultInfo.Ok;
+				});
+			if (res.IsOk)
+				Prj4_ClearCloudFlags();
+			return res;
+		}
+
+		/// <summary>Gives every row of the project a new uuid (see nu).</summary>
+		public void Prj4_RenameGuids()
+		{
+			try_transaction_commit(nu);
+		}
+
+		/// <summary>
+		/// Bases the viewer revision on the last main revision, so it shows the main revisions that came in meanwhile,
+		/// and tells the documents cache about them when documentsCacheApplyChanges. False without folder storage or
+		/// viewer revision.
+		/// </summary>
+		public bool Prj4_updateViewerRevizionBranch(bool documentsCacheApplyChanges = true)
+		{
+			if (!IsFolderStorage)
+				return false;
+			int from_number = 0;
+			bool changed = false;
+			var res = try_transaction_commit((dbc) => {
+				var viewer = dbc.Table<ProjectRev>().Where(r => r.branch_type == ProjectBranchType.viewer).FirstOrDefault();
+				if (viewer == null)
+					return new ResultInfo(Result.MissingObject, "no viewer revision", null);
+				var main = dbc.Table<ProjectRev>().Where(r => r.branch_type == ProjectBranchType.main).OrderBy(r => r.number).LastOrDefault();
+				if (main == null || main.number <= viewer.number)
+					return ResultInfo.Ok;
+				from_number = viewer.number;
+				viewer.number = main.number;
+				viewer.project_version = main.project_version;
+				dbc.Update(viewer);
+				if (_currentProjectRev != null && _currentProjectRev.id == viewer.id)
+					_currentProjectRev = viewer;
+				changed = true;
+				return ResultInfo.Ok;
+			});
+			if (!res.IsOk)
+				return false;
+			if (changed && documentsCacheApplyChanges)
+				Prj4_documentsCacheApplyChangesAfterUpdate(from_number);
+			return true;
+		}
+
+		/// <summary>
+		/// Moves what an import revision holds (contents, documents and their files) into the viewer revision, made when
+		/// missing (see cb), and then deletes the import branch.
+		/// </summary>
+		public ResultInfo Prj4_moveImportToViewer(MoveImportToViewerArgs moveImportToViewerArgs)
+		{
+			if (moveImportToViewerArgs == null)
+				return new ResultInfo(Result.WrongParameters, null, null);
+			var q = new cb { moveImportToViewerArgs = moveImportToViewerArgs, vz = this };
+			var res = try_transaction_rollback(q.wa);
+			if (!res.IsOk)
+				return res;
+			res = try_transaction_commit(q.wb);
+			if (!res.IsOk)
+				return res;
+			var from = q.from;
+			var to = q.to;
+			string from_folder = string.IsNullOrEmpty(from.branch_folder) ? Prj4_FolderPath() : Path.Combine(Prj4_FolderPath(), from.branch_folder);
+			string to_folder = string.IsNullOrEmpty(to.branch_folder) ? Prj4_FolderPath() : Path.Combine(Prj4_FolderPath(), to.branch_folder);
+			if (from_folder != to_folder && Directory.Exists(from_folder))
+			{
+				foreach (var src in Directory.GetFiles(from_folder, "*", SearchOption.AllDirectories))
+				{
+					var dst = Path.Combine(to_folder, Utils.SafeMakeRelativePath(from_folder, src));
+					Utils.EnsureDirectory(dst);
+					if (File.Exists(dst))
+						File.Delete(dst);
+					File.Move(src, dst);
+				}
+			}
+			res = try_transaction_commit((dbc) => {
+				foreach (var c in dbc.Table<db.Content>().Where(row => row.project_revision_id == from.id).ToList())
+				{
+					foreach (var old in dbc.Table<db.Content>().Where(row => row.project_revision_id == to.id && row.content_type == c.content_type).ToList())
+						dbc.Delete<db.Content>(old.id);
+					c.project_revision_id = to.id;
+					dbc.Update(c);
+				}
+				foreach (var c in dbc.Table<DocumentContent>().Where(row => row.project_revision_id == from.id).ToList())
+				{
+					foreach (var old in dbc.Table<DocumentContent>().Where(row => row.project_revision_id == to.id && row.document_id == c.document_id && row.type == c.type).ToList())
+						dbc.Delete<DocumentContent>(old.id);
+					c.project_revision_id = to.id;
+					dbc.Update(c);
+				}
+				foreach (var c in dbc.Table<DocumentPartContent>().Where(row => row.project_revision_id == from.id).ToList())
+				{
+					foreach (var old in dbc.Table<DocumentPartContent>().Where(row => row.project_revision_id == to.id && row.document_part_id == c.document_part_id && row.type == c.type).ToList())
+						dbc.Delete<DocumentPartContent>(old.id);
+					c.project_revision_id = to.id;
+					dbc.Update(c);
+				}
+				foreach (var d in dbc.Table<db.Document>().Where(row => row.created_project_revision_id == from.id).ToList())
+				{
+					d.created_project_revision_id = to.id;
+					dbc.Update(d);
+				}
+				foreach (var d in dbc.Table<db.DocumentPart>().Where(row => row.created_project_revision_id == from.id).ToList())
+				{
+					d.created_project_revision_id = to.id;
+					dbc.Update(d);
+				}
+				return ResultInfo.Ok;
+			});
+			if (!res.IsOk)
+				return res;
+			if (_currentProjectRev != null && _currentProjectRev.id == from.id)
+				_currentProjectRev = to;
+			Prj4_deleteBranch(from);
+			return ResultInfo.Ok;
+		}
+
 		/// <summary>
 		/// Removes a document as seen from the current revision: one created in it is erased with its rows, an older one
 		/// gets a path content without location in this revision.

@@ -23,8 +23,8 @@ namespace ralveto
 		/// <summary>Seconds to add to the local UTC clock to get the server's time.</summary>
 		public static double LocalClockOffset;
 
-		/// <summary>Location of a removed item: an empty serialized ItemLocation.</summary>
-		public static readonly byte[] DELETED = vim.ItemLocation.SerializeToBytes(new vim.ItemLocation());
+		/// <summary>Location of a removed content: none (the queries read a row without location as removed).</summary>
+		public static readonly byte[] DELETED = null;
 
 		public delegate bool ReadUserCapsDelegate(ref vim.UserInfo.Capabilities caps);
 		public static ReadUserCapsDelegate ReadUserCapsFunc;
@@ -166,7 +166,7 @@ namespace ralveto
 			}
 		}
 
-		/// <summary>Location of a file of the project folder: its relative name, size and content hash.</summary>
+		/// <summary>Location of a file of the project folder: its name relative to folder, size and content hash.</summary>
 		public static vim.ItemLocation LocalItemLocation(string relName, string folder, string fullPath = null)
 		{
 			var loc = new vim.ItemLocation();
@@ -178,7 +178,7 @@ namespace ralveto
 		{
 			if (fullPath == null)
 				fullPath = Path.Combine(folder ?? string.Empty, relName);
-			loc.file_name = relName.Replace('\\', '/');
+			loc.file_name = SafeMakeRelativePath(folder, relName).Replace('\\', '/');
 			var fi = new FileInfo(fullPath);
 			if (fi.Exists)
 			{

@@ -34,10 +34,6 @@ namespace UnityEngine {
 	}
 
 	[AttributeUsage(AttributeTargets.Class)]
-	public sealed class DisallowMultipleComponent : Attribute {
-	}
-
-	[AttributeUsage(AttributeTargets.Class)]
 	public sealed class AddComponentMenu : Attribute {
 		public AddComponentMenu(string menuName) {
 		}
@@ -67,14 +63,6 @@ namespace UnityEngine {
 		}
 	}
 
-	public sealed class TooltipAttribute : PropertyAttribute {
-		public readonly string tooltip;
-
-		public TooltipAttribute(string tooltip) {
-			this.tooltip = tooltip;
-		}
-	}
-
 	public sealed class SpaceAttribute : PropertyAttribute {
 		public SpaceAttribute() {
 		}
@@ -91,31 +79,5 @@ namespace UnityEngine {
 			this.min = min;
 			this.max = max;
 		}
-	}
-
-	public sealed class MultilineAttribute : PropertyAttribute {
-		public MultilineAttribute() {
-		}
-
-		public MultilineAttribute(int lines) {
-		}
-	}
-
-	public sealed class TextAreaAttribute : PropertyAttribute {
-		public TextAreaAttribute() {
-		}
-
-		public TextAreaAttribute(int minLines, int maxLines) {
-		}
-	}
-
-	[AttributeUsage(AttributeTargets.Field)]
-	public sealed class FormerlySerializedAsAttribute : Attribute {
-		public FormerlySerializedAsAttribute(string oldName) {
-		}
-	}
-
-	[AttributeUsage(AttributeTargets.Method)]
-	public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute {
 	}
 }

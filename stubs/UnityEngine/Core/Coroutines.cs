@@ -32,9 +32,6 @@ namespace UnityEngine {
 	public sealed class WaitForEndOfFrame : YieldInstruction {
 	}
 
-	public sealed class WaitForFixedUpdate : YieldInstruction {
-	}
-
 	public abstract class CustomYieldInstruction : IEnumerator {
 		public abstract bool keepWaiting { get; }
 
@@ -62,35 +59,9 @@ namespace UnityEngine {
 		}
 	}
 
-	public sealed class WaitUntil : CustomYieldInstruction {
-		private readonly Func<bool> predicate;
-
-		public WaitUntil(Func<bool> predicate) {
-			this.predicate = predicate;
-		}
-
-		public override bool keepWaiting {
-			get { return !predicate(); }
-		}
-	}
-
-	public sealed class WaitWhile : CustomYieldInstruction {
-		private readonly Func<bool> predicate;
-
-		public WaitWhile(Func<bool> predicate) {
-			this.predicate = predicate;
-		}
-
-		public override bool keepWaiting {
-			get { return predicate(); }
-		}
-	}
-
 	public class AsyncOperation : YieldInstruction {
 		public bool isDone { get; internal set; }
 		public float progress { get; internal set; }
-		public int priority { get; set; }
-		public bool allowSceneActivation { get; set; } = true;
 
 		public AsyncOperation() {
 			isDone = true;
@@ -102,7 +73,7 @@ namespace UnityEngine {
 	internal static class Coroutines {
 		private static readonly List<Coroutine> running = new List<Coroutine>();
 
-		internal enum Phase { AfterUpdate, EndOfFrame, FixedUpdate }
+		internal enum Phase { AfterUpdate, EndOfFrame }
 
 		internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine, string methodName) {
 			if(routine == null) {
@@ -170,9 +141,6 @@ namespace UnityEngine {
 			object w = c.waitingOn;
 			if(w is WaitForEndOfFrame) {
 				return phase == Phase.EndOfFrame;
-			}
-			if(w is WaitForFixedUpdate) {
-				return phase == Phase.FixedUpdate && Time.frameCount > c.yieldFrame;
 			}
 			if(phase != Phase.AfterUpdate) {
 				return false;

@@ -41,7 +41,6 @@ namespace UnityEngine {
 				Engine.FlushDestroyed();
 
 				CallAll("FixedUpdate");
-				Coroutines.Resume(Coroutines.Phase.FixedUpdate);
 				CallAll("Update");
 				Engine.FlushDestroyed();
 				Invokes.Run();

@@ -13,16 +13,10 @@ namespace UnityEngine.EventSystems {
 	public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
 	public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
 	public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
-	public interface IDropHandler : IEventSystemHandler { void OnDrop(PointerEventData eventData); }
 	public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
 	public interface IUpdateSelectedHandler : IEventSystemHandler { void OnUpdateSelected(BaseEventData eventData); }
 	public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
 	public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
-	public interface IMoveHandler : IEventSystemHandler { void OnMove(AxisEventData eventData); }
-	public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
-	public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
-
-	public enum MoveDirection { Left = 0, Up = 1, Right = 2, Down = 3, None = 4 }
 
 	public abstract class AbstractEventData {
 		protected bool m_Used;
@@ -60,63 +54,35 @@ namespace UnityEngine.EventSystems {
 		}
 	}
 
-	public class AxisEventData : BaseEventData {
-		public AxisEventData(EventSystem eventSystem) : base(eventSystem) {
-		}
-
-		public Vector2 moveVector { get; set; }
-		public MoveDirection moveDir { get; set; }
-	}
-
 	public struct RaycastResult {
 		public GameObject gameObject { get; set; }
-		public float distance { get; set; }
+		public int depth { get; set; }
+		public int sortingOrder { get; set; }
 		public Vector2 screenPosition { get; set; }
-		public Vector3 worldPosition { get; set; }
-		public bool isValid { get { return gameObject != null; } }
 	}
 
 	public class PointerEventData : BaseEventData {
 		public enum InputButton { Left = 0, Right = 1, Middle = 2 }
 
-		public enum FramePressState { Pressed = 0, Released = 1, PressedAndReleased = 2, NotChanged = 3 }
-
 		public PointerEventData(EventSystem eventSystem) : base(eventSystem) {
-			hovered = new List<GameObject>();
-			eligibleForClick = false;
 			pointerId = -1;
-			clickCount = 0;
 		}
 
 		public GameObject pointerEnter { get; set; }
-		public GameObject lastPress { get; private set; }
 		public GameObject rawPointerPress { get; set; }
 		public GameObject pointerDrag { get; set; }
 		public GameObject pointerPress { get; set; }
 		public RaycastResult pointerCurrentRaycast { get; set; }
 		public RaycastResult pointerPressRaycast { get; set; }
-		public List<GameObject> hovered;
 		public bool eligibleForClick { get; set; }
 		public int pointerId { get; set; }
 		public Vector2 position { get; set; }
 		public Vector2 delta { get; set; }
 		public Vector2 pressPosition { get; set; }
-		public float clickTime { get; set; }
 		public int clickCount { get; set; }
 		public Vector2 scrollDelta { get; set; }
-		public bool useDragThreshold { get; set; } = true;
 		public bool dragging { get; set; }
 		public InputButton button { get; set; }
-		public Camera enterEventCamera { get { return null; } }
-		public Camera pressEventCamera { get { return null; } }
-
-		public bool IsPointerMoving() {
-			return delta.sqrMagnitude > 0f;
-		}
-
-		public bool IsScrolling() {
-			return scrollDelta.sqrMagnitude > 0f;
-		}
 	}
 
 	/// <summary>Base of the engine's UI components: lifecycle methods as overridable members.</summary>
@@ -129,11 +95,6 @@ namespace UnityEngine.EventSystems {
 		protected virtual void OnValidate() { }
 		protected virtual void Reset() { }
 		protected virtual void OnRectTransformDimensionsChange() { }
-		protected virtual void OnBeforeTransformParentChanged() { }
-		protected virtual void OnTransformParentChanged() { }
-		protected virtual void OnDidApplyAnimationProperties() { }
-		protected virtual void OnCanvasGroupChanged() { }
-		protected virtual void OnCanvasHierarchyChanged() { }
 
 		public virtual bool IsActive() {
 			return isActiveAndEnabled;
@@ -157,22 +118,132 @@ namespace UnityEngine.EventSystems {
 		}
 	}
 
+	/// <summary>
+	/// Turns the left mouse button and the pointer's moves into pointer events for the object under the pointer (found
+	/// by the raycasters): enter/exit, down, up, click (when released over the object pressed), drag, scroll.
+	/// </summary>
 	public class StandaloneInputModule : BaseInputModule {
+		private PointerEventData pointer;
+		private Vector2 lastPosition;
+
 		public string horizontalAxis { get; set; } = "Horizontal";
 		public string verticalAxis { get; set; } = "Vertical";
 		public string submitButton { get; set; } = "Submit";
 		public string cancelButton { get; set; } = "Cancel";
+
+		public override bool IsPointerOverGameObject(int pointerId) {
+			return pointer != null && pointer.pointerEnter != null;
+		}
+
+		public override void Process() {
+			EventSystem es = eventSystem;
+			if(es == null) {
+				return;
+			}
+			if(pointer == null) {
+				pointer = new PointerEventData(es) { pointerId = -1 };
+				lastPosition = Input.mousePosition;
+			}
+			PointerEventData data = pointer;
+			data.Reset();
+			Vector2 position = Input.mousePosition;
+			data.delta = position - lastPosition;
+			lastPosition = position;
+			data.position = position;
+			data.button = PointerEventData.InputButton.Left;
+			data.scrollDelta = Input.mouseScrollDelta;
+			List<RaycastResult> hits = new List<RaycastResult>();
+			es.RaycastAll(data, hits);
+			RaycastResult top = hits.Count > 0 ? hits[0] : new RaycastResult();
+			data.pointerCurrentRaycast = top;
+			GameObject over = top.gameObject;
+
+			if(over != data.pointerEnter) {
+				if(data.pointerEnter != null) {
+					ExecuteEvents.ExecuteHierarchy(data.pointerEnter, data, ExecuteEvents.pointerExitHandler);
+				}
+				data.pointerEnter = over;
+				if(over != null) {
+					ExecuteEvents.ExecuteHierarchy(over, data, ExecuteEvents.pointerEnterHandler);
+				}
+			}
+
+			if(Input.GetMouseButtonDown(0)) {
+				data.eligibleForClick = true;
+				data.pressPosition = position;
+				data.pointerPressRaycast = top;
+				data.clickCount = 1;
+				GameObject pressed = over != null ? ExecuteEvents.ExecuteHierarchy(over, data, ExecuteEvents.pointerDownHandler) : null;
+				if(pressed == null) {
+					pressed = ExecuteEvents.GetEventHandler<IPointerClickHandler>(over);
+				}
+				if(pressed == null && es.currentSelectedGameObject != null && !es.alreadySelecting) {
+					es.SetSelectedGameObject(null, data);
+				}
+				data.pointerPress = pressed;
+				data.rawPointerPress = over;
+				data.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(over);
+				if(data.pointerDrag != null) {
+					ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.initializePotentialDrag);
+				}
+			}
+
+			if(Input.GetMouseButton(0) && data.pointerDrag != null && data.delta.sqrMagnitude > 0f) {
+				if(!data.dragging && (position - data.pressPosition).sqrMagnitude >= es.pixelDragThreshold * es.pixelDragThreshold) {
+					ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.beginDragHandler);
+					data.dragging = true;
+				}
+				if(data.dragging) {
+					ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.dragHandler);
+				}
+			}
+
+			if(Input.GetMouseButtonUp(0)) {
+				if(data.pointerPress != null) {
+					ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
+				}
+				GameObject clickHandler = ExecuteEvents.GetEventHandler<IPointerClickHandler>(over);
+				if(data.pointerPress != null && data.pointerPress == clickHandler && data.eligibleForClick && !data.dragging) {
+					ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerClickHandler);
+				}
+				if(data.dragging && data.pointerDrag != null) {
+					ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.endDragHandler);
+				}
+				data.eligibleForClick = false;
+				data.pointerPress = null;
+				data.rawPointerPress = null;
+				data.pointerDrag = null;
+				data.dragging = false;
+			}
+
+			if(data.scrollDelta.sqrMagnitude > 0f && over != null) {
+				ExecuteEvents.ExecuteHierarchy(over, data, ExecuteEvents.scrollHandler);
+			}
+		}
 	}
 
 	public abstract class BaseRaycaster : UIBehaviour {
+		private static readonly List<BaseRaycaster> raycasters = new List<BaseRaycaster>();
+
+		internal static List<BaseRaycaster> All {
+			get { return raycasters; }
+		}
+
 		public virtual Camera eventCamera { get { return null; } }
 
-		public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList);
-	}
-
-	public class PhysicsRaycaster : BaseRaycaster {
-		public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) {
+		internal virtual int SortOrder {
+			get { return 0; }
 		}
+
+		protected override void OnEnable() {
+			raycasters.Add(this);
+		}
+
+		protected override void OnDisable() {
+			raycasters.Remove(this);
+		}
+
+		public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList);
 	}
 
 	/// <summary>
@@ -197,9 +268,7 @@ namespace UnityEngine.EventSystems {
 			}
 		}
 
-		public bool sendNavigationEvents { get; set; } = true;
 		public int pixelDragThreshold { get; set; } = 5;
-		public GameObject firstSelectedGameObject { get; set; }
 
 		public BaseInputModule currentInputModule {
 			get { return GetComponent<BaseInputModule>(); }
@@ -234,10 +303,6 @@ namespace UnityEngine.EventSystems {
 			}
 		}
 
-		public bool isFocused {
-			get { return true; }
-		}
-
 		public void SetSelectedGameObject(GameObject selected) {
 			SetSelectedGameObject(selected, new BaseEventData(this));
 		}
@@ -270,15 +335,23 @@ namespace UnityEngine.EventSystems {
 		}
 
 		public bool IsPointerOverGameObject() {
-			return false;
+			return IsPointerOverGameObject(-1);
 		}
 
 		public bool IsPointerOverGameObject(int pointerId) {
-			return false;
+			BaseInputModule module = currentInputModule;
+			return module != null && module.IsPointerOverGameObject(pointerId);
 		}
 
+		/// <summary>The hits of every enabled raycaster, the topmost first (higher canvas sorting order, then drawn later).</summary>
 		public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) {
 			raycastResults.Clear();
+			foreach(BaseRaycaster r in BaseRaycaster.All.ToArray()) {
+				if(r.IsActive()) {
+					r.Raycast(eventData, raycastResults);
+				}
+			}
+			raycastResults.Sort((a, b) => a.sortingOrder != b.sortingOrder ? b.sortingOrder.CompareTo(a.sortingOrder) : b.depth.CompareTo(a.depth));
 		}
 
 		protected override void OnEnable() {
@@ -292,6 +365,10 @@ namespace UnityEngine.EventSystems {
 		protected virtual void Update() {
 			if(current != this) {
 				return;
+			}
+			BaseInputModule module = currentInputModule;
+			if(module != null && module.isActiveAndEnabled) {
+				module.Process();
 			}
 			if(selected != null && selected.activeInHierarchy) {
 				BaseEventData data = new BaseEventData(this);
@@ -307,10 +384,6 @@ namespace UnityEngine.EventSystems {
 
 	public static class ExecuteEvents {
 		public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
-
-		public static T ValidateEventData<T>(BaseEventData data) where T : class {
-			return data as T;
-		}
 
 		/// <summary>Calls the function on every enabled component of the object that implements the handler.</summary>
 		public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler {
@@ -352,14 +425,10 @@ namespace UnityEngine.EventSystems {
 		public static readonly EventFunction<IPointerDownHandler> pointerDownHandler = (h, e) => h.OnPointerDown((PointerEventData)e);
 		public static readonly EventFunction<IPointerUpHandler> pointerUpHandler = (h, e) => h.OnPointerUp((PointerEventData)e);
 		public static readonly EventFunction<IPointerClickHandler> pointerClickHandler = (h, e) => h.OnPointerClick((PointerEventData)e);
+		public static readonly EventFunction<IInitializePotentialDragHandler> initializePotentialDrag = (h, e) => h.OnInitializePotentialDrag((PointerEventData)e);
 		public static readonly EventFunction<IBeginDragHandler> beginDragHandler = (h, e) => h.OnBeginDrag((PointerEventData)e);
 		public static readonly EventFunction<IDragHandler> dragHandler = (h, e) => h.OnDrag((PointerEventData)e);
 		public static readonly EventFunction<IEndDragHandler> endDragHandler = (h, e) => h.OnEndDrag((PointerEventData)e);
 		public static readonly EventFunction<IScrollHandler> scrollHandler = (h, e) => h.OnScroll((PointerEventData)e);
-		public static readonly EventFunction<ISubmitHandler> submitHandler = (h, e) => h.OnSubmit(e);
-		public static readonly EventFunction<ICancelHandler> cancelHandler = (h, e) => h.OnCancel(e);
-		public static readonly EventFunction<ISelectHandler> selectHandler = (h, e) => h.OnSelect(e);
-		public static readonly EventFunction<IDeselectHandler> deselectHandler = (h, e) => h.OnDeselect(e);
-		public static readonly EventFunction<IUpdateSelectedHandler> updateSelectedHandler = (h, e) => h.OnUpdateSelected(e);
 	}
 }

@@ -6,10 +6,6 @@ namespace UnityEngine.Events {
 	public delegate void UnityAction();
 	public delegate void UnityAction<T0>(T0 arg0);
 	public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-	public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
-	public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
-
-	public enum PersistentListenerMode { EventDefined = 0, Void = 1, Object = 2, Int = 3, Float = 4, String = 5, Bool = 6 }
 
 	/// <summary>Listeners added at run time, called in the order they were added; an exception from a listener goes to the caller.</summary>
 	[Serializable]
@@ -38,17 +34,6 @@ namespace UnityEngine.Events {
 			Listeners.Clear();
 		}
 
-		public int GetPersistentEventCount() {
-			return 0;
-		}
-
-		public string GetPersistentMethodName(int index) {
-			return string.Empty;
-		}
-
-		public void SetPersistentListenerState(int index, UnityEventCallState state) {
-		}
-
 		protected void InvokeAll(params object[] args) {
 			foreach(Delegate d in Listeners.ToArray()) {
 				try {
@@ -58,13 +43,7 @@ namespace UnityEngine.Events {
 				}
 			}
 		}
-
-		public override string ToString() {
-			return base.ToString() + " " + GetType().FullName;
-		}
 	}
-
-	public enum UnityEventCallState { Off = 0, EditorAndRuntime = 1, RuntimeOnly = 2 }
 
 	[Serializable]
 	public class UnityEvent : UnityEventBase {
@@ -85,12 +64,5 @@ namespace UnityEngine.Events {
 		public void AddListener(UnityAction<T0, T1> call) { AddDelegate(call); }
 		public void RemoveListener(UnityAction<T0, T1> call) { RemoveDelegate(call); }
 		public void Invoke(T0 arg0, T1 arg1) { InvokeAll(arg0, arg1); }
-	}
-
-	[Serializable]
-	public abstract class UnityEvent<T0, T1, T2> : UnityEventBase {
-		public void AddListener(UnityAction<T0, T1, T2> call) { AddDelegate(call); }
-		public void RemoveListener(UnityAction<T0, T1, T2> call) { RemoveDelegate(call); }
-		public void Invoke(T0 arg0, T1 arg1, T2 arg2) { InvokeAll(arg0, arg1, arg2); }
 	}
 }

@@ -96,10 +96,6 @@ namespace UnityEngine {
 			get { return rawType == EventType.MouseDown || rawType == EventType.MouseUp || rawType == EventType.MouseMove || rawType == EventType.MouseDrag || rawType == EventType.ContextClick; }
 		}
 
-		public bool isScrollWheel {
-			get { return rawType == EventType.ScrollWheel; }
-		}
-
 		public void Use() {
 			if(eventType == EventType.Repaint || eventType == EventType.Layout) {
 				return;
@@ -116,30 +112,6 @@ namespace UnityEngine {
 				return EventType.Ignore;
 			}
 			return eventType;
-		}
-
-		/// <summary>A key event from a description like "a", "#a" (shift), "^a" (control), "&amp;a" (alt), "%a" (command), "return".</summary>
-		public static Event KeyboardEvent(string key) {
-			Event e = new Event { type = EventType.KeyDown };
-			int i = 0;
-			while(i < key.Length && "#^&%".IndexOf(key[i]) >= 0) {
-				switch(key[i]) {
-				case '#': e.modifiers |= EventModifiers.Shift; break;
-				case '^': e.modifiers |= EventModifiers.Control; break;
-				case '&': e.modifiers |= EventModifiers.Alt; break;
-				case '%': e.modifiers |= EventModifiers.Command; break;
-				}
-				i++;
-			}
-			string name = key.Substring(i);
-			KeyCode k;
-			if(name.Length == 1) {
-				e.keyCode = (KeyCode)char.ToLowerInvariant(name[0]);
-				e.character = name[0];
-			} else if(Enum.TryParse(name, true, out k)) {
-				e.keyCode = k;
-			}
-			return e;
 		}
 
 		// ---- the frame's event queue (read with PopEvent) ----

@@ -69,26 +69,9 @@ namespace UnityEngine {
 			this.name = name;
 		}
 
-		public int fontSize { get; set; }
-		public bool dynamic { get { return true; } }
-		public int lineHeight { get { return (int)TextMetrics.LineHeight(TextMetrics.Size(fontSize, null)); } }
-		public string[] fontNames { get; set; } = new string[0];
-		public Material material { get; set; }
-
 		/// <summary>The stand-in's fonts draw every printable character.</summary>
 		public bool HasCharacter(char c) {
 			return c >= ' ' && !char.IsControl(c);
-		}
-
-		public static Font CreateDynamicFontFromOSFont(string fontname, int size) {
-			return new Font(fontname) { fontSize = size };
-		}
-
-		public static string[] GetOSInstalledFontNames() {
-			return new string[0];
-		}
-
-		public void RequestCharactersInTexture(string characters, int size = 0, FontStyle style = FontStyle.Normal) {
 		}
 	}
 
@@ -97,58 +80,33 @@ namespace UnityEngine {
 		public bool doubleClickSelectsWord { get; set; } = true;
 		public bool tripleClickSelectsLine { get; set; } = true;
 		public Color cursorColor { get; set; } = Color.white;
-		public float cursorFlashSpeed { get; set; } = -1f;
 		public Color selectionColor { get; set; } = new Color(0.5f, 0.5f, 1f, 1f);
 	}
 
+	/// <summary>The default look: the styles the GUI and GUILayout controls measure with.</summary>
 	public sealed class GUISkin : Object {
 		public GUISkin() {
 			font = new Font("Arial");
 			label = new GUIStyle { name = "label", wordWrap = true };
 			button = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3), margin = new RectOffset(4, 4, 4, 4) };
 			box = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter, padding = new RectOffset(4, 4, 4, 4), margin = new RectOffset(4, 4, 4, 4) };
-			textField = new GUIStyle { name = "textfield", padding = new RectOffset(3, 3, 1, 2), margin = new RectOffset(4, 4, 2, 2), clipping = TextClipping.Clip };
-			textArea = new GUIStyle(textField) { name = "textarea", wordWrap = true };
 			toggle = new GUIStyle { name = "toggle", padding = new RectOffset(15, 0, 3, 0), margin = new RectOffset(4, 4, 4, 4) };
-			window = new GUIStyle { name = "window", alignment = TextAnchor.UpperCenter, padding = new RectOffset(8, 8, 18, 8) };
 			horizontalSlider = new GUIStyle { name = "horizontalslider", fixedHeight = 12f, margin = new RectOffset(4, 4, 4, 4) };
 			horizontalSliderThumb = new GUIStyle { name = "horizontalsliderthumb", fixedWidth = 12f, fixedHeight = 12f };
-			verticalSlider = new GUIStyle { name = "verticalslider", fixedWidth = 12f, margin = new RectOffset(4, 4, 4, 4) };
-			verticalSliderThumb = new GUIStyle { name = "verticalsliderthumb", fixedWidth = 12f, fixedHeight = 12f };
-			horizontalScrollbar = new GUIStyle { name = "horizontalscrollbar", fixedHeight = 15f };
-			verticalScrollbar = new GUIStyle { name = "verticalscrollbar", fixedWidth = 15f };
-			scrollView = new GUIStyle { name = "scrollview" };
 		}
 
 		public Font font { get; set; }
 		public GUIStyle label { get; set; }
 		public GUIStyle button { get; set; }
 		public GUIStyle box { get; set; }
-		public GUIStyle textField { get; set; }
-		public GUIStyle textArea { get; set; }
 		public GUIStyle toggle { get; set; }
-		public GUIStyle window { get; set; }
 		public GUIStyle horizontalSlider { get; set; }
 		public GUIStyle horizontalSliderThumb { get; set; }
-		public GUIStyle verticalSlider { get; set; }
-		public GUIStyle verticalSliderThumb { get; set; }
-		public GUIStyle horizontalScrollbar { get; set; }
-		public GUIStyle verticalScrollbar { get; set; }
-		public GUIStyle scrollView { get; set; }
-		public GUIStyle[] customStyles { get; set; } = new GUIStyle[0];
 		public GUISettings settings { get; } = new GUISettings();
 
-		private IEnumerable<GUIStyle> All() {
-			return new[] { label, button, box, textField, textArea, toggle, window, horizontalSlider, horizontalSliderThumb, verticalSlider, verticalSliderThumb, horizontalScrollbar, verticalScrollbar, scrollView };
-		}
-
+		/// <summary>The skin's style of that name (case ignored), or null.</summary>
 		public GUIStyle FindStyle(string styleName) {
-			foreach(GUIStyle s in All()) {
-				if(s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) {
-					return s;
-				}
-			}
-			foreach(GUIStyle s in customStyles ?? new GUIStyle[0]) {
+			foreach(GUIStyle s in new[] { label, button, box, toggle, horizontalSlider, horizontalSliderThumb }) {
 				if(s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) {
 					return s;
 				}
@@ -156,6 +114,7 @@ namespace UnityEngine {
 			return null;
 		}
 
+		/// <summary>The skin's style of that name; a warning and an empty style when there is none.</summary>
 		public GUIStyle GetStyle(string styleName) {
 			GUIStyle s = FindStyle(styleName);
 			if(s == null) {
@@ -174,7 +133,6 @@ namespace UnityEngine {
 		public static int hotControl { get; set; }
 		public static int keyboardControl { get; set; }
 		public static string systemCopyBuffer { get; set; } = string.Empty;
-		public static bool hasModalWindow { get { return false; } }
 
 		public static int GetControlID(FocusType focus) {
 			return nextControlId++;
@@ -207,35 +165,9 @@ namespace UnityEngine {
 			return o;
 		}
 
-		public static object QueryStateObject(Type t, int controlID) {
-			object o;
-			return stateObjects.TryGetValue(new KeyValuePair<Type, int>(t, controlID), out o) ? o : null;
-		}
-
 		public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) {
 			return screenPoint - groupOffset;
 		}
-
-		public static Vector2 GUIToScreenPoint(Vector2 guiPoint) {
-			return guiPoint + groupOffset;
-		}
-
-		public static Rect GUIToScreenRect(Rect guiRect) {
-			return new Rect(guiRect.position + groupOffset, guiRect.size);
-		}
-
-		public static void ExitGUI() {
-			throw new ExitGUIException();
-		}
-
-		public static void RotateAroundPivot(float angle, Vector2 pivotPoint) {
-		}
-
-		public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint) {
-		}
-	}
-
-	public sealed class ExitGUIException : Exception {
 	}
 
 	public static class GUI {
@@ -253,33 +185,22 @@ namespace UnityEngine {
 		}
 
 		public static Color color { get; set; } = Color.white;
-		public static Color backgroundColor { get; set; } = Color.white;
 		public static Color contentColor { get; set; } = Color.white;
 		public static bool enabled { get; set; } = true;
 		public static bool changed { get; set; }
-		public static int depth { get; set; }
-		public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 		public static string tooltip { get; set; } = string.Empty;
 
 		/// <summary>Called by the frame loop before each script's OnGUI: fresh control ids and state.</summary>
 		internal static void BeginFrameFor(MonoBehaviour mb) {
 			GUIUtility.nextControlId = 1 + (mb.GetInstanceID() & 0xFFFF) * 1000;
 			color = Color.white;
-			backgroundColor = Color.white;
 			contentColor = Color.white;
 			enabled = true;
 			changed = false;
-			depth = 0;
-			matrix = Matrix4x4.identity;
 			while(groups.Count > 0) {
 				EndGroup();
 			}
 			GUILayout.Reset();
-		}
-
-		internal static bool MouseOver(Rect r) {
-			Event e = Event.current;
-			return e != null && r.Contains(e.mousePosition);
 		}
 
 		// ---- drawing (nothing is drawn) ----
@@ -288,9 +209,6 @@ namespace UnityEngine {
 		public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
 		public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
 		public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
-		public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
-		public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
-
 		public static void Label(Rect position, string text) { }
 		public static void Label(Rect position, Texture image) { }
 		public static void Label(Rect position, GUIContent content) { }
@@ -385,89 +303,12 @@ namespace UnityEngine {
 			return value;
 		}
 
-		public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue) {
-			int id = GUIUtility.GetControlID(FocusType.Passive, position);
-			Event e = Event.current;
-			if(e == null || !enabled) {
-				return value;
-			}
-			EventType t = e.GetTypeForControl(id);
-			if(t == EventType.MouseDown && position.Contains(e.mousePosition)) {
-				GUIUtility.hotControl = id;
-			}
-			if((t == EventType.MouseDown || t == EventType.MouseDrag) && GUIUtility.hotControl == id) {
-				float f = position.height > 0f ? Mathf.Clamp01((e.mousePosition.y - position.y) / position.height) : 0f;
-				e.Use();
-				float nv = topValue + (bottomValue - topValue) * f;
-				if(nv != value) {
-					changed = true;
-				}
-				return nv;
-			}
-			if(t == EventType.MouseUp && GUIUtility.hotControl == id) {
-				GUIUtility.hotControl = 0;
-				e.Use();
-			}
-			return value;
-		}
-
-		/// <summary>A single-line text field: typed characters and Backspace edit the text while it has keyboard focus.</summary>
-		public static string TextField(Rect position, string text) {
-			return TextField(position, text, -1, skin.textField);
-		}
-
-		public static string TextField(Rect position, string text, GUIStyle style) {
-			return TextField(position, text, -1, style);
-		}
-
-		public static string TextField(Rect position, string text, int maxLength) {
-			return TextField(position, text, maxLength, skin.textField);
-		}
-
-		public static string TextField(Rect position, string text, int maxLength, GUIStyle style) {
-			int id = GUIUtility.GetControlID(FocusType.Keyboard, position);
-			Event e = Event.current;
-			text = text ?? string.Empty;
-			if(e == null || !enabled) {
-				return text;
-			}
-			if(e.type == EventType.MouseDown) {
-				if(position.Contains(e.mousePosition)) {
-					GUIUtility.keyboardControl = id;
-					e.Use();
-				}
-			} else if(e.type == EventType.KeyDown && GUIUtility.keyboardControl == id) {
-				TextEditor editor = (TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), id);
-				editor.text = text;
-				editor.style = style;
-				editor.multiline = false;
-				editor.controlID = id;
-				if(editor.HandleKeyEvent(e) || e.character != '\0' && e.character != '\n' && e.character != '\t' && editor.InsertChar(e.character)) {
-					string t = editor.text;
-					if(maxLength >= 0 && t.Length > maxLength) {
-						t = t.Substring(0, maxLength);
-					}
-					e.Use();
-					changed = true;
-					return t;
-				}
-			}
-			return text;
-		}
-
-		public static string TextArea(Rect position, string text) {
-			return TextField(position, text, -1, skin.textArea);
-		}
-
-		public static string TextArea(Rect position, string text, GUIStyle style) {
-			return TextField(position, text, -1, style);
-		}
-
 		// ---- groups ----
 
 		public static void BeginGroup(Rect position) { BeginGroup(position, GUIContent.none, GUIStyle.none); }
 		public static void BeginGroup(Rect position, string text) { BeginGroup(position, new GUIContent(text), GUIStyle.none); }
 		public static void BeginGroup(Rect position, GUIStyle style) { BeginGroup(position, GUIContent.none, style); }
+
 		public static void BeginGroup(Rect position, GUIContent content, GUIStyle style) {
 			groups.Push(position);
 			GUIUtility.groupOffset += position.position;
@@ -486,62 +327,6 @@ namespace UnityEngine {
 			if(Event.current != null) {
 				Event.current.mousePosition += position.position;
 			}
-		}
-
-		public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) {
-			BeginGroup(position);
-			GUIUtility.groupOffset -= scrollPosition;
-			if(Event.current != null) {
-				Event.current.mousePosition += scrollPosition;
-			}
-			scrollViews.Push(scrollPosition);
-			return scrollPosition;
-		}
-
-		public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical) {
-			return BeginScrollView(position, scrollPosition, viewRect);
-		}
-
-		private static readonly Stack<Vector2> scrollViews = new Stack<Vector2>();
-
-		public static void EndScrollView() {
-			Vector2 scroll = scrollViews.Count > 0 ? scrollViews.Pop() : Vector2.zero;
-			GUIUtility.groupOffset += scroll;
-			if(Event.current != null) {
-				Event.current.mousePosition -= scroll;
-			}
-			EndGroup();
-		}
-
-		public delegate void WindowFunction(int id);
-
-		public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) {
-			BeginGroup(clientRect);
-			func(id);
-			EndGroup();
-			return clientRect;
-		}
-
-		public static void FocusControl(string name) {
-		}
-
-		public static void SetNextControlName(string name) {
-		}
-
-		public static string GetNameOfFocusedControl() {
-			return string.Empty;
-		}
-
-		public static void DragWindow() {
-		}
-
-		public static void DragWindow(Rect position) {
-		}
-
-		public static void BringWindowToFront(int windowID) {
-		}
-
-		public static void FocusWindow(int windowID) {
 		}
 	}
 
@@ -723,15 +508,6 @@ namespace UnityEngine {
 		public static float HorizontalSlider(float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb, params GUILayoutOption[] options) {
 			Rect r = Next(new Vector2(100f, Mathf.Max(slider.fixedHeight, 12f)), options);
 			return GUI.HorizontalSlider(r, value, leftValue, rightValue, slider, thumb);
-		}
-
-		public static string TextField(string text, params GUILayoutOption[] options) {
-			return TextField(text, GUI.skin.textField, options);
-		}
-
-		public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) {
-			Rect r = Next(SizeOf(new GUIContent(text), style), options);
-			return GUI.TextField(r, text, style);
 		}
 	}
 }

@@ -9,16 +9,12 @@ namespace UnityEngine {
 
 	public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
 
-	public enum ImagePosition { ImageLeft = 0, ImageAbove = 1, ImageOnly = 2, TextOnly = 3 }
-
 	[Serializable]
 	public class GUIStyleState {
 		public Texture2D background { get; set; }
 		public Color textColor { get; set; } = Color.black;
-		public Texture2D[] scaledBackgrounds { get; set; }
-
 		internal GUIStyleState Copy() {
-			return new GUIStyleState { background = background, textColor = textColor, scaledBackgrounds = scaledBackgrounds };
+			return new GUIStyleState { background = background, textColor = textColor };
 		}
 	}
 
@@ -35,28 +31,17 @@ namespace UnityEngine {
 			normal = other.normal.Copy();
 			hover = other.hover.Copy();
 			active = other.active.Copy();
-			focused = other.focused.Copy();
-			onNormal = other.onNormal.Copy();
-			onHover = other.onHover.Copy();
-			onActive = other.onActive.Copy();
-			onFocused = other.onFocused.Copy();
 			border = Copy(other.border);
 			margin = Copy(other.margin);
 			padding = Copy(other.padding);
-			overflow = Copy(other.overflow);
 			font = other.font;
 			fontSize = other.fontSize;
 			fontStyle = other.fontStyle;
 			alignment = other.alignment;
 			wordWrap = other.wordWrap;
-			richText = other.richText;
 			clipping = other.clipping;
-			imagePosition = other.imagePosition;
-			contentOffset = other.contentOffset;
 			fixedWidth = other.fixedWidth;
 			fixedHeight = other.fixedHeight;
-			stretchWidth = other.stretchWidth;
-			stretchHeight = other.stretchHeight;
 		}
 
 		private static RectOffset Copy(RectOffset r) {
@@ -71,35 +56,20 @@ namespace UnityEngine {
 		public GUIStyleState normal { get; set; } = new GUIStyleState();
 		public GUIStyleState hover { get; set; } = new GUIStyleState();
 		public GUIStyleState active { get; set; } = new GUIStyleState();
-		public GUIStyleState focused { get; set; } = new GUIStyleState();
-		public GUIStyleState onNormal { get; set; } = new GUIStyleState();
-		public GUIStyleState onHover { get; set; } = new GUIStyleState();
-		public GUIStyleState onActive { get; set; } = new GUIStyleState();
-		public GUIStyleState onFocused { get; set; } = new GUIStyleState();
 		public RectOffset border { get; set; } = new RectOffset();
 		public RectOffset margin { get; set; } = new RectOffset();
 		public RectOffset padding { get; set; } = new RectOffset();
-		public RectOffset overflow { get; set; } = new RectOffset();
 		public Font font { get; set; }
 		public int fontSize { get; set; }
 		public FontStyle fontStyle { get; set; }
 		public TextAnchor alignment { get; set; }
 		public bool wordWrap { get; set; }
-		public bool richText { get; set; } = true;
 		public TextClipping clipping { get; set; }
-		public ImagePosition imagePosition { get; set; }
-		public Vector2 contentOffset { get; set; }
 		public float fixedWidth { get; set; }
 		public float fixedHeight { get; set; }
-		public bool stretchWidth { get; set; } = true;
-		public bool stretchHeight { get; set; }
 
-		public float lineHeight {
+		private float LineHeight {
 			get { return TextMetrics.LineHeight(Size); }
-		}
-
-		public bool isHeightDependantOnWidth {
-			get { return fixedHeight == 0f && wordWrap && imagePosition != ImagePosition.ImageOnly; }
 		}
 
 		private int Size {
@@ -107,14 +77,14 @@ namespace UnityEngine {
 		}
 
 		private string TextOf(GUIContent content) {
-			if(content == null || imagePosition == ImagePosition.ImageOnly) {
+			if(content == null) {
 				return string.Empty;
 			}
 			return content.text ?? string.Empty;
 		}
 
 		private Vector2 ImageSize(GUIContent content) {
-			if(content == null || content.image == null || imagePosition == ImagePosition.TextOnly) {
+			if(content == null || content.image == null) {
 				return Vector2.zero;
 			}
 			return new Vector2(content.image.width, content.image.height);
@@ -128,15 +98,10 @@ namespace UnityEngine {
 			foreach(TextMetrics.Line l in lines) {
 				w = Mathf.Max(w, l.width);
 			}
-			float h = text.Length == 0 && ImageSize(content) != Vector2.zero ? 0f : lines.Count * lineHeight;
+			float h = text.Length == 0 && ImageSize(content) != Vector2.zero ? 0f : lines.Count * LineHeight;
 			Vector2 img = ImageSize(content);
-			if(imagePosition == ImagePosition.ImageAbove) {
-				w = Mathf.Max(w, img.x);
-				h += img.y;
-			} else {
-				w += img.x;
-				h = Mathf.Max(h, img.y);
-			}
+			w += img.x;
+			h = Mathf.Max(h, img.y);
 			w = Mathf.Ceil(w) + padding.horizontal;
 			h += padding.vertical;
 			return new Vector2(fixedWidth > 0f ? fixedWidth : w, fixedHeight > 0f ? fixedHeight : h);
@@ -149,15 +114,11 @@ namespace UnityEngine {
 			}
 			string text = TextOf(content);
 			Vector2 img = ImageSize(content);
-			float textWidth = width - padding.horizontal - (imagePosition == ImagePosition.ImageLeft ? img.x : 0f);
+			float textWidth = width - padding.horizontal - img.x;
 			int lines = TextMetrics.Layout(text, Size, wordWrap, textWidth).Count;
-			float h = lines * lineHeight;
-			h = imagePosition == ImagePosition.ImageAbove ? h + img.y : Mathf.Max(h, img.y);
+			float h = lines * LineHeight;
+			h = Mathf.Max(h, img.y);
 			return h + padding.vertical;
-		}
-
-		public Vector2 CalcScreenSize(Vector2 contentSize) {
-			return new Vector2(fixedWidth > 0f ? fixedWidth : contentSize.x + padding.horizontal, fixedHeight > 0f ? fixedHeight : contentSize.y + padding.vertical);
 		}
 
 		/// <summary>The narrowest width (the widest word when wrapping) and the natural width.</summary>
@@ -185,17 +146,17 @@ namespace UnityEngine {
 
 		/// <summary>Top-left of the text block inside the rectangle, following the alignment.</summary>
 		private Vector2 TextOrigin(Rect position, List<TextMetrics.Line> lines) {
-			float blockH = lines.Count * lineHeight;
+			float blockH = lines.Count * LineHeight;
 			float innerW = position.width - padding.horizontal;
 			float innerH = position.height - padding.vertical;
-			float y = position.y + padding.top + contentOffset.y;
+			float y = position.y + padding.top;
 			int row = (int)alignment / 3;
 			if(row == 1) {
 				y += (innerH - blockH) / 2f;
 			} else if(row == 2) {
 				y += innerH - blockH;
 			}
-			return new Vector2(position.x + padding.left + contentOffset.x, y);
+			return new Vector2(position.x + padding.left, y);
 		}
 
 		private float LineX(Rect position, TextMetrics.Line line) {
@@ -215,7 +176,7 @@ namespace UnityEngine {
 				bool last = i == lines.Count - 1 || lines[i + 1].start > cursorStringIndex;
 				if(last && cursorStringIndex >= l.start) {
 					int n = Mathf.Min(cursorStringIndex - l.start, l.length);
-					return new Vector2(origin.x + LineX(position, l) + TextMetrics.Width(text, l.start, n, Size), origin.y + i * lineHeight);
+					return new Vector2(origin.x + LineX(position, l) + TextMetrics.Width(text, l.start, n, Size), origin.y + i * LineHeight);
 				}
 			}
 			return origin;
@@ -226,7 +187,7 @@ namespace UnityEngine {
 			string text = TextOf(content);
 			List<TextMetrics.Line> lines = LayoutIn(position, text);
 			Vector2 origin = TextOrigin(position, lines);
-			int row = Mathf.Clamp(Mathf.FloorToInt((cursorPixelPosition.y - origin.y) / lineHeight), 0, lines.Count - 1);
+			int row = Mathf.Clamp(Mathf.FloorToInt((cursorPixelPosition.y - origin.y) / LineHeight), 0, lines.Count - 1);
 			TextMetrics.Line l = lines[row];
 			float x = cursorPixelPosition.x - origin.x - LineX(position, l);
 			float acc = 0f;
@@ -238,17 +199,6 @@ namespace UnityEngine {
 				acc += cw;
 			}
 			return l.start + l.length;
-		}
-
-		public int GetNumCharactersThatFitWithinWidth(string text, float width) {
-			float acc = 0f;
-			for(int i = 0; i < text.Length; i++) {
-				acc += TextMetrics.CharWidth(text[i], Size);
-				if(acc > width) {
-					return i;
-				}
-			}
-			return text.Length;
 		}
 
 		// ---- drawing (no renderer: accepted and dropped) ----
@@ -272,9 +222,6 @@ namespace UnityEngine {
 		}
 
 		public void DrawCursor(Rect position, GUIContent content, int controlID, int character) {
-		}
-
-		public void DrawWithTextSelection(Rect position, GUIContent content, int controlID, int firstSelectedCharacter, int lastSelectedCharacter) {
 		}
 
 		public static implicit operator GUIStyle(string str) {

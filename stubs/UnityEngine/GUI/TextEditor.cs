@@ -13,13 +13,9 @@ namespace UnityEngine {
 
 		public GUIStyle style = GUIStyle.none;
 		public bool multiline;
-		public bool hasHorizontalCursorPos;
-		public bool isPasswordField;
 		public Vector2 scrollOffset;
 		public Vector2 graphicalCursorPos;
-		public Vector2 graphicalSelectCursorPos;
 		public int controlID;
-		public TouchScreenKeyboard keyboardOnScreen;
 
 		public Rect position { get; set; }
 
@@ -42,11 +38,11 @@ namespace UnityEngine {
 			set { select = value; }
 		}
 
-		public bool hasSelection {
+		private bool hasSelection {
 			get { return cursor != select; }
 		}
 
-		public string SelectedText {
+		private string SelectedText {
 			get {
 				int a = Math.Min(cursor, select), b = Math.Max(cursor, select);
 				return content.Substring(a, b - a);
@@ -96,10 +92,6 @@ namespace UnityEngine {
 			cursor = content.Length;
 		}
 
-		public void SelectNone() {
-			select = cursor;
-		}
-
 		public void SelectCurrentWord() {
 			select = WordStart(cursor);
 			cursor = WordEnd(cursor);
@@ -144,7 +136,7 @@ namespace UnityEngine {
 
 		// ---- editing ----
 
-		public bool DeleteSelection() {
+		private bool DeleteSelection() {
 			if(!hasSelection) {
 				return false;
 			}
@@ -165,15 +157,7 @@ namespace UnityEngine {
 			ReplaceSelection(c.ToString());
 		}
 
-		internal bool InsertChar(char c) {
-			if(c == '\n' && !multiline) {
-				return false;
-			}
-			Insert(c);
-			return true;
-		}
-
-		public bool Backspace() {
+		private bool Backspace() {
 			if(DeleteSelection()) {
 				return true;
 			}
@@ -185,7 +169,7 @@ namespace UnityEngine {
 			return true;
 		}
 
-		public bool Delete() {
+		private bool Delete() {
 			if(DeleteSelection()) {
 				return true;
 			}
@@ -196,7 +180,7 @@ namespace UnityEngine {
 			return true;
 		}
 
-		public bool Cut() {
+		private bool Cut() {
 			if(!hasSelection) {
 				return false;
 			}
@@ -204,13 +188,13 @@ namespace UnityEngine {
 			return DeleteSelection();
 		}
 
-		public void Copy() {
+		private void Copy() {
 			if(hasSelection) {
 				GUIUtility.systemCopyBuffer = SelectedText;
 			}
 		}
 
-		public bool Paste() {
+		private bool Paste() {
 			string clip = GUIUtility.systemCopyBuffer;
 			if(string.IsNullOrEmpty(clip)) {
 				return false;
@@ -221,23 +205,23 @@ namespace UnityEngine {
 
 		// ---- caret movement ----
 
-		public void MoveLeft() {
+		private void MoveLeft() {
 			cursor = select = hasSelection ? Math.Min(cursor, select) : Math.Max(0, cursor - 1);
 		}
 
-		public void MoveRight() {
+		private void MoveRight() {
 			cursor = select = hasSelection ? Math.Max(cursor, select) : Math.Min(content.Length, cursor + 1);
 		}
 
-		public void MoveLineStart() {
+		private void MoveLineStart() {
 			cursor = select = ParagraphStart(cursor);
 		}
 
-		public void MoveLineEnd() {
+		private void MoveLineEnd() {
 			cursor = select = ParagraphEnd(cursor);
 		}
 
-		public void MoveTextStart() {
+		private void MoveTextStart() {
 			cursor = select = 0;
 		}
 
@@ -245,11 +229,11 @@ namespace UnityEngine {
 			cursor = select = content.Length;
 		}
 
-		public void SelectLeft() {
+		private void SelectLeft() {
 			cursor = Math.Max(0, cursor - 1);
 		}
 
-		public void SelectRight() {
+		private void SelectRight() {
 			cursor = Math.Min(content.Length, cursor + 1);
 		}
 
@@ -306,39 +290,10 @@ namespace UnityEngine {
 		private void UpdatePixelPosition() {
 			if(style != null) {
 				graphicalCursorPos = style.GetCursorPixelPosition(new Rect(0f, 0f, position.width, position.height), Content, cursor);
-				graphicalSelectCursorPos = style.GetCursorPixelPosition(new Rect(0f, 0f, position.width, position.height), Content, select);
 			}
 		}
 
-		public void UpdateScrollOffsetIfNeeded(Event evt) {
-		}
-
 		public void DrawCursor(string newText) {
-		}
-
-		public void OnFocus() {
-			SelectAll();
-		}
-
-		public void OnLostFocus() {
-			scrollOffset = Vector2.zero;
-		}
-	}
-
-	public enum TouchScreenKeyboardType { Default = 0, ASCIICapable = 1, NumbersAndPunctuation = 2, URL = 3, NumberPad = 4, PhonePad = 5, NamePhonePad = 6, EmailAddress = 7 }
-
-	/// <summary>No on-screen keyboard on this platform.</summary>
-	public class TouchScreenKeyboard {
-		public static bool isSupported { get { return false; } }
-		public static bool visible { get { return false; } }
-		public static bool hideInput { get; set; }
-		public string text { get; set; } = string.Empty;
-		public bool active { get; set; }
-		public bool done { get { return true; } }
-		public bool wasCanceled { get { return false; } }
-
-		public static TouchScreenKeyboard Open(string text) {
-			return new TouchScreenKeyboard { text = text };
 		}
 	}
 }

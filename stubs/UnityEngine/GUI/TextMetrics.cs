@@ -16,10 +16,7 @@ namespace UnityEngine {
 		}
 
 		internal static int Size(int fontSize, Font font) {
-			if(fontSize > 0) {
-				return fontSize;
-			}
-			return font != null && font.fontSize > 0 ? font.fontSize : DefaultFontSize;
+			return fontSize > 0 ? fontSize : DefaultFontSize;
 		}
 
 		internal static float CharWidth(char c, int size) {

@@ -48,14 +48,8 @@ namespace UnityEngine {
 		public static Color black { get { return new Color(0f, 0f, 0f, 1f); } }
 		public static Color yellow { get { return new Color(1f, 0.921568632f, 0.0156862754f, 1f); } }
 		public static Color cyan { get { return new Color(0f, 1f, 1f, 1f); } }
-		public static Color magenta { get { return new Color(1f, 0f, 1f, 1f); } }
 		public static Color gray { get { return new Color(0.5f, 0.5f, 0.5f, 1f); } }
-		public static Color grey { get { return new Color(0.5f, 0.5f, 0.5f, 1f); } }
 		public static Color clear { get { return new Color(0f, 0f, 0f, 0f); } }
-
-		public float grayscale { get { return 0.299f * r + 0.587f * g + 0.114f * b; } }
-
-		public float maxColorComponent { get { return Mathf.Max(Mathf.Max(r, g), b); } }
 
 		public static Color Lerp(Color a, Color b, float t) {
 			return LerpUnclamped(a, b, Mathf.Clamp01(t));
@@ -63,46 +57,6 @@ namespace UnityEngine {
 
 		public static Color LerpUnclamped(Color a, Color b, float t) {
 			return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
-		}
-
-		public static void RGBToHSV(Color rgb, out float H, out float S, out float V) {
-			float max = rgb.maxColorComponent;
-			float min = Mathf.Min(Mathf.Min(rgb.r, rgb.g), rgb.b);
-			float d = max - min;
-			V = max;
-			S = max > 0f ? d / max : 0f;
-			if(d <= 0f) {
-				H = 0f;
-				return;
-			}
-			float h;
-			if(max == rgb.r) {
-				h = (rgb.g - rgb.b) / d;
-			} else if(max == rgb.g) {
-				h = 2f + (rgb.b - rgb.r) / d;
-			} else {
-				h = 4f + (rgb.r - rgb.g) / d;
-			}
-			h /= 6f;
-			H = h < 0f ? h + 1f : h;
-		}
-
-		public static Color HSVToRGB(float H, float S, float V) {
-			if(S <= 0f) {
-				return new Color(V, V, V, 1f);
-			}
-			float h = (H - Mathf.Floor(H)) * 6f;
-			int i = (int)h;
-			float f = h - i;
-			float p = V * (1f - S), q = V * (1f - S * f), t = V * (1f - S * (1f - f));
-			switch(i) {
-			case 0: return new Color(V, t, p);
-			case 1: return new Color(q, V, p);
-			case 2: return new Color(p, V, t);
-			case 3: return new Color(p, q, V);
-			case 4: return new Color(t, p, V);
-			default: return new Color(V, p, q);
-			}
 		}
 
 		public static Color operator +(Color a, Color b) { return new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a); }
@@ -149,11 +103,6 @@ namespace UnityEngine {
 
 		private static byte ToByte(float f) {
 			return (byte)Mathf.RoundToInt(Mathf.Clamp01(f) * 255f);
-		}
-
-		public static Color32 Lerp(Color32 a, Color32 b, float t) {
-			t = Mathf.Clamp01(t);
-			return new Color32((byte)(a.r + (b.r - a.r) * t), (byte)(a.g + (b.g - a.g) * t), (byte)(a.b + (b.b - a.b) * t), (byte)(a.a + (b.a - a.a) * t));
 		}
 
 		public override string ToString() {

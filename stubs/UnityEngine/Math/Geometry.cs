@@ -1,4 +1,4 @@
-// Stand-in for the game engine's API: Bounds, Plane, Ray, Random and GeometryUtility.
+// Stand-in for the game engine's API: Bounds, Plane, Ray, Random (only imported) and GeometryUtility.
 using System;
 
 namespace UnityEngine {
@@ -27,64 +27,9 @@ namespace UnityEngine {
 			SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
 		}
 
-		public void Encapsulate(Bounds bounds) {
-			Encapsulate(bounds.min);
-			Encapsulate(bounds.max);
-		}
-
-		public void Expand(float amount) {
-			m_Extents += new Vector3(amount, amount, amount) * 0.5f;
-		}
-
-		public void Expand(Vector3 amount) {
-			m_Extents += amount * 0.5f;
-		}
-
 		public bool Contains(Vector3 p) {
 			Vector3 lo = min, hi = max;
 			return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
-		}
-
-		public bool Intersects(Bounds b) {
-			Vector3 lo = min, hi = max, blo = b.min, bhi = b.max;
-			return lo.x <= bhi.x && hi.x >= blo.x && lo.y <= bhi.y && hi.y >= blo.y && lo.z <= bhi.z && hi.z >= blo.z;
-		}
-
-		public Vector3 ClosestPoint(Vector3 p) {
-			return Vector3.Max(min, Vector3.Min(max, p));
-		}
-
-		public float SqrDistance(Vector3 p) {
-			return (ClosestPoint(p) - p).sqrMagnitude;
-		}
-
-		public bool IntersectRay(Ray ray) {
-			float d;
-			return IntersectRay(ray, out d);
-		}
-
-		public bool IntersectRay(Ray ray, out float distance) {
-			float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
-			Vector3 lo = min, hi = max;
-			for(int i = 0; i < 3; i++) {
-				float o = ray.origin[i], d = ray.direction[i];
-				if(Math.Abs(d) < 1E-12f) {
-					if(o < lo[i] || o > hi[i]) {
-						distance = 0f;
-						return false;
-					}
-					continue;
-				}
-				float t1 = (lo[i] - o) / d, t2 = (hi[i] - o) / d;
-				tmin = Math.Max(tmin, Math.Min(t1, t2));
-				tmax = Math.Min(tmax, Math.Max(t1, t2));
-			}
-			if(tmax < 0f || tmin > tmax) {
-				distance = 0f;
-				return false;
-			}
-			distance = tmin < 0f ? 0f : tmin;
-			return true;
 		}
 
 		public override string ToString() {
@@ -137,36 +82,12 @@ namespace UnityEngine {
 		public Vector3 normal { get { return m_Normal; } set { m_Normal = value; } }
 		public float distance { get { return m_Distance; } set { m_Distance = value; } }
 
-		public Plane flipped { get { return new Plane(-m_Normal, -m_Distance); } }
-
-		public void SetNormalAndPosition(Vector3 inNormal, Vector3 inPoint) {
-			m_Normal = inNormal.normalized;
-			m_Distance = -Vector3.Dot(m_Normal, inPoint);
-		}
-
-		public void Set3Points(Vector3 a, Vector3 b, Vector3 c) {
-			this = new Plane(a, b, c);
-		}
-
-		public void Flip() {
-			m_Normal = -m_Normal;
-			m_Distance = -m_Distance;
-		}
-
 		public float GetDistanceToPoint(Vector3 point) {
 			return Vector3.Dot(m_Normal, point) + m_Distance;
 		}
 
 		public bool GetSide(Vector3 point) {
 			return GetDistanceToPoint(point) > 0f;
-		}
-
-		public bool SameSide(Vector3 a, Vector3 b) {
-			return GetSide(a) == GetSide(b);
-		}
-
-		public Vector3 ClosestPointOnPlane(Vector3 point) {
-			return point - m_Normal * GetDistanceToPoint(point);
 		}
 
 		public bool Raycast(Ray ray, out float enter) {
@@ -186,57 +107,6 @@ namespace UnityEngine {
 	}
 
 	public static class Random {
-		private static System.Random generator = new System.Random();
-
-		public static void InitState(int seed) {
-			generator = new System.Random(seed);
-		}
-
-		public static float value {
-			get { return (float)generator.NextDouble(); }
-		}
-
-		public static float Range(float min, float max) {
-			return min + (float)generator.NextDouble() * (max - min);
-		}
-
-		public static int Range(int min, int max) {
-			return max <= min ? min : generator.Next(min, max);
-		}
-
-		public static Vector3 insideUnitSphere {
-			get {
-				while(true) {
-					Vector3 v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-					if(v.sqrMagnitude <= 1f) {
-						return v;
-					}
-				}
-			}
-		}
-
-		public static Vector2 insideUnitCircle {
-			get {
-				while(true) {
-					Vector2 v = new Vector2(Range(-1f, 1f), Range(-1f, 1f));
-					if(v.sqrMagnitude <= 1f) {
-						return v;
-					}
-				}
-			}
-		}
-
-		public static Vector3 onUnitSphere {
-			get { return insideUnitSphere.normalized; }
-		}
-
-		public static Quaternion rotation {
-			get { return Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f)); }
-		}
-
-		public static Color ColorHSV() {
-			return Color.HSVToRGB(value, value, value);
-		}
 	}
 
 	public static class GeometryUtility {
@@ -255,17 +125,6 @@ namespace UnityEngine {
 				planes[i] = new Plane(n / len, raw[i].w / len);
 			}
 			return planes;
-		}
-
-		public static bool TestPlanesAABB(Plane[] planes, Bounds bounds) {
-			foreach(Plane p in planes) {
-				Vector3 n = p.normal;
-				Vector3 positive = new Vector3(n.x >= 0 ? bounds.max.x : bounds.min.x, n.y >= 0 ? bounds.max.y : bounds.min.y, n.z >= 0 ? bounds.max.z : bounds.min.z);
-				if(p.GetDistanceToPoint(positive) < 0f) {
-					return false;
-				}
-			}
-			return true;
 		}
 	}
 }

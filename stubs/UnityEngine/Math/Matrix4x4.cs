@@ -54,8 +54,6 @@ namespace UnityEngine {
 			}
 		}
 
-		public bool isIdentity { get { return this == identity; } }
-
 		public Vector4 GetColumn(int index) {
 			return new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
 		}
@@ -69,13 +67,6 @@ namespace UnityEngine {
 			this[1, index] = column.y;
 			this[2, index] = column.z;
 			this[3, index] = column.w;
-		}
-
-		public void SetRow(int index, Vector4 row) {
-			this[index, 0] = row.x;
-			this[index, 1] = row.y;
-			this[index, 2] = row.z;
-			this[index, 3] = row.w;
 		}
 
 		public Vector3 MultiplyPoint(Vector3 p) {
@@ -96,25 +87,6 @@ namespace UnityEngine {
 				m00 * v.x + m01 * v.y + m02 * v.z,
 				m10 * v.x + m11 * v.y + m12 * v.z,
 				m20 * v.x + m21 * v.y + m22 * v.z);
-		}
-
-		public Matrix4x4 transpose {
-			get {
-				Matrix4x4 t = new Matrix4x4();
-				for(int r = 0; r < 4; r++) {
-					for(int c = 0; c < 4; c++) {
-						t[r, c] = this[c, r];
-					}
-				}
-				return t;
-			}
-		}
-
-		public float determinant {
-			get {
-				float[] inv;
-				return Invert(out inv);
-			}
 		}
 
 		public Matrix4x4 inverse {
@@ -197,10 +169,6 @@ namespace UnityEngine {
 			m.m13 = pos.y;
 			m.m23 = pos.z;
 			return m;
-		}
-
-		public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) {
-			this = TRS(pos, q, s);
 		}
 
 		public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar) {

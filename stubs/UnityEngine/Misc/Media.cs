@@ -1,75 +1,43 @@
-// Stand-in for the game engine's API: audio (clips keep their data, nothing plays aloud), Microphone, Animator, Resources, TextAsset.
+// Stand-in for the game engine's API: audio (clips know their length; nothing plays aloud), Microphone, Animator, Resources, TextAsset.
 using System;
 using System.Collections.Generic;
 using System.IO;
 
 namespace UnityEngine {
+	/// <summary>A clip's length comes from its sample count; a streamed clip keeps the callbacks that feed it.</summary>
 	public class AudioClip : Object {
 		public delegate void PCMReaderCallback(float[] data);
 
 		public delegate void PCMSetPositionCallback(int position);
 
-		private float[] data = new float[0];
 		private PCMReaderCallback reader;
 		private PCMSetPositionCallback setPosition;
 
 		public int samples { get; private set; }
-		public int channels { get; private set; }
 		public int frequency { get; private set; }
 
 		public float length {
 			get { return frequency > 0 ? (float)samples / frequency : 0f; }
 		}
 
-		public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) {
-			return Create(name, lengthSamples, channels, frequency, stream, null, null);
-		}
-
-		public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback) {
-			return Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);
-		}
-
 		public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback) {
-			AudioClip clip = new AudioClip { samples = lengthSamples, channels = channels, frequency = frequency, reader = pcmreadercallback, setPosition = pcmsetpositioncallback };
+			AudioClip clip = new AudioClip { samples = lengthSamples, frequency = frequency, reader = pcmreadercallback, setPosition = pcmsetpositioncallback };
 			clip.name = name;
-			clip.data = new float[Math.Max(0, lengthSamples * channels)];
 			return clip;
-		}
-
-		public bool GetData(float[] buffer, int offsetSamples) {
-			if(reader != null) {
-				if(setPosition != null) {
-					setPosition(offsetSamples);
-				}
-				reader(buffer);
-				return true;
-			}
-			Array.Copy(data, Math.Min(data.Length, offsetSamples * channels), buffer, 0, Math.Min(buffer.Length, Math.Max(0, data.Length - offsetSamples * channels)));
-			return true;
-		}
-
-		public bool SetData(float[] buffer, int offsetSamples) {
-			Array.Copy(buffer, 0, data, offsetSamples * channels, Math.Min(buffer.Length, data.Length - offsetSamples * channels));
-			return true;
 		}
 	}
 
-	/// <summary>Plays silently: isPlaying and time follow Play/Pause/Stop and the frame time.</summary>
+	/// <summary>Plays silently: isPlaying and time follow Play/Pause/Stop, the frame time and the clip's length.</summary>
 	public class AudioSource : Behaviour {
 		private float startedAt;
 		private float pausedTime;
 		private bool playing;
 
 		public AudioClip clip { get; set; }
-		public float volume { get; set; } = 1f;
-		public float pitch { get; set; } = 1f;
-		public bool loop { get; set; }
-		public bool mute { get; set; }
-		public bool playOnAwake { get; set; } = true;
 
 		public bool isPlaying {
 			get {
-				if(playing && clip != null && !loop && Time.time - startedAt >= clip.length) {
+				if(playing && clip != null && Time.time - startedAt >= clip.length) {
 					playing = false;
 					pausedTime = 0f;
 				}
@@ -97,25 +65,13 @@ namespace UnityEngine {
 			playing = false;
 		}
 
-		public void UnPause() {
-			Play();
-		}
-
 		public void Stop() {
 			playing = false;
 			pausedTime = 0f;
 		}
-
-		public void PlayOneShot(AudioClip c) {
-		}
-
-		public void PlayOneShot(AudioClip c, float volumeScale) {
-		}
 	}
 
 	public class AudioListener : Behaviour {
-		public static float volume { get; set; } = 1f;
-		public static bool pause { get; set; }
 	}
 
 	/// <summary>No recording devices.</summary>
@@ -123,41 +79,13 @@ namespace UnityEngine {
 		public static string[] devices {
 			get { return new string[0]; }
 		}
-
-		public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency) {
-			return null;
-		}
-
-		public static void End(string deviceName) {
-		}
-
-		public static bool IsRecording(string deviceName) {
-			return false;
-		}
-
-		public static int GetPosition(string deviceName) {
-			return 0;
-		}
 	}
 
 	public class RuntimeAnimatorController : Object {
 	}
 
 	public class Animator : Behaviour {
-		private readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
-
 		public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-		public float speed { get; set; } = 1f;
-
-		public void SetBool(string name, bool value) { parameters[name] = value; }
-		public bool GetBool(string name) { object v; return parameters.TryGetValue(name, out v) && v is bool && (bool)v; }
-		public void SetFloat(string name, float value) { parameters[name] = value; }
-		public float GetFloat(string name) { object v; return parameters.TryGetValue(name, out v) && v is float ? (float)v : 0f; }
-		public void SetInteger(string name, int value) { parameters[name] = value; }
-		public int GetInteger(string name) { object v; return parameters.TryGetValue(name, out v) && v is int ? (int)v : 0; }
-		public void SetTrigger(string name) { parameters[name] = true; }
-		public void ResetTrigger(string name) { parameters.Remove(name); }
-		public void Play(string stateName) { }
 	}
 
 	public class TextAsset : Object {
@@ -205,10 +133,6 @@ namespace UnityEngine {
 			return Load(path, typeof(Object));
 		}
 
-		public static T Load<T>(string path) where T : Object {
-			return Load(path, typeof(T)) as T;
-		}
-
 		public static Object Load(string path, Type systemTypeInstance) {
 			string dir = Path.GetDirectoryName(Path.Combine(Root, path));
 			string stem = Path.GetFileName(path);
@@ -224,14 +148,6 @@ namespace UnityEngine {
 				return GameObject.CreatePrefab(stem);
 			}
 			return null;
-		}
-
-		public static Object[] LoadAll(string path) {
-			return LoadAll(path, typeof(Object));
-		}
-
-		public static T[] LoadAll<T>(string path) where T : Object {
-			return Array.ConvertAll(LoadAll(path, typeof(T)), o => (T)o);
 		}
 
 		public static Object[] LoadAll(string path, Type systemTypeInstance) {
@@ -273,9 +189,6 @@ namespace UnityEngine {
 
 		public static AsyncOperation UnloadUnusedAssets() {
 			return new AsyncOperation();
-		}
-
-		public static void UnloadAsset(Object assetToUnload) {
 		}
 	}
 }

@@ -6,8 +6,6 @@ namespace UnityEngine {
 	[Flags]
 	public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
 
-	public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-
 	public struct RaycastHit {
 		public Vector3 point { get; set; }
 		public Vector3 normal { get; set; }
@@ -68,39 +66,13 @@ namespace UnityEngine {
 				return layer >= 0 && layer < names.Count ? names[layer] : string.Empty;
 			}
 		}
-
-		public static int GetMask(params string[] layerNames) {
-			int m = 0;
-			foreach(string n in layerNames) {
-				int l = NameToLayer(n);
-				if(l >= 0) {
-					m |= 1 << l;
-				}
-			}
-			return m;
-		}
 	}
 
 	public class Collider : Component {
 		public bool enabled { get; set; } = true;
-		public bool isTrigger { get; set; }
-		public Material sharedMaterial { get; set; }
 
 		public virtual Bounds bounds {
 			get { return new Bounds(transform.position, Vector3.zero); }
-		}
-
-		public Rigidbody attachedRigidbody {
-			get { return GetComponentInParent<Rigidbody>(); }
-		}
-
-		public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) {
-			hitInfo = new RaycastHit();
-			return false;
-		}
-
-		public Vector3 ClosestPointOnBounds(Vector3 position) {
-			return bounds.ClosestPoint(position);
 		}
 	}
 
@@ -120,76 +92,21 @@ namespace UnityEngine {
 		}
 	}
 
-	public class SphereCollider : Collider {
-		public Vector3 center { get; set; }
-		public float radius { get; set; } = 0.5f;
-	}
-
-	public class CapsuleCollider : Collider {
-		public Vector3 center { get; set; }
-		public float radius { get; set; } = 0.5f;
-		public float height { get; set; } = 2f;
-	}
-
-	public class MeshCollider : Collider {
-		public Mesh sharedMesh { get; set; }
-		public bool convex { get; set; }
-	}
-
 	public class CharacterController : Collider {
-		public float radius { get; set; } = 0.5f;
-		public float height { get; set; } = 2f;
-		public float slopeLimit { get; set; } = 45f;
-		public float stepOffset { get; set; } = 0.3f;
-		public float skinWidth { get; set; } = 0.08f;
-		public Vector3 center { get; set; }
-		public Vector3 velocity { get; private set; }
-		public bool isGrounded { get; private set; }
-		public CollisionFlags collisionFlags { get; private set; }
-		public bool detectCollisions { get; set; } = true;
-
 		/// <summary>Moves freely: nothing collides.</summary>
 		public CollisionFlags Move(Vector3 motion) {
 			transform.position += motion;
-			velocity = Time.deltaTime > 0f ? motion / Time.deltaTime : Vector3.zero;
-			collisionFlags = CollisionFlags.None;
-			isGrounded = false;
 			return CollisionFlags.None;
-		}
-
-		public bool SimpleMove(Vector3 speed) {
-			Move(speed * Time.deltaTime);
-			return false;
 		}
 	}
 
 	public class Rigidbody : Component {
 		public bool isKinematic { get; set; }
 		public bool freezeRotation { get; set; }
-		public bool useGravity { get; set; } = true;
-		public float mass { get; set; } = 1f;
-		public float drag { get; set; }
-		public Vector3 velocity { get; set; }
-		public Vector3 angularVelocity { get; set; }
-
-		public void AddForce(Vector3 force) {
-		}
-
-		public void MovePosition(Vector3 position) {
-			transform.position = position;
-		}
-
-		public void MoveRotation(Quaternion rot) {
-			transform.rotation = rot;
-		}
 	}
 
 	public static class Physics {
 		public const int DefaultRaycastLayers = -5;
-		public const int AllLayers = -1;
-		public const int IgnoreRaycastLayer = 4;
-
-		public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
 		public static bool Raycast(Ray ray) {
 			return false;
@@ -212,11 +129,6 @@ namespace UnityEngine {
 		}
 
 		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) {
-			hitInfo = new RaycastHit();
-			return false;
-		}
-
-		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) {
 			hitInfo = new RaycastHit();
 			return false;
 		}
@@ -248,46 +160,11 @@ namespace UnityEngine {
 			return false;
 		}
 
-		public static RaycastHit[] RaycastAll(Ray ray) {
-			return new RaycastHit[0];
-		}
-
-		public static RaycastHit[] RaycastAll(Ray ray, float maxDistance) {
-			return new RaycastHit[0];
-		}
-
-		public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask) {
-			return new RaycastHit[0];
-		}
-
 		public static bool CheckSphere(Vector3 position, float radius) {
 			return false;
 		}
 
 		public static bool CheckSphere(Vector3 position, float radius, int layerMask) {
-			return false;
-		}
-
-		public static Collider[] OverlapSphere(Vector3 position, float radius) {
-			return new Collider[0];
-		}
-
-		public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) {
-			return new Collider[0];
-		}
-
-		public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance) {
-			hitInfo = new RaycastHit();
-			return false;
-		}
-
-		public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance, int layerMask) {
-			hitInfo = new RaycastHit();
-			return false;
-		}
-
-		public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) {
-			hitInfo = new RaycastHit();
 			return false;
 		}
 	}

@@ -19,26 +19,8 @@ namespace UnityEngine {
 			return string.IsNullOrEmpty(name) ? null : new Shader { name = name };
 		}
 
-		public bool isSupported { get { return true; } }
-
-		public int maximumLOD { get; set; }
-
 		public static void SetGlobalFloat(string name, float value) {
 			globalFloats[name] = value;
-		}
-
-		public static float GetGlobalFloat(string name) {
-			float v;
-			return globalFloats.TryGetValue(name, out v) ? v : 0f;
-		}
-
-		public static void SetGlobalColor(string name, Color value) {
-		}
-
-		public static void SetGlobalVector(string name, Vector4 value) {
-		}
-
-		public static void SetGlobalTexture(string name, Texture value) {
 		}
 
 		public static void EnableKeyword(string keyword) {
@@ -47,14 +29,6 @@ namespace UnityEngine {
 
 		public static void DisableKeyword(string keyword) {
 			globalKeywords.Remove(keyword);
-		}
-
-		public static bool IsKeywordEnabled(string keyword) {
-			return globalKeywords.Contains(keyword);
-		}
-
-		public static int PropertyToID(string name) {
-			return name.GetHashCode();
 		}
 	}
 
@@ -81,10 +55,6 @@ namespace UnityEngine {
 
 		public Shader shader { get; set; }
 		public int renderQueue { get; set; } = 2000;
-		public string[] shaderKeywords {
-			get { return new List<string>(keywords).ToArray(); }
-			set { keywords = new HashSet<string>(value ?? new string[0]); }
-		}
 
 		public Color color {
 			get { return GetColor("_Color"); }
@@ -94,16 +64,6 @@ namespace UnityEngine {
 		public Texture mainTexture {
 			get { return GetTexture("_MainTex"); }
 			set { SetTexture("_MainTex", value); }
-		}
-
-		public Vector2 mainTextureOffset {
-			get { return GetTextureOffset("_MainTex"); }
-			set { SetTextureOffset("_MainTex", value); }
-		}
-
-		public Vector2 mainTextureScale {
-			get { return GetTextureScale("_MainTex"); }
-			set { SetTextureScale("_MainTex", value); }
 		}
 
 		internal override Object CloneObject() {
@@ -126,12 +86,8 @@ namespace UnityEngine {
 		public Color GetColor(string name) { return Get(name, Color.white); }
 		public void SetFloat(string name, float value) { properties[name] = value; }
 		public float GetFloat(string name) { return Get(name, 0f); }
-		public void SetInt(string name, int value) { properties[name] = (float)value; }
-		public int GetInt(string name) { return (int)Get(name, 0f); }
 		public void SetVector(string name, Vector4 value) { properties[name] = value; }
 		public Vector4 GetVector(string name) { return Get(name, Vector4.zero); }
-		public void SetMatrix(string name, Matrix4x4 value) { properties[name] = value; }
-		public Matrix4x4 GetMatrix(string name) { return Get(name, Matrix4x4.identity); }
 		public void SetTexture(string name, Texture value) { properties[name] = value; }
 		public Texture GetTexture(string name) { return Get<Texture>(name, null); }
 		public void SetTextureOffset(string name, Vector2 value) { properties[name + "_ST.offset"] = value; }
@@ -141,14 +97,9 @@ namespace UnityEngine {
 
 		public void EnableKeyword(string keyword) { keywords.Add(keyword); }
 		public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
-		public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
 
 		public bool SetPass(int pass) {
 			return true;
-		}
-
-		public void CopyPropertiesFromMaterial(Material mat) {
-			properties = new Dictionary<string, object>(mat.properties);
 		}
 	}
 
@@ -169,11 +120,9 @@ namespace UnityEngine {
 		public Vector4[] tangents { get; set; } = new Vector4[0];
 		public Vector2[] uv { get; set; } = new Vector2[0];
 		public Vector2[] uv2 { get; set; } = new Vector2[0];
-		public Vector2[] uv3 { get; set; } = new Vector2[0];
 		public Color[] colors { get; set; } = new Color[0];
 		public Color32[] colors32 { get; set; } = new Color32[0];
 		public Bounds bounds { get; set; }
-		public bool isReadable { get { return true; } }
 
 		public int vertexCount {
 			get { return verts.Length; }
@@ -229,36 +178,6 @@ namespace UnityEngine {
 			topologies[submesh] = topology;
 		}
 
-		public int[] GetIndices(int submesh) {
-			return (int[])submeshes[submesh].Clone();
-		}
-
-		public MeshTopology GetTopology(int submesh) {
-			return topologies[submesh];
-		}
-
-		public void SetVertices(List<Vector3> inVertices) {
-			vertices = inVertices.ToArray();
-		}
-
-		public void SetUVs(int channel, List<Vector2> uvs) {
-			if(channel == 0) {
-				uv = uvs.ToArray();
-			} else if(channel == 1) {
-				uv2 = uvs.ToArray();
-			} else {
-				uv3 = uvs.ToArray();
-			}
-		}
-
-		public void SetNormals(List<Vector3> inNormals) {
-			normals = inNormals.ToArray();
-		}
-
-		public void SetColors(List<Color> inColors) {
-			colors = inColors.ToArray();
-		}
-
 		public void Clear() {
 			Clear(true);
 		}
@@ -305,12 +224,6 @@ namespace UnityEngine {
 			normals = n;
 		}
 
-		public void RecalculateTangents() {
-		}
-
-		public void MarkDynamic() {
-		}
-
 		public void UploadMeshData(bool markNoLongerReadable) {
 		}
 
@@ -337,9 +250,6 @@ namespace UnityEngine {
 		public bool enabled { get; set; } = true;
 		public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
 		public bool receiveShadows { get; set; } = true;
-		public int sortingOrder { get; set; }
-		public int lightmapIndex { get; set; } = -1;
-		public bool isVisible { get { return enabled && gameObject.activeInHierarchy; } }
 
 		public Bounds bounds {
 			get {
@@ -373,53 +283,12 @@ namespace UnityEngine {
 	public class MeshRenderer : Renderer {
 	}
 
-	public class SkinnedMeshRenderer : Renderer {
-		public Mesh sharedMesh { get; set; }
-	}
-
+	/// <summary>A line through its points (two, as the engine starts with).</summary>
 	public class LineRenderer : Renderer {
-		private Vector3[] points = new Vector3[0];
-
-		public bool useWorldSpace { get; set; } = true;
-		public float startWidth { get; set; } = 1f;
-		public float endWidth { get; set; } = 1f;
-		public Color startColor { get; set; } = Color.white;
-		public Color endColor { get; set; } = Color.white;
-
-		public int positionCount {
-			get { return points.Length; }
-			set { Array.Resize(ref points, value); }
-		}
-
-		public int numPositions {
-			get { return positionCount; }
-			set { positionCount = value; }
-		}
-
-		public void SetVertexCount(int count) {
-			positionCount = count;
-		}
-
-		public void SetWidth(float start, float end) {
-			startWidth = start;
-			endWidth = end;
-		}
-
-		public void SetColors(Color start, Color end) {
-			startColor = start;
-			endColor = end;
-		}
+		private Vector3[] points = new Vector3[2];
 
 		public void SetPosition(int index, Vector3 position) {
 			points[index] = position;
-		}
-
-		public Vector3 GetPosition(int index) {
-			return points[index];
-		}
-
-		public void SetPositions(Vector3[] positions) {
-			points = (Vector3[])positions.Clone();
 		}
 	}
 
@@ -427,20 +296,13 @@ namespace UnityEngine {
 		public LightType type { get; set; } = LightType.Point;
 		public Color color { get; set; } = Color.white;
 		public float intensity { get; set; } = 1f;
-		public float range { get; set; } = 10f;
-		public float spotAngle { get; set; } = 30f;
 		public LightShadows shadows { get; set; }
-		public float shadowStrength { get; set; } = 1f;
-		public int cullingMask { get; set; } = -1;
 	}
 
 	public static class RenderSettings {
 		public static Material skybox { get; set; }
 		public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
 		public static Color fogColor { get; set; } = Color.gray;
-		public static bool fog { get; set; }
-		public static float fogDensity { get; set; } = 0.01f;
-		public static float ambientIntensity { get; set; } = 1f;
 	}
 
 	public static class QualitySettings {
@@ -465,38 +327,20 @@ namespace UnityEngine {
 		public static float shadowDistance { get; set; } = 150f;
 		public static int antiAliasing { get; set; }
 		public static float lodBias { get; set; } = 1f;
-		public static int vSyncCount { get; set; } = 1;
-		public static int pixelLightCount { get; set; } = 4;
-		public static int masterTextureLimit { get; set; }
 	}
 
 	/// <summary>Immediate-mode drawing: accepted and dropped (there is no renderer).</summary>
 	public static class GL {
-		public const int TRIANGLES = 4;
-		public const int TRIANGLE_STRIP = 5;
 		public const int QUADS = 7;
-		public const int LINES = 1;
-		public const int LINE_STRIP = 2;
-
 		public static void PushMatrix() { }
 		public static void PopMatrix() { }
 		public static void LoadPixelMatrix() { }
-		public static void LoadPixelMatrix(float left, float right, float bottom, float top) { }
-		public static void LoadOrtho() { }
-		public static void LoadIdentity() { }
-		public static void MultMatrix(Matrix4x4 m) { }
 		public static void Begin(int mode) { }
 		public static void End() { }
 		public static void Vertex3(float x, float y, float z) { }
-		public static void Vertex(Vector3 v) { }
 		public static void TexCoord2(float x, float y) { }
-		public static void TexCoord(Vector3 v) { }
-		public static void Color(Color c) { }
-		public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
 		public static void IssuePluginEvent(int eventID) { }
 		public static void IssuePluginEvent(IntPtr callback, int eventID) { }
-		public static void Flush() { }
-		public static void InvalidateState() { }
 	}
 
 	public static class Graphics {
@@ -528,24 +372,12 @@ namespace UnityEngine {
 		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex) { }
 		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties) { }
 		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties, bool castShadows, bool receiveShadows) { }
-		public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
-		public static void DrawTexture(Rect screenRect, Texture texture) { }
-		public static void DrawTexture(Rect screenRect, Texture texture, Material mat) { }
 	}
 
 	public sealed class MaterialPropertyBlock {
-		public void Clear() { }
-		public void SetFloat(string name, float value) { }
-		public void SetColor(string name, Color value) { }
-		public void SetTexture(string name, Texture value) { }
-		public void SetVector(string name, Vector4 value) { }
 	}
 }
 
 namespace UnityEngine.Rendering {
 	public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-
-	public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
-
-	public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
 }

@@ -25,8 +25,6 @@ namespace UnityEngine {
 		public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
 		public TextureWrapMode wrapMode { get; set; }
 		public int anisoLevel { get; set; } = 1;
-		public float mipMapBias { get; set; }
-		public int mipmapCount { get; protected set; } = 1;
 
 		public IntPtr GetNativeTexturePtr() {
 			return new IntPtr(GetInstanceID());
@@ -71,25 +69,8 @@ namespace UnityEngine {
 
 		public TextureFormat format { get; private set; }
 
-		public static Texture2D whiteTexture {
-			get { return Filled(Color.white); }
-		}
-
-		public static Texture2D blackTexture {
-			get { return Filled(Color.black); }
-		}
-
-		private static Texture2D Filled(Color c) {
-			Texture2D t = new Texture2D(4, 4);
-			t.SetPixels(new Color[16].Populate(c));
-			return t;
-		}
-
 		public static Texture2D CreateExternalTexture(int width, int height, TextureFormat format, bool mipmap, bool linear, IntPtr nativeTex) {
 			return new Texture2D(width, height, format, mipmap, linear);
-		}
-
-		public void UpdateExternalTexture(IntPtr nativeTex) {
 		}
 
 		internal override Object CloneObject() {
@@ -208,29 +189,6 @@ namespace UnityEngine {
 			}
 		}
 
-		public byte[] GetRawTextureData() {
-			byte[] data = new byte[pixels.Length * 4];
-			for(int i = 0; i < pixels.Length; i++) {
-				data[i * 4] = pixels[i].r;
-				data[i * 4 + 1] = pixels[i].g;
-				data[i * 4 + 2] = pixels[i].b;
-				data[i * 4 + 3] = pixels[i].a;
-			}
-			return data;
-		}
-
-		public void LoadRawTextureData(byte[] data) {
-			int bpp = format == TextureFormat.RGB24 ? 3 : 4;
-			for(int i = 0; i < pixels.Length && i * bpp + bpp - 1 < data.Length; i++) {
-				byte a = bpp == 4 ? data[i * 4 + 3] : (byte)255;
-				pixels[i] = format == TextureFormat.BGRA32
-					? new Color32(data[i * 4 + 2], data[i * 4 + 1], data[i * 4], a)
-					: format == TextureFormat.ARGB32
-					? new Color32(data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3], data[i * 4])
-					: new Color32(data[i * bpp], data[i * bpp + 1], data[i * bpp + 2], a);
-			}
-		}
-
 		public void Apply() {
 		}
 
@@ -248,9 +206,6 @@ namespace UnityEngine {
 		public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) {
 			this.format = format;
 			return Resize(width, height);
-		}
-
-		public void Compress(bool highQuality) {
 		}
 
 		/// <summary>Copies from the active RenderTexture (black when none is active: nothing is rendered).</summary>
@@ -359,15 +314,6 @@ namespace UnityEngine {
 		}
 	}
 
-	internal static class ArrayFill {
-		internal static Color[] Populate(this Color[] array, Color value) {
-			for(int i = 0; i < array.Length; i++) {
-				array[i] = value;
-			}
-			return array;
-		}
-	}
-
 	/// <summary>A render target: a pixel buffer that Graphics.Blit fills and Texture2D.ReadPixels reads; nothing draws into it otherwise.</summary>
 	public class RenderTexture : Texture {
 		private Color32[] buffer;
@@ -391,7 +337,6 @@ namespace UnityEngine {
 		public int depth { get; set; }
 		public RenderTextureFormat format { get; set; }
 		public int antiAliasing { get; set; } = 1;
-		public bool useMipMap { get; set; }
 
 		public static RenderTexture GetTemporary(int width, int height) {
 			return new RenderTexture(width, height, 0);
@@ -431,9 +376,6 @@ namespace UnityEngine {
 		public void Release() {
 			created = false;
 			buffer = null;
-		}
-
-		public void DiscardContents() {
 		}
 
 		private Color32[] Buffer {
@@ -477,11 +419,6 @@ namespace UnityEngine {
 		}
 
 		public WebCamTexture(string deviceName, int requestedWidth, int requestedHeight) : this(deviceName) {
-			this.requestedWidth = requestedWidth;
-			this.requestedHeight = requestedHeight;
-		}
-
-		public WebCamTexture(string deviceName, int requestedWidth, int requestedHeight, int requestedFPS) : this(deviceName, requestedWidth, requestedHeight) {
 		}
 
 		public static WebCamDevice[] devices {
@@ -489,12 +426,7 @@ namespace UnityEngine {
 		}
 
 		public string deviceName { get; set; }
-		public int requestedWidth { get; set; }
-		public int requestedHeight { get; set; }
 		public bool isPlaying { get; private set; }
-		public bool didUpdateThisFrame { get { return false; } }
-		public int videoRotationAngle { get { return 0; } }
-		public bool videoVerticallyMirrored { get { return false; } }
 
 		public void Play() {
 			isPlaying = true;
@@ -511,41 +443,15 @@ namespace UnityEngine {
 		public Color[] GetPixels() {
 			return new Color[width * height];
 		}
-
-		public Color32[] GetPixels32() {
-			return new Color32[width * height];
-		}
 	}
-
-	public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 
 	public class Sprite : Object {
 		public Texture2D texture { get; private set; }
 		public Rect rect { get; private set; }
-		public Rect textureRect { get { return rect; } }
 		public Vector2 pivot { get; private set; }
-		public float pixelsPerUnit { get; private set; } = 100f;
-		public Vector4 border { get; private set; }
-		public Bounds bounds { get { return new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f)); } }
 
 		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) {
-			return Create(texture, rect, pivot, 100f);
-		}
-
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) {
-			return Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-		}
-
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) {
-			return Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-		}
-
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) {
-			return Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
-		}
-
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) {
-			return new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, border = border, name = texture != null ? texture.name : string.Empty };
+			return new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture != null ? texture.name : string.Empty };
 		}
 	}
 }

@@ -12,8 +12,6 @@ namespace UnityEngine {
 			get { return false; }
 		}
 
-		public static bool developerConsoleVisible { get; set; }
-
 		public static void Log(object message) {
 			Write(LogType.Log, message, null);
 		}
@@ -70,37 +68,6 @@ namespace UnityEngine {
 			string text = exception == null ? "null" : exception.GetType().FullName + ": " + exception.Message;
 			string trace = exception == null ? string.Empty : exception.ToString();
 			Emit(LogType.Exception, text, trace);
-		}
-
-		public static void Assert(bool condition) {
-			if(!condition) {
-				Write(LogType.Assert, "Assertion failed", null);
-			}
-		}
-
-		public static void Assert(bool condition, object message) {
-			if(!condition) {
-				Write(LogType.Assert, message, null);
-			}
-		}
-
-		public static void LogAssertion(object message) {
-			Write(LogType.Assert, message, null);
-		}
-
-		public static void DrawLine(Vector3 start, Vector3 end) {
-		}
-
-		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) {
-		}
-
-		public static void DrawRay(Vector3 start, Vector3 dir) {
-		}
-
-		public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) {
-		}
-
-		public static void Break() {
 		}
 
 		private static void Write(LogType type, object message, Object context) {

@@ -12,21 +12,16 @@ namespace UnityEngine {
 	public struct Touch {
 		public int fingerId { get; set; }
 		public Vector2 position { get; set; }
-		public Vector2 rawPosition { get; set; }
 		public Vector2 deltaPosition { get; set; }
 		public float deltaTime { get; set; }
 		public int tapCount { get; set; }
 		public TouchPhase phase { get; set; }
-		public float pressure { get; set; }
 	}
 
 	public struct LocationInfo {
 		public float latitude { get; set; }
 		public float longitude { get; set; }
 		public float altitude { get; set; }
-		public float horizontalAccuracy { get; set; }
-		public float verticalAccuracy { get; set; }
-		public double timestamp { get; set; }
 	}
 
 	/// <summary>No location device: a start reports Failed.</summary>
@@ -38,14 +33,6 @@ namespace UnityEngine {
 		public LocationServiceStatus status { get; private set; }
 
 		public LocationInfo lastData { get; private set; }
-
-		public void Start() {
-			Start(10f, 10f);
-		}
-
-		public void Start(float desiredAccuracyInMeters) {
-			Start(desiredAccuracyInMeters, 10f);
-		}
 
 		public void Start(float desiredAccuracyInMeters, float updateDistanceInMeters) {
 			status = LocationServiceStatus.Failed;
@@ -73,7 +60,6 @@ namespace UnityEngine {
 		private static Vector3 lastFrameMouse;
 		private static Vector3 mouseDelta;
 		private static Touch[] touchList = new Touch[0];
-		private static string pendingInput = string.Empty;
 
 		/// <summary>In screen pixels from the bottom-left; moving it queues a MouseMove (or, with a button held, MouseDrag) GUI event.</summary>
 		public static Vector3 mousePosition {
@@ -113,23 +99,9 @@ namespace UnityEngine {
 			}
 		}
 
-		public static bool mousePresent {
-			get { return true; }
-		}
-
-		public static bool touchSupported { get; set; }
-
-		public static bool multiTouchEnabled { get; set; } = true;
-
-		public static bool simulateMouseWithTouches { get; set; } = true;
-
 		public static IMECompositionMode imeCompositionMode { get; set; }
 
 		public static string compositionString { get; set; } = string.Empty;
-
-		public static Vector2 compositionCursorPos { get; set; }
-
-		public static string inputString { get; private set; } = string.Empty;
 
 		public static LocationService location { get; } = new LocationService();
 
@@ -141,17 +113,9 @@ namespace UnityEngine {
 			get { return touchList.Length; }
 		}
 
-		public static Touch GetTouch(int index) {
-			return touchList[index];
-		}
-
 		/// <summary>Sets the touches the scripts see from now on.</summary>
 		public static void SetTouches(params Touch[] value) {
 			touchList = value ?? new Touch[0];
-		}
-
-		public static bool anyKey {
-			get { return held.Count > 0; }
 		}
 
 		public static bool anyKeyDown {
@@ -219,6 +183,11 @@ namespace UnityEngine {
 			return v > 0f ? 1f : v < 0f ? -1f : 0f;
 		}
 
+		/// <summary>No joysticks are connected.</summary>
+		public static string[] GetJoystickNames() {
+			return new string[0];
+		}
+
 		public static bool GetButton(string buttonName) {
 			return buttonsHeld.Contains(buttonName);
 		}
@@ -229,16 +198,6 @@ namespace UnityEngine {
 
 		public static bool GetButtonUp(string buttonName) {
 			return buttonsUp.Contains(buttonName);
-		}
-
-		public static string[] GetJoystickNames() {
-			return new string[0];
-		}
-
-		public static void ResetInputAxes() {
-			held.Clear();
-			axes.Clear();
-			buttonsHeld.Clear();
 		}
 
 		// ---- feeding input (start program, tests) ----
@@ -276,9 +235,8 @@ namespace UnityEngine {
 			SetKey(KeyCode.Mouse0 + button, pressed);
 		}
 
-		/// <summary>Types text: inputString in the next frame and KeyDown events carrying the characters for OnGUI.</summary>
+		/// <summary>Types text: KeyDown events carrying the characters, for the next frame's OnGUI and input fields.</summary>
 		public static void TypeText(string text) {
-			pendingInput += text;
 			foreach(char ch in text) {
 				Queue(EventType.KeyDown, KeyCode.None, 0, ch);
 			}
@@ -365,8 +323,6 @@ namespace UnityEngine {
 			buttonsUp.Clear();
 			buttonsUp.UnionWith(buttonsPendingUp);
 			buttonsPendingUp.Clear();
-			inputString = pendingInput;
-			pendingInput = string.Empty;
 			mouseDelta = mouse - lastFrameMouse;
 			lastFrameMouse = mouse;
 		}

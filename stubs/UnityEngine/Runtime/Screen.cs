@@ -4,10 +4,6 @@ using System;
 namespace UnityEngine {
 	public enum CursorMode { Auto = 0, ForceSoftware = 1 }
 
-	public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
-
-	public enum ScreenOrientation { Unknown = 0, Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5, Landscape = 3 }
-
 	public static class Screen {
 		public static int width { get; set; } = 1280;
 
@@ -17,16 +13,8 @@ namespace UnityEngine {
 
 		public static bool fullScreen { get; set; }
 
-		public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
-
-		public static int sleepTimeout { get; set; }
-
 		public static Resolution currentResolution {
 			get { return new Resolution { width = width, height = height, refreshRate = 60 }; }
-		}
-
-		public static Resolution[] resolutions {
-			get { return new[] { currentResolution }; }
 		}
 
 		public static void SetResolution(int width, int height, bool fullscreen) {
@@ -41,10 +29,7 @@ namespace UnityEngine {
 	}
 
 	public static class SystemInfo {
-		public const string unsupportedIdentifier = "n/a";
-
 		public static string deviceModel { get { return Environment.MachineName; } }
-		public static string deviceName { get { return Environment.MachineName; } }
 		public static string deviceUniqueIdentifier { get { return Environment.MachineName + "-" + Environment.UserName; } }
 		public static string operatingSystem { get { return Environment.OSVersion.ToString(); } }
 		public static int processorCount { get { return Environment.ProcessorCount; } }
@@ -54,14 +39,10 @@ namespace UnityEngine {
 		public static string graphicsDeviceName { get { return "Null Device"; } }
 		public static string graphicsDeviceVersion { get { return "NULL 1.0 [1.0]"; } }
 		public static int graphicsShaderLevel { get { return 0; } }
-		public static bool supportsImageEffects { get { return false; } }
-		public static bool supportsRenderTextures { get { return true; } }
 	}
 
 	public static class Cursor {
 		public static bool visible { get; set; } = true;
-
-		public static CursorLockMode lockState { get; set; }
 
 		public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) {
 		}

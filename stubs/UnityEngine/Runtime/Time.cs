@@ -12,8 +12,6 @@ namespace UnityEngine {
 		public static float unscaledTime { get; private set; }
 		public static float deltaTime { get; private set; }
 		public static float unscaledDeltaTime { get; private set; }
-		public static float smoothDeltaTime { get; private set; }
-		public static float fixedDeltaTime { get; set; } = 0.02f;
 		public static float maximumDeltaTime { get; set; } = 1f / 3f;
 		public static int frameCount { get; private set; }
 
@@ -37,14 +35,6 @@ namespace UnityEngine {
 			}
 		}
 
-		public static float timeSinceLevelLoad {
-			get { return time; }
-		}
-
-		public static float fixedTime {
-			get { return time; }
-		}
-
 		internal static void BeginFrame(float? fixedStep) {
 			double now = clock.Elapsed.TotalSeconds;
 			float real = frameCount == 0 ? 0f : (float)(now - lastRealTime);
@@ -55,7 +45,6 @@ namespace UnityEngine {
 			unscaledTime += step;
 			deltaTime = step * scale;
 			time += deltaTime;
-			smoothDeltaTime = smoothDeltaTime * 0.8f + deltaTime * 0.2f;
 		}
 	}
 }

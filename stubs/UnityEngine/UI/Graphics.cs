@@ -136,10 +136,6 @@ namespace UnityEngine.UI {
 		[SerializeField]
 		private TextAnchor m_Alignment;
 		[SerializeField]
-		private bool m_RichText = true;
-		[SerializeField]
-		private bool m_BestFit;
-		[SerializeField]
 		private HorizontalWrapMode m_HorizontalOverflow;
 		[SerializeField]
 		private VerticalWrapMode m_VerticalOverflow;
@@ -175,45 +171,6 @@ namespace UnityEngine.UI {
 			set { m_FontSize = value; SetAllDirty(); }
 		}
 
-		public FontStyle fontStyle {
-			get { return m_FontStyle; }
-			set { m_FontStyle = value; SetAllDirty(); }
-		}
-
-		public TextAnchor alignment {
-			get { return m_Alignment; }
-			set { m_Alignment = value; SetVerticesDirty(); }
-		}
-
-		public bool supportRichText {
-			get { return m_RichText; }
-			set { m_RichText = value; SetAllDirty(); }
-		}
-
-		public bool resizeTextForBestFit {
-			get { return m_BestFit; }
-			set { m_BestFit = value; SetAllDirty(); }
-		}
-
-		public int resizeTextMinSize { get; set; } = 10;
-		public int resizeTextMaxSize { get; set; } = 40;
-		public bool alignByGeometry { get; set; }
-
-		public HorizontalWrapMode horizontalOverflow {
-			get { return m_HorizontalOverflow; }
-			set { m_HorizontalOverflow = value; SetAllDirty(); }
-		}
-
-		public VerticalWrapMode verticalOverflow {
-			get { return m_VerticalOverflow; }
-			set { m_VerticalOverflow = value; SetAllDirty(); }
-		}
-
-		public float lineSpacing {
-			get { return m_LineSpacing; }
-			set { m_LineSpacing = value; SetAllDirty(); }
-		}
-
 		public float pixelsPerUnit {
 			get {
 				Canvas c = canvas;
@@ -231,11 +188,9 @@ namespace UnityEngine.UI {
 				fontSize = m_FontSize,
 				fontStyle = m_FontStyle,
 				textAnchor = m_Alignment,
-				richText = m_RichText,
 				lineSpacing = m_LineSpacing,
 				horizontalOverflow = m_HorizontalOverflow,
 				verticalOverflow = m_VerticalOverflow,
-				resizeTextForBestFit = m_BestFit,
 				generationExtents = extents,
 				pivot = rectTransform != null ? rectTransform.pivot : new Vector2(0.5f, 0.5f),
 				scaleFactor = pixelsPerUnit,
@@ -270,8 +225,6 @@ namespace UnityEngine.UI {
 		protected virtual void ShortenTextHere(TextGenerationSettings settings) {
 		}
 
-		public static Action<Text> OnDirtyText;
-
 		public virtual float minWidth { get { return 0f; } }
 
 		public virtual float preferredWidth {
@@ -296,22 +249,12 @@ namespace UnityEngine.UI {
 
 		public virtual void CalculateLayoutInputVertical() {
 		}
-
-		public void FontTextureChanged() {
-		}
-
-		public override string ToString() {
-			return base.ToString();
-		}
 	}
 
 	public class Image : MaskableGraphic, ILayoutElement {
-		public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
-
-		public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
-
 		[SerializeField]
 		private Sprite m_Sprite;
+		[NonSerialized]
 		private Sprite m_OverrideSprite;
 
 		public Sprite sprite {
@@ -324,33 +267,14 @@ namespace UnityEngine.UI {
 			}
 		}
 
+		/// <summary>Shown instead of sprite while set.</summary>
 		public Sprite overrideSprite {
 			get { return m_OverrideSprite != null ? m_OverrideSprite : m_Sprite; }
 			set { m_OverrideSprite = value; SetAllDirty(); }
 		}
 
-		public Type type { get; set; }
-		public bool preserveAspect { get; set; }
-		public bool fillCenter { get; set; } = true;
-		public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-		public float fillAmount { get; set; } = 1f;
-		public bool fillClockwise { get; set; } = true;
-		public int fillOrigin { get; set; }
-		public float alphaHitTestMinimumThreshold { get; set; }
-
 		public override Texture mainTexture {
 			get { return overrideSprite != null ? overrideSprite.texture : null; }
-		}
-
-		public bool hasBorder {
-			get { return overrideSprite != null && overrideSprite.border.sqrMagnitude > 0f; }
-		}
-
-		public override void SetNativeSize() {
-			if(overrideSprite != null && rectTransform != null) {
-				rectTransform.anchorMax = rectTransform.anchorMin;
-				rectTransform.sizeDelta = overrideSprite.rect.size;
-			}
 		}
 
 		public virtual float minWidth { get { return 0f; } }
@@ -396,55 +320,63 @@ namespace UnityEngine.UI {
 		}
 	}
 
-	public class Mask : UIBehaviour {
-		public bool showMaskGraphic { get; set; } = true;
-
-		public RectTransform rectTransform {
-			get { return transform as RectTransform; }
-		}
-
-		public virtual bool MaskEnabled() {
-			return IsActive();
-		}
-	}
-
-	public class RectMask2D : UIBehaviour {
-		public RectTransform rectTransform {
-			get { return transform as RectTransform; }
-		}
-	}
-
+	/// <summary>Finds the canvas's raycast-target graphics under the pointer, the one drawn last (on top) first.</summary>
+	[RequireComponent(typeof(Canvas))]
 	public class GraphicRaycaster : BaseRaycaster {
 		public bool ignoreReversedGraphics { get; set; } = true;
 
-		public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) {
+		public override Camera eventCamera {
+			get {
+				Canvas c = GetComponent<Canvas>();
+				return c == null || c.renderMode == RenderMode.ScreenSpaceOverlay ? null : c.worldCamera;
+			}
 		}
-	}
 
-	public abstract class BaseMeshEffect : UIBehaviour {
-	}
+		internal override int SortOrder {
+			get {
+				Canvas c = GetComponent<Canvas>();
+				return c != null ? c.sortingOrder : 0;
+			}
+		}
 
-	public class Shadow : BaseMeshEffect {
-		public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
-		public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-		public bool useGraphicAlpha { get; set; } = true;
-	}
+		public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) {
+			Graphic[] graphics = GetComponentsInChildren<Graphic>();
+			for(int i = graphics.Length - 1; i >= 0; i--) {
+				Graphic g = graphics[i];
+				if(!g.raycastTarget || !g.isActiveAndEnabled || g.rectTransform == null || !BlocksRaycasts(g.gameObject)) {
+					continue;
+				}
+				if(g.Raycast(eventData.position, eventCamera)) {
+					resultAppendList.Add(new RaycastResult { gameObject = g.gameObject, depth = i, sortingOrder = SortOrder, screenPosition = eventData.position });
+				}
+			}
+		}
 
-	public class Outline : Shadow {
+		private static bool BlocksRaycasts(GameObject go) {
+			for(Transform t = go.transform; t != null; t = t.parent) {
+				foreach(CanvasGroup g in t.GetComponents<CanvasGroup>()) {
+					if(!g.enabled) {
+						continue;
+					}
+					if(!g.blocksRaycasts) {
+						return false;
+					}
+					if(g.ignoreParentGroups) {
+						return true;
+					}
+				}
+			}
+			return true;
+		}
 	}
 
 	public class CanvasScaler : UIBehaviour {
 		public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1, ConstantPhysicalSize = 2 }
 
-		public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
-
+		[SerializeField]
 		private float factor = 1f;
 
 		public ScaleMode uiScaleMode { get; set; }
-		public ScreenMatchMode screenMatchMode { get; set; }
-		public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
-		public float matchWidthOrHeight { get; set; }
-		public float referencePixelsPerUnit { get; set; } = 100f;
 
 		/// <summary>The scale the canvas gets (kept on the Canvas on this object).</summary>
 		public float scaleFactor {
@@ -461,12 +393,5 @@ namespace UnityEngine.UI {
 		protected override void OnEnable() {
 			scaleFactor = factor;
 		}
-	}
-
-	public class ContentSizeFitter : UIBehaviour {
-		public enum FitMode { Unconstrained = 0, MinSize = 1, PreferredSize = 2 }
-
-		public FitMode horizontalFit { get; set; }
-		public FitMode verticalFit { get; set; }
 	}
 }

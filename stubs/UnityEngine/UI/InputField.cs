@@ -1,20 +1,11 @@
-// Stand-in for the game engine's UI library: InputField (text, caret and selection; typed keys arrive through OnUpdateSelected).
+// Stand-in for the game engine's UI library: InputField (a single-line text with caret and selection; typed keys arrive
+// through OnUpdateSelected while it is focused).
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI {
-	public class InputField : Selectable, IUpdateSelectedHandler, IPointerClickHandler, ISubmitHandler, IBeginDragHandler, IDragHandler, IEndDragHandler {
-		public enum ContentType { Standard = 0, Autocorrected = 1, IntegerNumber = 2, DecimalNumber = 3, Alphanumeric = 4, Name = 5, EmailAddress = 6, Password = 7, Pin = 8, Custom = 9 }
-
-		public enum InputType { Standard = 0, AutoCorrect = 1, Password = 2 }
-
-		public enum CharacterValidation { None = 0, Integer = 1, Decimal = 2, Alphanumeric = 3, Name = 4, EmailAddress = 5 }
-
-		public enum LineType { SingleLine = 0, MultiLineSubmit = 1, MultiLineNewline = 2 }
-
-		public delegate char OnValidateInput(string text, int charIndex, char addedChar);
-
+	public class InputField : Selectable, IUpdateSelectedHandler, IPointerClickHandler {
 		[Serializable]
 		public class SubmitEvent : UnityEvent<string> {
 		}
@@ -30,56 +21,22 @@ namespace UnityEngine.UI {
 		[SerializeField]
 		protected Text m_TextComponent;
 		[SerializeField]
-		protected Graphic m_Placeholder;
-		[SerializeField]
 		private int m_CharacterLimit;
-		[SerializeField]
-		private bool m_ReadOnly;
 		[SerializeField]
 		private SubmitEvent m_OnEndEdit = new SubmitEvent();
 		[SerializeField]
 		private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
-
 		[NonSerialized]
 		private bool focused;
 		[NonSerialized]
-		private bool allowInput;
 		protected int m_CaretPosition;
+		[NonSerialized]
 		protected int m_CaretSelectPosition;
-		protected bool m_WasCanceled;
 
 		public Text textComponent {
 			get { return m_TextComponent; }
 			set { m_TextComponent = value; }
 		}
-
-		public Graphic placeholder {
-			get { return m_Placeholder; }
-			set { m_Placeholder = value; }
-		}
-
-		public int characterLimit {
-			get { return m_CharacterLimit; }
-			set { m_CharacterLimit = Math.Max(0, value); }
-		}
-
-		public bool readOnly {
-			get { return m_ReadOnly; }
-			set { m_ReadOnly = value; }
-		}
-
-		public ContentType contentType { get; set; }
-		public LineType lineType { get; set; }
-		public InputType inputType { get; set; }
-		public CharacterValidation characterValidation { get; set; }
-		public TouchScreenKeyboardType keyboardType { get; set; }
-		public char asteriskChar { get; set; } = '*';
-		public bool shouldHideMobileInput { get; set; }
-		public Color selectionColor { get; set; } = new Color(0.65f, 0.8f, 1f, 0.75f);
-		public Color caretColor { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
-		public int caretWidth { get; set; } = 1;
-		public float caretBlinkRate { get; set; } = 0.85f;
-		public OnValidateInput onValidateInput { get; set; }
 
 		public SubmitEvent onEndEdit {
 			get { return m_OnEndEdit; }
@@ -91,29 +48,18 @@ namespace UnityEngine.UI {
 			set { m_OnValueChanged = value; }
 		}
 
-		public bool multiLine {
-			get { return lineType != LineType.SingleLine; }
-		}
-
 		public bool isFocused {
 			get { return focused; }
 		}
 
-		public bool wasCanceled {
-			get { return m_WasCanceled; }
-		}
-
-		/// <summary>Setting the text clamps it to the character limit, updates the label and fires onValueChanged when it changed.</summary>
+		/// <summary>Setting the text (line breaks dropped, cut to the character limit) updates the label and fires onValueChanged when it changed.</summary>
 		public string text {
 			get { return m_Text; }
-			set { SetText(value, true); }
+			set { SetText(value); }
 		}
 
-		private void SetText(string value, bool sendCallback) {
-			value = value ?? string.Empty;
-			if(!multiLine) {
-				value = value.Replace("\n", string.Empty).Replace("\r", string.Empty);
-			}
+		private void SetText(string value) {
+			value = (value ?? string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty);
 			if(m_CharacterLimit > 0 && value.Length > m_CharacterLimit) {
 				value = value.Substring(0, m_CharacterLimit);
 			}
@@ -123,32 +69,11 @@ namespace UnityEngine.UI {
 			m_Text = value;
 			m_CaretPosition = Mathf.Clamp(m_CaretPosition, 0, m_Text.Length);
 			m_CaretSelectPosition = Mathf.Clamp(m_CaretSelectPosition, 0, m_Text.Length);
-			if(sendCallback) {
-				m_OnValueChanged.Invoke(m_Text);
-			}
+			m_OnValueChanged.Invoke(m_Text);
 			UpdateLabel();
 		}
 
-		public int caretPosition {
-			get { return m_CaretSelectPosition; }
-			set {
-				selectionAnchorPosition = value;
-				selectionFocusPosition = value;
-			}
-		}
-
-		public int selectionAnchorPosition {
-			get { return m_CaretPosition; }
-			set { m_CaretPosition = Mathf.Clamp(value, 0, m_Text.Length); }
-		}
-
-		public int selectionFocusPosition {
-			get { return m_CaretSelectPosition; }
-			set { m_CaretSelectPosition = Mathf.Clamp(value, 0, m_Text.Length); }
-		}
-
 		protected override void OnEnable() {
-			base.OnEnable();
 			UpdateLabel();
 		}
 
@@ -157,7 +82,7 @@ namespace UnityEngine.UI {
 			base.OnDisable();
 		}
 
-		/// <summary>Focuses the field (selecting it in the event system); the whole text is selected.</summary>
+		/// <summary>Focuses the field (it becomes the event system's selection); the whole text is selected.</summary>
 		public void ActivateInputField() {
 			if(!IsActive() || !IsInteractable()) {
 				return;
@@ -167,18 +92,15 @@ namespace UnityEngine.UI {
 			}
 			if(!focused) {
 				focused = true;
-				allowInput = true;
-				m_WasCanceled = false;
 				SelectAll();
 			}
 		}
 
 		/// <summary>Ends editing: onEndEdit gets the text.</summary>
 		public void DeactivateInputField() {
-			if(!allowInput) {
+			if(!focused) {
 				return;
 			}
-			allowInput = false;
 			focused = false;
 			m_CaretPosition = m_CaretSelectPosition = 0;
 			m_OnEndEdit.Invoke(m_Text);
@@ -197,21 +119,6 @@ namespace UnityEngine.UI {
 
 		public virtual void OnPointerClick(PointerEventData eventData) {
 			ActivateInputField();
-		}
-
-		public virtual void OnSubmit(BaseEventData eventData) {
-			if(IsActive() && IsInteractable() && !focused) {
-				ActivateInputField();
-			}
-		}
-
-		public virtual void OnBeginDrag(PointerEventData eventData) {
-		}
-
-		public virtual void OnDrag(PointerEventData eventData) {
-		}
-
-		public virtual void OnEndDrag(PointerEventData eventData) {
 		}
 
 		/// <summary>Handles this frame's key events (read with Event.PopEvent) while focused.</summary>
@@ -236,46 +143,37 @@ namespace UnityEngine.UI {
 			eventData.Use();
 		}
 
+		/// <summary>Editing keys (Backspace, Delete, arrows, Home, End, Ctrl+A/C/X/V), Return and Escape finish; other characters are typed.</summary>
 		protected EditState KeyPressed(Event evt) {
 			bool ctrl = evt.control || evt.command;
 			switch(evt.keyCode) {
 			case KeyCode.Backspace:
-				if(!m_ReadOnly) {
-					if(hasSelection) {
-						Delete();
-					} else if(m_CaretSelectPosition > 0) {
-						int p = m_CaretSelectPosition - 1;
-						m_CaretPosition = m_CaretSelectPosition = p;
-						SetText(m_Text.Remove(p, 1), true);
-					}
+				if(HasSelection) {
+					Delete();
+				} else if(m_CaretSelectPosition > 0) {
+					int p = m_CaretSelectPosition - 1;
+					m_CaretPosition = m_CaretSelectPosition = p;
+					SetText(m_Text.Remove(p, 1));
 				}
 				return EditState.Continue;
 			case KeyCode.Delete:
-				if(!m_ReadOnly) {
-					if(hasSelection) {
-						Delete();
-					} else if(m_CaretSelectPosition < m_Text.Length) {
-						SetText(m_Text.Remove(m_CaretSelectPosition, 1), true);
-					}
+				if(HasSelection) {
+					Delete();
+				} else if(m_CaretSelectPosition < m_Text.Length) {
+					SetText(m_Text.Remove(m_CaretSelectPosition, 1));
 				}
 				return EditState.Continue;
 			case KeyCode.Home:
-				MoveTextStart(evt.shift);
+				MoveCaret(0, evt.shift);
 				return EditState.Continue;
 			case KeyCode.End:
-				MoveTextEnd(evt.shift);
+				MoveCaret(m_Text.Length, evt.shift);
 				return EditState.Continue;
 			case KeyCode.LeftArrow:
-				m_CaretSelectPosition = Math.Max(0, m_CaretSelectPosition - 1);
-				if(!evt.shift) {
-					m_CaretPosition = m_CaretSelectPosition;
-				}
+				MoveCaret(Math.Max(0, m_CaretSelectPosition - 1), evt.shift);
 				return EditState.Continue;
 			case KeyCode.RightArrow:
-				m_CaretSelectPosition = Math.Min(m_Text.Length, m_CaretSelectPosition + 1);
-				if(!evt.shift) {
-					m_CaretPosition = m_CaretSelectPosition;
-				}
+				MoveCaret(Math.Min(m_Text.Length, m_CaretSelectPosition + 1), evt.shift);
 				return EditState.Continue;
 			case KeyCode.A:
 				if(ctrl) {
@@ -292,44 +190,31 @@ namespace UnityEngine.UI {
 			case KeyCode.X:
 				if(ctrl) {
 					GUIUtility.systemCopyBuffer = SelectedText;
-					if(!m_ReadOnly) {
-						Delete();
-					}
+					Delete();
 					return EditState.Continue;
 				}
 				break;
 			case KeyCode.V:
 				if(ctrl) {
-					if(!m_ReadOnly) {
-						Append(GUIUtility.systemCopyBuffer);
+					foreach(char c in GUIUtility.systemCopyBuffer ?? string.Empty) {
+						Append(c);
 					}
 					return EditState.Continue;
 				}
 				break;
 			case KeyCode.Return:
 			case KeyCode.KeypadEnter:
-				if(lineType != LineType.MultiLineNewline) {
-					return EditState.Finish;
-				}
-				break;
 			case KeyCode.Escape:
-				m_WasCanceled = true;
 				return EditState.Finish;
 			}
-			char c = evt.character;
-			if(!multiLine && (c == '\t' || c == '\r' || c == '\n')) {
-				return EditState.Continue;
-			}
-			if(c == '\r' || c == 3) {
-				c = '\n';
-			}
-			if(c != '\0' && !m_ReadOnly) {
-				Append(c);
+			char ch = evt.character;
+			if(ch >= ' ' && ch != '\u007f') {
+				Append(ch);
 			}
 			return EditState.Continue;
 		}
 
-		private bool hasSelection {
+		private bool HasSelection {
 			get { return m_CaretPosition != m_CaretSelectPosition; }
 		}
 
@@ -340,54 +225,31 @@ namespace UnityEngine.UI {
 			}
 		}
 
-		private void Delete() {
-			int a = Math.Min(m_CaretPosition, m_CaretSelectPosition), b = Math.Max(m_CaretPosition, m_CaretSelectPosition);
-			m_CaretPosition = m_CaretSelectPosition = a;
-			SetText(m_Text.Remove(a, b - a), true);
-		}
-
-		protected virtual void Append(string input) {
-			foreach(char c in input ?? string.Empty) {
-				if(c >= ' ' || c == '\t' || c == '\n') {
-					Append(c);
-				}
+		private void MoveCaret(int position, bool extendSelection) {
+			m_CaretSelectPosition = position;
+			if(!extendSelection) {
+				m_CaretPosition = position;
 			}
 		}
 
-		/// <summary>Inserts a typed character at the caret (replacing the selection) after validation and the character limit.</summary>
-		protected virtual void Append(char input) {
-			if(m_ReadOnly) {
+		private void Delete() {
+			int a = Math.Min(m_CaretPosition, m_CaretSelectPosition), b = Math.Max(m_CaretPosition, m_CaretSelectPosition);
+			m_CaretPosition = m_CaretSelectPosition = a;
+			SetText(m_Text.Remove(a, b - a));
+		}
+
+		/// <summary>Types a character at the caret, replacing the selection, within the character limit.</summary>
+		private void Append(char input) {
+			if(input < ' ') {
 				return;
 			}
 			int a = Math.Min(m_CaretPosition, m_CaretSelectPosition), b = Math.Max(m_CaretPosition, m_CaretSelectPosition);
 			string remaining = m_Text.Remove(a, b - a);
-			if(onValidateInput != null) {
-				input = onValidateInput(remaining, a, input);
-			} else if(!Validate(remaining, a, input)) {
-				return;
-			}
-			if(input == '\0') {
-				return;
-			}
 			if(m_CharacterLimit > 0 && remaining.Length >= m_CharacterLimit) {
 				return;
 			}
 			m_CaretPosition = m_CaretSelectPosition = a + 1;
-			SetText(remaining.Insert(a, input.ToString()), true);
-		}
-
-		private bool Validate(string current, int pos, char ch) {
-			switch(contentType) {
-			case ContentType.IntegerNumber:
-			case ContentType.Pin:
-				return char.IsDigit(ch) || ch == '-' && pos == 0 && contentType == ContentType.IntegerNumber;
-			case ContentType.DecimalNumber:
-				return char.IsDigit(ch) || ch == '-' && pos == 0 || ch == '.' && current.IndexOf('.') < 0;
-			case ContentType.Alphanumeric:
-				return char.IsLetterOrDigit(ch);
-			default:
-				return true;
-			}
+			SetText(remaining.Insert(a, input.ToString()));
 		}
 
 		protected void SelectAll() {
@@ -395,33 +257,11 @@ namespace UnityEngine.UI {
 			m_CaretSelectPosition = m_Text.Length;
 		}
 
-		public void MoveTextEnd(bool shift) {
-			m_CaretSelectPosition = m_Text.Length;
-			if(!shift) {
-				m_CaretPosition = m_CaretSelectPosition;
-			}
-		}
-
-		public void MoveTextStart(bool shift) {
-			m_CaretSelectPosition = 0;
-			if(!shift) {
-				m_CaretPosition = 0;
-			}
-		}
-
-		/// <summary>Shows the text (masked for passwords) in the text component, and the placeholder when empty.</summary>
+		/// <summary>Shows the text in the text component.</summary>
 		protected void UpdateLabel() {
 			if(m_TextComponent != null) {
-				string shown = contentType == ContentType.Password || inputType == InputType.Password ? new string(asteriskChar, m_Text.Length) : m_Text;
-				m_TextComponent.text = shown;
+				m_TextComponent.text = m_Text;
 			}
-			if(m_Placeholder != null) {
-				m_Placeholder.enabled = string.IsNullOrEmpty(m_Text);
-			}
-		}
-
-		public void ForceLabelUpdate() {
-			UpdateLabel();
 		}
 	}
 }

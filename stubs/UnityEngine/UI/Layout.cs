@@ -502,82 +502,49 @@ namespace UnityEngine.UI {
 		}
 	}
 
-	public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup {
-		public override void CalculateLayoutInputHorizontal() {
-			base.CalculateLayoutInputHorizontal();
-			CalcAlongAxis(0, true);
-		}
-
-		public override void CalculateLayoutInputVertical() {
-			CalcAlongAxis(1, true);
-		}
-
-		public override void SetLayoutHorizontal() {
-			SetChildrenAlongAxis(0, true);
-		}
-
-		public override void SetLayoutVertical() {
-			SetChildrenAlongAxis(1, true);
-		}
-	}
-
-	public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IEndDragHandler, IDragHandler, IScrollHandler, ILayoutGroup {
-		public enum MovementType { Unrestricted = 0, Elastic = 1, Clamped = 2 }
-
-		public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1, AutoHideAndExpandViewport = 2 }
-
+	/// <summary>A view onto a larger content rectangle: the content moves by scrolling, dragging or the normalized position.</summary>
+	public class ScrollRect : UIBehaviour, IBeginDragHandler, IEndDragHandler, IDragHandler, IScrollHandler {
 		[Serializable]
 		public class ScrollRectEvent : UnityEvent<Vector2> {
 		}
 
 		[SerializeField]
+		private ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
+		[SerializeField]
 		private RectTransform m_Content;
 		[SerializeField]
 		private RectTransform m_Viewport;
 		[SerializeField]
-		private ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
+		private bool m_Horizontal = true;
+		[SerializeField]
+		private bool m_Vertical = true;
+		[SerializeField]
+		private float m_ScrollSensitivity = 1f;
 
 		public RectTransform content { get { return m_Content; } set { m_Content = value; } }
 		public RectTransform viewport { get { return m_Viewport; } set { m_Viewport = value; } }
-		public bool horizontal { get; set; } = true;
-		public bool vertical { get; set; } = true;
-		public MovementType movementType { get; set; } = MovementType.Elastic;
-		public float elasticity { get; set; } = 0.1f;
-		public bool inertia { get; set; } = true;
-		public float decelerationRate { get; set; } = 0.135f;
-		public float scrollSensitivity { get; set; } = 1f;
 		public Scrollbar horizontalScrollbar { get; set; }
 		public Scrollbar verticalScrollbar { get; set; }
-		public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
-		public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-		public Vector2 velocity { get; set; }
 
+		/// <summary>Fired with the normalized position whenever the content moves.</summary>
 		public ScrollRectEvent onValueChanged {
 			get { return m_OnValueChanged; }
 			set { m_OnValueChanged = value; }
 		}
 
-		protected RectTransform viewRect {
+		private RectTransform viewRect {
 			get { return m_Viewport != null ? m_Viewport : transform as RectTransform; }
 		}
 
-		/// <summary>0 at the content's bottom (or left) edge, 1 at its top (or right), when the content is larger than the view.</summary>
-		public Vector2 normalizedPosition {
-			get { return new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition); }
-			set {
-				SetNormalizedPosition(value.x, 0);
-				SetNormalizedPosition(value.y, 1);
-			}
+		/// <summary>0 at the content's bottom edge, 1 at its top, when the content is taller than the view.</summary>
+		public float verticalNormalizedPosition {
+			get { return GetNormalizedPosition(1); }
+			set { SetNormalizedPosition(value, 1); }
 		}
 
 		public float horizontalNormalizedPosition {
 			get { return GetNormalizedPosition(0); }
 			set { SetNormalizedPosition(value, 0); }
-		}
-
-		public float verticalNormalizedPosition {
-			get { return GetNormalizedPosition(1); }
-			set { SetNormalizedPosition(value, 1); }
 		}
 
 		/// <summary>Content and view bounds in the view's space: (min, size) on an axis.</summary>
@@ -611,24 +578,17 @@ namespace UnityEngine.UI {
 			}
 			float contentMin, contentSize, viewMin, viewSize;
 			Bounds(axis, out contentMin, out contentSize, out viewMin, out viewSize);
-			float hidden = contentSize - viewSize;
-			float newMin = viewMin - value * hidden;
-			float delta = newMin - contentMin;
-			if(Mathf.Abs(delta) > 0.01f) {
+			float newMin = viewMin - value * (contentSize - viewSize);
+			Move(axis, newMin - contentMin);
+		}
+
+		private void Move(int axis, float delta) {
+			if(Mathf.Abs(delta) > 0.001f) {
 				Vector3 local = m_Content.localPosition;
 				local[axis] += delta;
 				m_Content.localPosition = local;
-				velocity = Vector2.zero;
-				m_OnValueChanged.Invoke(normalizedPosition);
+				m_OnValueChanged.Invoke(new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition));
 			}
-		}
-
-		public void StopMovement() {
-			velocity = Vector2.zero;
-		}
-
-		public virtual void OnInitializePotentialDrag(PointerEventData eventData) {
-			velocity = Vector2.zero;
 		}
 
 		public virtual void OnBeginDrag(PointerEventData eventData) {
@@ -641,48 +601,25 @@ namespace UnityEngine.UI {
 			if(m_Content == null) {
 				return;
 			}
-			Vector2 d = eventData.delta;
-			Vector3 local = m_Content.localPosition;
-			if(horizontal) {
-				local.x += d.x;
+			if(m_Horizontal) {
+				Move(0, eventData.delta.x);
 			}
-			if(vertical) {
-				local.y += d.y;
+			if(m_Vertical) {
+				Move(1, eventData.delta.y);
 			}
-			m_Content.localPosition = local;
-			m_OnValueChanged.Invoke(normalizedPosition);
 		}
 
+		/// <summary>The wheel moves the content (wheel up shows what is above).</summary>
 		public virtual void OnScroll(PointerEventData data) {
 			if(m_Content == null) {
 				return;
 			}
-			Vector2 d = data.scrollDelta;
-			d.y *= -1f;
-			Vector3 local = m_Content.localPosition;
-			if(vertical) {
-				local.y += d.y * scrollSensitivity;
+			if(m_Vertical) {
+				Move(1, -data.scrollDelta.y * m_ScrollSensitivity);
 			}
-			if(horizontal) {
-				local.x += d.x * scrollSensitivity;
+			if(m_Horizontal) {
+				Move(0, data.scrollDelta.x * m_ScrollSensitivity);
 			}
-			m_Content.localPosition = local;
-			m_OnValueChanged.Invoke(normalizedPosition);
-		}
-
-		public virtual void SetLayoutHorizontal() {
-		}
-
-		public virtual void SetLayoutVertical() {
-		}
-
-		public virtual void CalculateLayoutInputHorizontal() {
-		}
-
-		public virtual void CalculateLayoutInputVertical() {
-		}
-
-		public virtual void Rebuild(CanvasUpdate executing) {
 		}
 	}
 }

@@ -67,7 +67,7 @@ namespace amazon.lib
 				var rowPR = Expression.Parameter(typeof(ralveto.db.ProjectRev), "row");
 				ralveto.db.DocumentContent content = documentContentJson.get();
 				ralveto.db.Document doc = dbc.Table<ralveto.db.Document>()
-					.Where(Expression.Lambda<Func<Document, bool>>(
+					.Where(Expression.Lambda<Func<ralveto.db.Document, bool>>(
 						Expression.Equal(
 							Expression.Property(row, typeof(ralveto.db.Document).GetMethod("get_uuid")),
 							Expression.Property(Expression.Constant(documentContentJson), typeof(DocumentContentJsonTo).GetMethod("get_document_uuid"))
@@ -110,7 +110,7 @@ namespace amazon.lib
 				var rowPR = Expression.Parameter(typeof(ralveto.db.ProjectRev), "row");
 				ralveto.db.DocumentPart part = documentPartJson.get();
 				ralveto.db.Document doc = dbc.Table<ralveto.db.Document>()
-					.Where(Expression.Lambda<Func<Document, bool>>(
+					.Where(Expression.Lambda<Func<ralveto.db.Document, bool>>(
 						Expression.Equal(
 							Expression.Property(row, typeof(ralveto.db.Document).GetMethod("get_uuid")),
 							Expression.Property(Expression.Constant(documentPartJson), typeof(DocumentPartJsonTo).GetMethod("get_document_uuid"))
@@ -145,7 +145,7 @@ namespace amazon.lib
 				var rowPR = Expression.Parameter(typeof(ralveto.db.ProjectRev), "row");
 				ralveto.db.DocumentPartContent content = documentPartContentJson.get();
 				ralveto.db.DocumentPart part = dbc.Table<ralveto.db.DocumentPart>()
-					.Where(Expression.Lambda<Func<DocumentPart, bool>>(
+					.Where(Expression.Lambda<Func<ralveto.db.DocumentPart, bool>>(
 						Expression.Equal(
 							Expression.Property(row, typeof(ralveto.db.DocumentPart).GetMethod("get_uuid")),
 							Expression.Property(Expression.Constant(documentPartContentJson), typeof(DocumentPartContentJsonTo).GetMethod("get_document_part_uuid"))

@@ -295,8 +295,8 @@ namespace amazon.lib
                                     if (uploadState.numUploadTasks < uploadState.max_upload_tasks)
                                     {
                                         startUploadItem (j);
-                                        bool res = uploadState.uploadItemsQueue.Remove (j);
-                                        Log.Write ("remove from upload queue '{0}' [{1}]", toRelPath (j.LocalPath), res);
+                                        bool removed = uploadState.uploadItemsQueue.Remove (j);
+                                        Log.Write ("remove from upload queue '{0}' [{1}]", toRelPath (j.LocalPath), removed);
                                     }
                                 }
                             }
@@ -308,7 +308,7 @@ namespace amazon.lib
                     var it = item;
                     bool retry = it.attempCount++ < uploadState.maxUploadAttemps;
 
-                    var  cancel = e as Amazon.Util.AWSSDKUtils.IUserCancelException;
+                    var  cancel = e as RevisionControl.UserCancelException;
                     if (cancel != null) {
                         retry = false;
                         Log.Write ("CANCELING uploading item '{0}'", toRelPath (item.LocalPath));

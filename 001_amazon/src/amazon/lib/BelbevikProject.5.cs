@@ -32,7 +32,7 @@ namespace amazon.lib {
 
       uploadState = new UploadState();
 
-      using(var logstop = new Utils.LogStopwatch($"uploadContents : {all_content.Count} items (MaxUploadTasks={uploadState.max_upload_tasks}, NumUploadAttemps={uploadState.maxUploadAttemps})", () => {
+      using(var logstop = new ralveto.Utils.LogStopwatch($"uploadContents : {all_content.Count} items (MaxUploadTasks={uploadState.max_upload_tasks}, NumUploadAttemps={uploadState.maxUploadAttemps})", () => {
         if ((uploadState.uploadRes == Result.Ok) && (progress != null)) {
           progress.SetValue(1.0f, null, false);
         }
@@ -181,7 +181,7 @@ namespace amazon.lib {
           }
 
           if (asyncAwaitCompress.Count > 0) {
-            using(new Utils.LogStopwatch("Wait for compessing finished", null)) {
+            using(new ralveto.Utils.LogStopwatch("Wait for compessing finished", null)) {
               Log.Write("{0} tasks remain", asyncAwaitCompress.Count);
               for (int i = 0; i < asyncAwaitCompress.Count; i++) {
                 IAsyncResult ar = asyncAwaitCompress[i];
@@ -200,7 +200,7 @@ namespace amazon.lib {
           if ((uploadState.numCompressTasks > 0) ||
              (uploadState.doCompressEndInvokeInProcess > 0)) {
             var lastTimeChanged = Stopwatch.StartNew();
-            using(new Utils.LogStopwatch("Wait for compessing finished2", null)) {
+            using(new ralveto.Utils.LogStopwatch("Wait for compessing finished2", null)) {
               while ((uploadState.numCompressTasks > 0) ||
                      (uploadState.doCompressEndInvokeInProcess > 0)) {
                 if (uploadState.checkForError()) {
@@ -229,7 +229,7 @@ namespace amazon.lib {
 
           int prevItemsLen = 0;
 
-          using(new Utils.LogStopwatch("Wait for uploads finished", null)) {
+          using(new ralveto.Utils.LogStopwatch("Wait for uploads finished", null)) {
             var lastTimeChanged = Stopwatch.StartNew();
             while (((tasksLen = uploadState.uploadItemsQueue.Count) > 0)
                    ||
@@ -258,7 +258,7 @@ namespace amazon.lib {
           }
 
           if (Interlocked.CompareExchange(ref uploadState.numProcessedItems, 0, 0) != 0) {
-            using(new Utils.LogStopwatch("Wait for processing items completed", null)) {
+            using(new ralveto.Utils.LogStopwatch("Wait for processing items completed", null)) {
               int prevTasksLen2 = uploadState.numProcessedItems;
               var lastTimeChanged = Stopwatch.StartNew();
               while (Interlocked.CompareExchange(ref uploadState.numProcessedItems, 0, 0) != 0) {
@@ -706,7 +706,7 @@ namespace amazon.lib {
                 if (!File.Exists(dst_path)) {
                   //try move
                   try {
-                    Utils.EnsureDirectory(dst_path);
+                    ralveto.Utils.EnsureDirectory(dst_path);
                     File.Move(temp_path, dst_path);
                     continue;
                   } catch (Exception ex) {

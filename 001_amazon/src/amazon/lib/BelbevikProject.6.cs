@@ -571,12 +571,12 @@ namespace amazon.lib
                 };
                 // Shifts the expiry by the measured local clock offset so the link's lifetime is
                 // counted against the corrected clock.
-                if (Utils.LocalClockOffset != 0)
+                if (ralveto.Utils.LocalClockOffset != 0)
                 {
                     // LocalClockOffset is in seconds; TimeSpan ticks are 100 ns. For example, an
                     // offset of 2.5 gives 25,000,000 ticks, which moves the expiry 2.5 seconds
                     // later.
-                    var ts = new TimeSpan((long)(Utils.LocalClockOffset * 10000000));
+                    var ts = new TimeSpan((long)(ralveto.Utils.LocalClockOffset * 10000000));
                     request.Expires = request.Expires.Add(ts);
                 }
                 request.Protocol = Amazon.S3.Protocol.HTTPS;

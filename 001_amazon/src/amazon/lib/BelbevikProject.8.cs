@@ -163,8 +163,8 @@ namespace amazon.lib {
 
 		class UploadContext {
 			int minUploadTasks = 1;
-			int maxUploadTasks = Utils.GlobalConfig.GetMaxUploadTasks();
-			int maxUploadAttemps = Utils.GlobalConfig.GetNumUploadAttemps();
+			int maxUploadTasks = ralveto.Utils.GlobalConfig.GetMaxUploadTasks();
+			int maxUploadAttemps = ralveto.Utils.GlobalConfig.GetNumUploadAttemps();
 			const long maxUploadQueueSize = 100 * 1024 * 1024;
 			ManualResetEvent cancelEvent = new ManualResetEvent(false);
 
@@ -316,7 +316,7 @@ namespace amazon.lib {
 						try {
 							Result uploadRes = context.project.EndUploadFile(ar);
 
-							Log.Write("EndUploadItem [{3}] : '{0}', {2}, time={1}", context.project.toRelPath(contentPath.LocalPath), Utils.MillisecToString(sw.ElapsedMilliseconds), Log.appendSizeString(null, contentPath.loc.cloud_size), uploadRes);
+							Log.Write("EndUploadItem [{3}] : '{0}', {2}, time={1}", context.project.toRelPath(contentPath.LocalPath), ralveto.Utils.MillisecToString(sw.ElapsedMilliseconds), Log.appendSizeString(null, contentPath.loc.cloud_size), uploadRes);
 
 							// The lock on context is the same lock that the commonResult property
 							// and TryStartNextUpload take, so state changes and queue decisions
@@ -344,7 +344,7 @@ namespace amazon.lib {
 								// maxUploadAttemps = 3 the item is retried after failures 1, 2 and
 								// 3 and gives up on the fourth, four tries in all.
 								repeatUploading = attempCount++ < context.maxUploadAttemps;
-								if (ex is AWSSDKUtils.IUserCancelException || BelbevikProgressArgs.Canceled) {
+								if (ex is RevisionControl.UserCancelException || BelbevikProgressArgs.Canceled) {
 									repeatUploading = false;
 									Log.Write("CANCELING uploading item '{0}'", context.project.toRelPath(contentPath.LocalPath));
 									state = State.ErrorUploaded;
@@ -409,7 +409,7 @@ namespace amazon.lib {
 				}
 
 				public ResultInfo Compress(int counter, byte[] buff) {
-					using (new Utils.LogStopwatch(string.Format("doCompess: {1} '{0}'", context.project.toRelPath(contentPath.LocalPath), Log.appendSizeString(null, contentPath.loc.size)), () => {
+					using (new ralveto.Utils.LogStopwatch(string.Format("doCompess: {1} '{0}'", context.project.toRelPath(contentPath.LocalPath), Log.appendSizeString(null, contentPath.loc.size)), () => {
 						Log.Write("{0} -> {1} [{2}], numCompressTasks {3}", Log.appendSizeString(null, contentPath.loc.size), Log.appendSizeString(null, contentPath.loc.cloud_size), (ItemLocation.Flags)(contentPath.loc.cloud_flags & 13), counter);
 					})) {
 						try {
@@ -559,7 +559,7 @@ namespace amazon.lib {
 				this.commonResult = ri;
 			}
 			void WaitAllUpload() {
-				using (new Utils.LogStopwatch("Wait for uploads finished", null)) {
+				using (new ralveto.Utils.LogStopwatch("Wait for uploads finished", null)) {
 					int counter = 0;
 					foreach (Item item in items) {
 						bool wait = true;
@@ -773,7 +773,7 @@ namespace amazon.lib {
 			#endregion upload items
 
 			public ResultInfo Do() {
-				using (new Utils.LogStopwatch(string.Format("uploadContents to '{0}': {1} items (MaxUploadTasks={2}, NumUploadAttemps={3})", project.Params.bucketName, all_content.Count, maxUploadTasks, maxUploadAttemps), () => {
+				using (new ralveto.Utils.LogStopwatch(string.Format("uploadContents to '{0}': {1} items (MaxUploadTasks={2}, NumUploadAttemps={3})", project.Params.bucketName, all_content.Count, maxUploadTasks, maxUploadAttemps), () => {
 					BelbevikProgressArgs.OnDoCancel -= OnUserCancel;
 					if (commonResult.IsOk && progress != null) {
 						progress.SetValue(1);
@@ -851,7 +851,7 @@ namespace amazon.lib {
 			internal float progress_scale = 1f;
 
 			internal UploadState() {
-				maxUploadAttemps = Utils.GlobalConfig.GetNumUploadAttemps();
+				maxUploadAttemps = ralveto.Utils.GlobalConfig.GetNumUploadAttemps();
 			}
 		}
 		#endregion

@@ -270,7 +270,7 @@ namespace amazon.lib {
 		/// Always returns true. Empty entries and items that do not parse are skipped.
 		/// </summary>
 		public static bool tryParse(this string s, out HashSet<ulong> v) {
-			v = new HashSet<ulong>(LitJson.UInt64Comparer.Instance);
+			v = new HashSet<ulong>(vim.UInt64Comparer.Instance);
 			var s2 = s.Split(new char[] { dictDelimeter },
 						StringSplitOptions.RemoveEmptyEntries);
 			for (int i = 0; i < s2.Length; i++) {

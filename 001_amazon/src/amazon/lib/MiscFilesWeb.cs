@@ -361,7 +361,7 @@ namespace amazon.lib
 								case SMiscFileOperation.Code.load:
 									if (op.in_marker.belbevik_id >= 0)
 									{
-										var jViewData = Web.Request(Web.Methods.viewpointShow, out info, Web.VIEWPOINT_ID_TAG, op.in_marker.belbevik_id.ToString());
+										var jViewData = Web.Request(Web.Methods.viewpointGet, out info, Web.VIEWPOINT_ID_TAG, op.in_marker.belbevik_id.ToString());
 										if (info.res == Result.Ok)
 										{
 											int cloudId;
@@ -375,7 +375,7 @@ namespace amazon.lib
 								case SMiscFileOperation.Code.delete:
 									if (op.in_marker.belbevik_id >= 0)
 									{
-										Web.Request(Web.Methods.viewpointDestroy, out info, Web.VIEWPOINT_ID_TAG, op.in_marker.belbevik_id.ToString());
+										Web.Request(Web.Methods.viewpointRemove, out info, Web.VIEWPOINT_ID_TAG, op.in_marker.belbevik_id.ToString());
 									}
 									else
 										info.res = Result.Ok;//on cloud not saved
@@ -447,7 +447,7 @@ namespace amazon.lib
 								case SMiscFileOperation.Code.delete:
 									if (op.in_marker.belbevik_id >= 0)
 									{
-										Web.Request(Web.Methods.screenShotDestroy, out info, Web.SCREENSHOT_ID_TAG, op.in_marker.belbevik_id.ToString());
+										Web.Request(Web.Methods.screenShotDelete, out info, Web.SCREENSHOT_ID_TAG, op.in_marker.belbevik_id.ToString());
 									}
 									else
 										info.res = Result.Ok;//on cloud not saved

@@ -832,7 +832,7 @@ namespace amazon.lib
 				{
                     // Below Edit.User access every scene-related key is removed, so only misc
                     // files get committed.
-                    if (remoteHeader.accessLevel < BelbevikProject.Edit.User)
+                    if (remoteHeader.accessLevel < S3Sample.RightLevel.Write)
                     {       ///skip modifing scene
                         ErrorMessage = "Write changes skipped due insufficent access level";
                         Log.Write (ErrorMessage);

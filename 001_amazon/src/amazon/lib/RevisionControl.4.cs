@@ -92,7 +92,7 @@ namespace amazon.lib {
                 answer(res.res);
             }
         }
-        internal static Result EditThumbnail(MemoryStream screenshotStream, string contentType, ProjectParams Params) {
+        internal static Result EditThumbnail(MemoryStream screenshotStream, string contentType, ralveto.ProjectParams Params) {
             return Try(() => {
                 var res = Result.OK;
                 // A null stream means there is nothing to upload, and it counts as success without
@@ -108,7 +108,7 @@ namespace amazon.lib {
                 };
                 // The "title" parameter gets the current tick count, so each upload sends a
                 // different value.
-                LitJson.JsonData data = Web.Upload(Web.Methods.projectTrumbEdit,
+                LitJson.JsonData data = Web.Upload(Web.Methods.screenShotUploadPreview,
                     new List<Web.MultipartFormDataItem>() {multFD}, out res,
                     new string[] {Web.PROJECT_ID_TAG, Params.bucketName, "title", DateTime.Now.Ticks.ToString()});
                 if (res != Result.OK)
@@ -384,7 +384,7 @@ namespace amazon.lib {
                 Result res;
                 // UserHelper.useLic switches between the license user list and the project team
                 // endpoint. Both take the same project id parameter.
-                LitJson.JsonData data = Web.Request(byLicense ? Web.Methods.getLicenseUsers : Web.Methods.projectTeamGet, out res,
+                LitJson.JsonData data = Web.Request(byLicense ? Web.Methods.projectFullTeam : Web.Methods.projectTeam, out res,
                     Web.PROJECT_ID_TAG, projectReference.BucketName
                 );
                 LitJson.JsonData data2;

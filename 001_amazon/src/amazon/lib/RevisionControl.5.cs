@@ -53,7 +53,7 @@ namespace amazon.lib
             // With useLic set, removing a pending member is done as an access change to NONE
             // instead of a separate request.
             if (UserHelper.useLic)
-                return doProjectTeamEditAccess(projectReference, uid, ralveto.ProjectAccess.NONE);
+                return doProjectTeamEditAccess(projectReference, uid, ProjectAccess.NONE);
 
             return Try(() => {
                 Result result;
@@ -533,7 +533,7 @@ namespace amazon.lib
                 // Clears the cache so the header reflects the current permissions. Cloud
                 // permissions are applied on the main thread before the local rights check runs.
                 // Non-cloud projects always pass.
-                ClearProjectInfoCache();
+                BelbevikProject.ClearProjectInfoCache();
                 System.Threading.ThreadPool.QueueUserWorkItem(_ => {
                     try {
                         BelbevikProjectInfo header;
@@ -826,17 +826,17 @@ namespace amazon.lib
                 // that is already taken gets a numeric suffix, for example P_Tower becomes
                 // P_Tower_01 and then P_Tower_02. The suffix is added after truncation, so the
                 // final name can exceed 32 characters.
-                folder_name = "P_" + Utils.GetValidFileName(name);
+                folder_name = "P_" + ralveto.Utils.GetValidFileName(name);
                 if (folder_name.Length > 32)
                     folder_name = folder_name.Substring(0, 32);
 
                 if (Directory.Exists(
-                    Path.Combine(Utils.GlobalConfig.WorkingFolder, folder_name))) {
+                    Path.Combine(ralveto.Utils.GlobalConfig.WorkingFolder, folder_name))) {
                     int i = 1;
                     while (true) {
                         var fname = string.Format("{0}_{1:D2}", folder_name, i++);
                         if (!Directory.Exists(
-                            Path.Combine(Utils.GlobalConfig.WorkingFolder, fname))) {
+                            Path.Combine(ralveto.Utils.GlobalConfig.WorkingFolder, fname))) {
                             folder_name = fname;
                             break;
                         }
@@ -844,7 +844,7 @@ namespace amazon.lib
                 }
 
                 var full_name = Path.Combine(
-                                    Utils.GlobalConfig.WorkingFolder,
+                                    ralveto.Utils.GlobalConfig.WorkingFolder,
                                     folder_name);
                 Directory.CreateDirectory(full_name);
 
@@ -885,7 +885,7 @@ namespace amazon.lib
             if (!resInfo.IsOk)
                 return resInfo;
 
-            folderPath = Path.Combine(Utils.GlobalConfig.WorkingFolder, folder_name);
+            folderPath = Path.Combine(ralveto.Utils.GlobalConfig.WorkingFolder, folder_name);
 
             if (prms.is_cloud) {
                 resInfo = WaitUpdateUserCapsInfo(null);

@@ -121,7 +121,7 @@ namespace amazon.lib
 					return;
 				}
 				ProjectAccess access = BelbevikProjectInfo.GetAccessLevel(project.GetProjectReference());
-				if (access < ProjectAccess.Editor)
+				if (access < ProjectAccess.EDIT)
 				{
 					answer(new ResultInfo(Result.AccessDenied));
 					return;

@@ -1001,7 +1001,7 @@ namespace amazon.lib
                                 SyncOperation.Update, 
                                 this.args.project.Params.bucketName, 
                                 this.startTimeStamp);
-                        var res1 = UpdateViewpoints(this.args.project, RevisionControl.loadAllItems);
+                        var res1 = UpdateViewpoints(this.args.project, RevisionControl.loadAllItems, this.args.progress);
                         // Ok_Continue from the scenes is raised to Ok when the viewpoints update
                         // succeeded. Any other combination keeps the scene result.
                         if (res1 == Result.Ok && res == Result.Ok_Continue)

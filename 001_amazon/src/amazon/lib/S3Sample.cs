@@ -665,7 +665,7 @@ namespace amazon.lib
                 this.maxBatchSize = maxBatchSize > 0 ? maxBatchSize : 1;
             }
 
-            public void Add(string name, Stream stream, string category, string[] metadata)
+            public void Add(string name, Stream stream, string category, string[] metadata = null)
             {
                 var copy = new MemoryStream();
                 if (stream.CanSeek)

@@ -40,7 +40,7 @@ namespace amazon.lib
         /// later chunk with the same hash is merged into that one rather than added.
         /// </summary>
         [Hidden]
-        internal IDictionary<ulong, Chunk> chunksHashMap = new Dictionary<ulong, Chunk>(UInt64Comparer.Instance);
+        internal IDictionary<ulong, Chunk> chunksHashMap = new Dictionary<ulong, Chunk>(vim.UInt64Comparer.Instance);
 
         [Hidden]
         internal IDictionary<string, Changes> categoryChanges;
@@ -507,11 +507,11 @@ namespace amazon.lib
 
                 if (!categoryConflicts.TryGetValue(category, out tempConflicts))
                 {
-                    tempConflicts = new Dictionary<int, string>(IntComparer.Instance);
+                    tempConflicts = new Dictionary<int, string>(vim.IntComparer.Instance);
                     categoryConflicts.Add(category, tempConflicts);
                 }
             }
-            Dictionary<int, ulong> idtoHash = new Dictionary<int, ulong>(IntComparer.Instance);
+            Dictionary<int, ulong> idtoHash = new Dictionary<int, ulong>(vim.IntComparer.Instance);
             // Maps each locally inserted chunk's Id to its hash. Hashes not present in
             // chunksHashMap, or chunks that are not ISceneElement, are skipped.
             if (locallyInserted != null)

@@ -8,8 +8,6 @@ using vim;
 using LitJson;
 using amazon.lib;
 using threading;
-using vim.editor.commands;
-using vim.exec;
 
 namespace project.settings
 {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using aux;
 using ralveto;
-using vim.Avim;
 using amazon.lib;
 using ui.common;
 using ui.screens;

@@ -3,7 +3,6 @@ using vim;
 using UnityEngine;
 using aux;
 using ralveto;
-using vim.Avim;
 using ui.screens;
 using Vector3 = UnityEngine.Vector3;
 

@@ -1,7 +1,6 @@
 using vim;
 using UnityEngine;
 using aux;
-using vim.Avim;
 using ui.screens;
 using Vector3 = UnityEngine.Vector3;
 

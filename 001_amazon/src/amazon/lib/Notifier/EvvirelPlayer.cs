@@ -60,6 +60,7 @@ namespace amazon.lib.Notifier {
             this.CustomProperties.Add(13, new Obj(this.LastName));
             this.CustomProperties.Add(20, new Obj((string)null));
             this.CustomProperties.Add(21, new Obj((string)null));
+            this.CustomProperties.Add((int)EPropertyKey.METACAM_WINDOW_ID, new Obj(0));
             // Defaults are added first so every standard key exists even when playerProperties is
             // null; incoming values then overwrite them.
             this.CacheProperties(playerProperties);

@@ -1,9 +1,7 @@
 using System;
 using System.Collections;
 
-using amazon.aws;
 using amazon.aws.@base;
-using amazon.aws.wrapper;
 using amazon.lib;
 
 using application.logic;
@@ -19,7 +17,6 @@ using UnityEngine;
 
 using vim;
 
-using Stopwatch = aux.Stopwatch;
 
 namespace ui.screens.login
 {

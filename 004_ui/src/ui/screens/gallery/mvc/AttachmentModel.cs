@@ -49,6 +49,14 @@ namespace ui.screens.gallery.mvc {
         /// A PDF opens externally, with a busy indicator shown until it opens; an image opens in
         /// the full view.
         /// </summary>
+        /// <summary>
+        /// Attachments belong to their issues and are not deleted from the gallery (its delete
+        /// button stays blocked).
+        /// </summary>
+        public override bool Delete() {
+            return false;
+        }
+
         public override void Action() {
             if (aux.TypeHelper.IsTypeOf(Attachment, Marker.BaseAttachmentComment.MimeEnum.pdf)) {
                 IsIndicatorVisible = true;

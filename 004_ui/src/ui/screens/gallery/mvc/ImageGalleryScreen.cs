@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using vim.Exceptions;
 using UnityEngine;
 using aux;
 using iGUI;

@@ -11,7 +11,6 @@ namespace ui.screens.gallery.mvc
     using application.logic;
 
     using ralveto;
-    using ralveto.core;
 
     public sealed class VideoTrackElementModel : ImageBasedOnDocumentModel
     {

@@ -11,7 +11,6 @@ namespace ui.screens.gallery.mvc
     using vim;
     using static vim.Marker;
     using ralveto;
-    using ralveto.core;
 
     using aux;
     using application.logic;
