@@ -12,7 +12,7 @@ namespace amazon.Tests
 		class LinkedApp : AppCommon
 		{
 			readonly int id;
-			public LinkedApp peer;
+			public AppCommon peer;
 			public readonly List<string> log = new List<string>();
 
 			public LinkedApp(int id) : base(new AppConfig { type = AppType.Console }) { this.id = id; }
@@ -108,6 +108,29 @@ namespace amazon.Tests
 			res = RPC.Result.OK;
 			a.rpc.request(b, "rpcRequestSum", MsgStrings.SerializeToBytes(new MsgStrings { list = new List<string> { "x" } }), (r, data) => res = r);
 			Assert.Equal(RPC.Result.Exception, res);
+		}
+
+		[Fact]
+		public void AppsLearnWhoHoldsALockOfTheService()
+		{
+			// the service's share app tells every app who took or freed a lock (rpcActionLockHost)
+			var service = new LinkedApp(0);
+			var share = new AppShareMirrorClient(0, new AppConfig { type = AppType.Share });
+			service.peer = share;
+			var events = new List<string>();
+			share.eventOnLockHost += (id, folder, peer) => events.Add(id + " " + folder + " " + peer);
+			Action<int> replicate = peer => service.rpc.action("rpcActionLockHost", MsgArg.SerializeToBytes(new MsgArg
+			{
+				asInt = new MsgArgInt { val = peer },
+				asStrings = new MsgStrings { list = new List<string> { "LockHostDB", "p1" } },
+			}), share);
+
+			replicate(3);
+			Assert.True(share.IsLockHost("LockHostDB", "P1"));
+			Assert.False(share.IsLockHost("LockHostProject", "p1"));
+			replicate(-1);
+			Assert.False(share.IsLockHost("LockHostDB", "p1"));
+			Assert.Equal(new[] { "LockHostDB p1 3", "LockHostDB p1 -1" }, events);
 		}
 
 		[Fact]

@@ -139,6 +139,7 @@ namespace ui.Tests
 					process.Kill();
 				process.WaitForExit();
 			}
+			Directory.Delete(folder, true);
 			lock (viewer.Lines)
 				viewer.Lines = new List<string>(viewer.Lines);
 			return viewer;

@@ -7,17 +7,6 @@ using vim;
 
 namespace DorviLin
 {
-	/// <summary>
-	/// How a CAD host shows the clash: flags of the clash toolbar.
-	/// </summary>
-	[Flags]
-	public enum ClashView {
-		None = 0,
-		Isolate = 1 << 0,
-		SectionBox = 1 << 1,
-		Transparent = 1 << 2,
-	}
-
 	// The viewer's side of the service: its start and end, the project and DB locks, and the
 	// requests it makes to the service and to the CAD hosts.
 	public partial class ViewerMaster

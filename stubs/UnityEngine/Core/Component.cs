@@ -26,24 +26,11 @@ namespace UnityEngine {
 			}
 		}
 
-		public string tag {
-			get { return go != null ? go.tag : "Untagged"; }
-			set { go.tag = value; }
-		}
-
-		public bool CompareTag(string tag) {
-			return go != null && go.CompareTag(tag);
-		}
-
 		public T GetComponent<T>() {
 			return go != null ? go.GetComponent<T>() : default(T);
 		}
 
 		public Component GetComponent(Type type) {
-			return go != null ? go.GetComponent(type) : null;
-		}
-
-		public Component GetComponent(string type) {
 			return go != null ? go.GetComponent(type) : null;
 		}
 
@@ -103,14 +90,6 @@ namespace UnityEngine {
 			return go.GetComponentInParent(t);
 		}
 
-		public T[] GetComponentsInParent<T>() {
-			return go.GetComponentsInParent<T>();
-		}
-
-		public T[] GetComponentsInParent<T>(bool includeInactive) {
-			return go.GetComponentsInParent<T>(includeInactive);
-		}
-
 		public void SendMessage(string methodName) {
 			go.SendMessage(methodName);
 		}
@@ -125,10 +104,6 @@ namespace UnityEngine {
 
 		public void SendMessage(string methodName, object value, SendMessageOptions options) {
 			go.SendMessage(methodName, value, options);
-		}
-
-		public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) {
-			go.BroadcastMessage(methodName, parameter, options);
 		}
 
 		internal override void DestroyNow() {
@@ -171,8 +146,6 @@ namespace UnityEngine {
 		[NonSerialized]
 		internal bool enabledState;
 
-		public bool useGUILayout { get; set; } = true;
-
 		internal override void OnEnabledChanged() {
 			Engine.Sync(this);
 		}
@@ -188,24 +161,7 @@ namespace UnityEngine {
 		// ---- coroutines ----
 
 		public Coroutine StartCoroutine(IEnumerator routine) {
-			return Coroutines.Start(this, routine, null);
-		}
-
-		public Coroutine StartCoroutine(string methodName) {
-			return StartCoroutine(methodName, null);
-		}
-
-		public Coroutine StartCoroutine(string methodName, object value) {
-			IEnumerator routine = Messages.Call(this, methodName, value, true) as IEnumerator;
-			if(routine == null) {
-				Debug.LogError("Coroutine '" + methodName + "' couldn't be started!");
-				return null;
-			}
-			return Coroutines.Start(this, routine, methodName);
-		}
-
-		public Coroutine StartCoroutine_Auto(IEnumerator routine) {
-			return StartCoroutine(routine);
+			return Coroutines.Start(this, routine);
 		}
 
 		public void StopCoroutine(IEnumerator routine) {
@@ -216,38 +172,8 @@ namespace UnityEngine {
 			Coroutines.Stop(this, c => c == routine);
 		}
 
-		public void StopCoroutine(string methodName) {
-			Coroutines.Stop(this, c => c.methodName == methodName);
-		}
-
 		public void StopAllCoroutines() {
 			Coroutines.Stop(this, c => true);
-		}
-
-		// ---- delayed calls ----
-
-		public void Invoke(string methodName, float time) {
-			Invokes.Add(this, methodName, time, -1f);
-		}
-
-		public void InvokeRepeating(string methodName, float time, float repeatRate) {
-			Invokes.Add(this, methodName, time, repeatRate);
-		}
-
-		public void CancelInvoke() {
-			Invokes.Cancel(this, null);
-		}
-
-		public void CancelInvoke(string methodName) {
-			Invokes.Cancel(this, methodName);
-		}
-
-		public bool IsInvoking() {
-			return Invokes.IsInvoking(this, null);
-		}
-
-		public bool IsInvoking(string methodName) {
-			return Invokes.IsInvoking(this, methodName);
 		}
 	}
 }

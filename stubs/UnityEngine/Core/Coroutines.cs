@@ -10,7 +10,6 @@ namespace UnityEngine {
 	public sealed class Coroutine : YieldInstruction {
 		internal MonoBehaviour owner;
 		internal IEnumerator root;
-		internal string methodName;
 		internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
 		internal object waitingOn;
 		internal int yieldFrame;
@@ -75,7 +74,7 @@ namespace UnityEngine {
 
 		internal enum Phase { AfterUpdate, EndOfFrame }
 
-		internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine, string methodName) {
+		internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine) {
 			if(routine == null) {
 				throw new NullReferenceException("routine is null");
 			}
@@ -83,7 +82,7 @@ namespace UnityEngine {
 				Debug.LogError("Coroutine couldn't be started because the game object '" + (Object.IsNull(owner) ? "null" : owner.name) + "' is inactive!");
 				return null;
 			}
-			Coroutine c = new Coroutine { owner = owner, root = routine, methodName = methodName };
+			Coroutine c = new Coroutine { owner = owner, root = routine };
 			c.stack.Push(routine);
 			running.Add(c);
 			Step(c);
@@ -183,51 +182,6 @@ namespace UnityEngine {
 			foreach(Coroutine c in running.ToArray()) {
 				if(ReferenceEquals(c.owner, owner) && match(c)) {
 					Finish(c);
-				}
-			}
-		}
-	}
-
-	/// <summary>Invoke/InvokeRepeating: calls by method name after a delay.</summary>
-	internal static class Invokes {
-		private sealed class Entry {
-			internal MonoBehaviour owner;
-			internal string method;
-			internal float time;
-			internal float repeat;
-		}
-
-		private static readonly List<Entry> entries = new List<Entry>();
-
-		internal static void Add(MonoBehaviour owner, string method, float delay, float repeat) {
-			entries.Add(new Entry { owner = owner, method = method, time = Time.time + delay, repeat = repeat });
-		}
-
-		internal static void Cancel(MonoBehaviour owner, string method) {
-			entries.RemoveAll(e => ReferenceEquals(e.owner, owner) && (method == null || e.method == method));
-		}
-
-		internal static bool IsInvoking(MonoBehaviour owner, string method) {
-			return entries.Exists(e => ReferenceEquals(e.owner, owner) && (method == null || e.method == method));
-		}
-
-		internal static void Run() {
-			float now = Time.time;
-			foreach(Entry e in entries.ToArray()) {
-				if(e.time > now || !entries.Contains(e)) {
-					continue;
-				}
-				if(Object.IsNull(e.owner)) {
-					entries.Remove(e);
-					continue;
-				}
-				if(e.repeat > 0f) {
-					e.time += e.repeat;
-				} else {
-					entries.Remove(e);
-				}
-				if(e.owner.isActiveAndEnabled || e.owner.go.activeInHierarchy) {
-					Messages.Call(e.owner, e.method);
 				}
 			}
 		}

@@ -230,7 +230,6 @@ namespace UnityEngine {
 				Messages.Call(mb, "OnDisable");
 			}
 			Coroutines.Stop(mb, c => true);
-			Invokes.Cancel(mb, null);
 			if(mb.awoken) {
 				Messages.Call(mb, "OnDestroy");
 			}

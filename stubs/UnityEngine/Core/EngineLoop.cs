@@ -7,7 +7,7 @@ using System.Threading;
 namespace UnityEngine {
 	/// <summary>
 	/// The frame loop. One frame: time and input advance, Start for new scripts, FixedUpdate, Update, coroutines
-	/// (null, WaitForSeconds, nested, WWW ...), Invoke calls, LateUpdate, UI layout of changed rectangles, OnGUI (Layout,
+	/// (null, WaitForSeconds, nested, WWW ...), LateUpdate, UI layout of changed rectangles, OnGUI (Layout,
 	/// the queued input events, Repaint), coroutines waiting for the end of the frame; delayed Destroy between the phases.
 	/// </summary>
 	public static class EngineLoop {
@@ -43,7 +43,6 @@ namespace UnityEngine {
 				CallAll("FixedUpdate");
 				CallAll("Update");
 				Engine.FlushDestroyed();
-				Invokes.Run();
 				Coroutines.Resume(Coroutines.Phase.AfterUpdate);
 				Engine.FlushDestroyed();
 				CallAll("LateUpdate");

@@ -55,8 +55,6 @@ namespace UnityEngine {
 
 		public string tag { get; set; }
 
-		public bool isStatic { get; set; }
-
 		public bool activeSelf {
 			get { return activeSelfFlag; }
 		}
@@ -83,10 +81,6 @@ namespace UnityEngine {
 			activeSelfFlag = value;
 		}
 
-		public bool CompareTag(string tagName) {
-			return tag == tagName;
-		}
-
 		// ---- components ----
 
 		public T AddComponent<T>() where T : Component {
@@ -104,15 +98,6 @@ namespace UnityEngine {
 		public Component GetComponent(Type type) {
 			foreach(Component c in components) {
 				if(!IsNull(c) && type.IsInstanceOfType(c)) {
-					return c;
-				}
-			}
-			return null;
-		}
-
-		public Component GetComponent(string type) {
-			foreach(Component c in components) {
-				if(!IsNull(c) && c.GetType().Name == type) {
 					return c;
 				}
 			}
@@ -205,15 +190,7 @@ namespace UnityEngine {
 			return all.Length > 0 ? all[0] : null;
 		}
 
-		public T[] GetComponentsInParent<T>() {
-			return GetComponentsInParent<T>(false);
-		}
-
-		public T[] GetComponentsInParent<T>(bool includeInactive) {
-			return Convert<T>(GetComponentsInParent(typeof(T), includeInactive));
-		}
-
-		public Component[] GetComponentsInParent(Type type, bool includeInactive) {
+		private Component[] GetComponentsInParent(Type type, bool includeInactive) {
 			List<Component> list = new List<Component>();
 			for(Transform t = transform; t != null; t = t.parent) {
 				if(includeInactive || t.gameObject.activeInHierarchy) {
@@ -258,12 +235,6 @@ namespace UnityEngine {
 			}
 		}
 
-		public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) {
-			foreach(MonoBehaviour mb in GetComponentsInChildren<MonoBehaviour>()) {
-				Messages.Send(mb, methodName, parameter);
-			}
-		}
-
 		// ---- find ----
 
 		/// <summary>An active object by name, or by a path "a/b/c" from a root object.</summary>
@@ -289,29 +260,6 @@ namespace UnityEngine {
 				}
 			}
 			return null;
-		}
-
-		public static GameObject FindWithTag(string tag) {
-			foreach(GameObject go in Engine.AllGameObjects()) {
-				if(go.activeInHierarchy && go.tag == tag) {
-					return go;
-				}
-			}
-			return null;
-		}
-
-		public static GameObject FindGameObjectWithTag(string tag) {
-			return FindWithTag(tag);
-		}
-
-		public static GameObject[] FindGameObjectsWithTag(string tag) {
-			List<GameObject> list = new List<GameObject>();
-			foreach(GameObject go in Engine.AllGameObjects()) {
-				if(go.activeInHierarchy && go.tag == tag) {
-					list.Add(go);
-				}
-			}
-			return list.ToArray();
 		}
 
 		internal override void DestroyNow() {

@@ -54,7 +54,7 @@ namespace UnityEngine {
 			set { rotation = Quaternion.Euler(value); }
 		}
 
-		public Vector3 lossyScale {
+		internal Vector3 lossyScale {
 			get {
 				Vector3 s = localScl;
 				for(Transform p = parentTransform; p != null; p = p.parentTransform) {
@@ -79,20 +79,15 @@ namespace UnityEngine {
 			set { rotation = Quaternion.LookRotation(value); }
 		}
 
-		public Matrix4x4 localToWorldMatrix {
+		internal Matrix4x4 localToWorldMatrix {
 			get {
 				Matrix4x4 m = Matrix4x4.TRS(LocalPos, localRot, localScl);
 				return parentTransform == null ? m : parentTransform.localToWorldMatrix * m;
 			}
 		}
 
-		public Matrix4x4 worldToLocalMatrix {
+		internal Matrix4x4 worldToLocalMatrix {
 			get { return localToWorldMatrix.inverse; }
-		}
-
-		public void SetPositionAndRotation(Vector3 position, Quaternion rotation) {
-			this.position = position;
-			this.rotation = rotation;
 		}
 
 		// ---- hierarchy ----
@@ -100,16 +95,6 @@ namespace UnityEngine {
 		public Transform parent {
 			get { return parentTransform; }
 			set { SetParent(value, true); }
-		}
-
-		public Transform root {
-			get {
-				Transform t = this;
-				while(t.parentTransform != null) {
-					t = t.parentTransform;
-				}
-				return t;
-			}
 		}
 
 		public int childCount {
@@ -187,25 +172,6 @@ namespace UnityEngine {
 			return t;
 		}
 
-		public Transform FindChild(string n) {
-			return Find(n);
-		}
-
-		public bool IsChildOf(Transform p) {
-			for(Transform t = this; t != null; t = t.parentTransform) {
-				if(ReferenceEquals(t, p)) {
-					return true;
-				}
-			}
-			return false;
-		}
-
-		public void DetachChildren() {
-			foreach(Transform c in children.ToArray()) {
-				c.SetParent(null, true);
-			}
-		}
-
 		public int GetSiblingIndex() {
 			return parentTransform != null ? parentTransform.children.IndexOf(this) : Engine.RootIndex(this);
 		}
@@ -217,10 +183,6 @@ namespace UnityEngine {
 			List<Transform> list = parentTransform.children;
 			list.Remove(this);
 			list.Insert(Mathf.Clamp(index, 0, list.Count), this);
-		}
-
-		public void SetAsFirstSibling() {
-			SetSiblingIndex(0);
 		}
 
 		public void SetAsLastSibling() {
@@ -263,14 +225,6 @@ namespace UnityEngine {
 
 		public Vector3 InverseTransformDirection(float x, float y, float z) {
 			return InverseTransformDirection(new Vector3(x, y, z));
-		}
-
-		public Vector3 TransformVector(Vector3 v) {
-			return localToWorldMatrix.MultiplyVector(v);
-		}
-
-		public Vector3 InverseTransformVector(Vector3 v) {
-			return worldToLocalMatrix.MultiplyVector(v);
 		}
 
 		// ---- motion ----
@@ -327,12 +281,6 @@ namespace UnityEngine {
 			} else {
 				rotation = q * rotation;
 			}
-		}
-
-		public void RotateAround(Vector3 point, Vector3 axis, float angle) {
-			Quaternion q = Quaternion.AngleAxis(angle, axis);
-			position = point + q * (position - point);
-			rotation = q * rotation;
 		}
 
 		public void LookAt(Transform target) {

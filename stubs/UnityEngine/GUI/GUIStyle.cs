@@ -13,6 +13,7 @@ namespace UnityEngine {
 	public class GUIStyleState {
 		public Texture2D background { get; set; }
 		public Color textColor { get; set; } = Color.black;
+
 		internal GUIStyleState Copy() {
 			return new GUIStyleState { background = background, textColor = textColor };
 		}

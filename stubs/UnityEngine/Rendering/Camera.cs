@@ -40,7 +40,7 @@ namespace UnityEngine {
 		public static Camera main {
 			get {
 				foreach(Camera c in cameras) {
-					if(!c.destroyed && c.enabled && c.gameObject.activeInHierarchy && c.CompareTag("MainCamera")) {
+					if(!c.destroyed && c.enabled && c.gameObject.activeInHierarchy && c.gameObject.tag == "MainCamera") {
 						return c;
 					}
 				}

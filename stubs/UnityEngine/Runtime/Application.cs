@@ -31,9 +31,6 @@ namespace UnityEngine {
 
 		public static event LogCallback logMessageReceived;
 
-		/// <summary>Raised after OnApplicationQuit has been sent to the scripts.</summary>
-		public static event Action quitting;
-
 		/// <summary>The platform the program runs on (set it to run the code paths of another one).</summary>
 		public static RuntimePlatform platform { get; set; } = DetectPlatform();
 
@@ -50,8 +47,6 @@ namespace UnityEngine {
 		}
 
 		public static int targetFrameRate { get; set; } = -1;
-
-		public static bool runInBackground { get; set; }
 
 		public static SystemLanguage systemLanguage {
 			get {
@@ -119,7 +114,7 @@ namespace UnityEngine {
 			traceTypes[logType] = stackTraceType;
 		}
 
-		public static StackTraceLogType GetStackTraceLogType(LogType logType) {
+		internal static StackTraceLogType GetStackTraceLogType(LogType logType) {
 			StackTraceLogType t;
 			return traceTypes.TryGetValue(logType, out t) ? t : StackTraceLogType.ScriptOnly;
 		}
@@ -132,10 +127,6 @@ namespace UnityEngine {
 		}
 
 		internal static void RaiseQuitting() {
-			Action handler = quitting;
-			if(handler != null) {
-				handler();
-			}
 			PlayerPrefs.Save();
 		}
 

@@ -207,18 +207,25 @@ namespace UnityEngine {
 
 	[RequireComponent(typeof(RectTransform))]
 	public sealed class Canvas : Behaviour {
+		private float scale = 1f;
+
 		public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
 		public Camera worldCamera { get; set; }
-		public float scaleFactor { get; set; } = 1f;
-		public float referencePixelsPerUnit { get; set; } = 100f;
+
+		/// <summary>A screen canvas is scaled by it: its rectangle is the screen size divided by it.</summary>
+		public float scaleFactor {
+			get { return scale; }
+			set {
+				scale = value;
+				if(renderMode != RenderMode.WorldSpace && transform.parent == null) {
+					transform.localScale = new Vector3(value, value, value);
+				}
+			}
+		}
+
 		public bool pixelPerfect { get; set; }
 		public bool overridePixelPerfect { get; set; }
-		public bool overrideSorting { get; set; }
 		public int sortingOrder { get; set; }
-		public int sortingLayerID { get; set; }
-		public string sortingLayerName { get; set; } = "Default";
-		public float planeDistance { get; set; } = 100f;
-		public int targetDisplay { get; set; }
 
 		public bool isRootCanvas {
 			get {
@@ -231,23 +238,6 @@ namespace UnityEngine {
 			}
 		}
 
-		public Canvas rootCanvas {
-			get {
-				Canvas root = this;
-				for(Transform t = transform.parent; t != null; t = t.parent) {
-					Canvas c = t.GetComponent<Canvas>();
-					if(c != null) {
-						root = c;
-					}
-				}
-				return root;
-			}
-		}
-
-		public Rect pixelRect {
-			get { return new Rect(0f, 0f, Screen.width, Screen.height); }
-		}
-
 		/// <summary>A root canvas on the screen is centred on it (its world space is screen pixels).</summary>
 		internal override void OnAdded() {
 			if(transform.parent == null) {
@@ -255,14 +245,8 @@ namespace UnityEngine {
 			}
 		}
 
-		public static event Action willRenderCanvases;
-
 		public static void ForceUpdateCanvases() {
 			UI.LayoutRebuilder.RebuildMarked();
-			Action handler = willRenderCanvases;
-			if(handler != null) {
-				handler();
-			}
 		}
 	}
 
