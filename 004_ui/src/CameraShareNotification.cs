@@ -9,6 +9,7 @@ using ui.screens;
 using ui.text;
 using aux;
 using application.logic;
+using services;
 using NetworkUser = amazon.lib.Notifier.NetworkUser;
 
 public class CameraShareNotification : BaseNotification {

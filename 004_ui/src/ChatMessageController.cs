@@ -5,6 +5,7 @@ using System.IO;
 using iGUI;
 using UnityEngine;
 using vim;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Chat input for marker comments: text plus image, clipboard, photo and PDF attachments, each sent
@@ -210,7 +211,7 @@ public class ChatMessageController : MonoBehaviour
 
             Destroy(preview);
             Destroy(fittedTexture);
-            string mime = Marker.BaseAttachmentComment.Mime[(int) Marker.AttachType.IMAGE];
+            string mime = Marker.BaseAttachmentComment.Mime[(int) Marker.BaseAttachmentComment.MimeEnum.Jpeg];
             string author = aux.Singleton<services.AccountController>.Instance.UserEmail;
             var newAtt = new Marker.AttachmentComment(author, mime, stream.Length, "clipboard.jpg", stream, previewStream);
             content.AddAttach(new MarkerMessageContent.Attach(newAtt, MarkerMessageContent.eAttachType.IMG));
@@ -256,7 +257,7 @@ public class ChatMessageController : MonoBehaviour
         Destroy(preview);
         Destroy(textureFit);
 
-        string mime = Marker.BaseAttachmentComment.Mime[(int) Marker.AttachType.IMAGE];
+        string mime = Marker.BaseAttachmentComment.Mime[(int) Marker.BaseAttachmentComment.MimeEnum.Jpeg];
         string author = aux.Singleton<services.AccountController>.Instance.UserEmail;
         var newAtt = new Marker.AttachmentComment(author, mime, stream.Length, Path.GetFileName(path), stream, previewStream);
         content.AddAttach(new MarkerMessageContent.Attach(newAtt, MarkerMessageContent.eAttachType.IMG));
@@ -332,7 +333,7 @@ public class ChatMessageController : MonoBehaviour
         }
 
         var stream = new MemoryStream(bytes);
-        string mime = Marker.BaseAttachmentComment.Mime[(int) Marker.AttachType.PDF];
+        string mime = Marker.BaseAttachmentComment.Mime[(int) Marker.BaseAttachmentComment.MimeEnum.Pdf];
         string author = aux.Singleton<services.AccountController>.Instance.UserEmail;
         var newAtt = new Marker.AttachmentComment(author, mime, stream.Length, Path.GetFileName(path), stream, null);
         content.AddAttach(new MarkerMessageContent.Attach(newAtt, MarkerMessageContent.eAttachType.PDF));
@@ -363,7 +364,7 @@ public class ChatMessageController : MonoBehaviour
             Destroy(preview);
             Destroy(texture);
 
-            string mime = Marker.BaseAttachmentComment.Mime[(int) Marker.AttachType.IMAGE];
+            string mime = Marker.BaseAttachmentComment.Mime[(int) Marker.BaseAttachmentComment.MimeEnum.Jpeg];
             string author = aux.Singleton<services.AccountController>.Instance.UserEmail;
             // Colons are replaced with dots so the name has no ':' characters, e.g. "photo
             // 05.03.2024 14.07.09.jpg".

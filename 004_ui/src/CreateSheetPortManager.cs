@@ -18,7 +18,8 @@ public partial class CreateSheetPortManager : MonoBehaviour, IGestureHandler, IV
 	{
 		EMPTY,
 		PARTIAL,
-		FULL_OVERLAY
+		FULL_OVERLAY,
+		OUTSIDE = EMPTY
 	}
 	
 	[SerializeField]
@@ -279,7 +280,7 @@ public partial class CreateSheetPortManager : MonoBehaviour, IGestureHandler, IV
 		}
 		bool flag = false;
 		Vector2 position = rect.position;
-		if (!MarkupHelper.Math2d.ApproximatelySame(currentImageRect.position, position))
+		if (!aux.MarkupHelper.Math2d.ApproximatelySame(currentImageRect.position, position))
 		{
 			// Offsets within 2 px of zero snap to zero, which stops small jitter from moving the
 			// container.
@@ -294,7 +295,7 @@ public partial class CreateSheetPortManager : MonoBehaviour, IGestureHandler, IV
 			markupsContainer.setPosition(position);
 			flag = true;
 		}
-		if (!MarkupHelper.Math2d.ApproximatelySame(currentImageRect.size, rect.size))
+		if (!aux.MarkupHelper.Math2d.ApproximatelySame(currentImageRect.size, rect.size))
 		{
 			for (int i = 0; i < allShapes.Count; i++)
 			{

@@ -60,6 +60,23 @@ public class EditDateGUI : MonoBehaviour
         yearField.labelColor = inputsColor;
     }
 
+    /// <summary>
+    /// The entered date (year 20yy); false when a field is empty or the day does not exist in
+    /// that month.
+    /// </summary>
+    public bool CurrentEnteredDate(out DateTime date)
+    {
+        date = DateTime.MinValue;
+        int day, month, year;
+        if (!int.TryParse(dayField.Value, out day) || !int.TryParse(monthField.Value, out month) || !int.TryParse(yearField.Value, out year))
+            return false;
+        year += 2000;
+        if (month < 1 || month > 12 || day < 1 || day > DateTime.DaysInMonth(year, month))
+            return false;
+        date = new DateTime(year, month, day);
+        return true;
+    }
+
     public void Refresh(DateTime date)
     {
         Refresh(date.Day, date.Month, date.Year);

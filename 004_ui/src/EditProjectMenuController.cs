@@ -43,7 +43,7 @@ public sealed class EditProjectMenuController
 		bool isProjectMayBeModified = LoadedProject.AllChangeOperationsDisabled() == false;
 		bool isCacheExist = isProjectLoaded && prj.Prj4_IsExistCads();
 		bool isUserLogged = UserInfo.CurrentUser != null;
-		bool isEditorAvalable = RevisionControl.IsEditorAvalable();
+		bool isEditorAvalable = amazon.lib.RevisionControl.IsEditorAvalable();
 		// Ordinal string comparison, so versions are compared character by character; "v10.00"
 		// sorts before "v4.00".
 		bool isProjectVersionSupported = isProjectLoaded && String.Compare(prj.Params.version, "v4.00") >= 0;
@@ -111,7 +111,7 @@ public sealed class EditProjectMenuController
 		// Refresh decides.
 		editMenuComboBox.ToggleButon.setEnabled(!binaryConsolidated && !vrForced);
 
-		var enabled = RevisionControl.IsEditorAvalable();
+		var enabled = amazon.lib.RevisionControl.IsEditorAvalable();
 		sceneAndShedulerElement.setEnabled(enabled);
 		lightingAndMaterialsElement.setEnabled(enabled);
 		visualsElement.setEnabled(enabled);

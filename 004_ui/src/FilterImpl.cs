@@ -71,6 +71,34 @@ public class FilterImpl<T> : Filter<T>
 		return true;
 	}
 
+	/// <summary>The items that pass, in their order.</summary>
+	public List<T> PassFilter(IEnumerable<T> items)
+	{
+		var result = new List<T>();
+		if (items == null)
+			return result;
+		foreach (var item in items)
+		{
+			if (PassFilter(item))
+				result.Add(item);
+		}
+		return result;
+	}
+
+	/// <summary>The items that do not pass, in their order.</summary>
+	public List<T> ExcludeFilter(IEnumerable<T> items)
+	{
+		var result = new List<T>();
+		if (items == null)
+			return result;
+		foreach (var item in items)
+		{
+			if (!PassFilter(item))
+				result.Add(item);
+		}
+		return result;
+	}
+
 	public void FireOnFilterChanged()
 	{
 		if (OnFilterChanged != null)

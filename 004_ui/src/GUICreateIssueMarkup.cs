@@ -21,7 +21,7 @@ public class GUICreateIssueMarkup : MonoBehaviour, ISheetControl {
 			eEDIT
 		}
 
-		public OpenData(Mode editMode, Action<ReturnData> finishHandler, Action cancelHandler, bool allowSetPositionMode) {
+		public OpenData(Mode editMode, Action<ReturnData> finishHandler, Action cancelHandler, bool allowSetPositionMode = false) {
 			this.editMode = editMode;
 			this.finishHandler = finishHandler;
 			this.cancelHandler = cancelHandler;

@@ -16,6 +16,7 @@ using iGUI;
 using ui.common;
 
 using MimeEnum = vim.Marker.BaseAttachmentComment.MimeEnum;
+using Vector2 = UnityEngine.Vector2;
 
 public class GUIMarkerChat : MonoBehaviour, iMarkerPanel
 {
@@ -756,8 +757,8 @@ public class GUIMarkerChat : MonoBehaviour, iMarkerPanel
 			// A pending attachment jump takes precedence over sticking to the bottom.
 			if (attachToSelect == null)
 			{
-				StopCoroutine("RepositionScrollOnBottom");
-				StartCoroutine(RepositionScrollOnBottom());
+				if (repositionScrollRoutine != null) StopCoroutine(repositionScrollRoutine);
+				repositionScrollRoutine = StartCoroutine(RepositionScrollOnBottom());
 			}
 		}
 	}
@@ -838,6 +839,7 @@ public class GUIMarkerChat : MonoBehaviour, iMarkerPanel
 		scrollView.refreshRect();
 	}
 
+	private Coroutine repositionScrollRoutine; // the running RepositionScrollOnBottom, stopped before a new one starts
 	private IEnumerator RepositionScrollOnBottom()
 	{
 		yield return new WaitForSeconds(0f);

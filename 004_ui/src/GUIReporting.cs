@@ -198,7 +198,7 @@ public class GUIReporting : ui.common.Screen
     {
 		// Captures the project so a reply that arrives after the user switches project is dropped.
 		var _project = project;
-		RevisionControl.Request_ProjectGet(_project, (res,data)=>{        
+		amazon.lib.RevisionControl.Request_ProjectGet(_project, (res,data)=>{        
             if(res != Result.OK || _project != project)             
                 return;		            
 
@@ -218,7 +218,7 @@ public class GUIReporting : ui.common.Screen
     {
     	ClearError();
 		var _project = project;
-        RevisionControl.Request_ProjectEditField(_project,"sendReports",!check ? "false" : "true",res=>{        
+        amazon.lib.RevisionControl.Request_ProjectEditField(_project,"sendReports",!check ? "false" : "true",res=>{        
             if(_project==project && res == Result.OK)            
             {
                 sendEmailReportsToggle.CurrentState = !check ? ToggleButton.ToggleState.OFF : ToggleButton.ToggleState.ON;
@@ -245,7 +245,7 @@ public class GUIReporting : ui.common.Screen
     		return;
 		
 		var _project = project;
-        RevisionControl.Request_ProjectReportMembersEdit(_project, newUserEmail.Value,currentPeriod, true,
+        amazon.lib.RevisionControl.Request_ProjectReportMembersEdit(_project, newUserEmail.Value,currentPeriod, true,
             (res)=>{                        
                 if(_project==project && res == Result.OK)
                     updateMembers();
@@ -261,7 +261,7 @@ public class GUIReporting : ui.common.Screen
 		var _project = project;
         // Unlike the other handlers, this callback does not check that the project is unchanged,
         // so a late reply still reloads the list.
-        RevisionControl.Request_ProjectReportMembersEdit(_project, um.email, um.period, um.IsUserActive,
+        amazon.lib.RevisionControl.Request_ProjectReportMembersEdit(_project, um.email, um.period, um.IsUserActive,
             res=>{
                 if(res==Result.OK)                                                
                     updateMembers();                                
@@ -272,7 +272,7 @@ public class GUIReporting : ui.common.Screen
     private void RemoveMember(ReportingUserElement userElem)
     {
 		var _project = project;
-        RevisionControl.Request_ProjectReportMembersDelete(_project,userElem.email,
+        amazon.lib.RevisionControl.Request_ProjectReportMembersDelete(_project,userElem.email,
             res=>{                    
                 if(_project == project && res == Result.OK)                    
                     updateMembers();                                   
@@ -313,12 +313,12 @@ public class GUIReporting : ui.common.Screen
     {
     	ClearError();
 		var _project = project;
-        RevisionControl.Request_ProjectReportMembersGet(_project,           
+        amazon.lib.RevisionControl.Request_ProjectReportMembersGet(_project,           
             (res,list)=>{
                 // A failed fetch is treated as an empty list, which removes every displayed
                 // member.
                 if(res != Result.OK)                
-                    Refresh(new List<RevisionControl.ProjectReportMember>());                                                           
+                    Refresh(new List<amazon.lib.RevisionControl.ProjectReportMember>());                                                           
                 else
                     Refresh(list);
             }
@@ -328,7 +328,7 @@ public class GUIReporting : ui.common.Screen
     private void SendReportToUserEmail()
     {
         ClearError();
-		RevisionControl.Request_ProjectReportSend(project,
+		amazon.lib.RevisionControl.Request_ProjectReportSend(project,
             res=>{
             });                       
                        
@@ -371,7 +371,7 @@ public class GUIReporting : ui.common.Screen
                          currentSorting == 2 ? "user" :
                                                "date";
 
-        RevisionControl.Request_ProjectReportHistorySend(project,start_date,finish_date,sorting,
+        amazon.lib.RevisionControl.Request_ProjectReportHistorySend(project,start_date,finish_date,sorting,
             res=>{
             });                       
                        
@@ -380,7 +380,7 @@ public class GUIReporting : ui.common.Screen
 
     #endregion
 
-    public void Refresh(List<RevisionControl.ProjectReportMember> list)
+    public void Refresh(List<amazon.lib.RevisionControl.ProjectReportMember> list)
     {
         // Every row is marked absent first; rows still unmarked after matching are the ones to
         // remove.

@@ -25,6 +25,12 @@ public abstract class Gesture : MonoBehaviour
 
 	protected readonly List<TouchInput.Touch> activeTouches = new List<TouchInput.Touch>();
 
+	/// <summary>The touches taking part in the gesture, in the order they began.</summary>
+	public IList<TouchInput.Touch> ActiveTouches
+	{
+		get { return activeTouches; }
+	}
+
 	public GestureState State { get; private set; }
 
 	public abstract bool IsRecognized(IList<TouchInput.Touch> touches);

@@ -19,7 +19,7 @@ public class IglooCamera : MonoBehaviour {
 
 	[HideInInspector]
 	public bool useSmoothTilting = false;
-	public enum IglooFieldOfView{Standard, Wide};
+	public enum IglooFieldOfView{Standard, Wide, NORMAL = Standard, WIDE = Wide};
 	public IglooFieldOfView iglooFieldOfView = IglooFieldOfView.Standard;
 	public LayerMask cullingMask;
 	

@@ -8,6 +8,8 @@ public sealed class MouseMove
 {
 	public Vector3 pixelPosition;
 	public Vector3 pixelDelta;
+	/// <summary>pixelDelta as a fraction of the screen size.</summary>
+	public Vector3 normalizedDelta;
 }
 
 /// <summary>The mouse wheel turned.</summary>

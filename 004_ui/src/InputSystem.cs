@@ -60,7 +60,8 @@ public sealed class InputSystem : MonoBehaviour
 		Vector3 position = Input.mousePosition;
 		if (position != lastMousePosition)
 		{
-			Events.CallSync(new MouseMove { pixelPosition = position, pixelDelta = position - lastMousePosition });
+			var delta = position - lastMousePosition;
+			Events.CallSync(new MouseMove { pixelPosition = position, pixelDelta = delta, normalizedDelta = new Vector3(delta.x / Mathf.Max(1, Screen.width), delta.y / Mathf.Max(1, Screen.height), 0) });
 			lastMousePosition = position;
 		}
 

@@ -129,7 +129,7 @@ public class IssueTrackerToolbar : MonoBehaviour
 			var projRef = proj.GetProjectReference();
 			if (projRef != null)
 			{
-				var item = RevisionControl.GetProjectsListItem(projRef);
+				var item = amazon.lib.RevisionControl.GetProjectsListItem(projRef);
 				enable = item != null && item.IsCloud;
 			}
 		}

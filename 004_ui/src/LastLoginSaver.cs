@@ -152,7 +152,7 @@ public class LastLoginSaver : MonoBehaviour
             {
                 Debug.Log("Restored ticket: " + email);
             }
-            else if (ri.res == ResultCode.VIM_RES_AUTHENTICATION_FAILED)
+            else if (ri.res == Result.AuthenticationFailed)
             {
                 SaveLastAuthentication(null, region);
                 PlayerPrefs.Save();

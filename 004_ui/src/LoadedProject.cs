@@ -68,7 +68,7 @@ public static class LoadedProject {
             var trumb = _loadedPrject.Prj4_GetTrumb();
             if ( trumb != null ) {
                 var content = trumb;
-                var contentSub = Project.ContentSubtype.Default;
+                var contentSub = Project.ContentSubtype.Preview;
                 amazon.lib.RevisionControl.Prj4_RequestContent( content, contentSub, OnLoadTitleTrumbRecieved, null, -1, 1 );
             }
         }

@@ -1,6 +1,8 @@
 using iGUI;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Debug helper that follows the device position on the loaded scene with a marker when

@@ -3,6 +3,7 @@ using System.Collections;
 using UnityEngine;
 using vim;
 using Vector3 = UnityEngine.Vector3;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Wraps Unity's location service: starts it, keeps the latest fix and maps it onto scene

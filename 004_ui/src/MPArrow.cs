@@ -86,7 +86,7 @@ public class MPArrow : MarkupShape
         List<Vector2> vertices = new List<Vector2>();
         vertices.Add(position.p1);
         vertices.Add(position.p2);
-        return MarkupHelper.Math2d.CalculateAABB(vertices.ToArray());
+        return aux.MarkupHelper.Math2d.CalculateAABB(vertices.ToArray());
     }
     public override void Move(Vector2 offset) {
         SetPosition(position.p1 + offset, position.p2 + offset);
@@ -214,7 +214,7 @@ public class MPArrow : MarkupShape
 
     public override bool IsClicked(Vector2 pos)
     {
-        bool isClicked = MarkupHelper.Math2d.IsPointNearLine(position, pos, lineThreshold);
+        bool isClicked = aux.MarkupHelper.Math2d.IsPointNearLine(position, pos, lineThreshold);
 
         return isClicked;
     }
@@ -256,7 +256,7 @@ public class MPArrow : MarkupShape
         vim.Marker.MarkupText text = null;
         List<vim.Marker.Vector2> points = null;
         // An arrow carries only stroke and arrow data; rect, fill, text and points stay null.
-        var markup = new vim.Marker.Markup( (vim.Marker.MarkupType)MarkupType.ARROW, rect, fill, stroke, text, arrow, points );
+        var markup = new vim.Marker.Markup( vim.Marker.MarkupType.Arrow, rect, fill, stroke, text, arrow, points );
         return markup;
     }
 

@@ -552,7 +552,7 @@ public class MPRect : MarkupShape
 			MarkupText mtext = GetVimText();
 			List<vim.Marker.Vector2> extraPoints = null;
 
-			MarkupType corresponding = type == eType.ELLIPSE ? MarkupType.Ellipse : type == eType.TEXT ? MarkupType.Text : MarkupType.Rectangle;
+			MarkupType corresponding = type == eType.ELLIPSE ? MarkupType.Ellipse : type == eType.TEXT ? MarkupType.Text : MarkupType.Rect;
 
 			Markup res = new Markup(corresponding, rect, fill, stroke, mtext, arrow, extraPoints);
 			return res;

@@ -5,6 +5,7 @@ using iGUI;
 using vim;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using Color = UnityEngine.Color;
 
 public partial class MapGrid : MonoBehaviour
 {

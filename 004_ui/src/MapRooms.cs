@@ -3,6 +3,7 @@ using aux;
 using System.Collections.Generic;
 using iGUI;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 public class MapRooms : MonoBehaviour
 {

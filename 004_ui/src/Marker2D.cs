@@ -3,6 +3,7 @@ using application.logic;
 using iGUI;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// On-screen issue or clash pin with a pulse and a jump animation.

@@ -73,7 +73,7 @@ public class MarkerAttachImage : MonoBehaviour, iMarkerAttachmentElement, IGotBa
 
 	void SetPreview(Texture texture)
 	{
-		TextureCache.RefreshGameObjectTexture(image as iGUIElement, texture);
+		TextureCache.RefreshGameObjectTexture(image, texture);
 	}
 
 
@@ -85,6 +85,6 @@ public class MarkerAttachImage : MonoBehaviour, iMarkerAttachmentElement, IGotBa
 	void OnDestroy()
 	{
 		// Releases this element's use of the cached texture so the cache can free it.
-		TextureCache.UnuseTexture(image as iGUIElement);
+		TextureCache.UnuseTexture(image);
 	}
 }

@@ -4,6 +4,7 @@ using iGUI;
 using UnityEngine;
 using vim;
 using ui.common;
+using aux;
 using Color = UnityEngine.Color;
 
 public class MarkerElementView : MonoBehaviour, IView

@@ -4,6 +4,7 @@ using iGUI;
 using ui.common;
 using vim;
 using aux;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// A caption with a value row. The value label and the multiple label are shown one at a time.
@@ -118,6 +119,8 @@ public class MarkerInfoCommonField : MonoBehaviour {
         Normal,
         Red,
         Blue,
+        DeadLine = Red,   // a passed deadline
+        Change = Blue,    // a field selected for change
     }
 
 }

@@ -48,7 +48,7 @@ public class MarkerSnapshotPreview : MonoBehaviour
             container.enabled = value;
             // Gestures stay active only while every flag is true; the preview must be visible and
             // an image must be loaded.
-            gestureEnableFlags.Set((int)eGestureEnableFlags.SelfVisible, value, updateImmediately: false);
+            gestureEnableFlags.Set((int)eGestureEnableFlags.SelfVisible, value);
         }
     }
 
@@ -106,8 +106,8 @@ public class MarkerSnapshotPreview : MonoBehaviour
         // Both flags start false, so gestures are off until the preview is shown and an image
         // arrives.
         gestureEnableFlags = new FlagsAllTrue((int)eGestureEnableFlags.COUNT);
-        gestureEnableFlags.Set((int)eGestureEnableFlags.SelfVisible, false, updateImmediately: false);
-        gestureEnableFlags.Set((int)eGestureEnableFlags.ImgLoaded, false, updateImmediately: false);
+        gestureEnableFlags.Set((int)eGestureEnableFlags.SelfVisible, false);
+        gestureEnableFlags.Set((int)eGestureEnableFlags.ImgLoaded, false);
         gestureEnableFlags.OnStateChanged += (bool state) => { gestureSystem.SetActive(state); };
 
         imgGestures.OnDoubleClick += OnDoubleClick;
@@ -239,7 +239,7 @@ public class MarkerSnapshotPreview : MonoBehaviour
         SetPreview(texture);
 
         // Gestures are enabled only when a texture actually loaded.
-        gestureEnableFlags.Set((int)eGestureEnableFlags.ImgLoaded, texture != null, updateImmediately: false);
+        gestureEnableFlags.Set((int)eGestureEnableFlags.ImgLoaded, texture != null);
 
         if (texture == null)
         {

@@ -247,7 +247,7 @@ public class Markers2 : MonoBehaviour
 
 	private void RefreshTags()
 	{
-		vim.Marker.api.GetTags(ref tags);
+		vim.Marker.api.GetTags(out tags);
 		if (this.OnTagsChanged != null)
 		{
 			this.OnTagsChanged();
@@ -738,7 +738,8 @@ public class Markers2 : MonoBehaviour
 		// The server add is sent before the component is listed in markers. An
 		// API_HandleMarkersAdded echo for the same GUID arriving later is then treated as a
 		// change, not a second marker.
-		vim.Marker.api.Add(marker, data);
+		vim.Marker.api.Add(marker);
+		if (data != null) vim.Marker.api.AddComments(marker, new List<vim.Marker.Comment> { data });
 		markers.Add(markerComponent);
 		RefreshRender();
 		SetViewFromMarker(markerComponent);

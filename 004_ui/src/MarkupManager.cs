@@ -955,7 +955,7 @@ public class MarkupManager : MonoBehaviour, IGestureHandler, IVDPResizable {
 	MarkupShape Convert2Shape(Markup markup) {
 		MarkupShape s = null;
 		switch (markup.type) {
-			case MarkupType.ARROW: {
+			case MarkupType.Arrow: {
 				if (markup.arrow != null) {
 					MPArrow arrow = new MPArrow (GetAuxData());
 					arrow.SetPosition(markup.arrow.start.ToV2(), markup.arrow.end.ToV2());
@@ -963,7 +963,7 @@ public class MarkupManager : MonoBehaviour, IGestureHandler, IVDPResizable {
 				}
 				break;
 			}
-			case MarkupType.CALLOUT: {
+			case MarkupType.Callout: {
 				if (markup.rect != null && markup.arrow != null) {
 					MPCallout callout = new MPCallout(GetAuxData());
 					callout.SetPosition(markup.rect.center.ToV2(), markup.rect.size.ToV2(), 
@@ -973,14 +973,14 @@ public class MarkupManager : MonoBehaviour, IGestureHandler, IVDPResizable {
 				}
 				break;
 			}
-			case MarkupType.ELLIPSE:
-			case MarkupType.RECTANGLE:
-			case MarkupType.TEXT: {
+			case MarkupType.Ellipse:
+			case MarkupType.Rect:
+			case MarkupType.Text: {
 				if(markup.rect!=null) {
 					MPRect.eType type;
-					if(markup.type == MarkupType.ELLIPSE) {
+					if(markup.type == MarkupType.Ellipse) {
 						type = MPRect.eType.ELLIPSE;
-					} else if(markup.type == MarkupType.TEXT) {
+					} else if(markup.type == MarkupType.Text) {
 						type = MPRect.eType.TEXT;
 					} else {
 						type = MPRect.eType.RECT;
@@ -991,7 +991,7 @@ public class MarkupManager : MonoBehaviour, IGestureHandler, IVDPResizable {
 				}
 				break;
 			}
-			case MarkupType.POLY_LINE: {
+			case MarkupType.Polyline: {
 				if(markup.points != null && markup.points.Count > 1) {
 					MPPolyline line = new MPPolyline(GetAuxData());
 					line.SetPosition (markup.points.ConvertAll(new Converter<vim.Marker.Vector2, UnityEngine.Vector2> (TypeHelper.ToV2)).ToArray ());
@@ -999,7 +999,7 @@ public class MarkupManager : MonoBehaviour, IGestureHandler, IVDPResizable {
 				}
 				break;
 			}
-			case MarkupType.PEN: {
+			case MarkupType.Pen: {
 				if (markup.points != null && markup.points.Count > 0) {
 					MPPen mpPen = new MPPen(GetAuxData());
 					mpPen.SetPosition(markup.points.ConvertAll(new Converter<vim.Marker.Vector2, UnityEngine.Vector2>(TypeHelper.ToV2)));

@@ -208,7 +208,7 @@ public class NativeDialogs
     
     private static bool dialogIsActive;
 
-    public static void OpenSelectFileDialog(Action<bool, string[]> callback, Dictionary<string, string> filter, bool allowMultiSelect)
+    public static void OpenSelectFileDialog(Action<bool, string[]> callback, Dictionary<string, string> filter, bool allowMultiSelect = false)
     {
         if (dialogIsActive)
         {

@@ -2,6 +2,7 @@ using System;
 using UnityEngine;
 using ui5;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 public class PickLicenseView : MonoBehaviour, IView5
 {    

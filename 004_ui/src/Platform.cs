@@ -152,7 +152,7 @@ public class Platform: MonoBehaviour
             Debug.Log("Set start camera position: " + config.StartupSettings.CameraPosition);
             try
             {
-                var cam = LitJson.JsonMapper.ToObject<ProjectParams.CamLoc>(config.StartupSettings.CameraPosition);
+                var cam = LitJson.JsonMapper.ToObject<ralveto.ProjectParams.CamLoc>(config.StartupSettings.CameraPosition);
                 cam.pos.x = -cam.pos.x;
                 cam.dir.x = -cam.dir.x;
                 cam.up.x = -cam.up.x;
@@ -248,7 +248,7 @@ public class Platform: MonoBehaviour
             Runtime.Web;
 
         var sdkType = UnityHelper.Runtime;
-		vim.HostApp.@set(sdkType, vim.HostApp.Id.EVVIREL_CLOUD_VIEWER_APP, hostAppIsEnterprise);
+		vim.HostApp.@set((vim.HostApp.Runtime)(int)sdkType, vim.HostApp.Id.EVVIREL_CLOUD_VIEWER_APP, hostAppIsEnterprise); // same flag values
 
         Debug.Log("Enterprise = " + vim.HostApp.IsEnterprise);
 
@@ -258,7 +258,7 @@ public class Platform: MonoBehaviour
         ralveto.Utils.GlobalConfig.WorkingFolder = CachePath;
 
 		VimAPIDriverImpl.SetCacheRootEx (CachePath);
-		RevisionControl.cloudProjectsPath = CachePath;
+		amazon.lib.RevisionControl.cloudProjectsPath = CachePath;
 
         amazon.lib.Web.SetCachedDownloadFolder(CachePath);
         ZipConstants.temporaryCachePath = CachePath;

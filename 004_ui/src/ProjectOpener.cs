@@ -144,7 +144,7 @@ public sealed class ProjectOpener : MonoBehaviour
     /// A revision of -1 means the latest revision; the other overloads pass it through the same
     /// way.
     /// </summary>
-    public bool Open(RevisionControl.ProjectItem item, bool loadCacheOnly = false)
+    public bool Open(amazon.lib.RevisionControl.ProjectItem item, bool loadCacheOnly = false)
     {
         // revision == -1 то есть вторая версия проекта (если только один файл проекта) 
         // version == null то есть в параметре все равно никто не разбирается 
@@ -152,13 +152,32 @@ public sealed class ProjectOpener : MonoBehaviour
         return Open(item, -1, null, loadCacheOnly);
     }
 
-    public bool Open(RevisionControl.ProjectItem item, int revision, string version = null, bool loadCacheOnly = false)
+    public bool Open(amazon.lib.RevisionControl.ProjectItem item, int revision, string version = null, bool loadCacheOnly = false)
     {
         if (item == null)
             return false;
 
         var isOpening = Open(item.Title, item.Reference, revision, version, loadCacheOnly);
         return isOpening;
+    }
+
+    /// <summary>
+    /// Opens a cloud project by its id, or by a link whose last path segment is the id (links
+    /// and remote notifications). False for an empty id.
+    /// </summary>
+    public bool Open(string title, string projectIdOrUrl)
+    {
+        if (string.IsNullOrEmpty(projectIdOrUrl))
+            return false;
+        string id = projectIdOrUrl;
+        if (aux.ProjectHelper.IsUri(id))
+        {
+            string path = new Uri(id).AbsolutePath.TrimEnd('/');
+            id = Uri.UnescapeDataString(path.Substring(path.LastIndexOf('/') + 1));
+        }
+        if (string.IsNullOrEmpty(id))
+            return false;
+        return Open(title, new ProjectReference(id, RevisionControl.ProjectCachePath(id)));
     }
 
     public bool Open(string title, ProjectReference reference)
@@ -477,7 +496,7 @@ public sealed class ProjectOpener : MonoBehaviour
                         // For access denied, the local caches are cleared and no retry follows.
                         case Result.ERR_CEPH_ACCESS_DENIED:
 						{
-							RevisionControl.ClearCaches(lastReference);
+							amazon.lib.RevisionControl.ClearCaches(lastReference);
 						}
                         break;
                         // Network and storage errors retry the same request. The retry is delayed
@@ -676,7 +695,7 @@ public sealed class ProjectOpener : MonoBehaviour
         }
 
         if (loadCacheOnly)
-            RevisionControl.loadAllItems = true;
+            amazon.lib.RevisionControl.loadAllItems = true;
 
         // Share of the progress bar used by the sync step. Cache-only loads use 25% and leave the
         // rest for content and markers. Old-format revisions use 75% and leave the rest for
@@ -753,7 +772,7 @@ public sealed class ProjectOpener : MonoBehaviour
                                 }
                                 else
                                 {
-                                    RevisionControl.ClearCaches(lastReference);
+                                    amazon.lib.RevisionControl.ClearCaches(lastReference);
                                     return false;
                                 }
                             }));
@@ -812,8 +831,8 @@ public sealed class ProjectOpener : MonoBehaviour
 
 					var info = OperationResult.info.Replace("{", "{{").Replace("}", "}}");
 					var message = NetworkHelper.ToMessage(OperationResult.res, info);
-					if (!String.IsNullOrEmpty(RevisionControl.StackTrace)) {
-						Debug.LogErrorFormat ("Error: {0}, stack trace:\n{1}", message, RevisionControl.StackTrace);
+					if (!String.IsNullOrEmpty(amazon.lib.RevisionControl.StackTrace)) {
+						Debug.LogErrorFormat ("Error: {0}, stack trace:\n{1}", message, amazon.lib.RevisionControl.StackTrace);
 					}
 					// Offers the local copy only when a cloud project already has a file on disk;
 					// otherwise just reports the error.
@@ -943,7 +962,7 @@ public sealed class ProjectOpener : MonoBehaviour
                         yield break;
                     }
 
-                    OperationResult = RevisionControl.DetachFromCloud(reference, doesChangeTitle, title, false);
+                    OperationResult = amazon.lib.RevisionControl.DetachFromCloud(reference, doesChangeTitle, title, false);
 
                     if (!OperationResult.IsOk)
                     {
@@ -1016,7 +1035,7 @@ public sealed class ProjectOpener : MonoBehaviour
             }
 
             if(!forceTo399) {
-                forceTo399 = !RevisionControl.IsEditorAvalable();
+                forceTo399 = !amazon.lib.RevisionControl.IsEditorAvalable();
             }
 
             // The user is asked only for the latest revision; specific revisions are converted
@@ -1117,8 +1136,8 @@ public sealed class ProjectOpener : MonoBehaviour
                 {
                     var info = OperationResult.info.Replace("{", "{{").Replace("}", "}}");
                     var message = NetworkHelper.ToMessage(OperationResult.res, info);
-					if (!String.IsNullOrEmpty(RevisionControl.StackTrace)) {
-						Debug.LogErrorFormat ("Error: {0}, stack trace:\n{1}", message, RevisionControl.StackTrace);
+					if (!String.IsNullOrEmpty(amazon.lib.RevisionControl.StackTrace)) {
+						Debug.LogErrorFormat ("Error: {0}, stack trace:\n{1}", message, amazon.lib.RevisionControl.StackTrace);
 					}
 					Trace.Error(message);
                 }
@@ -1283,7 +1302,7 @@ public sealed class ProjectOpener : MonoBehaviour
                     {
                     }, false);
 
-                    RevisionControl.Prj4_RequestViewerScene(project,
+                    amazon.lib.RevisionControl.Prj4_RequestViewerScene(project,
                         res =>
                         {
                             err = res;
@@ -1404,8 +1423,8 @@ public sealed class ProjectOpener : MonoBehaviour
 		{
 			var info = OperationResult.info.Replace("{", "{{").Replace("}", "}}");
 			var message = NetworkHelper.ToMessage(OperationResult.res, info);
-			if (!String.IsNullOrEmpty(RevisionControl.StackTrace)) {
-				Debug.LogErrorFormat ("Error: {0}, stack trace:\n{1}", message, RevisionControl.StackTrace);
+			if (!String.IsNullOrEmpty(amazon.lib.RevisionControl.StackTrace)) {
+				Debug.LogErrorFormat ("Error: {0}, stack trace:\n{1}", message, amazon.lib.RevisionControl.StackTrace);
 			}
 			Trace.Error (message);
 		}
@@ -1709,7 +1728,7 @@ public sealed class ProjectOpener : MonoBehaviour
         {
             progressOffset = 0f;
             progressScale = 0.25f;
-            RevisionControl.loadAllItems = true;
+            amazon.lib.RevisionControl.loadAllItems = true;
             using (RevisionControl.Instance.SyncV4(null, reference, revision, version, true))
             {
                 while (!RevisionControl.Instance.Done)
@@ -1732,7 +1751,7 @@ public sealed class ProjectOpener : MonoBehaviour
                     RevisionControl.Instance.Project.Dispose();
                     RevisionControl.Instance.Project = null;
 
-                    ResultInfo result = RevisionControl.DetachFromCloud(reference37, doesChangeTitle, title, false);
+                    ResultInfo result = amazon.lib.RevisionControl.DetachFromCloud(reference37, doesChangeTitle, title, false);
 
                     if (result.res != Result.OK)
                     {
@@ -2090,7 +2109,7 @@ public sealed class ProjectOpener : MonoBehaviour
             OperationResult = RevisionControl.Instance.Result;
             // The export works on a temporary copy whose caches are cleared whether or not the
             // export succeeded.
-            RevisionControl.ClearCaches(RevisionControl.Instance.ProjectReference);
+            amazon.lib.RevisionControl.ClearCaches(RevisionControl.Instance.ProjectReference);
 
             if (!OperationResult.IsOk)
             {
@@ -2102,7 +2121,7 @@ public sealed class ProjectOpener : MonoBehaviour
         yield return 1.0f;
     }
 
-    public bool Dublicate(string newName, string exePath, bool forOSX = false)
+    public bool Dublicate(string newName, string exePath = null, bool forOSX = false)
     {
         if (LoadedProject.Instance == null || Buzy)  // just for safety
             return false;
@@ -2143,7 +2162,7 @@ public sealed class ProjectOpener : MonoBehaviour
                     {
                         LoadingHasFinished(false);  // установить маркер и сделать переход
 
-                        RevisionControl.OpProjectListProjectCreated(LoadedProject.Instance);
+                        amazon.lib.RevisionControl.OpProjectListProjectCreated(LoadedProject.Instance);
                     }
                 }
             };
@@ -2170,7 +2189,7 @@ public sealed class ProjectOpener : MonoBehaviour
 
     private bool MakeLocalCopyAndOpen(ProjectReference reference)
     {
-        ResultInfo res = RevisionControl.DetachFromCloud(reference);
+        ResultInfo res = amazon.lib.RevisionControl.DetachFromCloud(reference);
 
         if (res.res != Result.OK)
         {
@@ -2215,7 +2234,7 @@ public sealed class ProjectOpener : MonoBehaviour
                 SceneBuilder2.Instance.OnProjectUploadToCloud(LoadedProject.Instance);
             }
             project.Prj4_UpdateViewerBranchChanges();
-            RevisionControl.OpProjectListProjectUploaded(project);
+            amazon.lib.RevisionControl.OpProjectListProjectUploaded(project);
         }
         else
         {
@@ -2232,7 +2251,7 @@ public sealed class ProjectOpener : MonoBehaviour
             LoadedProject.Instance = project;
             ViewerMaster.instance.LoadedProjectLock(project,false);
 
-            RevisionControl.OpProjectListProjectCreated(project);
+            amazon.lib.RevisionControl.OpProjectListProjectCreated(project);
         }
 
         updateLastReference(LoadedProject.Instance.GetProjectReference(), -1, null, false);

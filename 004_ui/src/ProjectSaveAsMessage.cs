@@ -70,7 +70,7 @@ public class ProjectSaveAsMessage : MonoBehaviour
 	/// <summary>
 	/// The text is set before the dialog becomes visible, and the field takes focus last.
 	/// </summary>
-	public void Show( string str, System.Action<string> onFinish, System.Action onCancel )
+	public void Show( string str, System.Action<string> onFinish, System.Action onCancel = null )
 	{
 		textField.Value = str;
 		Visible = true;

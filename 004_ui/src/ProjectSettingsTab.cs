@@ -298,7 +298,7 @@ public class ProjectSettingsTab : MonoBehaviour
 				()=>
 				{
                     Debug.LogWarning("change member id from " + projectOwner.MemberId + " to " + user.MemberId);					
-					RevisionControl.Request_ProjectEditField(projRef, "team_member_id", user.MemberId.ToString(), onFinish);
+					amazon.lib.RevisionControl.Request_ProjectEditField(projRef, "team_member_id", user.MemberId.ToString(), onFinish);
                 };
 			req = new Request();
 			req.request = request;
@@ -327,7 +327,7 @@ public class ProjectSettingsTab : MonoBehaviour
 				()=>
 				{
 					Debug.LogWarning("change title to " + title);
-					RevisionControl.Request_ProjectEditTitle(proj, title, onFinish);
+					amazon.lib.RevisionControl.Request_ProjectEditTitle(proj, title, onFinish);
 				};
 			req = new Request();
 			req.request = request;
@@ -371,7 +371,7 @@ public class ProjectSettingsTab : MonoBehaviour
 						this.thumbnail.RefreshProjectPreview(project);
 					};
                 
-                Action request = () => { RevisionControl.Request_EditThumbnail(stream, contentType, project, onFinish); };
+                Action request = () => { amazon.lib.RevisionControl.Request_EditThumbnail(stream, contentType, project, onFinish); };
 				
                 req = new Request();
                 req.request = request;
@@ -397,7 +397,7 @@ public class ProjectSettingsTab : MonoBehaviour
    
 	private void RefreshPageAsync()
 	{					
-		RevisionControl.GetProjectInfo(this.project.GetProjectReference(), out projectInfo);
+		amazon.lib.RevisionControl.GetProjectInfo(this.project.GetProjectReference(), out projectInfo);
 		
 		this.thumbnail.RefreshProjectPreview(this.project);
 
@@ -457,7 +457,7 @@ public class ProjectSettingsTab : MonoBehaviour
 			}
 		};
 
-        RevisionControl.UpdateUserLicensesAsync(updateLicensesSyncResult); 
+        amazon.lib.RevisionControl.UpdateUserLicensesAsync(updateLicensesSyncResult); 
 	}
 	
 	private void HandleSelectedLicenceChanged(PickLicenseModel licModel)
@@ -502,7 +502,7 @@ public class ProjectSettingsTab : MonoBehaviour
                 RefreshApplyBtnInteractable();
 			};
 			
-		RevisionControl.GetLicenseTeam(license.id, onFinish);
+		amazon.lib.RevisionControl.GetLicenseTeam(license.id, onFinish);
 	}
 
     void HandleUserListVisibilityChanged(bool visible) 

@@ -5,6 +5,7 @@ using ui5;
 using aux;
 using threading;
 using ralveto;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Settings tab for sketch mode, shadows and watermark; edits go to an IVisualTabModel and are

@@ -155,7 +155,21 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
     /// "&lt;cache&gt;/abc.revision.5.vimproj" when revision is 5 and version is older than "v4.00"
     /// or null. Returns an empty string when the platform has no cache path.
     /// </summary>
-    public static string ProjectCachePath(string projectId, int revision, string version = null)
+    /// <summary>
+    /// Opens the project stored at path (a project file or folder storage) read-write; null when
+    /// it cannot be opened.
+    /// </summary>
+    public static ralveto.Project OpenProjectByPath(string path)
+    {
+        if (string.IsNullOrEmpty(path))
+            return null;
+        var project = ralveto.Project.Open(path);
+        if (project == null && System.IO.Directory.Exists(path))
+            project = ralveto.Project.OpenFolderStorage(path);
+        return project;
+    }
+
+    public static string ProjectCachePath(string projectId, int revision = -1, string version = null)
     {
         string suffix = string.Empty;
         if (revision != -1 && string.Compare(version, "v4.00") < 0)
@@ -489,7 +503,7 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
         return vim.Marker.api.OpenProject(projectReference, project, keepProjectPtr, enable_events, read_only);
     }
 
-    public static void MarkesrApi_FlushCache(ralveto.Project project, bool bCommit)
+    public static void MarkesrApi_FlushCache(ralveto.Project project, bool bCommit = true)
     {
         // Falls back to the direct marker API when ViewerMaster does not exist, even in a
         // non-consolidated build.

@@ -13,6 +13,7 @@ using vim;
 
 using UnityEngine;
 using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public class RoomsInScene : SceneRoomsBase
 {

@@ -10,6 +10,8 @@ using ui.screens;
 using ui.common;
 using Color = UnityEngine.Color;
 using Vector3 = UnityEngine.Vector3;
+using Screen = UnityEngine.Screen;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Places and measures two endpoints in the 3D view, draws a cylinder between them and shows the

@@ -2,6 +2,7 @@ using UnityEngine;
 using aux;
 using vim;
 using Color = UnityEngine.Color;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Free placement mode: the dragged sphere snaps to the nearest of three vertices the raycast

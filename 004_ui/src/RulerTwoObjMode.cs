@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using aux;
 using UnityEngine;
 using vim;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Measures the closest points between two objects picked by double clicks, running the search as a

@@ -8,7 +8,7 @@ using ui.screens;
 using ui;
 using ralveto.description;
 using Vector3 = UnityEngine.Vector3;
-using Environment = ralveto.description.Environment;
+using Environment = vim.EnvironmentDef;
 
 /// <summary>
 /// Scene abstraction.

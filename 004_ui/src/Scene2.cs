@@ -142,7 +142,7 @@ public class Scene2 : Scene
 					restul = true;
 					var curObjs = singleton<ObjectHighlighter>().GetCurrentHightedNonMultiselectObjects();
 					ClearTooltipIfActive();
-					var data = ObjectHighlighter.GetRelatives(clickedObj, Color.blue, fallthrough: false, red: false);
+					var data = ObjectHighlighter.GetRelatives(clickedObj, Color.blue, clash: false, opaque: false);
 					data.AddRange(curObjs);
 					singleton<ObjectHighlighter>().ToggleObjectHightlight(data);
 					SceneBuilder2.Instance.renderDisableScreenshotRequest();

@@ -510,6 +510,8 @@ public sealed partial class SceneBuilder2 {
 		StreamLightMaps = 8,
 		StreamFrustum = 16,
 		StreamArea = 32,
+		// Every flag: strategy_changes starts with all of them marked as changed.
+		ALL_LODS = NoTextures | NoLightMaps | StreamTextures | StreamLightMaps | StreamFrustum | StreamArea,
 	};
 	enum ClippingSegmentPlaneType {
 		NO_CLIP = 0,

@@ -20,6 +20,7 @@ using UnityEngine.UI;
 using aux;
 using vim;
 using Vector3 = UnityEngine.Vector3;
+using Color = UnityEngine.Color;
 
 
 
@@ -194,7 +195,7 @@ public sealed partial class SceneBuilder2
                 if ("InteractiveCamera".Equals(ph_hit.transform.gameObject.name))
                 {
                     // updateObjectsTime is used here as a distance offset past the camera hit.
-                    float fix_dist=ph_hit.distance+this.updateObjectsTime;
+                    float fix_dist=ph_hit.distance+updateObjectsTime;
                     Ray postCamRay=ray;
                     postCamRay.origin=ray.GetPoint(fix_dist);
                     if (Physics.Raycast(postCamRay, out ph_hit, distance-fix_dist, layerMask))
@@ -409,9 +410,9 @@ public sealed partial class SceneBuilder2
     /// </summary>
     void strategyComputeRedGreenMem()
     {
-        strategy_red_mem = this.strategy_max_mem - this.strategy_red_zone_mem;
+        strategy_red_mem = this.strategy_max_mem - strategy_red_zone_mem;
         if (this.strategy_red_mem <= this.strategy_min_mem) strategy_red_mem = (strategy_max_mem + strategy_min_mem)/2;
-        this.strategy_green_mem = strategy_red_mem - this.strategy_yellow_zone_mem;
+        this.strategy_green_mem = strategy_red_mem - strategy_yellow_zone_mem;
         if (this.strategy_green_mem < this.strategy_min_mem) strategy_green_mem = (strategy_red_mem + strategy_min_mem)/2;    
     }
     void srategyInit()
@@ -791,12 +792,12 @@ public sealed partial class SceneBuilder2
 
         sun.type = LightType.Directional;
         weather.Sun weatherSun = new weather.Sun(
-            (float)environment.latitude,
+            environment.latitude,
             (int)environment.month,
             (int)environment.day,
             (int)environment.hour,
             (int)environment.minutes,
-            (float)environment.rotation);
+            environment.rotation);
         sun.color = weatherSun.Color;
         sun.intensity = weatherSun.Bright * 0.5f; //multiple to 0.5 becouse we exceed directional light brightness
         sun.transform.rotation = Quaternion.LookRotation(weatherSun.FromSun);

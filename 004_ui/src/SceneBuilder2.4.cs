@@ -7,6 +7,7 @@ using UnityEngine;
 using vim;
 using MaterialBuilder = ralveto.MaterialBuilder;
 using Color = UnityEngine.Color;
+using Vector3 = UnityEngine.Vector3;
 
 // ReSharper disable InconsistentNaming
 
@@ -141,13 +142,13 @@ public sealed partial class SceneBuilder2
      {
           if( bvhObjects == null )
                return;
-          bvhObjects.reportNodex(threadBvhCallbackFrustum);
+          bvhObjects.reportNodex((ref QuantizedBvh.Node n, int part, int tri) => threadBvhCallbackFrustum(part, tri));
      }
      private void threadScanObjectsCollider()
      {
           if( bvhColliders == null )
                return;
-          bvhColliders.reportNodex(threadBvhCallbackColliderFrustum);
+          bvhColliders.reportNodex((ref QuantizedBvh.Node n, int part, int tri) => threadBvhCallbackColliderFrustum(part, tri));
      }
      private void threadStep0()
      {

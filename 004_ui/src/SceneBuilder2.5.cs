@@ -9,6 +9,7 @@ using UnityEngine.Rendering;
 using ralveto;
 using vim;
 using Vector3 = UnityEngine.Vector3;
+using Vector4 = UnityEngine.Vector4;
 
 
 public sealed partial class SceneBuilder2
@@ -23,7 +24,7 @@ public sealed partial class SceneBuilder2
         list.Add(obj);
         if (sceneProps != null)
         {
-            List<long> list_reletives = sceneProps.GetRelatives(obj.def, ref authoring_tool_id);
+            List<long> list_reletives = sceneProps.GetRelatives(obj.def, out var relativesId); if (!string.IsNullOrEmpty(relativesId)) authoring_tool_id = relativesId;
             if (list_reletives != null)
             {
                 // The object itself is kept only when sceneProps returns no relatives. Once

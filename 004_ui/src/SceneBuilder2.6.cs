@@ -951,7 +951,7 @@ public sealed partial class SceneBuilder2
                     {
                         for (int k = 0, kl = mm.instance.Length, kc = 0; kc < kl; kc++)
                         {
-                            MeshMem.MeshMemInstance mmi = mm.instance[kc];
+                            MeshMem.Lod mmi = mm.instance[kc];
                             mmi.RemoveUnUsed();
                         }
                     }

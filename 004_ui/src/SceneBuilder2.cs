@@ -200,7 +200,7 @@ public sealed partial class SceneBuilder2
 
     private bool _aviMode = false;
 
-    private ScreenShotState screenShotState = ScreenShotState.NONE;
+    private ScreenShotState screenShotState = ScreenShotState.None;
     private RenderTexture backupTexture;
     private int screenShotIntervalStart = 0;
     private int screenShotInterval = 2;

@@ -2,6 +2,7 @@ using UnityEditor;
 using UnityEngine;
 using System.Diagnostics;
 using aux;
+using Debug = UnityEngine.Debug;
 
 public sealed class SceneOpenerScreen : MonoBehaviour {
 	/// <summary>

@@ -1,6 +1,7 @@
 using UnityEngine;
 using iGUI;
 using System;
+using aux;
 
 /// <summary>
 /// Hides crosshair, VR UI, markers and the top toolbar while baking, and restores them when the

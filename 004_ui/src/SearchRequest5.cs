@@ -32,6 +32,12 @@ public abstract class SearchRequest5<T> : FilterRequest<T>
 
 	public abstract bool MatchFilter(T item);
 
+	/// <summary>Makes the filters re-apply the field's current text (after the list changed).</summary>
+	public void RefreshValue()
+	{
+		FireOnFilterValueChanged();
+	}
+
 	private void FireOnFilterValueChanged()
 	{
 		if (OnFilterValueChanged != null)

@@ -9,6 +9,7 @@ using vim;
 using ui.common;
 using Color = UnityEngine.Color;
 using Vector3 = UnityEngine.Vector3;
+using Vector2 = UnityEngine.Vector2;
 
 public class SectionCube : MonoBehaviour
 {

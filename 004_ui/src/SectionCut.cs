@@ -866,7 +866,7 @@ public class SectionCut : MonoBehaviour {
         }
     }
 
-    public static void RecalculateSize(Vector3 camPos, Transform obj, float sizeKoeff) {
+    public static void RecalculateSize(Vector3 camPos, Transform obj, float sizeKoeff = 15) {
         Vector3 toObject = obj.position - camPos;
         // Scaling by the square root keeps the handle easy to see on screen. For example, distance
         // 100 with size 15 gives scale sqrt(15), about 3.9.

@@ -3,6 +3,7 @@ using UnityEngine.UI;
 using aux;
 using System;
 using ralveto;
+using Vector2 = UnityEngine.Vector2;
 
 public class SettingsProjectThumbnail : MonoBehaviour
 {

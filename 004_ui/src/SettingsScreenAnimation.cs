@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using ui.common;
 using Object = UnityEngine.Object;
+using Screen = UnityEngine.Screen;
 
 /// <summary>
 /// Drives the tabbed settings panel: a row of tab buttons over one screen per tab. A tab switch

@@ -3,6 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using vim;
 using ui5;
+using Vector2 = UnityEngine.Vector2;
 
 public class SheetFilterCategoryView : MonoBehaviour, IView5
 {

@@ -12,6 +12,7 @@ using System;
 using ui.screens;
 using amazon.lib;
 using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Full-size view of one drawing sheet: zoom, paging between sheets, placing viewports in 3D, and
@@ -729,7 +730,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
     /// document differs or no view exists; otherwise the view just moves to pos. pos equal to
     /// Vector2.zero means no position was given.
     /// </summary>
-    public void OpenFullViewAndSetSheet(string sheetUUID, vim.Marker marker, Vector2 pos, bool forceFilter, bool showIssueTracker, Action whenSheetLoadedArg = null)
+    public void OpenFullViewAndSetSheet(string sheetUUID, vim.Marker marker, Vector2 pos, bool forceFilter = false, bool showIssueTracker = false, Action whenSheetLoadedArg = null)
     {
         // Stored before the project check, so a sheet that failed to open is still retried when
         // this screen reappears.
@@ -897,7 +898,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
 
 				// Content arrives asynchronously; both guards in the callback protect against
 				// stale results.
-				RevisionControl.Prj4_RequestContent(sheetDocument.Body, ralveto.Project.ContentSubtype.Original, whenSheetSaveLoaded);
+				amazon.lib.RevisionControl.Prj4_RequestContent(sheetDocument.Body, ralveto.Project.ContentSubtype.Original, whenSheetSaveLoaded);
             }
             else
             {

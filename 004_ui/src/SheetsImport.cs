@@ -11,6 +11,7 @@ using ui5;
 using aux;
 using System.IO;
 using Sheet = ralveto.Project.Sheet;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Import screen: one model per page of each picked file, each kept unique by name against other

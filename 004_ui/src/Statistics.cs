@@ -8,6 +8,12 @@ using vim;
 
 public static class Statistics
 {
+    /// <summary>Where the share dialog was opened from ("initiator" of the share statistics).</summary>
+    public enum ShareDialogShowingTypeStr
+    {
+        type_emails
+    }
+
     /// <summary>
     /// One recorded event. The time is whole seconds since the application started.
     /// </summary>

@@ -74,7 +74,7 @@ public class StatisticsCollector : MonoBehaviour
 	
     private void HandleOnRulerModeChanged(Ruler.Mode mode)
     {
-        if (Ruler.Mode.Off != mode)
+        if (Ruler.Mode.DISABLED != mode)
         {
             rulerTimer.StartIfNotRunning();
         }

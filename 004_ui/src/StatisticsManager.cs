@@ -8,7 +8,6 @@ using aux;
 using config;
 using JsonFx.Json;
 using UnityEngine;
-using RevisionControl = amazon.lib.RevisionControl;
 using ThreadPriority = System.Threading.ThreadPriority;
 using Thread = System.Threading.Thread;
 using Timer = System.Threading.Timer;
@@ -33,8 +32,8 @@ sealed class StatisticsManager : MonoBehaviour
     void Start()
     {
         //register methods for reading and storing the device id
-        RevisionControl.ReadDeviceIdFunc += () => UnityEngine.PlayerPrefs.GetString(deviceIdKey, string.Empty);
-        RevisionControl.WriteDeviceIdFunc += key => UnityEngine.PlayerPrefs.SetString(deviceIdKey, key);
+        amazon.lib.v2.RevisionControl.ReadDeviceIdFunc += () => UnityEngine.PlayerPrefs.GetString(deviceIdKey, string.Empty);
+        amazon.lib.v2.RevisionControl.WriteDeviceIdFunc += key => UnityEngine.PlayerPrefs.SetString(deviceIdKey, key);
 
         // With a consolidated binary no session, quit hook or sending is set up.
         if (StartupSettings.IsBinaryConsolidated)
@@ -50,7 +49,7 @@ sealed class StatisticsManager : MonoBehaviour
         };
         
         ralveto.Utils.SystemInfo systemInfo;
-        RevisionControl.TryReadDeviceId(out systemInfo); //just register device
+        amazon.lib.v2.RevisionControl.TryReadDeviceId(out systemInfo); //just register device
 
         // The first automatic send happens one full interval after start.
         currentTime = autoSendInterval;
@@ -68,7 +67,7 @@ sealed class StatisticsManager : MonoBehaviour
             Result result = Result.Ok;
             if (result != 0)
                 yield return new WaitForSeconds(sendingRequestInterval);
-            result = RevisionControl.StatsSessionStart(null);
+            result = amazon.lib.v2.RevisionControl.StatsSessionStart(null);
             Debug.LogFormat("session was stated: {0}", result);
         }
     }

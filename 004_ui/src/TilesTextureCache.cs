@@ -7,6 +7,7 @@ using System.Linq;
 using UnityEngine;
 using aux;
 using vim;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Caches tile textures by key, counts users per key and frees a texture once its count drops to
@@ -121,7 +122,7 @@ public class TilesTextureCache : MonoBehaviour
 					}
 				}
 			;
-        RevisionControl.RequestSheetTile(tiledImageDescriptor, tileID, requestSheetTileCallback);
+        amazon.lib.RevisionControl.RequestSheetTile(tiledImageDescriptor, tileID, requestSheetTileCallback);
 		yield return null;
 	}
 

@@ -9,6 +9,7 @@ using UnityEngine;
 using ui.common;
 using ui.screens;
 using aux;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Side popup for the selected scene object: shows its grouped properties, highlights it with its

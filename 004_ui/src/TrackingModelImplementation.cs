@@ -256,7 +256,7 @@ public class TrackingModelImplementation : TrackingModel, IDisposable
 					SetFrames(trakingFileSource);
 					// The sound data is requested under the IMAGE content subtype, and
 					// SerializeSound reads it back from there.
-					RevisionControl.Prj4_RequestContent(presentTrack.Body, ContentSubtype.IMAGE, onSoundLoaded);
+					amazon.lib.RevisionControl.Prj4_RequestContent(presentTrack.Body, ContentSubtype.IMAGE, onSoundLoaded);
 				}
 				catch (Exception exception)
 				{
@@ -264,7 +264,7 @@ public class TrackingModelImplementation : TrackingModel, IDisposable
 					onFinish();
 				}
 			};
-			RevisionControl.Prj4_RequestContent(presentTrack.Body, ContentSubtype.JSON, handler);
+			amazon.lib.RevisionControl.Prj4_RequestContent(presentTrack.Body, ContentSubtype.JSON, handler);
 		}
 		catch (Exception ex)
 		{

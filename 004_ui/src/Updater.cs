@@ -88,7 +88,7 @@ public class Updater : MonoBehaviour
 	static bool HasEditor 
 	{
 		get{
-			return RevisionControl.IsEditorAvalable();
+			return amazon.lib.RevisionControl.IsEditorAvalable();
 		}
 	}
 	

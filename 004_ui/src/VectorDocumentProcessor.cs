@@ -819,7 +819,7 @@ public sealed class VectorDocumentProcessor
                     };
 
                     loadProgress = 0;
-                    RevisionControl.Prj4_RequestContent(sheet.Body, ContentSubtype.DOCUMENT, onLoad, progressAsync);
+                    amazon.lib.RevisionControl.Prj4_RequestContent(sheet.Body, ContentSubtype.DOCUMENT, onLoad, progressAsync);
                 }
 
                 renderer.Step();
@@ -1041,6 +1041,8 @@ public sealed class VectorDocumentProcessor
 	/// Cast to int for Lib_CreateMarkup. Values continue from Line = 1, so Text is 6 and Pen is 8.
 	/// </summary>
 	public enum EMarkupType {Unsupported = 0, Line = 1, Rect, Ellipse, Polyline, Poly, Text, TextPointer, Pen};
+	// Same values as markup.TextAlignmentEnum.
+	public enum ETextAlignment {Left = 0, Center = 1, Right = 2};
 #pragma warning restore 0414
 
 	/// <summary>

@@ -14,7 +14,7 @@ public static class iGUIHelper
 	/// <summary>
 	/// True when the element, its containers and its object are shown.
 	/// </summary>
-	public static bool IsVisible(iGUIElement element)
+	public static bool IsVisible(this iGUIElement element)
 	{
 		if (element == null || !element.gameObject.activeInHierarchy)
 			return false;
@@ -74,7 +74,7 @@ public static class iGUIHelper
 			element.setOrder(order);
 	}
 
-	public static void RenameByOrder(GameObject gameObject, int order)
+	public static void RenameByOrder(this GameObject gameObject, int order)
 	{
 		NameByOrder(gameObject, order);
 	}

@@ -27,7 +27,7 @@ namespace DorviLin
         }
 
         //asks the service to convert a project of version 2 to version 4 in place; answer gets the result
-        public void requestConvert2to4(ralveto.ProjectReference reference, bool convertViewer, Action<ResultInfo> answer)
+        public void requestConvert2to4(ralveto.ProjectReference reference, bool convertViewer, Action<ResultInfo> answer, ralveto.ProgressAsyncInterface progress = null)
         {
             var arg = new MsgArg
             {
@@ -43,7 +43,7 @@ namespace DorviLin
                 }
                 var msg = MsgArg.Deserialize(data);
                 answer(new ResultInfo((Result)msg.asInt.val, msg.asString));
-            }, null);
+            }, progress);
         }
 
         //when the share app connects, the online state of this process follows it

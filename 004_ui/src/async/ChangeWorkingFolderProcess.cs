@@ -232,7 +232,7 @@ namespace async
 		private void DirectoryCopy(String sourceDirName, String destDirName)
 		{
 			asyncAction = new ProgressAsync(null, false);
-			WaitCallback callback = delegate (Object _state)
+			WaitCallback callback = delegate (object _state)
 			{
 				try
 				{

@@ -273,7 +273,7 @@ namespace aux
             return m.Comments != null ? m.Comments : new List<Comment>();
         }
 
-        public static List<AttachmentComment> GetAttachments(List<Comment> comments)
+        public static List<AttachmentComment> GetAttachments(this List<Comment> comments)
         {
             return comments.FindAll(
                 delegate(Comment cmt)

@@ -15,7 +15,7 @@ namespace aux
 	{
 		private const string DescriptionKey = "description";
 
-		public static string GetDescription(Document doc)
+		public static string GetDescription(this Document doc)
 		{
 			if (doc == null || doc.desc == null || doc.desc.descriptions == null)
 				return string.Empty;
@@ -52,7 +52,7 @@ namespace aux
 		/// <summary>
 		/// The name with the description after it, e.g. "Plan - ground floor".
 		/// </summary>
-		public static string GetFullName(Document doc)
+		public static string GetFullName(this Document doc)
 		{
 			if (doc == null)
 				return string.Empty;

@@ -322,7 +322,7 @@ namespace aux
                                                            }
                                                        };
 
-                RevisionControl.Prj4_RequestContent(content, small ? Project.ContentSubtype.kSMALL : Project.ContentSubtype.kNORMAL, callback);
+                amazon.lib.RevisionControl.Prj4_RequestContent(content, small ? Project.ContentSubtype.kSMALL : Project.ContentSubtype.kNORMAL, callback);
             }
             catch (Exception ex)
             {
@@ -409,7 +409,7 @@ namespace aux
                     }
                 };
 
-                RevisionControl.Prj4_RequestContent(content, Project.ContentSubtype.kNORMAL, callback);
+                amazon.lib.RevisionControl.Prj4_RequestContent(content, Project.ContentSubtype.kNORMAL, callback);
             }
             catch (Exception ex)
             {
@@ -540,7 +540,7 @@ namespace aux
             }
 
             BelbevikProjectInfo cpinfo;
-            var info = RevisionControl.GetProjectInfo(project.GetProjectReference(), out cpinfo);
+            var info = amazon.lib.RevisionControl.GetProjectInfo(project.GetProjectReference(), out cpinfo);
 
             // Access stays NONE when the cloud returns no info; the returned result still reports
             // why.
@@ -698,7 +698,7 @@ namespace aux
             return Regex.Replace(uri, @"file://", string.Empty);
         }
 
-        public static string ToString2(this RevisionControl.ProjectItem project)
+        public static string ToString2(this amazon.lib.RevisionControl.ProjectItem project)
         {
             if (project == null)
                 return "null";

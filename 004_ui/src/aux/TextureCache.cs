@@ -388,7 +388,7 @@ namespace aux
 
             if (is_uri)
             {
-                url = MindTouch.TypeHelper.Escape(url);
+                url = System.Uri.EscapeUriString(url); // MindTouch.TypeHelper.Escape is not in the tree
             }
             int i = url.IndexOf('?');
             // "a.png?v=2" and "a.png?v=3" share one entry and the bytes of whichever loaded first.
@@ -495,7 +495,7 @@ namespace aux
         /// <summary>
         /// Does nothing for an id that is already present; the existing bytes are kept.
         /// </summary>
-        public static void Add(string id, byte[] data, FilterMode filterMode, bool noLongerReadable)
+        public static void Add(string id, byte[] data, FilterMode filterMode = FilterMode.Bilinear, bool noLongerReadable = false)
         {
             if (!idMap.ContainsKey(id))
             {

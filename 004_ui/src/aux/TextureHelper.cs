@@ -42,7 +42,7 @@ namespace aux
         /// <param name="targetWidth"></param>
         /// <param name="targetHeight"></param>
         /// <returns></returns>
-        public static Texture2D CropAndResize(Texture2D src, int targetWidth, int targetHeight)
+        public static Texture2D CropAndResize(this Texture2D src, int targetWidth, int targetHeight)
         {
             Texture2D result;
             // Aspects within 0.1 of each other are simply stretched to the target size.

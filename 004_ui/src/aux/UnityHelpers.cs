@@ -12,6 +12,7 @@ using System.Linq;
 using Debug = DebugConsole;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using Screen = UnityEngine.Screen;
 
 namespace aux
 {
@@ -29,6 +30,27 @@ namespace aux
 
 		private static CameraShareSlaveVRCanvas _cameraShareSlaveCanvas = null;
 		private static ArrowsSlaveVRCanves _arrowsShareSlaveCanvas = null;
+
+		/// <summary>Shows the scene's watermark through the Watermark component of the 3D camera.</summary>
+		public static void PlaceWatermark(Texture2D texture)
+		{
+			var watermark = FindWatermark();
+			if (watermark != null)
+				watermark.PlaceWatermark(texture);
+		}
+
+		public static void RemoveWatermark()
+		{
+			var watermark = FindWatermark();
+			if (watermark != null)
+				watermark.RemoveWatermark();
+		}
+
+		static Watermark FindWatermark()
+		{
+			var watermark = Camera3d != null ? Camera3d.GetComponent<Watermark>() : null;
+			return watermark != null ? watermark : UnityEngine.Object.FindObjectOfType<Watermark>();
+		}
 
 		public static Camera Camera3d
 		{
@@ -553,6 +575,11 @@ namespace aux
 			return point * ss;	
 		}
 		
+		/// <summary>Hit point within distance (the whole ray by default), on every layer but the hidden one (13).</summary>
+		public static bool Raycast(Ray ray, out Vector3 hitPoint, float distance = float.PositiveInfinity) {
+			return Raycast(ray, out hitPoint, distance, Physics.DefaultRaycastLayers & ~(1 << 13));
+		}
+
 		public static bool Raycast(Ray ray, out Vector3 hitPoint, float distance, int layerMask) {
 			Vector3 normal;
 			bool backface;

@@ -14,10 +14,10 @@ namespace config
             // Defaults are assigned before the file is read, so any setting the file omits keeps
             // these values.
             StartupSettings.StartUpAction = StartupSettings.StartUpActionEnum.ShowProjectsWindow;
-            StartupSettings.ServerMode = config.environment.settings.ServerModeEnum.Production;
+            StartupSettings.ServerMode = settings.ServerModeEnum.Production;
             StartupSettings.Revision = "0";
             StartupSettings.IsBinaryConsolidated = true;
-            StartupSettings.Language = environment.settings.SupportedLanguageEnum.None;
+            StartupSettings.Language = settings.SupportedLanguageEnum.None;
             StartupSettings.RunDorviLin = false;
             StartupSettings.HaveBeenInitialized = false;
             StartupSettings.IsRetinaForciblyActivated = false;

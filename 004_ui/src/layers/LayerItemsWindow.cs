@@ -620,7 +620,7 @@ namespace layers
             var startY = removedItemsCount * itemHeight;
             foreach (var item in itemsToRender)
             {
-                var elem = item.Spawn(this.scrollView.transform, startY, this.selectedItemID == item.ID);
+                item.Spawn(this.scrollView.transform, startY, this.selectedItemID == item.ID);
                 startY += itemHeight;
             }
 

@@ -77,7 +77,7 @@ namespace licenses {
             // OR keeps the previous Valid or Invalid bit, so DoesUserHaveAValidLicense stays true
             // during a re-check.
             LicenseState |= LicenseStateEnum.IsVerifying;
-            RevisionControl.UpdateUserLicensesAsync(action);
+            amazon.lib.RevisionControl.UpdateUserLicensesAsync(action);
         }
 
         private void DispatchResult(Result res) {
@@ -116,7 +116,7 @@ namespace licenses {
                 var licences = UserInfo.CurrentUser.GetLicenses();
                 foreach (var license in licences) {
                     if (license.frozen) continue;
-                    if (license.role >= Role.Collaborator)
+                    if (license.role >= vim.UserInfo.UserRole.COLLABORATOR)
                         return Result.Ok;
                 }
                 return Result.EZErrorLicenseToCollaborateIsNotAcquired;

@@ -112,7 +112,7 @@ namespace licenses
 
             using (new ActionDisposer (() => { WasRequestSent = true; }))                       // На время отсыла сообщения мы будем считать, что запрос отправлен. Как только ответ получили, значит запрос больше не отправяется
             {
-                RevisionControl.UpdateUserLicensesAsync (refreshCallback);
+                amazon.lib.RevisionControl.UpdateUserLicensesAsync (refreshCallback);
             }
 
         }

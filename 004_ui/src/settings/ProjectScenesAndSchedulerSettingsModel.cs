@@ -19,7 +19,8 @@ namespace settings
         None = -1,
         Native = 0,
         DownScale2x = 1,
-        DownScale4x = 2
+        DownScale4x = 2,
+        DownScale1_5x = 3
     }
 
     public enum QualityLevel
@@ -64,7 +65,8 @@ namespace settings
     public enum ServerModeEnum
     {
         Production = 0,
-        Enterprise = 1
+        Enterprise = 1,
+        Cloud = Production
     }
 
     public enum Navigation3dConnexionModeEnum

@@ -5,7 +5,6 @@ using System.Threading;
 using amazon.lib;
 using aux;
 using UnityEngine;
-using RevisionControl = amazon.lib.RevisionControl;
 using ThreadPriority = System.Threading.ThreadPriority;
 using Thread = System.Threading.Thread;
 using Timer = System.Threading.Timer;

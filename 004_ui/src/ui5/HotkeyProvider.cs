@@ -104,7 +104,7 @@ namespace ui5
             }
             // Only queued here with the priority. The controller decides how queued actions are
             // run.
-            ui.common.HotkeysController.Instance.QueueAction(new HotKeyWrapper(Holder, priority));
+            ui.common.HotkeysController.Instance.QueueAction(new HotKeyWrapper(Holder, priority), new ui.common.EventWrapper(Event.current ?? new Event()));
         }
 
         private class HotKeyWrapper : ui.common.IHotKeyAction

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using services;
+using project.settings;
 using UnityEngine;
 using UnityEngine.UI;
 using static ralveto.Project;

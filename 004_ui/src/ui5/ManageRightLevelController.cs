@@ -259,7 +259,7 @@ namespace ui5 {
 
 				// An invalid_operation result means the name is already taken. That message has no
 				// placeholder, so the Format call below leaves it unchanged.
-				string message = process.Result.IsOk ? aux.UserText.GetLocalizedString("'{0}' was created successfully") : process.Result.res == server.amazon.Result.invalid_operation ? aux.UserText.GetLocalizedString("User access level with the same name already exists. Please use different name")  : aux.UserText.GetLocalizedString("Can't create '{0}'");
+				string message = process.Result.IsOk ? aux.UserText.GetLocalizedString("'{0}' was created successfully") : process.Result.res == amazon.lib.Result.invalid_operation ? aux.UserText.GetLocalizedString("User access level with the same name already exists. Please use different name")  : aux.UserText.GetLocalizedString("Can't create '{0}'");
 				message = string.Format(message, name);
 				if (process.Result.IsOk) {
 					aux.Trace.Information(message);

@@ -282,7 +282,7 @@ namespace ui5
 					(ralveto.ProgressAsyncInterface prs) => { }
 					// This is a workaround to avoid cancelled request on 
 					// deleting of ProccessAsync at the end of method
-					, forceCanceld : false);
+					);
 				// Lazy sequence; nothing is uploaded until the progress screen starts enumerating
 				// it.
 				IEnumerable<float> enumerator = this.UploadFileImpl(createProjectParams, processAsync,

@@ -41,8 +41,8 @@ namespace BribeRo
 		// windows
 
 		/// <summary>
-		/// Creates the markers window once; hwndOwner (the CAD host's window) becomes its owner.
-		/// closed runs when the window closes.
+		/// Creates and shows the markers window once; hwndOwner (the CAD host's window) becomes its
+		/// owner. closed runs when the window closes.
 		/// </summary>
 		public void showMarkersWindow(IntPtr hwndOwner, Action closed)
 		{
@@ -53,6 +53,7 @@ namespace BribeRo
 					new WindowInteropHelper(App.THIS.markersWindow).Owner = hwndOwner;
 				if (closed != null)
 					App.THIS.markersWindow.Closed += (s, e) => closed();
+				App.THIS.markersWindow.Show();
 			}
 		}
 

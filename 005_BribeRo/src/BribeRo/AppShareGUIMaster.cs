@@ -191,7 +191,7 @@ namespace BribeRo
 
                                         // User capabilities have to be current before the access
                                         // level is read.
-                                        ResultInfo resInfoDownload = RevisionControl.WaitUpdateUserCapsInfo();
+                                        ResultInfo resInfoDownload = RevisionControl.WaitUpdateUserCapsInfo(null);
                                         if(!resInfoDownload.IsOk)
                                         {
                                             SLog.Write("BribeRo: WaitUpdateUserCapsInfo error {0}", resInfoDownload.ToString());
@@ -544,11 +544,11 @@ namespace BribeRo
             {
 
                 case AppType.AutodeskInventor: return vim.HostApp.Id.autodesk_inventor;
-                case AppType.AutodeskRevit: return vim.HostApp.Id.autodesk_revit;
+                case AppType.AutodeskRevit: return vim.HostApp.Id.Revit;
 
-                case AppType.SketchUp: return vim.HostApp.Id.google_sketchup;
-                case AppType.Rhino: return vim.HostApp.Id.rhinoceros;
-                case AppType.ArchiCAD: return vim.HostApp.Id.graphisoft_archicad;
+                case AppType.SketchUp: return vim.HostApp.Id.Sketchup;
+                case AppType.Rhino: return vim.HostApp.Id.Rhino;
+                case AppType.ArchiCAD: return vim.HostApp.Id.Archicad;
                 case AppType.MicrostationBentley: return vim.HostApp.Id.microstation_bentley;
                 case AppType.AutocadCivil3D: return vim.HostApp.Id.autocad_civil_3d;
                 case AppType.Tekla: return vim.HostApp.Id.tekla;
@@ -560,7 +560,7 @@ namespace BribeRo
             }
 
             // App types not listed here map to unknown.
-            return vim.HostApp.Id.unknown;
+            return vim.HostApp.Id.Unknown;
         }
 
 

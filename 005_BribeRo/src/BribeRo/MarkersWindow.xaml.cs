@@ -885,11 +885,11 @@ namespace BribeRo
             options_grids.IsChecked = enable3d2 ? exportParams.grids : false;
             options_levels.IsChecked = enable3d2 ? exportParams.levels : false;
             // These host apps have no choice of a 3D view, so the view combo is hidden for them.
-            bool show_view = !(appId == vim.HostApp.Id.ARCHICAD
+            bool show_view = !(appId == vim.HostApp.Id.Archicad
                 || appId == vim.HostApp.Id.TEKLA
                 || appId == vim.HostApp.Id.Rhino
                 || appId == vim.HostApp.Id.LUMION
-                || appId == vim.HostApp.Id.AUTOCAD);
+                || appId == vim.HostApp.Id.Autocad);
             if(!show_view) {
                 options_view.Visibility = Visibility.Collapsed;
             }
@@ -1187,7 +1187,7 @@ namespace BribeRo
             };
             // ArchiCAD hides both the view and workset sections. For other apps the workset
             // section is hidden only when there are no worksets.
-            bool hideView = appId == vim.HostApp.Id.ARCHICAD;
+            bool hideView = appId == vim.HostApp.Id.Archicad;
             if (hideView) {
                 night_page_view.Visibility = Visibility.Collapsed;
                 night_page_workset.Visibility = Visibility.Collapsed;

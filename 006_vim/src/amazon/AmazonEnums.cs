@@ -16,7 +16,13 @@ namespace Amazon
             UNKNOWN = -1,
             DEFAULT = 0,  // Platform default format
             PVRTC = 1,  // iOS native format version
-            DXT = 2 // PC/Android native format version
+            DXT = 2, // PC/Android native format version
+            pvrtc = PVRTC,
+            ETC = PVRTC,
+            dxt = DXT,
+            DDS = DXT,
+            PVRTC_ETC1 = PVRTC,
+            ETC1_PNG = DEFAULT
         }
 
         /// <summary>
@@ -37,7 +43,17 @@ namespace Amazon
             Mac = 1 << 2 | Unity,
             IPad = 1 << 3 | Unity,
             Android = 1 << 4 | Unity,
-            Linux = 1 << 5 | Unity
+            Linux = 1 << 5 | Unity,
+            Web = 1 << 1 | Unity,
+            Windows = PC,
+            WindowsEditor = PC,
+            WindowsStandalone = PC,
+            OSX = Mac,
+            OsxEditor = Mac,
+            MacOSEditor = Mac,
+            OsxStandalone = Mac,
+            iOS = IPad,
+            StandaloneWebGL = Web
         }
     }
 }

@@ -1374,6 +1374,10 @@ bw.Write(instance.hash);
 		{
 			UNCOMPRESSED = 0,
 			CLOUD_COMPRESS = 1,
+			File = UNCOMPRESSED,
+			zlib = UNCOMPRESSED,
+			Package = CLOUD_COMPRESS,
+			zlibLossy = CLOUD_COMPRESS,
 		}
 
 	}

@@ -17,6 +17,9 @@ namespace ralveto
         /// </summary>
         public delegate int CompressProgress(ulong inSize, ulong outSize);
 
+        /// <summary>Compression bits of a location's cloud_flags.</summary>
+        public enum CompressFlags { Lzma2 = vim.ItemLocation.Flags.LZMA2 }
+
         const string LibraryPath = "lzmalib";
         const string LibraryPathIOS = "__Internal";
 

@@ -40,6 +40,13 @@ namespace ralveto
 
         public interface IContent
         {
+            /// <summary>Bits of a content location's cloud_flags.</summary>
+            public static class CFile
+            {
+                public enum CloudFlags { CLOUD_EXIST = ItemLocation.Flags.CLOUD_EXIST, CF_METHOD_MASK = ItemLocation.Flags.COMPRESS_MASK,
+                    CF_METHOD_DEFLATE = ItemLocation.Flags.DEFLATE, CF_METHOD_LZMA = ItemLocation.Flags.LZMA2 }
+            }
+
             Project project { get; }
             int content_id { get; }
 
@@ -89,7 +96,36 @@ namespace ralveto
             Sound,
             Sheets,
             Views,
-            Scene = VimTable
+            Scene = VimTable,
+            File = Views + 1, // misc file entry, a JSON item named by its title
+            // names the cloud library (001_amazon) uses
+            None = Unknown,
+            unknown = Unknown,
+            Settings = Unknown, // named by its whole path
+            SCENE = Scene,
+            FileType_Scene = Scene,
+            Bson = VimTable,
+            Misc = VimTable,
+            Screenshots = Screenshot,
+            SCREENSHOT = Screenshot,
+            image = Screenshot,
+            Tracks = Track,
+            TRACK = Track,
+            track = Track,
+            FileType_Track = Track,
+            BinaryTracks = Track,
+            fileTrackKey = Track,
+            track_meta = Track,
+            Sounds = Sound,
+            fileTrackWav = Sound,
+            SHEET = Sheets,
+            sheet = Sheets,
+            fileSheet = Sheets,
+            FileType_Sheet = Sheets,
+            VIEWPOINT = Views,
+            view = Views,
+            FileType_ViewPoint = Views,
+            kMisc = Screenshot, // the viewer (004_ui) asks screenshot titles with it
         }
 
         public delegate ralveto.difference.Changes GetChangesDelegate(IEnumerable lst1, IEnumerable lst2);
@@ -104,7 +140,10 @@ namespace ralveto
             Screenshot,
             Thumb,
             Track,
-            Sheet
+            Sheet,
+            video_file = Thumb,
+            video_image = Screenshot,
+            video_link = Track,
         }
 
         /// <summary>
@@ -136,7 +175,16 @@ namespace ralveto
             /// <summary>
             /// NumElems is the number of subtypes above it, not a subtype itself.
             /// </summary>
-            NumElems
+            NumElems,
+            none = Preview,
+            SmallPreview = Preview,
+            THUMBNAIL = Preview,
+            kSMALL = Preview, // names the viewer (004_ui) uses
+            kNORMAL = Image,
+            Original = Sheet,
+            sheets = Sheet,
+            Tiles = Sheet,
+            CONTENT_2D = Sheet,
         }
     }
 

@@ -171,6 +171,12 @@ namespace ralveto
 			return try_transaction_commit(copier.copyContents);
 		}
 
+		/// <summary>The newest revision of the main branch (the committed ones), null when there is none.</summary>
+		public ProjectRev Prj4_GetLatestMainCommited(SQLiteConnection dbc)
+		{
+			return dbc.Table<ProjectRev>().Where(row => row.branch_type == ProjectBranchType.main).OrderByDescending(row => row.number).FirstOrDefault();
+		}
+
 		/// <summary>Forgets the cloud copies: every location of the current revision loses its cloud hash, size and flag.</summary>
 		public void Prj4_ClearCloudFlags()
 		{

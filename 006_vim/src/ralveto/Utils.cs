@@ -301,6 +301,12 @@ namespace ralveto
 		}
 		#endregion
 
+		/// <summary>User-Agent header of the program's web requests.</summary>
+		public static string UserAgent
+		{
+			get { return "Evvirel4 (" + vim.HostApp.IdToString(vim.HostApp.id) + ")"; }
+		}
+
 		/// <summary>Program settings kept in the registry key of the product (Mono keeps it in ~/.mono/registry) and the settings folder.</summary>
 		public static class GlobalConfig
 		{
@@ -413,6 +419,12 @@ namespace ralveto
 			public static int GetMaxUploadTasks()
 			{
 				return Math.Max(1, RegGetInt("MaxUploadTasks", 4));
+			}
+
+			/// <summary>Connections allowed at once to one server; from the "ConnectionLimit" value.</summary>
+			public static int GetConnectionLimit()
+			{
+				return RegGetInt("ConnectionLimit", 10);
 			}
 
 			public static int GetNumUploadAttemps()
@@ -543,21 +555,25 @@ namespace ralveto
 		public class LogStopwatch : IDisposable
 		{
 			private readonly string name;
+			private readonly Action onEnd;
 			private readonly Stopwatch sw = Stopwatch.StartNew();
 
 			public string ExtInfo { get; set; }
 
 			public long ElapsedMilliseconds { get { return sw.ElapsedMilliseconds; } }
 
-			public LogStopwatch(string name, string extInfo = null)
+			/// <summary>onEnd runs when the scope ends, before the time is logged.</summary>
+			public LogStopwatch(string name, Action onEnd = null)
 			{
 				this.name = name;
-				ExtInfo = extInfo;
+				this.onEnd = onEnd;
 			}
 
 			public void Dispose()
 			{
 				sw.Stop();
+				if (onEnd != null)
+					onEnd();
 				if (name != null)
 					Log.Write("{0} : {1}{2}", name, MillisecToString(sw.ElapsedMilliseconds), string.IsNullOrEmpty(ExtInfo) ? string.Empty : " " + ExtInfo);
 			}

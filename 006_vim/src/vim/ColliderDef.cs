@@ -14,6 +14,8 @@ namespace vim
 		{
 			UNCOMPRESSED = 0,
 			MD3 = 1,
+			zlib = UNCOMPRESSED,
+			compressed = MD3,
 		}
 		public StorageDef storage{ get; set; }
 

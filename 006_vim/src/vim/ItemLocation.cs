@@ -81,6 +81,11 @@ namespace vim
 			CLOUD_EXIST = 2,
 			LZMA2 = 5,
 			COMPRESS_MASK = 13,
+			Cloud_Uploaded = CLOUD_EXIST,
+			CompressionMethod_Deflate = DEFLATE,
+			CompressionMethod_LZMA = LZMA2,
+			FLG_PACKED_ZIP = LZMA2,
+			FLG_PACKED_ZIP_XF = DEFLATE, // packing for file copy or legacy rendering
 		}
 		/// <summary>
 		/// Gets or sets the cloud_hash

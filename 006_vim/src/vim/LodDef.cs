@@ -16,6 +16,10 @@ public class LodDef
 	{
 		UNCOMPRESSED = 0,
 		MD3 = 1,
+		zlib = UNCOMPRESSED,
+		compressed = MD3,
+		F32 = UNCOMPRESSED,
+		VX16 = MD3,
 	}
 
 	public StorageDef storage

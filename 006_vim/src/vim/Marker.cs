@@ -425,7 +425,44 @@ namespace vim {
 			ControlSyncVimed,
 			ArchiveProject,
 			
-			SIZE
+			SIZE,
+			// rights the cloud library (001_amazon) checks before a commit
+			SHEETS_REMOVE = Edit2d,
+			CADS_REMOVE = Edit3d,
+			TRACKS_REMOVE = EditVideotracks,
+			VIEWPOINTS_REMOVE = EditViewpoints,
+			VIEWER_SCENE_PROP = ControlSyncVimed,
+			// names the viewer (004_ui) and BribeRo (005) use
+			CREATE = CreateMarker,
+			TAG_CREATE = CreateTag,
+			CREATE_COMMENT = CreateComment,
+			DELETE_FROM_TOOL = DeleteMarker,
+			FIELD__REPORTER = EditReporter,
+			CHANGE_REPORTER = EditReporter,
+			FIELD__TITLE = EditTitle,
+			CHANGE_ISSUE_STATUS = EditStatus,
+			FIELD__ASSIGN = EditAssigned,
+			CHANGE_ASSIGN = EditAssigned,
+			FIELD__WATCHERS = EditWatchers,
+			CHANGE_WATCHERS = EditWatchers,
+			FIELD__MY_WATCH = EditIAmWathcher,
+			CHANGE_WATCHERS_I = EditIAmWathcher,
+			FIELD__VISIBILITY = EditVisibility,
+			CHANGE_ACCESS = EditVisibility,
+			FIELD__TAGS = EditTags,
+			TAGS = EditTags,
+			FIELD__DEADLINE = EditDeadline,
+			CHANGE_DEADLINE = EditDeadline,
+			edit = EditMarkup,
+			CLOSED = CloseIssue,
+			CAD_DELETE = Append3d, // callers add the author check
+			Prj4_REMOVE_DOCUMENT = EditVideotracks,
+			E_VIEWPOINT = EditViewpoints,
+			View = EditViewpoints,
+			USERS_SHARE = ManageProjectRights,
+			SYN_COMMIT = RevertProjectToOlderRevision,
+			USER_INVITE = InviteNewLicenseMember,
+			PROJECT_EDIT = ChangeMetadata,
 		}
 
 		#endregion

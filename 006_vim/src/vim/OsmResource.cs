@@ -245,7 +245,10 @@ namespace vim
             Track=1,
             Unknown=2,
             Sheet=3,
-            Viewpoint=4
+            Viewpoint=4,
+            track=Track,
+            sheet=Sheet,
+            ViewPoint=Viewpoint
         }
 
         public SMiscFileItem()

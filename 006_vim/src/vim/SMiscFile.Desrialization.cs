@@ -368,7 +368,20 @@ namespace vim
       AddBatch = 6,
       DeleteBatch = 7,
       HideBatch = 8,
-      ChangeBatch = 9
+      ChangeBatch = 9,
+      Deleting = 10,
+      ForceDeletingMarker = 11,
+      // names the cloud library (001_amazon) uses
+      add = Add,
+      delete = Delete,
+      list = GetChanges,
+      load = GetInfo,
+      change = Change,
+      setHomeViewpoint = SetHomeViewpoint,
+      addBatch = AddBatch,
+      deleteBatch = DeleteBatch,
+      deleteAll = HideBatch, // sheets go with the whole sheet table
+      changeBatch = ChangeBatch
     }
   
     public enum FileType

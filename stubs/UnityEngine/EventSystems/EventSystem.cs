@@ -43,15 +43,6 @@ namespace UnityEngine.EventSystems {
 		internal EventSystem eventSystem { get; }
 
 		public BaseInputModule currentInputModule { get; }
-
-		public GameObject selectedObject {
-			get { return eventSystem != null ? eventSystem.currentSelectedGameObject : null; }
-			set {
-				if(eventSystem != null) {
-					eventSystem.SetSelectedGameObject(value, this);
-				}
-			}
-		}
 	}
 
 	public struct RaycastResult {
@@ -99,10 +90,6 @@ namespace UnityEngine.EventSystems {
 		public virtual bool IsActive() {
 			return isActiveAndEnabled;
 		}
-
-		public bool IsDestroyed() {
-			return this == null;
-		}
 	}
 
 	public abstract class BaseInputModule : UIBehaviour {
@@ -125,11 +112,6 @@ namespace UnityEngine.EventSystems {
 	public class StandaloneInputModule : BaseInputModule {
 		private PointerEventData pointer;
 		private Vector2 lastPosition;
-
-		public string horizontalAxis { get; set; } = "Horizontal";
-		public string verticalAxis { get; set; } = "Vertical";
-		public string submitButton { get; set; } = "Submit";
-		public string cancelButton { get; set; } = "Cancel";
 
 		public override bool IsPointerOverGameObject(int pointerId) {
 			return pointer != null && pointer.pointerEnter != null;

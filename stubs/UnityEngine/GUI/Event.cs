@@ -53,8 +53,6 @@ namespace UnityEngine {
 		public char character { get; set; }
 		public KeyCode keyCode { get; set; }
 		public string commandName { get; set; } = string.Empty;
-		public float pressure { get; set; }
-		public int displayIndex { get; set; }
 
 		public bool shift {
 			get { return (modifiers & EventModifiers.Shift) != 0; }
@@ -82,14 +80,6 @@ namespace UnityEngine {
 
 		public bool numeric {
 			get { return (modifiers & EventModifiers.Numeric) != 0; }
-		}
-
-		public bool functionKey {
-			get { return (modifiers & EventModifiers.FunctionKey) != 0; }
-		}
-
-		public bool isKey {
-			get { return rawType == EventType.KeyDown || rawType == EventType.KeyUp; }
 		}
 
 		public bool isMouse {
@@ -147,7 +137,7 @@ namespace UnityEngine {
 		}
 
 		public override string ToString() {
-			return isKey ? "Event:" + type + " Character:" + (int)character + " Modifiers:" + modifiers + " KeyCode:" + keyCode
+			return rawType == EventType.KeyDown || rawType == EventType.KeyUp ? "Event:" + type + " Character:" + (int)character + " Modifiers:" + modifiers + " KeyCode:" + keyCode
 				: "Event:" + type + " " + mousePosition;
 		}
 	}

@@ -105,7 +105,7 @@ namespace UnityEngine {
 		public GUISettings settings { get; } = new GUISettings();
 
 		/// <summary>The skin's style of that name (case ignored), or null.</summary>
-		public GUIStyle FindStyle(string styleName) {
+		internal GUIStyle FindStyle(string styleName) {
 			foreach(GUIStyle s in new[] { label, button, box, toggle, horizontalSlider, horizontalSliderThumb }) {
 				if(s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) {
 					return s;
@@ -331,7 +331,7 @@ namespace UnityEngine {
 	}
 
 	public sealed class GUILayoutOption {
-		internal enum Kind { Width, Height, MinWidth, MaxWidth, MinHeight, MaxHeight, ExpandWidth, ExpandHeight }
+		internal enum Kind { Width, Height }
 
 		internal readonly Kind kind;
 		internal readonly float value;
@@ -372,10 +372,6 @@ namespace UnityEngine {
 				switch(o.kind) {
 				case GUILayoutOption.Kind.Width: size.x = o.value; break;
 				case GUILayoutOption.Kind.Height: size.y = o.value; break;
-				case GUILayoutOption.Kind.MinWidth: size.x = Mathf.Max(size.x, o.value); break;
-				case GUILayoutOption.Kind.MaxWidth: size.x = Mathf.Min(size.x, o.value); break;
-				case GUILayoutOption.Kind.MinHeight: size.y = Mathf.Max(size.y, o.value); break;
-				case GUILayoutOption.Kind.MaxHeight: size.y = Mathf.Min(size.y, o.value); break;
 				}
 			}
 			Group g = Current;
@@ -396,12 +392,6 @@ namespace UnityEngine {
 
 		public static GUILayoutOption Width(float width) { return new GUILayoutOption(GUILayoutOption.Kind.Width, width); }
 		public static GUILayoutOption Height(float height) { return new GUILayoutOption(GUILayoutOption.Kind.Height, height); }
-		public static GUILayoutOption MinWidth(float minWidth) { return new GUILayoutOption(GUILayoutOption.Kind.MinWidth, minWidth); }
-		public static GUILayoutOption MaxWidth(float maxWidth) { return new GUILayoutOption(GUILayoutOption.Kind.MaxWidth, maxWidth); }
-		public static GUILayoutOption MinHeight(float minHeight) { return new GUILayoutOption(GUILayoutOption.Kind.MinHeight, minHeight); }
-		public static GUILayoutOption MaxHeight(float maxHeight) { return new GUILayoutOption(GUILayoutOption.Kind.MaxHeight, maxHeight); }
-		public static GUILayoutOption ExpandWidth(bool expand) { return new GUILayoutOption(GUILayoutOption.Kind.ExpandWidth, expand ? 1f : 0f); }
-		public static GUILayoutOption ExpandHeight(bool expand) { return new GUILayoutOption(GUILayoutOption.Kind.ExpandHeight, expand ? 1f : 0f); }
 
 		private static void Begin(bool horizontal, GUILayoutOption[] options) {
 			Group parent = Current;

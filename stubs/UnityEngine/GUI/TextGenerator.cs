@@ -6,23 +6,14 @@ using UnityEngine.UI;
 namespace UnityEngine {
 	public struct TextGenerationSettings {
 		public Font font;
-		public Color color;
 		public int fontSize;
 		public float lineSpacing;
-		public bool richText;
 		public float scaleFactor;
-		public FontStyle fontStyle;
 		public TextAnchor textAnchor;
-		public bool alignByGeometry;
-		public bool resizeTextForBestFit;
-		public int resizeTextMinSize;
-		public int resizeTextMaxSize;
-		public bool updateBounds;
 		public VerticalWrapMode verticalOverflow;
 		public HorizontalWrapMode horizontalOverflow;
 		public Vector2 generationExtents;
 		public Vector2 pivot;
-		public bool generateOutOfBounds;
 	}
 
 	public struct UICharInfo {
@@ -33,8 +24,6 @@ namespace UnityEngine {
 	public struct UILineInfo {
 		public int startCharIdx;
 		public int height;
-		public float topY;
-		public float leading;
 	}
 
 	public sealed class TextGenerator {
@@ -44,14 +33,7 @@ namespace UnityEngine {
 		public TextGenerator() {
 		}
 
-		public TextGenerator(int initialCapacity) {
-		}
-
 		public int characterCountVisible { get; private set; }
-
-		public int characterCount {
-			get { return charList.Count; }
-		}
 
 		public int lineCount {
 			get { return lineList.Count; }
@@ -65,11 +47,7 @@ namespace UnityEngine {
 			get { return charList.AsReadOnly(); }
 		}
 
-		public Rect rectExtents { get; private set; }
-
-		public int fontSizeUsedForBestFit { get; private set; }
-
-		public void Invalidate() {
+		private void Invalidate() {
 			lineList.Clear();
 			charList.Clear();
 			characterCountVisible = 0;
@@ -88,7 +66,6 @@ namespace UnityEngine {
 			Invalidate();
 			str = str ?? string.Empty;
 			int size = SizeOf(settings);
-			fontSizeUsedForBestFit = size;
 			float scale = settings.scaleFactor > 0f ? settings.scaleFactor : 1f;
 			Vector2 extents = settings.generationExtents;
 			bool wrap = settings.horizontalOverflow == HorizontalWrapMode.Wrap && extents.x > 0f;
@@ -113,7 +90,7 @@ namespace UnityEngine {
 				TextMetrics.Line l = layout[i];
 				float y = top - i * step;
 				float x = left + (col == 1 ? (extents.x - l.width) / 2f : col == 2 ? extents.x - l.width : 0f);
-				lineList.Add(new UILineInfo { startCharIdx = l.start, height = (int)Math.Ceiling(step * scale), topY = y * scale, leading = 0f });
+				lineList.Add(new UILineInfo { startCharIdx = l.start, height = (int)Math.Ceiling(step * scale) });
 				for(; charIndex < l.start + l.length; charIndex++) {
 					if(charIndex < l.start) {
 						charList.Add(new UICharInfo { cursorPos = new Vector2(x, y) * scale, charWidth = 0f });
@@ -133,12 +110,7 @@ namespace UnityEngine {
 			if(visibleLines == 0) {
 				characterCountVisible = 0;
 			}
-			rectExtents = new Rect(left, top - blockH, extents.x, blockH);
 			return true;
-		}
-
-		public bool PopulateWithErrors(string str, TextGenerationSettings settings, GameObject context) {
-			return Populate(str, settings);
 		}
 
 		public float GetPreferredWidth(string str, TextGenerationSettings settings) {
@@ -153,14 +125,6 @@ namespace UnityEngine {
 			bool wrap = settings.horizontalOverflow == HorizontalWrapMode.Wrap && settings.generationExtents.x > 0f;
 			int lines = TextMetrics.Layout(str ?? string.Empty, SizeOf(settings), wrap, settings.generationExtents.x).Count;
 			return lines * LineStep(settings) * (settings.scaleFactor > 0f ? settings.scaleFactor : 1f);
-		}
-
-		public UICharInfo[] GetCharactersArray() {
-			return charList.ToArray();
-		}
-
-		public UILineInfo[] GetLinesArray() {
-			return lineList.ToArray();
 		}
 	}
 }

@@ -89,21 +89,12 @@ namespace UnityEngine {
 			return a + (b - a) * Clamp01(t);
 		}
 
-		public static float LerpUnclamped(float a, float b, float t) {
-			return a + (b - a) * t;
-		}
-
 		public static bool Approximately(float a, float b) {
 			return Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), Epsilon * 8f);
 		}
 
 		public static float Repeat(float t, float length) {
 			return Clamp(t - Floor(t / length) * length, 0f, length);
-		}
-
-		public static float DeltaAngle(float current, float target) {
-			float delta = Repeat(target - current, 360f);
-			return delta > 180f ? delta - 360f : delta;
 		}
 	}
 }

@@ -168,10 +168,9 @@ namespace UnityEngine {
 	public struct Resolution {
 		public int width { get; set; }
 		public int height { get; set; }
-		public int refreshRate { get; set; }
 
 		public override string ToString() {
-			return width + " x " + height + " @ " + refreshRate + "Hz";
+			return width + " x " + height;
 		}
 	}
 }

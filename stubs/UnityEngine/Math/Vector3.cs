@@ -5,7 +5,7 @@ using System.Globalization;
 namespace UnityEngine {
 	[Serializable]
 	public struct Vector3 : IEquatable<Vector3> {
-		public const float kEpsilon = 1E-05f;
+		private const float kEpsilon = 1E-05f;
 		public float x;
 		public float y;
 		public float z;

@@ -23,12 +23,6 @@ namespace UnityEngine {
 		public DepthTextureMode depthTextureMode { get; set; }
 		public RenderTexture targetTexture { get; set; }
 		public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-		public bool useOcclusionCulling { get; set; } = true;
-		public bool allowHDR { get; set; }
-		public bool hdr { get; set; }
-		public int targetDisplay { get; set; }
-		public float stereoSeparation { get; set; } = 0.022f;
-
 		private static readonly List<Camera> cameras = new List<Camera>();
 
 		internal override void OnAdded() {
@@ -46,16 +40,6 @@ namespace UnityEngine {
 				}
 				return null;
 			}
-		}
-
-		public static Camera current { get; internal set; }
-
-		public static Camera[] allCameras {
-			get { return cameras.FindAll(c => !c.destroyed && c.enabled && c.gameObject.activeInHierarchy).ToArray(); }
-		}
-
-		public static int allCamerasCount {
-			get { return allCameras.Length; }
 		}
 
 		public Rect pixelRect {
@@ -96,15 +80,11 @@ namespace UnityEngine {
 		}
 
 		/// <summary>World to camera space (the camera looks down -Z in camera space).</summary>
-		public Matrix4x4 worldToCameraMatrix {
+		internal Matrix4x4 worldToCameraMatrix {
 			get { return Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix; }
 		}
 
-		public Matrix4x4 cameraToWorldMatrix {
-			get { return worldToCameraMatrix.inverse; }
-		}
-
-		public Matrix4x4 projectionMatrix {
+		internal Matrix4x4 projectionMatrix {
 			get {
 				if(orthographic) {
 					float hw = orthographicSize * aspect;
@@ -112,13 +92,9 @@ namespace UnityEngine {
 				}
 				return Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
 			}
-			set { }
 		}
 
-		public void ResetProjectionMatrix() {
-		}
-
-		public Vector3 WorldToViewportPoint(Vector3 position) {
+		private Vector3 WorldToViewportPoint(Vector3 position) {
 			Vector3 cam = worldToCameraMatrix.MultiplyPoint3x4(position);
 			Vector4 clip = projectionMatrix * new Vector4(cam.x, cam.y, cam.z, 1f);
 			float w = clip.w != 0f ? clip.w : 1f;
@@ -131,33 +107,12 @@ namespace UnityEngine {
 			return new Vector3(p.x + v.x * p.width, p.y + v.y * p.height, v.z);
 		}
 
-		public Vector3 ScreenToViewportPoint(Vector3 position) {
+		private Vector3 ScreenToViewportPoint(Vector3 position) {
 			Rect p = pixelRect;
 			return new Vector3((position.x - p.x) / p.width, (position.y - p.y) / p.height, position.z);
 		}
 
-		public Vector3 ViewportToScreenPoint(Vector3 position) {
-			Rect p = pixelRect;
-			return new Vector3(p.x + position.x * p.width, p.y + position.y * p.height, position.z);
-		}
-
-		/// <summary>The world point at the viewport point, position.z units in front of the camera.</summary>
-		public Vector3 ViewportToWorldPoint(Vector3 position) {
-			Vector3 local = ViewportLocalDirection(position.x, position.y);
-			Vector3 point;
-			if(orthographic) {
-				point = new Vector3(local.x, local.y, position.z);
-			} else {
-				point = local * position.z;
-			}
-			return transform.position + transform.rotation * point;
-		}
-
-		public Vector3 ScreenToWorldPoint(Vector3 position) {
-			return ViewportToWorldPoint(ScreenToViewportPoint(position));
-		}
-
-		public Ray ViewportPointToRay(Vector3 position) {
+		private Ray ViewportPointToRay(Vector3 position) {
 			Vector3 local = ViewportLocalDirection(position.x, position.y);
 			Quaternion rot = transform.rotation;
 			if(orthographic) {
@@ -188,22 +143,6 @@ namespace UnityEngine {
 				Color bg = backgroundColor;
 				targetTexture.Fill((u, v) => bg);
 			}
-		}
-
-		public void CopyFrom(Camera other) {
-			fieldOfView = other.fieldOfView;
-			nearClipPlane = other.nearClipPlane;
-			farClipPlane = other.farClipPlane;
-			orthographic = other.orthographic;
-			orthographicSize = other.orthographicSize;
-			cullingMask = other.cullingMask;
-			backgroundColor = other.backgroundColor;
-			clearFlags = other.clearFlags;
-			rect = other.rect;
-			depth = other.depth;
-			targetTexture = other.targetTexture;
-			transform.position = other.transform.position;
-			transform.rotation = other.transform.rotation;
 		}
 	}
 }

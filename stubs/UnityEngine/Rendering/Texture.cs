@@ -415,7 +415,6 @@ namespace UnityEngine {
 		}
 
 		public WebCamTexture(string deviceName) {
-			this.deviceName = deviceName;
 		}
 
 		public WebCamTexture(string deviceName, int requestedWidth, int requestedHeight) : this(deviceName) {
@@ -425,7 +424,6 @@ namespace UnityEngine {
 			get { return new WebCamDevice[0]; }
 		}
 
-		public string deviceName { get; set; }
 		public bool isPlaying { get; private set; }
 
 		public void Play() {

@@ -119,6 +119,10 @@ namespace UnityEngine {
 			return traceTypes.TryGetValue(logType, out t) ? t : StackTraceLogType.ScriptOnly;
 		}
 
+		internal static bool HasLogListener {
+			get { return logMessageReceived != null; }
+		}
+
 		internal static void RaiseLog(string condition, string stackTrace, LogType type) {
 			LogCallback handler = logMessageReceived;
 			if(handler != null) {

@@ -72,7 +72,8 @@ namespace UnityEngine {
 
 		private static void Write(LogType type, object message, Object context) {
 			string text = message == null ? "Null" : message.ToString();
-			string trace = Application.GetStackTraceLogType(type) == StackTraceLogType.None ? string.Empty : new StackTrace(2, true).ToString();
+			bool traced = Application.HasLogListener && Application.GetStackTraceLogType(type) != StackTraceLogType.None;
+			string trace = traced ? new StackTrace(2, false).ToString() : string.Empty;
 			Emit(type, text, trace);
 		}
 

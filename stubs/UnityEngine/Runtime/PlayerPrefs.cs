@@ -29,7 +29,7 @@ namespace UnityEngine {
 				return result;
 			}
 			try {
-				foreach(XElement e in XDocument.Load(path).Root.Elements("pref")) {
+				foreach(XElement e in XDocument.Load(path, LoadOptions.PreserveWhitespace).Root.Elements("pref")) {
 					string key = (string)e.Attribute("key");
 					string type = (string)e.Attribute("type");
 					string text = e.Value;
@@ -72,10 +72,6 @@ namespace UnityEngine {
 
 		public static void DeleteKey(string key) {
 			Values.Remove(key);
-		}
-
-		public static void DeleteAll() {
-			Values.Clear();
 		}
 
 		public static void SetInt(string key, int value) {

@@ -9,10 +9,8 @@ namespace UnityEngine {
 		private static float scale = 1f;
 
 		public static float time { get; private set; }
-		public static float unscaledTime { get; private set; }
 		public static float deltaTime { get; private set; }
-		public static float unscaledDeltaTime { get; private set; }
-		public static float maximumDeltaTime { get; set; } = 1f / 3f;
+		private const float maximumDeltaTime = 1f / 3f;
 		public static int frameCount { get; private set; }
 
 		public static float timeScale {
@@ -41,8 +39,6 @@ namespace UnityEngine {
 			lastRealTime = now;
 			float step = fixedStep ?? (real > maximumDeltaTime ? maximumDeltaTime : real);
 			frameCount++;
-			unscaledDeltaTime = step;
-			unscaledTime += step;
 			deltaTime = step * scale;
 			time += deltaTime;
 		}

@@ -72,10 +72,6 @@ namespace UnityEngine {
 			get { return bytes.Length; }
 		}
 
-		public int bytesDownloaded {
-			get { return bytes.Length; }
-		}
-
 		public string text {
 			get {
 				byte[] b = bytes;
@@ -96,14 +92,6 @@ namespace UnityEngine {
 			if(tex != null) {
 				tex.LoadImage(bytes);
 			}
-		}
-
-		public static string EscapeURL(string s) {
-			return Uri.EscapeDataString(s ?? string.Empty);
-		}
-
-		public static string UnEscapeURL(string s) {
-			return Uri.UnescapeDataString(s ?? string.Empty);
 		}
 
 		public void Dispose() {

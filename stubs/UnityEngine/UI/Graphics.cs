@@ -16,8 +16,6 @@ namespace UnityEngine.UI {
 		[SerializeField]
 		private Material m_Material;
 
-		public static Material defaultGraphicMaterial { get; } = new Material((Shader)null) { name = "Default UI Material" };
-
 		public virtual Color color {
 			get { return m_Color; }
 			set {
@@ -29,16 +27,8 @@ namespace UnityEngine.UI {
 		}
 
 		public virtual Material material {
-			get { return m_Material != null ? m_Material : defaultMaterial; }
+			get { return m_Material; }
 			set { m_Material = value; }
-		}
-
-		public virtual Material defaultMaterial {
-			get { return defaultGraphicMaterial; }
-		}
-
-		public virtual Material materialForRendering {
-			get { return material; }
 		}
 
 		public virtual Texture mainTexture {
@@ -55,47 +45,18 @@ namespace UnityEngine.UI {
 			get { return GetComponentInParent<Canvas>(); }
 		}
 
-		public CanvasRenderer canvasRenderer {
-			get { return GetComponent<CanvasRenderer>(); }
-		}
-
-		public int depth {
-			get { return transform.GetSiblingIndex(); }
-		}
-
-		public virtual void SetAllDirty() {
+		internal void SetAllDirty() {
 			SetLayoutDirty();
 			SetVerticesDirty();
-			SetMaterialDirty();
 		}
 
-		public virtual void SetLayoutDirty() {
+		internal void SetLayoutDirty() {
 			if(rectTransform != null) {
 				LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
 			}
 		}
 
-		public virtual void SetVerticesDirty() {
-		}
-
-		public virtual void SetMaterialDirty() {
-		}
-
-		public virtual void SetNativeSize() {
-		}
-
-		public virtual void Rebuild(CanvasUpdate update) {
-		}
-
-		public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) {
-			color = targetColor;
-		}
-
-		public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) {
-			CanvasRenderer r = canvasRenderer;
-			if(r != null) {
-				r.SetAlpha(alpha);
-			}
+		internal void SetVerticesDirty() {
 		}
 
 		public virtual bool Raycast(Vector2 sp, Camera eventCamera) {
@@ -111,16 +72,7 @@ namespace UnityEngine.UI {
 		}
 	}
 
-	public enum CanvasUpdate { Prelayout = 0, Layout = 1, PostLayout = 2, PreRender = 3, LatePreRender = 4, MaxUpdateValue = 5 }
-
 	public abstract class MaskableGraphic : Graphic {
-		public bool maskable { get; set; } = true;
-
-		public virtual void RecalculateMasking() {
-		}
-
-		public virtual void RecalculateClipping() {
-		}
 	}
 
 	/// <summary>A text label; its generator lays text out with the stand-in's deterministic metrics.</summary>
@@ -131,8 +83,6 @@ namespace UnityEngine.UI {
 		private Font m_Font;
 		[SerializeField]
 		private int m_FontSize = 14;
-		[SerializeField]
-		private FontStyle m_FontStyle;
 		[SerializeField]
 		private TextAnchor m_Alignment;
 		[SerializeField]
@@ -186,16 +136,13 @@ namespace UnityEngine.UI {
 			return new TextGenerationSettings {
 				font = m_Font,
 				fontSize = m_FontSize,
-				fontStyle = m_FontStyle,
 				textAnchor = m_Alignment,
 				lineSpacing = m_LineSpacing,
 				horizontalOverflow = m_HorizontalOverflow,
 				verticalOverflow = m_VerticalOverflow,
 				generationExtents = extents,
 				pivot = rectTransform != null ? rectTransform.pivot : new Vector2(0.5f, 0.5f),
-				scaleFactor = pixelsPerUnit,
-				updateBounds = false,
-				generateOutOfBounds = true
+				scaleFactor = pixelsPerUnit
 			};
 		}
 
@@ -217,7 +164,7 @@ namespace UnityEngine.UI {
 			}
 		}
 
-		public TextGenerator cachedTextGeneratorForLayout {
+		private TextGenerator LayoutGenerator {
 			get { return layoutGenerator ?? (layoutGenerator = new TextGenerator()); }
 		}
 
@@ -228,7 +175,7 @@ namespace UnityEngine.UI {
 		public virtual float minWidth { get { return 0f; } }
 
 		public virtual float preferredWidth {
-			get { return cachedTextGeneratorForLayout.GetPreferredWidth(m_Text, GetGenerationSettings(Vector2.zero)) / pixelsPerUnit; }
+			get { return LayoutGenerator.GetPreferredWidth(m_Text, GetGenerationSettings(Vector2.zero)) / pixelsPerUnit; }
 		}
 
 		public virtual float flexibleWidth { get { return -1f; } }
@@ -237,7 +184,7 @@ namespace UnityEngine.UI {
 		public virtual float preferredHeight {
 			get {
 				Vector2 size = rectTransform != null ? rectTransform.rect.size : Vector2.zero;
-				return cachedTextGeneratorForLayout.GetPreferredHeight(m_Text, GetGenerationSettings(new Vector2(size.x, 0f))) / pixelsPerUnit;
+				return LayoutGenerator.GetPreferredHeight(m_Text, GetGenerationSettings(new Vector2(size.x, 0f))) / pixelsPerUnit;
 			}
 		}
 
@@ -311,20 +258,11 @@ namespace UnityEngine.UI {
 		public override Texture mainTexture {
 			get { return m_Texture; }
 		}
-
-		public override void SetNativeSize() {
-			if(m_Texture != null && rectTransform != null) {
-				rectTransform.anchorMax = rectTransform.anchorMin;
-				rectTransform.sizeDelta = new Vector2(m_Texture.width * uvRect.width, m_Texture.height * uvRect.height);
-			}
-		}
 	}
 
 	/// <summary>Finds the canvas's raycast-target graphics under the pointer, the one drawn last (on top) first.</summary>
 	[RequireComponent(typeof(Canvas))]
 	public class GraphicRaycaster : BaseRaycaster {
-		public bool ignoreReversedGraphics { get; set; } = true;
-
 		public override Camera eventCamera {
 			get {
 				Canvas c = GetComponent<Canvas>();

@@ -169,16 +169,12 @@ namespace UnityEngine {
 			}
 		}
 
-		public void GetLocalCorners(Vector3[] fourCornersArray) {
+		private void GetLocalCorners(Vector3[] fourCornersArray) {
 			Rect r = rect;
 			fourCornersArray[0] = new Vector3(r.xMin, r.yMin, 0f);
 			fourCornersArray[1] = new Vector3(r.xMin, r.yMax, 0f);
 			fourCornersArray[2] = new Vector3(r.xMax, r.yMax, 0f);
 			fourCornersArray[3] = new Vector3(r.xMax, r.yMin, 0f);
-		}
-
-		public void ForceUpdateRectTransforms() {
-			Changed();
 		}
 
 		/// <summary>Tells layout components of a size change (OnRectTransformDimensionsChange) and marks the layout for rebuild.</summary>
@@ -196,13 +192,6 @@ namespace UnityEngine {
 	}
 
 	public class CanvasRenderer : Component {
-		public Color GetColor() { return color; }
-		public void SetColor(Color c) { color = c; }
-		public float GetAlpha() { return color.a; }
-		public void SetAlpha(float a) { Color c = color; c.a = a; color = c; }
-		private Color color = Color.white;
-		public bool cull { get; set; }
-		public void Clear() { }
 	}
 
 	[RequireComponent(typeof(RectTransform))]
@@ -296,7 +285,7 @@ namespace UnityEngine {
 			return true;
 		}
 
-		public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint) {
+		private static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint) {
 			if(cam == null) {
 				worldPoint = new Vector3(screenPoint.x, screenPoint.y, rect.position.z);
 				return true;
@@ -314,37 +303,6 @@ namespace UnityEngine {
 
 		public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) {
 			return cam == null ? new Vector2(worldPoint.x, worldPoint.y) : (Vector2)cam.WorldToScreenPoint(worldPoint);
-		}
-
-		public static Vector2 PixelAdjustPoint(Vector2 point, Transform elementTransform, Canvas canvas) {
-			return point;
-		}
-
-		public static Rect PixelAdjustRect(RectTransform rectTransform, Canvas canvas) {
-			return rectTransform.rect;
-		}
-
-		public static Bounds CalculateRelativeRectTransformBounds(Transform root, Transform child) {
-			Vector3[] corners = new Vector3[4];
-			Bounds b = new Bounds();
-			bool first = true;
-			foreach(RectTransform rt in child.GetComponentsInChildren<RectTransform>()) {
-				rt.GetWorldCorners(corners);
-				foreach(Vector3 c in corners) {
-					Vector3 p = root.InverseTransformPoint(c);
-					if(first) {
-						b = new Bounds(p, Vector3.zero);
-						first = false;
-					} else {
-						b.Encapsulate(p);
-					}
-				}
-			}
-			return b;
-		}
-
-		public static Bounds CalculateRelativeRectTransformBounds(Transform trans) {
-			return CalculateRelativeRectTransformBounds(trans, trans);
 		}
 	}
 }

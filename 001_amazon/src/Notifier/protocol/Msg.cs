@@ -313,6 +313,69 @@ namespace Notifier.protocol
         }
     }
 
+    /// <summary>Indices of the objects a player highlights, sent as a player property.</summary>
+    public class ObjInts
+    {
+        public List<int> val { get; set; }
+
+        public static ObjInts Deserialize(byte[] buffer)
+        {
+            var instance = new ObjInts() { val = new List<int>() };
+            using (var stream = new MemoryStream(buffer))
+                return MsgIO.Read(stream, instance, -1, keyByte =>
+                {
+                    if (keyByte != 8)
+                        return false;
+                    instance.val.Add((int)ProtocolParser.ReadUInt64(stream));
+                    return true;
+                });
+        }
+
+        public static byte[] SerializeToBytes(ObjInts instance)
+        {
+            return MsgIO.ToBytes(stream =>
+            {
+                foreach (var v in instance.val)
+                    MsgIO.WriteVarint(stream, 8, (UInt64)v);
+            });
+        }
+    }
+
+    /// <summary>The sheet and sheet port the camera-share master looks at, sent as a player property.</summary>
+    public class SheetPort
+    {
+        public string SheetId { get; set; }
+        public string PortId { get; set; }
+
+        public static SheetPort Deserialize(byte[] buffer)
+        {
+            var instance = new SheetPort();
+            using (var stream = new MemoryStream(buffer))
+                return MsgIO.Read(stream, instance, -1, keyByte =>
+                {
+                    switch (keyByte)
+                    {
+                        case 10:
+                            instance.SheetId = ProtocolParser.ReadString(stream);
+                            return true;
+                        case 18:
+                            instance.PortId = ProtocolParser.ReadString(stream);
+                            return true;
+                    }
+                    return false;
+                });
+        }
+
+        public static byte[] SerializeToBytes(SheetPort instance)
+        {
+            return MsgIO.ToBytes(stream =>
+            {
+                MsgIO.WriteString(stream, 10, instance.SheetId);
+                MsgIO.WriteString(stream, 18, instance.PortId);
+            });
+        }
+    }
+
     /// <summary>
     /// Relayed to the other players of the room (EventEnum.Project_Operation). The names the
     /// senders use and those the receivers switch on stand for the same values.

@@ -53,6 +53,12 @@ namespace amazon.lib
 		{
 			public ralveto.Project.IContent content;
 			public int index;
+
+			/// <summary>Stores the content's location at index in the project database.</summary>
+			public void AddLocation(SQLiteConnection db)
+			{
+				content.UpdateLocation(index, content.GetLocation(index));
+			}
 		}
 		/// <summary>
 		/// Inserts each imported content row after resolving its document and revision uuids to

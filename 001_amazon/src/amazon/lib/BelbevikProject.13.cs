@@ -22,5 +22,16 @@ namespace amazon.lib
             };
             return retry ? Web.TryWithHandle500(request, method.ToString()) : request();
         }
+
+        /// <summary>
+        /// Takes the refreshed permissions into the project; when the local changes are no longer
+        /// allowed by them, the answer says so (NoAccessPrivileges) and nothing is uploaded.
+        /// </summary>
+        internal ResultInfo Prj4_RightChangesRollback(BelbevikProjectInfo header)
+        {
+            Params.Permissions = header.Permisions;
+            updateProjectPropPermisions();
+            return Prj4_RightChangesCheck() ? ResultInfo.Ok : new ResultInfo(Result.NoAccessPrivileges, "local changes are not allowed by the project rights");
+        }
     }
 }

@@ -435,7 +435,7 @@ namespace amazon.lib
                         stream = fs;
                     }
                     this.TryBeginUpdate();
-                    this.ReplaceFileInZIP(itemName, stream, asVim: false);
+                    this.ReplaceFileInZIP(itemName, stream);
                 }
             };
             if (vimedChanged)
@@ -512,14 +512,14 @@ namespace amazon.lib
                         long crc0 = 0;
                         // If the downloaded scene data has the same CRC as the entry already in
                         // the archive, res2 is set to Cancel and the archive is left unchanged.
-                        if (GetEntryCrc("scene.vimed", ref crc0) && crc0 == crc.Value)
+                        if (GetEntryCrc("scene.vimed", out crc0) && crc0 == crc.Value)
                         {
                             res2 = Result.Cancel;
                         }
                         else
                         {
                             this.TryBeginUpdate();
-                            this.ReplaceFileInZIP("scene.vimed", stream, asVim:true);
+                            this.ReplaceFileInZIP("scene.vimed", stream);
                         }
                     }
                 }
@@ -569,7 +569,7 @@ namespace amazon.lib
                 {
                     if (screenshot.stream != null)
                     {
-                        this.saveItem(ralveto.Utils.ChangeExtension(projectName + screenshot.suffix, ".jpg"), screenshot.stream);
+                        this.saveItem(ralveto.Utils.ChangeExtension(projectName + screenshot.suffix, ".jpg"), screenshot.stream, null, false);
                     }
                 }
                 if (arScreenshot != null)
@@ -579,7 +579,7 @@ namespace amazon.lib
                     {
                         if (screenshot.stream != null)
                         {
-                            this.ReplaceFileInZIP(ralveto.Utils.ChangeExtension(projectName + screenshot.suffix, ".jpg"), screenshot.stream, asVim: true);
+                            this.ReplaceFileInZIP(ralveto.Utils.ChangeExtension(projectName + screenshot.suffix, ".jpg"), screenshot.stream);
                         }
                     }
                 }
@@ -718,7 +718,7 @@ namespace amazon.lib
                         {
                             if (screenshot.stream != null)
                             {
-                                this.saveItem(ralveto.Utils.ChangeExtension(vimName + screenshot.suffix, ".jpg"), screenshot.stream);
+                                this.saveItem(ralveto.Utils.ChangeExtension(vimName + screenshot.suffix, ".jpg"), screenshot.stream, null, false);
                             }
                         }
                     }
@@ -747,7 +747,7 @@ namespace amazon.lib
                     {
                         if (screenshot.stream != null)
                         {
-                            this.ReplaceFileInZIP(ralveto.Utils.ChangeExtension(vimName + screenshot.suffix, ".jpg"), screenshot.stream, asVim: true);
+                            this.ReplaceFileInZIP(ralveto.Utils.ChangeExtension(vimName + screenshot.suffix, ".jpg"), screenshot.stream);
                         }
                     }
                 }
@@ -777,7 +777,7 @@ namespace amazon.lib
         {
             Scene2 scene = new Scene2(this);
 
-            using (Stream stream = GetFileStream(ralveto.Utils.ChangeExtension(vimName, ".vim"), ref date))
+            using (Stream stream = GetFileStream(ralveto.Utils.ChangeExtension(vimName, ".vim"), out date))
             {
                 if (stream != null)
                 {

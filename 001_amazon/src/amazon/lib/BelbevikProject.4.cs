@@ -369,7 +369,7 @@ namespace amazon.lib
         {
             Interlocked.Increment (ref uploadState.numCompressTasks);
 
-            using (var stopwatch = new ralveto.Utils.LogStopwatch (
+            using (var stopwatch = new Utils.LogStopwatch (
                                         string.Format ("doCompess: {1} '{0}'", toRelPath (it.OrigLocalPath), Log.appendSizeString(null, it.loc.size)),
                                         delegate () { 
                                             Log.Write ("numCompressTasks {0}->{1}", uploadState.numCompressTasks, uploadState.numCompressTasks-1);

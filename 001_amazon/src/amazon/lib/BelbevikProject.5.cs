@@ -32,7 +32,7 @@ namespace amazon.lib {
 
       uploadState = new UploadState();
 
-      using(var logstop = new ralveto.Utils.LogStopwatch($"uploadContents : {all_content.Count} items (MaxUploadTasks={uploadState.max_upload_tasks}, NumUploadAttemps={uploadState.maxUploadAttemps})", () => {
+      using(var logstop = new Utils.LogStopwatch($"uploadContents : {all_content.Count} items (MaxUploadTasks={uploadState.max_upload_tasks}, NumUploadAttemps={uploadState.maxUploadAttemps})", () => {
         if ((uploadState.uploadRes == Result.Ok) && (progress != null)) {
           progress.SetValue(1.0f, null, false);
         }
@@ -301,7 +301,7 @@ namespace amazon.lib {
       long contentsize = 0;
       long compressedSize = 0;
 
-      ralveto.db.Thumb trumbContent = null;
+      Project.IContent trumbContent = null;
 
       if (branch.branch_type != ralveto.db.ProjectBranchType.viewer) {
         return new ResultInfo(Result.FailedArgs, "try commit not viewer branch");
@@ -604,7 +604,7 @@ namespace amazon.lib {
       var documentContentsJson = new List<amazon.lib.db.DocumentContentJsonTo>();
       res = try_transaction_rollback((dbc) => {
         foreach (var item in dbc.Table<ralveto.db.DocumentContent>().ToList()) {
-          documentContentsJson.Add(new amazon.lib.db.DocumentContentJsonTo(item));
+          documentContentsJson.Add(new amazon.lib.db.DocumentContentJsonTo(item, dbc.Find<ralveto.db.Document>(item.document_id)?.uuid));
         }
         return ResultInfo.Ok;
       });
@@ -625,7 +625,7 @@ namespace amazon.lib {
       var docPartsJson = new List<amazon.lib.db.DocumentPartJsonTo>();
       res = try_transaction_rollback((dbc) => {
         foreach (var item in dbc.Table<ralveto.db.DocumentPart>().ToList()) {
-          docPartsJson.Add(new amazon.lib.db.DocumentPartJsonTo(item));
+          docPartsJson.Add(new amazon.lib.db.DocumentPartJsonTo(item, dbc.Find<ralveto.db.Document>(item.document_id)?.uuid));
         }
         return ResultInfo.Ok;
       });
@@ -646,7 +646,7 @@ namespace amazon.lib {
       var documentPartContentsJson = new List<amazon.lib.db.DocumentPartContentJsonTo>();
       res = try_transaction_rollback((dbc) => {
         foreach (var item in dbc.Table<ralveto.db.DocumentPartContent>().ToList()) {
-          documentPartContentsJson.Add(new amazon.lib.db.DocumentPartContentJsonTo(item));
+          documentPartContentsJson.Add(new amazon.lib.db.DocumentPartContentJsonTo(item, dbc.Find<ralveto.db.DocumentPart>(item.document_part_id)?.uuid));
         }
         return ResultInfo.Ok;
       });

@@ -44,7 +44,7 @@ namespace amazon.lib
             // the last error, in RevisionControl.ErrorMessage and in the log.
             Func<bool> isInterruptRequested = () =>
             {
-                if (ModalWindow3d.Instance.INTERRUPT_REQUESTED)
+                if (BelbevikProgressArgs.Canceled)
                 {
                     SetLastError("interrupt requested");
                     RevisionControl.ErrorMessage = "interrupt requested";

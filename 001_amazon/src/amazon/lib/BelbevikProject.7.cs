@@ -57,7 +57,7 @@ namespace amazon.lib {
 			public void GetLoaded<T> (ulong hash, Action<T> actionIfNotLoaded, Action<T, Stream, S3Sample.Element> actionIfNotLoadedStream, Action<T> actionIfLoaded, Action<T> actionIfSuccess, Action actionBatchFlush) where T:scene.Chunk, new () {
 				scene.Chunk chunkData;
 				if (processedChunks.TryGetValue (hash, out chunkData)) {
-					chunkData.Hash = chunkData.Data.getHash ();
+					chunkData.Hash = Extensions.getHash (chunkData.Data);
 					var chunk = chunkData as T;
 					if (actionIfLoaded != null)
 						actionIfLoaded.Invoke (chunk);
@@ -273,7 +273,7 @@ namespace amazon.lib {
 
 		public static BelbevikProject OpenFolderStorage(string pathOrName, string bucketName = null) {
 			var prj = new BelbevikProject(pathOrName);
-			var res = prj.openFolderStorage(bucketName);
+			prj.openFolderStorage(bucketName);
             return prj;
 		}
 

@@ -120,7 +120,7 @@ namespace amazon.lib {
 
 						// The loop ends when a batch reports that everything has been loaded and
 						// the hash was still not found.
-						nonLoaded = allLoaded;
+						nonLoaded = !allLoaded;
 
 					} else {
 						break;
@@ -409,7 +409,7 @@ namespace amazon.lib {
 				}
 
 				public ResultInfo Compress(int counter, byte[] buff) {
-					using (new ralveto.Utils.LogStopwatch(string.Format("doCompess: {1} '{0}'", context.project.toRelPath(contentPath.LocalPath), Log.appendSizeString(null, contentPath.loc.size)), () => {
+					using (new Utils.LogStopwatch(string.Format("doCompess: {1} '{0}'", context.project.toRelPath(contentPath.LocalPath), Log.appendSizeString(null, contentPath.loc.size)), () => {
 						Log.Write("{0} -> {1} [{2}], numCompressTasks {3}", Log.appendSizeString(null, contentPath.loc.size), Log.appendSizeString(null, contentPath.loc.cloud_size), (ItemLocation.Flags)(contentPath.loc.cloud_flags & 13), counter);
 					})) {
 						try {
@@ -773,7 +773,7 @@ namespace amazon.lib {
 			#endregion upload items
 
 			public ResultInfo Do() {
-				using (new ralveto.Utils.LogStopwatch(string.Format("uploadContents to '{0}': {1} items (MaxUploadTasks={2}, NumUploadAttemps={3})", project.Params.bucketName, all_content.Count, maxUploadTasks, maxUploadAttemps), () => {
+				using (new Utils.LogStopwatch(string.Format("uploadContents to '{0}': {1} items (MaxUploadTasks={2}, NumUploadAttemps={3})", project.Params.bucketName, all_content.Count, maxUploadTasks, maxUploadAttemps), () => {
 					BelbevikProgressArgs.OnDoCancel -= OnUserCancel;
 					if (commonResult.IsOk && progress != null) {
 						progress.SetValue(1);

@@ -339,29 +339,29 @@ namespace amazon.lib
 					categoryLoadedTextChunks = new Dictionary<string, LoadedDBChunks>();
 			}
 
-			// The loader runs later, inside LoadFilterDB. It writes into
-			// categoryLoadedTextChunks[cat], so an entry for cat must exist by then or the indexer
-			// throws.
-			LoadChunksDelegate dbLoader = delegate(Dictionary<UInt64, long> remote, string cat)
+			// The loader runs later, inside LoadFilterDB: it loads the category's chunks in one
+			// request into categoryLoadedTextChunks[category] and gives them, all loaded.
+			LoadChunksDelegate dbLoader = delegate(ref IEnumerator<ulong> chunksIter, out bool allLoaded)
 			{
+				string cat = category;
+				LoadedDBChunks loaded;
+				lock (categoryLoadedTextChunks)
+					if (!categoryLoadedTextChunks.TryGetValue(cat, out loaded))
+						categoryLoadedTextChunks[cat] = loaded = new LoadedDBChunks { chunks = new Dictionary<ulong, string>() };
+				allLoaded = true;
 				var projectName = Params.bucketName;
 				Result res;
 				var data = Web.Request(Web.Methods.chunksLoad, out res, "project_id", projectName, "category", cat);
 				if (res != Result.Ok)
-					return res;
+					return loaded.chunks;
 				foreach (JsonData d in data)
 				{
 					var key = ulong.Parse((string) d["chunk_id"]);
-					var updated = DateTime.Parse((string) d["time"]);
-					// Server times are stored as file-time ticks. remote.Add throws on a duplicate
-					// chunk_id in the response.
-					long ticks = updated.ToFileTime();
-					remote.Add(key, ticks);
-
 					lock (categoryLoadedTextChunks)
-						categoryLoadedTextChunks[cat].chunks[key] = (string) d["data"];
+						loaded.chunks[key] = (string) d["data"];
 				}
-				return Result.Ok;
+				loaded.allLoaded = true;
+				return loaded.chunks;
 			};
 
 			return new LoadFilterDB(skipDelegate, dbLoader, chunksSet, locallyChangedChunksSet, conflicts);
@@ -718,13 +718,13 @@ namespace amazon.lib
 				if( i == -1 )
 					continue;
 
-				var itemInfo = i >= 0 ? ItemsInfo[i] : null;
-				var type = itemInfo != null ? itemInfo.Type : FileType.Screenshots;
-				var dir = itemInfo != null ? itemInfo.Dir : string.Empty;
+				var itemInfo = i >= 0 ? ItemsInfo[i] : (ItemInfo?)null;
+				var type = itemInfo != null ? itemInfo.Value.Type : FileType.Screenshots;
+				var dir = itemInfo != null ? itemInfo.Value.Dir : string.Empty;
 
 				if( type != FileType.Screenshots && type != FileType.Tracks )
 					continue;
-				yield return new ItemInfo { Type = type, Dir = dir };
+				yield return new ItemInfo(type, dir, false, false, default(ChangesFlags), null, null);
 			}
 		}
 

@@ -334,5 +334,21 @@ namespace amazon.lib {
 			sb1.Append(chunk.Hash);
 			writer.Write(sb1.ToString());
 		}
+
+		/// <summary>
+		/// Writes each pair as a multipart form field, ahead of the file parts; the closing boundary
+		/// is left to the caller.
+		/// </summary>
+		internal static void WriteMultipartFormData(this Dictionary<string, string> fields, System.IO.Stream stream, string boundary) {
+			foreach (var pair in fields) {
+				var part = Encoding.UTF8.GetBytes(string.Format("--{0}\r\nContent-Disposition: form-data; name=\"{1}\"\r\n\r\n{2}\r\n", boundary, pair.Key, pair.Value));
+				stream.Write(part, 0, part.Length);
+			}
+		}
+
+		/// <summary>A storage path part with '/' separators and no leading '/'.</summary>
+		internal static string PathCleanUp(this string path) {
+			return path.Replace('\\', '/').TrimStart('/');
+		}
 	}
 }

@@ -165,7 +165,7 @@ namespace amazon.lib {
 		/// hash is the starting value, so several files can be chained. len of -1 means the whole
 		/// file, and an empty file gives 0 whatever the start value. Sizes are cast to int.
 		/// </summary>
-		public static ulong file(ulong hash, string fileSystemFullName, int len,
+		public static ulong file(ulong hash, string fileSystemFullName, int len = -1,
 				byte[] buff = null, bool rethrow = false) {
 			var fi = new FileInfo(fileSystemFullName);
 			int ul = (int)fi.Length;

@@ -25,7 +25,7 @@ public static partial class RevisionControl {
             res4 = BelbevikProject.requestJsonResult<Web.RS_PR_Unsubscribe>(Web.Methods.projectUnsubscribe, item, true);
             if ((int)res4.res >= 0) {
                 projectsListDoUnsubscribeProject(item.BucketName);
-                if (!item.IsLocalProject() && doesChangeTitle) {
+                if (item.IsCloudProject() && doesChangeTitle) {
                     res4 = changeTitle(item, title, false);
                 }
             }

@@ -59,7 +59,7 @@ namespace amazon.lib
 			progressAsync.AddCancelRequestListener(cancel_action);
 			// If Commit throws, the handler and cancel listener stay attached and the caller's
 			// project is left untouched; the exception reaches the caller.
-			ResultInfo result = Commit(cloud_prj.ProjectPath, add_cloud_flags: true, prj_for_upload: cloud_prj, license_id: prms.license.id.ToString(), pa: pa, nocheck_r_project: true);
+			ResultInfo result = Commit(cloud_prj.ProjectPath, true, "New", null, cloud_prj, prms.license.id.ToString(), pa, false);
 			progressCallback -= handler;
 			progressAsync.RemCancelRequestListener(cancel_action);
 			if (result.IsOk)
@@ -72,7 +72,7 @@ namespace amazon.lib
 				cloud_prj.Dispose();
 				// On failure the local project is turned back into a local one, because the folder
 				// was already rewritten with new guids and cloud parameters above.
-				project.prj4_cloud_to_local(-1, check_editor_content: false);
+				project.prj4_cloud_to_local(-1, exclude_editor_content: false);
 			}
 
 			return result;

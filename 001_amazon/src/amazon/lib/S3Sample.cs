@@ -579,11 +579,11 @@ namespace amazon.lib
             return t.Succeeded;
         }
 
-        public static IAsyncResult BeginReadingAnObject(string name, Stream stream, string category, NameValueCollection metadata, bool silent, AsyncCallback callback)
+        public static IAsyncResult BeginReadingAnObject(string name, Stream stream, string category, NameValueCollection metadata, bool silent, AsyncCallback callback, object state = null)
         {
             var c = client;
             var bucket = CurrentBucket;
-            var ar = new TaskResult(null);
+            var ar = new TaskResult(state);
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 currentClient = c;

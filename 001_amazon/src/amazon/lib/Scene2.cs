@@ -1052,7 +1052,7 @@ namespace amazon.lib
                                         {
                                             Utils.Decompress2ChunkedStream(tmpMeshStream, tmp_buf, tmpDecompStream);
                                             BinaryReader r = new BinaryReader(tmpDecompStream);
-                                            parser.ParseMesh(r);
+                                            parser.ParseMesh(r, 0);
                                             mesh = sceneBuilder.GeometryCache;
                                         }
                                         else
@@ -1080,7 +1080,7 @@ namespace amazon.lib
                                        {
                                            Utils.Decompress2ChunkedStream(tmpMeshStream, tmp_buf, tmpDecompStream);
                                            BinaryReader r = new BinaryReader(tmpDecompStream);
-                                           parser.ParseMesh(r);
+                                           parser.ParseMesh(r, 0);
                                            mesh = sceneBuilder.GeometryCache;
                                        }
                                        else

@@ -610,7 +610,7 @@ namespace amazon.lib
                 catch (Exception err)
                 {
                     Log.WriteError("convertViewerProperties2to4", err);
-                    return new ResultInfo(Result.ErrorExceptionCaught, innerException: err);
+                    return new ResultInfo(Result.ErrorExceptionCaught, ex: err);
                 }
                 finally
                 {
@@ -2402,7 +2402,7 @@ namespace amazon.lib
                             break;
                     }
 
-                    using (var src = prj2.GetFileStream(asset_name, ref localTime, false, null))
+                    using (var src = prj2.GetFileStream(asset_name, out localTime, false, null))
                     {
                         if (src != null)
                         {
@@ -2443,7 +2443,7 @@ namespace amazon.lib
                     }
                     if (splitVimed)
                     {
-                        using (var src = prj2.GetFileStream("scene.vimed", ref localTime, false, null))
+                        using (var src = prj2.GetFileStream("scene.vimed", out localTime, false, null))
                         {
                             splitVimed = src != null;
                             if (splitVimed)
@@ -2542,7 +2542,7 @@ namespace amazon.lib
                             var vimedsLoc = new vim.VimedsLocation() { list = new List<vim.ItemLocation>(1) { itemLoc } };
                             string fullPath = Path.Combine(p4Folder, itemLoc.file_name);
                             ralveto.Utils.EnsureDirectory(fullPath);
-                            using (var src = prj2.GetFileStream(fileName, ref localTime, false, null))
+                            using (var src = prj2.GetFileStream(fileName, out localTime, false, null))
                             {
                                 if (src == null)
                                 {
@@ -2576,7 +2576,7 @@ namespace amazon.lib
 
                     foreach (var svn in svns)
                     {
-                        using (var src = prj2.GetFileStream(svn, ref localTime, false, null))
+                        using (var src = prj2.GetFileStream(svn, out localTime, false, null))
                         {
                             if (src == null)
                             {
@@ -2747,7 +2747,7 @@ namespace amazon.lib
                             progress.set(prs.Get() * progress_scale, message);
                         }
                     });
-                    ralveto.Utils.LogStopwatch q = new ralveto.Utils.LogStopwatch(progress_string, () => {
+                    LogStopwatch q = new LogStopwatch(progress_string, () => {
                         progressItem.set(1);
                     });
                     using (q)
@@ -3516,5 +3516,33 @@ namespace amazon.lib
         static System.Action<ralveto.ProgressAsyncInterface> emptyProgressAction;
 
         #endregion
+
+        /// <summary>
+        /// ralveto.Utils.LogStopwatch that runs an action when it is disposed, before the time is logged.
+        /// </summary>
+        internal sealed class LogStopwatch : IDisposable
+        {
+            private readonly ralveto.Utils.LogStopwatch stopwatch;
+            private readonly Action onDispose;
+
+            public string ExtInfo
+            {
+                get { return stopwatch.ExtInfo; }
+                set { stopwatch.ExtInfo = value; }
+            }
+
+            public LogStopwatch(string name, Action onDispose)
+            {
+                stopwatch = new ralveto.Utils.LogStopwatch(name);
+                this.onDispose = onDispose;
+            }
+
+            public void Dispose()
+            {
+                if (onDispose != null)
+                    onDispose();
+                stopwatch.Dispose();
+            }
+        }
     }
 }

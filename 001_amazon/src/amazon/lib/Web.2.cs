@@ -39,7 +39,8 @@ namespace amazon.lib
         }
 
         /// <summary>
-        /// Reads a reply {result, message, ...}: the server's result becomes the Result, its
+        /// Reads a reply {result, message, ...} (unwrapped from the senders' {"response",
+        /// "contentType"}): the server's result becomes the Result, its
         /// message the info, and the whole reply is returned (its "data", "count" and other
         /// members are read by the callers). A reply that is no JSON object gives
         /// FailedJSONAnswer and null. A wrong signature of a signed request is logged.
@@ -62,6 +63,10 @@ namespace amazon.lib
                 resInfo = new ResultInfo(Result.FailedJSONAnswer, e.Message, e);
                 return null;
             }
+            // the senders (iSendRequest, SendRequestInvoke) wrap the reply's text as {"response", "contentType"}
+            string body;
+            if (data.IsObject && data.TryGetValue("response", out body))
+                return ParseServerRespond(requestString, contentType, body, out resInfo, checkSignature);
             if (!data.IsObject)
             {
                 resInfo = new ResultInfo(Result.FailedJSONAnswer, "answer is not an object");

@@ -137,7 +137,7 @@ namespace amazon.lib
             try
             {
                 UriBuilder ub = processUrl(ref evvirelDomain1);
-                evvirelDomain1 = ub.Host;
+                evvirelDomain1 = ub.Uri.Authority; // host and port ("IP:PORT")
                 strScheme = ub.Uri.GetLeftPart(UriPartial.Scheme); // has different format than 'scheme' property
             }
             catch (Exception ex)
@@ -388,6 +388,9 @@ namespace amazon.lib
 
             // regions api
             regionServices,
+
+            // scene chunks of a category kept as text by the server (BelbevikProject.GetLoadedFilterDB)
+            chunksLoad,
                     }
         #endregion
 
@@ -661,6 +664,7 @@ namespace amazon.lib
             {Web.Methods.projectGetDocumentPartContents, new[]{null, "project/<pid>/documents/parts/data", "GET"}},
 
             {Web.Methods.regionServices, new[]{null, "region/services", "GET"}},
+            {Web.Methods.chunksLoad, new[]{null, "chunks/load", "GET"}},
         };
         #endregion
 
@@ -3382,7 +3386,7 @@ namespace amazon.lib
             ulong hashString = Hash.Long(url);
             var cachePath = Path.Combine(cachedDownloadPath, hashString.ToString());
             if(addExt)
-                cachePath = cachePath.ChangeExtension (Path.GetExtension (url));
+                cachePath = ralveto.Utils.ChangeExtension(cachePath, Path.GetExtension(url));
 			if (File.Exists(cachePath))
                 return cachePath;
 			return null;
@@ -3395,7 +3399,7 @@ namespace amazon.lib
             ulong hashString = Hash.Long(url);
             var cachePath = Path.Combine(cachedDownloadPath, hashString.ToString());
             if(addExt)
-                cachePath = cachePath.ChangeExtension(Path.GetExtension(url));
+                cachePath = ralveto.Utils.ChangeExtension(cachePath, Path.GetExtension(url));
             // A file that is still being downloaded is not treated as a cache hit.
             if (File.Exists(cachePath) && !DownloadFileIsTry(cachePath))
             {

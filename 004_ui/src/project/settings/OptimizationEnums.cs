@@ -6,6 +6,7 @@ namespace project.settings
         Low = 0,
         Standart = 1,
         Maximum = 2,
+        Default = Standart,
     }
 
     /// <summary>

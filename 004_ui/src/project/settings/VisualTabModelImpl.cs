@@ -99,7 +99,7 @@ namespace project.settings
 			}
 			else
 			{
-				RevisionControl.Prj4_RequestContentByIndex(content, 0, delegate(ResultInfo resinfo, string path)
+				amazon.lib.RevisionControl.Prj4_RequestContentByIndex(content, 0, delegate(ResultInfo resinfo, string path)
 				{
 					if (resinfo.IsSucceeded && proj == LoadedProject.Instance)
 					{
@@ -152,8 +152,8 @@ namespace project.settings
 			{
 				// Different paths can still hold the same image, so file contents are compared;
 				// any read error counts as different.
-				var hash0 = Hash.file(0UL, _waterMarkPath0, -1);
-				var hash1 = Hash.file(0UL, _waterMarkPath, -1);
+				var hash0 = vim.Hash.file(0UL, _waterMarkPath0, -1);
+				var hash1 = vim.Hash.file(0UL, _waterMarkPath, -1);
 				return hash0 == hash1;
 			}
 			catch (Exception) {}
@@ -202,7 +202,7 @@ namespace project.settings
 				if (content != null)
 				{
 					requestWatermark = true;
-					RevisionControl.Prj4_RequestContentByIndex(content, 0, delegate(ResultInfo resinfo, string path)
+					amazon.lib.RevisionControl.Prj4_RequestContentByIndex(content, 0, delegate(ResultInfo resinfo, string path)
 					{
 						requestWatermark = false;
 						if (proj == LoadedProject.Instance)

@@ -61,7 +61,7 @@ namespace project.settings
         /// already held elsewhere stay valid. A new descriptor is added to both Rights and
         /// RightsMap. Both must be non-null, which only holds after a successful role list reply.
         /// </summary>
-        private RightLevel createLevel(RevisionControl.EdAccessRole _role)
+        private RightLevel createLevel(amazon.lib.RevisionControl.EdAccessRole _role)
         {
             RightLevelDescriptor descriptor;
             if (RightsMap.TryGetValue(_role.header.Id, out descriptor))
@@ -89,7 +89,7 @@ namespace project.settings
             // here.
             var level_desc = header as RightLevelDescriptor;
             var process = new AsyncProcessRight();
-            RevisionControl.Request_LicenseRole(this.projectRights.license_id, level_desc.ed, (res, _role) => 
+            amazon.lib.RevisionControl.Request_LicenseRole(this.projectRights.license_id, level_desc.ed, (res, _role) => 
             {
                 // A reply that arrives after the project changed is dropped, and the process is
                 // then never completed.
@@ -113,7 +113,7 @@ namespace project.settings
             var _role = (level as RightLevel).get();
 
             var process = new AsyncProcessRight();
-            RevisionControl.Request_LicenseRoleCreate(this.projectRights.license_id, _role, (res, _role_) =>
+            amazon.lib.RevisionControl.Request_LicenseRoleCreate(this.projectRights.license_id, _role, (res, _role_) =>
             {
                 if (!this.projectRights.IsCurrentInstance)
                     return;
@@ -146,7 +146,7 @@ namespace project.settings
 
             var process = new AsyncProcessRight();
             // A replacement id of 0 means no replacement level was given.
-            RevisionControl.Request_LicenseRoleDelete(this.projectRights.license_id, level_id, replacement_level_id, res =>
+            amazon.lib.RevisionControl.Request_LicenseRoleDelete(this.projectRights.license_id, level_id, replacement_level_id, res =>
             {
                 if (!this.projectRights.IsCurrentInstance)
                     return;
@@ -226,7 +226,7 @@ namespace project.settings
                 return;
 
             updatingRights = true;
-            RevisionControl.Request_LicenseRoleList(projectRights.license_id, (resInfo, id, list) =>
+            amazon.lib.RevisionControl.Request_LicenseRoleList(projectRights.license_id, (resInfo, id, list) =>
             {
                 // The flag is cleared before the instance check, so a stale reply still unblocks
                 // later requests.
@@ -247,7 +247,7 @@ namespace project.settings
                     foreach (IRightLevelDescriptor rights in Rights)
                         unvisitedLevels.Add(rights as RightLevelDescriptor);
                     
-                    foreach (RevisionControl.EdAccessRoleHeader levelHeader in list)
+                    foreach (amazon.lib.RevisionControl.EdAccessRoleHeader levelHeader in list)
                     {
                         if (RightsMap.ContainsKey(levelHeader.Id))
                         {

@@ -107,7 +107,7 @@ namespace project.settings
 
             var process = new AsyncProcessRight();
             var inst = this;
-            RevisionControl.Request_ProjectTeamRoleInvite(this.prjectReference, invitees, level.Id, (res, result) =>
+            amazon.lib.RevisionControl.Request_ProjectTeamRoleInvite(this.prjectReference, invitees, level.Id, (res, result) =>
             {
                 // Compared with the captured instance so a reply from an unloaded project does
                 // nothing.
@@ -135,7 +135,7 @@ namespace project.settings
 
             var process = new AsyncProcessRight();
             var inst = this;
-            RevisionControl.Request_ProjectTeamRoleDelete(this.prjectReference, user.MemberId.ToString(), res =>
+            amazon.lib.RevisionControl.Request_ProjectTeamRoleDelete(this.prjectReference, user.MemberId.ToString(), res =>
             {
                 if (inst != ProjectRights.instance)
                     return;
@@ -191,7 +191,7 @@ namespace project.settings
 
             var process = new AsyncProcessRight();
             var inst = this;
-            RevisionControl.Request_ProjectTeamRoleEdit(this.prjectReference, user.MemberId.ToString(), level.Id, res => 
+            amazon.lib.RevisionControl.Request_ProjectTeamRoleEdit(this.prjectReference, user.MemberId.ToString(), level.Id, res => 
             {
                 if (inst != ProjectRights.instance)
                     return;
@@ -296,7 +296,7 @@ namespace project.settings
 
             updatingUsers = true;
             var inst = this;
-            RevisionControl.Request_ProjectTeam(this.prjectReference, (res, answerProject, lst) =>
+            amazon.lib.RevisionControl.Request_ProjectTeam(this.prjectReference, (res, answerProject, lst) =>
             {
                 updatingUsers = false;
                 if (inst != ProjectRights.instance)

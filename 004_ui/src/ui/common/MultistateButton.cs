@@ -19,6 +19,31 @@ namespace ui.common
 			public const int Off = 0, On = 1, NORMAL = 0, CHECKED = 1, Clear = 0, Check = 1;
 		}
 
+		/// <summary>State names used by edit-mode toggles (ProjectsScreen): 0 normal, 1 activated.</summary>
+		public static class ToggleMode
+		{
+			public const int NORMAL = 0, ACTIVATED = 1;
+		}
+
+		// Other names the screens give the same two states (0 off, 1 on).
+		public const int NORMAL = 0, ACTIVE = 1;
+
+		public static class eToggleButtonStates
+		{
+			public const int UP = 0, DOWN = 1;
+		}
+
+		public static class ToggleState
+		{
+			public const int OFF = 0, ON = 1;
+		}
+
+		public enum EState
+		{
+			_default = 0,
+			on = 1
+		}
+
 		[SerializeField]
 		private Texture2D[] stateImages;
 

@@ -25,7 +25,7 @@ namespace ui.common
 
 		public bool Passive
 		{
-			get { return Holder.Passive; }
+			get { return !Holder.Interactable; }
 			set { Holder.Passive = value; }
 		}
 

@@ -119,6 +119,12 @@ namespace ui.common
 			}
 		}
 		
+		/// <summary>Values of CurrentState.</summary>
+		public static class State
+		{
+			public const int NotPressed0 = 0, Pressed1 = 1;
+		}
+
 		public int CurrentState 
 		{
 			get { return _state ? 1 : 0; }

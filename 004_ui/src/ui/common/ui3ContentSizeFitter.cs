@@ -82,7 +82,7 @@ namespace ui.common
 
                 // Item widths are summed, so this assumes items are laid out in a row.
                 var itemCount = 0;
-                var totalWidth = Holder.margin.left + Holder.margin.right + Holder.padding.left + Holder.padding.right;
+                float totalWidth = Holder.margin.left + Holder.margin.right + Holder.padding.left + Holder.padding.right;
                 for (var i = 0; i < Holder.itemCount; i++)
                 {
                     var item = Holder.items[i];
@@ -123,7 +123,7 @@ namespace ui.common
                 // Item heights are summed as well, so fitting both axes only matches a single item
                 // or overlapping items.
                 var itemCount = 0;
-                var totalHeight = Holder.margin.top + Holder.margin.bottom + Holder.padding.top + Holder.padding.bottom;
+                float totalHeight = Holder.margin.top + Holder.margin.bottom + Holder.padding.top + Holder.padding.bottom;
                 for (var i = 0; i < Holder.itemCount; i++)
                 {
                     var item = Holder.items[i];

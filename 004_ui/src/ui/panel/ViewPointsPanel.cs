@@ -18,6 +18,8 @@ namespace ui.panel
 {
     public sealed partial class ViewPointsPanel : PanelChild
     {
+        public static ViewPointsPanel Instance { get { return aux.Singleton<ViewPointsPanel>.Instance; } }
+
         #region UnityEditor fields
 
         [SerializeField]

@@ -119,7 +119,7 @@ namespace ui.panel
                         -distances[equalPlaneIndices[1]], -cuttedPlanes[equalPlaneIndices[2]],
                         -distances[equalPlaneIndices[2]], -distances[equalPlaneIndices[3]],
                         -cuttedPlanes[equalPlaneIndices[4]], -distances[equalPlaneIndices[4]],
-                        -distances[equalPlaneIndices[5]], updateClippingBox: false);
+                        -distances[equalPlaneIndices[5]]);
                 }
                 else
                 {
@@ -145,7 +145,7 @@ namespace ui.panel
                     if (viewPort != null)
                     {
                         Singleton<SceneSheet>.Instance.SetSheet(sheet, viewPort,
-                            model.SheetPosision, saveToServer: false, requestFilesIfNessary: false);
+                            model.SheetPosision);
                         updateSheet = true;
                     }
                 }
@@ -160,7 +160,7 @@ namespace ui.panel
                 // With no planes stored, clipping is turned off and any sheet is cleared.
                 if (SceneBuilder2.Instance != null)
                 {
-                    SceneBuilder2.Instance.DisableClipping(resetClippingBoxRotation: false);
+                    SceneBuilder2.Instance.DisableClipping();
                 }
                 Singleton<SectionCut>.Instance.ClearSheet();
             }

@@ -42,7 +42,7 @@ namespace ui.screens
 			{
 				settings.ShowIssueBubblesIn3D = !settings.ShowIssueBubblesIn3D;
 				// Logs the value after the flip, as "true" or "false".
-				vim.Statistics.AddStat(vim.StatActionType.changePermissionsOfIssues, "visible", !settings.ShowIssueBubblesIn3D ? "false" : "true");
+				global::Statistics.AddStat(vim.StatActionType.changePermissionsOfIssues, "visible", !settings.ShowIssueBubblesIn3D ? "false" : "true");
 			};
 			RefreshBubblesIn3DState();
 			addMarker.onCreateMarker += () => SceneScreen.Instance.CreateNewIssue();
@@ -85,7 +85,7 @@ namespace ui.screens
 				sectionCut.setEnabled(false);
 			}
 
-			vim.Events.Subscribe<GamepadButtonsHolded>(OnGamepadButtonsHolded);
+			global::Events.Subscribe<GamepadButtonsHolded>(OnGamepadButtonsHolded);
 		}
 
 		void RefreshBubblesIn3DState()
@@ -180,7 +180,7 @@ namespace ui.screens
 
 			ViewPointModel viewPointElement = ViewPointsPanel.Instance.HomeViewPoint;
 			if (viewPointElement != null)
-				viewPointElement.FireAction(EventModifiers.None, hold: false);
+				viewPointElement.FireAction(EventModifiers.None, false);
 			else
 			{
 				AdvancedCamera.Instance.cameraFit();
@@ -188,7 +188,7 @@ namespace ui.screens
 				SectionCut.Instance.ClearSectionCut();
 			}
 
-			vim.Statistics.AddStat(vim.StatActionType.goToHome, null);
+			global::Statistics.AddStat(vim.StatActionType.goToHome, null);
 		}
 
 		// Changing user

@@ -11,6 +11,7 @@ namespace ui.screens
 	public abstract class Panel : Animatable
 	{
 		private Vector2 expandedPosition;
+		private bool isExpandedPositionKnown;
 
 		public bool Minimized
 		{
@@ -22,14 +23,30 @@ namespace ui.screens
 		{
 			base.Awake();
 			onUpdateName = "updatePanelPosition";
-			expandedPosition = Holder.rect.position;
+		}
+
+		/// <summary>
+		/// The place of the panel in the layout, taken before it first moves.
+		/// </summary>
+		private Vector2 ExpandedPosition
+		{
+			get
+			{
+				if (!isExpandedPositionKnown)
+				{
+					expandedPosition = Holder.positionAndSize.position;
+					isExpandedPositionKnown = true;
+				}
+				return expandedPosition;
+			}
 		}
 
 		private Vector2 MinimizedPosition
 		{
 			get
 			{
-				bool dockedLeft = expandedPosition.x + Holder.rect.width * 0.5f < aux.UnityHelpers.ui3ScreenWidth * 0.5f;
+				var expandedPosition = ExpandedPosition;
+				bool dockedLeft = Holder.rect.center.x < aux.UnityHelpers.ui3ScreenWidth * 0.5f;
 				return dockedLeft ? new Vector2(-Holder.rect.width, expandedPosition.y)
 					: new Vector2(aux.UnityHelpers.ui3ScreenWidth, expandedPosition.y);
 			}
@@ -37,12 +54,18 @@ namespace ui.screens
 
 		protected override object From
 		{
-			get { return Minimized ? expandedPosition : MinimizedPosition; }
+			get { return Minimized ? ExpandedPosition : MinimizedPosition; }
 		}
 
 		protected override object Target
 		{
-			get { return Minimized ? MinimizedPosition : expandedPosition; }
+			get { return Minimized ? MinimizedPosition : ExpandedPosition; }
+		}
+
+		/// <summary>Where the panel is going (or stays): Target as a position.</summary>
+		protected Vector2 TargetPosition
+		{
+			get { return (Vector2)Target; }
 		}
 
 		protected override void SetFrom()

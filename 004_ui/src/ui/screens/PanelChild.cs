@@ -15,6 +15,12 @@ namespace ui.screens
 
 		public event Action Closed;
 
+		/// <summary>The iGUI element of this content (the one the panel shows and hides).</summary>
+		public iGUIElement Holder
+		{
+			get { return element != null ? element : (element = GetComponent<iGUIElement>()); }
+		}
+
 		public Transform Parent
 		{
 			get { return transform.parent; }

@@ -288,7 +288,7 @@ namespace ui.screens
             ClearAllMessages();
 
             // Messages go to the tab currently shown by the animator: general profile or password.
-            if (animator.Current == ProfileAnimator.Mode.GENERAL)
+            if (animator.Current == ProfileAnimator.Tabs.PROFILE)
                 SetProfileError(message);
             else
                 passwordTabController.ErrorMessage = message;

@@ -269,7 +269,7 @@ namespace ui.screens
                 {
                     if (IssueSheetCache.MarkerCreatedOnSheet(mrk))
                     {
-                        Markers2.Instance.SyncComments(mrk);
+                        Markers2.Instance.SyncComments(mrk, null);
                         if (mrk.Comments != null)
                         {
                             // Only the most recent markup comment is shown; when there is none,
@@ -387,7 +387,7 @@ namespace ui.screens
 
         private void OnSelectedMarkerPropsChanged(MarkerComponent arg1, vim.Marker.Field arg2)
         {
-            if ((arg2 & vim.Marker.Field.FTitle) != 0)
+            if ((arg2 & vim.Marker.Field.Title) != 0)
             {
                 fullscreenToolbar.RefreshIssueTitle(guiMarkers.selectedVimMarker);
             }
@@ -432,7 +432,7 @@ namespace ui.screens
             // The button is passive when nothing is selected or the CreateMarkups operation is not
             // permitted for the selection.
             bool markerecnt = guiMarkers.selectedVimMarker != null;
-            bool markupeditable = markerecnt && markers2.IsEnabled(vim.Marker.OP.CreateMarkups, guiMarkers.selectedVimMarker);
+            bool markupeditable = markerecnt && markers2.IsEnabled(vim.Marker.OP.EditMarkup, guiMarkers.selectedVimMarker);
             var enable = markerecnt && markupeditable;
             editMarkup.Passive = !enable;
         }

@@ -19,7 +19,8 @@ namespace ui.screens
         {
             None = -1,
             Opaque = 0,
-            Transparent = 1
+            Transparent = 1,
+            ClosedState = 2   // awaited by CameraOptimizer; this window does not raise it
         }
 
         private const string SettingsWindowTransparencyKey = "SettingsWindowTransparencyKey";

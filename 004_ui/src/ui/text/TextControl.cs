@@ -911,7 +911,7 @@ namespace ui.text
             return string.Format("<color=blue>{0}</color>", m.Value);
         }
 
-        public void SetAnchor(iGUI.iGUIElement anchor, bool centerOnElement)
+        public void SetAnchor(iGUI.iGUIElement anchor, bool centerOnElement = false)
         {
         }
     }

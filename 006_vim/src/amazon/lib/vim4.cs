@@ -638,7 +638,9 @@ namespace vim
 
 		public enum UserState {
 			Creating = 0,
-			Created = 1
+			Created = 1,
+			Info = Created,
+			Ready = Created
 		}
 
 		/// <summary> User licenses - should be thread safe </summary>
@@ -982,7 +984,8 @@ namespace vim
 			}
 		}
 		[Flags]
-		public enum Runtime {PC = 0x00, DontKnown = PC, Native = PC, Windows = PC, Windows64 = PC, Unity = 0x01, Web = 0x02|0x01, Mac = 0x04|0x01, IPad = 0x08|0x01, Android = 0x10|0x01, Linux = 0x20|0x01 };
+		public enum Runtime {PC = 0x00, DontKnown = PC, Native = PC, Windows = PC, Windows64 = PC, Unity = 0x01, Web = 0x02|0x01, Mac = 0x04|0x01, IPad = 0x08|0x01, Android = 0x10|0x01, Linux = 0x20|0x01,
+			WindowsStandalone = PC, Standalone = PC, App = Unity, Player = Unity, Blender = 0x40, Rotor4 = 0x80 };
 
 		public enum Id {
 			Unknown = 0,
@@ -1000,7 +1003,36 @@ namespace vim
 			Sketchup,
 			ImportFBX,
 			ImportIFC,
-			Rhino
+			Rhino,
+			Tutova,
+			LUMION,
+			tekla,
+			autodesk_inventor,
+			microstation_bentley,
+			autocad_civil_3d,
+			solidworks,
+			advance_steel,
+			form_itwo,
+			archline_xp,
+			planner_import,
+			// names the viewer (004_ui) and BribeRo (005) use
+			unknown = Unknown,
+			EVVIREL_CLOUD_VIEWER_APP = Viewer,
+			EIdRevit = Revit,
+			autodesk_revit = Revit,
+			EIdAutocad = Autocad,
+			AUTOCAD = Autocad,
+			EIdNavis = Navisworks,
+			EIdNavisWorks = NavisworksClashes,
+			EIdArchiCAD = Archicad,
+			ARCHICAD = Archicad,
+			graphisoft_archicad = Archicad,
+			EIdSketchUp = Sketchup,
+			google_sketchup = Sketchup,
+			EIdFBX = ImportFBX,
+			EIdIFC = ImportIFC,
+			rhinoceros = Rhino,
+			TEKLA = tekla
 		};
 		public static void set(Runtime _runtime, Id _id, bool EP = false)
 		{

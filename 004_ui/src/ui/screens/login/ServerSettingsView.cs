@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 
-using amazon.aws.@base;
 using amazon.lib;
 
 using application.logic;

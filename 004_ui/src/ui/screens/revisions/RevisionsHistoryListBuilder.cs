@@ -49,7 +49,7 @@ namespace ui.screens.revisions {
 
 			var info = new ResultInfo();
 			// This call blocks the caller until the list arrives.
-			var revisions_list	= RevisionControl.Prj4_GetListRevisions(Context.Id, out info);
+			var revisions_list	= amazon.lib.RevisionControl.Prj4_GetListRevisions(Context.Id, out info);
 
 			if (info.res != Result.OK) 
 			{
@@ -91,7 +91,7 @@ namespace ui.screens.revisions {
 		/// Reuses one buffer, so the returned list becomes invalid at the next call. A null input
 		/// gives an empty list.
 		/// </summary>
-		private	IList<RevisionModel.RawData>	ParseRevisionList(List<RevisionControl.Prj4_Revision> revisions_list)
+		private	IList<RevisionModel.RawData>	ParseRevisionList(List<amazon.lib.RevisionControl.Prj4_Revision> revisions_list)
 		{
 			rawData.Clear();
 			if (revisions_list == null)

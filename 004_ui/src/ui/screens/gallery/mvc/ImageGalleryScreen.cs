@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using aux;
+using application.logic;
 using iGUI;
 using ui.common;
 using vim;

@@ -194,7 +194,7 @@ namespace ui.screens.gallery.mvc
             // For cloud projects the project is removed; for local ones the caches are cleared.
             if (Project.IsCloud)
             {
-                Operation delOperation = amazon.lib.RevisionControl.RemoveProject(this.Project.Reference);
+                var delOperation = amazon.lib.RevisionControl.RemoveProject(this.Project.Reference);
                 return delOperation.IsOk;
             }
             else

@@ -9,6 +9,7 @@ namespace ui.screens.gallery.mvc
     using ui.common;
 
     using vim;
+    using LitJson;
     using static vim.Marker;
     using ralveto;
 
