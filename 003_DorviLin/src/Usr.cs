@@ -191,7 +191,7 @@ namespace DorviLin
                 ResultInfo resultInfo;
                 // The stored ticket is used to log in again without a password.
                 RevisionControl.CreateTicket(ticket, login, region, out resultInfo);
-                if (resultInfo.res == Result.AuthenticationFailed)
+                if (resultInfo.res == Result.TicketInvalid)
                 {
                     // On a ticket/login mismatch, save rewrites the registry from the current
                     // state.

@@ -44,7 +44,7 @@ public class AutoSynchronization: MonoBehaviour
 	void ProjectChangedAsync (Project.ChangesFlags flags)
 	{
 		// A change with no flags needs no handling, so nothing is queued for the dispatcher.
-		if (flags == Project.ChangesFlags.None)
+		if (flags == Project.ChangesFlags.NONE)
 			return;
 		// Handling is pushed to the Unity dispatcher so the project can finish updating before
 		// this code runs.
@@ -54,7 +54,7 @@ public class AutoSynchronization: MonoBehaviour
 	void ProjectChanged (Project.ChangesFlags flags)
 	{
 		// Checked again because the project may have been unloaded before the queued call runs.
-		if (flags == Project.ChangesFlags.None || LoadedProject.Instance == null)
+		if (flags == Project.ChangesFlags.NONE || LoadedProject.Instance == null)
 			return;
 	}
 }

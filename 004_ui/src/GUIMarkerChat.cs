@@ -312,7 +312,7 @@ public class GUIMarkerChat : MonoBehaviour, iMarkerPanel
 
 					var toPrevHeight = attahesElem.mContainer.rect.height;
 
-					if (attachCommet.IsTypeOf(MimeEnum.PDF))
+					if (attachCommet.IsTypeOf(MimeEnum.Pdf))
 					{
 						attahesElem.AddPDFElement(attachCommet);
 					}
@@ -688,7 +688,7 @@ public class GUIMarkerChat : MonoBehaviour, iMarkerPanel
 					oneMessageComments.attachesElement.RefreshCommonData(oneMessage);
 				}
 
-				if (oneMessage.IsTypeOf(MimeEnum.PDF))
+				if (oneMessage.IsTypeOf(MimeEnum.Pdf))
 				{
 					oneMessageComments.attachesElement.AddPDFElement(oneMessage);
 				}

@@ -162,16 +162,16 @@ public class MarkerFilers : MonoBehaviour, FilterRequest<MarkerElement2> {
 			case Marker.ClashProp.Level:
 				HandleClashLevelChanged();
 				break;
-			case Marker.ClashProp.Source:
+			case Marker.ClashProp.SourceFile:
 				HandleClashSourceFileChanged();
 				break;
 			case Marker.ClashProp.Test:
 				HandleClashTestsChanged();
 				break;
-			case Marker.ClashProp.Grid1:
+			case Marker.ClashProp.GridLine1:
 				HandleClashGridLine1Changed();
 				break;
-			case Marker.ClashProp.Grid2:
+			case Marker.ClashProp.GridLine2:
 				HandleClashGridLine2Changed();
 				break;
 		}
@@ -252,7 +252,7 @@ public class MarkerFilers : MonoBehaviour, FilterRequest<MarkerElement2> {
 	}
 
 	void HandleClashSourceFileChanged () {
-		var sourceFiles = Marker.api.GetClashProps (Marker.ClashProp.Source);
+		var sourceFiles = Marker.api.GetClashProps (Marker.ClashProp.SourceFile);
 		var sourceFilesWrappers = sourceFiles.ConvertAll (t => new StringWrapper (t) as IGotName);
 		filterBySourceFile.Refresh (sourceFilesWrappers);
 		HandleSelectedSourceFileChanged();
@@ -266,14 +266,14 @@ public class MarkerFilers : MonoBehaviour, FilterRequest<MarkerElement2> {
 	}
 
 	void HandleClashGridLine1Changed () {
-		var gridLines1 = Marker.api.GetClashProps(Marker.ClashProp.Grid1);
+		var gridLines1 = Marker.api.GetClashProps(Marker.ClashProp.GridLine1);
 		var gridLine1Wrappers = gridLines1.ConvertAll (t => new StringWrapper (t) as IGotName);
 		filterByGrid1.Refresh(gridLine1Wrappers);
 		HandleSelectedGrid1Changed();
 	}
 
 	void HandleClashGridLine2Changed () {
-		var gridLines2 = Marker.api.GetClashProps(Marker.ClashProp.Grid2);
+		var gridLines2 = Marker.api.GetClashProps(Marker.ClashProp.GridLine2);
 		var gridLine2Wrappers = gridLines2.ConvertAll (t => new StringWrapper (t) as IGotName);
 		filterByGrid2.Refresh(gridLine2Wrappers);
 		HandleSelectedGrid2Changed();
@@ -626,11 +626,11 @@ public class MarkerFilers : MonoBehaviour, FilterRequest<MarkerElement2> {
 				return false;
 			if (!IsMatchByClashProp(marker, Marker.ClashProp.Test, currentSelectedTests, filterByTest.CrossItems()))
 				return false;
-			if (!IsMatchByClashProp(marker, Marker.ClashProp.Source, currentSelectedSourceFiles, filterBySourceFile.CrossItems()))
+			if (!IsMatchByClashProp(marker, Marker.ClashProp.SourceFile, currentSelectedSourceFiles, filterBySourceFile.CrossItems()))
 				return false;
-			if (!IsMatchByClashProp (marker, Marker.ClashProp.Grid1, currentSelectedGrid1, filterByGrid1.CrossItems ())) 
+			if (!IsMatchByClashProp (marker, Marker.ClashProp.GridLine1, currentSelectedGrid1, filterByGrid1.CrossItems ())) 
 				return false;
-			if (!IsMatchByClashProp (marker, Marker.ClashProp.Grid2, currentSelectedGrid2, filterByGrid2.CrossItems ())) 
+			if (!IsMatchByClashProp (marker, Marker.ClashProp.GridLine2, currentSelectedGrid2, filterByGrid2.CrossItems ())) 
 				return false;
 		}
 

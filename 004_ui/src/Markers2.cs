@@ -542,7 +542,7 @@ public class Markers2 : MonoBehaviour
 			distance = 0f;
 		}
 		Transform transform = ((Component)camera).transform;
-		return new CameraTransform(CameraTransform.CameraType.PERSPECTIVE, aux.TypeHelper.ToMrkrV3(transform.position), aux.TypeHelper.ToMrkrV3(transform.forward), aux.TypeHelper.ToMrkrV3(transform.up), camera.fieldOfView, distance);
+		return new CameraTransform(CameraTransform.CameraType.Perspective, aux.TypeHelper.ToMrkrV3(transform.position), aux.TypeHelper.ToMrkrV3(transform.forward), aux.TypeHelper.ToMrkrV3(transform.up), camera.fieldOfView, distance);
 	}
 
 	public MarkerComponent UserFinishedExternalMarkerCreation(string title, Texture2D issueScreenshot, vim.SMarker smarker, Texture2D textureBackground, List<Markup> markups = null)
@@ -1462,7 +1462,7 @@ public class Markers2 : MonoBehaviour
 		{
 			AddUserToTheWatchers(marker, applyImmediately);
 		}
-		marker.Visibility = ((!isPublic) ? vim.Marker.VisibilityEnum.PRIVATE : vim.Marker.VisibilityEnum.PUBLIC);
+		marker.Visibility = ((!isPublic) ? vim.Marker.VisibilityEnum.Watchers : vim.Marker.VisibilityEnum.All);
 		if (applyImmediately)
 		{
 			vim.Marker.api.Change(marker, true);

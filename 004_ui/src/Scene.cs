@@ -42,7 +42,7 @@ public abstract class Scene : MonoBehaviour
 			
 			// Realtime lighting is turned off only for StaticDisabled; every other lighting type
 			// turns it on.
-			singleton<SettingsService>().CurrentSettings.Lighting = !(value == Environment.LightingType.StaticDisabled);
+			singleton<SettingsService>().CurrentSettings.Lighting = !(value == Environment.LightingType.NONE);
 		}
 	}
 	

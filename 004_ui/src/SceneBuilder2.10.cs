@@ -19,7 +19,7 @@ public sealed partial class SceneBuilder2 {
 				return;
 			}
 			switch (def.format) {
-			case vim.TextureDef.ImageFormat.JPG:
+			case vim.TextureDef.ImageFormat.JPEG:
 			case vim.TextureDef.ImageFormat.PNG:
 			default:
 				// Decoded images take 4 bytes per pixel, and the factor 4/3 adds a full mip chain.
@@ -35,8 +35,8 @@ public sealed partial class SceneBuilder2 {
 				// DXT5 uses 16 bytes per 4x4 block, which is twice DXT1 for the same size.
 				memSize = (int)(((def.width + 3) / 4) * ((def.height + 3) / 4) * 16* 4 / 3.0); // align to 4
 				break;
-			case vim.TextureDef.ImageFormat.DXT1_AS_PVRTC:
-			case vim.TextureDef.ImageFormat.DXT5_AS_PVRTC:
+			case vim.TextureDef.ImageFormat.PVRTC_RGB2:
+			case vim.TextureDef.ImageFormat.PVRTC_RGBA2:
 				int bpp = 32;
 				int bw = def.width/8;
 				int bh = def.height/4;
@@ -50,8 +50,8 @@ public sealed partial class SceneBuilder2 {
 				int pow2size = bw * bh * ((bpp*width) / 8);
 				memSize = (int)(pow2size * 4 / 3.0);// count MipMaps
 				break;
-			case vim.TextureDef.ImageFormat.UNCOMPRESSED_AS_PVRTC:
-			case vim.TextureDef.ImageFormat.PVRTC:
+			case vim.TextureDef.ImageFormat.PVRTC_RGB4:
+			case vim.TextureDef.ImageFormat.PVRTC_RGBA4:
 				int bpp2 = 16;
 				int bw2 = def.width/4;
 				int bh2 = def.height/4;
@@ -114,7 +114,7 @@ public sealed partial class SceneBuilder2 {
 		public byte[] buffer = null;
 		public bool error = false;
 		public int strategy_tick;
-		public bool IsNative { get { return def.format != vim.TextureDef.ImageFormat.PNG && def.format != vim.TextureDef.ImageFormat.JPG; } }
+		public bool IsNative { get { return def.format != vim.TextureDef.ImageFormat.PNG && def.format != vim.TextureDef.ImageFormat.JPEG; } }
 		//---- for streaming
 		public int useCounter = -1;   //for grouping textures and lightmaps
 		public int popularity = 0;

@@ -786,9 +786,9 @@ public sealed partial class SceneBuilder2
         Scene.vimRoot.PreferDisabledRealtimeShadows = !realtimeShadows;
 
         // Hard shadows only when realtime shadows are on and lighting is not ambient-only.
-        sun.shadows = ((realtimeShadows && environment.type != vim.EnvironmentDef.LightingType.Ambient) ? LightShadows.Hard : LightShadows.None);
+        sun.shadows = ((realtimeShadows && environment.type != vim.EnvironmentDef.LightingType.AMBIENT_MAP) ? LightShadows.Hard : LightShadows.None);
 
-        lightingType = environment.type != vim.EnvironmentDef.LightingType.Ambient ? "Ambient" : "FullLight";
+        lightingType = environment.type != vim.EnvironmentDef.LightingType.AMBIENT_MAP ? "Ambient" : "FullLight";
 
         sun.type = LightType.Directional;
         weather.Sun weatherSun = new weather.Sun(

@@ -77,7 +77,7 @@ public sealed partial class SceneBuilder2
      }
      private QuantizedBvh threadLoadTree(TreeDef def)
      {
-          if( def == null || def.format != TreeDef.Format.raw )
+          if( def == null || def.format != TreeDef.Format.QUANTIZED_BVH )
                return null;
           try
           {

@@ -269,12 +269,11 @@ public sealed partial class SceneBuilder2
                 MaterialDef mat_def = def;
 
                 /**** TEXTURES *****/
+                // The scene schema marks blending in flags (MaterialFlags) and water as a material type.
                 ShaderType shaderType =
-                    mat_def.materialType == MaterialDef.MaterialType.MTYPE_TRANSPARENCY ? ShaderType.Transparent :
-                    mat_def.materialType == MaterialDef.MaterialType.MTYPE_ALPHATEST ? ShaderType.AlphaTest :
-                    mat_def.materialType == MaterialDef.MaterialType.MTYPE_WATER ? ShaderType.Water :
-                    (mat_def.flags & (int)MaterialDef.Flags.DOUBLE_SIDED) == (int)MaterialDef.Flags.DOUBLE_SIDED ? ShaderType.DoubleSided :
-                    (mat_def.flags & (int)MaterialDef.Flags.TWO_SIDED) == (int)MaterialDef.Flags.TWO_SIDED ? ShaderType.TwoSided :
+                    (mat_def.flags & (int)MaterialDef.MaterialFlags.AlphaBlend) != 0 ? ShaderType.TransparecySpecular :
+                    (mat_def.flags & (int)MaterialDef.MaterialFlags.AlphaTest) != 0 ? ShaderType.AlphaTest :
+                    mat_def.materialType == MaterialDef.MaterialType.WATER ? ShaderType.Water :
                     mat_def.normalMap_index < 0 ? ShaderType.Specular :
                     ShaderType.BumpedSpecular;
 

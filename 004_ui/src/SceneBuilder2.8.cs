@@ -559,7 +559,7 @@ public sealed partial class SceneBuilder2
 			// Only LOD 0 materials decide whether the object is water. Water objects get their own
 			// GameObject with a WaterTile, and other objects get no instance here.
 			foreach(var mat in materialsMem[0])
-				if(mat.def.materialType == vim.MaterialDef.MaterialType.Water)
+				if(mat.def.materialType == vim.MaterialDef.MaterialType.WATER)
 				{
 					water = true;
 					bWater = true;
@@ -694,9 +694,9 @@ public sealed partial class SceneBuilder2
 							// and the scene is not point-lit; a diffuse lightmap scene picks the
 							// lightmap variant.
 							if(meshMem.instance[requestLod].def.exist_lights
-								&& SB.sceneDef.environment.type != vim.EnvironmentDef.LightingType.Point_light
+								&& SB.sceneDef.environment.type != vim.EnvironmentDef.LightingType.NONE
 								)
-								if(SB.sceneDef.environment.type == vim.EnvironmentDef.LightingType.Diffuse_lightmap)
+								if(SB.sceneDef.environment.type == vim.EnvironmentDef.LightingType.LIGHT_MAP)
 									materials[requestLod][i].EnableKeyword("VERTEX_COLOR_LIGHTING_LIGHTMAP");
 								else
 									materials[requestLod][i].EnableKeyword("VERTEX_COLOR_LIGHTING_AMBIENTMAP");
@@ -716,7 +716,7 @@ public sealed partial class SceneBuilder2
 				meshMem.UnUse(SB, currentLod);
 				var materialsMem = this.materialsMem[currentLod];
 				for(int i = 0; i < materialsMem.Length; ++i)
-					if(materialsMem[i].def.materialType != vim.MaterialDef.MaterialType.Water)
+					if(materialsMem[i].def.materialType != vim.MaterialDef.MaterialType.WATER)
 						materialsMem[i].UnUse();
 			}
 			currentLod = requestLod;

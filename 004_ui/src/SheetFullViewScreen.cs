@@ -1478,7 +1478,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
     
     void OnSelectedMarkerPropsChanged(MarkerComponent arg1, vim.Marker.Field arg2)
     {
-        if (((int)arg2 & (int)vim.Marker.Field.title) != 0)
+        if (((int)arg2 & (int)vim.Marker.Field.Title) != 0)
         {
             fullscreenToolbar.RefreshIssueTitle(guiMarkers.selectedVimMarker);
         }

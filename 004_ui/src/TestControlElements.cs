@@ -38,7 +38,7 @@ public class TestControlElements : MonoBehaviour
     void OnRequestControl()
     {
         // Sample user with ID "2" for a request-control notification.
-        Notifier.NetworkUser u = new Notifier.NetworkUser(2.ToString(), "Alex", "Morgan ");
+        amazon.lib.Notifier.NetworkUser u = new amazon.lib.Notifier.NetworkUser(2.ToString(), "Alex", "Morgan ", null, null);
         {
 
             NotificationModel notificationRequest = Singleton<NotificationBuilder>.Instance.BuildRequestControlNotification(u);
@@ -50,7 +50,7 @@ public class TestControlElements : MonoBehaviour
     void OnRequestOnline()
     {
         // Sample user with ID "3" for a user-online notification.
-        Notifier.NetworkUser u = new Notifier.NetworkUser(3.ToString(), "Alex", "Taylor ");
+        amazon.lib.Notifier.NetworkUser u = new amazon.lib.Notifier.NetworkUser(3.ToString(), "Alex", "Taylor ", null, null);
         {
 
             NotificationModel notificationRequest = Singleton<NotificationBuilder>.Instance.BuildUserOnlineNotification(u);
@@ -61,7 +61,7 @@ public class TestControlElements : MonoBehaviour
     void OnRequestNewSession()
     {
         // Sample user with ID "0" for a started-new-session notification.
-        Notifier.NetworkUser u = new Notifier.NetworkUser(0.ToString(), "Alex", "Jordan ");
+        amazon.lib.Notifier.NetworkUser u = new amazon.lib.Notifier.NetworkUser(0.ToString(), "Alex", "Jordan ", null, null);
         {
 
             NotificationModel notificationRequest = Singleton<NotificationBuilder>.Instance.BuildUserStartedNewSessionNotification(u);

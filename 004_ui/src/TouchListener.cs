@@ -10,7 +10,7 @@ public class TouchListener : MonoBehaviour
     /// Open sequences keyed by finger; each list is also kept in the full recording, so later
     /// points appear there as well.
     /// </summary>
-    private IDictionary<int, IList<TouchInput.Touch>> currentSequences = new Dictionary<int, IList<TouchInput.Touch>>(IntComparer.Instance);
+    private IDictionary<int, IList<TouchInput.Touch>> currentSequences = new Dictionary<int, IList<TouchInput.Touch>>(vim.IntComparer.Instance);
     private IList<IList<TouchInput.Touch>> sequences = new List<IList<TouchInput.Touch>>();
 
     public Color[] fingerColors;

@@ -17,6 +17,10 @@ public class ViewerIglooControllerBridge : MonoBehaviour {
         GyrController,
         XBOXController
     }
+    // Names the camera scripts use for the viewer's own controller, the one that drives the
+    // camera fully (rotation included): AdvancedCamera, MouseLookAdvanced.
+    public static class IglooControllerType { public const state FullController = state.ViewerControler; }
+    public static class IglooControllerEnum { public const state IglooController = state.ViewerControler; }
     private bool _iglooFollowRotatoin;
     private Action<bool> iglooFollowRotationChanged;
 

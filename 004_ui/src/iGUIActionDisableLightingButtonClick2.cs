@@ -4,7 +4,7 @@ using iGUI;
 using UnityEngine;
 using Area = ui.common.Area;
 using Object = UnityEngine.Object;
-using LightingType = ralveto.description.Environment.LightingType;
+using LightingType = vim.EnvironmentDef.LightingType;
 
 /// <summary>
 /// Lighting toggle. The button follows the setting and goes passive while lighting is unavailable.
@@ -39,6 +39,6 @@ public class iGUIActionDisableLightingButtonClick2: iGUIAction
 	{
 	    // Turning lighting on succeeds only when the scene root exists and has a lighting type
 	    // other than NO_LIGHTING. In every other case the click sets it false.
-	    SettingsService.Instance.CurrentSettings.Lighting = !SettingsService.Instance.CurrentSettings.Lighting && Scene.vimRoot != null && Scene.vimRoot.LightingType != LightingType.NO_LIGHTING;
+	    SettingsService.Instance.CurrentSettings.Lighting = !SettingsService.Instance.CurrentSettings.Lighting && Scene.vimRoot != null && Scene.vimRoot.LightingType != LightingType.NONE;
 	}
 }

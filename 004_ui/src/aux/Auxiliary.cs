@@ -250,7 +250,7 @@ namespace aux
 
         public static bool IsPublic(this Marker m)
         {
-            return m.Visibility == Marker.VisibilityEnum.Public;
+            return m.Visibility == Marker.VisibilityEnum.All;
         }
 
         public static string notNullTitle(this Marker m)

@@ -28,7 +28,7 @@ namespace aux
 
             var s = string.Empty;
 
-            if (item.type == VisGroup.GroupType.GROUP_ROOT)
+            if (item.type == VisGroup.GroupType.Root)
             {
                 s = "visibility:\n";
                 indent = 2;

@@ -1412,7 +1412,7 @@ namespace settings {
                     SunShafts = true;
 					Fog = true;
 					// Lighting is on only when a scene root exists and declares a lighting type.
-					Lighting = Scene.vimRoot != null && Scene.vimRoot.LightingType != ralveto.description.Environment.LightingType.None;
+					Lighting = Scene.vimRoot != null && Scene.vimRoot.LightingType != vim.EnvironmentDef.LightingType.NONE;
 					QualitySettings.shadowDistance = 300f;
 					break;
 				case QualityLevel.Fantastic:
@@ -1424,7 +1424,7 @@ namespace settings {
 					AntiAliasing = 8;
 					SunShafts = true;
 					Fog = true;
-					Lighting = Scene.vimRoot != null && Scene.vimRoot.LightingType != ralveto.description.Environment.LightingType.None;
+					Lighting = Scene.vimRoot != null && Scene.vimRoot.LightingType != vim.EnvironmentDef.LightingType.NONE;
 					QualitySettings.shadowDistance = 1000f;
 					break;
 			}

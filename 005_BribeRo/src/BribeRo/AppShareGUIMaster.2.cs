@@ -311,7 +311,7 @@ namespace BribeRo {
 						App.THIS.markersWindow.set_progress( 0.5f,0 );
 						App.THIS.markersWindow.show_progress( progress_send );
 					}
-					appCad.rpc.send( "rpcExportSend", ExportSend.SerializeToBytes( new ExportSend() { resultInfo=response.exportResult, user=App.THIS.user } ), ( Result res_final, byte[] data_final ) => {
+					appCad.rpc.task( "rpcExportSend", ExportSend.SerializeToBytes( new ExportSend() { resultInfo=response.exportResult, user=App.THIS.user } ), ( Result res_final, byte[] data_final ) => {
 						SLog.Write("RequestExport.Stage: doExport->rpcExport final");
 						// The final answer always carries the export report, even if the send
 						// itself failed.

@@ -996,7 +996,7 @@ namespace BribeRo
                 options_appCad.rpc.request("rpcRequestSheets", vim.ExportSheetsDialog.SerializeToBytes(dataDlg)
                     , delegate (DorviLin.RPC.Result res, byte[] data) {
                     vim.MainThreadActions.Add(() => {
-                        if (res != DorviLin.RPC.Result.NoError) {
+                        if (res != DorviLin.RPC.Result.OK) {
                             SLog.Write("RequestExport.Stage: requestExportSheetOptions rpc error cancel");
                         }
                         if (data != null) {
@@ -1286,7 +1286,7 @@ namespace BribeRo
                 night_appCad.rpc.request("rpcRequestSheets", vim.ExportSheetsDialog.SerializeToBytes(dataDlg)
                     , delegate (DorviLin.RPC.Result res, byte[] data) {
                     vim.MainThreadActions.Add(() => {
-                        if (res != DorviLin.RPC.Result.NoError) {
+                        if (res != DorviLin.RPC.Result.OK) {
                             SLog.Write("RequestExportNight.Stage: requestExportSheetOptions rpc error cancel");
                         }
                         if (data != null) {

@@ -174,7 +174,7 @@ namespace DorviLin
                 RevisionControl.CreateTicket(prop, this.login, this.region, out resInfo, null, true);
                 // A login ended from elsewhere makes the saved ticket useless, so saving again
                 // rewrites the stored state from the current session.
-                if (resInfo.res == Result.AuthenticationFailed)
+                if (resInfo.res == Result.TicketInvalid)
                 {
                     this.save();
                 }

@@ -59,7 +59,12 @@ namespace UnityEngine {
 		private static Vector3 mouse;
 		private static Vector3 lastFrameMouse;
 		private static Vector3 mouseDelta;
+		private static Vector2 scrollDelta;
 		private static Touch[] touchList = new Touch[0];
+		private static int clickCount;
+		private static float lastClickTime = -1f;
+		private static int lastClickButton = -1;
+		private static Vector3 lastClickPosition;
 
 		/// <summary>In screen pixels from the bottom-left; moving it queues a MouseMove (or, with a button held, MouseDrag) GUI event.</summary>
 		public static Vector3 mousePosition {
@@ -70,8 +75,8 @@ namespace UnityEngine {
 				}
 				Vector3 old = mouse;
 				mouse = value;
-				int held = HeldMouseButton();
-				Event e = Queue(held >= 0 ? EventType.MouseDrag : EventType.MouseMove, KeyCode.None, Math.Max(0, held), '\0');
+				int button = HeldMouseButton();
+				Event e = Queue(button >= 0 ? EventType.MouseDrag : EventType.MouseMove, KeyCode.None, Math.Max(0, button), '\0');
 				e.delta = new Vector2(value.x - old.x, old.y - value.y);
 			}
 		}
@@ -84,8 +89,6 @@ namespace UnityEngine {
 			}
 			return -1;
 		}
-
-		private static Vector2 scrollDelta;
 
 		/// <summary>The wheel movement of this frame (y up is positive); setting it queues a ScrollWheel GUI event.</summary>
 		public static Vector2 mouseScrollDelta {
@@ -132,18 +135,6 @@ namespace UnityEngine {
 
 		public static bool GetKeyUp(KeyCode key) {
 			return up.Contains(key);
-		}
-
-		public static bool GetKey(string name) {
-			return GetKey(KeyFromName(name));
-		}
-
-		public static bool GetKeyDown(string name) {
-			return GetKeyDown(KeyFromName(name));
-		}
-
-		public static bool GetKeyUp(string name) {
-			return GetKeyUp(KeyFromName(name));
 		}
 
 		public static bool GetMouseButton(int button) {
@@ -269,11 +260,6 @@ namespace UnityEngine {
 			events.Add(e);
 		}
 
-		private static int clickCount;
-		private static float lastClickTime = -1f;
-		private static int lastClickButton = -1;
-		private static Vector3 lastClickPosition;
-
 		private static Event Queue(EventType type, KeyCode key, int button, char character) {
 			Event e = new Event();
 			e.type = type;
@@ -302,10 +288,6 @@ namespace UnityEngine {
 				m |= EventModifiers.Command;
 			}
 			return m;
-		}
-
-		internal static bool ShiftHeld {
-			get { return (CurrentModifiers() & EventModifiers.Shift) != 0; }
 		}
 
 		internal static List<Event> TakeEvents() {
@@ -337,42 +319,6 @@ namespace UnityEngine {
 			down.Clear();
 			up.Clear();
 			scrollDelta = Vector2.zero;
-		}
-
-		private static KeyCode KeyFromName(string name) {
-			switch(name) {
-			case "left shift":
-				return KeyCode.LeftShift;
-			case "right shift":
-				return KeyCode.RightShift;
-			case "left ctrl":
-				return KeyCode.LeftControl;
-			case "right ctrl":
-				return KeyCode.RightControl;
-			case "left alt":
-				return KeyCode.LeftAlt;
-			case "right alt":
-				return KeyCode.RightAlt;
-			case "return":
-				return KeyCode.Return;
-			case "escape":
-				return KeyCode.Escape;
-			case "space":
-				return KeyCode.Space;
-			case "up":
-				return KeyCode.UpArrow;
-			case "down":
-				return KeyCode.DownArrow;
-			case "left":
-				return KeyCode.LeftArrow;
-			case "right":
-				return KeyCode.RightArrow;
-			}
-			KeyCode k;
-			if(name != null && name.Length == 1) {
-				return (KeyCode)char.ToLowerInvariant(name[0]);
-			}
-			return Enum.TryParse(name, true, out k) ? k : KeyCode.None;
 		}
 	}
 }

@@ -26,7 +26,7 @@ namespace ui.screens.gallery.mvc {
         /// Every attachment that is not a PDF counts as an image.
         /// </summary>
         public bool IsImage {
-            get { return !aux.TypeHelper.IsTypeOf(Attachment, Marker.BaseAttachmentComment.MimeEnum.pdf); }
+            get { return !aux.TypeHelper.IsTypeOf(Attachment, Marker.BaseAttachmentComment.MimeEnum.Pdf); }
         }
 
         public override bool IsSelectable {
@@ -58,7 +58,7 @@ namespace ui.screens.gallery.mvc {
         }
 
         public override void Action() {
-            if (aux.TypeHelper.IsTypeOf(Attachment, Marker.BaseAttachmentComment.MimeEnum.pdf)) {
+            if (aux.TypeHelper.IsTypeOf(Attachment, Marker.BaseAttachmentComment.MimeEnum.Pdf)) {
                 IsIndicatorVisible = true;
                 Action afterOpen = () => {
                     IsIndicatorVisible = false;
