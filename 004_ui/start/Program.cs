@@ -10,7 +10,7 @@ namespace ViewerStart
 	/// project's own scripts, wires the fields the editor used to wire, wakes them and runs the frame loop until the
 	/// program quits. The command line stays as it is: Platform reads it (Environment.GetCommandLineArgs).
 	/// </summary>
-	public static class Program
+	public static partial class Program
 	{
 		/// <summary>
 		/// The first scene's scripts, in the order they wake: the startup settings first (Platform reads them), the main
@@ -59,7 +59,7 @@ namespace ViewerStart
 		/// </summary>
 		public static GameObject Load()
 		{
-			Assembly ui = typeof(Platform).Assembly;
+			Assembly ui = Assembly.Load("ui");
 			var root = new GameObject("Scene");
 			root.SetActive(false);
 
@@ -87,12 +87,13 @@ namespace ViewerStart
 						screens.Add(type);
 			}
 			screens.Sort((a, b) => string.CompareOrdinal(a.FullName, b.FullName));
-			types.InsertRange(types.Count - 1, screens);
+			int platform = types.FindIndex(t => t.Name == "Platform");
+			types.InsertRange(platform < 0 ? types.Count : platform, screens);
 
 			var work = new List<KeyValuePair<Component, int>>();
 			foreach (Type type in types)
 			{
-				GameObject go = type == typeof(AdvancedCamera) ? camera : new GameObject(type.Name);
+				GameObject go = type.Name == "AdvancedCamera" ? camera : new GameObject(type.Name);
 				go.transform.SetParent(root.transform);
 				Component script = go.AddComponent(type);
 				if (script != null)
@@ -101,23 +102,17 @@ namespace ViewerStart
 			for (int i = 0; i < work.Count; i++)
 				Wire(work[i].Key, work[i].Key, work[i].Value, work);
 
-			// The scene held its screens hidden; each one shows itself when the state machine reaches it.
-			foreach (var item in work)
-			{
-				var screen = item.Key as ui.common.Screen;
-				if (screen == null)
-					continue;
-				var holder = screen.GetComponent<iGUI.iGUIElement>();
-				if (holder != null)
-					holder.enabled = false;
-				screen.OriginalStateChanged += (minimized) => Debug.Log(screen.GetType().Name + (minimized ? " minimized" : " shown"));
-			}
+			HideScreens(work);
 			root.SetActive(true);
-
-			SceneLoader.Instance.SceneLoaded += (name) => Debug.Log("Scene loaded: " + name + ", root "
-				+ (Scene.vimRoot == null ? "none" : Scene.vimRoot.name + " (" + Scene.vimRoot.GetType().Name + ")"));
+			ReportSceneLoaded();
 			return root;
 		}
+
+		/// <summary>The scene held its screens hidden; each one shows itself when the state machine reaches it (Program.2.cs).</summary>
+		static partial void HideScreens(List<KeyValuePair<Component, int>> scripts);
+
+		/// <summary>The console tells when a scene is loaded (Program.2.cs).</summary>
+		static partial void ReportSceneLoaded();
 
 		static Type FindScript(Assembly ui, string name)
 		{

@@ -19,6 +19,8 @@ namespace DorviLin.Tests
 		{
 			server = new AppShareMasterServer(new RouterServer.Peer(router, -1, 0));
 			ServiceServer.Singleton.appShare = server;
+			// What the start's Web.CheckConnectStart reads, without its connection checks.
+			amazon.lib.Web.ProxySettings = ralveto.Utils.GlobalConfig.GetProxySettings();
 		}
 
 		AppServer app(byte id)
@@ -86,7 +88,7 @@ namespace DorviLin.Tests
 		[Fact]
 		public void OnlineStateBeforeStartIsAnsweredFromTheMainThreadQueue()
 		{
-			var queue = new amazon.lib.RevisionControl.WorkersQueue();
+			var queue = (amazon.lib.RevisionControl.WorkersQueue)amazon.lib.RevisionControl.workersQueue;
 			byte[] answered = null;
 			server.rpcRequestOnlineState(app(1), null, data => answered = data);
 			Assert.Null(answered);

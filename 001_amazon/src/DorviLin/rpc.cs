@@ -24,6 +24,10 @@ namespace DorviLin
 
             //Поймано исключение при вызове метода
             Exception = -4, 
+
+            //results the handlers give (005_BribeRo): the user declined, the operation failed
+            Cancel = -5,
+            Error = -6,
         }
 
         // switch owner for invoke rpc actions (methods)

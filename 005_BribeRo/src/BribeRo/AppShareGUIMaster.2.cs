@@ -35,7 +35,7 @@ namespace BribeRo {
 				// Sheet format switches to DWF only when the host plugin supports it; otherwise
 				// the ExportParams default applies.
 				if( HostApp.IsPluginSupportSheetsDwf( HostAppId(appCad.config.type) ) ) {
-					moveImportToViewerArgs.import_local.export_params.sheet_format=ExportParams.SheetFormat.Dwf;
+					moveImportToViewerArgs.import_local.export_params.sheet_format=ExportParams.SheetFormat.DWF;
 				}
 			}
 			bool enable3d = project.IsEnableEdit(cad);

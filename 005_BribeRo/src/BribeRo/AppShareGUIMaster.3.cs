@@ -572,7 +572,7 @@ namespace BribeRo
 			public Project project = null;
 			public LinkedList<SMarkerOperation> saved_log = null;
 			public ProgressAsyncInterface lockProgress = null;
-			public Action<Result, ResultInfo, int> answer = null;
+			public Action<DorviLin.RPC.Result, ResultInfo, int> answer = null;
 
 			public void handleSaveToProject()
 			{
@@ -591,7 +591,7 @@ namespace BribeRo
 							logChanges.AddFirst(log.Value);
 						}
 					}
-					Marker.api.FlushCache(project);
+					Marker.api.FlushCache(project, true);
 				}
 				Marker.api.CloseProject();
 				// Both locks are released after the project is closed, so the launched viewer can

@@ -212,7 +212,7 @@ namespace BribeRo
 			context.requestLock();
 		}
 
-		void saveMarkers(AppCadMirrorClient appCad, ralveto.Project project, ralveto.ProgressAsyncInterface lockProgress, Action<Result, ResultInfo, int> answer)
+		void saveMarkers(AppCadMirrorClient appCad, ralveto.Project project, ralveto.ProgressAsyncInterface lockProgress, Action<RPC.Result, ResultInfo, int> answer)
 		{
 			var context = new SaveMarkersContext() { owner = this, appCad = appCad, project = project, lockProgress = lockProgress, answer = answer, saved_log = new LinkedList<SMarkerOperation>() };
 			context.saveToProject = context.handleSaveToProject;

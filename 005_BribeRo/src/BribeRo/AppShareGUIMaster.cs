@@ -201,7 +201,7 @@ namespace BribeRo
 
                                         bool suspended = false;
                                         bool archived = false;
-                                        ProjectAccess access = ProjectAccess.unknown;
+                                        ProjectAccess access = ProjectAccess.NONE;
                                         resInfoDownload = RevisionControl.Try(() => { access = BelbevikProjectInfo.GetAccessLevel(prjRef, out suspended, out archived); return ResultInfo.Ok; }, "BribeRo:GetAccessLevel");
                                         if(!resInfoDownload.IsOk)
                                         {

@@ -169,7 +169,7 @@ namespace BribeRo
         void OnTeamChanged()
         {
             markersTeam.Clear();
-            Marker.api.GetTeam(ref markersTeam);
+            Marker.api.GetTeam(out markersTeam);
         }
 
         #endregion
@@ -1400,7 +1400,7 @@ namespace BribeRo
                 vim.Marker m = new Marker(sm.GUID, sm.reporter, ct, snap, sells, sektplanes, sheet, clash, null);
                 m.Assigned = sm.assigned;
                 m.Title    = sm.title;
-                m.Status   = sm.status;
+                m.Status   = (Marker.StatusEnum)sm.status;
                 if (sm.tags != null && sm.tags.Count > 0)
                 {
                     m.Tags  = sm.tags;

@@ -1430,7 +1430,7 @@ namespace BribeRo
                 if (!night_prevEnabled) {
                     Dictionary<string, string> parameters = new Dictionary<string, string>();
                     parameters.Add("initiator", "exporter");
-                    amazon.lib.Statistic.Add(vim.StatActionType.ENABLE_PREVIEW, 0f, parameters);
+                    Statistic.Add(vim.StatActionType.ENABLE_PREVIEW, 0f, parameters);
                 }
                 night_get();
                 _(true, night_params, false);

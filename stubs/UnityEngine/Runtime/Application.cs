@@ -48,13 +48,17 @@ namespace UnityEngine {
 
 		public static int targetFrameRate { get; set; } = -1;
 
+		/// <summary>The user interface culture's language ("German (Germany)" gives German); the invariant culture counts as English.</summary>
 		public static SystemLanguage systemLanguage {
 			get {
-				SystemLanguage lang;
-				string english = CultureInfo.CurrentUICulture.Parent.EnglishName;
-				if(CultureInfo.CurrentUICulture.Name.Length == 0) {
+				CultureInfo culture = CultureInfo.CurrentUICulture;
+				if(culture.Name.Length == 0) {
 					return SystemLanguage.English;
 				}
+				string english = culture.EnglishName;
+				int paren = english.IndexOf('(');
+				english = (paren > 0 ? english.Substring(0, paren) : english).Replace(" ", string.Empty);
+				SystemLanguage lang;
 				return Enum.TryParse(english, out lang) ? lang : SystemLanguage.Unknown;
 			}
 		}

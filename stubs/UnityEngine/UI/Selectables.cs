@@ -1,5 +1,5 @@
 // Stand-in for the game engine's UI library: selectable widgets keeping their state and firing their events
-// (Selectable, Button, Toggle).
+// (Selectable, Button, Toggle, Scrollbar).
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;

@@ -65,5 +65,31 @@ namespace amazon.lib
                 hashs.Add(loc.hash.ToString());
             }
         }
+
+        /// <summary>Views of a document's revisions: the viewer's and the designer's (the CAD program's).</summary>
+        internal enum ViewType
+        {
+            VIEWER,
+            DESIGNER,
+        }
+
+        /// <summary>
+        /// The viewer scene definition stored with the current revision when an earlier revision
+        /// has one as well (the scene was changed in this revision): its content id, else 0.
+        /// </summary>
+        int Prj4_GetViewerSceneIdOld()
+        {
+            var cur = currentProjectRev;
+            int id = 0;
+            try_transaction_rollback(dbc =>
+            {
+                var scenes = dbc.Table<ralveto.db.Content>().Where(row => row.content_type == ralveto.db.ContentType.v_scene_definition).ToList();
+                var own = scenes.FirstOrDefault(row => row.project_revision_id == cur.id);
+                if (own != null && scenes.Any(row => row.project_revision_id != cur.id))
+                    id = own.id;
+                return ResultInfo.Ok;
+            });
+            return id;
+        }
     }
 }

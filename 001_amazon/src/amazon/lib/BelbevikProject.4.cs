@@ -34,7 +34,7 @@ namespace amazon.lib
                 var res = try_transaction_rollback(delegate (SQLiteConnection db)
                 {
                     // check viewer scene file (it's own)
-                    var viewer_scene = Prj4_GetDocFile(DocumentType.SCENE, ViewType.VIEWER, true, cur.id);
+                    var viewer_scene = Prj4_ViewerScene_DefinitionLocalFileName();
                     if (viewer_scene == null)
                     {
                         ok = false;
@@ -199,13 +199,13 @@ namespace amazon.lib
                 {
                    // scene
 
-                    if (HasChild(Prj4_GetViewerScene()))
+                    if (Prj4_IsExistViewerScene())
                         exist = true;
 
-                    if (HasChild(Prj4_GetSheetFirst(false)))
+                    if (Prj4_GetListSheets().Count > 0)
                         exist = true;
 
-                    if (HasChild(Prj4_GetViewpointFirst(false)))
+                    if (Prj4_GetViewPoints().Count > 0)
                         exist = true;
 
                     return ResultInfo.Ok;
@@ -500,8 +500,9 @@ namespace amazon.lib
                                 if (!it.cloudExist) {
                                     loc.cloud_hash = it.loc.hash;
                                     loc.cloud_size = it.loc.size;
-                                    loc.cloud_mtime = it.loc.mtime;
                                 }
+                                // a location keeps no times: the uploaded file's own
+                                long cloud_mtime = System.IO.File.GetLastWriteTimeUtc (it.OrigLocalPath).ToFileTimeUtc ();
 
                                 Filesys.LocationSetCloudPath (db, ref loc, cloudPath, cloud_fingerprint);
 
@@ -509,12 +510,9 @@ namespace amazon.lib
 
                                 string sql = string.Format(
                                     "Update vobject set changes=changes+1, cload_hash={0}, cload_size={1}, cload_mtime={2}, cload_flags={3}",
-                                    hash_col, loc.cloud_size, loc.cloud_mtime, loc.flags);
+                                    hash_col, loc.cloud_size, cloud_mtime, loc.cloud_flags);
 
-                                if (loc.sha1 != null && loc.sha1 != "") 
-                                    sql += string.Format(", sha1='{0}'", loc.sha1.Replace("'", "''"));                                                                    
-
-                                sql += string.Format(" where id={0}", it.c.content.itemId);
+                                sql += string.Format(" where id={0}", it.c.content.content_id);
 
                                 Vars.SqlNonQuery (db, sql);
                             }
@@ -565,7 +563,7 @@ namespace amazon.lib
                     long cloud_size = it.loc.cloud_size == 0 ? it.loc.size : it.loc.cloud_size;
                     try {
                     for (int j = 0; j < it.c_list.Count; ++j) {
-                        Project_V4_Intergaiton.TransactUpdateObject (db, it.c_list[j].content, project_id, it.c_list[j].index,
+                        Project_V4_Intergaiton.TransactUpdateObject (db, it.c_list[j].content, it.c_list[j].index,
                                                         cloud_fingerprint, it.cloudPath, cloud_size);
                     }
                     }

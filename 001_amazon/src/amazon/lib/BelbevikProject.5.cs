@@ -315,7 +315,7 @@ namespace amazon.lib {
         var attach = new List<Project.IContent>();
 
         List<Project.IContent> attach2 = attach;
-        var mediaBuilder = Prj4Utils.readMultimediaFrom3(dbc);
+        var mediaBuilder = Prj4Utils.readMultimediaFrom3(this, dbc);
         mediaBuilder.buildImageSets();
         mediaBuilder.buildDocumentSet();
 
@@ -336,7 +336,7 @@ namespace amazon.lib {
         }
 
         if (mediaBuilder.Document != null) {
-          attach2.Add(new Content(mediaBuilder.Document.getLocation(), Config.DOCS_SUBDIR, Project.ContentType.document));
+          attach2.Add(new ItemContent(this, new ralveto.db.Responce { location = ItemLocation.SerializeToBytes(mediaBuilder.Document.getLocation()) }, Config.DOCS_SUBDIR));
           foreach (var item in mediaBuilder.DocumentImages) {
             attach2.Add(item.Content());
           }
@@ -345,9 +345,7 @@ namespace amazon.lib {
         attach2 = attach;
         var audio = Prj4Utils.readAudioLocationsFrom3(dbc);
         foreach (var item in audio) {
-          attach2.Add(new Content(item.getLocation(), Config.AUDIO_SUBDIR, 
-            Project.ContentType.audio,
-            item is DocumentAudio ? item.description : null));
+          attach2.Add(new ItemContent(this, new ralveto.db.Responce { location = ItemLocation.SerializeToBytes(item.getLocation()) }, Config.AUDIO_SUBDIR));
         }
 
         List<Project.IContent> scene = new List<Project.IContent> {
@@ -746,14 +744,14 @@ namespace amazon.lib {
         branch.number = commit_branch_number;
 
         // scene --> scene 3_19
-        var scene_prev = dbc.Table<ralveto.db.Content>().Where(x => x.type == (int)ralveto.db.ContentType.scene_3_19).FirstOrDefault();
+        var scene_prev = dbc.Table<ralveto.db.Content>().Where(x => x.content_type == ralveto.db.ContentType.scene_3_19).FirstOrDefault();
         if (scene_prev != null) {
-          var scene = dbc.Table<ralveto.db.Content>().Where(x => x.type == (int)ralveto.db.ContentType.scene_hl).First();
-          if (scene.size > 0) // valid existing scene
+          var scene = dbc.Table<ralveto.db.Content>().Where(x => x.content_type == ralveto.db.ContentType.scene_hl).First();
+          if (scene.location != null) // valid existing scene
             dbc.Update(scene);
           else
             dbc.Execute("UPDATE Content SET time = " + BelbevikConst.TIME_BEFORE_3_19 + " WHERE type == ?", ralveto.db.ContentType.scene_3_19);
-          scene.type = (int)ralveto.db.ContentType.scene_3_19;
+          scene.content_type = ralveto.db.ContentType.scene_3_19;
           dbc.Update(scene);
         }
 
@@ -773,9 +771,10 @@ namespace amazon.lib {
 #endif
 
         if ((keys != null) && (keys.Count > 0)) {
-          var fileStorages = new List<ralveto.db.FileStorage>();
+          var fileStorages = new List<FileStorage>();
+          dbc.CreateTable<FileStorage>();
           for (int i = 0; i < keys.Count; i++) {
-            var change_fileStorage = new ralveto.db.FileStorage {
+            var change_fileStorage = new FileStorage {
               dir = dir + (content_uuid.Count > i ? content_uuid[i] : string.Empty).PathCleanUp(),
               hash = hashs[i],
               mime_type = (i == 0) ? null : "NULL"

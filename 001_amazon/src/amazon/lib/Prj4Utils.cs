@@ -70,7 +70,7 @@ namespace amazon.lib
         /// Before an upload the content's location takes the size it has in the cloud and is
         /// registered under its cloud path.
         /// </summary>
-        public static void TransactUpdateObject(SQLiteConnection db, Project.IContent content, int projectId, int index,
+        public static void TransactUpdateObject(SQLiteConnection db, Project.IContent content, int index,
             long cloudFingerprint, string cloudPath, long cloudSize)
         {
             var loc = content.GetLocation(index);
@@ -108,21 +108,32 @@ namespace amazon.lib
         }
     }
 
-    /// <summary>Audio file of a project, with its location.</summary>
-    internal class AudioLocation
+    internal static class CadExtensions
+    {
+        /// <summary>
+        /// The CAD document's head content for the view: for the designer its CAD file when it has
+        /// one, for the viewer its body; null when there is none.
+        /// </summary>
+        public static Project.IContent headRev(this Project.Cad cad, BelbevikProject.ViewType view)
+        {
+            var body = cad.Body;
+            if (body == null || body.Pathes() == 0)
+                return null;
+            if (view == BelbevikProject.ViewType.DESIGNER && body.IsEmpty(0))
+                return null;
+            return body;
+        }
+    }
+
+    /// <summary>An audio file or a document of a project, with its location.</summary>
+    internal class MediaLocation
     {
         public ItemLocation location;
-        public string description;
 
         public ItemLocation getLocation()
         {
             return location;
         }
-    }
-
-    /// <summary>Audio attached to a document.</summary>
-    internal class DocumentAudio : AudioLocation
-    {
     }
 
     internal class MultimediaItem
@@ -137,7 +148,9 @@ namespace amazon.lib
     }
 
     /// <summary>
-    /// Images, panoramas, uds and the document of a version 3 project, read for the v4 commit.
+    /// Images, panoramas, uds and the document of a project, read for the v4 commit. The version
+    /// 4 database of this program keeps the project's thumbnail among them; it has no panorama,
+    /// uds or document tables, so those sets stay empty.
     /// </summary>
     internal class MultimediaBuilder
     {
@@ -146,10 +159,20 @@ namespace amazon.lib
         public readonly List<MultimediaItem> gfxUdsImages = new List<MultimediaItem>();
         public readonly List<MultimediaItem> uds = new List<MultimediaItem>();
         public readonly List<MultimediaItem> DocumentImages = new List<MultimediaItem>();
-        public AudioLocation Document;
+        public MediaLocation Document;
+
+        private readonly Project project;
+
+        public MultimediaBuilder(Project project)
+        {
+            this.project = project;
+        }
 
         public void buildImageSets()
         {
+            var thumb = project.Prj4_GetTrumb();
+            if (thumb != null)
+                gfxImages.Add(new MultimediaItem { img = thumb, isThumb = true });
         }
 
         public void buildDocumentSet()
@@ -159,18 +182,15 @@ namespace amazon.lib
 
     internal static class Prj4Utils
     {
-        /// <summary>
-        /// The version 4 database of this program keeps no version 3 multimedia tables, so the sets
-        /// it reads are empty.
-        /// </summary>
-        public static MultimediaBuilder readMultimediaFrom3(SQLiteConnection dbc)
+        public static MultimediaBuilder readMultimediaFrom3(Project project, SQLiteConnection dbc)
         {
-            return new MultimediaBuilder();
+            return new MultimediaBuilder(project);
         }
 
-        public static List<AudioLocation> readAudioLocationsFrom3(SQLiteConnection dbc)
+        /// <summary>The database keeps no audio of version 3 projects.</summary>
+        public static List<MediaLocation> readAudioLocationsFrom3(SQLiteConnection dbc)
         {
-            return new List<AudioLocation>();
+            return new List<MediaLocation>();
         }
     }
 }

@@ -361,21 +361,21 @@ public static partial class RevisionControl {
                     eventVP.WaitOne( 20000);
                     eventVP = null;
                 }
-                // Viewpoints are only listed here; for other types each loaded item is fetched in
-                // full and in its subtype form.
+                // Viewpoints are only listed here; for other types each loaded item is fetched as
+                // its preview and in its subtype form.
                 if (type != ralveto.Project.FileType.VIEWPOINT) {
                     List<ralveto.Project.MiscFileItem> loaded_items = vim.MiscFilesAPI.Instance.GetAllLoaded(type);
-                    vim.MiscFilesAPI.ItemSubtype subtype = vim.MiscFilesAPI.ItemSubtype.None;
+                    vim.MiscFilesAPI.ItemSubtype subtype = vim.MiscFilesAPI.ItemSubtype.Preview;
                     switch (type) {
                         case ralveto.Project.FileType.SCREENSHOT: subtype = vim.MiscFilesAPI.ItemSubtype.Image;            break;
                         case ralveto.Project.FileType.TRACK:      subtype = vim.MiscFilesAPI.ItemSubtype.Track;            break;
-                        case ralveto.Project.FileType.SHEET:      subtype = vim.MiscFilesAPI.ItemSubtype.TileImage;        break;
-                        case ralveto.Project.FileType.VIEWPOINT:  subtype = vim.MiscFilesAPI.ItemSubtype.FileOnly;         break;
+                        case ralveto.Project.FileType.SHEET:      subtype = vim.MiscFilesAPI.ItemSubtype.Sheet;            break;
+                        case ralveto.Project.FileType.VIEWPOINT:  subtype = vim.MiscFilesAPI.ItemSubtype.View;             break;
                     }
                     foreach (ralveto.Project.MiscFileItem item in loaded_items) {
                         System.Threading.ManualResetEvent event0 = new System.Threading.ManualResetEvent(false);
                         System.Threading.ManualResetEvent event1 = new System.Threading.ManualResetEvent(false);
-                        RequestMiscFileItem(item, MiscFilesAPI.ItemSubtype.None, (res3, path) => { event0.Set(); });
+                        RequestMiscFileItem(item, MiscFilesAPI.ItemSubtype.Preview, (res3, path) => { event0.Set(); });
                         RequestMiscFileItem(item, subtype, (res3, path) => { event1.Set(); });
                         // Both requests are sent before waiting, so they run side by side; the
                         // waits have no timeout and block until both answers arrive.

@@ -65,8 +65,12 @@ namespace amazon.lib
             }
             // the senders (iSendRequest, SendRequestInvoke) wrap the reply's text as {"response", "contentType"}
             string body;
-            if (data.IsObject && data.TryGetValue("response", out body))
-                return ParseServerRespond(requestString, contentType, body, out resInfo, checkSignature);
+            if (contentType == null && data.IsObject && data.TryGetValue("response", out body))
+            {
+                string replyType;
+                data.TryGetValue("contentType", out replyType);
+                return ParseServerRespond(requestString, replyType ?? string.Empty, body, out resInfo, checkSignature);
+            }
             if (!data.IsObject)
             {
                 resInfo = new ResultInfo(Result.FailedJSONAnswer, "answer is not an object");
