@@ -24,7 +24,7 @@ public class ArrowsSlaveVRCanves : MonoBehaviour
 
     private void HandleCameraShareStateChange(NetworkUser.CameraShareState state)
     {
-        ToggleActiveForCameraShare(state == NetworkUser.CameraShareState.BROADCASTING);
+        ToggleActiveForCameraShare(state == NetworkUser.CameraShareState.Slave);
     }
 
     private void ToggleActiveForCameraShare(bool active)

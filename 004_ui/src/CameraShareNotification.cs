@@ -121,7 +121,7 @@ public class CameraShareNotification : BaseNotification {
 	private void SendRequestToJoin(){
 		Debug.Log ("SendRequestToJoin");
 		// Only a remote user with no camera-share state can be asked to join.
-		if (_user == null || _user.IsLocal == true || _user.CameraShare_State != NetworkUser.CameraShareState.None)
+		if (_user == null || _user.IsLocal == true || _user.CameraShare_State != NetworkUser.CameraShareState.Free)
 			return;
 		// The request is sent only once the scene reports it has loaded; otherwise nothing is
 		// sent.

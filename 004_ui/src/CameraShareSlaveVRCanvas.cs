@@ -22,7 +22,7 @@ public class CameraShareSlaveVRCanvas : MonoBehaviour
 
     private void HandleCameraShareStateChange(NetworkUser.CameraShareState state)
     {
-        ToggleActiveForCameraShare(state == NetworkUser.CameraShareState.BROADCASTING);
+        ToggleActiveForCameraShare(state == NetworkUser.CameraShareState.Slave);
     }
 
     private void ToggleActiveForCameraShare(bool active)

@@ -544,13 +544,13 @@ public class ChatMessageController : MonoBehaviour
 
         // Statistics are only recorded when something is actually sent.
         for (int i = 0; i < img_attaches_cnt; ++i)
-            Statistics.AddStat(StatActionType.AttachIMG);
+            Statistics.AddStat(StatActionType.IssueAttachImage);
 
         for (int i = 0; i < pdf_attaches_cnt; ++i)
-            Statistics.AddStat(StatActionType.AttachPDF);
+            Statistics.AddStat(StatActionType.IssueAttachPDF);
 
         for (int i = 0; i < photo_attaches_cnt; ++i)
-            Statistics.AddStat(StatActionType.AttachPHOTO);
+            Statistics.AddStat(StatActionType.IssueAttachPhoto);
 
         // unfocus on text in next frame and clear UI
         content.ClearOnSend();

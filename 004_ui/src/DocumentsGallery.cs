@@ -1514,7 +1514,7 @@ public class DocumentsGallery : Screen5
 
     void CreateNewFolder()
     {
-        Statistics.AddStat(StatActionType.DOCGL_OP_NEW_FOLDER);
+        Statistics.AddStat(StatActionType.CreateSheetFolder);
 
         DocumentFolder parent = SelectedElementFolder();
         // The "New Folder" name gets a unique variant among the sibling folders.
@@ -1680,7 +1680,7 @@ public class DocumentsGallery : Screen5
             return;
         }
 
-        Statistics.AddStat(StatActionType.DOCGL_OP_MOVE);
+        Statistics.AddStat(StatActionType.SheetsMove);
 
         tree.MoveSelectedTo(selectedElement as DocumentFolder);
 

@@ -353,7 +353,7 @@ public class GUICreateIssueMarkup : MonoBehaviour, ISheetControl {
 	void HandleDoneEditMode() {
 		// The edit finish returns only markups and the screenshot. Title, texture and position
 		// stay at their defaults.
-		Statistics.AddStat( StatActionType.SAVE_PHOTO, null );
+		Statistics.AddStat( StatActionType.IssueEditMarkup, null );
 		var finish = new Action<Texture2D> (( Texture2D screenshot ) => {
 			if( openData.finishHandler != null ) {
 				markups.SetStandartMode();
@@ -505,7 +505,7 @@ public class GUICreateIssueMarkup : MonoBehaviour, ISheetControl {
 		// Only .jpg and .png are loaded; the extension check ignores case.
 		if(localPath.EndsWith(".jpg") || localPath.EndsWith(".png")) {
 			try {
-				Statistics.AddStat(StatActionType.GALLERY, null);
+				Statistics.AddStat(StatActionType.MarkupReplaceBackgroundWithImage, null);
 				AddPicture( path);
 			}
 			catch(Exception e) {
@@ -546,7 +546,7 @@ public class GUICreateIssueMarkup : MonoBehaviour, ISheetControl {
 				return;
 			}
 			screenshot = aux.TextureHelper.Scale2FitIfLargerForIssue( screenshot );
-			Statistics.AddStat( StatActionType.TAKE_PHOTO, null );
+			Statistics.AddStat( StatActionType.MarkupReplaceBackgroundWithPhoto, null );
 
 			ChangeToNewTexture( screenshot );
 		}

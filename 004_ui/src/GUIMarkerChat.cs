@@ -464,7 +464,7 @@ public class GUIMarkerChat : MonoBehaviour, iMarkerPanel
 
 		if (comments.Count > 0)
 		{
-			Statistics.AddStat(StatActionType.MarkerComments, null);
+			Statistics.AddStat(StatActionType.IssueComment, null);
 		}
 
 		Singleton<MarkersStash>.Instance.ClearSavedData(markerComponent.data);

@@ -417,7 +417,7 @@ public class GUIMarkers : MonoBehaviour
                     {
                         Marker.api.Import(path);
                     }
-                    Statistics.AddStat(StatActionType.ImportForm, "type", isBcf ? "BCF" : "Vimmrk");
+                    Statistics.AddStat(StatActionType.IssuesImport, "type", isBcf ? "BCF" : "Vimmrk");
                 }
             }
         };
@@ -550,7 +550,7 @@ public class GUIMarkers : MonoBehaviour
         // Nothing is reported when no change succeeded.
         if (succeed > 0)
         {
-            Statistics.AddStat(StatActionType.MultiSelectSet, null);
+            Statistics.AddStat(StatActionType.IssuesMultiedit, null);
             // Equal success and fail counts pick the full-success message; otherwise the partial
             // message shows both counts.
             if (succeed == fail)
@@ -722,7 +722,7 @@ public class GUIMarkers : MonoBehaviour
         // format.
         bool doExportInBCF = Path.GetExtension(path) == ".bcfzip";
 
-        Statistics.AddStat(StatActionType.IssueExport, "type", doExportInBCF ? "BCF" : "Vimmrk");
+        Statistics.AddStat(StatActionType.IssuesExport, "type", doExportInBCF ? "BCF" : "Vimmrk");
 
         var exp = new MarkerAPI.ExportFile(markers, doExportInBCF, path, UpdateProgress, OnExportFinish);
 

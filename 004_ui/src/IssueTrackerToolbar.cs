@@ -74,7 +74,7 @@ public class IssueTrackerToolbar : MonoBehaviour
 
 	void OnReportingClicked()
 	{
-		Statistics.AddStat(StatActionType.KToolbarOperationSelected, null);
+		Statistics.AddStat(StatActionType.Createreport, null);
 		Project project = LoadedProject.Instance;
 		var url = Web.GetProjectPageUrl(ProjectHelper.Id(project), Web.ProjectPage.Reports);
 		UnityHelpers.OpenURL(url);

@@ -173,7 +173,7 @@ public class ItemElement : CategoryElement
         if (IsRoom)
         {
             // Only rooms record a click statistic when teleporting.
-            Statistics.AddStat(StatActionType.RoomClick, null);
+            Statistics.AddStat(StatActionType.RoomTeleport, null);
         }
         OnTeleport(this);
     }

@@ -345,7 +345,7 @@ public class LayersTable : MonoBehaviour
         foreach (vim.VisGroup child in x.childs)
         {
             // Если тип не sub category значит не default.
-            if (child.type != vim.VisGroup.GroupType.SubCategory)
+            if (child.type != vim.VisGroup.GroupType.Category)
             {
                 return false;
             }
@@ -418,7 +418,7 @@ public class LayersTable : MonoBehaviour
             for (int i = 0; i < x.childs.Count; i++)
             {
                 vim.VisGroup cx = x.childs[i];
-                if (cx.type != vim.VisGroup.GroupType.SubCategory)
+                if (cx.type != vim.VisGroup.GroupType.Category)
                 {
                     return false;
                 }
@@ -436,7 +436,7 @@ public class LayersTable : MonoBehaviour
                     continue;
                 }
 
-                if (cy.type != vim.VisGroup.GroupType.SubCategory || cy.flags != cx.flags)
+                if (cy.type != vim.VisGroup.GroupType.Category || cy.flags != cx.flags)
                 {
                     return false;
                 }
@@ -449,7 +449,7 @@ public class LayersTable : MonoBehaviour
             for (int i = 0; i < y.childs.Count; i++)
             {
                 vim.VisGroup cy = y.childs[i];
-                if (cy.type != vim.VisGroup.GroupType.SubCategory)
+                if (cy.type != vim.VisGroup.GroupType.Category)
                 {
                     return false;
                 }
@@ -494,7 +494,7 @@ public class LayersTable : MonoBehaviour
         // A non-root or null group means fully visible and opaque for every layer. The root flag
         // is applied to all layers first, and then each listed subcategory overrides its own
         // layer.
-        bool visibility = !isRoot || root.flags != vim.VisGroup.Flags.HiddenChilds;
+        bool visibility = !isRoot || root.flags != vim.VisGroup.Flags.None;
         bool opaque = !isRoot || root.flags != vim.VisGroup.Flags.Transparent;
         SetVisibilityAndOpaque(visibility, opaque);
 
@@ -508,7 +508,7 @@ public class LayersTable : MonoBehaviour
         foreach (vim.VisGroup child in root.childs)
         {
             // Если не категории пропускаем.
-            if (child.type != vim.VisGroup.GroupType.SubCategory)
+            if (child.type != vim.VisGroup.GroupType.Category)
             {
                 continue;
             }
@@ -522,7 +522,7 @@ public class LayersTable : MonoBehaviour
             }
 
             // Устанавливаем видимость для категории.
-            visibility = child.flags != vim.VisGroup.Flags.HiddenChilds;
+            visibility = child.flags != vim.VisGroup.Flags.None;
             opaque = child.flags != vim.VisGroup.Flags.Transparent;
             SetVisibilityAndOpaque(id, visibility, opaque);
         }
@@ -581,7 +581,7 @@ public class LayersTable : MonoBehaviour
                     ? state.Opaque
                         ? vim.VisGroup.Flags.Visible
                         : vim.VisGroup.Flags.Transparent
-                    : vim.VisGroup.Flags.HiddenChilds;
+                    : vim.VisGroup.Flags.None;
 
             // Если флаги совпадают с темплейтными тогда не сохраняем. Нет смысла.
             if (f == defFlag)
@@ -593,7 +593,7 @@ public class LayersTable : MonoBehaviour
             var child = new vim.VisGroup()
             {
                 name = state.Title,
-                type = vim.VisGroup.GroupType.SubCategory,
+                type = vim.VisGroup.GroupType.Category,
                 flags = f,
             };
 

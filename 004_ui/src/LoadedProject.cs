@@ -300,7 +300,7 @@ public static class LoadedProject {
         var res = RefreshProjectAcess();
         // Success needs both an OK/TRUE result and a known access level. Anything else clears
         // Instance, which closes the cloud project through the setter.
-        if ( ( res.res == Result._OK || res.res == Result._TRUE ) && ProjectAccess != ProjectAccess.Unknown ) {
+        if ( ( res.res == Result._OK || res.res == Result._TRUE ) && ProjectAccess != ProjectAccess.NONE ) {
             // ok
         } else { 
             // cannot get permision
@@ -323,7 +323,7 @@ public static class LoadedProject {
                 return ResultInfo.Ok;
             }
             if ( Instance.IsLocal ) {
-                access = ProjectAccess.Owner;
+                access = ProjectAccess.OWNER;
                 return ResultInfo.Ok;
             }
             var res = RefreshProjectInfo( ResultInfo.Ok );

@@ -11,7 +11,7 @@ public class MPArrow : MarkupShape
 {
 	public override vim.StatActionType StatisticsEvent
 	{
-		get { return vim.StatActionType.Arrow; }
+		get { return vim.StatActionType.MarkupArrow; }
 	}
 
 	protected override string SavePropsKey { get { return "arrow"; } }

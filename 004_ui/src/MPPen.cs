@@ -72,7 +72,7 @@ public class MPPen : MarkupShape
     /// </summary>
     public override StatActionType StatisticsEvent
     {
-        get { return StatActionType.Markup_Pen; }
+        get { return StatActionType.MarkupPen; }
     }
 
     protected override string SavePropsKey

@@ -89,7 +89,7 @@ public class MPPolyline : MarkupShape
     /// </summary>
     public override StatActionType StatisticsEvent
     {
-        get { return StatActionType.Markup_Polyline; }
+        get { return StatActionType.MarkupPolyline; }
     }
 
     protected override string SavePropsKey { get { return "polyline"; } }

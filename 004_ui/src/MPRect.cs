@@ -60,11 +60,11 @@ public class MPRect : MarkupShape
 		{
 			switch (type)
 			{
-				case eType.RECT: return StatActionType.MARKUP_RECT;
-				case eType.TEXT: return StatActionType.MARKUP_TEXT;
-				case eType.ELLIPSE: return StatActionType.MARKUP_ELLIPSE;
+				case eType.RECT: return StatActionType.MarkupRectangle;
+				case eType.TEXT: return StatActionType.MarkupText;
+				case eType.ELLIPSE: return StatActionType.MarkupEllipse;
 			}
-			return StatActionType.MARKUP_RECT;
+			return StatActionType.MarkupRectangle;
 		}
 	}
 

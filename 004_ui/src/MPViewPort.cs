@@ -31,7 +31,7 @@ public class MPViewPort : MarkupShape
 	{
 	}
 
-	public override StatActionType StatisticsEvent { get { return StatActionType.MARKUP_RECT; } }
+	public override StatActionType StatisticsEvent { get { return StatActionType.MarkupRectangle; } }
 
 	protected override string SavePropsKey
 	{

@@ -330,14 +330,14 @@ public class MarkerFilers : MonoBehaviour, FilterRequest<MarkerElement2> {
 
         thisFilter.AddFilter(sortingElement);
 
-        filterByAssignee = CreateToggleFilter(byAssigneeString, HandleSelectedAssigneeChanged, () => Statistics.AddStat(StatActionType.MARKERS_FILTER_BY_ASSIGNEE));
+        filterByAssignee = CreateToggleFilter(byAssigneeString, HandleSelectedAssigneeChanged, () => Statistics.AddStat(StatActionType.IssueFilterByAssignee));
         thisFilter.AddFilter(filterByAssignee);
 
-        filterByTags = CreateToggleFilter(byTagsString, HandleSelectedTagsChanged, () => Statistics.AddStat(StatActionType.MARKERS_FILTER_BY_TAG));
+        filterByTags = CreateToggleFilter(byTagsString, HandleSelectedTagsChanged, () => Statistics.AddStat(StatActionType.IssueFilterByTag));
         filterByTags.ToggleCrossButtonVisibility(true);
         thisFilter.AddFilter(filterByTags);
 
-        filterBySheets = CreateToggleFilter(bySheetsString, HandleSelectedSheetsChanged, () => Statistics.AddStat(StatActionType.MARKERS_FILTER_BY_SHEET));
+        filterBySheets = CreateToggleFilter(bySheetsString, HandleSelectedSheetsChanged, () => Statistics.AddStat(StatActionType.IssueFilterSheet));
         thisFilter.AddFilter(filterBySheets);
 
         // Keeps the clash group below the filters already added to this panel.
@@ -367,31 +367,31 @@ public class MarkerFilers : MonoBehaviour, FilterRequest<MarkerElement2> {
 
         clashFilter.radioFilters.OnUserChangedFilter += radioFilters_OnUserChangedFilter;
 
-        filterByDiscipline = CreateToggleFilter(byDisciplineString, HandleSelectedDisciplineChanged, () => Statistics.AddStat(StatActionType.MARKERS_FILTER_BY_DISCIPLINE));
+        filterByDiscipline = CreateToggleFilter(byDisciplineString, HandleSelectedDisciplineChanged, () => Statistics.AddStat(StatActionType.ClashesFilterByDiscipline));
         filterByDiscipline.ToggleCrossButtonVisibility(true);
         clashFilter.AddFilter(filterByDiscipline);
 
-        filterByCategory = CreateToggleFilter(byCategoryString, HandleSelectedCategoryChanged, () => Statistics.AddStat(StatActionType.MARKERS_FILTER_BY_CATEGORY));
+        filterByCategory = CreateToggleFilter(byCategoryString, HandleSelectedCategoryChanged, () => Statistics.AddStat(StatActionType.ClashesFilterByCategory));
         filterByCategory.ToggleCrossButtonVisibility(true);
         clashFilter.AddFilter(filterByCategory);
 
-        filterByLevel = CreateToggleFilter(byLevelString, HandleSelectedLevelChanged, () => Statistics.AddStat(StatActionType.MARKERS_FILTER_BY_LEVEL));
+        filterByLevel = CreateToggleFilter(byLevelString, HandleSelectedLevelChanged, () => Statistics.AddStat(StatActionType.ClashesFilterByLevel));
         filterByLevel.ToggleCrossButtonVisibility(true);
         clashFilter.AddFilter(filterByLevel);
 
-        filterBySourceFile = CreateToggleFilter(bySourceFile, HandleSelectedSourceFileChanged, () => Statistics.AddStat(StatActionType.MARKERS_FILTER_BY_SOURCE));
+        filterBySourceFile = CreateToggleFilter(bySourceFile, HandleSelectedSourceFileChanged, () => Statistics.AddStat(StatActionType.ClashesFilterBySourceFile));
         filterBySourceFile.ToggleCrossButtonVisibility(true);
         clashFilter.AddFilter(filterBySourceFile);
 
-        filterByTest = CreateToggleFilter(byTest, HandleSelectedTestChanged, () => Statistics.AddStat(StatActionType.MARKERS_FITLER_BY_TEST));
+        filterByTest = CreateToggleFilter(byTest, HandleSelectedTestChanged, () => Statistics.AddStat(StatActionType.ClashesFilterByTest));
         filterByTest.ToggleCrossButtonVisibility(true);
         clashFilter.AddFilter(filterByTest);
 
-        filterByGrid1 = CreateToggleFilter(byGrid1, HandleSelectedGrid1Changed, () => Statistics.AddStat(StatActionType.MARKERS_FILTER_BY_GRID1));
+        filterByGrid1 = CreateToggleFilter(byGrid1, HandleSelectedGrid1Changed, () => Statistics.AddStat(StatActionType.ClashesFilterByGridX));
         filterByGrid1.ToggleCrossButtonVisibility(true);
         clashFilter.AddFilter(filterByGrid1);
 
-        filterByGrid2 = CreateToggleFilter(byGrid2, HandleSelectedGrid2Changed, () => Statistics.AddStat(StatActionType.MARKERS_FILTER_BY_GRID2));
+        filterByGrid2 = CreateToggleFilter(byGrid2, HandleSelectedGrid2Changed, () => Statistics.AddStat(StatActionType.ClashesFilterByGridY));
         filterByGrid2.ToggleCrossButtonVisibility(true);
         clashFilter.AddFilter(filterByGrid2);
 
@@ -407,11 +407,11 @@ public class MarkerFilers : MonoBehaviour, FilterRequest<MarkerElement2> {
     /// Records which preset view the user picked; used by both the main and clash radio groups.
     /// </summary>
     void radioFilters_OnUserChangedFilter(PredefinedFilter fType) {
-		Statistics.AddStat(StatActionType.MARKERS_FILTER_PREDEFINED, "type", fType.ToString());
+		Statistics.AddStat(StatActionType.IssueFilterPreset, "type", fType.ToString());
 	}
 
 	void SendSortngChanged() {
-		Statistics.AddStat(StatActionType.MARKERS_FILTER_SORTING);
+		Statistics.AddStat(StatActionType.IssueChangeSortingOrder);
 	}
 
 	void HandleSortingChanged() {

@@ -726,7 +726,7 @@ public class Markers2 : MonoBehaviour
 		dictionary["Markups"] = markups?.Count.ToString() ?? "0";
 		dictionary["SheetIn3D"] = ((sheet != null && sheet.Is3d) ? "true" : "false");
 		dictionary["highlighted"] = highlightedCount.ToString();
-		Statistics.AddStat(StatActionType.NEW_ISSUE, dictionary);
+		Statistics.AddStat(StatActionType.CreateNewIssue, dictionary);
 		// The creator always starts as the only watcher, and this replaces any watchers already
 		// set on the marker.
 		marker.Watchers = new List<string> { userEmail };
@@ -903,7 +903,7 @@ public class Markers2 : MonoBehaviour
 		}
 		else if (result == 0)
 		{
-			Statistics.AddStat(StatActionType.MARKER_MODEL_VIEW);
+			Statistics.AddStat(StatActionType.IssueJumpToCAD);
 		}
 	}
 
@@ -927,7 +927,7 @@ public class Markers2 : MonoBehaviour
 	{
 		if (Singleton<FeaturesController>.Instance.CurrentState == ScreensEnum.MAP_SCREEN)
 		{
-			Statistics.AddStat(StatActionType.MARKER_TRANSFERED_FROM_MAP);
+			Statistics.AddStat(StatActionType.MapIssueJump);
 		}
 		if (Singleton<IssueTrackerScreen>.Instance.Visible && VRGUI.IsGUIVisible())
 		{
@@ -1289,7 +1289,7 @@ public class Markers2 : MonoBehaviour
 
 	private void SendStatusStatistic(vim.Marker.StatusEnum eStatus)
 	{
-		Statistics.AddStat(StatActionType.MARKER_SET_STATUS);
+		Statistics.AddStat(StatActionType.IssueChangeStatus);
 	}
 
 	public void ChangeTitle(vim.Marker marker, string title, bool applyImmediately = true)
@@ -1299,7 +1299,7 @@ public class Markers2 : MonoBehaviour
 		{
 			vim.Marker.api.Change(marker, true);
 		}
-		Statistics.AddStat(StatActionType.MARKER_SET_TITLE);
+		Statistics.AddStat(StatActionType.IssueChangeTitle);
 	}
 
 	public void ChangeAssignee(vim.Marker marker, string email, bool applyImmediately = true)
@@ -1311,7 +1311,7 @@ public class Markers2 : MonoBehaviour
 			{
 				vim.Marker.api.Change(marker, true);
 			}
-			Statistics.AddStat(StatActionType.MARKER_SET_ASSIGEE);
+			Statistics.AddStat(StatActionType.IssueChangeAssigne);
 		}
 	}
 
@@ -1324,7 +1324,7 @@ public class Markers2 : MonoBehaviour
 			{
 				vim.Marker.api.Change(marker, true);
 			}
-			Statistics.AddStat(StatActionType.MARKER_SET_REPORTER);
+			Statistics.AddStat(StatActionType.IssueChangeReporter);
 		}
 	}
 
@@ -1340,7 +1340,7 @@ public class Markers2 : MonoBehaviour
 			return;
 		}
 		marker.Watchers = newWatchers;
-		Statistics.AddStat(StatActionType.MARKER_SET_WATCHERS);
+		Statistics.AddStat(StatActionType.IssueChangeWatchers);
 		if (applyImmediately)
 		{
 			vim.Marker.api.Change(marker, true);
@@ -1360,7 +1360,7 @@ public class Markers2 : MonoBehaviour
 		}
 		oldWatchers.AddRange(newWatchers);
 		marker.Watchers = oldWatchers;
-		Statistics.AddStat(StatActionType.MARKER_SET_WATCHERS);
+		Statistics.AddStat(StatActionType.IssueChangeWatchers);
 		if (applyImmediately)
 		{
 			vim.Marker.api.Change(marker, true);
@@ -1385,7 +1385,7 @@ public class Markers2 : MonoBehaviour
 			{
 				vim.Marker.api.Change(marker, true);
 			}
-			Statistics.AddStat(StatActionType.MARKER_SET_DEADLINE);
+			Statistics.AddStat(StatActionType.IssueChangeDeadline);
 		}
 	}
 
@@ -1404,7 +1404,7 @@ public class Markers2 : MonoBehaviour
 		{
 			vim.Marker.api.Change(marker, true);
 		}
-		Statistics.AddStat(StatActionType.MARKER_SET_TAGS);
+		Statistics.AddStat(StatActionType.IssueChangeTags);
 	}
 
 	public void AddTags(vim.Marker marker, List<string> list, bool applyImmediately = true)
@@ -1418,7 +1418,7 @@ public class Markers2 : MonoBehaviour
 		}
 		oldTags.AddRange(newTags);
 		marker.Tags = oldTags;
-		Statistics.AddStat(StatActionType.MARKER_SET_TAGS);
+		Statistics.AddStat(StatActionType.IssueChangeTags);
 		if (applyImmediately)
 		{
 			vim.Marker.api.Change(marker, true);
@@ -1467,7 +1467,7 @@ public class Markers2 : MonoBehaviour
 		{
 			vim.Marker.api.Change(marker, true);
 		}
-		Statistics.AddStat(StatActionType.MARKER_SET_ACCESS);
+		Statistics.AddStat(StatActionType.IssueChangePublic);
 	}
 
 	private void AddUserToTheWatchers(vim.Marker marker, bool applyImmediately = true)

@@ -526,7 +526,7 @@ public class MarkupsHistory
 
 			if (!statUndoSent)
 			{
-				Statistics.AddStat(StatActionType.UndoWasUsed);
+				Statistics.AddStat(StatActionType.MarkupUndo);
 				statUndoSent = true;
 			}
 			
@@ -546,7 +546,7 @@ public class MarkupsHistory
 
 			if (!statRedoSent)
 			{
-				Statistics.AddStat(StatActionType.RedoWasUsed);
+				Statistics.AddStat(StatActionType.MarkupRedo);
 				statRedoSent = true;
 			}
 

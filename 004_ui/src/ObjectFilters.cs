@@ -78,7 +78,7 @@ public class ObjectFilters : MonoBehaviour, FilterRequest<CategoryItem>
 
     void OnRadioFilterClick(ObjectsRadioFilter filter)
     {
-        Statistics.AddStat(StatActionType.FilterLayersWindow, new Dictionary<string, string>
+        Statistics.AddStat(StatActionType.FilterDiscipline, new Dictionary<string, string>
                                                               {
                                                                   {"id", filter.text},
                                                                   {"is_active", filter.CurrentState.ToString()}

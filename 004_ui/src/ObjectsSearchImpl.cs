@@ -20,6 +20,6 @@ public class ObjectsSearchImpl : SimpleFilterViewImpl
         if (string.IsNullOrEmpty(field.Value))
             return;
 
-        Statistics.AddStat(StatActionType.ObjectsFilter, "request", field.Value);
+        Statistics.AddStat(StatActionType.FindObject, "request", field.Value);
     }
 }

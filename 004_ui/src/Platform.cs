@@ -298,7 +298,7 @@ public class Platform: MonoBehaviour
             propertyBag["proxy_server"] = "true";
         }
 
-        Statistics.AddStat(vim.StatActionType.DESKTOP, propertyBag);
+        Statistics.AddStat(vim.StatActionType.OpenViewer, propertyBag);
     }
 
     private void OnConnectionChanged(bool tmp)

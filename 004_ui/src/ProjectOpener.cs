@@ -1029,9 +1029,9 @@ public sealed class ProjectOpener : MonoBehaviour
 			bool forceTo399 = false;
 			if(!project.IsLocal)
 			{
-				ProjectAccess acc = ProjectAccess.UndefinedAccess;
+				ProjectAccess acc = ProjectAccess.NONE;
 				ProjectHelper.GetProjectAcess (project, out acc);
-				if(acc == ProjectAccess.NoAccess || acc == ProjectAccess.UndefinedAccess || acc == ProjectAccess.ReadOnly) forceTo399 = true;
+				if(acc == ProjectAccess.NONE || acc == ProjectAccess.NONE || acc == ProjectAccess.VIEW_ONLY) forceTo399 = true;
             }
 
             if(!forceTo399) {
@@ -1632,7 +1632,7 @@ public sealed class ProjectOpener : MonoBehaviour
 
     void SyncOnTheCloud()
     {
-        Statistics.AddStat(StatActionType.SYNC_CLOUD);
+        Statistics.AddStat(StatActionType.ProjectSync);
 
         string title = LoadedProject.Instance.Title;
         ProjectReference reference = LoadedProject.Instance.GetProjectReference();

@@ -246,7 +246,7 @@ public class ProjectSettingsTab : MonoBehaviour
 
         if (WasThumbnailChanged) 
         {
-            Statistics.AddStat(vim.StatActionType.THUMBNAIL_CHANGED); 
+            Statistics.AddStat(vim.StatActionType.ProjectChangeThumbnail); 
             WasThumbnailChanged = false;
         }
     }

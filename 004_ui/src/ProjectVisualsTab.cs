@@ -133,12 +133,12 @@ public class ProjectVisualsTab : TabScreen
 
 		if (WasUseSketchModeActivated)
 		{
-			Statistics.AddStat(vim.StatActionType.SketchMode);
+			Statistics.AddStat(vim.StatActionType.UseSketchMode);
 			WasUseSketchModeActivated = false;
 		}
 		if (WasWatermakAdded)
 		{
-			Statistics.AddStat(vim.StatActionType.WatermarkAdd);
+			Statistics.AddStat(vim.StatActionType.AddWatermark);
 			WasWatermakAdded = false;
 		}
 		

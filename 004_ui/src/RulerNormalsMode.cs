@@ -98,7 +98,7 @@ public class RulerNormalsMode : RulerModeBase
 		    if (sendStatisticsOnMove)
 		    {
 				sendStatisticsOnMove = false;  
-				Statistics.AddStat(StatActionType.RULER_DIRECTIONTOOL, "type", "Laser");
+				Statistics.AddStat(StatActionType.Ruler, "type", "Laser");
 		    }
 		    // The raycast reports a flip, and then the normal is negated so the laser leaves from
 		    // the side that was hit.

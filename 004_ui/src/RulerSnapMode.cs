@@ -82,7 +82,7 @@ public class RulerSnapMode : RulerModeBase
 		            if (sendStatisticsOnMove)
 		            {
 						sendStatisticsOnMove = false;  
-						Statistics.AddStat(StatActionType.RULER_DIRECTIONTOOL, "type", "Points");
+						Statistics.AddStat(StatActionType.Ruler, "type", "Points");
 		            }
 
                     Vector3[] vertices = {meaningfulVertex1, meaningfulVertex2, meaningfulVertex3};

@@ -99,7 +99,7 @@ public class RulerTwoObjMode : RulerModeBase
                     if (sendStatisticsOnMove)
                     {
                         sendStatisticsOnMove = false;
-                        Statistics.AddStat(StatActionType.RULER_DIRECTIONTOOL, "type", "Objects");
+                        Statistics.AddStat(StatActionType.Ruler, "type", "Objects");
                     }
 
                     StartCoroutine(CalculateDistance());

@@ -249,7 +249,7 @@ public class Scene2 : Scene
                     if (tooltip.IsActive)
                     {
                         tooltip.BacklightObject(clickedObj, true);
-                        Statistics.AddStat(StatActionType.INTERACT_DOUBLE_CLICK_MODEL);
+                        Statistics.AddStat(StatActionType.ObjectClick);
 						if(VRManager.VRForced)
 							singleton<VRGUI>().ShowGuiIfItsHidden();
                     }

@@ -829,7 +829,7 @@ public class SectionCube : MonoBehaviour
 			if (waitingForStatiscticsCut)
 			{
 				waitingForStatiscticsCut = false;
-				Statistics.AddStat(StatActionType.ACTION_SECTION_CUT);
+				Statistics.AddStat(StatActionType.SectionCutBox);
 			}
 
 			// Planes are paired 0/1, 2/3 and 4/5 in the order CreateCube adds them; only the first

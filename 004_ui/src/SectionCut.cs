@@ -362,7 +362,7 @@ public class SectionCut : MonoBehaviour {
             if (waitingForStatiscticsCut)
             {
                 waitingForStatiscticsCut = false;
-                Statistics.AddStat(vim.StatActionType.STAT_ACTION_SOLIDCUTS, null);
+                Statistics.AddStat(vim.StatActionType.SectionCutPlane, null);
             }
 
             // The plane constant is -dot(position, normal) plus 2*planedelta. The gizmo already

@@ -81,7 +81,7 @@ public class Sheet2SceneButtons : CommonSheetButtonsContainer
 
     IEnumerator OpenSheetIn3d(ralveto.Project.Sheet sheetDoc, vim.SViewPort port, string sheetPath)
     {
-        Statistics.AddStat(vim.StatActionType.VIEW_SECTIONCUT, null);
+        Statistics.AddStat(vim.StatActionType.SectionCutOverSheet, null);
         Matrix4x4 tr = SheetsHelper.GetViewportMatrix(sheetDoc, port);
         var orig = tr.MultiplyPoint(Vector3.zero);
         var norm = SheetsHelper.GetPortViewDir(sheetDoc, port);

@@ -302,7 +302,7 @@ public class SheetFilters2 : MonoBehaviour, FilterRequest<DocumentNode>
             this._isActive          = this.AnyFilterSelected();
             if (this._isActive)
             {
-                Statistics.AddStat(vim.StatActionType.SheetFilter);
+                Statistics.AddStat(vim.StatActionType.FilterSheets);
             }
             this.onFilterValueChanged();
         } 

@@ -638,7 +638,7 @@ public class SheetsImport : MonoBehaviour
 
     void HandleDone()
     {
-        Statistics.AddStat(StatActionType.new_import, null);
+        Statistics.AddStat(StatActionType.ImportPDF, null);
 
         ApplyChangesOfEditingItem();
         if (LoadedProject.Instance != null)

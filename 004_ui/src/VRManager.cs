@@ -125,11 +125,11 @@ public class VRManager : MonoBehaviour
 		{
 			if (OculusVRForced)
 			{
-				Statistics.AddStat(vim.StatActionType.OpenInOculus, null);
+				Statistics.AddStat(vim.StatActionType.OpenOculusViewer, null);
 			}
 			else if (SteamVRForced)
 			{
-				Statistics.AddStat(vim.StatActionType.OpenInVIVE, null);
+				Statistics.AddStat(vim.StatActionType.OpenHTCViveViewer, null);
 			}
 		}
 		

@@ -197,7 +197,7 @@ public class iGUIMinimap : Screen {
     }
 
     public void Open() {
-        Statistics.AddStat(StatActionType.MINIMAP_OPEN);
+        Statistics.AddStat(StatActionType.Map);
         Minimized = false;
         PositionTopAndRightPanel(isRightPanelOpen);
         handCursorArea.Enable();

@@ -102,7 +102,7 @@ namespace aux
                 if (string.IsNullOrEmpty(path))
                     return;
 
-                Statistics.AddStat(StatActionType.ProjectExportToEXE);
+                Statistics.AddStat(StatActionType.ProjectExporttoEXE);
 
                 if (toApp)
                 {
@@ -159,7 +159,7 @@ namespace aux
                         {"type", extention}
                     };
 
-                    Statistics.AddStat(StatActionType.ProjectImportToNewSource, stat);
+                    Statistics.AddStat(StatActionType.ImportScene, stat);
                 }
                 catch (Exception ex)
                 {
@@ -535,7 +535,7 @@ namespace aux
 
             if (project.IsLocal)
             {
-                access = ProjectAccess.FullAccess;
+                access = ProjectAccess.OWNER;
                 return ResultInfo.Ok;
             }
 

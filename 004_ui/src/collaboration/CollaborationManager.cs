@@ -19,7 +19,7 @@ namespace collaboration
 
         public static bool LocalUserIsAdmin
         {
-            get { return Singleton<NetworkControl>.Instance.Client.LocalUser.CameraShare_State == NetworkUser.CameraShareState.MASTER; }
+            get { return Singleton<NetworkControl>.Instance.Client.LocalUser.CameraShare_State == NetworkUser.CameraShareState.Master; }
         }
 
         private void Start()
@@ -31,7 +31,7 @@ namespace collaboration
             Singleton<NetworkControl>.Instance.Client.NetworkUser_Leaved += UserQuitTheSession;
             Singleton<NetworkControl>.Instance.Client.CameraShare_RequestSwap += SwapRequest;
             Singleton<NetworkControl>.Instance.Client.CameraShare_LocalUser_State +=
-                (state) => UpdateMainToolbarAccessibility(state != NetworkUser.CameraShareState.USER);
+                (state) => UpdateMainToolbarAccessibility(state != NetworkUser.CameraShareState.Slave);
             Singleton<ProgressScreenController>.Instance.AnimationFinished += ProgressAnimationFinished;
         }
 
@@ -164,9 +164,9 @@ namespace collaboration
         {
             // A master gets the admin panel. A user only gets the user panel and observer screen
             // when a master is set; otherwise the panel is cleared.
-            Singleton<BottomPanel>.Instance.Child = (state == NetworkUser.CameraShareState.MASTER) ?
+            Singleton<BottomPanel>.Instance.Child = (state == NetworkUser.CameraShareState.Master) ?
                 Singleton<iGUICollaborationAdminPanelWindow>.Instance : null;
-            if (state == NetworkUser.CameraShareState.USER)
+            if (state == NetworkUser.CameraShareState.Slave)
             {
                 if (Singleton<NetworkControl>.Instance.Client.LocalUser.CameraShare_Master == null)
                     return;

@@ -213,7 +213,7 @@ namespace collaboration
 		public void SendRequestToJoin()
 		{
 			// Rechecked here because the method is public and may be called outside Selector.
-			if (person == null || person.IsLocal || person.CameraShare_State != NetworkUser.CameraShareState.Available || State != StateEnum.Free)
+			if (person == null || person.IsLocal || person.CameraShare_State != NetworkUser.CameraShareState.Free || State != StateEnum.Free)
 				return;
 			
 			Debug.LogFormat("Send request to join: {0} ({1} {2})", person.UserId, person.FirstName, person.LastName);
@@ -314,14 +314,14 @@ namespace collaboration
 				
 			switch (person.CameraShare_State)
 			{
-			case NetworkUser.CameraShareState.Available:
+			case NetworkUser.CameraShareState.Free:
 				// A user is only offered to join if the local user is free or leads a session.
-				if (localUser.CameraShare_State == NetworkUser.CameraShareState.Master || localUser.CameraShare_State == NetworkUser.CameraShareState.Available)
+				if (localUser.CameraShare_State == NetworkUser.CameraShareState.Master || localUser.CameraShare_State == NetworkUser.CameraShareState.Free)
 					return (person.CameraShare_JoinRequests > 0) ? StateEnum.IsRequestingToJoin : StateEnum.Free;
 				
 				return StateEnum.Buzy; //'User is presently working on another session'
 				
-			case NetworkUser.CameraShareState.Refused: //'Control requests limit'
+			case NetworkUser.CameraShareState.Ignore: //'Control requests limit'
 				return StateEnum.Buzy;
 				
 			case NetworkUser.CameraShareState.Master:

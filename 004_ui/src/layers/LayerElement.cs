@@ -169,7 +169,7 @@ namespace layers
             }
 
             this.VisibilityChange(this);
-            Statistics.AddStat(vim.StatActionType.ACTION_LAYER_VISIBILITY_CHANGED, new Dictionary<string, string>()
+            Statistics.AddStat(vim.StatActionType.CategoryVisibility, new Dictionary<string, string>()
                 {
                     {"is_visible", this.Model.Visible.ToString()}
                 });
@@ -179,7 +179,7 @@ namespace layers
         {
             this.opacityButton.Toggle();
             this.OpacityChange(this);
-            Statistics.AddStat(vim.StatActionType.ACTION_LAYER_TRANSPARENCY_CHANGED, new Dictionary<string, string>()
+            Statistics.AddStat(vim.StatActionType.CategoryXRay, new Dictionary<string, string>()
                 {
                     {"is_opaque", this.Model.Opaque.ToString()}
                 });

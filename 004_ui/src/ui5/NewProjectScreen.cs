@@ -256,7 +256,7 @@ namespace ui5
 					{"scene_type", sceneType},
 				};
 
-				Statistics.AddStat(StatActionType.CreateProject, statParams);
+				Statistics.AddStat(StatActionType.CreateNewBlankProject, statParams);
 				amazon.lib.RevisionControl.Prj4_RequestCreateProject(createProjectParams, 
 				                                                     delegate(amazon.lib.ResultInfo info, ralveto.Project prj) 
 				{ 
@@ -276,7 +276,7 @@ namespace ui5
 					{"scene_type", sceneType},
 				};
 
-				Statistics.AddStat(StatActionType.UploadProject, statParams);
+				Statistics.AddStat(StatActionType.ProjectUpload, statParams);
 
 				ralveto.ProgressAsync processAsync = new ralveto.ProgressAsync(
 					(ralveto.ProgressAsyncInterface prs) => { }

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using DorviLin;
 using static DorviLin.RPC;
 using Result = DorviLin.RPC.Result;
+using ResultInfo = vim.ExportArgs.ResultInfo;
 using amazon.lib;
 using vim;
 using System.IO;

@@ -341,14 +341,14 @@ namespace BribeRo
 	/// </summary>
 	public class ExportSend
 	{
-		public ResultInfo resultInfo { get; set; }
+		public vim.ExportArgs.ResultInfo resultInfo { get; set; }
 		public string user { get; set; }
 
 		public static byte[] SerializeToBytes(ExportSend instance)
 		{
 			var msg = new MsgArg()
 			{
-				asBinary = ResultInfo.SerializeToBytes(instance.resultInfo),
+				asBinary = vim.ExportArgs.ResultInfo.SerializeToBytes(instance.resultInfo),
 				asString = instance.user
 			};
 			return MsgArg.SerializeToBytes(msg);

@@ -541,6 +541,67 @@ namespace vim
 			    return ms.ToArray();
 		    }
 	    }
+
+	    /// <summary>
+	    /// The CAD host's answer to rpcExport, as JSON: whether the model reached the converter
+	    /// (sendOk), its message otherwise, and the converter's report.
+	    /// </summary>
+	    public class Response
+	    {
+		    public bool sendOk { get; set; }
+		    public string message { get; set; }
+		    public ResultInfo exportResult { get; set; }
+
+		    public static Response Deserialize(byte[] buffer)
+		    {
+			    return LitJson.JsonMapper.ToObject<Response>(System.Text.Encoding.UTF8.GetString(buffer));
+		    }
+	    }
+
+	    /// <summary>
+	    /// The converter's report on one export, handed back to the CAD host (rpcExportSend) as JSON.
+	    /// </summary>
+	    public class ResultInfo
+	    {
+		    public Msg[] errors { get; set; }
+		    public ImportOptions importOptions { get; set; }
+		    public string errorMsg { get; set; }
+
+		    /// <summary>A message with its LogLevel as int.</summary>
+		    public class Msg
+		    {
+			    public int level { get; set; }
+			    public string msg { get; set; }
+		    }
+		    public class ImportOptions
+		    {
+			    public Path[] file_from_cad { get; set; }
+			    public Files export_params { get; set; }
+		    }
+		    public class Files
+		    {
+			    public Path[] files { get; set; }
+		    }
+		    public class Path
+		    {
+			    public string in_path { get; set; }
+			    public string out_path { get; set; }
+		    }
+
+		    public static byte[] SerializeToBytes(ResultInfo instance)
+		    {
+			    return System.Text.Encoding.UTF8.GetBytes(LitJson.JsonMapper.ToJson(instance));
+		    }
+	    }
+    }
+
+    /// <summary>
+    /// Severity of a report message: lower is more severe, so a level at or below Error is an error.
+    /// </summary>
+    public enum LogLevel
+    {
+	    Error = 1,
+	    Warning = 2,
     }
 
     /// <summary>

@@ -141,6 +141,12 @@ namespace vim
         MapIssueJump = 117,
         OpenHTCViveViewer = 118,
         MarkupPen = 119,
+        markers_update = 120,
+        CHANGE_CAD_CLICK = 121, // export into a new scene
+        CAD_SEL_CREATE = 122, // export into a chosen scene
+        Export = ExportStart,
+        ExportOK = ExportSuccessful,
+        ENABLE_PREVIEW = ExportSchedulerEnabled,
         /// <summary>
         /// Stands well apart from the run of ordinary actions at 200; keep new sequential codes
         /// below it.

@@ -337,6 +337,11 @@ namespace vim {
 			InProgress,
 			Solved,
 			Closed,
+			// clash names (ClashesWindow): new and approved clashes are open, resolved and reviewed ones done
+			NEW = Open,
+			APPROVED = InProgress,
+			RESOLVED = Solved,
+			REVIEWED = Closed,
 		}
 
 		public enum VisibilityEnum {
@@ -352,7 +357,11 @@ namespace vim {
 			Level,
 			GridLine1,
 			GridLine2,
-			SIZE		// count
+			SIZE,		// count
+			Src = SourceFile,
+			GridX = GridLine1,
+			GridY = GridLine2,
+			Num = SIZE
 		}
 
 		public enum DisciplineEnum {
@@ -378,6 +387,8 @@ namespace vim {
 			Tags		= 1 <<  8,
 			Deadline	= 1 <<  9,
 			Markups		= 1 << 10,
+			STATUS		= Status,
+			ASSIGNED	= Assigned,
 		}
 		
 		[Flags]

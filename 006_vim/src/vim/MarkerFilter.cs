@@ -54,7 +54,8 @@ namespace vim
 		{
 			Only = 0,
 			No,
-			All
+			All,
+			ALL = All
 		}
 
 		public virtual Category category

@@ -103,7 +103,7 @@ namespace project.settings
                     { "initiator", Statistics.ShareDialogShowingTypeStr.type_emails.ToString() }
                 };
 
-            Statistics.AddStat(vim.StatActionType.ShareDialog_Invite, kw);
+            Statistics.AddStat(vim.StatActionType.Projectmemberinvited, kw);
 
             var process = new AsyncProcessRight();
             var inst = this;

@@ -187,19 +187,19 @@ namespace ui.panel
             addViewPoint.clickCallback += () =>
             {
                 AddViewPoint();
-                Statistics.AddStat(StatActionType.ViewpointAdd, "initiator", "viewpoints_panel");
+                Statistics.AddStat(StatActionType.CreateViewpoint, "initiator", "viewpoints_panel");
             };
 
             updateViewPoint.clickCallback += () =>
             {
                 UpdateViewPoint();
-                Statistics.AddStat(StatActionType.ViewpointChange);
+                Statistics.AddStat(StatActionType.UpdateViewpoint);
             };
 
             makeHomeViewPoint.clickCallback += () =>
             {
                 SetHomeViewPoint();
-                Statistics.AddStat(StatActionType.ViewpointSetAsDefault);
+                Statistics.AddStat(StatActionType.ChangeHomeViewpoint);
             };
             deleteViewPoint.clickCallback += () =>
             {

@@ -268,7 +268,7 @@ namespace ui.panel
                 model.PViewPoint.sViewPoint = model.RawData;
                 if (model.PViewPoint.IsChanged())
                 {
-                    Statistics.AddStat(StatActionType.ViewpointChange);
+                    Statistics.AddStat(StatActionType.UpdateViewpoint);
                     ActivateProgressIndicator();
                     bool saveResult = model.PViewPoint.SaveChanges();
                     DeactivateProgressIndicator();

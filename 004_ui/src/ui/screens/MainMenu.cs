@@ -179,7 +179,7 @@ namespace ui.screens
 			RightPanel.Instance.Child = layers.RoomsWindow.Instance;
 			layers.RoomsWindow.Instance.StartLoadingObjects();
 			layers.LayerItemsWindow.Instance.SetMode(layers.LayerItemsWindow.Mode.RoomsView);
-			global::Statistics.AddStat(vim.StatActionType.OpenRoomsWindow, null);
+			global::Statistics.AddStat(vim.StatActionType.Rooms, null);
 		}
 
 		// Showing objects

@@ -42,7 +42,7 @@ namespace ui.screens
 			{
 				settings.ShowIssueBubblesIn3D = !settings.ShowIssueBubblesIn3D;
 				// Logs the value after the flip, as "true" or "false".
-				global::Statistics.AddStat(vim.StatActionType.changePermissionsOfIssues, "visible", !settings.ShowIssueBubblesIn3D ? "false" : "true");
+				global::Statistics.AddStat(vim.StatActionType.ToggleIssuePins, "visible", !settings.ShowIssueBubblesIn3D ? "false" : "true");
 			};
 			RefreshBubblesIn3DState();
 			addMarker.onCreateMarker += () => SceneScreen.Instance.CreateNewIssue();
@@ -188,7 +188,7 @@ namespace ui.screens
 				SectionCut.Instance.ClearSectionCut();
 			}
 
-			global::Statistics.AddStat(vim.StatActionType.goToHome, null);
+			global::Statistics.AddStat(vim.StatActionType.JumpHome, null);
 		}
 
 		// Changing user

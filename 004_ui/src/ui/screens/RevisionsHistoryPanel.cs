@@ -222,7 +222,7 @@ namespace ui.screens
 			}
 			else
 			{
-				Statistics.AddStat(StatActionType.OpenLatestRevision, null);
+				Statistics.AddStat(StatActionType.ProjectRevisionView, null);
 				bool changed = Singleton<ProjectOpener>.Instance.Open(Context.Title, Context.Reference, (int)SelectedRevision.Revision, SelectedRevision.Version);
 				if (changed)
 				{
@@ -251,7 +251,7 @@ namespace ui.screens
 				return;
 			}
 
-			Statistics.AddStat(StatActionType.MakeLatestRevisionCurrent, null);
+			Statistics.AddStat(StatActionType.ProjectRevisionRevert, null);
 			bool changed = Singleton<ProjectOpener>.Instance.MakeCurrent(Context.Reference, Context.Title, (int)SelectedRevision.Revision, SelectedRevision.Version);
 			if (changed)
 			{

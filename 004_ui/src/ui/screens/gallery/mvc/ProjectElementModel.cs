@@ -391,7 +391,7 @@ namespace ui.screens.gallery.mvc
             {
                 // The statistic is recorded for both answers, before the approval check.
                 Dictionary<string, string> stats = new Dictionary<string, string>() { { "user_approved_action", wasApproved.ToString() } };
-                Statistics.AddStat(StatActionType.UserClickRevertProjectToLocalVersion, stats);
+                Statistics.AddStat(StatActionType.ProjectRevisionRevert, stats);
                 if (!wasApproved)
                     return;
 
@@ -446,7 +446,7 @@ namespace ui.screens.gallery.mvc
                 return;
             }
 
-            Statistics.AddStat(StatActionType.CustomTrack, (IDictionary<string, string>)null);
+            Statistics.AddStat(StatActionType.CreateVideoTrack, (IDictionary<string, string>)null);
 
             bool result = Singleton<ProjectOpener>.Instance.Open(Project, true);
         }

@@ -714,7 +714,7 @@ namespace ui.screens.gallery.mvc
                 if (Play && !IsCurrentTrackConsidered)
                 {
                     IsCurrentTrackConsidered = true;
-                    Statistics.AddStat(StatActionType.PLAY_VIDEOTRACK);
+                    Statistics.AddStat(StatActionType.PlayVideoTrack);
                 }
 
                 smallPlayPauseButton.CurrentState = (value) ? 1 : 0;
