@@ -1934,7 +1934,7 @@ public class DocumentsGallery : Screen5
             {
                 DocumentFile elementNode = elements2Export[i];
 
-                if (elementNode.document.BodyType == Sheet.BodyTypeEnum.TILED_VIEW_SHEET)
+                if (elementNode.document.BodyType == Sheet.BodyTypeEnum.Tiles)
                 {
                     tiledSheets.Add(elementNode);
                 }

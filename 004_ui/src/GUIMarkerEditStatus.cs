@@ -122,7 +122,7 @@ public class GUIMarkerEditStatus : MonoBehaviour, iEditInfo, IToggleVisibilty
 	void CreateStatuses()
 	{
 		// This list sets the on-screen order; the index prefix in each name keeps that order.
-		var statusesEnums = new List<Marker.StatusEnum>{ Marker.StatusEnum.Opened, Marker.StatusEnum.Fixed, Marker.StatusEnum.Halted, Marker.StatusEnum.Closed };
+		var statusesEnums = new List<Marker.StatusEnum>{ Marker.StatusEnum.Open, Marker.StatusEnum.Solved, Marker.StatusEnum.InProgress, Marker.StatusEnum.Closed };
 		foreach( var enumStatus in statusesEnums )
 		{
 			var status = MarkerElement2.statuses[ enumStatus ];

@@ -193,8 +193,8 @@ public class MarkerElement2 : IViewLogic<MarkerElementView>
     {
         statuses = new Dictionary<Marker.StatusEnum, Status>();
 
-        Status s1 = new Status(Marker.StatusEnum.NotSolvedNotClosed, "StatusOpen", ColorsDef.FromInt(211, 39, 50));
-        Status s2 = new Status(Marker.StatusEnum.NotSolvedNotClosedInProgress, "In Progress", ColorsDef.FromInt(255, 161, 50));
+        Status s1 = new Status(Marker.StatusEnum.Open, "StatusOpen", ColorsDef.FromInt(211, 39, 50));
+        Status s2 = new Status(Marker.StatusEnum.InProgress, "In Progress", ColorsDef.FromInt(255, 161, 50));
         Status s3 = new Status(Marker.StatusEnum.Closed, "Closed", ColorsDef.FromInt(128, 128, 128));
         Status s4 = new Status(Marker.StatusEnum.Solved, "Solved", ColorsDef.FromInt(80, 179, 45));
 

@@ -658,7 +658,7 @@ public class MarkerFilers : MonoBehaviour, FilterRequest<MarkerElement2> {
 	bool MyOpenIssues(Marker item) {
 		// Open here means neither Closed nor Fixed, so fixed issues drop out of this view but
 		// still appear under "Current issues".
-		if (item.Status != Marker.StatusEnum.Closed && item.Status != Marker.StatusEnum.Fixed) {
+		if (item.Status != Marker.StatusEnum.Closed && item.Status != Marker.StatusEnum.Solved) {
 			return item.Assigned == Singleton<AccountController>.Instance.UserEmail;
 		}
 		return false;

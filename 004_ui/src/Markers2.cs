@@ -226,7 +226,7 @@ public class Markers2 : MonoBehaviour
 	public List<SheetMarkers.MarkerCreateData> GetNonClosedSheetMarkers(Sheet sheetDoc)
 	{
 		return (from m in issueSheetCache.GetSheetMarkers(sheetDoc, markers)
-			where m.marker.data.Status != vim.Marker.StatusEnum.CLOSED
+			where m.marker.data.Status != vim.Marker.StatusEnum.Closed
 			select m).ToList();
 	}
 
@@ -1538,7 +1538,7 @@ public class Markers2 : MonoBehaviour
 			}
 			else if (this.OnMarkerChanged != null)
 			{
-				this.OnMarkerChanged(markerComponent, Field.REVISION_ID);
+				this.OnMarkerChanged(markerComponent, Field.None);
 			}
 		}
 		// Fires even when newMarkers is empty.
@@ -1556,7 +1556,7 @@ public class Markers2 : MonoBehaviour
 			marker.SetStatusColor(marker.data.Status);
 			if (this.OnMarkerChanged != null)
 			{
-				this.OnMarkerChanged(marker, Field.REVISION_ID);
+				this.OnMarkerChanged(marker, Field.None);
 			}
 		}
 		RefreshNotifications();

@@ -10,7 +10,7 @@ public class MySheetTiles
     /// </summary>
     public MySheetTiles(ralveto.Project.Sheet sheetDoc)
 	{
-        if(sheetDoc.BodyType == Sheet.BodyTypeEnum.Tiled)
+        if(sheetDoc.BodyType == Sheet.BodyTypeEnum.Tiles)
         {
             this.sheetDoc = sheetDoc;
         }
@@ -26,7 +26,7 @@ public class MySheetTiles
     public static bool TryCreate(Sheet sheetDoc, out MySheetTiles sheetTiles)
     {
         sheetTiles = null;
-        if(sheetDoc != null && sheetDoc.BodyType == Sheet.BodyTypeEnum.Tiled)
+        if(sheetDoc != null && sheetDoc.BodyType == Sheet.BodyTypeEnum.Tiles)
         {
             sheetTiles = new MySheetTiles(sheetDoc);
         }

@@ -217,7 +217,7 @@ public class NetworkClient : NetworkBaseClient
 		base.OnStateChanged(from, to);
 		// The layers and FOV are sent again on reaching OPERATIVE so the published properties
 		// match the current local state.
-		if (to == ClientState.OPERATIVE)
+		if (to == ClientState.Joined)
 		{
 			if (aux.Singleton<NetworkControl>.Instance != null)
 			{

@@ -53,27 +53,27 @@ public sealed class ProjectOpener : MonoBehaviour
 				type = LoadingStepEnum.Loading;
 				break;
 
-			case SyncOperation.Download:
+			case SyncOperation.Checkout:
 				type = LoadingStepEnum.Checkout;
 				break;
 
-			case SyncOperation.CommitUpload:
+			case SyncOperation.PrepareCommit:
 				type = LoadingStepEnum.PrepareCommit;
 				break;
 				
-			case SyncOperation.CommitDone:
+			case SyncOperation.Commit:
 				type = LoadingStepEnum.Commit;
 				break;
 
-			case SyncOperation.UpdatePrepare:
+			case SyncOperation.PrepareUpdate:
 				type = LoadingStepEnum.PrepareUpdate;
 				break;
 
-			case SyncOperation.UpdateDownload:
+			case SyncOperation.Update:
 				type = LoadingStepEnum.Update;
 				break;
 
-			case SyncOperation.UpdateMerge:
+			case SyncOperation.UpdateItems:
 				type = LoadingStepEnum.UpdateItems;
 				break;
 			}
@@ -1326,7 +1326,7 @@ public sealed class ProjectOpener : MonoBehaviour
                         _progress_step.GetOperation(out transferred, out total);
 
                         // package progress to ScoreInfo
-                        amazon.lib.ScoreCounter.SetScoreInfo(amazon.lib.SyncOperation.UpdateDownload, transferred, total);
+                        amazon.lib.ScoreCounter.SetScoreInfo(amazon.lib.SyncOperation.Update, transferred, total);
                         aux.Singleton<ProjectOpener>.Instance.UpdateProgress();
 
                         var p = _progress_step.Get();

@@ -396,7 +396,7 @@ public class SceneSheet : MonoBehaviour
         {
             return;
         }
-        if ((docChanges[index].fields & ralveto.Project.ChangeField.DELETED) != 0)
+        if ((docChanges[index].fields & ralveto.Project.DocumentChange.Field.Deleted) != 0)
         {
             Clear();
         }

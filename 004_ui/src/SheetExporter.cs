@@ -53,7 +53,7 @@ public class SheetExporter : MonoBehaviour
 
     public IEnumerator<float> ExportTiledSheetAsEnumerator(string path, ralveto.Project.Sheet sheetDoc, bool isPng) {
         // Only Tiled bodies export. Vector and other body types produce nothing.
-        if (sheetDoc.BodyType == ralveto.Project.Sheet.BodyTypeEnum.Tiled)
+        if (sheetDoc.BodyType == ralveto.Project.Sheet.BodyTypeEnum.Tiles)
         {
             bool sheetLoaded = false;
             vim.TiledImage tiledImageDescriptor = null;
@@ -86,7 +86,7 @@ public class SheetExporter : MonoBehaviour
                 tiledImageDescriptor = null;
             }
         }
-        else if (sheetDoc.BodyType == ralveto.Project.Sheet.BodyTypeEnum.Vector)
+        else if (sheetDoc.BodyType == ralveto.Project.Sheet.BodyTypeEnum.PDF)
         {
             yield break;
         }

@@ -8,6 +8,6 @@ public static class SheetExtension
     /// </summary>
     public static bool IsVector(this Sheet sheet)
     {
-        return sheet != null && (sheet.BodyType == Sheet.BodyTypeEnum.Vector || sheet.BodyType == Sheet.BodyTypeEnum.Scan);
+        return sheet != null && (sheet.BodyType == Sheet.BodyTypeEnum.PDF || sheet.BodyType == Sheet.BodyTypeEnum.Scan);
     }
 }

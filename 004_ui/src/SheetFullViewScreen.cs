@@ -545,7 +545,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
             return;
 
 		var changes = docChanges[index];
-		if ((changes.fields & ralveto.Project.DocumentChange.Fields.body) != 0)
+		if ((changes.fields & ralveto.Project.DocumentChange.Field.Body) != 0)
 		{
 			// Read before sheetDocument is cleared, because the filter check needs the current
 			// sheet.
@@ -554,7 +554,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
             sheetDocument = null;
 			OpenFullViewAndSetSheet(changes.doc.UUID, filter, issueTracker.Visible);
 		}
-		else if ((changes.fields & ralveto.Project.DocumentChange.Fields.title) != 0)
+		else if ((changes.fields & ralveto.Project.DocumentChange.Field.Path) != 0)
 		{
 			title.Title = aux.DocumentHelper.GetFullName(sheetDocument);
 		}

@@ -212,7 +212,7 @@ public class TrackingModelImplementation : TrackingModel, IDisposable
 		{
 			projectPresentTrack = presentTrack;
 			Name = projectPresentTrack.path[projectPresentTrack.path.Count - 1];
-			using Stream stream = presentTrack.Body.GetStream(ContentSubtype.JSON);
+			using Stream stream = presentTrack.Body.GetStream(ContentSubtype.Track);
 			if (stream != null)
 			{
 				byte[] array = new byte[stream.Length];
@@ -256,7 +256,7 @@ public class TrackingModelImplementation : TrackingModel, IDisposable
 					SetFrames(trakingFileSource);
 					// The sound data is requested under the IMAGE content subtype, and
 					// SerializeSound reads it back from there.
-					amazon.lib.RevisionControl.Prj4_RequestContent(presentTrack.Body, ContentSubtype.IMAGE, onSoundLoaded);
+					amazon.lib.RevisionControl.Prj4_RequestContent(presentTrack.Body, ContentSubtype.Image, onSoundLoaded);
 				}
 				catch (Exception exception)
 				{
@@ -264,7 +264,7 @@ public class TrackingModelImplementation : TrackingModel, IDisposable
 					onFinish();
 				}
 			};
-			amazon.lib.RevisionControl.Prj4_RequestContent(presentTrack.Body, ContentSubtype.JSON, handler);
+			amazon.lib.RevisionControl.Prj4_RequestContent(presentTrack.Body, ContentSubtype.Track, handler);
 		}
 		catch (Exception ex)
 		{
@@ -281,7 +281,7 @@ public class TrackingModelImplementation : TrackingModel, IDisposable
 		}
 		try
 		{
-			using Stream stream = presentTrack.Body.GetStream(ContentSubtype.IMAGE);
+			using Stream stream = presentTrack.Body.GetStream(ContentSubtype.Image);
 			DebugConsole.Log("Serialize Sound to path: " + SoundFilePath);
 			using FileStream destination = File.OpenWrite(SoundFilePath);
 			StreamUtils.Copy(stream, destination, new byte[65536]);

@@ -708,7 +708,7 @@ public sealed class VectorDocumentProcessor
         Dictionary<string, List<Sheet>> sheetsByDocumentFilenames = new Dictionary<string, List<Sheet>>();
         foreach (var sheet in sheets)
         {
-            string filename = sheet.Body.FullLocalPath(ContentSubtype.DOCUMENT);
+            string filename = sheet.Body.FullLocalPath(ContentSubtype.Sheet);
             List<Sheet> sheetsByFilename;
 
             if (!sheetsByDocumentFilenames.TryGetValue(filename, out sheetsByFilename))
@@ -784,7 +784,7 @@ public sealed class VectorDocumentProcessor
                     readyToLoadSheet = false;
 
                     var sheet = it.Current.Value[0];
-                    string requestedPath = sheet.Body.FullLocalPath(ContentSubtype.DOCUMENT);
+                    string requestedPath = sheet.Body.FullLocalPath(ContentSubtype.Sheet);
                         
                     Action<ResultInfo, string> onLoad = (res, filePath)=>{
                         if (res.IsOk)
@@ -819,7 +819,7 @@ public sealed class VectorDocumentProcessor
                     };
 
                     loadProgress = 0;
-                    amazon.lib.RevisionControl.Prj4_RequestContent(sheet.Body, ContentSubtype.DOCUMENT, onLoad, progressAsync);
+                    amazon.lib.RevisionControl.Prj4_RequestContent(sheet.Body, ContentSubtype.Sheet, onLoad, progressAsync);
                 }
 
                 renderer.Step();

@@ -599,7 +599,7 @@ public class iGUIMarkerInfoBase : MonoBehaviour
         // Both flag arguments are the watchers field, so the bit test always passes. The watchers
         // editor is closed whenever it is open.
         if (CloseIfChanged(
-            Marker.Field.FIELD__WATCHERS, Marker.Field.FIELD__WATCHERS,
+            Marker.Field.Watchers, Marker.Field.Watchers,
             ge.guiEditWatchers))
             return;
     }

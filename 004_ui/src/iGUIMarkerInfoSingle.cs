@@ -107,7 +107,7 @@ public class iGUIMarkerInfoSingle : iGUIMarkerInfoBase
         {
             this.Refresh(this.markerComponent);
 
-            if (this.currentEditGui == null || fields == Marker.Field.Void)
+            if (this.currentEditGui == null || fields == Marker.Field.None)
             {
                 return;
             }

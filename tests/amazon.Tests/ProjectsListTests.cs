@@ -7,6 +7,7 @@ using Xunit;
 
 namespace amazon.Tests
 {
+	[Collection("workers queue")]
 	public class ProjectsListTests : IDisposable
 	{
 		readonly string folder = Path.Combine(Path.GetTempPath(), "amazon_projects_" + Guid.NewGuid().ToString("N"));

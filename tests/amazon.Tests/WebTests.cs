@@ -12,18 +12,29 @@ using Xunit;
 namespace amazon.Tests
 {
 	// The API server is this machine: the enterprise server setting (server.config) names it.
+	// The answers queue of RevisionControl is shared with ProjectsListTests, so they do not run at once.
+	[Collection("workers queue")]
 	public class WebTests : IDisposable
 	{
-		readonly string settings = Path.Combine(Path.GetTempPath(), "amazon_web_" + Guid.NewGuid().ToString("N"));
+		static readonly string settings = Path.Combine(Path.GetTempPath(), "amazon_web_" + Guid.NewGuid().ToString("N"));
 		readonly HttpListener listener = new HttpListener();
-		readonly int port;
+		static readonly int port;
 
-		public WebTests()
+		// the program reads its server once, when it sets its identity
+		static WebTests()
 		{
 			var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
 			port = ((IPEndPoint)probe.LocalEndpoint).Port;
 			probe.Stop();
+			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", settings);
+			ralveto.Utils.SetServerConfigData("localhost:" + port, null);
+			amazon.lib.v2.RevisionControl.ReadDeviceIdFunc += () => "device7";
+			HostApp.set(HostApp.Runtime.Linux, HostApp.Id.Viewer, true);
+		}
+
+		public WebTests()
+		{
 			listener.Prefixes.Add(string.Format("http://localhost:{0}/", port));
 			listener.Start();
 		}
@@ -73,10 +84,6 @@ namespace amazon.Tests
 		[Fact]
 		public void SignedRequestGoesToTheSetServerAndItsReplyIsRead()
 		{
-			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", settings);
-			ralveto.Utils.SetServerConfigData("localhost:" + port, null);
-			amazon.lib.v2.RevisionControl.ReadDeviceIdFunc += () => "device7";
-			HostApp.set(HostApp.Runtime.Linux, HostApp.Id.Viewer, true);
 			Web.ProxySettings = Web.ReadProxySettingFunc(); // no proxy
 
 			var asked = serveOnce("{\"result\":0,\"avatar\":\"me.png\"}");
@@ -99,6 +106,30 @@ namespace amazon.Tests
 			Assert.NotEqual(nonce, param(asked(), "nonce"));
 			Assert.Equal(Result.LicenseOverflow, res.res);
 			Assert.Null(avatar);
+		}
+
+		[Fact]
+		public void LicenseTeamIsAskedByTheLicenceIdAndEveryMemberIsRead()
+		{
+			Web.ProxySettings = Web.ReadProxySettingFunc();
+
+			var asked = serveOnce("{\"result\":0,\"entities\":[{\"id\":11,\"role\":2,\"access\":4,\"user\":{\"id\":5,\"email\":\"Ann@x.org\",\"activated\":true}},"
+				+ "{\"id\":12,\"role\":1,\"user\":{\"id\":6,\"email\":\"bob@x.org\",\"activated\":false}}]}");
+			Result res = Result.ERROR_ABORT;
+			System.Collections.Generic.List<ralveto.Project.TeamUser> team = null;
+			RevisionControl.GetLicenseTeam(7, (r, t) => { res = r; team = t; });
+			var url = asked();
+			for (int i = 0; i < 100 && team == null; i++)
+			{
+				Thread.Sleep(50);
+				((RevisionControl.WorkersQueue)RevisionControl.workersQueue).update();
+			}
+			Assert.StartsWith("/", url);
+			Assert.Contains("license/7/team", url.Substring(0, url.IndexOf('?')));
+			Assert.Equal(Result.Ok, res);
+			// the invited member stays in the list; the owner is found by its access level
+			Assert.Equal(new[] { "ann@x.org", "bob@x.org" }, team.Select(u => u.EMail));
+			Assert.Equal(11, team.Find(u => u.AccessLevel == (int)ralveto.Project.TeamUser.AccessLevelEnum.Owner).MemberId);
 		}
 	}
 }

@@ -83,5 +83,14 @@ namespace async
         private void showOperationResult()
         {
         }
+
+        protected override void Finalizer()
+        {
+            showOperationResult();
+        }
+
+        protected override void ApplyUserDecision(MessageBoxWindow.UserDecisionEnum decision)
+        {
+        }
     }
 }

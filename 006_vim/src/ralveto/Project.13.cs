@@ -21,7 +21,11 @@ namespace ralveto
                 UNKNOWN = 0,
                 Tiles = 1,
                 PDF = 2,
-                DWF = 3
+                DWF = 3,
+                Scan = 5,	// 4 is the sub type of a sheet description (DocumentContentSubType.sheet_desc)
+                // names the viewer uses for the tiled (older) sheets
+                Legacy = Tiles,
+                svg = Tiles,
             }
         }
         public class ViewPoint : DocumentPart

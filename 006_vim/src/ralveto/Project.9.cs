@@ -11,6 +11,9 @@ namespace ralveto
     {
         public class TeamUser
         {
+            /// <summary>Values of AccessLevel (the server's project access levels).</summary>
+            public enum AccessLevelEnum { Collaborator = 1, Owner = 4 }
+
             public TeamUser(string EMail)
             {
                 this.EMail = EMail;

@@ -416,6 +416,17 @@ namespace ralveto
 				return RegGetInt("SettingsMode", 0) == 1 ? Mode.Stage : Mode.Production;
 			}
 
+			/// <summary>The working folder stored for a server mode (value "ProductionWorkingFolder" or "StageWorkingFolder"); null when none is.</summary>
+			public static string GetWindowsWorkingFolder(Mode mode)
+			{
+				return RegGetString(HKEY_CURRENT_USER, regKey, mode + "WorkingFolder");
+			}
+
+			public static void SetSettingsMode(Mode mode)
+			{
+				RegSetString(HKEY_CURRENT_USER, regKey, "SettingsMode", ((int)mode).ToString());
+			}
+
 			public static int GetMaxUploadTasks()
 			{
 				return Math.Max(1, RegGetInt("MaxUploadTasks", 4));

@@ -144,6 +144,8 @@ namespace vim
         markers_update = 120,
         CHANGE_CAD_CLICK = 121, // export into a new scene
         CAD_SEL_CREATE = 122, // export into a chosen scene
+        MarkupViewPort = 123,
+        SHEDULER_SERVER_DISABLED_INSIDE_VIEWER = 124,
         Export = ExportStart,
         ExportOK = ExportSuccessful,
         ENABLE_PREVIEW = ExportSchedulerEnabled,

@@ -389,6 +389,7 @@ namespace vim {
 			Markups		= 1 << 10,
 			STATUS		= Status,
 			ASSIGNED	= Assigned,
+			nonclosedFilesCount = Status,	// a status change moves an issue in or out of a sheet's count of open issues
 		}
 		
 		[Flags]
@@ -437,6 +438,18 @@ namespace vim {
 			ArchiveProject,
 			
 			SIZE,
+			// rights the viewer (004_ui) checks that the server's list has no place for: granted only
+			// where the server sends them (their index is past SIZE) or on a local project
+			PROJECT_DATA_VIEW,
+			PROJECT_VRENDER_SETTINGS_VIEW,
+			UPDATE,
+			REPORTING,
+			EXPORT,
+			UPLOAD_TO_CLOUD,
+			DOWNLOAD_FROM_CLOUD,
+			PUBLIC_EXPORT,
+			DOWNLOAD_TO_MARKER,
+			CHECKIN,
 			// rights the cloud library (001_amazon) checks before a commit
 			SHEETS_REMOVE = Edit2d,
 			CADS_REMOVE = Edit3d,
@@ -474,6 +487,11 @@ namespace vim {
 			SYN_COMMIT = RevertProjectToOlderRevision,
 			USER_INVITE = InviteNewLicenseMember,
 			PROJECT_EDIT = ChangeMetadata,
+			SHARE_LINK = ManageProjectRights,
+			DELETE_TRACK = EditVideotracks,
+			SHEDULED_IMPORT = ControlSyncVimed,
+			ESHEDULE = ControlSyncVimed,
+			PROMT_SYNC = ControlSyncVimed,
 		}
 
 		#endregion

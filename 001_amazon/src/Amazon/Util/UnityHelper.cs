@@ -13,5 +13,11 @@ namespace Amazon.Util
 
         /// <summary>Whether the program runs inside the engine (the viewer).</summary>
         public static bool UnityRuntime = false;
+
+        /// <summary>Whether the program runs under tests; the viewer then accepts any server certificate.</summary>
+        public static bool IsTestRuntime = false;
+
+        /// <summary>Set by the viewer: detaches an ending worker thread from the Android player; desktop runs have no such threads.</summary>
+        public static System.Action fixDetachThreadAndroidPlayer431EventHandler;
     }
 }

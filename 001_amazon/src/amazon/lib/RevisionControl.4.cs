@@ -431,6 +431,63 @@ namespace amazon.lib {
                 }
             }, null);
         }
+        /// <summary>
+        /// Reads the current user's licences from the server into UserInfo.CurrentUser (SetLicenses) and answers on
+        /// the answers queue.
+        /// </summary>
+        public static void UpdateUserLicensesAsync(Action<Result> answer) {
+            Func<Result> del = () => Try(() => {
+                Result res;
+                LitJson.JsonData data = Web.Request(Web.Methods.userLicenses, out res);
+                if (res == Result.OK && data != null && vim.UserInfo.CurrentUser != null) {
+                    vim.UserInfo.CurrentUser.SetLicenses(data);
+                }
+                return res;
+            }, "UpdateUserLicenses");
+            del.BeginInvoke((IAsyncResult ar) => {
+                Result res;
+                try {
+                    res = del.EndInvoke(ar);
+                } catch (Exception e) {
+                    Log.Write(e.ToString());
+                    res = Result.ERROR_ABORT;
+                }
+                if (answer != null) {
+                    RevisionControl.workersQueue.AddAnswer(() => answer(res));
+                }
+            }, null);
+        }
+        /// <summary>
+        /// Every user of a licence's team (valid or not), from its "entities" array; answers on the answers queue.
+        /// </summary>
+        public static void GetLicenseTeam(int licenseId, Action<Result, List<ralveto.Project.TeamUser>> answer) {
+            List<ralveto.Project.TeamUser> team = new List<ralveto.Project.TeamUser>();
+            Func<Result> del = () => Try(() => {
+                Result res;
+                LitJson.JsonData data = Web.Request(Web.Methods.licenseGetTeam, out res,
+                    Web.LICENSE_ID_TAG, licenseId.ToString()
+                );
+                LitJson.JsonData data2;
+                if (res == Result.OK && data != null && data.TryGetValue("entities", out data2) && data2.IsArray) {
+                    for (int i = 0; i < data2.Count; ++i) {
+                        team.Add(new ralveto.Project.TeamUser(data2[i]));
+                    }
+                }
+                return res;
+            }, "GetLicenseTeam");
+            del.BeginInvoke((IAsyncResult ar) => {
+                Result res;
+                try {
+                    res = del.EndInvoke(ar);
+                } catch (Exception e) {
+                    Log.Write(e.ToString());
+                    res = Result.ERROR_ABORT;
+                }
+                if (answer != null) {
+                    RevisionControl.workersQueue.AddAnswer(() => answer(res, team));
+                }
+            }, null);
+        }
         public static void Request_LicenseTeam(ProjectReference projectReference, Action<Result, ProjectReference, List<ralveto.Project.TeamUser>> answer) {
             if (!projectReference.IsCloudProject()) {
                 if (answer != null) {

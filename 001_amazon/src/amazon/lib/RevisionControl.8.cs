@@ -1187,7 +1187,8 @@ namespace amazon.lib
 			{
 				public enum Category
 				{
-					Invited, Added, Guests, Changed
+					Invited, Added, Guests, Changed,
+					BASIC = Invited, COMMERCIAL = Added, GUEST = Guests, TEAM_MEMBER = Changed
 				}
 
 				public Category category;

@@ -23,7 +23,11 @@ namespace amazon.lib
         /// </summary>
         EDIT = 3,
         ADMIN = 3,
-        OWNER = 4
+        OWNER = 4,
+        /// <summary>Access a licence gives to its projects; it cannot be unsubscribed from. Below VIEW_ONLY, so it opens nothing by itself.</summary>
+        INHERITED = -2,
+        /// <summary>The user unsubscribed from the project.</summary>
+        AccessDenied_Unsubscribed = -3,
     }
 
     class User  {

@@ -38,7 +38,7 @@ namespace amazon.lib
         #endregion
 
         #region Intros
-        public enum ProjectPage { share, edit, reporting };
+        public enum ProjectPage { share, edit, reporting, Reports = reporting };
         #endregion
 
         public const string HeaderTemplate = "--{0}\r\nContent-Disposition: form-data; name=\"{1}\"; filename=\"{2}\"\r\nContent-Type: {3}\r\n\r\n";

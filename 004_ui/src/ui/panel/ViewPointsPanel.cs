@@ -494,7 +494,7 @@ namespace ui.panel
         /// </summary>
         public ViewPointModel CreateViewPoint(Project.ViewPoint pViewPoint, SViewPoint data)
         {
-            if (data == null || string.IsNullOrEmpty(data.guid) || viewPoints.ContainsKey(data.guid) || data.viewType != SViewPoint.ViewType.User)
+            if (data == null || string.IsNullOrEmpty(data.guid) || viewPoints.ContainsKey(data.guid) || data.viewType != SViewPoint.ViewType.Internal)
             {
                 return null;
             }

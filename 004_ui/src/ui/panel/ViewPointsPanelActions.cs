@@ -25,7 +25,7 @@ namespace ui.panel
             {
                 name = GenerateNewName(string.Empty),
                 guid = Guid.NewGuid().ToString("N"),
-                viewType = SViewPoint.ViewType.User,
+                viewType = SViewPoint.ViewType.Internal,
                 camera = new CameraTransform()
                 {
                     type = CameraTransform.CameraType.Perspective,

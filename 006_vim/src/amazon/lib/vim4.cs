@@ -615,6 +615,9 @@ namespace vim
 			/// <summary> Known user roles</summary>
 			public UserRole role;
 
+			/// <summary> The role names the licence list uses</summary>
+			public static class Role { public const UserRole viewer = UserRole.GUEST; }
+
 			public string name;
 			public int id;
 			public bool frozen;
@@ -634,7 +637,12 @@ namespace vim
 			SUPER_ADMIN,
 			img_painter = SUPER_ADMIN,
 			nans = NONE,
+			ADMINISTRATOR = ADMIN,
+			OWNER = SUPER_ADMIN,
 		}
+
+		/// <summary> The role names the project settings use</summary>
+		public static class PermissionLevel { public const UserRole ADMIN = UserRole.ADMIN; }
 
 		public enum UserState {
 			Creating = 0,
