@@ -336,6 +336,8 @@ public class Platform: MonoBehaviour
         {
             OpenPassedProject();
         }
+        else if (config.StartupSettings.StartUpAction == config.StartupSettings.StartUpActionEnum.ShowProjectsWindow)
+            aux.Singleton<application.logic.FeaturesController>.Instance.CurrentState = application.logic.ScreensEnum.PROJECTS_GALLERY_SCREEN;
     }
 
     private void OpenPassedProject()

@@ -156,13 +156,15 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
     /// or null. Returns an empty string when the platform has no cache path.
     /// </summary>
     /// <summary>
-    /// Opens the project stored at path (a project file or folder storage) read-write; null when
-    /// it cannot be opened.
+    /// Opens the project stored at path (a project file or folder storage) read-write; throws when
+    /// nothing is there, null when it cannot be opened.
     /// </summary>
     public static ralveto.Project OpenProjectByPath(string path)
     {
         if (string.IsNullOrEmpty(path))
             return null;
+        if (!System.IO.File.Exists(path) && !System.IO.Directory.Exists(path))
+            throw new System.IO.FileNotFoundException("Project not found", path);
         var project = ralveto.Project.Open(path);
         if (project == null && System.IO.Directory.Exists(path))
             project = ralveto.Project.OpenFolderStorage(path);

@@ -29,7 +29,7 @@ namespace ViewerStart
 			"ScreenshotMaker", "ScreenBaker", "PhotoTaker", "WebCameraPhotoTaker", "VideoTrackExporter", "TrackingPresenter", "AudioPlayer",
 			"NotificationBuilder", "NotificationViewer", "LocationService", "FullTeamController", "ProjectSaveAsMessage", "SettingsLayout",
 			"SuperTopToolbar", "ToggleIssueModes", "ClashToolbar", "IssueTrackerScreen", "InputmodeSelector", "AttachPictureWindow",
-			"ClicksBlockerPanel5", "BottomPanel", "RightPanel", "LeftPanel", "CollaborationListOfUsers", "NumberOfUsersInCameraShareRoom",
+			"ClicksBlockerPanel5", "MarkupEditText", "MarkupManager", "BottomPanel", "RightPanel", "LeftPanel", "CollaborationListOfUsers", "NumberOfUsersInCameraShareRoom",
 			"CameraCursorController", "MinimapController", "LayersWindow", "LayerItemsWindow", "RoomsWindow", "RoomsInScene", "RoomsInScene5",
 			"ViewPointsPanel", "VRManager", "VRGUI", "ViveControllersInput", "ViewerIglooControllerBridge", "ArrowsSlaveVRCanves",
 			"CameraShareSlaveVRCanvas", "LoginScreen", "ProfileScreen", "ProjectsScreen", "SceneScreen", "SelectNavigationModeScreen",

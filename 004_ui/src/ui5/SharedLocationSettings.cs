@@ -94,9 +94,8 @@ namespace ui5
 				do
 				{
 					temp = visibleWasChanged;
-					System.Threading.Interlocked.CompareExchange(ref visibleWasChanged, (Action<bool>)System.Delegate.Combine(temp, value), temp);				
 				}
-				while(temp != visibleWasChanged);
+				while(System.Threading.Interlocked.CompareExchange(ref visibleWasChanged, (Action<bool>)System.Delegate.Combine(temp, value), temp) != temp);
 			}//add
 
 			remove
@@ -106,9 +105,8 @@ namespace ui5
 				do
 				{
 					temp = visibleWasChanged;
-					System.Threading.Interlocked.CompareExchange(ref visibleWasChanged, (Action<bool>)System.Delegate.Remove(temp, value), temp);				
 				}
-				while(temp != visibleWasChanged);
+				while(System.Threading.Interlocked.CompareExchange(ref visibleWasChanged, (Action<bool>)System.Delegate.Remove(temp, value), temp) != temp);
 			}//remove
 		}//event
 
