@@ -141,6 +141,7 @@ public class Platform: MonoBehaviour
             PlayerPrefs.SetInt(keyEnableScreenSharingOperations, caps.ScreenSharing ? 1 : 0);
         };
 
+        StreamingAssetsPathStatic = Application.streamingAssetsPath;
         Initialize();
 
         SceneLoader sceneLoader = SceneLoader.Instance;
@@ -168,8 +169,6 @@ public class Platform: MonoBehaviour
         {
             config.StartupSettings.CameraPosition = string.Empty;
         };
-
-        StreamingAssetsPathStatic = Application.streamingAssetsPath;
 
         Debug.Log("_____ VectorDocumentProcessor is going to initializing...");
         VectorDocumentProcessor.Instance.Open();

@@ -35,7 +35,7 @@ namespace ViewerStart
 			"CameraShareSlaveVRCanvas", "LoginScreen", "ProfileScreen", "ProjectsScreen", "SceneScreen", "SelectNavigationModeScreen",
 			"NavigationTutorialScreen", "SheetFullViewScreen", "DocumentsGallery", "AttachmentsScreen", "AttachmentFullViewScreen",
 			"VideoTracksScreen", "VideoTrackFullViewScreen", "NewProjectScreen", "ScenesAndScheluderProjectScreen", "UserRightLevelScreen",
-			"ManageRightLevelScreen", "Platform",
+			"ManageRightLevelScreen", "ProjectOptimizationTab", "Platform",
 		};
 
 		/// <summary>Base classes whose every concrete subclass is a screen of the first scene.</summary>
@@ -65,7 +65,12 @@ namespace ViewerStart
 
 			var camera = new GameObject("Player");
 			camera.transform.SetParent(root.transform);
-			new GameObject("MainCamera", typeof(Camera)).transform.SetParent(camera.transform);
+			// The 3D camera carried its image effects (EffectsService), which the scene builder reads when a scene opens.
+			var mainCamera = new GameObject("MainCamera", typeof(Camera));
+			mainCamera.transform.SetParent(camera.transform);
+			Type effects = FindScript(ui, "EffectsService");
+			if (effects != null)
+				mainCamera.AddComponent(effects);
 
 			var types = new List<Type>();
 			foreach (string name in firstScene)

@@ -25,7 +25,7 @@ namespace ui.Tests
 			Assert.True(run.StillRunning);
 		}
 
-		[Fact(Skip = "the start does not wire every serialized field yet: a screen's state listener throws in Platform.Awake, so the command line is not read and the 3D view is not loaded")]
+		[Fact]
 		public void StartedWithLocalProject_OpensItToTheScene()
 		{
 			string project = Path.Combine(Viewer.NewFolder(), "project");
