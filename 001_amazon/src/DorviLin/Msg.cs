@@ -529,7 +529,7 @@ namespace DorviLin
 
     /// <summary>
     /// What the viewer tells the service about itself: its window, and the project it opened or
-    /// closed. The service names the same codes after its own view of them.
+    /// closed.
     /// </summary>
     public class MsgViewer
     {
@@ -538,10 +538,6 @@ namespace DorviLin
             HWND = 0,
             ProjectOpened = 1,
             ProjectClosed = 2,
-
-            AppViewerMirrorServer_hwnd = HWND,
-            OpenProject = ProjectOpened,
-            CloseProject = ProjectClosed,
         }
 
         public Code code { get; set; }

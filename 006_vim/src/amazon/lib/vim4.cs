@@ -1027,19 +1027,13 @@ namespace vim
 			unknown = Unknown,
 			EVVIREL_CLOUD_VIEWER_APP = Viewer,
 			EIdRevit = Revit,
-			autodesk_revit = Revit,
 			EIdAutocad = Autocad,
-			AUTOCAD = Autocad,
 			EIdNavis = Navisworks,
 			EIdNavisWorks = NavisworksClashes,
 			EIdArchiCAD = Archicad,
-			ARCHICAD = Archicad,
-			graphisoft_archicad = Archicad,
 			EIdSketchUp = Sketchup,
-			google_sketchup = Sketchup,
 			EIdFBX = ImportFBX,
 			EIdIFC = ImportIFC,
-			rhinoceros = Rhino,
 			TEKLA = tekla
 		};
 		public static void set(Runtime _runtime, Id _id, bool EP = false)
