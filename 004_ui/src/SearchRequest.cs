@@ -6,13 +6,19 @@ using System;
 /// </summary>
 public abstract class SearchRequest<T> : FilterRequest<T>
 {
-	private readonly SimpleFilterViewImpl view;
+	private readonly Func<string> value;
 
 	public event Action OnFilterValueChanged;
 
 	protected SearchRequest(SimpleFilterViewImpl view, int orderId = 0)
+		: this(view, () => view.Value, orderId)
 	{
-		this.view = view;
+	}
+
+	/// <summary>A search fed by any filter view whose current text value returns.</summary>
+	protected SearchRequest(FilterView view, Func<string> value, int orderId)
+	{
+		this.value = view == null ? null : value;
 		OrderID = orderId;
 		if (view != null)
 			view.OnFilterValueChanged += FireOnFilterValueChanged;
@@ -22,7 +28,7 @@ public abstract class SearchRequest<T> : FilterRequest<T>
 
 	public string StringRequest
 	{
-		get { return view == null ? string.Empty : view.Value; }
+		get { return value == null ? string.Empty : value(); }
 	}
 
 	public bool IsActive
@@ -32,7 +38,7 @@ public abstract class SearchRequest<T> : FilterRequest<T>
 
 	public abstract bool MatchFilter(T item);
 
-	private void FireOnFilterValueChanged()
+	protected void FireOnFilterValueChanged()
 	{
 		if (OnFilterValueChanged != null)
 			OnFilterValueChanged();
