@@ -38,6 +38,7 @@ namespace vim.Tests
 				var api = Marker.api;
 				api.OpenProject(new ProjectReference(null, dir.File("a.vimproj")), null, false, true, false);
 				var m = AddMarker(api, "Beam clash");
+				m.Status = Marker.StatusEnum.InProgress;
 				var file = dir.File("issues.bcfzip");
 				amazon.lib.ResultInfo result = new amazon.lib.ResultInfo(amazon.lib.Result.UnexpectedError);
 				new MarkerAPI.ExportFile(new List<Marker> { m }, true, file, null, r => result = r);
@@ -51,6 +52,7 @@ namespace vim.Tests
 					Assert.Equal("Beam clash", markup.Root.Element("Topic").Element("Title").Value);
 					Assert.Equal(folder, markup.Root.Element("Topic").Attribute("Guid").Value);
 					Assert.Equal("check the beam", markup.Root.Element("Comment").Element("Comment").Value);
+					Assert.Equal("InProgress", markup.Root.Element("Comment").Element("VerbalStatus").Value);
 					var view = Entry(zip, folder + "/viewpoint.bcfv");
 					var x = (double)view.Root.Element("PerspectiveCamera").Element("CameraViewPoint").Element("X");
 					Assert.Equal(10 * 0.3048, x, 4);
@@ -68,6 +70,9 @@ namespace vim.Tests
 				var api = Marker.api;
 				api.OpenProject(new ProjectReference(null, dir.File("a.vimproj")), null, false, true, false);
 				var m = AddMarker(api, "Beam clash");
+				m.Status = Marker.StatusEnum.Solved;
+				m.Lines = new List<Marker.Line> { new Marker.Line(0, new Marker.Vector3 { x = 1 }, new Marker.Vector3 { x = 2, z = 3 }) };
+				m.setSectioncuts(1, new List<SMarker.Plane> { new SMarker.Plane { normal = new SMarker.Vector3 { z = 1 }, dist = 4 } });
 				var file = dir.File("issues.bcfzip");
 				new MarkerAPI.ExportFile(new List<Marker> { m }, true, file, null, r => { });
 				api.CloseProject();
@@ -80,6 +85,13 @@ namespace vim.Tests
 				Assert.Equal("Beam clash", all[0].Title);
 				Assert.Equal(10f, all[0].Camera.Position.x, 3);
 				Assert.Equal("check the beam", ((Marker.TextComment)all[0].Comments[0]).Text);
+				Assert.Equal(Marker.StatusEnum.Solved, all[0].Status);
+				var line = Assert.Single(all[0].Lines);
+				Assert.Equal(2f, line.End.x, 3);
+				Assert.Equal(3f, line.End.z, 3);
+				var plane = Assert.Single(all[0].Sectioncuts);
+				Assert.Equal(1f, plane.normal.z, 3);
+				Assert.Equal(4f, plane.dist, 3);
 				Assert.False(api.ImportFromBCF(dir.File("none.bcfzip"), false));
 				api.CloseProject();
 			}

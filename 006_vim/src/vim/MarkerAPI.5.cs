@@ -424,7 +424,7 @@ namespace vim
                             continue;
                         comments.Add(new bcf.Comment {
                             Guid = c.GUID.ToString(), Date = c.Created, Author = c.Author ?? c.Reporter, Text = tc.Text,
-                            Status = m.Status.ToString(), VerbalStatus = m.Status.ToString(), Topic = new bcf.TopicRef { Guid = guid },
+                            Status = bcfStatus[(int)m.Status], VerbalStatus = bcfStatus[(int)m.Status], Topic = new bcf.TopicRef { Guid = guid },
                         });
                     }
                 }
@@ -478,6 +478,9 @@ namespace vim
             }
         }
 
+        // status names written to BCF comments: the StatusEnum names by value (its clash aliases share those values)
+        static readonly string[] bcfStatus = { "Open", "InProgress", "Solved", "Closed" };
+
         /// <summary>The marker's snapshot picture: from the cache, else the stream it was made with (read from its start).</summary>
         private Stream snapshotStream(Marker m)
         {
@@ -499,8 +502,8 @@ namespace vim
         }
 
         /// <summary>
-        /// Adds a marker for every topic of a BCF file: title, text comments, camera (converted from world meters) and
-        /// snapshot. With replace, a marker with the topic's guid that is already loaded is changed instead.
+        /// Adds a marker for every topic of a BCF file: title, status (of its comments), text comments, camera (converted
+        /// from world meters), lines, section planes and snapshot. With replace, a marker with the topic's guid that is already loaded is changed instead.
         /// </summary>
         public bool ImportFromBCF(string path, bool replace)
         {
@@ -539,8 +542,18 @@ namespace vim
                 if (folder.snapshot != null && folder.snapshot.stream != null)
                     snapshot = new Marker.Snapshot("snapshot.png", folder.snapshot.stream, null);
 
-                var mr = new Marker(guid, UserInfo.CurrentUserEMail, camera, snapshot);
+                Func<bcf.Point, Marker.Vector3> toFoot = p => new Marker.Vector3 { x = M2Foot((float)p.X), y = M2Foot((float)p.Y), z = M2Foot((float)p.Z) };
+                List<Marker.Plane> planes = vi == null || vi.ClippingPlanes == null ? null : vi.ClippingPlanes.Select(p => new Marker.Plane(
+                    new Marker.Vector3 { x = (float)p.Direction.X, y = (float)p.Direction.Y, z = (float)p.Direction.Z },
+                    M2Foot((float)(p.Location.X * p.Direction.X + p.Location.Y * p.Direction.Y + p.Location.Z * p.Direction.Z)))).ToList();
+                var mr = new Marker(guid, UserInfo.CurrentUserEMail, camera, snapshot, null, planes);
                 mr.Title = folder.markup.Topic.Title;
+                if (vi != null && vi.Lines != null)
+                    mr.Lines = vi.Lines.Select(l => new Marker.Line(0, toFoot(l.StartPoint), toFoot(l.EndPoint))).ToList();
+                Marker.StatusEnum status;
+                foreach (var c in folder.markup.Comment ?? new bcf.Comment[0])
+                    if (Enum.TryParse(c.VerbalStatus ?? c.Status, out status))
+                        mr.Status = status;
                 Marker loaded;
                 if (replace && markersMap.TryGetValue(guid, out loaded))
                     Delete(loaded, SMarkerOperation.Src.Import);
