@@ -56,6 +56,22 @@ namespace vim.Tests
 		}
 
 		[Fact]
+		public void FingerprintTableWithoutRowsFailsTheSchemaCheck()
+		{
+			using (var dir = new TestDir())
+			{
+				var path = dir.File("p.vimproj");
+				using (var prj = Project.OpenOrCreateFolderStorage(path))
+				{
+					prj.initProjectV4("P");
+					prj.sqliteConnection.CreateTable<CloudFileFingerprint>();
+				}
+				using (var prj = Project.OpenFolderStorage(path))
+					Assert.False(prj.IsOpened);
+			}
+		}
+
+		[Fact]
 		public void FolderProjectWithoutDatabaseDoesNotOpen()
 		{
 			using (var dir = new TestDir())

@@ -407,8 +407,8 @@ namespace ralveto
 
             s.dbc.CreateTable<DocumentPartContent>();
 
-            s.dbc.CreateTable<CloudFileFingerprint>();
-            s.dbc.Insert(new CloudFileFingerprint()); // the schema check wants at least one row
+            // CloudFileFingerprint is made where the first fingerprint is recorded (nq): the schema check refuses the
+            // table without rows
 
             s.dbc.CreateTable<CloudContent>();
 

@@ -724,6 +724,7 @@ namespace ralveto {
                                                               location = vim.ItemLocation.SerializeToBytes( ml ) };
             dbc.Insert( ccc );
             CloudFileFingerprint      cff   = new CloudFileFingerprint( fp );
+            dbc.CreateTable< CloudFileFingerprint >();
             dbc.Insert( cff );
           } else if( cc.fingerprint != fp.fingerprint  ) {
             throw new InvalidOperationException( "fingerprint != " + cc.fingerprint + "Different size metrics on cloud: "+ fp.fingerprint + " at " + cp + " - " + csp );
