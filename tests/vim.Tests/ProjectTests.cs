@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using ralveto;
 using ralveto.db;
@@ -147,6 +149,63 @@ namespace vim.Tests
 				Assert.False(Directory.Exists(Path.Combine(prj.Prj4_FolderPath(), import.branch_folder)));
 
 				Assert.False(prj.Prj4_moveImportToViewer(new MoveImportToViewerArgs { import_revision_id = import.id }).IsOk);
+			}
+		}
+	}
+
+	[CollectionDefinition("viewer runtime", DisableParallelization = true)]
+	public class ViewerRuntime { }
+
+	/// <summary>Jobs of the viewer's documents cache, which works only under the engine's runtime (set here for the test).</summary>
+	[Collection("viewer runtime")]
+	public class ViewerProjectTests
+	{
+		static SViewPoint View(string guid, string name)
+		{
+			return new SViewPoint { guid = guid, name = name };
+		}
+
+		[Fact]
+		public void ViewerTakesTheViewsOfANewerMainRevision()
+		{
+			var runtime = typeof(HostApp).GetProperty("runtime");
+			var was = HostApp.runtime;
+			runtime.SetValue(null, HostApp.Runtime.Unity);
+			try
+			{
+				using (var dir = new TestDir())
+				using (var prj = Project.OpenOrCreateFolderStorage(dir.File("p.vimproj")))
+				{
+					var first = prj.initProjectV4("P");
+					prj.Prj4_selectViewerRevision();
+					Assert.NotNull(prj.Prj4_AddUserViewPoint(new List<string> { "v" }, View("v", "old")));
+					first.branch_type = ProjectBranchType.main; // committed as main revision 1
+					first.number = 1;
+					var dbc = prj.sqliteConnection;
+					dbc.Update(first);
+					Assert.True(prj.Prj4_createRevisionBranch(ProjectBranchType.viewer));
+					Assert.Equal("old", prj.Prj4_GetViewPoint("v").sViewPoint.name);
+
+					// main revision 2 comes in: it changes view v and adds view w
+					var second = new ProjectRev { uuid = "r2", branch_type = ProjectBranchType.main, number = 2, project_version = "v4.00" };
+					dbc.Insert(second);
+					var v = dbc.Table<ralveto.db.Document>().Where(d => d.external_uuid == "v").First();
+					dbc.Insert(new DocumentContent { uuid = "c1", document_id = v.id, type = DocumentContentType.body, project_revision_id = second.id, location = SViewPoint.SerializeToBytes(View("v", "new")) });
+					var w = new ralveto.db.Document { uuid = "w", external_uuid = "w", type = DocumentType.view, created_project_revision_id = second.id };
+					dbc.Insert(w);
+					dbc.Insert(new DocumentContent { uuid = "c2", document_id = w.id, type = DocumentContentType.path, project_revision_id = second.id, location = PathLocation.SerializeToBytes(new PathLocation { items = new List<string> { "w" } }) });
+					dbc.Insert(new DocumentContent { uuid = "c3", document_id = w.id, type = DocumentContentType.body, project_revision_id = second.id, location = SViewPoint.SerializeToBytes(View("w", "added")) });
+
+					// as the viewer does after a sync (RevisionControl): its revision moves on, then the cache takes the revisions from 2 on
+					Assert.True(prj.Prj4_updateViewerRevizionBranch(false));
+					Assert.Equal(2, prj.currentProjectRev.number);
+					prj.Prj4_documentsCacheApplyChangesAfterUpdate(2, prj.currentProjectRev.uuid);
+					Assert.Equal(new[] { "added", "new" }, prj.Prj4_GetViewPoints().Select(p => p.sViewPoint.name).OrderBy(n => n).ToArray());
+				}
+			}
+			finally
+			{
+				runtime.SetValue(null, was);
 			}
 		}
 	}

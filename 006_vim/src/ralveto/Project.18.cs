@@ -266,7 +266,7 @@ namespace ralveto
 			if (!res.IsOk)
 				return false;
 			if (changed && documentsCacheApplyChanges)
-				Prj4_documentsCacheApplyChangesAfterUpdate(from_number);
+				Prj4_documentsCacheApplyChangesAfterUpdate(from_number + 1);
 			return true;
 		}
 
@@ -419,15 +419,15 @@ namespace ralveto
 			return false;
 		}
 
-		/// <summary>Main revisions after fromNumber whose author is not exclude (an empty exclude keeps all).</summary>
+		/// <summary>Main revisions from fromNumber on (the first one the viewer has not seen) but the revision whose uuid is exclude.</summary>
 		List<ProjectRev> revisionsAfter(SQLiteConnection dbc, int fromNumber, string exclude)
 		{
-			return dbc.Table<ProjectRev>().Where(r => r.branch_type == ProjectBranchType.main && r.number > fromNumber).ToList()
-				.Where(r => string.IsNullOrEmpty(exclude) || r.author != exclude).ToList();
+			return dbc.Table<ProjectRev>().Where(r => r.branch_type == ProjectBranchType.main && r.number >= fromNumber).ToList()
+				.Where(r => r.uuid != exclude).ToList();
 		}
 
 		/// <summary>
-		/// What happened to the content of a type in the main revisions after fromNumber: a combination of
+		/// What happened to the content of a type in the main revisions from fromNumber on: a combination of
 		/// DocumentChange.Field.Added (first row), Updated (a later row) and Deleted (a row without location).
 		/// </summary>
 		int whatInRevisionHistory(ContentType type, int id, int fromNumber, string exclude)
@@ -454,7 +454,7 @@ namespace ralveto
 
 		bool queryContentBefore(SQLiteConnection dbc, ContentType type, int number)
 		{
-			var ids = dbc.Table<ProjectRev>().Where(r => r.branch_type == ProjectBranchType.main && r.number <= number).ToList().Select(r => r.id).ToList();
+			var ids = dbc.Table<ProjectRev>().Where(r => r.branch_type == ProjectBranchType.main && r.number < number).ToList().Select(r => r.id).ToList();
 			return dbc.Table<db.Content>().Where(row => row.content_type == type).ToList().Any(row => ids.Contains(row.project_revision_id) && row.location != null);
 		}
 
@@ -467,7 +467,7 @@ namespace ralveto
 			return res;
 		}
 
-		/// <summary>External uuids of the documents of a type changed in the main revisions after fromNumber.</summary>
+		/// <summary>External uuids of the documents of a type changed in the main revisions from fromNumber on.</summary>
 		List<string> documentUUIDsInRevisionHistory(DocumentType type, int id, int fromNumber, string exclude)
 		{
 			return documentChangesAfter(type, id, fromNumber, exclude).Keys.ToList();
@@ -580,7 +580,10 @@ namespace ralveto
 			}
 		}
 
-		/// <summary>A document known only by its uuid (a view of the viewer that is not cached).</summary>
+		/// <summary>
+		/// A document known only by its uuid: the documents cache holds it for a view that an update added or changed
+		/// (Prj4_documentsCacheApplyChangesAfterUpdate) until the view is read again, which replaces it.
+		/// </summary>
 		public class ExternalDocumentEntity : IDocument
 		{
 			public DocumentType type { get; private set; }

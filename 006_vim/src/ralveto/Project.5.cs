@@ -764,7 +764,8 @@ namespace ralveto
 
 			IDocument doc = null;
 			documents_cache.TryGetValue(ExternalUUID, out doc);
-			return doc;
+			// a view that an update changed is held by its uuid alone until it is read again
+			return doc is ExternalDocumentEntity ? null : doc;
 		}
 
 		/// <summary>
@@ -826,7 +827,10 @@ namespace ralveto
 				prj4_do_viewer_branch_changed(true);
 
 			// The cache is keyed by external uuid, so each document must be added under its own
-			// key once.
+			// key once; the placeholder of a changed view gives way to the view read again.
+			IDocument held;
+			if(documents_cache.TryGetValue(ExternalUUID, out held) && held is ExternalDocumentEntity)
+				documents_cache.Remove(ExternalUUID);
 			documents_cache.Add(ExternalUUID, doc);
 
 			if(OnDocumentListAdded != null)
