@@ -157,7 +157,7 @@ public class CameraOptimizer : MonoBehaviour
     }
 
     void OnWindowStateWasChangedHandler(SettingsWindow.WindowStateEnum state) {
-        if (state == SettingsWindow.WindowStateEnum.ClosedState)
+        if (state == SettingsWindow.WindowStateEnum.Opaque)
         {
             disableEnumerator = DisableCamera();
             StartCoroutine(disableEnumerator);

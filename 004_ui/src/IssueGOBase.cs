@@ -42,9 +42,9 @@ public abstract class IssueGOBase : MonoBehaviour
 	public abstract void CheckRangeVisibility(bool IglooOrVR);
 	public abstract void RotateOnCamera(bool IglooOrVR);
 	/// <summary>
-	/// Three view and two collider flag slots; DisableVGI values used as indices must fit.
+	/// Two flag slots each; DisableVGI values used as indices must fit within that size.
 	/// </summary>
-	protected FlagsAnyTrue disableViewFlags = new FlagsAnyTrue(3);
+	protected FlagsAnyTrue disableViewFlags = new FlagsAnyTrue(2);
     protected FlagsAnyTrue disableColliderFlags = new FlagsAnyTrue(2);
 
 	protected virtual void Awake()

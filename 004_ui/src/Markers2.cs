@@ -1538,7 +1538,7 @@ public class Markers2 : MonoBehaviour
 			}
 			else if (this.OnMarkerChanged != null)
 			{
-				this.OnMarkerChanged(markerComponent, Field.None);
+				this.OnMarkerChanged(markerComponent, Field.Header);
 			}
 		}
 		// Fires even when newMarkers is empty.
@@ -1556,7 +1556,7 @@ public class Markers2 : MonoBehaviour
 			marker.SetStatusColor(marker.data.Status);
 			if (this.OnMarkerChanged != null)
 			{
-				this.OnMarkerChanged(marker, Field.None);
+				this.OnMarkerChanged(marker, Field.Header);
 			}
 		}
 		RefreshNotifications();

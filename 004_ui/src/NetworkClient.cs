@@ -119,7 +119,7 @@ public class NetworkClient : NetworkBaseClient
 	protected override void OnCameraShareSyncStates()
 	{
 		base.OnCameraShareSyncStates();
-		if (LocalUser.CameraShare_State == NetworkUser.CameraShareState.Free)
+		if (LocalUser.CameraShare_State == NetworkUser.CameraShareState.Master)
 		{
 			int slaves = LocalUser.CameraShare_Slaves;
 			if (cametaPostSlaves != slaves)
@@ -687,19 +687,19 @@ public class NetworkClient : NetworkBaseClient
 	protected override void OnCameraShare_LocalUser_State(NetworkUser.CameraShareState state)
 	{
 		base.OnCameraShare_LocalUser_State(state);
-		// Only the MASTER, FREE and NONE states are handled; all other states return here.
-		if (state != NetworkUser.CameraShareState.Master && state != NetworkUser.CameraShareState.Free)
+		// Only the Slave, Master and Free states are handled; all other states return here.
+		if (state != NetworkUser.CameraShareState.Slave && state != NetworkUser.CameraShareState.Master)
 		{
 			if (state != NetworkUser.CameraShareState.Free)
 				return;
 		}
 
-		if (state == NetworkUser.CameraShareState.Free)
+		if (state == NetworkUser.CameraShareState.Master)
 		{
 			cameraPostChangedTime = UnityEngine.Time.realtimeSinceStartup;
 		}
 
-		// The local view is saved only when first joining a share from NONE, so moving between
+		// The local view is saved only when first joining a share from Free, so moving between
 		// share states does not overwrite the saved view with shared values.
 		if (state != NetworkUser.CameraShareState.Free && LocalUser.CameraShare_StatePrev == NetworkUser.CameraShareState.Free)
 		{
@@ -707,7 +707,7 @@ public class NetworkClient : NetworkBaseClient
 			if (aux.Singleton<NetworkControl>.Instance != null)
 			{
 				freeLayersTablePacketStates = aux.Singleton<LayersTable>.Instance.GetToPackedStates();
-				if (state == NetworkUser.CameraShareState.Master)
+				if (state == NetworkUser.CameraShareState.Slave)
 				{
 					var player = CurrentEvvirelRoom.GetPlayer(LocalEvvirelPlayer.MasterCameraActorID);
 					if (player != null && player.CustomProperties.ContainsKey(CUSTOM_PROP_LAYERS))
@@ -719,7 +719,7 @@ public class NetworkClient : NetworkBaseClient
 				}
 			}
 
-			if (state == NetworkUser.CameraShareState.Master)
+			if (state == NetworkUser.CameraShareState.Slave)
 			{
 				var player = CurrentEvvirelRoom.GetPlayer(LocalEvvirelPlayer.MasterCameraActorID);
 				if (player != null && player.CustomProperties.ContainsKey(CUSTOM_PROP_ISOLATE))
@@ -732,7 +732,7 @@ public class NetworkClient : NetworkBaseClient
 			// Each setting is saved before the master's value overwrites it, so this order must
 			// not be reversed.
 			freeFOV = aux.Singleton<SettingsService>.Instance.CurrentSettings.FOV;
-			if (state == NetworkUser.CameraShareState.Master)
+			if (state == NetworkUser.CameraShareState.Slave)
 			{
 				var player = CurrentEvvirelRoom.GetPlayer(LocalEvvirelPlayer.MasterCameraActorID);
 				if (player != null && player.CustomProperties.ContainsKey(CUSTOM_PROP_FOV))
@@ -743,7 +743,7 @@ public class NetworkClient : NetworkBaseClient
 			}
 
 			freeDist = aux.Singleton<SettingsService>.Instance.CurrentSettings.VisibilityDistance;
-			if (state == NetworkUser.CameraShareState.Master)
+			if (state == NetworkUser.CameraShareState.Slave)
 			{
 				var player = CurrentEvvirelRoom.GetPlayer(LocalEvvirelPlayer.MasterCameraActorID);
 				if (player != null && player.CustomProperties.ContainsKey(CUSTOM_PROP_VIS_DIST))
@@ -754,7 +754,7 @@ public class NetworkClient : NetworkBaseClient
 			}
 
 			freeCameraHeight = aux.Singleton<SettingsService>.Instance.CurrentSettings.CameraHeight;
-			if (state == NetworkUser.CameraShareState.Master)
+			if (state == NetworkUser.CameraShareState.Slave)
 			{
 				var player = CurrentEvvirelRoom.GetPlayer(LocalEvvirelPlayer.MasterCameraActorID);
 				if (player != null && player.CustomProperties.ContainsKey(CUSTOM_PROP_CAM_HEIGHT))
@@ -764,7 +764,7 @@ public class NetworkClient : NetworkBaseClient
 				}
 			}
 
-			if (state == NetworkUser.CameraShareState.Master)
+			if (state == NetworkUser.CameraShareState.Slave)
 			{
 				var player = CurrentEvvirelRoom.GetPlayer(LocalEvvirelPlayer.MasterCameraActorID);
 				if (player != null)
@@ -797,7 +797,7 @@ public class NetworkClient : NetworkBaseClient
 				}
 			}
 
-			if (state == NetworkUser.CameraShareState.Master)
+			if (state == NetworkUser.CameraShareState.Slave)
 			{
 				var player = CurrentEvvirelRoom.GetPlayer(LocalEvvirelPlayer.MasterCameraActorID);
 				if (player != null && player.CustomProperties.ContainsKey(CUSTOM_PROP_SHOW_OBJECT_INFO))
@@ -824,7 +824,7 @@ public class NetworkClient : NetworkBaseClient
 					}
 				}
 
-				if (state == NetworkUser.CameraShareState.Master)
+				if (state == NetworkUser.CameraShareState.Slave)
 				{
 					var player = CurrentEvvirelRoom.GetPlayer(LocalEvvirelPlayer.MasterCameraActorID);
 					if (player != null && player.CustomProperties.ContainsKey(CUSTOM_PROP_SECTIONCUT))
@@ -855,7 +855,7 @@ public class NetworkClient : NetworkBaseClient
 				freeSheetPort.SheetId = null;
 			}
 
-			if (state == NetworkUser.CameraShareState.Master)
+			if (state == NetworkUser.CameraShareState.Slave)
 			{
 				var player = CurrentEvvirelRoom.GetPlayer(LocalEvvirelPlayer.MasterCameraActorID);
 				if (player != null && player.CustomProperties.ContainsKey(CUSTOM_PROP_SHEET_PORT))
@@ -865,7 +865,7 @@ public class NetworkClient : NetworkBaseClient
 				}
 			}
 		}
-		else if (state == NetworkUser.CameraShareState.Free && LocalUser.CameraShare_StatePrev == NetworkUser.CameraShareState.Master)
+		else if (state == NetworkUser.CameraShareState.Free && LocalUser.CameraShare_StatePrev == NetworkUser.CameraShareState.Slave)
 		{
 			if (aux.Singleton<NetworkControl>.Instance != null)
 			{

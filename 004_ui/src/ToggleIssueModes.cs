@@ -32,7 +32,6 @@ public class ToggleIssueModes : MonoBehaviour
 
 	public enum Mode
 	{
-		None = -1,
 		Mode2D = 0,
 		Mode3D = 1,
 		ModeMarkup = 2

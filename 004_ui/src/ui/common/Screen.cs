@@ -44,7 +44,9 @@ namespace ui.common
 			/// Hide on the right side.
 			/// </summary>
 			Right,
-			NONE = None, FROM_BOTTOM = Down, Vertical = Down, GO_AWAY = Up, Fade, SmallSmooth, MINIMIZATION, SCALE
+			// Effects a sliding screen does not draw: the screen shows or hides in place over the animation time.
+			Fade, SmallSmooth, MINIMIZATION, SCALE,
+			NONE = None, FROM_BOTTOM = Down, Vertical = Down, GO_AWAY = Up
 		}
 
 		/// <summary>

@@ -180,7 +180,7 @@ namespace ui.screens
             if (opening) return;
             opening = true;
 
-            if (issueModes.current == ToggleIssueModes.Mode.None)
+            if (issueModes.current == ToggleIssueModes.Mode.Mode2D)
             {
                 issueModes.ToggleOn(ToggleIssueModes.Mode.ModeMarkup);
             }
@@ -455,7 +455,7 @@ namespace ui.screens
                     markers2.OpenIn3D(mc);
                 }
                 else
-                if (mode == ToggleIssueModes.Mode.None)
+                if (mode == ToggleIssueModes.Mode.Mode2D)
                 {
                     markers2.OpenMarkerSheet(mc);
                 }

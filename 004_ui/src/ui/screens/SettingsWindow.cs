@@ -19,8 +19,7 @@ namespace ui.screens
         {
             None = -1,
             Opaque = 0,
-            Transparent = 1,
-            ClosedState = 2   // awaited by CameraOptimizer; this window does not raise it
+            Transparent = 1
         }
 
         private const string SettingsWindowTransparencyKey = "SettingsWindowTransparencyKey";
