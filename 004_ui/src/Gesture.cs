@@ -58,13 +58,6 @@ public abstract class Gesture : MonoBehaviour
 		touchesEnded(touches);
 	}
 
-	public void TouchesCancelled(IList<TouchInput.Touch> touches)
-	{
-		foreach (var touch in touches)
-			activeTouches.RemoveAll(t => t.fingerId == touch.fingerId);
-		touchesCancelled(touches);
-	}
-
 	protected void SetState(GestureState state)
 	{
 		setState(state);

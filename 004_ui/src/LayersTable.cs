@@ -9,7 +9,7 @@ using UnityEngine;
 public class LayersTable : MonoBehaviour
 {
     public static LayersTable Instance { get { return aux.Singleton<LayersTable>.Instance; } }
-    public enum LayersType { layers, rooms }
+    public enum LayersType { rooms = 1 } // the layers window passes 0
     /// <summary>
     /// Count of state kinds stored in a packet (visible and opaque).
     /// </summary>

@@ -17,7 +17,7 @@ public class MessageBoxWindow : MonoBehaviour {
     /// <summary>
     /// Several names share one value: Ok and Continue are 0, Cancel and Abort are 1.
     /// </summary>
-    public enum UserDecisionEnum { None = -1, Ok = 0, Cancel = 1, Abort = 1, Continue = 0, Terminate = 2, Decision3 = 3, Decision4 = 4, Yes = Ok, No = Terminate }
+    public enum UserDecisionEnum { None = -1, Ok = 0, Cancel = 1, Abort = 1, Continue = 0, Terminate = 2, Decision3 = 3, Decision4 = 4 }
     #endregion
 
     #region Inspector

@@ -162,22 +162,16 @@ public sealed class ProjectOpener : MonoBehaviour
     }
 
     /// <summary>
-    /// Opens a cloud project by its id, or by a link whose last path segment is the id (links
-    /// and remote notifications). False for an empty id.
+    /// Opens a project by its URL (links, remote notifications): a cloud project by its id, any
+    /// http, https or file URL as a file (DetermineOpener). False for an empty URL.
     /// </summary>
-    public bool Open(string title, string projectIdOrUrl)
+    public bool Open(string title, string url)
     {
-        if (string.IsNullOrEmpty(projectIdOrUrl))
+        if (string.IsNullOrEmpty(url))
             return false;
-        string id = projectIdOrUrl;
-        if (aux.ProjectHelper.IsUri(id))
-        {
-            string path = new Uri(id).AbsolutePath.TrimEnd('/');
-            id = Uri.UnescapeDataString(path.Substring(path.LastIndexOf('/') + 1));
-        }
-        if (string.IsNullOrEmpty(id))
-            return false;
-        return Open(title, new ProjectReference(id, RevisionControl.ProjectCachePath(id)));
+        return Open(title, ProjectHelper.UriToTheCloud(url)
+            ? new ProjectReference(url, RevisionControl.ProjectCachePath(url))
+            : new ProjectReference(ProjectHelper.ToACanonicalForm(url)));
     }
 
     public bool Open(string title, ProjectReference reference)
@@ -489,7 +483,7 @@ public sealed class ProjectOpener : MonoBehaviour
                     FeaturesController.Instance.CurrentState = ScreensEnum.PROJECTS_GALLERY_SCREEN;
                     return true;
                 }
-            case MessageBoxWindow.UserDecisionEnum.Yes:
+            case MessageBoxWindow.UserDecisionEnum.Ok:
                 {
                     switch (OperationResult.res)
                     {
@@ -531,11 +525,6 @@ public sealed class ProjectOpener : MonoBehaviour
 
                     } // end switch
                     return false;
-                }
-
-            case MessageBoxWindow.UserDecisionEnum.No:
-                {
-                    break;
                 }
         }
 

@@ -11,15 +11,12 @@ public static class RenderTo1024x768
 {
     public const string CommandLineSwitch = "-1024x768";
 
-    public static bool IsActive { get; private set; }
-
     public static void Activate()
     {
         foreach (var arg in Environment.GetCommandLineArgs())
         {
             if (string.Equals(arg, CommandLineSwitch, StringComparison.OrdinalIgnoreCase))
             {
-                IsActive = true;
                 Screen.SetResolution(1024, 768, false);
                 return;
             }

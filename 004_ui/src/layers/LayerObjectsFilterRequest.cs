@@ -9,10 +9,7 @@ namespace layers
 		public LayerObjectsFilterRequest(SimpleFilterViewImpl view, LayersTable.LayersType type)
 			: base(view)
 		{
-			Type = type;
 		}
-
-		public LayersTable.LayersType Type { get; private set; }
 
 		public override bool MatchFilter(CategoryItem item)
 		{

@@ -107,10 +107,11 @@ namespace ui5 {
 		
 		protected virtual bool NeedUpdateStateHistory(ScreensEnum from, ScreensEnum to) 
 		{
-			// Moves to the panels from PROJECT_PANEL to INSERT_LINK, counted by enum order, are
-			// left out of history; changing the enum order changes this range.
+			// Moves to the project settings screens, from PROJECT_SHARE_SETTINGS_SCREEN to
+			// PROJECT_OPTIMIZATION_SETTINGS_SCREEN counted by enum order, are left out of history;
+			// changing the enum order changes this range.
 			if(from != ScreenState) return true; 
-			if(to >= ScreensEnum.PROJECT_PANEL && to <= ScreensEnum.INSERT_LINK) return false;			
+			if(to >= ScreensEnum.PROJECT_SHARE_SETTINGS_SCREEN && to <= ScreensEnum.PROJECT_OPTIMIZATION_SETTINGS_SCREEN) return false;			
 			return true;
 		}
 		

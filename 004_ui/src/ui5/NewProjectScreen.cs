@@ -299,7 +299,7 @@ namespace ui5
 
 				ui.screens.ProgressScreen.OperationName = string.Format(UserText.UploadProjectOnTheCloud, ProjectName);
 				ui.screens.ProgressScreen.Information = string.Format(UserText.progressBarPrepare, string.Empty);
-                ui.screens.ProgressScreen.Run(enumerator, process, progressAsync:null, isClosable:true);
+                ui.screens.ProgressScreen.Run(enumerator, process, finishAction:null, isCloseButtonEnabled:true);
 			}
 		}
 

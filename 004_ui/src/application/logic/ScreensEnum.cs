@@ -49,8 +49,5 @@ namespace application.logic
         TRACK_RECORDER_SCREEN,
         TRACK_VIEWER_SCREEN,
         OBSERVER_SCREEN,
-        // Edit-project side panels (EditProjectScreen keeps moves between them out of history).
-        PROJECT_PANEL,
-        INSERT_LINK,
     };
 }

@@ -111,10 +111,5 @@ namespace ui.screens
             wrapper = new EnumerableProcessAPI3Wrapper( enumerable, errorHandler,  finishAction,  isCloseButtonEnabled, Information, OperationName);
             return Singleton<ProgressScreenController>.Instance.QueueProcess(wrapper);
         }
-
-        public static bool Run(IEnumerable<float> enumerable, System.Func<MessageBoxWindow.UserDecisionEnum, bool> errorHandler, ralveto.ProgressAsync progressAsync, bool isClosable)
-        {
-            return Run(enumerable, errorHandler, (System.Action)null, isClosable);
-        }
     }
 }
