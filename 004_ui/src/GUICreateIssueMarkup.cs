@@ -353,7 +353,7 @@ public class GUICreateIssueMarkup : MonoBehaviour, ISheetControl {
 	void HandleDoneEditMode() {
 		// The edit finish returns only markups and the screenshot. Title, texture and position
 		// stay at their defaults.
-		Statistics.AddStat( StatActionType.IssueEditMarkup, null );
+		Statistics.AddStat( StatActionType.SAVE_PHOTO, null );
 		var finish = new Action<Texture2D> (( Texture2D screenshot ) => {
 			if( openData.finishHandler != null ) {
 				markups.SetStandartMode();

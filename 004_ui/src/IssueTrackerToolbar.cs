@@ -74,7 +74,7 @@ public class IssueTrackerToolbar : MonoBehaviour
 
 	void OnReportingClicked()
 	{
-		Statistics.AddStat(StatActionType.Createreport, null);
+		Statistics.AddStat(StatActionType.KToolbarOperationSelected, null);
 		Project project = LoadedProject.Instance;
 		var url = Web.GetProjectPageUrl(ProjectHelper.Id(project), Web.ProjectPage.Reports);
 		UnityHelpers.OpenURL(url);

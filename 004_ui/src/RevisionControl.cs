@@ -151,11 +151,6 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
     }
 
     /// <summary>
-    /// Builds "&lt;cache&gt;/&lt;projectId&gt;.vimproj", or for example
-    /// "&lt;cache&gt;/abc.revision.5.vimproj" when revision is 5 and version is older than "v4.00"
-    /// or null. Returns an empty string when the platform has no cache path.
-    /// </summary>
-    /// <summary>
     /// Opens the project stored at path (a project file or folder storage) read-write; throws when
     /// nothing is there, null when it cannot be opened.
     /// </summary>
@@ -171,6 +166,11 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
         return project;
     }
 
+    /// <summary>
+    /// Builds "&lt;cache&gt;/&lt;projectId&gt;.vimproj", or for example
+    /// "&lt;cache&gt;/abc.revision.5.vimproj" when revision is 5 and version is older than "v4.00"
+    /// or null. Returns an empty string when the platform has no cache path.
+    /// </summary>
     public static string ProjectCachePath(string projectId, int revision = -1, string version = null)
     {
         string suffix = string.Empty;

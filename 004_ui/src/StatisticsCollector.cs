@@ -55,8 +55,8 @@ public class StatisticsCollector : MonoBehaviour
         }
     }
 
-    MyTimer rulerTimer = new MyTimer(StatActionType.Ruler);
-    MyTimer walkTimer = new MyTimer(StatActionType.ToggleWalk);
+    MyTimer rulerTimer = new MyTimer(StatActionType.RULLER_TIME);
+    MyTimer walkTimer = new MyTimer(StatActionType.WALK_MODE_TIME);
 
     void Awake()
     {

@@ -146,6 +146,10 @@ namespace vim
         CAD_SEL_CREATE = 122, // export into a chosen scene
         MarkupViewPort = 123,
         SHEDULER_SERVER_DISABLED_INSIDE_VIEWER = 124,
+        RULLER_TIME = 125, // seconds with the ruler on ("duration")
+        WALK_MODE_TIME = 126, // seconds in walk mode ("duration")
+        SAVE_PHOTO = 127,
+        KToolbarOperationSelected = 128,
         Export = ExportStart,
         ExportOK = ExportSuccessful,
         ENABLE_PREVIEW = ExportSchedulerEnabled,

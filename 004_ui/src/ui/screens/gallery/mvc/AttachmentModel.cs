@@ -46,10 +46,6 @@ namespace ui.screens.gallery.mvc {
         }
 
         /// <summary>
-        /// A PDF opens externally, with a busy indicator shown until it opens; an image opens in
-        /// the full view.
-        /// </summary>
-        /// <summary>
         /// Attachments belong to their issues and are not deleted from the gallery (its delete
         /// button stays blocked).
         /// </summary>
@@ -57,6 +53,10 @@ namespace ui.screens.gallery.mvc {
             return false;
         }
 
+        /// <summary>
+        /// A PDF opens externally, with a busy indicator shown until it opens; an image opens in
+        /// the full view.
+        /// </summary>
         public override void Action() {
             if (aux.TypeHelper.IsTypeOf(Attachment, Marker.BaseAttachmentComment.MimeEnum.Pdf)) {
                 IsIndicatorVisible = true;
