@@ -465,6 +465,30 @@ namespace DorviLin
 			}, false);
 		}
 
+		/// <summary>
+		/// Converts a project of version 2 (asStrings: bucket, path) to version 4 in place, on a pool
+		/// thread; asBool converts the viewer's scene too. Answers MsgArg (result, info).
+		/// </summary>
+		public void rpcTaskConvert2to4(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress)
+		{
+			var arg = MsgArg.Deserialize(data);
+			string bucket = arg.asStrings.list[0], path = arg.asStrings.list[1];
+			ThreadPool.QueueUserWorkItem((_state) =>
+			{
+				ResultInfo res;
+				try
+				{
+					using (var project = ralveto.Project.Open(path, string.IsNullOrEmpty(bucket) ? null : bucket))
+						res = project == null ? new ResultInfo(Result.NotFound, path) : amazon.lib.Utils.convertProject2to4(project, true, arg.asBool.val);
+				}
+				catch (Exception e)
+				{
+					res = new ResultInfo(Result.Exception, e.Message);
+				}
+				answer(MsgArg.SerializeToBytes(new MsgArg { asInt = new MsgArgInt { val = (int)res.res }, asString = res.info }));
+			});
+		}
+
 		public void rpcOnEnableConnect(AppCommon from, byte[] data)
 		{
 			bool enable = MsgArg.Deserialize(data).asBool.val;

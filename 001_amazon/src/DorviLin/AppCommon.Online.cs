@@ -17,7 +17,7 @@ namespace DorviLin
                     done();
                 return;
             }
-            rpc.request(share, "rpcRequestOnlineState", null, (RPC.Result res, byte[] data) =>
+            share.rpc.request("rpcRequestOnlineState", null, (RPC.Result res, byte[] data) =>
             {
                 if (res == RPC.Result.OK && data != null)
                     Web.OnSharedOnlineState(MsgOnline.Deserialize(data));
@@ -34,7 +34,7 @@ namespace DorviLin
                 asStrings = new MsgStrings { list = new System.Collections.Generic.List<string> { reference.BucketName ?? string.Empty, reference.FilePath } },
                 asBool = new MsgArgBool { val = convertViewer },
             };
-            rpc.task(appShare, "rpcTaskConvert2to4", MsgArg.SerializeToBytes(arg), (RPC.Result res, byte[] data) =>
+            appShare.rpc.task("rpcTaskConvert2to4", MsgArg.SerializeToBytes(arg), (RPC.Result res, byte[] data) =>
             {
                 if (res != RPC.Result.OK || data == null)
                 {

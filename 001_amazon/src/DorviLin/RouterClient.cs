@@ -170,7 +170,7 @@ namespace DorviLin
         /// The lock serialises writers, so two frames never interleave their header and payload on
         /// the pipe.
         /// </summary>
-        public bool write(Msg msg)
+        public virtual bool write(Msg msg)
         {
             lock (this)
             {
@@ -266,7 +266,7 @@ namespace DorviLin
         /// ASCII id. The client then opens the "in"+id pipe for writing and the "out"+id pipe for
         /// reading. Returns false if any step fails.
         /// </summary>
-        public bool Start(int timeout)
+        public virtual bool Start(int timeout)
         {
             if (connected)
             {

@@ -125,7 +125,7 @@ namespace DorviLin
 
 		/// <summary>answer gets the UNC path of 'path' when it lies on a network share (else what the service found).</summary>
 		public void ValidateUNC( string path, Action<string> answer ) {
-			rpc.request( appShare, "rpcRequestValidateUNC", MsgArg.SerializeToBytes( new MsgArg { asString = path } ), ( res, data ) => {
+			appShare.rpc.request( "rpcRequestValidateUNC", MsgArg.SerializeToBytes( new MsgArg { asString = path } ), ( res, data ) => {
 				answer( res == RPC.Result.OK && data != null ? MsgArg.Deserialize( data ).asString : path );
 			} );
 		}

@@ -448,7 +448,7 @@ namespace amazon.lib
                 }
                 dbc.Insert(rev);
                 project_revision = rev;
-                dbc.Update(new vrcl_db.ProjectProp() { id = vrcl_db.ProjectPropType.is_valid, asBool = true });
+                dbc.Update(new vrcl_db.ProjectProp() { id = vrcl_db.ProjectPropType.project_created, asBool = true });
                 dbc.Update(new vrcl_db.ProjectProp() { id = vrcl_db.ProjectPropType.bucket_name, asString = prj2.Params.bucketName });
                 if (vim.UserInfo.CurrentUser.ServerRegion != null)
                 {

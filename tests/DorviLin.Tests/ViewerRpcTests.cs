@@ -1,0 +1,70 @@
+using System.IO;
+using amazon.lib;
+using Xunit;
+using Program = DorviLin.Tests.LocalPrograms.Program;
+
+namespace DorviLin.Tests
+{
+	/// <summary>
+	/// The viewer's requests to the service and the service's answers, each program in its own domain
+	/// (LocalPrograms) with only the pipes swapped.
+	/// </summary>
+	public class ViewerRpcTests
+	{
+		// what the viewer's Platform does when it runs beside the service
+		static void startViewer()
+		{
+			Web.CheckConnectStart(true);
+			ViewerMaster.OnAwake();
+		}
+
+		[Fact]
+		public void SharedLocationPathIsCheckedByTheService()
+		{
+			using (var programs = new LocalPrograms())
+			{
+				var viewer = programs.Start(startViewer);
+				viewer.Run(() => ViewerMaster.instance.ValidateUNC("shared/../projects", unc => Program.Note("unc", unc)));
+				Assert.True(viewer.Until(() => Program.Noted("unc") != null));
+				Assert.Equal(Path.GetFullPath("projects"), viewer.Get(() => Program.Noted("unc")));
+			}
+		}
+
+		[Fact]
+		public void ServiceConvertsAVersion2ProjectInPlace()
+		{
+			using (var programs = new LocalPrograms())
+			{
+				// the service's session, as it restores it at start from the saved ticket
+				programs.Service.Run(() => RevisionControl.CreateTicket("user@example.com&token", "user@example.com", null));
+				var viewer = programs.Start(startViewer);
+				viewer.Run(() =>
+				{
+					var dir = Path.Combine(Path.GetTempPath(), "DorviLin.Tests." + System.Guid.NewGuid().ToString("N"));
+					Directory.CreateDirectory(dir);
+					Program.Note("dir", dir);
+					var path = Path.Combine(dir, "House.vimproj");
+					using (var zip = ralveto.Project.CreateZIP(path))
+					{
+						zip.ReplaceFileInZIP("notes/a.txt", new MemoryStream(new byte[] { 1 }));
+						zip.FlushAndSave();
+					}
+					var project = ralveto.Project.Open(path);
+					Program.Note("project", project);
+					RevisionControl.RequestConvertProject2to4(project, true, false, res => Program.Note("converted", res.ToString()), null, false);
+				});
+				Assert.True(viewer.Until(() => Program.Noted("converted") != null));
+				try
+				{
+					Assert.Equal(ResultInfo.Ok.ToString(), viewer.Get(() => Program.Noted("converted")));
+					// the viewer's project reopens as the version 4 folder the service made
+					Assert.Equal("v4.00", viewer.Get(() => ((ralveto.Project)Program.Noted("project")).Params.version));
+				}
+				finally
+				{
+					Directory.Delete((string)viewer.Get(() => Program.Noted("dir")), true);
+				}
+			}
+		}
+	}
+}
