@@ -744,7 +744,7 @@ public sealed partial class SceneBuilder2
                         vim.MaterialDef pmat = materialsMem[k].def;
                         // Animated GIF and video materials are drawn without shadow casting or
                         // receiving.
-                        if (motionMaterialTypes.Contains(pmat.materialType))
+                        if (pmat.materialType == vim.MaterialDef.MaterialType.MotionGIF3D || pmat.materialType == vim.MaterialDef.MaterialType.MotionVIDEO3D)
                         {
                             Graphics.DrawMesh(mesh, mx, materials[k], 0, cam, k, null, false, false);
                         }

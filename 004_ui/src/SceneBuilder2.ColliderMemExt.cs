@@ -33,25 +33,6 @@ public sealed partial class SceneBuilder2
     private Func<ObjectColliderMem, bool, int> getLayerTypeOrSemantic;
 
     /// <summary>
-    /// Material types drawn without shadows (animated GIF and video materials). The scene schema in
-    /// the tree names no such types, so the set holds whichever of MotionGIF3D and MotionVIDEO3D
-    /// the schema declares.
-    /// </summary>
-    private static readonly System.Collections.Generic.HashSet<MaterialDef.MaterialType> motionMaterialTypes = MotionMaterialTypes();
-
-    private static System.Collections.Generic.HashSet<MaterialDef.MaterialType> MotionMaterialTypes()
-    {
-        var set = new System.Collections.Generic.HashSet<MaterialDef.MaterialType>();
-        foreach (MaterialDef.MaterialType type in Enum.GetValues(typeof(MaterialDef.MaterialType)))
-        {
-            string name = type.ToString();
-            if (name == "MotionGIF3D" || name == "MotionVIDEO3D")
-                set.Add(type);
-        }
-        return set;
-    }
-
-    /// <summary>
     /// Line where two planes meet, as a ray with a unit direction. False when the planes are
     /// parallel (or nearly so), as there is then no single line.
     /// </summary>

@@ -52,6 +52,8 @@ namespace vim
 			GRASS_HIGH = 17,
 			VERT_SPRITE = 18,
 			VERT_SPRITE16 = 19,
+			MotionGIF3D = 20,
+			MotionVIDEO3D = 21,
 		}
 		public MaterialDef.MaterialType materialType
 		{ get; set; }
