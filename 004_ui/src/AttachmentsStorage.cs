@@ -62,14 +62,14 @@ public class AttachmentsStorage : MonoBehaviour
         {
             // onFinish runs on both paths, whether or not the request succeeded, and also when the
             // comment has no known marker.
-            Marker.api.RequestAttachment(marker, comment, small: false, answer: delegate(amazon.lib.ResultInfo res, string file_name)
+            Marker.api.RequestAttachment(marker, comment, force_request: false, completeFunc: delegate(amazon.lib.ResultInfo res, string file_name)
             {
                 if (res.IsOk)
                     aux.DocumentHelper.Preview(file_name);
 
                 if (null != onFinish)
                     onFinish();
-            });
+            }, force_check_attachment_max_size: true);
         }
         else
         {

@@ -332,14 +332,15 @@ namespace vim
         }
 
         /// <summary>
-        /// Gets the file of an attachment comment (small: its preview): from the cache when there, else downloaded into it.
-        /// Callers asking while a download runs wait for it. answerInMainThread hands the answer to the main thread.
+        /// Gets the file of an attachment comment (small: its preview): from the cache when there (unless force_request),
+        /// else downloaded into it. Callers asking while a download runs wait for it. answerInMainThread hands the answer to
+        /// the main thread. force_check_attachment_max_size refuses an attachment larger than the web's upload limit.
         /// </summary>
-        public void RequestAttachment(Marker marker, Marker.BaseAttachmentComment attachment, bool small, Action<ResultInfo, string> answer = null, bool answerInMainThread = false, ProgressAsyncInterface progress = null)
+        public void RequestAttachment(Marker marker, Marker.BaseAttachmentComment attachment, bool small = false, Action<ResultInfo, string> completeFunc = null, bool answerInMainThread = false, ProgressAsyncInterface progress = null, bool force_request = false, bool force_check_attachment_max_size = false)
         {
-            Action<ResultInfo, string> reply = answer;
-            if (answer != null && answerInMainThread)
-                reply = (r, p) => MainThreadActions.Add(() => answer(r, p));
+            Action<ResultInfo, string> reply = completeFunc;
+            if (completeFunc != null && answerInMainThread)
+                reply = (r, p) => MainThreadActions.Add(() => completeFunc(r, p));
             SMarker sm = projectReference == null || marker == null ? null : cache.Get(marker.GUID);
             SMarker.Comment sc = sm == null || attachment == null || sm.comments == null ? null : sm.comments.Find(c => c.GUID == attachment.GUID);
             if (sc == null)
@@ -348,8 +349,14 @@ namespace vim
                     reply(new ResultInfo(Result.UnexpectedError), null);
                 return;
             }
+            if (force_check_attachment_max_size && attachment.Size > web.MAX_UPLOAD_SIZE())
+            {
+                if (reply != null)
+                    reply(new ResultInfo(Result.RequestEntityTooLarge), null);
+                return;
+            }
             string full_path;
-            if (cache.GetAttachmentFile(sm, sc, small, out full_path) && (small ? sc.requestsSmall : sc.requestsOriginal) == null)
+            if (cache.GetAttachmentFile(sm, sc, small, out full_path) && !force_request && (small ? sc.requestsSmall : sc.requestsOriginal) == null)
             {
                 if (reply != null)
                     reply(ResultInfo.Ok, full_path);
