@@ -56,7 +56,7 @@ public class DocumentsGallery : Screen5
     [SerializeField] ArrowsHotkey arrowsHotkeys;
 
     [NonSerialized] public FilterImpl<DocumentNode> filter = new FilterImpl<DocumentNode>();
-    [NonSerialized] public SimpleFilterViewImpl5 filterInput;
+    public SimpleFilterViewImpl5 filterInput;
 
     DocumentFolder tree; // the root folder node
 

@@ -93,7 +93,8 @@ public sealed class EditProjectMenuController
 			Singleton<FeaturesController>.Instance.CurrentState = ScreensEnum.PROJECT_SCENES_AND_SCHEDULER_SETTINGS_SCREEN;
 		};
 
-		lightingAndMaterialsElement.clickCallback += ViewerMaster.instance.LauchEditor;
+		if (ViewerMaster.instance != null)
+			lightingAndMaterialsElement.clickCallback += ViewerMaster.instance.LauchEditor;
 
 		visualsElement.clickCallback +=  () =>
 		{

@@ -76,11 +76,12 @@ public class GestureSystem : MonoBehaviour {
 	}
 
 	void FinishDrag() {
-		if( drag && handleDragIndx >= 0 && handlers.Count > handleDragIndx ) {
+		// Cleared first: a handler that throws must not leave the next press in a drag it never started.
+		bool wasDrag = drag;
+		drag = false;
+		if( wasDrag && handleDragIndx >= 0 && handlers.Count > handleDragIndx ) {
 			handlers[ handleDragIndx ].FinishDrag();
 		}
-
-		drag = false;
 	}
 
 	int lastTouchCount;

@@ -512,7 +512,7 @@ public class IssueTrackerScreen : MonoBehaviour
 
     void HandleOnCreateMarker()
     {
-        var sm = DorviLin.ViewerMaster.instance.RequestSMarkerFromCad();
+        var sm = DorviLin.ViewerMaster.instance != null ? DorviLin.ViewerMaster.instance.RequestSMarkerFromCad() : null;
         if (sm != null)
         {
             DorviLin.ViewerMaster.CreateNewMarker(sm);

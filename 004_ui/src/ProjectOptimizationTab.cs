@@ -77,7 +77,7 @@ public class ProjectOptimizationTab : ui5.TabScreen
 	{
 		if( Model == null ) return;
 
-		if( ViewerMaster.instance.IsLockHostDB )
+		if( ViewerMaster.instance != null && ViewerMaster.instance.IsLockHostDB )
 		{
 			Trace.Warning( UserText.ErrorProjectIsLocked );
 			return;

@@ -125,7 +125,7 @@ public class ProjectVisualsTab : TabScreen
 
 		// While the host DB is locked nothing is written and the statistics flags are left set for
 		// a later try.
-		if (DorviLin.ViewerMaster.instance.IsLockHostDB)
+		if (DorviLin.ViewerMaster.instance != null && DorviLin.ViewerMaster.instance.IsLockHostDB)
 		{
 			Trace.Warning(UserText.ErrorProjectIsLocked);
 			return;

@@ -40,12 +40,13 @@ public class ScreenBaker : MonoBehaviour {
 
             var screenshot = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
 
-            // iGUI is turned off here and is not turned back on in this method.
+            // iGUI is turned off for the bake and back on when it completes.
             iGUIRoot.instance.setEnabled(false);
             if (VRManager.SteamVRForced) {
                 Singleton<ViveControllersInput>.Instance.ToggleControllersCamera(false);
             }
             Action onComplete = () => {
+                iGUIRoot.instance.setEnabled(true);
                 onBakeFinish(screenshot);
                 Singleton<VRGUI>.Instance.ShowGuiIfItsHidden(false);
                 if (VRManager.SteamVRForced) {

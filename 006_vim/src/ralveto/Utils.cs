@@ -176,6 +176,7 @@ namespace ralveto
 
 		public static void UpdateItemLocation(vim.ItemLocation loc, string relName, string folder, string fullPath = null)
 		{
+			relName = relName ?? string.Empty; // no file: the entry is made against the folder itself
 			if (fullPath == null)
 				fullPath = Path.Combine(folder ?? string.Empty, relName);
 			loc.file_name = SafeMakeRelativePath(folder, relName).Replace('\\', '/');
