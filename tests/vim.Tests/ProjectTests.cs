@@ -57,6 +57,34 @@ namespace vim.Tests
 			}
 		}
 
+		/// <summary>A project of the cloud (as the cloud library's project is).</summary>
+		sealed class CloudProject : Project
+		{
+			public CloudProject(string path) : base(path)
+			{
+				openOrCreateFolderStorage(null);
+			}
+
+			public override bool IsLocal { get { return false; } }
+		}
+
+		[Fact]
+		public void CadBodiesAloneDoNotChangeABranchOfAProjectWithoutSyncedCad()
+		{
+			using (var dir = new TestDir())
+			using (var prj = new CloudProject(dir.File("p.vimproj")))
+			{
+				prj.initProjectV4("P", false);
+				prj.Prj4_selectViewerRevision();
+				Assert.True(prj.Prj4_createRevisionBranch(ProjectBranchType.editor));
+				var dbc = prj.sqliteConnection;
+				var cad = new ralveto.db.Document { uuid = "cad", external_uuid = "cad", type = DocumentType.cad, created_project_revision_id = prj.currentProjectRev.id };
+				dbc.Insert(cad);
+				dbc.Insert(new DocumentContent { uuid = "body", document_id = cad.id, type = DocumentContentType.body, project_revision_id = prj.currentProjectRev.id, location = new byte[] { 1 } });
+				Assert.False(prj.prj4_is_viewer_branch_changed());
+			}
+		}
+
 		[Fact]
 		public void FingerprintTableWithoutRowsFailsTheSchemaCheck()
 		{
@@ -137,8 +165,10 @@ namespace vim.Tests
 			{
 				prj.initProjectV4("P");
 				prj.Prj4_selectViewerRevision();
+				var viewer = prj.currentProjectRev;
 				Assert.True(prj.Prj4_createRevisionBranch(ProjectBranchType.import));
 				var import = prj.currentProjectRev;
+				Assert.False(prj.Prj4_moveImportToViewer(new MoveImportToViewerArgs { import_revision_id = viewer.id }).IsOk);
 				Assert.True(prj.Prj4_AddTrack("imported", Bytes(TrackJson), Bytes("preview"), null));
 
 				Assert.True(prj.Prj4_moveImportToViewer(new MoveImportToViewerArgs { import_revision_id = import.id }).IsOk);

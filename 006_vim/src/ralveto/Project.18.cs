@@ -50,7 +50,7 @@ namespace ralveto
 				return true;
 			if (IsLocal && cur.branch_type == ProjectBranchType.viewer)
 				return true;
-			var q = new bv { vo = this, cur = cur, no_sync_vimed = Params != null && Params.noSyncVimed == true };
+			var q = new bv { vo = this, cur = cur, no_sync_vimed = Prj4_ProjectSettings().no_sync_vimed == 1 };
 			try_transaction_rollback(q.vq);
 			return q.empty;
 		}
@@ -282,6 +282,8 @@ namespace ralveto
 			var res = try_transaction_rollback(q.wa);
 			if (!res.IsOk)
 				return res;
+			if (q.from.branch_type != ProjectBranchType.import)
+				return new ResultInfo(Result.WrongParameters, null, null);
 			res = try_transaction_commit(q.wb);
 			if (!res.IsOk)
 				return res;
