@@ -137,6 +137,7 @@ namespace DorviLin.Tests
 			public void StartService(Wire wire)
 			{
 				this.wire = wire;
+				vim.HostApp.set(vim.HostApp.Runtime.PC, vim.HostApp.Id.DorviLin, false);
 				var server = ServiceServer.Singleton;
 				var router = server.router;
 				// what ServiceServer.Begin does around router.Start(), whose pipes the wire stands in for
@@ -147,6 +148,8 @@ namespace DorviLin.Tests
 				server.appShare = new AppShareMasterServer(master);
 				master.app = server.appShare;
 				server.apps.Add(server.appShare);
+				// what AppShareMasterServer.OnlineStart reads, without its connection checks
+				Web.ProxySettings = ralveto.Utils.GlobalConfig.GetProxySettings();
 				var inputMsg = nonPublic(typeof(RouterServer), "inputMsg");
 				begin(server, frame => inputMsg.Invoke(router, new object[] { router.peers[frame.peer], frame.Msg }));
 			}
@@ -242,6 +245,14 @@ namespace DorviLin.Tests
 				foreach (var t in threads)
 					t.Join();
 			}
+		}
+
+		/// <summary>The service's session, as its start restores it from the saved ticket.</summary>
+		public static void RestoredSession()
+		{
+			Web.ProxySettings = new ralveto.Utils.ProxySetting { IsOn = true, host = "proxy.example.com", port = 3128 };
+			var region = new vim.ServerNode { id = "local", name = "this machine", services = new vim.Urls { api = new vim.UserInfo.ServerInfo { host = "localhost", port = 8080 } } };
+			RevisionControl.CreateTicket("user@example.com&token", "user@example.com", region);
 		}
 
 		readonly Wire wire = new Wire();

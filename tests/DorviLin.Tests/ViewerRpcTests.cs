@@ -14,6 +14,7 @@ namespace DorviLin.Tests
 		// what the viewer's Platform does when it runs beside the service
 		static void startViewer()
 		{
+			vim.HostApp.set(vim.HostApp.Runtime.Windows, vim.HostApp.Id.EVVIREL_CLOUD_VIEWER_APP, false);
 			Web.CheckConnectStart(true);
 			ViewerMaster.OnAwake();
 		}
@@ -35,8 +36,7 @@ namespace DorviLin.Tests
 		{
 			using (var programs = new LocalPrograms())
 			{
-				// the service's session, as it restores it at start from the saved ticket
-				programs.Service.Run(() => RevisionControl.CreateTicket("user@example.com&token", "user@example.com", null));
+				programs.Service.Run(LocalPrograms.RestoredSession);
 				var viewer = programs.Start(startViewer);
 				viewer.Run(() =>
 				{

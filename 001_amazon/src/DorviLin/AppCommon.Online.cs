@@ -46,11 +46,35 @@ namespace DorviLin
             }, progress);
         }
 
-        //when the share app connects, the online state of this process follows it
+        //when the share app connects, the online state of this process follows it, and the log in,
+        //log out, proxy change and connection check of this process (a mirror) are made by it
         public void webShareOnlineOnConnected(AppClient app)
         {
-            if (app is AppShareMirrorClient)
-                webShareOnlineRequestState(null);
+            var share = app as AppShareMirrorClient;
+            if (share == null)
+                return;
+            RevisionControl.sharedOnlineLoginDelegate = (userName, password, region, rememberMe, answer) =>
+                share.rpc.request("rpcRequestOnlineLogin", MsgOnline.SerializeToBytes(new MsgOnline { email = userName, pwd = new string(password), region = region == null ? null : LitJson.JsonMapper.ToJson(region), remember_me = rememberMe }),
+                    (res, data) => onlineAnswer(res, data, (msg, info) => answer(msg == null || string.IsNullOrEmpty(msg.region) ? region : LitJson.JsonMapper.ToObject<vim.ServerNode>(msg.region), info)));
+            RevisionControl.sharedOnlineLogoutDelegate = (answer) =>
+                share.rpc.request("rpcRequestOnlineLogout", null, (res, data) => onlineAnswer(res, data, (msg, info) => answer(info)));
+            Web.sharedOnlineProxyDelegate = (answer) =>
+                share.rpc.request("rpcRequestOnlineProxy", MsgOnline.SerializeToBytes(Web.ShareOnlineGetMsg()), (res, data) => onlineAnswer(res, data, (msg, info) => { if (answer != null) answer(info.res); }));
+            Web.sharedOnlineForceUpdateDelegate = () => share.rpc.action("rpcActionOnlineForceUpdate", null, share);
+            webShareOnlineRequestState(null);
+        }
+
+        //the share app's answer to a log in, log out or proxy change: its online state is taken over, then done gets the result
+        static void onlineAnswer(RPC.Result res, byte[] data, Action<MsgOnline, ResultInfo> done)
+        {
+            if (res != RPC.Result.OK || data == null)
+            {
+                done(null, new ResultInfo(Result.EConnect, string.Format("DorviLin rpc.error {0}", res)));
+                return;
+            }
+            var msg = MsgOnline.Deserialize(data);
+            Web.OnSharedOnlineState(msg);
+            done(msg, new ResultInfo((Result)msg.res, msg.res_info));
         }
     }
 

@@ -86,9 +86,11 @@ namespace BribeRo
 			timerTick.Interval = new TimeSpan(TICK_PERIOD);
 			timerTick.Start();
 
-			// The constructor registers itself in ShareGUI. The service answers the connect and
+			// The online state (connection, proxy, login) follows the service's (rpcActionOnline, and
+			// the state asked for once the service connects). The service answers the connect and
 			// then sends its requests (rpcRequestExport, rpcRequestImportShedule, ...).
-			new AppShareGUIMaster(new AppConfig { type = AppType.ShareGUI, major_version = 0, minor_version = 1 });
+			Web.CheckConnectStart(true);
+			ShareGUI = new AppShareGUIMaster(new AppConfig { type = AppType.ShareGUI, major_version = 0, minor_version = 1 });
 			ServiceClient.Singleton.Init(ShareGUI, AppShareGUIMaster.NewAppMirror);
 			ServiceClient.Singleton.Begin(30, false, (connected) =>
 			{

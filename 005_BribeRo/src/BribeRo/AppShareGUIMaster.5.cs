@@ -37,6 +37,15 @@ namespace BribeRo
 				App.OpAppExit(0);
 		}
 
+		/// <summary>
+		/// Once the service's share app connects, the online state follows it (as the viewer's does).
+		/// </summary>
+		public override void OnConnected(AppClient app)
+		{
+			base.OnConnected(app);
+			webShareOnlineOnConnected(app);
+		}
+
 		// **********************************************************************************
 		// windows
 

@@ -13,7 +13,6 @@ namespace BribeRo
     {
         public AppShareGUIMaster(DorviLin.AppConfig config) : base(config)
         {
-            App.ShareGUI = this;
         }
 
         public DorviLin.Usr usr = new Usr();
