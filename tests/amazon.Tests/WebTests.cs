@@ -42,6 +42,8 @@ namespace amazon.Tests
 		public void Dispose()
 		{
 			listener.Close();
+			UserInfo.CurrentUser = null;
+			ralveto.Utils.LocalClockOffset = 0;
 			if (Directory.Exists(settings))
 				Directory.Delete(settings, true);
 		}
@@ -50,23 +52,44 @@ namespace amazon.Tests
 		Func<string> serveOnce(string reply)
 		{
 			string url = null;
-			var thread = new Thread(() =>
-			{
-				try
-				{
-					var context = listener.GetContext();
-					url = context.Request.RawUrl;
-					var bytes = Encoding.UTF8.GetBytes(reply);
-					context.Response.ContentType = "application/json";
-					context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-					context.Response.Close();
-				}
-				catch (Exception) // the listener closed before a request came
-				{
-				}
-			});
+			var thread = new Thread(() => answer((u, body) => { url = u; return reply; }));
 			thread.Start();
 			return () => { thread.Join(10000); return url; };
+		}
+
+		// answers every request, until the listener closes, with what reply gives for its url and body
+		void serve(Func<string, string, string> reply)
+		{
+			new Thread(() => { while (answer(reply)) { } }) { IsBackground = true }.Start();
+		}
+
+		bool answer(Func<string, string, string> reply)
+		{
+			try
+			{
+				var context = listener.GetContext();
+				string body;
+				using (var reader = new StreamReader(context.Request.InputStream))
+					body = reader.ReadToEnd();
+				var bytes = Encoding.UTF8.GetBytes(reply(context.Request.RawUrl, Uri.UnescapeDataString(body)));
+				context.Response.ContentType = "application/json";
+				context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+				context.Response.Close();
+				return true;
+			}
+			catch (Exception) // the listener closed before a request came
+			{
+				return false;
+			}
+		}
+
+		static void turnWorkersQueue(Func<bool> until)
+		{
+			for (int i = 0; i < 200 && !until(); i++)
+			{
+				Thread.Sleep(50);
+				((RevisionControl.WorkersQueue)RevisionControl.workersQueue).update();
+			}
 		}
 
 		static string param(string url, string name)
@@ -119,17 +142,141 @@ namespace amazon.Tests
 			System.Collections.Generic.List<ralveto.Project.TeamUser> team = null;
 			RevisionControl.GetLicenseTeam(7, (r, t) => { res = r; team = t; });
 			var url = asked();
-			for (int i = 0; i < 100 && team == null; i++)
-			{
-				Thread.Sleep(50);
-				((RevisionControl.WorkersQueue)RevisionControl.workersQueue).update();
-			}
+			turnWorkersQueue(() => team != null);
 			Assert.StartsWith("/", url);
 			Assert.Contains("license/7/team", url.Substring(0, url.IndexOf('?')));
 			Assert.Equal(Result.Ok, res);
 			// the invited member stays in the list; the owner is found by its access level
 			Assert.Equal(new[] { "ann@x.org", "bob@x.org" }, team.Select(u => u.EMail));
 			Assert.Equal(11, team.Find(u => u.AccessLevel == (int)ralveto.Project.TeamUser.AccessLevelEnum.Owner).MemberId);
+		}
+
+		static void logIn()
+		{
+			UserInfo.CurrentUser = new UserInfo(new Ticket("Ann Lee&token5&&5"), "ann@x.org", null);
+		}
+
+		[Fact]
+		public void ListRepliesComeAsBareArrays()
+		{
+			Web.ProxySettings = Web.ReadProxySettingFunc();
+			logIn();
+			var asked = serveOnce("[{\"email\":\"ann@x.org\",\"period\":7,\"active\":true},{\"email\":\"bob@x.org\",\"period\":1}]");
+			Result res = Result.ERROR_ABORT;
+			System.Collections.Generic.List<RevisionControl.ProjectReportMember> members = null;
+			RevisionControl.Request_ProjectReportMembersGet(new ralveto.ProjectReference("p9", null), (r, list) => { res = r; members = list; });
+			turnWorkersQueue(() => members != null);
+			Assert.Contains("project/p9/report/members", asked());
+			Assert.Equal(Result.Ok, res);
+			Assert.Equal(new[] { "ann@x.org", "bob@x.org" }, members.Select(m => m.email));
+			Assert.Equal(7, members[0].period);
+		}
+
+		[Fact]
+		public void NewIssueAndCommentNameTheirProjectAndIssue()
+		{
+			Web.ProxySettings = Web.ReadProxySettingFunc();
+			logIn();
+			var bodies = new System.Collections.Concurrent.ConcurrentDictionary<string, string>();
+			serve((url, body) => { bodies[url.Substring(0, url.IndexOf('?'))] = body; return "{\"result\":0}"; });
+			var api = new MarkerWebAPI();
+			var marker = new SMarker { guid = Guid.NewGuid().ToString() };
+			var project = new ralveto.ProjectReference("p9", null);
+			int answered = 0;
+			api.MarkerOperationExec(new SMarkerOperation { code = SMarkerOperation.Code.Add, projectReference = project, in_marker = marker }, (r, op) => { Assert.True(r.IsOk); answered++; });
+			api.MarkerOperationExec(new SMarkerOperation { code = SMarkerOperation.Code.AddComments, projectReference = project, in_marker = marker,
+				in_comments = new System.Collections.Generic.List<SMarker.Comment>() }, (r, op) => { Assert.True(r.IsOk); answered++; });
+			turnWorkersQueue(() => answered == 2);
+			Assert.Equal(2, answered);
+			Assert.Contains("project_id=p9", bodies.First(kv => kv.Key.EndsWith("issue/add")).Value);
+			Assert.Contains("issue_id=" + marker.guid, bodies.First(kv => kv.Key.EndsWith("comment/add")).Value);
+		}
+
+		// NTP time: seconds since 1900 and a binary fraction, big-endian
+		static void ntpTime(byte[] packet, int offset, DateTime time)
+		{
+			long ticks = (time - new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc)).Ticks;
+			ulong seconds = (ulong)(ticks / TimeSpan.TicksPerSecond), fraction = ((ulong)(ticks % TimeSpan.TicksPerSecond) << 32) / TimeSpan.TicksPerSecond;
+			for (int i = 3; i >= 0; i--, seconds >>= 8, fraction >>= 8)
+			{
+				packet[offset + i] = (byte)seconds;
+				packet[offset + 4 + i] = (byte)fraction;
+			}
+		}
+
+		[Fact]
+		public void FreshLoginBringsTheUsersServersAndTheirClockDatesNewIssues()
+		{
+			Web.ProxySettings = Web.ReadProxySettingFunc();
+			Web.IsConnected = true;
+			// the time server of the user's region: an hour ahead of this machine
+			using (var ntp = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+			{
+				new Thread(() =>
+				{
+					try
+					{
+						IPEndPoint from = null;
+						ntp.Receive(ref from);
+						var reply = new byte[48];
+						reply[0] = (4 << 3) | 4;
+						reply[1] = 1;
+						ntpTime(reply, 32, DateTime.UtcNow.AddHours(1));
+						ntpTime(reply, 40, DateTime.UtcNow.AddHours(1));
+						ntp.Send(reply, reply.Length, from);
+					}
+					catch (Exception) // closed before a query came
+					{
+					}
+				}) { IsBackground = true }.Start();
+				var ntpPort = ((IPEndPoint)ntp.Client.LocalEndPoint).Port;
+				serve((url, body) => url.Contains("/user/?") || url.Contains("/user?")
+					? "{\"result\":0,\"id\":\"5\",\"ntp\":{\"host\":\"127.0.0.1\",\"port\":" + ntpPort + "},\"storage\":{\"host\":\"storage.local\"}}"
+					: "{\"result\":0,\"ticket\":\"token5\",\"user\":{\"id\":\"5\",\"firstname\":\"Ann\",\"lastname\":\"Lee\"}}");
+
+				ServerNode region = null;
+				ResultInfo res;
+				string userName;
+				RevisionControl.Login("ann@x.org", "secret".ToCharArray(), ref region, out res, out userName);
+				Assert.True(res.IsOk, res.ToString());
+				Assert.Equal("Ann", userName);
+
+				// the user's servers come after the log-in, as they do for a kept ticket
+				turnWorkersQueue(() => UserInfo.CurrentUser.State == UserInfo.UserState.Ready);
+				Assert.Equal(UserInfo.UserState.Ready, UserInfo.CurrentUser.State);
+				Assert.Equal("storage.local", UserInfo.CurrentUser.ServerStorage.host);
+				Assert.Equal(RevisionControl.WaitUpdateUserCapsInfo(null).res, Result.Ok);
+
+				for (int i = 0; i < 200 && ralveto.Utils.LocalClockOffset == 0; i++)
+					Thread.Sleep(50);
+				var created = new Marker(Guid.NewGuid(), "ann@x.org", null, null).Created;
+				Assert.InRange((created - DateTime.UtcNow).TotalMinutes, 59, 61);
+			}
+		}
+
+		[Fact]
+		public void RefusedStorageAccessEndsTheRequestWithTheServersReason()
+		{
+			Web.ProxySettings = Web.ReadProxySettingFunc();
+			logIn();
+			var lifeTime = S3Sample.settings.TokenLifeTimeMinutes;
+			S3Sample.settings.TokenLifeTimeMinutes = 0; // the keys expire at once
+			try
+			{
+				int asked = 0;
+				serve((url, body) => Interlocked.Increment(ref asked) == 1
+					? "{\"result\":0,\"AccessKeyId\":\"key\",\"SecretAccessKey\":\"secret\",\"SessionToken\":\"session\"}"
+					: "{\"result\":-20,\"message\":\"project closed\"}");
+				amazon.lib.User user;
+				Assert.True(amazon.lib.User.GetUser(out user, false, "p9").IsOk);
+				var refused = Assert.Throws<ResultException>(() => { user.Credentials.GetCredentials(); });
+				Assert.Contains("project closed", refused.Message);
+				Assert.Equal(2, asked);
+			}
+			finally
+			{
+				S3Sample.settings.TokenLifeTimeMinutes = lifeTime;
+			}
 		}
 	}
 }

@@ -308,7 +308,7 @@ namespace amazon.lib
                     var it = item;
                     bool retry = it.attempCount++ < uploadState.maxUploadAttemps;
 
-                    var  cancel = e as RevisionControl.UserCancelException;
+                    var  cancel = e as Amazon.Util.AWSSDKUtils.IUserCancelException;
                     if (cancel != null) {
                         retry = false;
                         Log.Write ("CANCELING uploading item '{0}'", toRelPath (item.LocalPath));

@@ -344,7 +344,7 @@ namespace amazon.lib {
 								// maxUploadAttemps = 3 the item is retried after failures 1, 2 and
 								// 3 and gives up on the fourth, four tries in all.
 								repeatUploading = attempCount++ < context.maxUploadAttemps;
-								if (ex is RevisionControl.UserCancelException || BelbevikProgressArgs.Canceled) {
+								if (ex is AWSSDKUtils.IUserCancelException || BelbevikProgressArgs.Canceled) {
 									repeatUploading = false;
 									Log.Write("CANCELING uploading item '{0}'", context.project.toRelPath(contentPath.LocalPath));
 									state = State.ErrorUploaded;

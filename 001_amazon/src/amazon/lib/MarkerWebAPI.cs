@@ -124,7 +124,7 @@ namespace amazon.lib
             switch (op.code)
             {
                 case SMarkerOperation.Code.Add:
-                    reply = Web.Request(Web.Methods.markerAdd, out res, Web.PROJECT_ID_TAG, pid, "data", encode(op.in_marker));
+                    reply = Web.Request(Web.Methods.markerAdd, out res, "project_id", pid, "data", encode(op.in_marker));
                     if (res.IsOk)
                         op.out_marker = decode(reply) ?? op.in_marker;
                     return res;
@@ -161,7 +161,7 @@ namespace amazon.lib
                     }
                     return res;
                 case SMarkerOperation.Code.AddComments:
-                    reply = Web.Request(Web.Methods.markerCommentAdd, out res, Web.MARKER_ID_TAG, mid, "comments", encodeComments(op.in_comments));
+                    reply = Web.Request(Web.Methods.markerCommentAdd, out res, "issue_id", mid, "comments", encodeComments(op.in_comments));
                     if (res.IsOk)
                         op.out_comments = decodeComments(reply);
                     return res;

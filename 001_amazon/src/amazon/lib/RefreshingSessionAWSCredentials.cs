@@ -37,9 +37,10 @@ namespace amazon.lib {
 
 		protected override CredentialsRefreshState GenerateNewCredentials() {
 			JsonData json = null;
-			// The result is not checked, so json must come back filled in or the indexers below
-			// fail.
+			// A refused access ends the storage request that needed the keys, with the server's reason.
 			var result = currentUser.projectGetAccess(ref json);
+			if (!result.IsSucceeded || json == null)
+				throw new ResultException("Request 'amazon.getAccess' failed : " + result);
 			string key = (string)json["AccessKeyId"];
 			string secret = (string)json["SecretAccessKey"];
 			string token = (string)json["SessionToken"];

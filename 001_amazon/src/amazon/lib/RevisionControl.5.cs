@@ -390,11 +390,12 @@ namespace amazon.lib
         #endregion
 
         /// <summary>
-        /// Brings a cloud project's local copy up to the cloud head revision. It returns
+        /// Brings a cloud project's local copy up to the cloud head revision (or up to 'revision'
+        /// when one is given). It returns
         /// InvalidParameter, NotLogged or InternetNotFound before doing any work, and turns
         /// exceptions into Unknown.
         /// </summary>
-        static ResultInfo BackgroungUpdateProject(Project _project, ralveto.ProgressAsyncInterface progress)
+        static ResultInfo BackgroungUpdateProject(Project _project, ralveto.ProgressAsyncInterface progress, int revision = -1)
         {
             if (_project == null)
                 return new ResultInfo(Result.InvalidParameter, "project == null");
@@ -425,8 +426,9 @@ namespace amazon.lib
                 int fromRevisionNumber = UpdatedRevisionNumber < projectV4LastRevisionNumber ?
                     UpdatedRevisionNumber :
                     projectV4LastRevisionNumber;
-                if (fromRevisionNumber < projectInfo.revision.number) {
-                    resInfo = project.updateV4(fromRevisionNumber + 1, projectInfo.revision.number, progress);
+                int toRevisionNumber = revision >= 0 && revision < projectInfo.revision.number ? revision : projectInfo.revision.number;
+                if (fromRevisionNumber < toRevisionNumber) {
+                    resInfo = project.updateV4(fromRevisionNumber + 1, toRevisionNumber, progress);
                     if (!resInfo.IsOk)
                         return resInfo;
                     // If the update succeeds but storing the new last-revision property fails, the

@@ -256,7 +256,7 @@ namespace amazon.lib
             }
         }
 
-        public class UserCancelException : Exception
+        public class UserCancelException : Exception, AWSSDKUtils.IUserCancelException
         {
         }
 

@@ -42,8 +42,8 @@ namespace amazon.lib
         /// Reads a reply {result, message, ...} (unwrapped from the senders' {"response",
         /// "contentType"}): the server's result becomes the Result, its
         /// message the info, and the whole reply is returned (its "data", "count" and other
-        /// members are read by the callers). A reply that is no JSON object gives
-        /// FailedJSONAnswer and null. A wrong signature of a signed request is logged.
+        /// members are read by the callers); a bare array (a list) is returned with OK. Any other
+        /// reply gives FailedJSONAnswer and null. A wrong signature of a signed request is logged.
         /// </summary>
         internal static JsonData ParseServerRespond(string requestString, string contentType, string responseFromServer, out ResultInfo resInfo, bool checkSignature)
         {
@@ -71,13 +71,14 @@ namespace amazon.lib
                 data.TryGetValue("contentType", out replyType);
                 return ParseServerRespond(requestString, replyType ?? string.Empty, body, out resInfo, checkSignature);
             }
-            if (!data.IsObject)
+            if (!data.IsObject && !data.IsArray)
             {
                 resInfo = new ResultInfo(Result.FailedJSONAnswer, "answer is not an object");
                 return null;
             }
 
-            int apiResult = 0;
+            // a list is answered as a bare array, which carries no result of its own
+            int apiResult = data.IsArray ? (int)WebAPIResult.DATA_ARRAY : 0;
             data.TryGetValue("result", out apiResult);
             string message;
             data.TryGetValue("message", out message);

@@ -8,6 +8,8 @@ using Amazon.Runtime;
 using Aliyun.OSS;
 using WebSocketSharp;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("amazon.Tests")]
+
 namespace amazon.lib
 {
     class AmazonDBException : Exception

@@ -55,7 +55,8 @@ namespace amazon.lib.SNTP
 		public static SNTPData LastData { get; private set; }
 
 		/// <summary>
-		/// Queries the user's time server, when the user's servers name one.
+		/// Queries the user's time server, when the user's servers name one: its answer sets the
+		/// clock offset that the issue and comment times take (ralveto.Utils.LocalClockOffset).
 		/// </summary>
 		public static void OnConnectionEstablished()
 		{
@@ -69,7 +70,10 @@ namespace amazon.lib.SNTP
 			{
 				var args = Query(host, port);
 				if (args.Succeeded)
+				{
 					LastData = args.Data;
+					ralveto.Utils.LocalClockOffset = args.Data.LocalClockOffset.TotalSeconds;
+				}
 				else
 					Log.Write("SNTPClient: {0}", args.ErrorData.ErrorText);
 				var handler = QueryServerCompleted;
