@@ -51,6 +51,8 @@ namespace iGUI
 
 		public bool isRectStatic = true;
 
+		/// <summary>The container on the parent object (found from the hierarchy when the rectangles are computed).</summary>
+		[NonSerialized]
 		public iGUIContainer container;
 
 		/// <summary>The elements on the child objects, in draw order (filled by containers; empty for other elements).</summary>

@@ -4,9 +4,9 @@ using System;
 namespace UnityEngine {
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
 	public sealed class RequireComponent : Attribute {
-		internal Type m_Type0;
-		internal Type m_Type1;
-		internal Type m_Type2;
+		public Type m_Type0;
+		public Type m_Type1;
+		public Type m_Type2;
 
 		public RequireComponent(Type requiredComponent) {
 			m_Type0 = requiredComponent;

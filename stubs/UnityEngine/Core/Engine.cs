@@ -95,7 +95,7 @@ namespace UnityEngine {
 			go.components.Add(c);
 			c.OnAdded();
 			MonoBehaviour mb = c as MonoBehaviour;
-			if(mb != null) {
+			if(mb != null && !go.isAsset) {
 				Register(mb);
 				Sync(mb);
 			}
@@ -136,7 +136,7 @@ namespace UnityEngine {
 
 		/// <summary>Brings a script in line with its object's state: Awake once active, then OnEnable/OnDisable.</summary>
 		internal static void Sync(MonoBehaviour mb) {
-			if(mb.destroyed || mb.go == null) {
+			if(mb.destroyed || mb.go == null || mb.go.isAsset) {
 				return;
 			}
 			bool active = mb.go.activeInHierarchy;

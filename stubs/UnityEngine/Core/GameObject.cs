@@ -9,6 +9,9 @@ namespace UnityEngine {
 		internal readonly List<Component> components = new List<Component>();
 		private bool activeSelfFlag = true;
 
+		/// <summary>True for a prefab: its scripts don't wake or run; its copies (Instantiate) are in the scene.</summary>
+		internal readonly bool isAsset;
+
 		public GameObject() : this("New Game Object") {
 		}
 
@@ -35,11 +38,16 @@ namespace UnityEngine {
 			}
 			if(inScene) {
 				Engine.Register(this);
+			} else {
+				isAsset = true;
 			}
 		}
 
-		/// <summary>A blank prefab: an object with only a Transform that is not part of the scene (Instantiate puts copies there).</summary>
-		internal static GameObject CreatePrefab(string name) {
+		/// <summary>
+		/// Stand-in for a prefab asset made in the editor: an object with only a Transform that is not part of the scene
+		/// (Instantiate puts copies there). A start program builds blank prefabs with it.
+		/// </summary>
+		public static GameObject CreatePrefab(string name) {
 			return new GameObject(name, true, false);
 		}
 

@@ -120,7 +120,7 @@ namespace UnityEngine {
 	/// <summary>
 	/// Assets are files under Application.dataPath/Resources: a path without extension finds "path.*"; images load as
 	/// Texture2D, other files as TextAsset. Prefabs are not files: asked for as a GameObject (or any Object) a path with no
-	/// file gives a blank prefab (an empty object outside the scene, named after the path), ready to be instantiated.
+	/// file gives a blank prefab (a blank model outside the scene: mesh and renderer, named after the path), ready to be instantiated.
 	/// </summary>
 	public static class Resources {
 		private static readonly string[] imageExtensions = { ".png", ".jpg", ".jpeg" };
@@ -145,7 +145,10 @@ namespace UnityEngine {
 				}
 			}
 			if(systemTypeInstance.IsAssignableFrom(typeof(GameObject))) {
-				return GameObject.CreatePrefab(stem);
+				GameObject blank = GameObject.CreatePrefab(stem);
+				blank.AddComponent<MeshFilter>();
+				blank.AddComponent<MeshRenderer>();
+				return blank;
 			}
 			return null;
 		}

@@ -264,8 +264,14 @@ namespace UnityEngine {
 			set { materialList = value != null ? new[] { value } : new Material[0]; }
 		}
 
+		/// <summary>The renderer's own material: a blank one is made on first use when none is set.</summary>
 		public Material material {
-			get { return sharedMaterial; }
+			get {
+				if(materialList.Length == 0) {
+					materialList = new[] { new Material((Shader)null) };
+				}
+				return materialList[0];
+			}
 			set { sharedMaterial = value; }
 		}
 

@@ -503,6 +503,7 @@ namespace UnityEngine.UI {
 	}
 
 	/// <summary>A view onto a larger content rectangle: the content moves by scrolling, dragging or the normalized position.</summary>
+	[RequireComponent(typeof(RectTransform))]
 	public class ScrollRect : UIBehaviour, IBeginDragHandler, IEndDragHandler, IDragHandler, IScrollHandler {
 		[Serializable]
 		public class ScrollRectEvent : UnityEvent<Vector2> {
