@@ -50,7 +50,9 @@ public class FilterImpl<T> : Filter<T>
 			requests.Insert(index + 1, r);
 		}
 		request.OnFilterValueChanged += FireOnFilterChanged;
-		FireOnFilterChanged();
+		// An inactive request lets every item pass: connecting or disconnecting it changes nothing.
+		if (request.IsActive)
+			FireOnFilterChanged();
 	}
 
 	public void DisconnectRequest(FilterRequest<T> request)
@@ -58,7 +60,8 @@ public class FilterImpl<T> : Filter<T>
 		if (!requests.Remove(request))
 			return;
 		request.OnFilterValueChanged -= FireOnFilterChanged;
-		FireOnFilterChanged();
+		if (request.IsActive)
+			FireOnFilterChanged();
 	}
 
 	public bool PassFilter(T item)

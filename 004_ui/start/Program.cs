@@ -15,7 +15,8 @@ namespace ViewerStart
 	{
 		/// <summary>
 		/// The first scene's scripts, in the order they wake: the startup settings first (Platform reads them), the main
-		/// Platform script last (its Awake reaches the others). Every other screen of the viewer joins just before Platform.
+		/// Platform script (its Awake reaches the others) last but those that need what it makes. Every other screen of the
+		/// viewer joins just before Platform.
 		/// </summary>
 		static readonly string[] firstScene =
 		{
@@ -31,13 +32,14 @@ namespace ViewerStart
 			"NotificationBuilder", "NotificationViewer", "LocationService", "LocationController", "FullTeamController", "ProjectSaveAsMessage",
 			"SettingsLayout", "SuperTopToolbar", "MainToolbar", "MainMenu", "ObjectsSearchImpl", "ToggleIssueModes", "ClashToolbar",
 			"IssueTrackerScreen", "InputmodeSelector", "AttachPictureWindow", "ClicksBlockerPanel5", "MarkupEditText", "MarkupManager", "BottomPanel",
-			"RightPanel", "LeftPanel", "CollaborationListOfUsers", "NumberOfUsersInCameraShareRoom",
+			"RightPanel", "LeftPanel", "NumberOfUsersInCameraShareRoom",
 			"MinimapController", "LayersWindow", "LayerItemsWindow", "RoomsWindow", "RoomsInScene", "RoomsInScene5",
-			"ViewPointsPanel", "VRManager", "ViewerVRGUI", "ViveControllersInput", "ViewerIglooControllerBridge", "ArrowsSlaveVRCanves",
-			"CameraShareSlaveVRCanvas", "LoginScreen", "ProfileScreen", "ProjectsScreen", "SceneScreen", "SelectNavigationModeScreen",
+			"ViewPointsPanel", "VRManager", "ViewerVRGUI", "ViveControllersInput", "ViewerIglooControllerBridge", "LoginScreen", "ProfileScreen", "ProjectsScreen", "SceneScreen", "SelectNavigationModeScreen",
 			"NavigationTutorialScreen", "SheetFullViewScreen", "DocumentsGallery", "AttachmentsScreen", "AttachmentFullViewScreen",
 			"VideoTracksScreen", "VideoTrackFullViewScreen", "NewProjectScreen", "ScenesAndScheluderProjectScreen", "UserRightLevelScreen",
 			"ManageRightLevelScreen", "ProjectOptimizationTab", "Platform",
+			// these take the network client, which Platform's Awake makes
+			"CollaborationListOfUsers", "ArrowsSlaveVRCanves", "CameraShareSlaveVRCanvas",
 		};
 
 		/// <summary>
@@ -54,17 +56,18 @@ namespace ViewerStart
 
 		/// <summary>
 		/// The type the scene used where a script names a base type: the iGUI element a script works with holds the elements
-		/// of its fields (a container), text controls were one-line fields and uGUI graphics images.
+		/// of its fields (a container), text controls were one-line fields, uGUI graphics images and scroll bars the project's.
 		/// </summary>
 		static readonly Dictionary<Type, Type> sceneTypes = new Dictionary<Type, Type>
 		{
 			{ typeof(iGUI.iGUIElement), typeof(iGUI.iGUIContainer) },
 			{ typeof(ui.text.TextControl), typeof(ui.text.OnelineField) },
 			{ typeof(UnityEngine.UI.Graphic), typeof(UnityEngine.UI.Image) },
+			{ typeof(UnityEngine.UI.Scrollbar), typeof(MyScrollbar) },
 		};
 
 		/// <summary>How deep placeholders are made for the fields of placeholders (a serializable class is no level).</summary>
-		const int wiringDepth = 5;
+		const int wiringDepth = 8;
 
 		/// <summary>The scene's objects, the project's scripts first made for the scene (depth 0) or for a field (depth 1..).</summary>
 		static readonly List<KeyValuePair<Component, int>> work = new List<KeyValuePair<Component, int>>();
@@ -75,6 +78,7 @@ namespace ViewerStart
 
 		/// <summary>The objects of the prefabs made for prefab fields (not in the scene).</summary>
 		static readonly HashSet<GameObject> prefabs = new HashSet<GameObject>();
+		static readonly Dictionary<GameObject, Component> prefabOwners = new Dictionary<GameObject, Component>();
 
 		public static int Main(string[] args)
 		{
@@ -131,9 +135,13 @@ namespace ViewerStart
 			int platform = types.FindIndex(t => t.Name == "Platform");
 			types.InsertRange(platform < 0 ? types.Count : platform, screens);
 
+			// A script that reads another script of the scene from its own object sat on that script's object.
 			foreach (Type type in types)
 				if (!sceneScripts.Exists(c => c.GetType() == type))
-					sceneScripts.Add(AddScript(NewObject(type.Name, root.transform), type, 0));
+				{
+					Component host = sceneScripts.Find(c => ScriptCode.OwnComponents(type).Contains(c.GetType()));
+					sceneScripts.Add(AddScript(host != null ? host.gameObject : NewObject(type.Name, root.transform), type, 0));
+				}
 			for (int i = 0; i < work.Count; i++)
 				Wire(work[i].Key, work[i].Key, work[i].Value);
 			JoinGui();
@@ -192,8 +200,8 @@ namespace ViewerStart
 		{
 			if (type == null)
 				return null;
-			foreach (Type need in OwnComponents(type))
-				if (go.GetComponent(need) == null)
+			foreach (Type need in ScriptCode.OwnComponents(type))
+				if (go.GetComponentInChildren(need, true) == null && !SceneType(need).IsAbstract)
 					go.AddComponent(SceneType(need));
 			Component script = go.AddComponent(type);
 			foreach (Component c in go.GetComponents<Component>())
@@ -206,97 +214,6 @@ namespace ViewerStart
 		{
 			Type used;
 			return sceneTypes.TryGetValue(type, out used) ? used : type;
-		}
-
-		static readonly Dictionary<Type, List<Type>> ownComponents = new Dictionary<Type, List<Type>>();
-
-		/// <summary>
-		/// What a script reads from its own object (this.GetComponent&lt;T&gt;(), gameObject.GetComponent&lt;T&gt;(), its
-		/// transform as a RectTransform) or requires ([RequireComponent]): in the scene it sat on an object that had them.
-		/// The most derived types come first, so that one component serves the script's reads of its base types.
-		/// </summary>
-		static List<Type> OwnComponents(Type script)
-		{
-			List<Type> found;
-			if (ownComponents.TryGetValue(script, out found))
-				return found;
-			found = new List<Type>();
-			foreach (RequireComponent req in script.GetCustomAttributes(typeof(RequireComponent), true))
-				found.AddRange(new[] { req.m_Type0, req.m_Type1, req.m_Type2 }.Where(t => t != null));
-			for (Type type = script; type != null && type.Assembly == script.Assembly; type = type.BaseType)
-				foreach (Type t in new[] { type }.Concat(type.GetNestedTypes(BindingFlags.NonPublic).Where(n => n.Name.StartsWith("<"))))
-					foreach (MethodBase method in t.GetMethods(Declared).Cast<MethodBase>().Concat(t.GetConstructors(Declared)))
-						ReadsOfOwnObject(method, found);
-			found = found.Select(SceneType).Where(t => typeof(Component).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters).Distinct().ToList();
-			found.Sort((a, b) => Depth(b).CompareTo(Depth(a)));
-			ownComponents[script] = found;
-			return found;
-		}
-
-		const BindingFlags Declared = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-
-		static int Depth(Type type)
-		{
-			int depth = 0;
-			for (; type != null; type = type.BaseType)
-				depth++;
-			return depth;
-		}
-
-		/// <summary>Reads the method's code for GetComponent&lt;T&gt;() called on this (or its game object or transform) and RectTransform casts.</summary>
-		static void ReadsOfOwnObject(MethodBase method, List<Type> found)
-		{
-			MethodBody body;
-			try { body = method.GetMethodBody(); }
-			catch (Exception) { return; }
-			if (body == null)
-				return;
-			byte[] il = body.GetILAsByteArray();
-			Type[] typeArgs = method.DeclaringType.IsGenericType ? method.DeclaringType.GetGenericArguments() : null;
-			Type[] methodArgs = method.IsGenericMethod ? method.GetGenericArguments() : null;
-			for (int i = 1; i + 4 < il.Length; i++)
-			{
-				byte op = il[i];
-				if (op != 0x28 && op != 0x6F && op != 0x74 && op != 0x75)   // call, callvirt, castclass, isinst
-					continue;
-				int token = BitConverter.ToInt32(il, i + 1);
-				try
-				{
-					if (op == 0x74 || op == 0x75)
-					{
-						if (method.Module.ResolveType(token, typeArgs, methodArgs) == typeof(RectTransform))
-							found.Add(typeof(RectTransform));
-						continue;
-					}
-					if ((token >> 24) != 0x2B)   // a generic method instance
-						continue;
-					var called = method.Module.ResolveMethod(token, typeArgs, methodArgs) as MethodInfo;
-					if (called == null || called.Name != "GetComponent" || !called.IsGenericMethod || !OnOwnObject(method, il, i, typeArgs, methodArgs))
-						continue;
-					Type wanted = called.GetGenericArguments()[0];
-					if (!wanted.IsGenericParameter)
-						found.Add(wanted);
-				}
-				catch (Exception)
-				{
-				}
-			}
-		}
-
-		/// <summary>True when the call at il[at] is made on this script, its gameObject or its transform (in an iterator or lambda: the script it belongs to).</summary>
-		static bool OnOwnObject(MethodBase method, byte[] il, int at, Type[] typeArgs, Type[] methodArgs)
-		{
-			if (il[at - 1] == 0x02)   // ldarg.0
-				return !method.DeclaringType.Name.StartsWith("<");
-			if (at < 7 || il[at - 7] != 0x02)
-				return false;
-			int token = BitConverter.ToInt32(il, at - 5);
-			if (il[at - 6] == 0x7B)   // ldfld <>4__this
-				return method.Module.ResolveField(token, typeArgs, methodArgs).Name.EndsWith("__this");
-			if (il[at - 6] != 0x28 && il[at - 6] != 0x6F)
-				return false;
-			string name = method.Module.ResolveMethod(token, typeArgs, methodArgs).Name;
-			return (name == "get_gameObject" || name == "get_transform") && !method.DeclaringType.Name.StartsWith("<");
 		}
 
 		/// <summary>
@@ -312,9 +229,13 @@ namespace ViewerStart
 				{
 					if (field.IsInitOnly || field.IsNotSerialized || !(field.IsPublic || field.IsDefined(typeof(SerializeField), true)))
 						continue;
-					if (field.GetValue(target) != null || FilledByCode(field))
+					if (field.GetValue(target) != null || ScriptCode.UsesOf(type).Filled.Contains(field))
 						continue;
-					object value = Placeholder(field.FieldType, field.Name, owner, depth);
+					Type used = field.FieldType;
+					for (Type user = target.GetType(); user != null && user.Assembly == type.Assembly; user = user.BaseType)
+						if (ScriptCode.UsesOf(user).Casts.TryGetValue(field, out used))
+							break;
+					object value = Placeholder(used ?? field.FieldType, field.Name, owner, depth);
 					if (value != null)
 						field.SetValue(target, value);
 				}
@@ -345,7 +266,10 @@ namespace ViewerStart
 				{
 					GameObject go = prefab ? GameObject.CreatePrefab(name) : NewObject(name, owner.transform);
 					if (prefab)
+					{
 						prefabs.Add(go);
+						prefabOwners[go] = owner;
+					}
 					if (type == typeof(GameObject))
 					{
 						// a blank prefab is a blank model
@@ -377,53 +301,10 @@ namespace ViewerStart
 			return null;
 		}
 
-		static readonly Dictionary<Type, HashSet<FieldInfo>> filledByCode = new Dictionary<Type, HashSet<FieldInfo>>();
-
-		/// <summary>
-		/// True when the field's own class sets it after finding it null (if (field == null) field = ...): the scene left it empty.
-		/// </summary>
-		static bool FilledByCode(FieldInfo field)
-		{
-			Type type = field.DeclaringType;
-			HashSet<FieldInfo> filled;
-			if (!filledByCode.TryGetValue(type, out filled))
-			{
-				var compared = new HashSet<FieldInfo>();
-				var stored = new HashSet<FieldInfo>();
-				foreach (MethodBase method in type.GetMethods(Declared).Concat(type.GetNestedTypes(BindingFlags.NonPublic).SelectMany(n => n.GetMethods(Declared))))
-				{
-					MethodBody body = method.GetMethodBody();
-					byte[] il = body == null ? new byte[0] : body.GetILAsByteArray();
-					for (int i = 0; i + 11 < il.Length; i++)
-						try
-						{
-							if (il[i] == 0x7D && !LookupOnOwnObject(il, i))   // stfld
-								stored.Add(method.Module.ResolveField(BitConverter.ToInt32(il, i + 1)));
-							else if (il[i] == 0x7B && il[i + 5] == 0x14 && il[i + 6] == 0x28   // ldfld; ldnull; call op_Equality
-								&& method.Module.ResolveMethod(BitConverter.ToInt32(il, i + 7)).Name == "op_Equality")
-								compared.Add(method.Module.ResolveField(BitConverter.ToInt32(il, i + 1)));
-						}
-						catch (Exception)
-						{
-						}
-				}
-				compared.IntersectWith(stored);
-				filledByCode[type] = filled = compared;
-			}
-			return filled.Contains(field);
-		}
-
-		/// <summary>True when the value stored at il[at] is what a call on this (or this.gameObject) returned: a lookup, not a new object.</summary>
-		static bool LookupOnOwnObject(byte[] il, int at)
-		{
-			bool called = at >= 6 && (il[at - 5] == 0x28 || il[at - 5] == 0x6F);
-			return called && (il[at - 6] == 0x02 || at >= 11 && il[at - 10] == 0x28 && il[at - 11] == 0x02);
-		}
-
 		/// <summary>
 		/// The GUI asset draws (and gives typed text to) the elements that hang under the iGUIRoot through containers. An
 		/// object that holds elements of the scene and is no element itself groups them: it gets a plain container that
-		/// takes no mouse.
+		/// takes no mouse. The item templates (prefabs) of a GUI script are of its kind: an iGUI element, a uGUI rectangle.
 		/// </summary>
 		static void JoinGui()
 		{
@@ -431,6 +312,13 @@ namespace ViewerStart
 				if (item.Key is iGUI.iGUIElement)
 					for (Transform parent = item.Key.transform.parent; parent != null && parent.GetComponent<iGUI.iGUIElement>() == null; parent = parent.parent)
 						parent.gameObject.AddComponent<iGUI.iGUIContainer>().ignoreMouseOver = true;
+			foreach (var prefab in prefabOwners)
+			{
+				if (prefab.Value.GetComponent<iGUI.iGUIElement>() != null && prefab.Key.GetComponent<iGUI.iGUIElement>() == null)
+					prefab.Key.AddComponent<iGUI.iGUIContainer>();
+				if (prefab.Value.transform is RectTransform)
+					prefab.Key.AddComponent<RectTransform>();
+			}
 		}
 
 		/// <summary>Missing art (texture, material, font, sprite ...): a blank object made by its shortest constructor.</summary>

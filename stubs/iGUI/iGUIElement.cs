@@ -51,9 +51,22 @@ namespace iGUI
 
 		public bool isRectStatic = true;
 
-		/// <summary>The container on the parent object (found from the hierarchy when the rectangles are computed).</summary>
 		[NonSerialized]
-		public iGUIContainer container;
+		private iGUIContainer parentContainer;
+
+		/// <summary>The container on the parent object (found from the hierarchy when first asked, or when the rectangles are computed).</summary>
+		public iGUIContainer container
+		{
+			get
+			{
+				if (parentContainer == null)
+				{
+					parentContainer = findContainer();
+				}
+				return parentContainer;
+			}
+			set { parentContainer = value; }
+		}
 
 		/// <summary>The elements on the child objects, in draw order (filled by containers; empty for other elements).</summary>
 		[NonSerialized]

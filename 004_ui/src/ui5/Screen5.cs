@@ -25,7 +25,8 @@ namespace ui5
 		[SerializeField]
 		private AnimationEnum initialAnimationType = AnimationEnum.FROM_BOTTOM;
 
-		private bool minimized;
+		/// <summary>The scene holds its screens hidden; each one shows itself when the features state reaches it.</summary>
+		private bool minimized = true;
 		private Vector2 expandedPosition;
 		private Canvas ownCanvas;
 
@@ -63,6 +64,8 @@ namespace ui5
 			base.Awake();
 			AnimationType = initialAnimationType;
 			ownCanvas = GetComponent<Canvas>();
+			if (ownCanvas != null)
+				ownCanvas.enabled = false;
 			expandedPosition = Element.anchoredPosition;
 			Singleton<FeaturesController>.Instance.CurrentStateChanged += ProcessStateChanging;
 		}

@@ -524,8 +524,12 @@ namespace UnityEngine.UI {
 
 		public RectTransform content { get { return m_Content; } set { m_Content = value; } }
 		public RectTransform viewport { get { return m_Viewport; } set { m_Viewport = value; } }
-		public Scrollbar horizontalScrollbar { get; set; }
-		public Scrollbar verticalScrollbar { get; set; }
+		[SerializeField]
+		private Scrollbar m_HorizontalScrollbar;
+		[SerializeField]
+		private Scrollbar m_VerticalScrollbar;
+		public Scrollbar horizontalScrollbar { get { return m_HorizontalScrollbar; } set { m_HorizontalScrollbar = value; } }
+		public Scrollbar verticalScrollbar { get { return m_VerticalScrollbar; } set { m_VerticalScrollbar = value; } }
 
 		/// <summary>Fired with the normalized position whenever the content moves.</summary>
 		public ScrollRectEvent onValueChanged {

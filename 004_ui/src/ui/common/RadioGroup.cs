@@ -6,7 +6,7 @@ namespace ui.common
 {
 	/// <summary>
 	/// Radio group of the iGUI screens: the RadioGroupItems below its area, keyed by Id, with at
-	/// most one selected (-1: none). A click selects the item (when doesSelectItemOnClick) and
+	/// most one selected (-1: none); selecting an id that no item has changes nothing for the listeners. A click selects the item (when doesSelectItemOnClick) and
 	/// raises OnItemClicked.
 	/// </summary>
 	[RequireComponent(typeof(Area))]
@@ -39,8 +39,10 @@ namespace ui.common
 				selectedItemId = value;
 				foreach (var item in items)
 					item.Selected = item.Id == selectedItemId;
-				if (OnSelectedItemChanged != null)
-					OnSelectedItemChanged(SelectedItem);
+				// An id that no item has selects nothing and tells no one; -1 tells that nothing is selected.
+				RadioGroupItem selected = SelectedItem;
+				if (OnSelectedItemChanged != null && (selected != null || value == -1))
+					OnSelectedItemChanged(selected);
 			}
 		}
 

@@ -1,0 +1,194 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
+using UnityEngine;
+
+namespace ViewerStart
+{
+	/// <summary>
+	/// Reads the scripts' compiled code for what the scene's layout gave them: the components a script reads from its own
+	/// object, the fields its code fills itself, the subtypes it casts its fields to.
+	/// </summary>
+	static class ScriptCode
+	{
+		const BindingFlags Declared = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
+		static readonly Dictionary<short, OpCode> opCodes = typeof(OpCodes).GetFields(BindingFlags.Public | BindingFlags.Static)
+			.Select(f => (OpCode)f.GetValue(null)).ToDictionary(o => o.Value);
+
+		struct Instruction
+		{
+			public OpCode Op;
+			public int Operand;
+		}
+
+		/// <summary>The method's instructions, each with its 4-byte operand (a token) or its short one.</summary>
+		static List<Instruction> Instructions(MethodBase method)
+		{
+			var list = new List<Instruction>();
+			MethodBody body = method.GetMethodBody();
+			byte[] il = body == null ? new byte[0] : body.GetILAsByteArray();
+			for (int i = 0; i < il.Length;)
+			{
+				short value = il[i] == 0xFE ? unchecked((short)(0xFE00 | il[i + 1])) : il[i];
+				i += il[i] == 0xFE ? 2 : 1;
+				OpCode op = opCodes[value];
+				int size;
+				switch (op.OperandType)
+				{
+					case OperandType.InlineNone: size = 0; break;
+					case OperandType.ShortInlineBrTarget: case OperandType.ShortInlineI: case OperandType.ShortInlineVar: size = 1; break;
+					case OperandType.InlineVar: size = 2; break;
+					case OperandType.InlineI8: case OperandType.InlineR: size = 8; break;
+					case OperandType.InlineSwitch: size = 4 + 4 * BitConverter.ToInt32(il, i); break;
+					default: size = 4; break;
+				}
+				list.Add(new Instruction { Op = op, Operand = size == 4 ? BitConverter.ToInt32(il, i) : size == 1 ? il[i] : 0 });
+				i += size;
+			}
+			return list;
+		}
+
+		/// <summary>The methods of a class with those of its iterators and lambdas (nested compiler classes).</summary>
+		static IEnumerable<MethodBase> Code(Type type)
+		{
+			return type.GetMethods(Declared).Cast<MethodBase>().Concat(type.GetConstructors(Declared))
+				.Concat(type.GetNestedTypes(BindingFlags.NonPublic).Where(n => n.Name.StartsWith("<")).SelectMany(n => n.GetMethods(Declared)));
+		}
+
+		static T Resolve<T>(Func<int, Type[], Type[], T> resolve, MethodBase method, int token) where T : class
+		{
+			try
+			{
+				return resolve(token, method.DeclaringType.IsGenericType ? method.DeclaringType.GetGenericArguments() : null,
+					method.IsGenericMethod ? method.GetGenericArguments() : null);
+			}
+			catch (Exception)
+			{
+				return null;
+			}
+		}
+
+		static MethodBase Called(MethodBase method, Instruction ins)
+		{
+			return ins.Op == OpCodes.Call || ins.Op == OpCodes.Callvirt ? Resolve(method.Module.ResolveMethod, method, ins.Operand) : null;
+		}
+
+		static FieldInfo Field(MethodBase method, Instruction ins)
+		{
+			return Resolve(method.Module.ResolveField, method, ins.Operand);
+		}
+
+		static readonly Dictionary<Type, List<Type>> ownComponents = new Dictionary<Type, List<Type>>();
+
+		/// <summary>
+		/// What a script reads from its own object (this.GetComponent&lt;T&gt;(), GetComponentInChildren&lt;T&gt;(),
+		/// gameObject.GetComponent&lt;T&gt;(), its transform as a RectTransform) or requires ([RequireComponent]): in the scene it sat on an object that had them.
+		/// The most derived types come first, so that one component serves the script's reads of its base types.
+		/// </summary>
+		public static List<Type> OwnComponents(Type script)
+		{
+			List<Type> found;
+			if (ownComponents.TryGetValue(script, out found))
+				return found;
+			found = new List<Type>();
+			foreach (RequireComponent req in script.GetCustomAttributes(typeof(RequireComponent), true))
+				found.AddRange(new[] { req.m_Type0, req.m_Type1, req.m_Type2 }.Where(t => t != null));
+			for (Type type = script; type != null && type.Assembly == script.Assembly; type = type.BaseType)
+				foreach (MethodBase method in Code(type))
+				{
+					List<Instruction> code = Instructions(method);
+					bool nested = method.DeclaringType != type;
+					for (int i = 1; i < code.Count; i++)
+					{
+						if (code[i].Op == OpCodes.Isinst || code[i].Op == OpCodes.Castclass)
+						{
+							if (Resolve(method.Module.ResolveType, method, code[i].Operand) == typeof(RectTransform))
+								found.Add(typeof(RectTransform));
+							continue;
+						}
+						var called = Called(method, code[i]) as MethodInfo;
+						if (called == null || called.Name != "GetComponent" && called.Name != "GetComponentInChildren" || !called.IsGenericMethod)
+							continue;
+						// the receiver: this (ldarg.0), this.<>4__this in an iterator or lambda, or this.gameObject / this.transform
+						Instruction before = code[i - 1];
+						MethodBase getter = Called(method, before);
+						bool own = !nested && before.Op == OpCodes.Ldarg_0
+							|| i >= 2 && code[i - 2].Op == OpCodes.Ldarg_0 && (nested && before.Op == OpCodes.Ldfld && Field(method, before)?.Name.EndsWith("__this") == true
+								|| !nested && getter != null && (getter.Name == "get_gameObject" || getter.Name == "get_transform"));
+						Type wanted = called.GetGenericArguments()[0];
+						if (own && !wanted.IsGenericParameter)
+							found.Add(wanted);
+					}
+				}
+			found = found.Where(t => typeof(Component).IsAssignableFrom(t)).Distinct().ToList();
+			found.Sort((a, b) => Depth(b).CompareTo(Depth(a)));
+			ownComponents[script] = found;
+			return found;
+		}
+
+		static int Depth(Type type)
+		{
+			int depth = 0;
+			for (; type != null; type = type.BaseType)
+				depth++;
+			return depth;
+		}
+
+		/// <summary>What a class's code does with fields: those it sets itself after finding them null, and the subtypes it casts them to.</summary>
+		public class FieldUses
+		{
+			public readonly HashSet<FieldInfo> Filled = new HashSet<FieldInfo>();
+			public readonly Dictionary<FieldInfo, Type> Casts = new Dictionary<FieldInfo, Type>();
+		}
+
+		static readonly Dictionary<Type, FieldUses> fieldUses = new Dictionary<Type, FieldUses>();
+
+		/// <summary>
+		/// Reads a class's code for if (field == null) field = ... with a new object, not a lookup on its own object (the
+		/// scene left such a field empty), and for (field as T) or (T)field (the scene held a T there).
+		/// </summary>
+		public static FieldUses UsesOf(Type type)
+		{
+			FieldUses uses;
+			if (fieldUses.TryGetValue(type, out uses))
+				return uses;
+			uses = new FieldUses();
+			var stored = new HashSet<FieldInfo>();
+			foreach (MethodBase method in Code(type))
+			{
+				List<Instruction> code = Instructions(method);
+				for (int i = 0; i + 2 < code.Count; i++)
+				{
+					if (code[i].Op == OpCodes.Stfld && !LookupOnOwnObject(method, code, i))
+						stored.Add(Field(method, code[i]));
+					if (code[i].Op != OpCodes.Ldfld)
+						continue;
+					if (code[i + 1].Op == OpCodes.Ldnull && Called(method, code[i + 2])?.Name == "op_Equality")
+						uses.Filled.Add(Field(method, code[i]));
+					if (code[i + 1].Op == OpCodes.Isinst || code[i + 1].Op == OpCodes.Castclass)
+					{
+						FieldInfo field = Field(method, code[i]);
+						Type cast = Resolve(method.Module.ResolveType, method, code[i + 1].Operand);
+						if (field != null && cast != null && field.FieldType.IsAssignableFrom(cast) && !cast.IsAbstract)
+							uses.Casts[field] = cast;
+					}
+				}
+			}
+			uses.Filled.IntersectWith(stored);
+			fieldUses[type] = uses;
+			return uses;
+		}
+
+		/// <summary>True when the value stored by code[at] is what a call on this (or this.gameObject) returned.</summary>
+		static bool LookupOnOwnObject(MethodBase method, List<Instruction> code, int at)
+		{
+			if (at < 2 || Called(method, code[at - 1]) == null)
+				return false;
+			MethodBase getter = Called(method, code[at - 2]);
+			return code[at - 2].Op == OpCodes.Ldarg_0 || getter != null && getter.Name == "get_gameObject" && at >= 3 && code[at - 3].Op == OpCodes.Ldarg_0;
+		}
+	}
+}
