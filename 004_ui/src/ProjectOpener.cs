@@ -287,6 +287,7 @@ public sealed class ProjectOpener : MonoBehaviour
         }
         catch(Exception ex)
         {
+            Buzy = false;
             Debug.LogException(ex);
             Trace.Error(string.Format(UserText.CantOpenProject, ProjectHelper.Uri(reference)));
             return false;
@@ -440,8 +441,18 @@ public sealed class ProjectOpener : MonoBehaviour
         }
         else
         {
-            FeaturesController.Instance.CurrentState = ScreensEnum.PROJECTS_GALLERY_SCREEN;
+            StartCoroutine(showProjectsAfterMessage());
         }
+    }
+
+    /// <summary>
+    /// The projects list follows a failed open; an error box the open showed stays until the user closes it.
+    /// </summary>
+    private IEnumerator showProjectsAfterMessage()
+    {
+        while (FeaturesController.Instance.CurrentState == ScreensEnum.MEASSAGE_BOX)
+            yield return null;
+        FeaturesController.Instance.CurrentState = ScreensEnum.PROJECTS_GALLERY_SCREEN;
     }
 
     ResultInfo OperationResult { get; set; }
@@ -1381,9 +1392,25 @@ public sealed class ProjectOpener : MonoBehaviour
                     yield break;
                 }
 
-                foreach (var percent in builder.PreLoadLocal(project))
+                // A scene that fails while it builds (a part of it that can't be read) is reported as Open's failure is.
+                var steps = builder.PreLoadLocal(project).GetEnumerator();
+                while (true)
                 {
-                    yield return percentAdd + percent * percentMul;
+                    try
+                    {
+                        if (!steps.MoveNext())
+                            break;
+                    }
+                    catch (Exception ex)
+                    {
+                        builder.Close();
+
+                        Debug.LogException(ex);
+                        aux.Singleton<ProjectOpener>.Instance.OperationResult = new ResultInfo(Result.ERROR_GENERAL, ex.Message, ex);
+                        aux.Singleton<ProjectOpener>.Instance.showOperationResult();
+                        yield break;
+                    }
+                    yield return percentAdd + steps.Current * percentMul;
                 }
             }
             SceneLoader.Instance.Processed("scene");
@@ -1451,7 +1478,7 @@ public sealed class ProjectOpener : MonoBehaviour
 
         Debug.Log("ProjectOpener.SaveProjectChanges?");
         bool wasSync = !LoadedProject.Instance.IsLocal && LoadedProject.Instance.Prj4_IsViewerBranchChanged();
-        if (ViewerMaster.instance.IsLockHostDB)
+        if (ViewerMaster.instance != null && ViewerMaster.instance.IsLockHostDB)
             wasSync = false;
         if (wasSync)
         {

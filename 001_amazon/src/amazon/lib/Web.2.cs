@@ -19,6 +19,12 @@ namespace amazon.lib
                 resInfo = new ResultInfo();
                 return new JsonData();
             }
+            // The standalone build (IsBinaryConsolidated) leaves Web.init off: there is no server to ask.
+            if (EvvirelDomain == null)
+            {
+                resInfo = new ResultInfo(Result.ServerDown, "no server");
+                return null;
+            }
             string requestString, contentString = null;
             string requestType = GetMethodRequestType(method);
             if (requestType == null || !requestType.Equals("POST"))
