@@ -278,5 +278,41 @@ namespace amazon.Tests
 				S3Sample.settings.TokenLifeTimeMinutes = lifeTime;
 			}
 		}
+
+		[Fact]
+		public void UpdateBringsTheLocalCopyToTheAskedRevision()
+		{
+			Web.ProxySettings = Web.ReadProxySettingFunc();
+			Web.IsConnected = true;
+			logIn();
+			var asked = new System.Collections.Concurrent.ConcurrentQueue<string>();
+			serve((url, body) =>
+			{
+				var path = url.Substring(0, url.IndexOf('?'));
+				asked.Enqueue(url);
+				if (path.EndsWith("project/p9")) // the cloud's head is revision 3
+					return "{\"result\":0,\"id\":\"p9\",\"title\":\"House\",\"preview\":null,\"smallPreview\":null,"
+						+ "\"revision\":{\"number\":3,\"size\":1,\"author\":{\"id\":5,\"fullname\":\"Ann Lee\"},\"description\":\"\",\"created\":\"2024-05-01 10:00:00\"}}";
+				if (path.EndsWith("/revisions"))
+				{
+					int from = int.Parse(param(url, "from")), to = int.Parse(param(url, "to"));
+					var revisions = Enumerable.Range(from, Math.Max(0, to - from + 1)).Select(n =>
+						"{\"uuid\":\"r" + n + "\",\"number\":" + n + ",\"author\":{\"id\":5,\"email\":\"ann@x.org\"},\"created\":\"2024-05-0" + n + " 10:00:00\",\"project_version\":\"v4.00\"}");
+					return "{\"result\":0,\"pages\":1,\"data\":[" + string.Join(",", revisions) + "]}";
+				}
+				return "{\"result\":0,\"pages\":1,\"data\":[]}";
+			});
+
+			Directory.CreateDirectory(settings);
+			var reference = new ralveto.ProjectReference("p9", Path.Combine(settings, "house.vimproj"));
+			ResultInfo res;
+			bool updated;
+			using (var project = RevisionControl.Update(reference, out res, out updated, false, 2))
+			{
+				Assert.True(updated, res.ToString());
+				Assert.Equal(2, project.Prj4_QueryLastRevisionNumber(ralveto.db.ProjectBranchType.main));
+			}
+			Assert.Equal(new[] { "2" }, asked.Where(a => a.Contains("/revisions?")).Select(a => param(a, "to")));
+		}
 	}
 }
