@@ -285,17 +285,17 @@ namespace DorviLin
 
 		string getViewerLocation()
 		{
-			return Utils.RegGetString(Utils.HKEY_LOCAL_MACHINE, "Software\\Daltalia LLC\\Evvirel4\\Viewer", "Location");
+			return ralveto.Utils.RegGetString(ralveto.Utils.HKEY_LOCAL_MACHINE, "Software\\Daltalia LLC\\Evvirel4\\Viewer", "Location");
 		}
 
 		string getEditorLocation()
 		{
-			return Utils.RegGetString(Utils.HKEY_LOCAL_MACHINE, "Software\\Daltalia LLC\\Evvirel4\\Editor", "Location");
+			return ralveto.Utils.RegGetString(ralveto.Utils.HKEY_LOCAL_MACHINE, "Software\\Daltalia LLC\\Evvirel4\\Editor", "Location");
 		}
 
 		string getServiceGUILocation()
 		{
-			return Utils.RegGetString(Utils.HKEY_LOCAL_MACHINE, "Software\\Daltalia LLC\\Evvirel4\\Service", "LocationGUI");
+			return ralveto.Utils.RegGetString(ralveto.Utils.HKEY_LOCAL_MACHINE, "Software\\Daltalia LLC\\Evvirel4\\Service", "LocationGUI");
 		}
 
 		/// <summary>

@@ -209,8 +209,8 @@ namespace DorviLin
                     case AppType.AppPdsMirror:
                     case AppType.AppSevenMirror:
                             return new AppCadMirrorServer(peer, msgConnect.config);
-                    // Types not listed above get the generic mirror.
-                    default: return new AppMirrorServer(peer, msgConnect.config);
+                    // Every other type is a CAD host or an importer (AppType: the types after the viewer).
+                    default: return new AppCadMirrorServer(peer, msgConnect.config);
                 }
             }
             return null;

@@ -19,6 +19,34 @@ namespace DorviLin.Tests
 			ViewerMaster.OnAwake();
 		}
 
+		// a CAD host's add-in (outside code) connects with the library's own client
+		static void startTekla()
+		{
+			ServiceClient.Singleton.Init(new AppMasterClient(new AppConfig { type = AppType.Tekla, custom_id = "Tekla" }));
+			ServiceClient.Singleton.Begin(30, false);
+		}
+
+		[Fact]
+		public void CadHostsOfEveryTypeReachTheCadRequests()
+		{
+			using (var programs = new LocalPrograms())
+			{
+				var viewer = programs.Start(startViewer);
+				var tekla = programs.Start(startTekla);
+				tekla.Run(() =>
+				{
+					var master = ServiceClient.Singleton.appMaster;
+					var arg = new MsgArg { asUInt64 = new MsgArgUInt64 { val = 0 }, asBool = new MsgArgBool { val = false } };
+					master.rpc.request(master.appShare, "rpcRequestExport", MsgArg.SerializeToBytes(arg), (res, data) => Program.Note("export", res.ToString()));
+				});
+				Assert.True(tekla.Until(() => Program.Noted("export") != null));
+				// the service's CAD request answers (with no GUI to launch here, with nothing)
+				Assert.Equal(RPC.Result.OK.ToString(), tekla.Get(() => Program.Noted("export")));
+				// and the viewer sends its issues to it as to a CAD host
+				Assert.True(viewer.Until(() => ServiceClient.Singleton.apps.Exists(app => app is AppCadMirror)));
+			}
+		}
+
 		[Fact]
 		public void SharedLocationPathIsCheckedByTheService()
 		{

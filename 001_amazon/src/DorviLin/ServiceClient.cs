@@ -93,6 +93,9 @@ namespace DorviLin
                     case AppType.Rhino:
                         return new AppCadMirrorClient(msgConnect.router_id, msgConnect.config);
                     default:
+                        // the types after the viewer are CAD hosts and importers
+                        if (msgConnect.config.type > AppType.Viewer)
+                            return new AppCadMirrorClient(msgConnect.router_id, msgConnect.config);
                         return new AppMirrorClient(msgConnect.router_id, msgConnect.config);
                 }
             return null;

@@ -502,6 +502,9 @@ namespace DorviLin
 				case AppType.Rhino:
 					return new AppCadMirror( msgConnect.router_id, msgConnect.config );
 				default:
+					// the types after the viewer are CAD hosts and importers
+					if (msgConnect.config.type > AppType.Viewer)
+						return new AppCadMirror( msgConnect.router_id, msgConnect.config );
 					break;
 				}
 			}

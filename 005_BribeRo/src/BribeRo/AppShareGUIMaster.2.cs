@@ -22,22 +22,7 @@ namespace BribeRo {
 			// built defaults.
 			bool point_import_local_export_params_is_null = moveImportToViewerArgs.import_local.export_params==null;
 			if( point_import_local_export_params_is_null ) {
-				moveImportToViewerArgs.import_local.export_params=new ExportParams() {
-					model3d=true,
-					render_appearance=true,
-					overwrite_materials=true,
-					sheets=true,
-					all_sheets=true,
-					views=true,
-					rooms=true,
-					grids=true,
-					levels=true
-				};
-				// Sheet format switches to DWF only when the host plugin supports it; otherwise
-				// the ExportParams default applies.
-				if( HostApp.IsPluginSupportSheetsDwf( HostAppId(appCad.config.type) ) ) {
-					moveImportToViewerArgs.import_local.export_params.sheet_format=ExportParams.SheetFormat.DWF;
-				}
+				moveImportToViewerArgs.import_local.export_params=newExportParams( appCad );
 			}
 			bool enable3d = project.IsEnableEdit(cad);
 			bool enable2d = project.IsEnableCreate2d(cad);
@@ -120,6 +105,26 @@ namespace BribeRo {
 					} );
 				} );
 			}
+		}
+		// the export options of a scene that has none yet
+		static ExportParams newExportParams( AppCadMirrorClient appCad ) {
+			var export_params=new ExportParams() {
+				model3d=true,
+				render_appearance=true,
+				overwrite_materials=true,
+				sheets=true,
+				all_sheets=true,
+				views=true,
+				rooms=true,
+				grids=true,
+				levels=true
+			};
+			// Sheet format switches to DWF only when the host plugin supports it; otherwise
+			// the ExportParams default applies.
+			if( HostApp.IsPluginSupportSheetsDwf( HostAppId(appCad.config.type) ) ) {
+				export_params.sheet_format=ExportParams.SheetFormat.DWF;
+			}
+			return export_params;
 		}
 		void requestNightExport( AppCadMirrorClient appCad, ralveto.Project project, ralveto.Project.Cad cad,
 			vim.MoveImportToViewerArgs moveImportToViewerArgs, Action<bool?,bool> answer ) {

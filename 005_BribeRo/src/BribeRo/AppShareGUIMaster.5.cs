@@ -376,9 +376,10 @@ namespace BribeRo
 		/// <summary>
 		/// The export steps on an open, locked project: the scene, the missing scenes, the options
 		/// (or the schedule when night is set), the view and selection checks, the export in the CAD
-		/// host, then the imported branch moved to the viewer branch and the viewer opened.
+		/// host, then the imported branch moved to the viewer branch and the viewer opened. relink runs
+		/// instead of done when the user asks to link the CAD file to another project.
 		/// </summary>
-		void exportToProject(AppCadMirrorClient appCad, ralveto.Project project, bool night, Action<ResultInfo> done)
+		void exportToProject(AppCadMirrorClient appCad, ralveto.Project project, bool night, Action<ResultInfo> done, Action relink)
 		{
 			string cad_id = appCad.config.custom_id, cad_file_path = appCad.documentActive;
 			var move = doCreateBranch(project);
@@ -392,8 +393,18 @@ namespace BribeRo
 				doDeleteBranch(project);
 				done(res);
 			};
+			Action relinked = () =>
+			{
+				doDeleteBranch(project);
+				relink();
+			};
 			requestSelectScene(project, move, appCad.config.type, cad_id, cad_file_path, (resScene, cad, relink) =>
 			{
+				if (relink)
+				{
+					relinked();
+					return;
+				}
 				if (!resScene.IsOk || cad == null)
 				{
 					cancel(resScene.IsOk ? new ResultInfo(Result.UserCancel) : resScene);
@@ -408,16 +419,32 @@ namespace BribeRo
 					}
 					if (night)
 					{
+						if (move.import_local.export_params == null)
+							move.import_local.export_params = newExportParams(appCad);
 						requestNightExport(appCad, project, cad, move, (ok, relinkNight) =>
 						{
+							if (relinkNight)
+							{
+								relinked();
+								return;
+							}
 							if (ok == true)
+							{
 								cad.ImportLocalUpdate(move.import_local, true);
+								// the scheduler takes the new schedule and shows it
+								appShare.rpc.action("rpcActionActivateImportShedulerGUI", null, appShare);
+							}
 							cancel(ok == true ? ResultInfo.Ok : new ResultInfo(Result.UserCancel));
 						});
 						return;
 					}
 					requestExportOptions(appCad, project, cad, move, (next_step, renew) =>
 					{
+						if (renew)
+						{
+							relinked();
+							return;
+						}
 						if (next_step != true)
 						{
 							cancel(new ResultInfo(Result.UserCancel));
@@ -471,15 +498,30 @@ namespace BribeRo
 		{
 			var arg = MsgArg.Deserialize(data);
 			bool night = arg.asBool != null && arg.asBool.val;
-			MainThreadActions.Add(() => beginCadRequest(arg, night ? ExportType.Night : ExportType.Export, answer, (appCad, project, lockProgress) =>
+			MainThreadActions.Add(() => export(arg, night, night ? ExportType.Night : ExportType.Export, answer));
+		}
+
+		// a relink asks for the project again, without the stored link (ExportType.Link)
+		void export(MsgArg arg, bool night, ExportType exportType, Action<byte[]> answer)
+		{
+			beginCadRequest(arg, exportType, answer, (appCad, project, lockProgress) =>
 			{
-				exportToProject(appCad, project, night, (res) =>
+				Action end = () =>
 				{
 					if (lockProgress != null) lockProgress.CancelRequest();
 					project.Dispose();
+				};
+				exportToProject(appCad, project, night, (res) =>
+				{
+					end();
 					endRequest(answer, res);
+				}, () =>
+				{
+					end();
+					arg.asStrings = null;
+					export(arg, night, ExportType.Link, answer);
 				});
-			}));
+			});
 		}
 
 		/// <summary>
@@ -497,12 +539,12 @@ namespace BribeRo
 		}
 
 		/// <summary>
-		/// Opens the project linked to the CAD document in the viewer.
+		/// Opens the project linked to the CAD document (the stored link) in the viewer, to show its markers.
 		/// </summary>
 		public void rpcRequestLinkViewer(AppCommon from, byte[] data, Action<byte[]> answer)
 		{
 			var arg = MsgArg.Deserialize(data);
-			MainThreadActions.Add(() => beginCadRequest(arg, ExportType.Link, answer, (appCad, project, lockProgress) =>
+			MainThreadActions.Add(() => beginCadRequest(arg, ExportType.Markers, answer, (appCad, project, lockProgress) =>
 			{
 				if (lockProgress != null) lockProgress.CancelRequest();
 				launchViewer(project, null, (res, viewer) =>

@@ -257,9 +257,22 @@ namespace BribeRo
 					wfDB.try_transaction_rollback(writeMarker);
 			}
 
+			/// <summary>
+			/// Has the system's task scheduler start the service at date: a wait of 15 minutes or more
+			/// ends this program, and the service's start launches the scheduler again.
+			/// </summary>
 			void setNextWakeup(DateTime date)
 			{
 				SLog.Write("ImportSheduler.setNextWakeup {0}", date);
+				try
+				{
+					using (var tasks = new Microsoft.Win32.TaskScheduler.TaskService())
+						tasks.AddTask("Evvirel scheduled export", new Microsoft.Win32.TaskScheduler.TimeTrigger(date), new Microsoft.Win32.TaskScheduler.ExecAction(RouterClient.getServiceLocation()));
+				}
+				catch (Exception e)
+				{
+					SLog.Write("ImportSheduler.setNextWakeup: {0}", e.Message);
+				}
 			}
 		}
 
