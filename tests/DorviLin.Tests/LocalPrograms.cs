@@ -154,6 +154,16 @@ namespace DorviLin.Tests
 				begin(server, frame => inputMsg.Invoke(router, new object[] { router.peers[frame.peer], frame.Msg }));
 			}
 
+			/// <summary>
+			/// Installs a program where the service looks for it (HKLM ...\Evvirel4\key, value name): a
+			/// program that does nothing, as the test starts the one the service waits for (Launched).
+			/// </summary>
+			public void Install(string key, string name)
+			{
+				using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Daltalia LLC\Evvirel4\" + key))
+					k.SetValue(name, "/bin/true");
+			}
+
 			/// <summary>The service makes the peer of a client whose pipes connect (RouterServer.nextClient).</summary>
 			public void Open(int client)
 			{
@@ -260,8 +270,14 @@ namespace DorviLin.Tests
 		readonly List<Program> programs = new List<Program>();
 		public readonly Program Service;
 
+		// the registry of this test's programs (under Mono, MONO_REGISTRY_PATH holds the machine's)
+		readonly string registry = Path.Combine(Path.GetTempPath(), "LocalPrograms." + Guid.NewGuid().ToString("N"));
+		string launched;
+
 		public LocalPrograms()
 		{
+			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
+			Environment.SetEnvironmentVariable(Router.EnvironmentVariable, null);
 			Service = create();
 			wire.service = Service;
 			Service.StartService(wire);
@@ -288,12 +304,32 @@ namespace DorviLin.Tests
 			return program;
 		}
 
+		/// <summary>
+		/// The program the service has launched (its launch token is in the environment, as for a
+		/// child process), started by 'start'.
+		/// </summary>
+		public Program Launched(Action start)
+		{
+			var until = DateTime.Now.AddSeconds(10);
+			string token;
+			while ((token = Environment.GetEnvironmentVariable(Router.EnvironmentVariable)) == launched)
+			{
+				if (DateTime.Now > until)
+					throw new TimeoutException("nothing launched");
+				Thread.Sleep(5);
+			}
+			launched = token;
+			return Start(start);
+		}
+
 		public void Dispose()
 		{
 			foreach (var program in programs)
 				program.Stop();
 			foreach (var domain in domains)
 				AppDomain.Unload(domain);
+			if (Directory.Exists(registry))
+				Directory.Delete(registry, true);
 		}
 	}
 }

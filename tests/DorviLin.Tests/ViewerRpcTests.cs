@@ -47,6 +47,54 @@ namespace DorviLin.Tests
 			}
 		}
 
+		/// <summary>The service GUI's side of the edit request: it reads the project as AppShareGUIMaster.rpcTaskEdit (BribeRo) does.</summary>
+		public class GuiEdit : AppMasterClient
+		{
+			public GuiEdit() : base(new AppConfig { type = AppType.ShareGUI }) { }
+
+			public void rpcTaskEdit(AppCommon from, byte[] data, System.Action<byte[]> answer, ralveto.ProgressAsyncInterface progress)
+			{
+				var list = MsgStrings.Deserialize(MsgArg.Deserialize(data).asBinary).list;
+				answer(MsgArg.SerializeToBytes(new MsgArg { asInt = new MsgArgInt { val = (int)Result.OK }, asString = list[0] + "|" + list[1] }));
+			}
+		}
+
+		[Fact]
+		public void EditRequestReachesTheGuiAsTheOpenProject()
+		{
+			using (var programs = new LocalPrograms())
+			{
+				programs.Service.Install("Service", "LocationGUI");
+				var viewer = programs.Start(startViewer);
+				viewer.Run(() =>
+				{
+					var dir = Path.Combine(Path.GetTempPath(), "DorviLin.Tests." + System.Guid.NewGuid().ToString("N"));
+					Program.Note("dir", dir);
+					vim.MarkerAPI.Cache.FolderStorage.folder_path = dir;
+					var reference = new ralveto.ProjectReference("bucket-1", Path.Combine(dir, "House.vimproj"));
+					Program.Note("project", reference.BucketName + "|" + reference.FilePath);
+					ViewerMaster.instance.DoMarkersApi_OpenProject(reference, null, false, true, false);
+					ViewerMaster.instance.LaunchEditorForApplyChanges(res => Program.Note("edit", res.ToString()), new RPC.ProgressAsync());
+				});
+				// the service launches the GUI for it
+				programs.Launched(() =>
+				{
+					ServiceClient.Singleton.Init(new GuiEdit());
+					ServiceClient.Singleton.Begin(30, false);
+				});
+				try
+				{
+					Assert.True(viewer.Until(() => Program.Noted("edit") != null));
+					Assert.Equal(new ResultInfo(Result.OK, (string)viewer.Get(() => Program.Noted("project"))).ToString(), viewer.Get(() => Program.Noted("edit")));
+				}
+				finally
+				{
+					viewer.Run(() => vim.Marker.api.CloseProject());
+					Directory.Delete((string)viewer.Get(() => Program.Noted("dir")), true);
+				}
+			}
+		}
+
 		[Fact]
 		public void SharedLocationPathIsCheckedByTheService()
 		{

@@ -158,7 +158,8 @@ namespace DorviLin
 			var reference = vim.Marker.api.CurrentProjectReference();
 			var arg = new MsgArg {
 				asBool = new MsgArgBool { val = false },
-				asBinary = reference == null ? null : System.Text.Encoding.UTF8.GetBytes( reference.FilePath ?? string.Empty ),
+				// the project as the service GUI reads it: bucket (empty for a local project), path
+				asBinary = reference == null ? null : MsgStrings.SerializeToBytes( new MsgStrings { list = new List<string> { reference.BucketName ?? string.Empty, reference.FilePath } } ),
 			};
 			rpc.task( appShare, "rpcTaskEdit", MsgArg.SerializeToBytes( arg ), ( res, data ) => {
 				ResultInfo resultInfo;
