@@ -56,7 +56,8 @@ namespace ViewerStart
 
 		/// <summary>
 		/// The type the scene used where a script names a base type: the iGUI element a script works with holds the elements
-		/// of its fields (a container), text controls were one-line fields, uGUI graphics images and scroll bars the project's.
+		/// of its fields (a container), text controls were one-line fields, uGUI graphics images, scroll bars the project's,
+		/// and the animation a script reads as Animatable (its field named so) a transparency animation.
 		/// </summary>
 		static readonly Dictionary<Type, Type> sceneTypes = new Dictionary<Type, Type>
 		{
@@ -64,6 +65,7 @@ namespace ViewerStart
 			{ typeof(ui.text.TextControl), typeof(ui.text.OnelineField) },
 			{ typeof(UnityEngine.UI.Graphic), typeof(UnityEngine.UI.Image) },
 			{ typeof(UnityEngine.UI.Scrollbar), typeof(MyScrollbar) },
+			{ typeof(ui.common.Animatable), typeof(ui.common.TransparencyAnimation) },
 		};
 
 		/// <summary>How deep placeholders are made for the fields of placeholders (a serializable class is no level).</summary>
@@ -73,7 +75,7 @@ namespace ViewerStart
 		static readonly List<KeyValuePair<Component, int>> work = new List<KeyValuePair<Component, int>>();
 		static readonly HashSet<Component> known = new HashSet<Component>();
 
-		/// <summary>The scripts the scene names (the layout's and firstScene's, the screens) and its camera.</summary>
+		/// <summary>The scripts the scene names (the layout's and firstScene's, the screens) and its camera (which others sit on).</summary>
 		static readonly List<Component> sceneScripts = new List<Component>();
 
 		/// <summary>The objects of the prefabs made for prefab fields (not in the scene).</summary>
@@ -166,10 +168,10 @@ namespace ViewerStart
 			return null;
 		}
 
-		/// <summary>The scene's own script of that type (or its camera), as the editor linked it.</summary>
+		/// <summary>The scene's own script of that type, as the editor linked it.</summary>
 		static Component FindInScene(Type type)
 		{
-			if (type != typeof(Camera) && type.Assembly != typeof(Platform).Assembly)
+			if (type.Assembly != typeof(Platform).Assembly)
 				return null;
 			return sceneScripts.Find(type.IsInstanceOfType);
 		}
@@ -220,7 +222,8 @@ namespace ViewerStart
 		/// Gives each empty serialized field what the engine's serializer gave it: the scene's script of the field's type,
 		/// else a plain object of that type (a child object carrying the component, a blank asset; for a prefab field an
 		/// inactive template outside the scene), an empty string, array or list, or a new instance of a serializable class.
-		/// New components are wired in turn, up to wiringDepth. A field that the script fills itself when it is null stays null.
+		/// New components are wired in turn, up to wiringDepth. A field that the script looks up on its own object gets what
+		/// the lookup finds there; one that it fills otherwise when it is null (if (field == null) field = ...) stays null.
 		/// </summary>
 		static void Wire(object target, Component owner, int depth)
 		{
@@ -231,6 +234,19 @@ namespace ViewerStart
 						continue;
 					if (field.GetValue(target) != null || ScriptCode.UsesOf(type).Filled.Contains(field))
 						continue;
+					// what the script looks up on its own object, the editor linked
+					MethodInfo lookup;
+					Component found = null;
+					if (target == owner && ScriptCode.UsesOf(type).Lookups.TryGetValue(field, out lookup))
+					{
+						Type wanted = lookup.GetGenericArguments()[0];
+						found = lookup.Name == "GetComponent" ? owner.GetComponent(wanted) : owner.gameObject.GetComponentInChildren(wanted, true);
+					}
+					if (found != null && field.FieldType.IsInstanceOfType(found))
+					{
+						field.SetValue(target, found);
+						continue;
+					}
 					Type used = field.FieldType;
 					for (Type user = target.GetType(); user != null && user.Assembly == type.Assembly; user = user.BaseType)
 						if (ScriptCode.UsesOf(user).Casts.TryGetValue(field, out used))
@@ -305,17 +321,26 @@ namespace ViewerStart
 		/// The GUI asset draws (and gives typed text to) the elements that hang under the iGUIRoot through containers. An
 		/// object that holds elements of the scene and is no element itself groups them: it gets a plain container that
 		/// takes no mouse. The item templates (prefabs) of a GUI script are of its kind: an iGUI element, a uGUI rectangle.
+		/// Blank art has no layout: the elements take no room on the screen until the code sizes them (so nothing lies
+		/// under the mouse over the 3D view and no click lands on an element by chance).
 		/// </summary>
 		static void JoinGui()
 		{
+			foreach (var item in work)
+				if (item.Key is iGUI.iGUIElement && !(item.Key is iGUI.iGUIRoot))
+					((iGUI.iGUIElement)item.Key).positionAndSize = new Rect(0, 0, 0, 0);
 			foreach (var item in work.ToArray())
 				if (item.Key is iGUI.iGUIElement)
 					for (Transform parent = item.Key.transform.parent; parent != null && parent.GetComponent<iGUI.iGUIElement>() == null; parent = parent.parent)
-						parent.gameObject.AddComponent<iGUI.iGUIContainer>().ignoreMouseOver = true;
+					{
+						var group = parent.gameObject.AddComponent<iGUI.iGUIContainer>();
+						group.ignoreMouseOver = true;
+						group.positionAndSize = new Rect(0, 0, 0, 0);
+					}
 			foreach (var prefab in prefabOwners)
 			{
 				if (prefab.Value.GetComponent<iGUI.iGUIElement>() != null && prefab.Key.GetComponent<iGUI.iGUIElement>() == null)
-					prefab.Key.AddComponent<iGUI.iGUIContainer>();
+					prefab.Key.AddComponent<iGUI.iGUIContainer>().positionAndSize = new Rect(0, 0, 0, 0);
 				if (prefab.Value.transform is RectTransform)
 					prefab.Key.AddComponent<RectTransform>();
 			}

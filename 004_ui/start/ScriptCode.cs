@@ -137,18 +137,22 @@ namespace ViewerStart
 			return depth;
 		}
 
-		/// <summary>What a class's code does with fields: those it sets itself after finding them null, and the subtypes it casts them to.</summary>
+		/// <summary>
+		/// What a class's code does with fields: those it sets itself after finding them null (Filled), those it looks up on
+		/// its own object (Lookups: GetComponent or GetComponentInChildren with the type), the subtypes it casts them to.
+		/// </summary>
 		public class FieldUses
 		{
 			public readonly HashSet<FieldInfo> Filled = new HashSet<FieldInfo>();
+			public readonly Dictionary<FieldInfo, MethodInfo> Lookups = new Dictionary<FieldInfo, MethodInfo>();
 			public readonly Dictionary<FieldInfo, Type> Casts = new Dictionary<FieldInfo, Type>();
 		}
 
 		static readonly Dictionary<Type, FieldUses> fieldUses = new Dictionary<Type, FieldUses>();
 
 		/// <summary>
-		/// Reads a class's code for if (field == null) field = ... with a new object, not a lookup on its own object (the
-		/// scene left such a field empty), and for (field as T) or (T)field (the scene held a T there).
+		/// Reads a class's code for if (field == null) field = ... (the scene left such a field empty) and for (field as T)
+		/// or (T)field (the scene held a T there).
 		/// </summary>
 		public static FieldUses UsesOf(Type type)
 		{
@@ -162,7 +166,10 @@ namespace ViewerStart
 				List<Instruction> code = Instructions(method);
 				for (int i = 0; i + 2 < code.Count; i++)
 				{
-					if (code[i].Op == OpCodes.Stfld && !LookupOnOwnObject(method, code, i))
+					MethodInfo lookup = code[i].Op == OpCodes.Stfld ? LookupOnOwnObject(method, code, i) : null;
+					if (lookup != null)
+						uses.Lookups[Field(method, code[i])] = lookup;
+					else if (code[i].Op == OpCodes.Stfld)
 						stored.Add(Field(method, code[i]));
 					if (code[i].Op != OpCodes.Ldfld)
 						continue;
@@ -182,13 +189,15 @@ namespace ViewerStart
 			return uses;
 		}
 
-		/// <summary>True when the value stored by code[at] is what a call on this (or this.gameObject) returned.</summary>
-		static bool LookupOnOwnObject(MethodBase method, List<Instruction> code, int at)
+		/// <summary>The GetComponent or GetComponentInChildren call on this (or this.gameObject) whose result code[at] stores.</summary>
+		static MethodInfo LookupOnOwnObject(MethodBase method, List<Instruction> code, int at)
 		{
-			if (at < 2 || Called(method, code[at - 1]) == null)
-				return false;
+			var called = at >= 2 ? Called(method, code[at - 1]) as MethodInfo : null;
+			if (called == null || !called.IsGenericMethod || called.Name != "GetComponent" && called.Name != "GetComponentInChildren")
+				return null;
 			MethodBase getter = Called(method, code[at - 2]);
-			return code[at - 2].Op == OpCodes.Ldarg_0 || getter != null && getter.Name == "get_gameObject" && at >= 3 && code[at - 3].Op == OpCodes.Ldarg_0;
+			bool own = code[at - 2].Op == OpCodes.Ldarg_0 || getter != null && getter.Name == "get_gameObject" && at >= 3 && code[at - 3].Op == OpCodes.Ldarg_0;
+			return own ? called : null;
 		}
 	}
 }

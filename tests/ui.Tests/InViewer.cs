@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Xml;
 using UnityEngine;
 using Xunit;
 
@@ -24,21 +25,35 @@ namespace ui.Tests
 		/// <summary>Every line the viewer logged.</summary>
 		public readonly List<string> Log = new List<string>();
 
+		/// <summary>How a viewer starts: viewer.config settings ("name=value", ProjectToOpen among them) and the PlayerPrefs
+		/// settings turned off (a user's choices, such as ShowNavigationModeOn3D).</summary>
+		[Serializable]
+		public sealed class Setup
+		{
+			public string[] Config = new string[0];
+			public string[] SettingsOff = new string[0];
+		}
+
 		/// <summary>
-		/// Starts a viewer in a new domain (persistent data, cache and data folders of its own; the settings turned off
-		/// saved in its PlayerPrefs) and runs the test against it; then the viewer quits and the domain is unloaded.
+		/// Starts a viewer in a new domain (persistent data, cache and data folders of its own, the demo project in its
+		/// streaming assets) and runs the test against it; then the viewer quits and the domain is unloaded.
 		/// </summary>
-		public static void Run(Action<InViewer> test, params string[] settingsOff)
+		public static void Run(Action<InViewer> test)
+		{
+			Run(new Setup(), test);
+		}
+
+		public static void Run(Setup setup, Action<InViewer> test)
 		{
 			lock (oneAtATime)
 			{
 				string folder = Path.Combine(Path.GetTempPath(), "ui.Tests", Guid.NewGuid().ToString("N"));
-				var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory };
-				AppDomain domain = AppDomain.CreateDomain("viewer", null, setup);
+				var domainSetup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory };
+				AppDomain domain = AppDomain.CreateDomain("viewer", null, domainSetup);
 				try
 				{
 					var viewer = (InViewer)domain.CreateInstanceAndUnwrap(typeof(InViewer).Assembly.FullName, typeof(InViewer).FullName);
-					string failure = viewer.StartAndTest(folder, test, settingsOff);
+					string failure = viewer.StartAndTest(folder, setup, test);
 					if (failure != null)
 						throw new Xunit.Sdk.XunitException(failure);
 				}
@@ -53,7 +68,7 @@ namespace ui.Tests
 		}
 
 		/// <summary>Runs in the viewer's domain; returns the test's failure as text (exceptions don't cross domains whole).</summary>
-		string StartAndTest(string folder, Action<InViewer> test, string[] settingsOff)
+		string StartAndTest(string folder, Setup setup, Action<InViewer> test)
 		{
 			try
 			{
@@ -64,10 +79,20 @@ namespace ui.Tests
 				foreach (string file in Directory.GetFiles(shipped))
 					File.Copy(file, Path.Combine(assets, Path.GetFileName(file)));
 				ViewerStart.DemoProject.Make(Path.Combine(assets, "demo_project"));
+				var config = new XmlDocument();
+				config.Load(Path.Combine(assets, "viewer.config"));
+				foreach (string pair in setup.Config)
+				{
+					XmlElement setting = config.CreateElement("setting");
+					setting.SetAttribute("name", pair.Substring(0, pair.IndexOf('=')));
+					setting.InnerText = pair.Substring(pair.IndexOf('=') + 1);
+					config.DocumentElement.AppendChild(setting);
+				}
+				config.Save(Path.Combine(assets, "viewer.config"));
 				Application.dataPath = data;
 				Application.persistentDataPath = Path.Combine(folder, "persistent");
 				Application.temporaryCachePath = Path.Combine(folder, "cache");
-				foreach (string key in settingsOff)
+				foreach (string key in setup.SettingsOff)
 					PlayerPrefs.SetInt(key, 0);
 
 				Application.logMessageReceived += (text, trace, type) =>

@@ -161,12 +161,39 @@ namespace UnityEngine {
 				return mouseDelta.y * 0.1f;
 			case "Mouse ScrollWheel":
 				return mouseScrollDelta.y * 0.1f;
-			case "Horizontal":
-				return (GetKey(KeyCode.RightArrow) || GetKey(KeyCode.D) ? 1f : 0f) - (GetKey(KeyCode.LeftArrow) || GetKey(KeyCode.A) ? 1f : 0f);
-			case "Vertical":
-				return (GetKey(KeyCode.UpArrow) || GetKey(KeyCode.W) ? 1f : 0f) - (GetKey(KeyCode.DownArrow) || GetKey(KeyCode.S) ? 1f : 0f);
+			}
+			KeyCode[][] keys;
+			if(keyAxes.TryGetValue(axisName, out keys)) {
+				return (AnyKey(keys[1], held) ? 1f : 0f) - (AnyKey(keys[0], held) ? 1f : 0f);
 			}
 			return 0f;
+		}
+
+		/// <summary>
+		/// The input manager's axes and buttons that keys drive (negative keys, positive keys): the engine's defaults
+		/// (Horizontal, Vertical, Jump) and the viewer's own (Along: forward and back; Up and Down: fly up and down).
+		/// </summary>
+		private static readonly Dictionary<string, KeyCode[][]> keyAxes = new Dictionary<string, KeyCode[][]> {
+			{ "Horizontal", new[] { new[] { KeyCode.LeftArrow, KeyCode.A }, new[] { KeyCode.RightArrow, KeyCode.D } } },
+			{ "Vertical", new[] { new[] { KeyCode.DownArrow, KeyCode.S }, new[] { KeyCode.UpArrow, KeyCode.W } } },
+			{ "Along", new[] { new[] { KeyCode.DownArrow, KeyCode.S }, new[] { KeyCode.UpArrow, KeyCode.W } } },
+			{ "Jump", new[] { new KeyCode[0], new[] { KeyCode.Space } } },
+			{ "Up", new[] { new KeyCode[0], new[] { KeyCode.E } } },
+			{ "Down", new[] { new KeyCode[0], new[] { KeyCode.Q } } },
+		};
+
+		private static bool AnyKey(KeyCode[] keys, HashSet<KeyCode> set) {
+			foreach(KeyCode k in keys) {
+				if(set.Contains(k)) {
+					return true;
+				}
+			}
+			return false;
+		}
+
+		private static bool ButtonKey(string buttonName, HashSet<KeyCode> set) {
+			KeyCode[][] keys;
+			return keyAxes.TryGetValue(buttonName, out keys) && (AnyKey(keys[0], set) || AnyKey(keys[1], set));
 		}
 
 		public static float GetAxisRaw(string axisName) {
@@ -180,15 +207,15 @@ namespace UnityEngine {
 		}
 
 		public static bool GetButton(string buttonName) {
-			return buttonsHeld.Contains(buttonName);
+			return buttonsHeld.Contains(buttonName) || ButtonKey(buttonName, held);
 		}
 
 		public static bool GetButtonDown(string buttonName) {
-			return buttonsDown.Contains(buttonName);
+			return buttonsDown.Contains(buttonName) || ButtonKey(buttonName, down);
 		}
 
 		public static bool GetButtonUp(string buttonName) {
-			return buttonsUp.Contains(buttonName);
+			return buttonsUp.Contains(buttonName) || ButtonKey(buttonName, up);
 		}
 
 		// ---- feeding input (start program, tests) ----
