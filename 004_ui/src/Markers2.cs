@@ -124,6 +124,7 @@ public class Markers2 : MonoBehaviour
 		{
 			RefreshMarkersVisibility();
 		};
+		DorviLin.ViewerMaster.OnActivateMarkers += cadPeerId => Singleton<IssueTrackerScreen>.Instance.OpenOnSelectedIssueOrEmptyView();
 		OnMarkersAdded += OnMarkersAddedInternal;
 		OnMarkersDeleted += OnMarkersDeletedInternal;
 		layerMarkers = LayerMask.NameToLayer("markers");

@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Reflection;
 using amazon.lib;
 using DorviLin;
 using vim;
@@ -28,6 +31,33 @@ namespace BribeRo.Tests
 			return (AppShareGUIMaster)ServiceClient.Singleton.appMaster;
 		}
 
+		// what the viewer's Platform does when it runs beside the service
+		static void startViewer()
+		{
+			HostApp.set(HostApp.Runtime.Windows, HostApp.Id.EVVIREL_CLOUD_VIEWER_APP, false);
+			Web.CheckConnectStart(true);
+			ViewerMaster.OnAwake();
+		}
+
+		static string newMarker(string title)
+		{
+			var m = new Marker("user@example.com", null, null);
+			m.Title = title;
+			Marker.api.Add(m);
+			return m.GUID.ToString();
+		}
+
+		static bool hasMarker(string key)
+		{
+			return Marker.api.getCache().Get(new Guid((string)Program.Noted(key))) != null;
+		}
+
+		// the steps of the clashes request (rpcRequestExportClashes) after its windows
+		static void step(string name, params object[] args)
+		{
+			typeof(AppShareGUIMaster).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(gui(), args);
+		}
+
 		[Fact]
 		public void GuiFollowsTheServiceSessionAndProxy()
 		{
@@ -51,6 +81,63 @@ namespace BribeRo.Tests
 				gui.Run(() => ServiceGuiRpcTests.gui().usr.RequestLogin("user@example.com", "secret", null, true, (region, res) => Program.Note("login", res.res.ToString())));
 				Assert.True(gui.Until(() => Program.Noted("login") != null));
 				Assert.Equal(Result.Forbidden.ToString(), gui.Get(() => Program.Noted("login")));
+			}
+		}
+	
+		[Fact]
+		public void ClashesGoThroughTheViewerThatHoldsTheProject()
+		{
+			using (var programs = new LocalPrograms())
+			{
+				var viewer = programs.Start(startViewer);
+				var gui = programs.Start(startGui);
+				// the viewer has the project open and holds it, with an issue it has not written yet
+				viewer.Run(() =>
+				{
+					var dir = Path.Combine(Path.GetTempPath(), "BribeRo.Tests." + Guid.NewGuid().ToString("N"));
+					Directory.CreateDirectory(dir);
+					Program.Note("dir", dir);
+					MarkerAPI.Cache.FolderStorage.folder_path = dir;
+					var project = ralveto.Project.OpenOrCreateFolderStorage(Path.Combine(dir, "House.vimproj"));
+					project.initProjectV4("House");
+					ViewerMaster.instance.DoMarkersApi_OpenProject(project.GetProjectReference(), project, true, true, false);
+					Program.Note("viewer issue", newMarker("Viewer's issue"));
+					Program.Note("locked", ViewerMaster.instance.LoadedProjectLock(project, false));
+				});
+				Assert.True((bool)viewer.Get(() => Program.Noted("locked")));
+				gui.Put("dir", viewer.Get(() => Program.Noted("dir")));
+				gui.Put("viewer issue", viewer.Get(() => Program.Noted("viewer issue")));
+				try
+				{
+					// the GUI loads the issues from the viewer, which writes them first
+					gui.Run(() =>
+					{
+						// the programs share the working folder
+						MarkerAPI.Cache.FolderStorage.folder_path = (string)Program.Noted("dir");
+						var project = ralveto.Project.Open(Path.Combine((string)Program.Noted("dir"), "House.vimproj"));
+						Program.Note("project", project);
+						step("loadMarkers", project, (Action<RPC.Result, ResultInfo, ralveto.ProgressAsyncInterface>)((res, info, prs) => Program.Note("loaded", res + " " + info)));
+					});
+					Assert.True(gui.Until(() => Program.Noted("loaded") != null));
+					Assert.Equal(RPC.Result.OK + " " + ResultInfo.Ok, gui.Get(() => Program.Noted("loaded")));
+					Assert.True((bool)gui.Get(() => hasMarker("viewer issue")));
+
+					// then the GUI's new issue goes to the viewer
+					gui.Run(() =>
+					{
+						Program.Note("clash", newMarker("Clash 1"));
+						step("saveMarkers", null, Program.Noted("project"), null, (Action<RPC.Result, ResultInfo, int>)((res, info, peer) => Program.Note("saved", res + " " + info)));
+					});
+					Assert.True(gui.Until(() => Program.Noted("saved") != null));
+					Assert.Equal(RPC.Result.OK + " " + ResultInfo.Ok, gui.Get(() => Program.Noted("saved")));
+					viewer.Put("clash", gui.Get(() => Program.Noted("clash")));
+					Assert.True(viewer.Until(() => hasMarker("clash")));
+				}
+				finally
+				{
+					gui.Run(() => ((ralveto.Project)Program.Noted("project")).Dispose());
+					viewer.Run(() => { Marker.api.CloseProject(); ViewerMaster.instance.LoadedProjectUnLock(); });
+				}
 			}
 		}
 	}

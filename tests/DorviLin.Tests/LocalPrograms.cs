@@ -100,6 +100,12 @@ namespace DorviLin.Tests
 					notes[key] = value;
 			}
 
+			/// <summary>Hands a value to the program's steps (Noted).</summary>
+			public void Put(string key, object value)
+			{
+				Note(key, value);
+			}
+
 			public static object Noted(string key)
 			{
 				object value;

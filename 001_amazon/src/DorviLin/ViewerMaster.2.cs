@@ -288,28 +288,55 @@ namespace DorviLin
 
 		// the viewer's issues, held still while the service GUI reads or writes them
 		readonly RPC.LockHost markersHost = new RPC.LockHost();
+		// the service GUI's transfer of issue changes, told "end" once its last batch is in
+		ProgressAsyncInterface importClashes;
 
-		/// <summary>Writes the viewer's issues to its project, then holds them until the service GUI lets go.</summary>
+		/// <summary>
+		/// Writes the viewer's issues to its project and tells the service GUI ("flushed"), then holds
+		/// them until it lets go; "viewer_busy" while another transfer holds them.
+		/// </summary>
 		public void rpcFlushMarkesCache( AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress ) {
 			vim.MainThreadActions.Add( () => {
+				if (markersHost.IsLocked) {
+					((RPC.ProgressAsync)progress).post( "viewer_busy" );
+					answer( null );
+					return;
+				}
 				var project = loadedProject;
 				if (project != null)
-					vim.Marker.api.FlushCache( project, false );
+					vim.Marker.api.FlushCache( project, true );
 				markersHost.requestLock( from, () => answer( null ), progress );
+				((RPC.ProgressAsync)progress).post( "flushed" );
 			} );
 		}
 
-		/// <summary>Holds the viewer's issues while the service GUI sends it changed ones.</summary>
+		/// <summary>
+		/// The service GUI's issue changes: "start" has it send them here (rpcImportClashes actions),
+		/// "closed" has it write them to the project when the viewer has none open.
+		/// </summary>
 		public void rpcImportClashes( AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress ) {
-			markersHost.requestLock( from, () => answer( null ), progress );
+			vim.MainThreadActions.Add( () => {
+				if (loadedProject == null || !vim.Marker.api.IsOpen()) {
+					((RPC.ProgressAsync)progress).post( "closed" );
+					answer( null );
+					return;
+				}
+				importClashes = progress;
+				markersHost.requestLock( from, () => answer( null ), progress );
+				((RPC.ProgressAsync)progress).post( "start" );
+			} );
 		}
 
 		/// <summary>A batch of issue changes from the service GUI; null data ends the transfer.</summary>
 		public void rpcImportClashes( AppCommon from, byte[] data ) {
-			if (data == null)
-				return;
-			var batch = SMarkerOperations.Deserialize( data );
+			var batch = data == null ? null : SMarkerOperations.Deserialize( data );
 			vim.MainThreadActions.Add( () => {
+				if (batch == null) {
+					var transfer = Interlocked.Exchange( ref importClashes, null );
+					if (transfer != null)
+						((RPC.ProgressAsync)transfer).post( "end" );
+					return;
+				}
 				foreach (var op in batch.operations)
 					vim.Marker.api.getCache().OperationExec( op );
 			} );

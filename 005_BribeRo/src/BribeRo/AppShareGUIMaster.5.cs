@@ -211,9 +211,23 @@ namespace BribeRo
 				(res) => once(res, null));
 		}
 
+		// the issue changes not yet synced when the issues were loaded: saveMarkers sends the viewer
+		// only the changes made since, and keeps these ahead of them in the project
+		LinkedList<SMarkerOperation> loadedLog = new LinkedList<SMarkerOperation>();
+
 		void loadMarkers(ralveto.Project project, Action<RPC.Result, ResultInfo, ralveto.ProgressAsyncInterface> answer)
 		{
-			var context = new LoadMarkersContext() { owner = this, project = project, answer = answer };
+			Action<RPC.Result, ResultInfo, ralveto.ProgressAsyncInterface> loaded = (res, resInfo, prs) =>
+			{
+				if (Marker.api.IsOpen())
+				{
+					var log = Marker.api.getCache().getLogChanges();
+					loadedLog = new LinkedList<SMarkerOperation>(log);
+					log.Clear();
+				}
+				answer(res, resInfo, prs);
+			};
+			var context = new LoadMarkersContext() { owner = this, project = project, answer = loaded };
 			context.onLoaded = context.handleLoaded;
 			context.getFromViewer = context.handleGetFromViewer;
 			context.onLock = context.handleLock;
@@ -223,7 +237,7 @@ namespace BribeRo
 
 		void saveMarkers(AppCadMirrorClient appCad, ralveto.Project project, ralveto.ProgressAsyncInterface lockProgress, Action<RPC.Result, ResultInfo, int> answer)
 		{
-			var context = new SaveMarkersContext() { owner = this, appCad = appCad, project = project, lockProgress = lockProgress, answer = answer, saved_log = new LinkedList<SMarkerOperation>() };
+			var context = new SaveMarkersContext() { owner = this, appCad = appCad, project = project, lockProgress = lockProgress, answer = answer, saved_log = loadedLog };
 			context.saveToProject = context.handleSaveToProject;
 			context.saveToViewer = context.handleSaveToViewer;
 			context.requestTransfer = context.handleRequestTransfer;
