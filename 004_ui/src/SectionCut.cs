@@ -247,6 +247,18 @@ public class SectionCut : MonoBehaviour {
             this.forceDragPivotsMode = !this.forceDragPivotsMode;
             this.RefreshGUIState(this.modePositionSheet);
         };
+
+        // The section plane opens with the section cut state and closes when another screen follows (boxes aside).
+        Singleton<application.logic.FeaturesController>.Instance.CurrentStateChanged += (from, to) => {
+            if(to == application.logic.ScreensEnum.MEASSAGE_BOX || to == application.logic.ScreensEnum.MODAL_BOX) {
+                return;
+            }
+            if(to == application.logic.ScreensEnum.SECTION_CUT && !isActive) {
+                OnOpen();
+            } else if(to != application.logic.ScreensEnum.SECTION_CUT && isActive) {
+                OnClosing();
+            }
+        };
     }
 
     void SectionCut_OnSheetLinkChanged() {

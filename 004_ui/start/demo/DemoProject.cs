@@ -48,7 +48,7 @@ namespace ViewerStart
 
 		/// <summary>
 		/// Creates a folder project at path with one viewer scene (scene definition "scene" of the current revision, its
-		/// blob of collider data) and the scene's properties database.
+		/// blob of collider data and the objects' tree) and the scene's properties database.
 		/// </summary>
 		public static void Make(string path)
 		{
@@ -85,11 +85,10 @@ namespace ViewerStart
 					foreach (int corner in new[] { 0, 1, 2, 0, 2, 3 })
 						writer.Write((ushort)faces[face + corner]);
 				writer.Flush();
-				File.WriteAllBytes(Path.Combine(sceneFolder, blobName), blob.ToArray());
-				scene.blobs.Add(new vim.BlobDef { path = blobName });
+				long colliderLength = blob.Length;
 				scene.colliders.Add(new vim.ColliderDef
 				{
-					storage = new vim.StorageDef { blob_index = 0, offset = 0, lenght = blob.Length },
+					storage = new vim.StorageDef { blob_index = 0, offset = 0, lenght = colliderLength },
 					format = vim.ColliderDef.Format.UNCOMPRESSED,
 					surfaces = new List<vim.SurfaceColliderDef> { new vim.SurfaceColliderDef { indicesCount = faces.Length / 4 * 6 } },
 					verticesCount = 8,
@@ -138,6 +137,38 @@ namespace ViewerStart
 				}
 				props.dbProps.Commit();
 				props.dbProps.Dispose();
+
+				// The objects' tree (a quantized BVH in the viewer's binary form), one leaf an object in the objects' order, so
+				// it serves the objects and the colliders alike: bounds, quantization, node count, the nodes, 16 blank bytes.
+				var min = new[] { float.MaxValue, float.MaxValue, float.MaxValue };
+				var max = new[] { float.MinValue, float.MinValue, float.MinValue };
+				foreach (object[] o in objects)
+					for (int axis = 0; axis < 3; axis++)
+					{
+						min[axis] = Math.Min(min[axis], ((float[])o[4])[axis] - 1);
+						max[axis] = Math.Max(max[axis], ((float[])o[4])[axis] + 1);
+					}
+				var tree = new vim.StorageDef { blob_index = 0, offset = blob.Length, lenght = 40 + objects.Length * 16 + 16 };
+				foreach (float value in min)
+					writer.Write(value);
+				foreach (float value in max)
+					writer.Write(value);
+				for (int axis = 0; axis < 3; axis++)
+					writer.Write(65533f / (max[axis] - min[axis]));
+				writer.Write(objects.Length);
+				for (int i = 0; i < objects.Length; i++)
+				{
+					writer.Write(i);
+					foreach (float corner in new[] { -0.5f, 0.5f })
+						for (int axis = 0; axis < 3; axis++)
+							writer.Write((ushort)((((float[])objects[i][4])[axis] + corner - min[axis]) * 65533f / (max[axis] - min[axis])));
+				}
+				writer.Write(new byte[16]);
+				writer.Flush();
+				scene.tree_objects = new vim.TreeDef { format = vim.TreeDef.Format.QUANTIZED_BVH, storage = tree };
+				scene.tree_colliders = new vim.TreeDef { format = vim.TreeDef.Format.QUANTIZED_BVH, storage = tree };
+				File.WriteAllBytes(Path.Combine(sceneFolder, blobName), blob.ToArray());
+				scene.blobs.Add(new vim.BlobDef { path = blobName });
 
 				using (Stream file = File.Create(Path.Combine(sceneFolder, vim.Storage.SceneFileName)))
 					vim.SceneDef.Serialize(file, scene);
