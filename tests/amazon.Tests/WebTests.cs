@@ -314,5 +314,31 @@ namespace amazon.Tests
 			}
 			Assert.Equal(new[] { "2" }, asked.Where(a => a.Contains("/revisions?")).Select(a => param(a, "to")));
 		}
+
+		[Fact]
+		public void CommitUploadsThePanoramaOfTheScene()
+		{
+			Web.ProxySettings = Web.ReadProxySettingFunc();
+			Web.IsConnected = true;
+			logIn();
+			serve((url, body) => url.Contains("/commit")
+				? "{\"result\":0,\"number\":1,\"author\":{\"email\":\"ann@x.org\"},\"created\":\"2024-05-01 10:00:00\"}"
+				: "{\"result\":0}");
+			Directory.CreateDirectory(settings);
+			var storage = Path.Combine(settings, "storage");
+			var sky = Path.Combine(settings, "sky.jpg");
+			File.WriteAllText(sky, "panorama");
+			using (var project = BelbevikProject.OpenOrCreateFolderStorage(Path.Combine(settings, "house.vimproj"), "p9"))
+			{
+				Assert.NotNull(project.initProjectV4("House", true, storage));
+				Assert.True(project.Prj4_UpdateContent(null, sky, ralveto.db.ContentType.viewer_skybox_panorama));
+				// the commit runs on the storage client of the project, as RevisionControl.Commit runs it
+				var res = S3Sample.Process(null, () => project.commitV4(project.currentProjectRev, new BelbevikProgressArgs("Commit"), false),
+					storage, S3Sample.ProcessFlags.ConnectS3, "PutProject");
+				Assert.True(res.IsOk, res.ToString());
+			}
+			Assert.True(Directory.Exists(storage));
+			Assert.Contains(Directory.GetFiles(storage, "*", SearchOption.AllDirectories), f => File.ReadAllText(f) == "panorama");
+		}
 	}
 }

@@ -351,6 +351,7 @@ namespace amazon.lib {
         List<Project.IContent> scene = new List<Project.IContent> {
           GetContent(ralveto.db.ContentType.scene_hl)
         };
+        scene.RemoveAll(c => c == null); // a project without a scene description commits the rest
         Project.IContent scene_vrsn = GetContent(ralveto.db.ContentType.scene_hlvrsn);
 
         List<Project.IContent> reg_cloud_scene = new List<Project.IContent>();

@@ -149,8 +149,9 @@ namespace amazon.lib
 
     /// <summary>
     /// Images, panoramas, uds and the document of a project, read for the v4 commit. The version
-    /// 4 database of this program keeps the project's thumbnail among them; it has no panorama,
-    /// uds or document tables, so those sets stay empty.
+    /// 4 database of this program keeps the project's thumbnail and the sky's panorama (where the
+    /// conversion of an older project puts its .sky/panorama) among them; it has no uds or
+    /// document tables, so those sets stay empty.
     /// </summary>
     internal class MultimediaBuilder
     {
@@ -173,6 +174,9 @@ namespace amazon.lib
             var thumb = project.Prj4_GetTrumb();
             if (thumb != null)
                 gfxImages.Add(new MultimediaItem { img = thumb, isThumb = true });
+            var panorama = project.GetContent(ralveto.db.ContentType.viewer_skybox_panorama);
+            if (panorama != null)
+                gfxPanoImages.Add(new MultimediaItem { img = panorama });
         }
 
         public void buildDocumentSet()

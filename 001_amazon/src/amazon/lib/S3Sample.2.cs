@@ -253,9 +253,12 @@ namespace amazon.lib
         {
             readonly ManualResetEvent done = new ManualResetEvent(false);
             Result result = Result.UnexpectedError;
+            // what the transfer moves, set before the transfer starts on its thread
+            protected readonly object info;
 
-            protected TransferFunc(AsyncCallback callback, object state)
+            protected TransferFunc(object info, AsyncCallback callback, object state)
             {
+                this.info = info;
                 AsyncState = state;
                 var c = client;
                 ThreadPool.QueueUserWorkItem(_ =>
@@ -298,11 +301,10 @@ namespace amazon.lib
 
         public class BeginDownloadFileFunc : TransferFunc
         {
-            readonly DownloadInfo data;
+            DownloadInfo data { get { return (DownloadInfo)info; } }
 
-            public BeginDownloadFileFunc(DownloadInfo data, AsyncCallback callback, object state) : base(callback, state)
+            public BeginDownloadFileFunc(DownloadInfo data, AsyncCallback callback, object state) : base(data, callback, state)
             {
-                this.data = data;
             }
 
             protected override Result run(IAmazonS3 client)
@@ -326,11 +328,10 @@ namespace amazon.lib
 
         public class BeginUploadFileFunc : TransferFunc, IBelbevikProgress
         {
-            readonly UploadInfo data;
+            UploadInfo data { get { return (UploadInfo)info; } }
 
-            public BeginUploadFileFunc(UploadInfo data, AsyncCallback callback, object state) : base(callback, state)
+            public BeginUploadFileFunc(UploadInfo data, AsyncCallback callback, object state) : base(data, callback, state)
             {
-                this.data = data;
             }
 
             public BelbevikProgressArgs Progress { get { return data.progress; } }
