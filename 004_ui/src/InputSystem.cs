@@ -71,7 +71,8 @@ public sealed class InputSystem : MonoBehaviour
 		if (!Mathf.Approximately(wheel, 0))
 			Events.CallSync(new MouseWheel { delta = wheel });
 
-		if (Input.GetMouseButton(0))
+		// A drag with any button looks around: the left one, the right one of the game navigation, the middle one.
+		if (Input.GetMouseButton(0) || Input.GetMouseButton(1) || Input.GetMouseButton(2))
 		{
 			var look = new Vector2(Input.GetAxis("Mouse X"), Input.GetAxis("Mouse Y"));
 			if (look != Vector2.zero)

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -5,17 +6,21 @@ namespace ViewerStart
 {
 	public static partial class Program
 	{
+		/// <summary>The message boxes, which the scene held hidden as it did its screens: each shows itself when asked.</summary>
+		static readonly string[] hiddenBoxes = { "MessageBoxWindow", "UpdaterMessageBox" };
+
 		static partial void HideScreens(List<KeyValuePair<Component, int>> scripts)
 		{
 			foreach (var item in scripts)
 			{
 				var screen = item.Key as ui.common.Screen;
-				if (screen == null)
+				if (screen == null && (item.Value != 0 || Array.IndexOf(hiddenBoxes, item.Key.GetType().Name) < 0))
 					continue;
-				var holder = screen.GetComponent<iGUI.iGUIElement>();
+				var holder = item.Key.GetComponent<iGUI.iGUIElement>();
 				if (holder != null)
 					holder.enabled = false;
-				screen.OriginalStateChanged += (minimized) => Debug.Log(screen.GetType().Name + (minimized ? " minimized" : " shown"));
+				if (screen != null)
+					screen.OriginalStateChanged += (minimized) => Debug.Log(screen.GetType().Name + (minimized ? " minimized" : " shown"));
 			}
 		}
 

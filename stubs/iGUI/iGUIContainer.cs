@@ -194,15 +194,43 @@ namespace iGUI
 		{
 		}
 
+		/// <summary>Draws the items clipped to the container: while the mouse is outside it its items get mouse events as
+		/// Ignore and are not under the mouse.</summary>
 		protected virtual void drawItems()
 		{
 			iGUIElement[] current = (iGUIElement[])items.Clone();
 			Array.Sort(current, (a, b) => (a == null ? 0 : a.layer).CompareTo(b == null ? 0 : b.layer));
-			foreach (iGUIElement el in current)
+			Event ev = e;
+			bool outside = !iGUIRoot.mouseIn(rect);
+			bool hideEvent = ev.isMouse && !rect.Contains(ev.mousePosition);
+			EventType saved = ev.type;
+			if (hideEvent)
 			{
-				if (el != null)
+				ev.type = EventType.Ignore;
+			}
+			if (outside)
+			{
+				iGUIRoot.mouseHidden++;
+			}
+			try
+			{
+				foreach (iGUIElement el in current)
 				{
-					el.drawElement();
+					if (el != null)
+					{
+						el.drawElement();
+					}
+				}
+			}
+			finally
+			{
+				if (outside)
+				{
+					iGUIRoot.mouseHidden--;
+				}
+				if (hideEvent && ev.type == EventType.Ignore)
+				{
+					ev.type = saved;
 				}
 			}
 		}
@@ -406,8 +434,7 @@ namespace iGUI
 			}
 		}
 
-		/// <summary>Lays the items out again when the scroll position moved since the last layout; while the mouse is
-		/// outside the view its items get mouse events as Ignore and are not under the mouse.</summary>
+		/// <summary>Lays the items out again when the scroll position moved since the last layout, then draws them clipped to the view.</summary>
 		protected override void drawItems()
 		{
 			if (laidOutScroll != scrollPosition)
@@ -415,33 +442,7 @@ namespace iGUI
 				laidOutScroll = scrollPosition;
 				initItems();
 			}
-			Event ev = e;
-			bool outside = !iGUIRoot.mouseIn(rect);
-			bool hideEvent = ev.isMouse && !rect.Contains(ev.mousePosition);
-			EventType saved = ev.type;
-			if (hideEvent)
-			{
-				ev.type = EventType.Ignore;
-			}
-			if (outside)
-			{
-				iGUIRoot.mouseHidden++;
-			}
-			try
-			{
-				base.drawItems();
-			}
-			finally
-			{
-				if (outside)
-				{
-					iGUIRoot.mouseHidden--;
-				}
-				if (hideEvent && ev.type == EventType.Ignore)
-				{
-					ev.type = saved;
-				}
-			}
+			base.drawItems();
 		}
 	}
 }

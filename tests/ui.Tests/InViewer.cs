@@ -13,7 +13,8 @@ namespace ui.Tests
 	/// The engine stand-in and the viewer keep static state (the object registry, singletons, Input), so each viewer runs
 	/// in an application domain of its own: InViewer.Run(viewer => ...) takes a lambda that captures nothing (it crosses
 	/// into that domain) and runs it there against a freshly started viewer with its own data folders; what it asserts
-	/// comes back as the test's failure. Viewers run one after another.
+	/// comes back as the test's failure. Viewers run one after another; a domain is not unloaded (the native SQLite
+	/// library keeps callbacks into it), so a test process holds one idle domain per viewer it ran.
 	/// </summary>
 	public sealed class InViewer : MarshalByRefObject
 	{
@@ -36,7 +37,7 @@ namespace ui.Tests
 
 		/// <summary>
 		/// Starts a viewer in a new domain (persistent data, cache and data folders of its own, the demo project in its
-		/// streaming assets) and runs the test against it; then the viewer quits and the domain is unloaded.
+		/// streaming assets) and runs the test against it; then the viewer quits.
 		/// </summary>
 		public static void Run(Action<InViewer> test)
 		{
@@ -59,8 +60,7 @@ namespace ui.Tests
 				}
 				finally
 				{
-					try { AppDomain.Unload(domain); }
-					catch (CannotUnloadAppDomainException) { }
+					// The domain stays loaded: native libraries (SQLite) keep callbacks into the domain that loaded them.
 					try { Directory.Delete(folder, true); }
 					catch (IOException) { }
 				}

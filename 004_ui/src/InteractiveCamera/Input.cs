@@ -56,8 +56,8 @@ namespace InteractiveCamera
         }
 
         /// <summary>
-        /// Only the four camera screens leave the component as it is; any other screen disables it,
-        /// which drops its input subscriptions. Nothing here enables it again.
+        /// The four camera screens enable the component; any other screen disables it, which drops
+        /// its input subscriptions.
         /// </summary>
         protected virtual void OnScreenWasChanged(ScreensEnum from, ScreensEnum to)
         {
@@ -67,6 +67,7 @@ namespace InteractiveCamera
                 case ScreensEnum.SECTION_CUT:
                 case ScreensEnum.SCENE_SCREEN:
                 case ScreensEnum.TRACK_RECORDER_SCREEN:
+                    enabled = true;
                     break;
                 default:
                     enabled = false;
