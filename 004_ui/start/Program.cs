@@ -51,6 +51,14 @@ namespace ViewerStart
 		static readonly string[] onRig = { "AdvancedCamera", "KeyboardMouseInput", "MouseLookAdvanced", "CameraCursorController" };
 		static readonly string[] onCamera = { "EffectsService", "MouseLookAdvanced" };
 
+		/// <summary>Scripts that sit in a screen of the scene: the settings window's rows, each a toggle with its action.</summary>
+		static readonly Dictionary<string, string[]> inScreens = new Dictionary<string, string[]>
+		{
+			{ "SettingsWindow", new[] { "iGUIActionFogButtonClick2", "iGUIActionSSAOButtonClick2", "iGUIActionHDRButtonClick2",
+				"iGUIActionSunShaftsButtonClick2", "iGUIActionGlassReflectionButtonClick2", "iGUIActionToneMappingButtonClick2",
+				"iGUIActionDisableLightingButtonClick2", "iGUIActionInvertmouseButtonClick2", "iGUIActionLeftHanderButtonClick2" } },
+		};
+
 		/// <summary>Base classes whose every concrete subclass is a screen of the first scene.</summary>
 		static readonly string[] screenBases = { "ui.common.Screen", "ui5.Screen5", "ui.screens.PanelChild" };
 
@@ -144,6 +152,13 @@ namespace ViewerStart
 					Component host = sceneScripts.Find(c => ScriptCode.OwnComponents(type).Contains(c.GetType()));
 					sceneScripts.Add(AddScript(host != null ? host.gameObject : NewObject(type.Name, root.transform), type, 0));
 				}
+			foreach (var screen in inScreens)
+			{
+				Component holder = sceneScripts.Find(c => c.GetType().Name == screen.Key);
+				if (holder != null)
+					foreach (string name in screen.Value)
+						sceneScripts.Add(AddScript(NewObject(name, holder.transform), FindScript(ui, name), 0));
+			}
 			for (int i = 0; i < work.Count; i++)
 				Wire(work[i].Key, work[i].Key, work[i].Value);
 			JoinGui();
@@ -263,6 +278,14 @@ namespace ViewerStart
 			{
 				if (type == typeof(string))
 					return string.Empty;
+				// an element's actions are those that sit on it
+				if (type.IsArray && typeof(iGUI.iGUIAction).IsAssignableFrom(type.GetElementType()))
+				{
+					Component[] actions = owner.GetComponents(type.GetElementType());
+					Array array = Array.CreateInstance(type.GetElementType(), actions.Length);
+					Array.Copy(actions, array, actions.Length);
+					return array;
+				}
 				if (type.IsArray)
 					return Array.CreateInstance(type.GetElementType(), 0);
 				if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
