@@ -88,7 +88,6 @@ namespace ViewerStart
 
 		/// <summary>The objects of the prefabs made for prefab fields (not in the scene).</summary>
 		static readonly HashSet<GameObject> prefabs = new HashSet<GameObject>();
-		static readonly Dictionary<GameObject, Component> prefabOwners = new Dictionary<GameObject, Component>();
 
 		public static int Main(string[] args)
 		{
@@ -266,14 +265,15 @@ namespace ViewerStart
 					for (Type user = target.GetType(); user != null && user.Assembly == type.Assembly; user = user.BaseType)
 						if (ScriptCode.UsesOf(user).Casts.TryGetValue(field, out used))
 							break;
-					object value = Placeholder(used ?? field.FieldType, field.Name, owner, depth);
+					object value = Placeholder(used ?? field.FieldType, field, owner, depth);
 					if (value != null)
 						field.SetValue(target, value);
 				}
 		}
 
-		static object Placeholder(Type type, string name, Component owner, int depth)
+		static object Placeholder(Type type, FieldInfo field, Component owner, int depth)
 		{
+			string name = field.Name;
 			try
 			{
 				if (type == typeof(string))
@@ -305,23 +305,22 @@ namespace ViewerStart
 				{
 					GameObject go = prefab ? GameObject.CreatePrefab(name) : NewObject(name, owner.transform);
 					if (prefab)
-					{
 						prefabs.Add(go);
-						prefabOwners[go] = owner;
-					}
-					if (type == typeof(GameObject))
+					// a blank prefab is a blank model, or the field's script, with the components that the owner reads from its copies
+					Component script = type == typeof(GameObject) || type == typeof(Transform) ? null : AddScript(go, type, depth + 1);
+					if (prefab)
 					{
-						// a blank prefab is a blank model
-						if (prefab)
+						if (type == typeof(GameObject))
 						{
 							go.AddComponent<MeshFilter>();
 							go.AddComponent<MeshRenderer>();
 						}
-						return go;
+						List<Type> reads;
+						if (ScriptCode.PrefabReads(field.DeclaringType).TryGetValue(field, out reads))
+							foreach (Type read in reads.Select(SceneType).Where(t => !t.IsAbstract && go.GetComponent(t) == null))
+								AddScript(go, read, depth + 1);
 					}
-					if (type == typeof(Transform))
-						return go.transform;
-					return AddScript(go, type, depth + 1);
+					return type == typeof(GameObject) ? go : type == typeof(Transform) ? go.transform : (object)script;
 				}
 				if (typeof(UnityEngine.Object).IsAssignableFrom(type))
 					return Blank(type);
@@ -343,7 +342,7 @@ namespace ViewerStart
 		/// <summary>
 		/// The GUI asset draws (and gives typed text to) the elements that hang under the iGUIRoot through containers. An
 		/// object that holds elements of the scene and is no element itself groups them: it gets a plain container that
-		/// takes no mouse. The item templates (prefabs) of a GUI script are of its kind: an iGUI element, a uGUI rectangle.
+		/// takes no mouse.
 		/// Blank art has no layout: the elements take no room on the screen until the code sizes them (so nothing lies
 		/// under the mouse over the 3D view and no click lands on an element by chance).
 		/// </summary>
@@ -360,13 +359,6 @@ namespace ViewerStart
 						group.ignoreMouseOver = true;
 						group.positionAndSize = new Rect(0, 0, 0, 0);
 					}
-			foreach (var prefab in prefabOwners)
-			{
-				if (prefab.Value.GetComponent<iGUI.iGUIElement>() != null && prefab.Key.GetComponent<iGUI.iGUIElement>() == null)
-					prefab.Key.AddComponent<iGUI.iGUIContainer>().positionAndSize = new Rect(0, 0, 0, 0);
-				if (prefab.Value.transform is RectTransform)
-					prefab.Key.AddComponent<RectTransform>();
-			}
 		}
 
 		/// <summary>Missing art (texture, material, font, sprite ...): a blank object made by its shortest constructor.</summary>

@@ -45,7 +45,7 @@ namespace ViewerStart
 					case OperandType.InlineSwitch: size = 4 + 4 * BitConverter.ToInt32(il, i); break;
 					default: size = 4; break;
 				}
-				list.Add(new Instruction { Op = op, Operand = size == 4 ? BitConverter.ToInt32(il, i) : size == 1 ? il[i] : 0 });
+				list.Add(new Instruction { Op = op, Operand = size == 4 ? BitConverter.ToInt32(il, i) : size == 1 ? il[i] : size == 2 ? BitConverter.ToUInt16(il, i) : 0 });
 				i += size;
 			}
 			return list;
@@ -187,6 +187,71 @@ namespace ViewerStart
 			uses.Filled.IntersectWith(stored);
 			fieldUses[type] = uses;
 			return uses;
+		}
+
+		static readonly Dictionary<Type, Dictionary<FieldInfo, List<Type>>> prefabReads = new Dictionary<Type, Dictionary<FieldInfo, List<Type>>>();
+
+		/// <summary>
+		/// The components a class reads from the copies of its prefab fields: Instantiate(prefab) kept in a local or a
+		/// field, then GetComponent&lt;T&gt;() (or InChildren) on it. The blank prefab carries them.
+		/// </summary>
+		public static Dictionary<FieldInfo, List<Type>> PrefabReads(Type type)
+		{
+			Dictionary<FieldInfo, List<Type>> reads;
+			if (prefabReads.TryGetValue(type, out reads))
+				return reads;
+			reads = new Dictionary<FieldInfo, List<Type>>();
+			var copyFields = new Dictionary<FieldInfo, FieldInfo>();
+			var methods = Code(type).Select(m => new KeyValuePair<MethodBase, List<Instruction>>(m, Instructions(m))).ToList();
+			foreach (bool readPass in new[] { false, true })
+				foreach (var method in methods)
+				{
+					List<Instruction> code = method.Value;
+					var copyLocals = new Dictionary<int, FieldInfo>();
+					for (int i = 0; i < code.Count; i++)
+					{
+						FieldInfo prefab = null;
+						int local = Local(code[i], "Ldloc");
+						if (local >= 0)
+							copyLocals.TryGetValue(local, out prefab);
+						else if (code[i].Op == OpCodes.Ldfld && Field(method.Key, code[i]) is FieldInfo held && held != null)
+						{
+							if (!copyFields.TryGetValue(held, out prefab) && held.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0)
+							{
+								// Instantiate(prefab ...) stored in a local or a field
+								int call = code.FindIndex(i + 1, Math.Min(8, code.Count - i - 1), c => Called(method.Key, c)?.Name == "Instantiate");
+								int store = call < 0 ? -1 : call + 1 < code.Count && (code[call + 1].Op == OpCodes.Castclass || code[call + 1].Op == OpCodes.Isinst) ? call + 2 : call + 1;
+								if (store > 0 && store < code.Count && Local(code[store], "Stloc") >= 0)
+									copyLocals[Local(code[store], "Stloc")] = held;
+								else if (store > 0 && store < code.Count && code[store].Op == OpCodes.Stfld)
+									copyFields[Field(method.Key, code[store])] = held;
+								continue;
+							}
+						}
+						if (prefab == null || !readPass || i + 1 >= code.Count)
+							continue;
+						var called = Called(method.Key, code[i + 1]) as MethodInfo;
+						if (called != null && called.Name == "get_gameObject" && i + 2 < code.Count)
+							called = Called(method.Key, code[i + 2]) as MethodInfo;
+						if (called != null && called.IsGenericMethod && called.Name.StartsWith("GetComponent") && !called.GetGenericArguments()[0].IsGenericParameter)
+						{
+							if (!reads.ContainsKey(prefab))
+								reads[prefab] = new List<Type>();
+							reads[prefab].Add(called.GetGenericArguments()[0]);
+						}
+					}
+				}
+			prefabReads[type] = reads;
+			return reads;
+		}
+
+		/// <summary>The local a ldloc or stloc instruction names (-1 for other instructions).</summary>
+		static int Local(Instruction ins, string kind)
+		{
+			string name = ins.Op.Name;
+			if (!name.StartsWith(kind.ToLowerInvariant()) || name.StartsWith(kind.ToLowerInvariant() + "a"))
+				return -1;
+			return name.Length > kind.Length + 1 && char.IsDigit(name[kind.Length + 1]) ? name[kind.Length + 1] - '0' : ins.Operand;
 		}
 
 		/// <summary>The GetComponent or GetComponentInChildren call on this (or this.gameObject) whose result code[at] stores.</summary>
