@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using aux;
+using ralveto;
+using UnityEngine;
+using Xunit;
+
+namespace ui.Tests
+{
+	/// <summary>Job 1 of "issues, sheets, screenshots and tracks": the issue tracker on a project that holds issues.</summary>
+	public class IssueTrackerTests
+	{
+		[Fact]
+		public void IssueTracker_ListsFiltersAndShowsTheSelectedIssue()
+		{
+			InViewer.Run(viewer =>
+			{
+				string path = ViewerProject.Make();
+				var clash = new vim.Marker.Clash(new vim.SMarker.Clash { name = "Beam/Duct", test = "Structure vs MEP", guid = "c1" }, new List<vim.SMarker.Selection>());
+				ViewerProject.WriteIssues(path, ViewerProject.Issue("Beam clash", clash: clash), ViewerProject.Issue("Missing railing"),
+					ViewerProject.Issue("Old crack", vim.Marker.StatusEnum.Closed));
+				ViewerProject.Open(viewer, path);
+
+				ViewerProject.Click(Parts.Get<ui.common.ToggleButton>(viewer.Find<SuperTopToolbar>(), "modeIssueTracker"));
+				viewer.Frames(10);
+				var tracker = Singleton<IssueTrackerScreen>.Instance;
+				var guiMarkers = Singleton<GUIMarkers>.Instance;
+				Func<string> shown = () => string.Join(", ", guiMarkers.markersList.GetList().Where(m => !m.isFiltered).Select(m => m.markerComponent.data.Title).OrderBy(t => t));
+				Assert.True(tracker.Visible);
+				Assert.Equal("Beam clash, Missing railing", shown()); // "Current issues" at first
+
+				var presets = Parts.Get<List<MarkerRadioFilter>>(Parts.Get<ComplexToggleFilters>(guiMarkers.markerFilters, "thisFilter").radioFilters, "radioFilters");
+				ViewerProject.Click(Parts.Get<iGUI.iGUIElement>(Parts.Get<iGUIToggleButtonController>(presets[3], "toggle"), "area")); // Closed issues
+				viewer.Frames(5);
+				Assert.Equal("Old crack", shown());
+				ViewerProject.Click(Parts.Get<iGUI.iGUIElement>(Parts.Get<iGUIToggleButtonController>(presets[4], "toggle"), "area")); // Current issues
+				viewer.Frames(5);
+
+				var search = Parts.Get<SimpleFilterViewImpl>(guiMarkers, "filterInput").TextField;
+				search.focus();
+				viewer.Type("rail");
+				Assert.Equal("Missing railing", shown());
+				search.Value = string.Empty;
+				viewer.Frames(20); // the list lays its rows out five times a second
+
+				var beam = guiMarkers.markersList.GetList().First(m => m.markerComponent.data.Title == "Beam clash");
+				ViewerProject.Click(Parts.Get<ui.common.Area>(beam.view, "areaButton"));
+				viewer.Frames(10);
+				Assert.Equal("Beam clash", guiMarkers.selectedMarker.markerComponent.data.Title);
+				var chat = Singleton<GUIMarkerChat>.Instance;
+				Assert.Same(beam.markerComponent, chat.markerComponent);
+				Assert.Equal(1, Parts.Get<System.Collections.IList>(chat, "orderedComments").Count); // "check Beam clash"
+				Assert.True(Singleton<ClashToolbar>.Instance.Visible);
+
+				// with no signed-in user whose plan has issues the attachments gallery stays closed (Markers2.IsMarkersEnabled)
+				ViewerProject.Click(Parts.Get<object>(Parts.Get<IssueTrackerToolbar>(tracker, "toolbar"), "attachesButton"));
+				viewer.Frames(5);
+				Assert.Equal(application.logic.ScreensEnum.SCENE_SCREEN, Singleton<application.logic.FeaturesController>.Instance.CurrentState);
+				Assert.True(viewer.Exceptions.Count == 0, string.Join("\n\n", viewer.Exceptions));
+			});
+		}
+	}
+
+	/// <summary>
+	/// A local project that a test makes in the viewer's cache folder, with issues written by vim.Marker's API, opened as
+	/// the start opens a passed project; and the user's click on an element of either GUI kit.
+	/// </summary>
+	static class ViewerProject
+	{
+		public static string Make()
+		{
+			string path = Path.Combine(Application.temporaryCachePath, "site");
+			ViewerStart.DemoProject.Make(path);
+			return path;
+		}
+
+		public static vim.Marker Issue(string title, vim.Marker.StatusEnum status = vim.Marker.StatusEnum.Open, vim.Marker.Clash clash = null)
+		{
+			var issue = new vim.Marker("ann@example.com", null, null, clash: clash) { Title = title, Status = status };
+			return issue;
+		}
+
+		/// <summary>Writes the issues, each with a comment, to the markers cache the viewer reads for the project.</summary>
+		public static void WriteIssues(string path, params vim.Marker[] issues)
+		{
+			var api = vim.Marker.api;
+			Assert.True(api.OpenProject(new ProjectReference(path), null, false, false, false).IsOk);
+			foreach (var issue in issues)
+			{
+				api.Add(issue);
+				api.AddComments(issue, new List<vim.Marker.Comment> { new vim.Marker.TextComment("ann@example.com", "check " + issue.Title) });
+			}
+			api.FlushCache(null, true);
+			api.CloseProject();
+		}
+
+		/// <summary>Opens the project as Platform.OpenPassedProject does and waits for its 3D scene; what the start logged before is let go.</summary>
+		public static void Open(InViewer viewer, string path)
+		{
+			viewer.Frames(5);
+			Singleton<ProjectOpener>.Instance.Open(Path.GetFileName(path), new ProjectReference(path));
+			Assert.True(viewer.FramesUntil(() => viewer.Log.Any(l => l.Contains("=> SCENE_SCREEN"))));
+			viewer.Frames(30);
+			viewer.Exceptions.Clear();
+		}
+
+		/// <summary>A click on an element: an Area's own click, an iGUI element's click callback, a uGUI button's onClick.</summary>
+		public static void Click(object element)
+		{
+			var area = element as ui.common.Area;
+			if (area != null)
+			{
+				area.FireOnClick();
+				return;
+			}
+			var callback = element.GetType().GetField("clickCallback");
+			if (callback != null)
+				((Delegate)callback.GetValue(element)).DynamicInvoke(element);
+			else
+				((Component)element).GetComponentInChildren<UnityEngine.UI.Button>(true).onClick.Invoke();
+		}
+	}
+}
