@@ -44,11 +44,13 @@ namespace ViewerStart
 
 		/// <summary>
 		/// The scene's layout: the scripts on the scene's root, which is the GUI root (LayoutManager requires the iGUIRoot); on
-		/// the camera rig "Player", which the camera moves (CameraCursorController marks it) and which turns left and right; and
-		/// on its camera "MainCamera", which carried the image effects and turns up and down.
+		/// the camera cursor, which a camera position given to the camera moves (CameraCursorController marks it: the camera's
+		/// offset is its parent's local position, UnityHelpers.SetCameraTransformation); on the camera rig "Player" in it,
+		/// which turns left and right; and on its camera "MainCamera", which carried the image effects and turns up and down.
 		/// </summary>
 		static readonly string[] onRoot = { "LayoutManager" };
-		static readonly string[] onRig = { "AdvancedCamera", "KeyboardMouseInput", "MouseLookAdvanced", "CameraCursorController" };
+		static readonly string[] onCursor = { "CameraCursorController" };
+		static readonly string[] onRig = { "AdvancedCamera", "KeyboardMouseInput", "MouseLookAdvanced" };
 		static readonly string[] onCamera = { "EffectsService", "MouseLookAdvanced" };
 
 		/// <summary>Scripts that sit in a screen of the scene: the settings window's rows, each a toggle with its action.</summary>
@@ -110,7 +112,10 @@ namespace ViewerStart
 			foreach (string name in onRoot)
 				sceneScripts.Add(AddScript(root, FindScript(ui, name), 0));
 
-			var rig = NewObject("Player", root.transform);
+			var cursor = NewObject("CameraCursor", root.transform);
+			foreach (string name in onCursor)
+				sceneScripts.Add(AddScript(cursor, FindScript(ui, name), 0));
+			var rig = NewObject("Player", cursor.transform);
 			var mainCamera = NewObject("MainCamera", rig.transform);
 			sceneScripts.Add(mainCamera.AddComponent<Camera>());
 			foreach (string name in onRig)
@@ -287,7 +292,15 @@ namespace ViewerStart
 					return array;
 				}
 				if (type.IsArray)
-					return Array.CreateInstance(type.GetElementType(), 0);
+				{
+					// as many elements as the code reads at fixed indexes
+					int length;
+					ScriptCode.UsesOf(field.DeclaringType).Lengths.TryGetValue(field, out length);
+					Array array = Array.CreateInstance(type.GetElementType(), length);
+					for (int i = 0; i < length; i++)
+						array.SetValue(Placeholder(type.GetElementType(), field, owner, depth), i);
+					return array;
+				}
 				if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
 					return Activator.CreateInstance(type);
 				// A script of the scene itself is what the editor linked.

@@ -139,13 +139,16 @@ namespace ViewerStart
 
 		/// <summary>
 		/// What a class's code does with fields: those it sets itself after finding them null (Filled), those it looks up on
-		/// its own object (Lookups: GetComponent or GetComponentInChildren with the type), the subtypes it casts them to.
+		/// its own object (Lookups: GetComponent or GetComponentInChildren with the type), the subtypes it casts them to, the
+		/// fixed indexes it reads arrays at.
 		/// </summary>
 		public class FieldUses
 		{
 			public readonly HashSet<FieldInfo> Filled = new HashSet<FieldInfo>();
 			public readonly Dictionary<FieldInfo, MethodInfo> Lookups = new Dictionary<FieldInfo, MethodInfo>();
 			public readonly Dictionary<FieldInfo, Type> Casts = new Dictionary<FieldInfo, Type>();
+			/// <summary>Array fields read at fixed indexes (borders[0]): the scene's array held that many elements.</summary>
+			public readonly Dictionary<FieldInfo, int> Lengths = new Dictionary<FieldInfo, int>();
 		}
 
 		static readonly Dictionary<Type, FieldUses> fieldUses = new Dictionary<Type, FieldUses>();
@@ -175,6 +178,14 @@ namespace ViewerStart
 						continue;
 					if (code[i + 1].Op == OpCodes.Ldnull && Called(method, code[i + 2])?.Name == "op_Equality")
 						uses.Filled.Add(Field(method, code[i]));
+					string index = code[i + 1].Op.Name;
+					if (index.StartsWith("ldc.i4") && code[i + 2].Op.Name.StartsWith("ldelem") && Field(method, code[i]) is FieldInfo array && array != null)
+					{
+						int at = index == "ldc.i4" || index == "ldc.i4.s" ? code[i + 1].Operand : index == "ldc.i4.m1" ? -1 : index[index.Length - 1] - '0';
+						int length;
+						uses.Lengths.TryGetValue(array, out length);
+						uses.Lengths[array] = Math.Max(length, at + 1);
+					}
 					if (code[i + 1].Op == OpCodes.Isinst || code[i + 1].Op == OpCodes.Castclass)
 					{
 						FieldInfo field = Field(method, code[i]);
@@ -233,11 +244,16 @@ namespace ViewerStart
 						var called = Called(method.Key, code[i + 1]) as MethodInfo;
 						if (called != null && called.Name == "get_gameObject" && i + 2 < code.Count)
 							called = Called(method.Key, code[i + 2]) as MethodInfo;
-						if (called != null && called.IsGenericMethod && called.Name.StartsWith("GetComponent") && !called.GetGenericArguments()[0].IsGenericParameter)
+						if (called != null && called.IsGenericMethod && called.Name.StartsWith("GetComponent"))
 						{
 							if (!reads.ContainsKey(prefab))
 								reads[prefab] = new List<Type>();
-							reads[prefab].Add(called.GetGenericArguments()[0]);
+							Type wanted = called.GetGenericArguments()[0];
+							// in a generic helper (CreateItem<T>) the types that the class's calls of it give
+							reads[prefab].AddRange(!wanted.IsGenericParameter ? new[] { wanted } : wanted.DeclaringMethod == null ? new Type[0]
+								: methods.SelectMany(m => m.Value.Select(c => Called(m.Key, c) as MethodInfo))
+									.Where(c => c != null && c.IsGenericMethod && c.MetadataToken == method.Key.MetadataToken)
+									.Select(c => c.GetGenericArguments()[wanted.GenericParameterPosition]).Where(t => !t.IsGenericParameter));
 						}
 					}
 				}

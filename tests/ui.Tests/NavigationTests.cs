@@ -1,0 +1,64 @@
+using application.logic;
+using settings;
+using UnityEngine;
+using Xunit;
+
+namespace ui.Tests
+{
+	/// <summary>Job 3 of the viewer: 3D navigation in each mode, with the keys, the mouse and the wheel.</summary>
+	public class NavigationTests
+	{
+		[Fact]
+		public void EachMode_KeysDragsAndWheel_MoveOrTurnTheCamera()
+		{
+			InViewer.Run(viewer =>
+			{
+				// the mode chosen before the 3D view opens is the one its navigation mode question keeps
+				SettingsService.Instance.CurrentSettings.NavigationMode = NavigationModeEnum.Naviswork;
+				Demo.OpenIn3d(viewer);
+				Assert.Equal(NavigationModeEnum.Naviswork, SettingsService.Instance.CurrentSettings.NavigationMode);
+
+				Transform rig = GameObject.Find("Player").transform, camera = GameObject.Find("MainCamera").transform;
+				System.Func<string> pose = () => rig.position.ToString("F3") + rig.eulerAngles.ToString("F3") + camera.eulerAngles.ToString("F3");
+				// each mode with the mouse button that drives it (Game: right, Revit and SketchUp: middle, Hybrid: right,
+				// Naviswork: left)
+				var buttons = new[] { 1, 2, 2, 1, 0 };
+				foreach (NavigationModeEnum mode in new[] { NavigationModeEnum.Game, NavigationModeEnum.Revit, NavigationModeEnum.SketchUp, NavigationModeEnum.Hybrid, NavigationModeEnum.Naviswork })
+				{
+					SettingsService.Instance.CurrentSettings.NavigationMode = mode;
+					viewer.Frames(5);
+					string before = pose();
+					if (mode == NavigationModeEnum.Game)
+					{
+						foreach (KeyCode key in new[] { KeyCode.W, KeyCode.A, KeyCode.S, KeyCode.D })
+						{
+							string step = pose();
+							viewer.Press(key, 20);
+							Assert.NotEqual(step, pose());
+						}
+					}
+
+					before = pose();
+					Input.mousePosition = new Vector3(400, 300, 0);
+					Input.SetMouseButton(buttons[(int)mode], true);
+					viewer.Frames(2);
+					for (int i = 0; i < 20; i++)
+					{
+						Input.mousePosition += new Vector3(5, 3, 0);
+						viewer.Frames(1);
+					}
+					Input.SetMouseButton(buttons[(int)mode], false);
+					viewer.Frames(2);
+					Assert.True(before != pose(), mode + ": drag");
+
+					before = pose();
+					Input.mouseScrollDelta = new Vector2(0, 1);
+					viewer.Frames(1);
+					Input.mouseScrollDelta = Vector2.zero;
+					viewer.Frames(10);
+					Assert.True(before != pose(), mode + ": wheel");
+				}
+			});
+		}
+	}
+}
