@@ -441,18 +441,18 @@ public sealed class ProjectOpener : MonoBehaviour
         }
         else
         {
-            StartCoroutine(showProjectsAfterMessage());
+            StartCoroutine(AfterMessageBox(() => FeaturesController.Instance.CurrentState = ScreensEnum.PROJECTS_GALLERY_SCREEN));
         }
     }
 
     /// <summary>
-    /// The projects list follows a failed open; an error box the open showed stays until the user closes it.
+    /// Runs what follows a failed operation once no message box is up: an error box it showed stays until the user closes it.
     /// </summary>
-    private IEnumerator showProjectsAfterMessage()
+    public static IEnumerator AfterMessageBox(Action action)
     {
         while (FeaturesController.Instance.CurrentState == ScreensEnum.MEASSAGE_BOX)
             yield return null;
-        FeaturesController.Instance.CurrentState = ScreensEnum.PROJECTS_GALLERY_SCREEN;
+        action();
     }
 
     ResultInfo OperationResult { get; set; }

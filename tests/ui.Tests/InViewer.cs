@@ -26,18 +26,20 @@ namespace ui.Tests
 		/// <summary>Every line the viewer logged.</summary>
 		public readonly List<string> Log = new List<string>();
 
-		/// <summary>How a viewer starts: viewer.config settings ("name=value", ProjectToOpen among them) and the PlayerPrefs
-		/// settings turned off (a user's choices, such as ShowNavigationModeOn3D).</summary>
+		/// <summary>How a viewer starts: viewer.config settings ("name=value", ProjectToOpen among them), the PlayerPrefs
+		/// settings turned off (a user's choices, such as ShowNavigationModeOn3D), and the persistent data folder when the test
+		/// restarts a viewer on an earlier one's (its PlayerPrefs among them).</summary>
 		[Serializable]
 		public sealed class Setup
 		{
 			public string[] Config = new string[0];
 			public string[] SettingsOff = new string[0];
+			public string PersistentData;
 		}
 
 		/// <summary>
 		/// Starts a viewer in a new domain (persistent data, cache and data folders of its own, the demo project in its
-		/// streaming assets) and runs the test against it; then the viewer quits.
+		/// streaming assets, the shipped resources) and runs the test against it; then the viewer quits.
 		/// </summary>
 		public static void Run(Action<InViewer> test)
 		{
@@ -79,6 +81,13 @@ namespace ui.Tests
 				foreach (string file in Directory.GetFiles(shipped))
 					File.Copy(file, Path.Combine(assets, Path.GetFileName(file)));
 				ViewerStart.DemoProject.Make(Path.Combine(assets, "demo_project"));
+				string resources = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Resources");
+				foreach (string file in Directory.GetFiles(resources, "*", SearchOption.AllDirectories))
+				{
+					string copy = Path.Combine(data, "Resources", file.Substring(resources.Length + 1));
+					Directory.CreateDirectory(Path.GetDirectoryName(copy));
+					File.Copy(file, copy);
+				}
 				var config = new XmlDocument();
 				config.Load(Path.Combine(assets, "viewer.config"));
 				foreach (string pair in setup.Config)
@@ -90,7 +99,7 @@ namespace ui.Tests
 				}
 				config.Save(Path.Combine(assets, "viewer.config"));
 				Application.dataPath = data;
-				Application.persistentDataPath = Path.Combine(folder, "persistent");
+				Application.persistentDataPath = setup.PersistentData ?? Path.Combine(folder, "persistent");
 				Application.temporaryCachePath = Path.Combine(folder, "cache");
 				foreach (string key in setup.SettingsOff)
 					PlayerPrefs.SetInt(key, 0);

@@ -850,6 +850,12 @@ namespace ui.screens
                     ProgressScreen.Information = message;
                     Action OnLOadingFinish = () => {
                         Debug.LogWarning("finish scene load");
+                        // An error box the load showed stays until the user closes it.
+                        if (Features.Instance.CurrentState == ScreensEnum.MEASSAGE_BOX)
+                        {
+                            ProjectOpener.Instance.StartCoroutine(ProjectOpener.AfterMessageBox(final));
+                            return;
+                        }
                         // The progress screen state is reverted before final runs, because final
                         // may switch to the navigation-mode screen.
                         Features.Instance.RevertState();
