@@ -117,6 +117,7 @@ namespace ViewerStart
 				sceneScripts.Add(AddScript(cursor, FindScript(ui, name), 0));
 			var rig = NewObject("Player", cursor.transform);
 			var mainCamera = NewObject("MainCamera", rig.transform);
+			mainCamera.tag = "MainCamera"; // Camera.main
 			sceneScripts.Add(mainCamera.AddComponent<Camera>());
 			foreach (string name in onRig)
 				sceneScripts.Add(AddScript(rig, FindScript(ui, name), 0));
@@ -333,6 +334,9 @@ namespace ViewerStart
 							foreach (Type read in reads.Select(SceneType).Where(t => !t.IsAbstract && go.GetComponent(t) == null))
 								AddScript(go, read, depth + 1);
 					}
+					// an object named as a camera is a camera (the dome's UnityCam, which its cameras are copied from)
+					if (type == typeof(GameObject) && (name.EndsWith("Cam", StringComparison.OrdinalIgnoreCase) || name.EndsWith("Camera", StringComparison.OrdinalIgnoreCase)))
+						go.AddComponent<Camera>();
 					return type == typeof(GameObject) ? go : type == typeof(Transform) ? go.transform : (object)script;
 				}
 				if (typeof(UnityEngine.Object).IsAssignableFrom(type))

@@ -72,6 +72,15 @@ namespace ui.Tests
 		/// </summary>
 		public static Viewer Run(string projectToOpen, string[] args, string expected, params string[] settingsOff)
 		{
+			return Run(projectToOpen, args, new[] { expected }, null, settingsOff);
+		}
+
+		/// <summary>
+		/// As above, with steps: once a console line holds expected[i], step(i) does what the user does next, and the
+		/// viewer runs on until a line holds expected[i + 1]; it stops after the last one.
+		/// </summary>
+		public static Viewer Run(string projectToOpen, string[] args, string[] expected, Action<int> step, params string[] settingsOff)
+		{
 			string folder = NewFolder();
 			foreach (string file in Directory.GetFiles(programFolder))
 				File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
@@ -115,15 +124,20 @@ namespace ui.Tests
 			prefs.Save(Path.Combine(start.EnvironmentVariables["EVVIREL_PERSISTENT_DATA"], "PlayerPrefs.xml"));
 
 			var viewer = new Viewer();
-			var seen = new ManualResetEventSlim();
+			int reached = 0;
 			DataReceivedEventHandler onLine = (sender, e) =>
 			{
 				if (e.Data == null)
 					return;
 				lock (viewer.Lines)
+				{
 					viewer.Lines.Add(e.Data);
-				if (e.Data.Contains(expected))
-					seen.Set();
+					if (reached < expected.Length && e.Data.Contains(expected[reached]))
+					{
+						reached++;
+						Monitor.PulseAll(viewer.Lines);
+					}
+				}
 			};
 			using (Process process = Process.Start(start))
 			{
@@ -131,7 +145,16 @@ namespace ui.Tests
 				process.ErrorDataReceived += onLine;
 				process.BeginOutputReadLine();
 				process.BeginErrorReadLine();
-				seen.Wait(TimeSpan.FromMinutes(2));
+				for (int i = 0; i < expected.Length; i++)
+				{
+					lock (viewer.Lines)
+						if (reached <= i)
+							Monitor.Wait(viewer.Lines, TimeSpan.FromMinutes(2));
+					if (reached <= i)
+						break;
+					if (step != null && i + 1 < expected.Length)
+						step(i);
+				}
 				// one more second: an error that follows the expected line must not end the program
 				Thread.Sleep(1000);
 				viewer.StillRunning = !process.HasExited;

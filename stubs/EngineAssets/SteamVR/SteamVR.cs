@@ -93,10 +93,22 @@ public class SteamVR_TrackedObject : MonoBehaviour
 	public event Action OnIndexChange;
 }
 
+/// <summary>The hand objects: each one tracks its controller through its SteamVR_TrackedObject.</summary>
 public class SteamVR_ControllerManager : MonoBehaviour
 {
 	public GameObject left;
 	public GameObject right;
+
+	private void Awake()
+	{
+		foreach (GameObject hand in new[] { left, right })
+		{
+			if (hand != null && hand.GetComponent<SteamVR_TrackedObject>() == null)
+			{
+				hand.AddComponent<SteamVR_TrackedObject>();
+			}
+		}
+	}
 }
 
 namespace Valve.VR
