@@ -53,12 +53,24 @@ namespace ViewerStart
 		static readonly string[] onRig = { "AdvancedCamera", "KeyboardMouseInput", "MouseLookAdvanced" };
 		static readonly string[] onCamera = { "EffectsService", "MouseLookAdvanced" };
 
-		/// <summary>Scripts that sit in a screen of the scene: the settings window's rows, each a toggle with its action.</summary>
+		/// <summary>
+		/// Scripts that sit in a screen of the scene: the settings window's rows, each a toggle with its action; the galleries'
+		/// builders.
+		/// </summary>
 		static readonly Dictionary<string, string[]> inScreens = new Dictionary<string, string[]>
 		{
+			{ "VideoTracksScreen", new[] { "VideoTracksBuilder" } },
+			{ "AttachmentsScreen", new[] { "AttachmentsBuilder" } },
+			{ "ProjectsScreen", new[] { "ProjectsBuilder" } },
 			{ "SettingsWindow", new[] { "iGUIActionFogButtonClick2", "iGUIActionSSAOButtonClick2", "iGUIActionHDRButtonClick2",
 				"iGUIActionSunShaftsButtonClick2", "iGUIActionGlassReflectionButtonClick2", "iGUIActionToneMappingButtonClick2",
 				"iGUIActionDisableLightingButtonClick2", "iGUIActionInvertmouseButtonClick2", "iGUIActionLeftHanderButtonClick2" } },
+		};
+
+		/// <summary>The tiles the galleries' builders make (their prefab, which the builders name by the tiles' base type).</summary>
+		static readonly Dictionary<string, string> galleryTiles = new Dictionary<string, string>
+		{
+			{ "VideoTracksBuilder", "VideoTrackElementView" }, { "AttachmentsBuilder", "AttachmentView" }, { "ProjectsBuilder", "ProjectElementView" },
 		};
 
 		/// <summary>Base classes whose every concrete subclass is a screen of the first scene.</summary>
@@ -162,7 +174,12 @@ namespace ViewerStart
 				Component holder = sceneScripts.Find(c => c.GetType().Name == screen.Key);
 				if (holder != null)
 					foreach (string name in screen.Value)
-						sceneScripts.Add(AddScript(NewObject(name, holder.transform), FindScript(ui, name), 0));
+					{
+						// on the screen's object when it reads a script of the project there (a builder its gallery's scroll view)
+						Type type = FindScript(ui, name);
+						bool onHolder = ScriptCode.OwnComponents(type).Any(t => t.Assembly == ui && holder.GetComponent(t) != null);
+						sceneScripts.Add(AddScript(onHolder ? holder.gameObject : NewObject(name, holder.transform), type, 0));
+					}
 			}
 			for (int i = 0; i < work.Count; i++)
 				Wire(work[i].Key, work[i].Key, work[i].Value);
@@ -188,12 +205,12 @@ namespace ViewerStart
 			return null;
 		}
 
-		/// <summary>The scene's own script of that type, as the editor linked it.</summary>
-		static Component FindInScene(Type type)
+		/// <summary>The scene's own script of that type, as the editor linked it; of an abstract type, the one on the owner's object if any (a gallery's builder).</summary>
+		static Component FindInScene(Type type, Component owner)
 		{
 			if (type.Assembly != typeof(Platform).Assembly)
 				return null;
-			return sceneScripts.Find(type.IsInstanceOfType);
+			return (type.IsAbstract ? sceneScripts.Find(c => type.IsInstanceOfType(c) && c != owner && c.gameObject == owner.gameObject) : null) ?? sceneScripts.Find(type.IsInstanceOfType);
 		}
 
 		/// <summary>A new object under a parent; under a prefab it belongs to the prefab.</summary>
@@ -271,6 +288,9 @@ namespace ViewerStart
 					for (Type user = target.GetType(); user != null && user.Assembly == type.Assembly; user = user.BaseType)
 						if (ScriptCode.UsesOf(user).Casts.TryGetValue(field, out used))
 							break;
+					string tile;
+					if ((used ?? field.FieldType).IsAbstract && galleryTiles.TryGetValue(owner.GetType().Name, out tile))
+						used = FindScript(owner.GetType().Assembly, tile);
 					object value = Placeholder(used ?? field.FieldType, field, owner, depth);
 					if (value != null)
 						field.SetValue(target, value);
@@ -307,7 +327,7 @@ namespace ViewerStart
 				// A script of the scene itself is what the editor linked.
 				if (typeof(Component).IsAssignableFrom(type))
 				{
-					Component linked = FindInScene(type);
+					Component linked = FindInScene(type, owner);
 					if (linked != null)
 						return linked;
 				}

@@ -24,7 +24,7 @@ namespace ui.Tests
 				DocumentsGallery gallery = OpenGallery(viewer);
 				Assert.Equal("Ground floor, Roof", Shown(gallery));
 
-				gallery.filterInput.TextField.text = "roof"; // what the field does with typed text
+				gallery.filterInput.TextField.text = "roof"; // what the field does with typed text (the scene has no uGUI event system)
 				viewer.Frames(20);
 				Assert.Equal("Roof", Shown(gallery));
 
