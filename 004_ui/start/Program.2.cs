@@ -13,6 +13,10 @@ namespace ViewerStart
 		{
 			foreach (var item in scripts)
 			{
+				// the element that a script shows as its Visible (the issue tracker's container)
+				var shown = ScriptCode.ShownElement(item.Key.GetType())?.GetValue(item.Key) as Behaviour;
+				if (shown != null)
+					shown.enabled = false;
 				var screen = item.Key as ui.common.Screen;
 				if (screen == null && (item.Value != 0 || Array.IndexOf(hiddenBoxes, item.Key.GetType().Name) < 0))
 					continue;

@@ -124,6 +124,11 @@ namespace ViewerStart
 			foreach (string name in onRoot)
 				sceneScripts.Add(AddScript(root, FindScript(ui, name), 0));
 
+			// the uGUI widgets' event system, which a scene with canvases holds (EventSystem.current)
+			var events = NewObject("EventSystem", root.transform);
+			events.AddComponent<UnityEngine.EventSystems.EventSystem>();
+			events.AddComponent<UnityEngine.EventSystems.StandaloneInputModule>();
+
 			var cursor = NewObject("CameraCursor", root.transform);
 			foreach (string name in onCursor)
 				sceneScripts.Add(AddScript(cursor, FindScript(ui, name), 0));
@@ -191,7 +196,7 @@ namespace ViewerStart
 			return root;
 		}
 
-		/// <summary>The scene held its screens hidden; each one shows itself when the state machine reaches it (Program.2.cs).</summary>
+		/// <summary>The scene held its screens hidden, and the elements that scripts show as their Visible; each one shows itself when the state machine or its script does (Program.2.cs).</summary>
 		static partial void HideScreens(List<KeyValuePair<Component, int>> scripts);
 
 		/// <summary>The console tells when a scene is loaded (Program.2.cs).</summary>
@@ -342,6 +347,12 @@ namespace ViewerStart
 						prefabs.Add(go);
 					// a blank prefab is a blank model, or the field's script, with the components that the owner reads from its copies
 					Component script = type == typeof(GameObject) || type == typeof(Transform) ? null : AddScript(go, type, depth + 1);
+					// a radio group that the code selects by an enum holds an item for each value that can be an id (-1: none)
+					Type ids;
+					if (script is ui.common.RadioGroup && ScriptCode.UsesOf(field.DeclaringType).ItemIds.TryGetValue(field, out ids))
+						foreach (object value in Enum.GetValues(ids))
+							if (Convert.ToInt32(value) >= 0)
+								((ui.common.RadioGroupItem)AddScript(NewObject(value.ToString(), go.transform), typeof(ui.common.RadioGroupItem), depth + 1)).Id = Convert.ToInt32(value);
 					if (prefab)
 					{
 						if (type == typeof(GameObject))

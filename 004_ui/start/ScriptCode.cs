@@ -149,6 +149,8 @@ namespace ViewerStart
 			public readonly Dictionary<FieldInfo, Type> Casts = new Dictionary<FieldInfo, Type>();
 			/// <summary>Array fields read at fixed indexes (borders[0], textures.Length - 1): the scene's array held that many elements.</summary>
 			public readonly Dictionary<FieldInfo, int> Lengths = new Dictionary<FieldInfo, int>();
+			/// <summary>Radio groups whose selection the code sets from an enum (group.SelectedItemId = (int)mode): their items are its values.</summary>
+			public readonly Dictionary<FieldInfo, Type> ItemIds = new Dictionary<FieldInfo, Type>();
 		}
 
 		static readonly Dictionary<Type, FieldUses> fieldUses = new Dictionary<Type, FieldUses>();
@@ -167,6 +169,21 @@ namespace ViewerStart
 			foreach (MethodBase method in Code(type))
 			{
 				List<Instruction> code = Instructions(method);
+				for (int i = 2, after = 0; i < code.Count; i++)
+				{
+					var set = Called(method, code[i]);
+					if (set == null || set.Name != "set_SelectedItemId")
+						continue;
+					int from = after;
+					after = i + 1;
+					// the value: a field, a call's result or a parameter of an enum type; the group: the field loaded before it
+					int arg = Local(code[i - 1], "Ldarg") - (method.IsStatic ? 0 : 1);
+					Type value = code[i - 1].Op == OpCodes.Ldfld ? Field(method, code[i - 1])?.FieldType : (Called(method, code[i - 1]) as MethodInfo)?.ReturnType
+						?? (arg >= 0 && arg < method.GetParameters().Length ? method.GetParameters()[arg].ParameterType : null);
+					int at = code.FindLastIndex(i - 2, i - 1 - from, c => c.Op == OpCodes.Ldfld && set.DeclaringType.IsAssignableFrom(Field(method, c)?.FieldType ?? typeof(void)));
+					if (value != null && value.IsEnum && at >= 0)
+						uses.ItemIds[Field(method, code[at])] = value;
+				}
 				for (int i = 0; i + 2 < code.Count; i++)
 				{
 					MethodInfo lookup = code[i].Op == OpCodes.Stfld ? LookupOnOwnObject(method, code, i) : null;
@@ -201,6 +218,26 @@ namespace ViewerStart
 			uses.Filled.IntersectWith(stored);
 			fieldUses[type] = uses;
 			return uses;
+		}
+
+		/// <summary>
+		/// The element whose enabled flag a script's Visible property reads (get { return container.enabled; }): the
+		/// script shows and hides it, and the scene held it hidden until then.
+		/// </summary>
+		public static FieldInfo ShownElement(Type script)
+		{
+			for (Type type = script; type != null && type.Assembly == script.Assembly; type = type.BaseType)
+			{
+				MethodInfo getter = type.GetProperty("Visible", Declared)?.GetGetMethod(true);
+				if (getter == null)
+					continue;
+				List<Instruction> code = Instructions(getter);
+				for (int i = 2; i < code.Count; i++)
+					if (code[i - 2].Op == OpCodes.Ldarg_0 && code[i - 1].Op == OpCodes.Ldfld && Called(getter, code[i])?.Name == "get_enabled")
+						return Field(getter, code[i - 1]);
+				return null;
+			}
+			return null;
 		}
 
 		static readonly Dictionary<Type, Dictionary<FieldInfo, List<Type>>> prefabReads = new Dictionary<Type, Dictionary<FieldInfo, List<Type>>>();

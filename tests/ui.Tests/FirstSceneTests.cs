@@ -21,6 +21,7 @@ namespace ui.Tests
 				viewer.Frames(300);
 
 				Assert.Contains(viewer.Log, l => l.Contains("INITIALIZATiON => PROJECTS_GALLERY_SCREEN"));
+				Assert.False(aux.Singleton<IssueTrackerScreen>.Instance.Visible); // until a project's scene screen opens it
 				string[] thrown = viewer.Exceptions.Where(e => !knownGaps.Any(e.Contains)).ToArray();
 				Assert.True(thrown.Length == 0, string.Join("\n\n", thrown));
 			});

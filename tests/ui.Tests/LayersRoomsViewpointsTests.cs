@@ -55,6 +55,7 @@ namespace ui.Tests
 				Parts.Click(panel, "addViewPoint");
 				viewer.Frames(10);
 				Assert.Equal(1, viewPoints.Count);
+				viewer.Press(KeyCode.Return); // the new viewpoint's name, in edit, is taken
 
 				// going to it brings the camera back
 				viewer.Press(KeyCode.W, 30);

@@ -13,9 +13,8 @@ namespace ui.Tests
 		{
 			InViewer.Run(viewer =>
 			{
-				// the mode chosen before the 3D view opens is the one its navigation mode question keeps
-				SettingsService.Instance.CurrentSettings.NavigationMode = NavigationModeEnum.Naviswork;
-				Demo.OpenIn3d(viewer);
+				// the mode picked in the navigation mode question is kept
+				Demo.OpenIn3d(viewer, NavigationModeEnum.Naviswork);
 				Assert.Equal(NavigationModeEnum.Naviswork, SettingsService.Instance.CurrentSettings.NavigationMode);
 
 				Transform rig = GameObject.Find("Player").transform, camera = GameObject.Find("MainCamera").transform;

@@ -24,7 +24,8 @@ namespace ui.Tests
 				DocumentsGallery gallery = OpenGallery(viewer);
 				Assert.Equal("Ground floor, Roof", Shown(gallery));
 
-				gallery.filterInput.TextField.text = "roof"; // what the field does with typed text (the scene has no uGUI event system)
+				gallery.filterInput.TextField.ActivateInputField();
+				viewer.Type("roof");
 				viewer.Frames(20);
 				Assert.Equal("Roof", Shown(gallery));
 
@@ -43,7 +44,8 @@ namespace ui.Tests
 			{
 				DocumentsGallery gallery = OpenGallery(viewer);
 				var export = Parts.Get<UnityEngine.UI.Button>(gallery, "applyModeBtn");
-				gallery.filterInput.TextField.text = "roof";
+				gallery.filterInput.TextField.ActivateInputField();
+				viewer.Type("roof");
 				viewer.Frames(20);
 				ViewerProject.Click(Parts.Get<ui5.ButtonToggle5>(gallery, "exportBtn"));
 				viewer.Frames(5);
