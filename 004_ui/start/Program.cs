@@ -188,6 +188,7 @@ namespace ViewerStart
 			}
 			for (int i = 0; i < work.Count; i++)
 				Wire(work[i].Key, work[i].Key, work[i].Value);
+			JoinMarkerPanels();
 			JoinGui();
 
 			HideScreens(work);
@@ -385,6 +386,32 @@ namespace ViewerStart
 				Debug.LogWarning("first scene: no placeholder for " + owner.GetType().Name + "." + name + " (" + type.Name + "): " + e.Message);
 			}
 			return null;
+		}
+
+		/// <summary>
+		/// The issue tracker's panels that GUIMarkersAnimation moves: each panel script of GUIMarkers whose field's name ends
+		/// with an ePanel value's name (markerChat: CHAT), with the script's container (the element on its object where the
+		/// script finds it there at Awake), ordered as the enum; the scene held them hidden but the list.
+		/// </summary>
+		static void JoinMarkerPanels()
+		{
+			var markers = (GUIMarkers)sceneScripts.Find(c => c is GUIMarkers);
+			if (markers == null)
+				return;
+			var panels = (List<GUIMarkersAnimation.AnimPanel>)typeof(GUIMarkersAnimation).GetField("panels", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(markers.GetComponent<GUIMarkersAnimation>());
+			foreach (FieldInfo field in typeof(GUIMarkers).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+			{
+				FieldInfo container = field.FieldType.GetField("container", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+				foreach (GUIMarkersAnimation.ePanel type in Enum.GetValues(typeof(GUIMarkersAnimation.ePanel)))
+					if (container != null && type != GUIMarkersAnimation.ePanel.NONE && field.Name.EndsWith(type.ToString(), StringComparison.OrdinalIgnoreCase))
+					{
+						var script = (Component)field.GetValue(markers);
+						var panel = new GUIMarkersAnimation.AnimPanel { type = type, container = (iGUI.iGUIElement)container.GetValue(script) ?? script.GetComponent<iGUI.iGUIElement>(), order = (int)type };
+						panels.Add(panel);
+						// hidden until shown, but the list, which GUIMarkers.Start makes the one shown at first
+						panel.container.enabled = type == GUIMarkersAnimation.ePanel.LIST;
+					}
+			}
 		}
 
 		/// <summary>

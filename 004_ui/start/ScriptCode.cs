@@ -147,7 +147,7 @@ namespace ViewerStart
 			public readonly HashSet<FieldInfo> Filled = new HashSet<FieldInfo>();
 			public readonly Dictionary<FieldInfo, MethodInfo> Lookups = new Dictionary<FieldInfo, MethodInfo>();
 			public readonly Dictionary<FieldInfo, Type> Casts = new Dictionary<FieldInfo, Type>();
-			/// <summary>Array fields read at fixed indexes (borders[0], textures.Length - 1): the scene's array held that many elements.</summary>
+			/// <summary>Array fields read at fixed indexes (borders[0], array[array.Length - 1], textures.Length - 1 as a range): the scene's array held that many elements.</summary>
 			public readonly Dictionary<FieldInfo, int> Lengths = new Dictionary<FieldInfo, int>();
 			/// <summary>Radio groups whose selection the code sets from an enum (group.SelectedItemId = (int)mode): their items are its values.</summary>
 			public readonly Dictionary<FieldInfo, Type> ItemIds = new Dictionary<FieldInfo, Type>();
@@ -196,12 +196,12 @@ namespace ViewerStart
 					if (code[i + 1].Op == OpCodes.Ldnull && Called(method, code[i + 2])?.Name == "op_Equality")
 						uses.Filled.Add(Field(method, code[i]));
 					string index = code[i + 1].Op.Name;
-					// array.Length - 1, its last index, reads one element at least
+					// array.Length - 1 as its last index reads one element at least; as a range (Mathf.Repeat(t, textures.Length - 1)), two
 					int last = code[i + 1].Op == OpCodes.Ldlen ? code.FindIndex(i + 2, Math.Min(2, code.Count - i - 2), c => c.Op != OpCodes.Conv_I4) : -1;
 					bool lastIndex = last > 0 && last + 1 < code.Count && code[last].Op == OpCodes.Ldc_I4_1 && code[last + 1].Op == OpCodes.Sub;
 					if ((lastIndex || index.StartsWith("ldc.i4") && code[i + 2].Op.Name.StartsWith("ldelem")) && Field(method, code[i]) is FieldInfo array && array != null)
 					{
-						int at = lastIndex ? 0 : index == "ldc.i4" || index == "ldc.i4.s" ? code[i + 1].Operand : index == "ldc.i4.m1" ? -1 : index[index.Length - 1] - '0';
+						int at = lastIndex ? (last + 2 < code.Count && code[last + 2].Op.Name.StartsWith("ldelem") ? 0 : 1) : index == "ldc.i4" || index == "ldc.i4.s" ? code[i + 1].Operand : index == "ldc.i4.m1" ? -1 : index[index.Length - 1] - '0';
 						int length;
 						uses.Lengths.TryGetValue(array, out length);
 						uses.Lengths[array] = Math.Max(length, at + 1);

@@ -8,10 +8,9 @@ namespace ui.Tests
 	public class FirstSceneTests
 	{
 		/// <summary>
-		/// What a blank scene can't give (README): the cloud's intermediate certificates are not shipped, and the issue
-		/// panels' animation list (GUIMarkersAnimation.panels) is scene content that no code names.
+		/// What a blank scene can't give (README): the cloud's intermediate certificates are not shipped.
 		/// </summary>
-		static readonly string[] knownGaps = { "_intermediate", "GUIMarkersAnimation.SetVisibleAsDefault" };
+		static readonly string[] knownGaps = { "_intermediate" };
 
 		[Fact]
 		public void PlainStart_RunsFramesWithoutException()

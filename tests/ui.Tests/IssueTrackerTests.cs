@@ -50,9 +50,33 @@ namespace ui.Tests
 				viewer.Frames(10);
 				Assert.Equal("Beam clash", guiMarkers.selectedMarker.markerComponent.data.Title);
 				var chat = Singleton<GUIMarkerChat>.Instance;
-				Assert.Same(beam.markerComponent, chat.markerComponent);
-				Assert.Equal(1, Parts.Get<System.Collections.IList>(chat, "orderedComments").Count); // "check Beam clash"
 				Assert.True(Singleton<ClashToolbar>.Instance.Visible);
+
+				// the info, chat and filters buttons open their panels beside the list, then close them; the buttons follow
+				var animation = guiMarkers.GetComponent<GUIMarkersAnimation>();
+				var panels = new Dictionary<GUIMarkersAnimation.ePanel, Func<bool>>
+				{
+					{ GUIMarkersAnimation.ePanel.INFO, () => guiMarkers.markerInfo.IsVisible }, { GUIMarkersAnimation.ePanel.CHAT, () => chat.IsVisible },
+					{ GUIMarkersAnimation.ePanel.FILTERS, () => guiMarkers.markerFilters.container.enabled },
+				};
+				foreach (bool open in new[] { true, false })
+				{
+					foreach (var panel in panels)
+					{
+						Assert.NotEqual(open, panel.Value());
+						var button = Parts.Get<ui.common.ToggleButton2>(guiMarkers, panel.Key.ToString().ToLower() + "Button");
+						ViewerProject.Click(Parts.Get<ui.common.Element>(button, open ? "clickerOn" : "clickerOff"));
+						viewer.Frames(5);
+						Assert.Equal(open, animation.IsVisible(panel.Key) && panel.Value());
+						Assert.Equal(open, button.IsOn);
+					}
+					Assert.Equal(open ? 4 : 1, animation.VisiblePanelsCount());
+					if (!open)
+						continue;
+					// the opened chat shows the selected issue's comment
+					Assert.Same(beam.markerComponent, chat.markerComponent);
+					Assert.Equal(1, Parts.Get<System.Collections.IList>(chat, "orderedComments").Count); // "check Beam clash"
+				}
 
 				// with no signed-in user whose plan has issues the attachments gallery stays closed (Markers2.IsMarkersEnabled)
 				ViewerProject.Click(Parts.Get<object>(Parts.Get<IssueTrackerToolbar>(tracker, "toolbar"), "attachesButton"));

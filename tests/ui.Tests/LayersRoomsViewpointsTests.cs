@@ -35,6 +35,9 @@ namespace ui.Tests
 				Assert.Equal(ScreensEnum.MAP_SCREEN, FeaturesController.Instance.CurrentState);
 				var levels = Parts.Get<IList>(Parts.Get<iGUILevelsList>(viewer.Find<iGUIMinimap>(), "levelsScroll"), "levels");
 				Assert.Equal(new[] { "Level 1", "Level 2" }, levels.Cast<LevelElement>().Select(l => l.level.name).OrderBy(n => n));
+				// the windows' loading animations among them, nothing threw but the certificates' absence at start (README)
+				string[] thrown = viewer.Exceptions.Where(e => !e.Contains("_intermediate")).ToArray();
+				Assert.True(thrown.Length == 0, string.Join("\n\n", thrown));
 			});
 		}
 
