@@ -403,7 +403,7 @@ namespace ViewerStart
 			{
 				FieldInfo container = field.FieldType.GetField("container", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 				foreach (GUIMarkersAnimation.ePanel type in Enum.GetValues(typeof(GUIMarkersAnimation.ePanel)))
-					if (container != null && type != GUIMarkersAnimation.ePanel.NONE && field.Name.EndsWith(type.ToString(), StringComparison.OrdinalIgnoreCase))
+					if (container != null && field.Name.EndsWith(type.ToString(), StringComparison.OrdinalIgnoreCase))
 					{
 						var script = (Component)field.GetValue(markers);
 						var panel = new GUIMarkersAnimation.AnimPanel { type = type, container = (iGUI.iGUIElement)container.GetValue(script) ?? script.GetComponent<iGUI.iGUIElement>(), order = (int)type };
