@@ -134,7 +134,7 @@ namespace DorviLin
             try
             {
                 // The 8-byte header is read into msg.buf first. When the length is 0, msg.buf
-                // stays as that header array and is not replaced by an empty payload.
+                // is replaced by an empty payload.
                 msg.buf = new byte[8];
                 if (!_readFile(msg.buf))
                 {
@@ -156,6 +156,10 @@ namespace DorviLin
                     {
                         return false;
                     }
+                }
+                else
+                {
+                    msg.buf = new byte[0];
                 }
                 return true;
             }
@@ -185,8 +189,8 @@ namespace DorviLin
 
         /// <summary>
         /// Reader loop on a background thread. It ends on the first failed read or when pipe_in has
-        /// been cleared by close(). The finally block always clears the state and raises
-        /// OnDisconnect, also after Stop().
+        /// been cleared by close(). The finally block clears the state and raises OnDisconnect
+        /// only while this thread is still the current reader; Stop() raises its own.
         /// </summary>
         void run()
         {
@@ -218,15 +222,21 @@ namespace DorviLin
             }
             finally
             {
+                bool current;
                 lock (this)
                 {
-                    connected = false;
-                    close();
-                    thread = null;
+                    current = thread == Thread.CurrentThread;
+                    if (current)
+                    {
+                        connected = false;
+                        close();
+                        thread = null;
+                    }
                 }
                 // This is raised outside the lock, so a handler that calls write() or Stop() does
                 // not run while holding the lock.
-                onDisconnect();
+                if (current)
+                    onDisconnect();
             }
         }
 
