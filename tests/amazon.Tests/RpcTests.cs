@@ -53,6 +53,12 @@ namespace amazon.Tests
 				}
 				answer(MsgArg.SerializeToBytes(new MsgArg { asString = "counted " + n }));
 			}
+
+			public int holds;
+			public void rpcTaskHold(AppCommon from, byte[] data, Action<byte[]> answer, ralveto.ProgressAsyncInterface progress)
+			{
+				holds++;
+			}
 		}
 
 		static void link(out LinkedApp a, out LinkedApp b)
@@ -108,6 +114,22 @@ namespace amazon.Tests
 			res = RPC.Result.OK;
 			a.rpc.request(b, "rpcRequestSum", MsgStrings.SerializeToBytes(new MsgStrings { list = new List<string> { "x" } }), (r, data) => res = r);
 			Assert.Equal(RPC.Result.Exception, res);
+		}
+
+		[Fact]
+		public void ATaskThatArrivesAgainWhileRunningRunsOnce()
+		{
+			LinkedApp a, b;
+			link(out a, out b);
+			var msg = new Router.Msg
+			{
+				type = Router.Msg.TYPE_RPC,
+				src_peer_id = 1,
+				buf = MsgRPC.SerializeToBytes(new MsgRPC { code = MsgRPC.Code.task_request, method = "rpcTaskHold", marker = 7 }),
+			};
+			b.OnInputMsg(a, msg);
+			b.OnInputMsg(a, msg);
+			Assert.Equal(1, b.holds);
 		}
 
 		[Fact]

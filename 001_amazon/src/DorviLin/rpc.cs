@@ -434,6 +434,7 @@ namespace DorviLin
                 var msgRPCException = makeMsgRPC();
                 msgRPCException.result = (int)Result.Dublicate;
                 owner.Post(makeMsg(msgRPCException));
+                return;
             }
             
             
