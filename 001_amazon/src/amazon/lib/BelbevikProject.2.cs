@@ -49,7 +49,7 @@ namespace amazon.lib
                     StreamUtils.Copy(stream1, fs, new byte[16384]);
                 }
             }
-            catch { tmpFile = string.Empty; }
+            catch { tmpFile = string.Empty; if (stream1.CanSeek) stream1.Position = 0; }
 
             // When the stream cannot report its length, 100 is used as the size that feeds the
             // score counter and the 100 MiB check below.
@@ -77,14 +77,16 @@ namespace amazon.lib
 
             res = EndUploadFile(ar);
             // Over 104857600 bytes (100 MiB), a projectGetAccess request is made after the upload,
-            // and its result replaces the upload result in res. Smaller items always report Ok.
+            // and its result replaces a successful upload result in res. Smaller items report the
+            // upload result.
             if (size > 104857600L)
             {
-                JsonData data = Web.Request(Web.Methods.projectGetAccess, out res, Web.PROJECT_ID_TAG, Params.bucketName);
-            }
-            else
-            {
-                res = Result.Ok;
+                Result accessRes;
+                JsonData data = Web.Request(Web.Methods.projectGetAccess, out accessRes, Web.PROJECT_ID_TAG, Params.bucketName);
+                if (res == Result.Ok)
+                {
+                    res = accessRes;
+                }
             }
             return true;
         }
@@ -148,7 +150,7 @@ namespace amazon.lib
                             StreamUtils.Copy(stream1, fs, new byte[16384]);
                         }
                     }
-                    catch { tmpFile = string.Empty; }
+                    catch { tmpFile = string.Empty; if (stream1.CanSeek) stream1.Position = 0; }
 
                     long size = stream1.CanSeek ? stream1.Length : 100;
                     if (ScoreCounter.InitIfNotExist(size, SyncOperation.Commit))
@@ -174,7 +176,12 @@ namespace amazon.lib
                     if (size > 104857600L)
                     {
                         res = EndUploadFile(ar);
-                        JsonData data = Web.Request(Web.Methods.projectGetAccess, out res, Web.PROJECT_ID_TAG, Params.bucketName);
+                        Result accessRes;
+                        JsonData data = Web.Request(Web.Methods.projectGetAccess, out accessRes, Web.PROJECT_ID_TAG, Params.bucketName);
+                        if (res == Result.Ok)
+                        {
+                            res = accessRes;
+                        }
 
                     }
                     else
