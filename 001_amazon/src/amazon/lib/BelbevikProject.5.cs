@@ -150,11 +150,14 @@ namespace amazon.lib {
                       ResultInfo resInf = compressFunc.EndInvoke(ar);
                       if (resInf.IsSucceeded) {
                         uploadItem.noRemoveCompress = resInf.res == Result.NothingToUpload;
-                        res = uploadActionFunc(uploadItem);
-                      } else {
-                        res = resInf;
+                        resInf = uploadActionFunc(uploadItem);
                       }
-                    } catch {
+                      if (!resInf.IsSucceeded) {
+                        uploadState.uploadRes = resInf.res;
+                      }
+                    } catch (Exception ex) {
+                      Log.Write(ex.ToString());
+                      uploadState.uploadRes = Result.FAILURE;
                     } finally {
                       Interlocked.Decrement(ref uploadState.doCompressEndInvokeInProcess);
                     }
