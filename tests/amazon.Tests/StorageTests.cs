@@ -68,5 +68,42 @@ namespace amazon.Tests
 				Assert.Equal("{}", File.ReadAllText(new Uri(url).LocalPath));
 			}
 		}
+
+		// a revision of a scene's table: compressed, a line diff to the one before when storediff is set
+		static void putTable(IAmazonS3 client, int revision, byte[] data, bool storediff)
+		{
+			var request = new PutObjectRequest { BucketName = S3Sample.ProjectsBucket, Key = "s/vimTable" + revision, InputStream = amazon.lib.Utils.Compress(data) };
+			if (storediff)
+				request.Metadata.Add("storediff", "1");
+			client.PutObject(request);
+		}
+
+		[Fact]
+		public void SceneTableIsRebuiltFromTheNewestFullCopyAboveTheLocalOne()
+		{
+			// revision 2 is a full copy; revision 3 changes its last value from 3 to 4
+			var diff = new MemoryStream();
+			using (var w = new BinaryWriter(diff, Encoding.UTF8, true))
+			{
+				foreach (int n in new[] { 1, 1, 1, 3, 3 }) // one item: deletedA, insertedB, StartA, StartB
+					w.Write(n);
+				w.Write("4");
+			}
+			string local = "[\n1,\n2,\n3\n]", rebuilt = null;
+			using (IAmazonS3 client = new S3Sample.LocalClient(folder))
+			{
+				putTable(client, 2, Encoding.UTF8.GetBytes("[\n1,\n5,\n3\n]"), false);
+				putTable(client, 3, diff.ToArray(), true);
+			}
+			S3Sample.Process(null, () =>
+			{
+				rebuilt = BelbevikProject.getRemoteVimTable("s/vimTable", 3, 1, ref local, new BelbevikProgressArgs("test"));
+				return ResultInfo.Ok;
+			}, folder, S3Sample.ProcessFlags.ConnectS3, "test");
+
+			Assert.Equal("[\n1,\n5,\n4\n]", rebuilt);
+			// the local text (revision 1) stays the caller's, for its comparison with the rebuilt one
+			Assert.Equal("[\n1,\n2,\n3\n]", local);
+		}
 	}
 }

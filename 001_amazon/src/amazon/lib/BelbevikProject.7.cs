@@ -97,6 +97,7 @@ namespace amazon.lib {
 		internal static string getRemoteVimTable (string vimTableKeyPrefix, int revision, int localRevision, ref string json_scene_local, BelbevikProgressArgs progress) {
 			// When the local copy already is the requested revision it is not trusted as a base,
 			// so the walk goes all the way down to revision 0.
+			bool localUsable = localRevision != revision;
 			if (localRevision == revision)
 				localRevision = 0;
 			List<int> ll = new List<int>();
@@ -119,15 +120,19 @@ namespace amazon.lib {
 			}
 
 			bool justNew = false;
+			string json_scene_base = json_scene_local;
 
-			// With no local text, the full copy at nbase is downloaded and used as the base, and
-			// it is remembered that the text is fresh.
-			if (string.IsNullOrEmpty ( json_scene_local)){ 
+			// With no usable local text at nbase, the full copy at nbase is downloaded and used as
+			// the base, and it is remembered that the text is fresh. The caller's local text is
+			// replaced only when it was empty.
+			if (string.IsNullOrEmpty ( json_scene_local) || !localUsable || nbase != localRevision){ 
 
 				using (var baseStream = new MemoryStream()) {
 					S3Sample.ReadingAnObject (vimTableKeyPrefix + nbase.ToString(CultureInfo.InvariantCulture), baseStream, string.Empty, null, false);
 					var compr = Utils.Decompress (baseStream);
-					json_scene_local = Encoding.UTF8.GetString (compr);
+					json_scene_base = Encoding.UTF8.GetString (compr);
+					if (string.IsNullOrEmpty (json_scene_local))
+						json_scene_local = json_scene_base;
 					justNew = true;
 				}
 			}
@@ -135,7 +140,7 @@ namespace amazon.lib {
 				// Lines are written with "\n" only, so the rebuilt text does not depend on the
 				// platform line ending.
 				writer.NewLine = "\n";
-				writer.Write (json_scene_local);
+				writer.Write (json_scene_base);
 
 				progress.SetValue (0.4f);
 
@@ -219,7 +224,7 @@ namespace amazon.lib {
 					// the caller's local text is not used, and the target revision is read in
 					// full.
 					if (justNew) {
-						json_scene = json_scene_local;
+						json_scene = json_scene_base;
 					} else {
 						using (var baseStream = new MemoryStream()) {
 							S3Sample.ReadingAnObject (vimTableKeyPrefix + revision.ToString(CultureInfo.InvariantCulture), baseStream, string.Empty, null, false);
