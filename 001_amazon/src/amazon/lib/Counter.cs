@@ -111,8 +111,10 @@ namespace amazon.lib
                 scoreCounter.Add(diff > 0 ? diff - startTransfered : size, diff2 > 0 ? diff2 - startTransfered2 : size2, numElements, startTimeMs, category);
             }
             // Moves the baseline forward so that the next report counts only new bytes.
-            startTransfered = transferred;
-            startTransfered2 = transferred2;
+            startTransfered = Completed ? totalTransfered : transferred;
+            startTransfered2 = Completed ? totalTransfered : transferred2;
+            if (startTransfered <= 0) size = 0;
+            if (startTransfered2 <= 0) size2 = 0;
         }
     }
 }
