@@ -153,8 +153,8 @@ namespace amazon.lib {
 			if (stream == null) {
 				return 0;
 			}
-			// GetBuffer can be longer than the stream, so only the first Length bytes are hashed.
-			var data = stream.GetBuffer();
+			// ToArray copies exactly the Length bytes of the stream, so only those bytes are hashed.
+			var data = stream.ToArray();
 			if (data == null) {
 				return 0;
 			}
