@@ -240,8 +240,7 @@ namespace amazon.lib
 				if (op.in_marker != null)
 				{
 					// The single-item path builds one request whose code is op.code. For
-					// setHomeViewpoint this falls into the default case below and returns
-					// BadParameters.
+					// setHomeViewpoint it is sent as an add.
 					var parameters = formVPParams(op.in_marker.viewpoint, op.in_marker.belbevik_id);
 					reqs_params = new List<VPParams> { new VPParams { code = op.code, prms = parameters } };
 				}
@@ -260,6 +259,7 @@ namespace amazon.lib
 					switch (r_params.code)
 					{
 						case SMiscFileOperation.Code.add:
+						case SMiscFileOperation.Code.setHomeViewpoint:
 							if (op.in_marker != null)
 								meth = Web.Methods.viewpointAdd;
 							else
@@ -414,6 +414,7 @@ namespace amazon.lib
 									break;
 								case SMiscFileOperation.Code.setHomeViewpoint:
 									bool canSetHome = op.in_marker.belbevik_id >= 0;
+									int homeId = op.in_marker.belbevik_id;
 									if (!canSetHome)
 									{
 										// info.res is Ok at this point because the header check
@@ -424,13 +425,15 @@ namespace amazon.lib
 										if (info.res == Result.Ok)
 										{
 											info = addOrChangeViewpoint(op);//try save local viewpoint
-											canSetHome = info.res == Result.Ok;
+											canSetHome = info.res == Result.Ok && op.out_marker != null;
+											if (canSetHome)
+												homeId = op.out_marker.belbevik_id;
 										}
 										if (!canSetHome)
 											Log.Write("FAILED Send SetHomeViewpoint : no belbevik_id ({0})", op.in_marker.Title);
 									}
 									if (canSetHome)
-										info = changeHomeViewpoint(op.projectReference, op.in_marker.belbevik_id.ToString());
+										info = changeHomeViewpoint(op.projectReference, homeId.ToString());
 
 									break;
 								default:
@@ -579,17 +582,20 @@ namespace amazon.lib
 			{
 				if (fileType == ralveto.Project.FileType.FileType_ViewPoint)
 				{
+					vim.MiscFilesAPI.Instance.OnMiscFileAdded -= RevisionControl.AddVP;
 					vim.MiscFilesAPI.Instance.OnMiscFileAdded += RevisionControl.AddVP;
+					vim.MiscFilesAPI.Instance.OnMiscFileDeleted -= RevisionControl.DeleteVP;
 					vim.MiscFilesAPI.Instance.OnMiscFileDeleted += RevisionControl.DeleteVP;
+					vim.MiscFilesAPI.Instance.OnMiscFileChanged -= RevisionControl.ChangeVP;
 					vim.MiscFilesAPI.Instance.OnMiscFileChanged += RevisionControl.ChangeVP;
+					vim.MiscFilesAPI.Instance.OnChangeHomeViewpoint -= RevisionControl.ChangeHomeVP;
 					vim.MiscFilesAPI.Instance.OnChangeHomeViewpoint += RevisionControl.ChangeHomeVP;
 
 				}
 				else if(fileType == ralveto.Project.FileType.FileType_Sheet)
 				{
 					// Removing the handler before adding it keeps the subscription single when the
-					// work is started repeatedly. The viewpoint handlers above are added without
-					// removal, so each start adds them again.
+					// work is started repeatedly, as is done for the viewpoint handlers above.
 					vim.MiscFilesAPI.Instance.OnSheetsUpdated -= RevisionControl.SheetsUpdated;
 					vim.MiscFilesAPI.Instance.OnSheetsUpdated += RevisionControl.SheetsUpdated;
 				}
