@@ -64,9 +64,8 @@ namespace amazon.lib.Notifier {
                             user.evvirelPlayers.Clear();
                         }
                     }
-                    // Dictionary.Add throws if this actor id is already listed for the user, which
-                    // can happen when the same player is stored twice.
-                    user.evvirelPlayers.Add(evvirelPlayer.ID, evvirelPlayer);
+                    // Storing the same player twice replaces the entry listed for this actor id.
+                    user.evvirelPlayers[evvirelPlayer.ID] = evvirelPlayer;
                     if (newNetworkUser) {
                         Client.OnNetworkUser_Joined(user);
                     }
