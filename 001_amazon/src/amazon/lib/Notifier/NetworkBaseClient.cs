@@ -1907,9 +1907,10 @@ namespace amazon.lib.Notifier {
                 NetworkUser   masterUser = CurrentEvvirelRoom.GetUser(masterPlayer.NickName);
 
                 pu.Value.CameraShare_Master = masterUser;
-                // masterUser is not checked for null here. A master player without a known user
-                // would throw out of this sync.
-                masterUser.CameraShare_Slaves++;
+                // masterUser is null while the master player has no known user yet; the slave
+                // count is then skipped.
+                if(masterUser != null)
+                  masterUser.CameraShare_Slaves++;
               }
             }
             else
