@@ -983,7 +983,11 @@ namespace amazon.lib
                 string remoteTagB = null;
                 var remA = BelbevikProject.getRemoteVimTable (vt_path_name, revA, 0, ref remoteTagA, updateProgress);
                 var remB = BelbevikProject.getRemoteVimTable (vt_path_name, revB, 0, ref remoteTagB, updateProgress);
-                Belbevik.GetChangedChunks (remA, remB, false, out categoryMap, null);
+                IDictionary<string, ralveto.difference.Changes> sceneMap;
+                Belbevik.GetChangedChunks (remA, remB, false, out sceneMap, null);
+                if (sceneMap != null)
+                    foreach (var kv in sceneMap)
+                        categoryMap[sceneCatTag + kv.Key] = kv.Value;
             }
             // add root!!
             categoryMap.Add(catScenesTag, projChanges);
