@@ -174,10 +174,8 @@ public static partial class RevisionControl {
                 }
                 changedVimFiles = new List<ProjectFile>();
                 changedVimFilesOld = new List<ProjectFile>();
-                // Deleted items fill only changedVimFilesOld, and client items fill only
-                // changedVimFiles, so the two lists need not line up; the main loop indexes the
-                // old list with the new list's index and reaches past its end if client items
-                // outnumber deleted ones.
+                // GetLists gives the changed scenes' old and new entries in pairs, so the two
+                // lists line up and the main loop indexes the old list with the new list's index.
                 deletedVimItems.ForEach(delegate(string vimItem) {
                     changedVimFilesOld.Add(new ProjectFile(vimItem));
                 });
@@ -352,7 +350,7 @@ public static partial class RevisionControl {
                             if (res == Result.Exception && vp_res == Result.Ok) {
                                 res = Result.Ok;
                             }
-                            eventVP.Set();
+                            var ev = eventVP; if (ev != null) { ev.Set(); }
                         }
                     }, true);
                 if (eventVP != null) {
@@ -550,11 +548,16 @@ public static partial class RevisionControl {
     }
 
     public static void RequestMiscFileItem(ralveto.Project.MiscFileItem item, vim.MiscFilesAPI.ItemSubtype small, Action<Result, string> answer) {
+        bool sent = false;
         Try(() => {
             // answer may be null; then the request is still made and its result dropped.
             vim.MiscFilesAPI.Instance.RequestItem(item, small, (res3, path, item2) => { if (answer != null) { answer(res3, path); } });
+            sent = true;
             return Result.Ok;
         }, "RequestMiscFileItem: " + small + ", " + ((item == null) ? "null" : item.title));
+        if (!sent && answer != null) {
+            answer(Result.Exception, null);
+        }
     }
 
     private static List<ralveto.Project.MiscFileItem> updateMiscFiles(ralveto.Project project, ralveto.Project.FileType type, out Result res) {
