@@ -137,8 +137,8 @@ namespace amazon.lib
 				answer(new ResultInfo(Result.ServiceExeption, "DorviLin is unavailable"));
 				return;
 			}
-			// The storage is closed before the service converts the files, and is reopened only
-			// when the conversion succeeds; on failure the project is left without storage.
+			// The storage is closed before the service converts the files, and is reopened when
+			// the service answers, whether or not the conversion succeeds.
 			project.storage.Close();
 			project.storage = null;
 			ScoreCounter.Init(0, SyncOperation.UpdateDB);
@@ -156,6 +156,17 @@ namespace amazon.lib
 					{
 						Log.Write(e.ToString());
 						result = new ResultInfo(Result.Exception, "Can't reopen project");
+					}
+				}
+				else
+				{
+					try
+					{
+						project.ReOpenStorage();
+					}
+					catch (Exception e)
+					{
+						Log.Write(e.ToString());
 					}
 				}
 				if (answerInMainThread)
