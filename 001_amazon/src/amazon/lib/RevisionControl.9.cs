@@ -614,7 +614,7 @@ namespace amazon.lib
                     result.TryGetValue("archived", out pi.archived);
                     result.TryGetValue("frozen", out pi.suspended);
                     JsonData size = null;
-                    pi.bucketName = id.ToString();
+                    pi.bucketName = id != null ? id.ToString() : null;
                     var JE = result["accessLevel"];
                     if (JE != null)
                         pi.access = (int)JE;
