@@ -210,7 +210,12 @@ namespace amazon.lib
                         List<LightMapTexture> lsttemp = new List<LightMapTexture>();
                         foreach (var l in obj.lightMaps)
                         {
-                            lsttemp.Add(LightMaps[l.LightMapTextureId]);
+                            int lmId = l.LightMapTextureId;
+                            foreach (var id in lst)
+                            {
+                                if (id.Key == lmId) lmId = id.Value;
+                            }
+                            lsttemp.Add(LightMaps[lmId]);
                         }
                         // lst is the duplicate list handed to this callback, and UpdateChunks only
                         // invokes the callback when that list is non-empty, so this test always
@@ -286,7 +291,12 @@ namespace amazon.lib
                     {
                         if (l.objCount < Objects.Count)
                         {
-                            tempChunks.Add(l, Objects[l.objCount]);
+                            int objId = l.objCount;
+                            foreach (var id in lst)
+                            {
+                                if (id.Key == objId) objId = id.Value;
+                            }
+                            tempChunks.Add(l, Objects[objId]);
                         }
                     }
 
@@ -733,7 +743,9 @@ namespace amazon.lib
 			List<Object> objects = LoadObjects(sc2, ph, ref bChanged, true);
 			LoadLights(sc2, ph, ref bChanged);
 			// Waiting for meshes here must precede the loop below, which indexes into Meshes.
-			List<Material> mt = loadMeshes.EndInvoke(ref bChanged, loadMeshesRes);
+			bool bWorker = false;
+			List<Material> mt = loadMeshes.EndInvoke(ref bWorker, loadMeshesRes);
+			bChanged |= bWorker;
 			foreach (Object obj in objects)
 			{
 				if (obj.Mesh != null)
@@ -741,7 +753,8 @@ namespace amazon.lib
 			}
 			// Waiting for textures must precede the material fix-up below, which indexes into
 			// Textures.
-			loadTextures.EndInvoke(ref bChanged, loadTexturesRes);
+			loadTextures.EndInvoke(ref bWorker, loadTexturesRes);
+			bChanged |= bWorker;
 			if (mt != null)
 			{
 				foreach (Material mtr in mt)
@@ -757,7 +770,8 @@ namespace amazon.lib
 
 				}
 			}
-            loadLightmaps.EndInvoke(ref bChanged, loadLightmapsRes);
+            loadLightmaps.EndInvoke(ref bWorker, loadLightmapsRes);
+            bChanged |= bWorker;
 			return bChanged;
 		}
 		
