@@ -200,7 +200,11 @@ namespace amazon.lib
                 }
 
                 int.TryParse(prj2.Params.revision, out var startRevision1);
-                LoadProjectInfo(prj2, out projectDef);
+                var r3 = LoadProjectInfo(prj2, out projectDef);
+                if (!r3.IsSucceeded)
+                {
+                    return r3;
+                }
                 if (projectDef == null || projectDef.scenes.Count == 0)
                 {
                     return new ResultInfo(Result.ErrorContentMissing);
@@ -875,6 +879,7 @@ namespace amazon.lib
                         // repeat to load project
                         continue;
                     }
+                    return new ResultInfo(Result.IOError, "Viewer scene folder not found");
                 }
             }
         }
@@ -1607,7 +1612,7 @@ namespace amazon.lib
                     }
                     int vertsLen = verts.Length / 3;
                     {
-                        int k = 0;
+                        int k = 3;
 
                         for (int i = 1; i < vertsLen; ++i)
                         {
@@ -1764,7 +1769,7 @@ namespace amazon.lib
                     }
                     int vertsLen = verts.Length / 3;
                     {
-                        int k = 0;
+                        int k = 3;
 
                         for (int i = 1; i < vertsLen; ++i)
                         {
@@ -2120,7 +2125,8 @@ namespace amazon.lib
                                     });
                                     if ((int)r1.res != (int)Result.Ok)
                                     {
-                                        return r0;
+                                        dbc.Rollback();
+                                        return r1;
                                     }
                                 }
                             }
@@ -2727,7 +2733,7 @@ namespace amazon.lib
                 if (cad.body.Pathes() == 0 && cad.property.Pathes() == 0)
                 {
                     // skip error cads
-                    Log.Write("no cad locs for '{0}'", cad.path[0]);
+                    Log.Write("no cad locs for '{0}'", cad.path.Count > 0 ? cad.path[0] : string.Empty);
                     progress?.inc(progress_scale);
                     continue;
                 }
@@ -2944,8 +2950,7 @@ namespace amazon.lib
                     vim.ProjectDef projectDef_ = null;
                     r2 = RevisionControl.Try(() =>
                     {
-                        LoadProjectInfo(prj, out projectDef_);
-                        return ResultInfo.Ok;
+                        return LoadProjectInfo(prj, out projectDef_);
                     }, "saveViewerScene4");
                     projectDef = projectDef_;
                 }
@@ -3504,7 +3509,7 @@ namespace amazon.lib
                 using (destination)
                 {
                     Copy(s1, destination, tmp);
-                    return destination.GetBuffer();
+                    return destination.ToArray();
                 }
             }
         }
