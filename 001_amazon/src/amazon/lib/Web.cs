@@ -2021,6 +2021,7 @@ namespace amazon.lib
                                 }
                             });
                         }
+                        return;
                     }
                 }
             }
@@ -2749,8 +2750,9 @@ namespace amazon.lib
                 avatarSmallName = Path.GetFileNameWithoutExtension(avatarSmallName);
                 avatarSmallName += small ? "_60x60" : "_125x125";
                 avatarSmallName += ".jpg";
-                uri.Segments[uri.Segments.Length-1] = avatarSmallName;
-                return uri.AbsoluteUri;
+                var segments = uri.Segments;
+                segments[segments.Length-1] = avatarSmallName;
+                return new Uri(uri, string.Concat(segments) + uri.Query).AbsoluteUri;
             }
             return avatarOrig;
         }
@@ -3574,7 +3576,8 @@ namespace amazon.lib
                             return Result.OK;
                         }, "RequestDownloadStream", 1);
 
-                    saveStreamToFile(stream, cachePath);
+                    if (res == Result.OK)
+                        saveStreamToFile(stream, cachePath);
 
                     if (answer != null)
                         answer(res, stream);
