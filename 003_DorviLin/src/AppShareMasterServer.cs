@@ -52,11 +52,13 @@ namespace DorviLin
 		{
 			// onlyActive=true sends a newly replicated app only the locks that are currently held.
 			// Free hosts are skipped.
-			foreach (var kv in mapLockHostProject)
-				kv.Value.replicate(app, true);
+			lock (mapLockHostProject)
+				foreach (var kv in mapLockHostProject)
+					kv.Value.replicate(app, true);
 
-			foreach (var kv in mapLockHostDB)
-				kv.Value.replicate(app, true);
+			lock (mapLockHostDB)
+				foreach (var kv in mapLockHostDB)
+					kv.Value.replicate(app, true);
 		}
 
 		Dictionary<AppServer, Process> appProcesses = new Dictionary<AppServer, Process>();
@@ -65,7 +67,7 @@ namespace DorviLin
 
 		byte[] onlineGetMsg(bool doesErrorHappen = false)
 		{	
-			var msg = Web.ShareOnlineGetMsg(false);
+			var msg = Web.ShareOnlineGetMsg(doesErrorHappen);
 			return MsgOnline.SerializeToBytes(msg);
 		}
 
