@@ -15,8 +15,8 @@ public class ActivityHost : MonoBehaviour
 
     /// <summary>
     /// Routing slips run one at a time; the next is taken only after the current one reports
-    /// completion. A slip already completed is dequeued but never started, so currentRoutingSlip
-    /// stays set and the queue stops.
+    /// completion. A slip already completed is dequeued but never started, and the next one is
+    /// taken on a later frame.
     /// </summary>
     private void Update()
     {
@@ -27,6 +27,10 @@ public class ActivityHost : MonoBehaviour
             if (!currentRoutingSlip.IsCompleted)
             {
                 StartCoroutine(currentRoutingSlip.Process(this, OnRoutingSlipFinishExecution));
+            }
+            else
+            {
+                currentRoutingSlip = null;
             }
         }
     }
