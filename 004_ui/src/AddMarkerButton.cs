@@ -25,7 +25,12 @@ public class AddMarkerButton : MonoBehaviour
     {
         RefreshMarkersAccess();
         aux.Singleton<Markers2>.Instance.OnPermissionsChanged += RefreshMarkersAccess;
-        aux.Singleton<Markers2>.Instance.OnLoadedProjectChanged += p => { RefreshMarkersAccess(); };
+        aux.Singleton<Markers2>.Instance.OnLoadedProjectChanged += p => { if (this != null) RefreshMarkersAccess(); };
+    }
+
+    private void OnDestroy()
+    {
+        aux.Singleton<Markers2>.Instance.OnPermissionsChanged -= RefreshMarkersAccess;
     }
 
     public void ToggleVisible(bool enabled)
