@@ -70,9 +70,9 @@ public class ArrowsSlaveVRCanves : MonoBehaviour
                     onScreen = false;
                 }
             }
-            if (screenReticlePos.x > maxWidth)
+            if (screenReticlePos.x > cam.pixelWidth - minWidth)
             {
-                offscreen = (screenReticlePos.x - maxWidth) / cam.pixelWidth;
+                offscreen = (screenReticlePos.x - (cam.pixelWidth - minWidth)) / cam.pixelWidth;
                 if (offscreen > maxSqrOffscreen)
                 {
                     maxSqrOffscreen = offscreen;
@@ -88,9 +88,9 @@ public class ArrowsSlaveVRCanves : MonoBehaviour
                     onScreen = false;
                 }
             }
-            if (screenReticlePos.y > maxHeight)
+            if (screenReticlePos.y > cam.pixelHeight - minHeight)
             {
-                offscreen = (screenReticlePos.y - maxHeight) / cam.pixelHeight;
+                offscreen = (screenReticlePos.y - (cam.pixelHeight - minHeight)) / cam.pixelHeight;
                 if (offscreen > maxSqrOffscreen)
                 {
                     maxSqrOffscreen = offscreen;
