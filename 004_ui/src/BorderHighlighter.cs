@@ -41,8 +41,13 @@ public class BorderHighlighter : IHighlighter
 
     public override void Restore()
     {
-        // Restore runs even when not highlighted; before any HighLight it writes the default Color
-        // values from the backup array.
+        // Restore does nothing when not highlighted, since the backup array holds no saved colours
+        // before HighLight.
+        if (!Hightlighted)
+        {
+            return;
+        }
+
         int index = 0;
         foreach (var target in targets)
         {
