@@ -96,6 +96,10 @@ public class CameraOptimizer : MonoBehaviour
                 case ScreensEnum.SHEET_FULLVIEW_SCREEN:
                     // Disabling is delayed by 0.5 s so that a quick switch to another screen,
                     // which calls EnableCamera, can cancel it first.
+                    if (null != disableEnumerator)
+                    {
+                        StopCoroutine(disableEnumerator);
+                    }
                     disableEnumerator = DisableCamera();
                     StartCoroutine(disableEnumerator);
                     break;
@@ -159,6 +163,10 @@ public class CameraOptimizer : MonoBehaviour
     void OnWindowStateWasChangedHandler(SettingsWindow.WindowStateEnum state) {
         if (state == SettingsWindow.WindowStateEnum.Opaque)
         {
+            if (null != disableEnumerator)
+            {
+                StopCoroutine(disableEnumerator);
+            }
             disableEnumerator = DisableCamera();
             StartCoroutine(disableEnumerator);
             return;

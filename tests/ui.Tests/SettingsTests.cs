@@ -22,6 +22,15 @@ namespace ui.Tests
 				InViewer.Run(new InViewer.Setup { PersistentData = persistent }, viewer =>
 				{
 					Demo.OpenIn3d(viewer);
+					// the sheets gallery, the opaque window over it and the gallery again in quick turn, then the scene: its camera stays on
+					foreach (string button in new[] { "mode2d", "preferences", "close", "mode3d" })
+					{
+						Parts.Click(button == "close" ? (object)SettingsWindow.Instance : viewer.Find<SuperTopToolbar>(), button);
+						viewer.Frames(3);
+					}
+					Assert.Equal(ScreensEnum.SCENE_SCREEN, FeaturesController.Instance.CurrentState);
+					viewer.Frames(40);
+					Assert.True(viewer.Find<CameraOptimizer>().IsCameraEnabled);
 					Parts.Click(viewer.Find<SuperTopToolbar>(), "preferences");
 					viewer.Frames(5);
 					Assert.Equal(ScreensEnum.SETTINGS_SCREEN, FeaturesController.Instance.CurrentState);
