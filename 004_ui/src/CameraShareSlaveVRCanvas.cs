@@ -20,6 +20,11 @@ public class CameraShareSlaveVRCanvas : MonoBehaviour
         trns = gameObject.transform;
     }
 
+    private void OnDestroy()
+    {
+        aux.Singleton<NetworkControl>.Instance.Client.CameraShare_LocalUser_State -= HandleCameraShareStateChange;
+    }
+
     private void HandleCameraShareStateChange(NetworkUser.CameraShareState state)
     {
         ToggleActiveForCameraShare(state == NetworkUser.CameraShareState.Slave);
