@@ -472,7 +472,7 @@ public class ChatMessageController : MonoBehaviour
             for (int j = 0; j < orig.height; j++)
             {
                 var pixel = orig.GetPixel(i, j);
-                tmp_image.SetPixel(j, i, pixel);
+                tmp_image.SetPixel(orig.height - 1 - j, i, pixel);
             }
         }
         tmp_image.Apply(false, false);
