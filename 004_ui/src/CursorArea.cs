@@ -36,6 +36,8 @@ public class CursorArea : MonoBehaviour
 	{
 		area.mouseOverCallback += (element) =>
 			{
+				if (!isActive)
+					return;
 				SetCursor(areaCursor);
 				isMouseOverHandArea = true;
 			};
@@ -43,7 +45,8 @@ public class CursorArea : MonoBehaviour
 		area.mouseOutCallback += (element) =>
 			{
 				isMouseOverHandArea = false;
-				SetDefaultCursor();
+				if (isActive)
+					SetDefaultCursor();
 			};
 	}
 
