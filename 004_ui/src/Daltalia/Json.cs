@@ -107,12 +107,15 @@ namespace Daltalia
         }
         
         /// <summary>
-        /// No converters are registered for writing, so Unity types are written by the writer's
-        /// default handling, not by these converters.
+        /// The same three converters are registered for writing, so Unity types are written as
+        /// plain objects with named float fields.
         /// </summary>
         public static string Serialize(object value, bool prettyPrint)
         {
             var config = new JsonWriterSettings { PrettyPrint = prettyPrint };
+            config.AddTypeConverter(new UnityEngineVector3Converter());
+            config.AddTypeConverter(new UnityEngineVector2Converter());
+            config.AddTypeConverter(new UnityEngineQuaternionConverter());
             var writer = new JsonDataWriter(config);
             var sb = new System.IO.StringWriter();
             writer.Serialize(sb, value);

@@ -79,7 +79,14 @@ namespace Pathfinding.Serialization.JsonFx
 
 	public class JsonWriterSettings
 	{
+		internal readonly List<JsonConverter> converters = new List<JsonConverter>();
+
 		public bool PrettyPrint { get; set; }
+
+		public void AddTypeConverter(JsonConverter converter)
+		{
+			converters.Add(converter);
+		}
 	}
 
 	/// <summary>Reads JSON text into an object of a given type (its public fields and properties).</summary>
@@ -117,6 +124,10 @@ namespace Pathfinding.Serialization.JsonFx
 				Formatting = settings.PrettyPrint ? Formatting.Indented : Formatting.None,
 				ReferenceLoopHandling = ReferenceLoopHandling.Ignore
 			};
+			foreach (JsonConverter converter in settings.converters)
+			{
+				serializer.Converters.Add(converter.Adapter());
+			}
 		}
 
 		public void Serialize(TextWriter output, object value)
