@@ -535,6 +535,10 @@ public class Description : MonoBehaviour
 			EmptyPanel.setEnabled(true);
 			yield return null;
 		}
+		else if (EmptyPanel)
+		{
+			EmptyPanel.setEnabled(false);
+		}
 
 		IEnumerator generator = properties.Generate(scrollview.transform, rowPrefab, groupPrefab);
 
