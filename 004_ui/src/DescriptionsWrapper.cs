@@ -232,9 +232,12 @@ public class DescriptionsWrapper
                     if (entry.isCategory)
                     {
                         DescriptionGroup group = AddGroup(groupPrefab);
-                        group.SetName(entry.CategoryName);
-                        group.transform.parent = parent;
-                        group.SetOrder(order);
+                        if (group != null)
+                        {
+                            group.SetName(entry.CategoryName);
+                            group.transform.parent = parent;
+                            group.SetOrder(order);
+                        }
 
                         foreach (KeyValuePair<string, string> prop in entry.props)
                         {
@@ -243,14 +246,14 @@ public class DescriptionsWrapper
                             row.transform.parent = parent;
                             row.SetOrder(order);
                             items.Add(row);
-                            group.AddDescription(row);
+                            if (group != null) group.AddDescription(row);
                             // Each property moves order on, and the outer loop adds one more for
                             // the group. A group with 2 props at order 0 gives rows 0 and 1, and
                             // the next entry gets 3.
                             order++;
                         }
 
-                        groups.Add(group);
+                        if (group != null) groups.Add(group);
                     }
                     else
                     {
