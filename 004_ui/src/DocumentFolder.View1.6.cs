@@ -110,7 +110,7 @@ public class DocumentFolderItemView : DocumentItemView
     /// </summary>
     protected void RenameFinishedHandler(string s)
     {
-        if (gameObject.activeSelf)
+        if (gameObject.activeInHierarchy)
         {
             StartCoroutine(DeferredCallBack(s));
         }
