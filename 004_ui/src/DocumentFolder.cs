@@ -153,7 +153,6 @@ public class DocumentFolder : DocumentNode
             if (isSelectedInMultiSelectMode && !child.isSelectedInMultiSelectMode)
             {
                 isSelectedInMultiSelectMode = false;
-                break;
             }
         }
     }
