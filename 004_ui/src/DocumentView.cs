@@ -170,7 +170,7 @@ public class DocumentView
         viewPos.x = viewPos.x / initialSize.x;
         viewPos.y = viewPos.y / initialSize.y;
 
-        Vector2 viewSize = new Vector2(aux.UnityHelpers.ui3ScreenWidth / initialSize.x, aux.UnityHelpers.NativeScreenHeight / initialSize.y) / Zoom;
+        Vector2 viewSize = new Vector2(aux.UnityHelpers.ui3ScreenWidth / initialSize.x, aux.UnityHelpers.ui3ScreenHeight / initialSize.y) / Zoom;
 
         Rect uv = new Rect(viewPos - viewSize * 0.5f, viewSize);
 
