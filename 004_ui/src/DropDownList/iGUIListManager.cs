@@ -178,19 +178,24 @@ namespace DropDownList
             if (coroutine != null)
                 return;
 
+            var previousTitle = Title;
+            bool done = false;
             Action<bool> action = result =>
             {
                 if (result)
                 {
-                    // Reselects by the current title so the previous choice survives a rebuild.
-                    var s = Title;
+                    // Reselects by the title held before the rebuild so the previous choice survives it.
+                    var s = previousTitle;
                     Select(s);
                 }
                 coroutine = null;
+                done = true;
             };
 
             var routine = BuildList(action);
-            coroutine = StartCoroutine(routine);
+            var started = StartCoroutine(routine);
+            if (!done)
+                coroutine = started;
         }
 
         private void AddItem2Gallery(iGUIListItem item)
