@@ -19,6 +19,7 @@ public class EcoScore : MonoBehaviour
 
     private EcoScoreDescription description;
     private bool visibled;
+    private string requestedUrl;
 
     /// <summary>
     /// A new fetch starts only when the URL differs from the id of the current description. An
@@ -30,11 +31,13 @@ public class EcoScore : MonoBehaviour
         {
             if (!string.IsNullOrEmpty(value))
             {
+                requestedUrl = value;
                 if (description == null || value != description.id)
                     StartCoroutine(ProcessEcoScoreUrl(value));
             }
             else
             {
+                requestedUrl = null;
                 description = null;
             }
         }
@@ -61,6 +64,8 @@ public class EcoScore : MonoBehaviour
         using (WWW www = new WWW(url))
         {
             yield return www;
+            if (url != requestedUrl)
+                yield break;
             if (!string.IsNullOrEmpty(www.error))
             {
                 DebugConsole.Log("Get URL error: {0} {1}", url, www.error);
