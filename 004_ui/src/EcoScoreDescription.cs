@@ -110,7 +110,7 @@ public class EcoScoreDescription : MonoBehaviour
                 description = PareseURL(www.text);
                 // UpdateUI runs after the texture download has started. The picture is filled in
                 // later, when DownloadTexture finishes.
-                StartCoroutine(DownloadTexture(description.textureUrl));
+                if (description != null) StartCoroutine(DownloadTexture(description.textureUrl));
                 UpdateUI();
             }
             catch (UnityException exception)
@@ -179,7 +179,7 @@ public class EcoScoreDescription : MonoBehaviour
 
     private static string ThumbUrl(LitJson.JsonData obj)
     {
-        if (obj == null || !obj.IsObject)
+        if (obj == null || !obj.IsObject || !((IDictionary)obj).Contains("images"))
             return string.Empty;
         LitJson.JsonData images = obj["images"];
         if (images == null || !images.IsArray || images.Count < 1)
@@ -187,7 +187,7 @@ public class EcoScoreDescription : MonoBehaviour
         LitJson.JsonData img = images[0];
         if (img == null || !img.IsObject)
             return string.Empty;
-        string thumb = (string)img["thumb"];
+        string thumb = StringProperty("thumb", img);
         if (string.IsNullOrEmpty(thumb))
             return string.Empty;
         //HTTPS is replaced, because could be "unable to create SSL/TLS secure channel" on some devices
@@ -198,8 +198,10 @@ public class EcoScoreDescription : MonoBehaviour
     {
         if (string.IsNullOrEmpty(name) || obj == null)
             return string.Empty;
+        if (!obj.IsObject || !((IDictionary)obj).Contains(name))
+            return string.Empty;
         LitJson.JsonData data = obj[name];
-        if (!data.IsString)
+        if (data == null || !data.IsString)
             return string.Empty;
         return (string)data;
     }
