@@ -44,9 +44,8 @@ public sealed class EditProjectMenuController
 		bool isCacheExist = isProjectLoaded && prj.Prj4_IsExistCads();
 		bool isUserLogged = UserInfo.CurrentUser != null;
 		bool isEditorAvalable = amazon.lib.RevisionControl.IsEditorAvalable();
-		// Ordinal string comparison, so versions are compared character by character; "v10.00"
-		// sorts before "v4.00".
-		bool isProjectVersionSupported = isProjectLoaded && String.Compare(prj.Params.version, "v4.00") >= 0;
+		// Versions are compared by number, so "v10.00" sorts after "v4.00".
+		bool isProjectVersionSupported = isProjectLoaded && ralveto.ProjectParams.CompareVersions(prj.Params.version, "v4.00") >= 0;
 		bool hasProjectProperties = isProjectLoaded && prj.IsEnable(Marker.OP.PROJECT_DATA_VIEW);
 		bool hasProjectVRenderSettings = isProjectLoaded && prj.IsEnable(Marker.OP.PROJECT_VRENDER_SETTINGS_VIEW);
 

@@ -171,6 +171,17 @@ public class ProjectParams
                 info => (Attribute.GetCustomAttribute(info, typeof(HiddenAttribute))) != null;
     }
 
+    // Compares two version texts ("v4.00") by the number before the dot, so "v10.00" follows "v4.00";
+    // texts of the same major number, or with none to read, compare as strings.
+    public static int CompareVersions(string a, string b)
+    {
+        int x, y;
+        if (a != null && b != null && int.TryParse(a.TrimStart('v').Split('.')[0], out x)
+            && int.TryParse(b.TrimStart('v').Split('.')[0], out y) && x != y)
+            return x.CompareTo(y);
+        return string.Compare(a, b);
+    }
+
     public string GetLocalStoragePath()
     {
         if (cloudStorage == null)
