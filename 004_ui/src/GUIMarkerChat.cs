@@ -951,6 +951,7 @@ public class GUIMarkerChat : MonoBehaviour, iMarkerPanel
 			var needAddToBlock =
 				!isMarkupComment &&
 				list2.Any() &&
+				!(list2.Last().msgs.First() is Marker.MarkupsComment) &&
 				(cmp.Compare(list2.Last().msgs.First(), next) == 0);
 
 			if (needAddToBlock)

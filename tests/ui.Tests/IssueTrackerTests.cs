@@ -19,8 +19,19 @@ namespace ui.Tests
 			{
 				string path = ViewerProject.Make();
 				var clash = new vim.Marker.Clash(new vim.SMarker.Clash { name = "Beam/Duct", test = "Structure vs MEP", guid = "c1" }, new List<vim.SMarker.Selection>());
-				ViewerProject.WriteIssues(path, ViewerProject.Issue("Beam clash", clash: clash), ViewerProject.Issue("Missing railing"),
+				var railing = ViewerProject.Issue("Missing railing");
+				ViewerProject.WriteIssues(path, ViewerProject.Issue("Beam clash", clash: clash), railing,
 					ViewerProject.Issue("Old crack", vim.Marker.StatusEnum.Closed));
+				// a markup sent with a text in one post (Markers2.Send: one time for both)
+				Assert.True(vim.Marker.api.OpenProject(new ProjectReference(path), null, false, false, false).IsOk);
+				byte[] jpg = new Texture2D(8, 8).EncodeToJPG();
+				var post = new List<vim.Marker.Comment> { new vim.Marker.MarkupsComment("ann@example.com", new List<vim.Marker.Markup>(),
+					vim.Marker.BaseAttachmentComment.Mime[1], jpg.Length, "snapshot", new MemoryStream(jpg), new MemoryStream(jpg)),
+					new vim.Marker.TextComment("ann@example.com", "see the markup") };
+				vim.Marker.api.UpdateCreatedTime(post);
+				vim.Marker.api.AddComments(railing, post);
+				vim.Marker.api.FlushCache(null, true);
+				vim.Marker.api.CloseProject();
 				ViewerProject.Open(viewer, path);
 
 				ViewerProject.Click(Parts.Get<ui.common.ToggleButton>(viewer.Find<SuperTopToolbar>(), "modeIssueTracker"));
@@ -77,6 +88,14 @@ namespace ui.Tests
 					Assert.Same(beam.markerComponent, chat.markerComponent);
 					Assert.Equal(1, Parts.Get<System.Collections.IList>(chat, "orderedComments").Count); // "check Beam clash"
 				}
+
+				// the markup of a post stands alone in the chat, as a markup element; the post's text follows it
+				ViewerProject.Click(Parts.Get<ui.common.Area>(guiMarkers.markersList.GetList().First(m => m.markerComponent.data.Title == "Missing railing").view, "areaButton"));
+				ViewerProject.Click(Parts.Get<ui.common.Element>(Parts.Get<ui.common.ToggleButton2>(guiMarkers, "chatButton"), "clickerOn"));
+				viewer.Frames(10);
+				var unions = Parts.Get<System.Collections.IList>(chat, "orderedComments").Cast<object>().ToList();
+				Assert.Equal(new[] { 1, 1, 1 }, unions.Select(u => Parts.Get<System.Collections.IList>(u, "msgs").Count));
+				Assert.NotNull(unions[1].GetType().GetProperty("markupElement").GetValue(unions[1]));
 
 				// with no signed-in user whose plan has issues the attachments gallery stays closed (Markers2.IsMarkersEnabled)
 				ViewerProject.Click(Parts.Get<object>(Parts.Get<IssueTrackerToolbar>(tracker, "toolbar"), "attachesButton"));
