@@ -189,6 +189,7 @@ public class GUIMarkerEditTags : MonoBehaviour, iEditInfo, IToggleVisibilty
 		for( int i = 0; i < toggleTags.Count; i++ ) 
 			iGUIHelper.RenameByOrder( toggleTags[ i ].container.gameObject, i );
 			
+		RefreshScroll();
 		// A newly added tag starts selected and the input is cleared for the next one.
 		newTag.Toggle( true );
 		inputField.Value = string.Empty;
