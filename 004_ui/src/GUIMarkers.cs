@@ -487,10 +487,10 @@ public class GUIMarkers : MonoBehaviour
         markerInfo.ForceCloseAnyEditPanel();
         topBar2.setEnabled(false);
         if (markersList.IsInDeleteMode())
-            markersList.HideDeleteView();
+            HideDeleteView();
         if (markersList.IsInExportMode())
         {
-            markersList.HideExportView();
+            HideExportView();
         }
         ShowMultiSelectView();
     }
@@ -551,9 +551,9 @@ public class GUIMarkers : MonoBehaviour
         if (succeed > 0)
         {
             Statistics.AddStat(StatActionType.IssuesMultiedit, null);
-            // Equal success and fail counts pick the full-success message; otherwise the partial
+            // No failures pick the full-success message; otherwise the partial
             // message shows both counts.
-            if (succeed == fail)
+            if (fail == 0)
                 Trace.Warning(String.Format(UserText.multiChangesApplied, succeed));
             else
                 Trace.Warning(String.Format(UserText.multiChangesAppliedPartially, fail, succeed));
@@ -596,9 +596,9 @@ public class GUIMarkers : MonoBehaviour
         markerInfo.ForceCloseAnyEditPanel();
         topBar2.setEnabled(false);
         if (markersList.IsInDeleteMode())
-            markersList.HideDeleteView();
+            HideDeleteView();
         if (markersList.IsInMultiSelectMode())
-            markersList.HideMultiSelectView();
+            HideMultiSelectView();
         ShowExportView();
     }
 
@@ -841,9 +841,9 @@ public class GUIMarkers : MonoBehaviour
         markerInfo.ForceCloseAnyEditPanel();
         topBar2.setEnabled(false);
         if (markersList.IsInExportMode())
-            markersList.HideExportView();
+            HideExportView();
         if (markersList.IsInMultiSelectMode())
-            markersList.HideMultiSelectView();
+            HideMultiSelectView();
         ShowDeleteView();
     }
 
