@@ -136,8 +136,8 @@ public class GestureSystem : MonoBehaviour {
 		if( Input.GetMouseButtonDown(0) ) {
 			lastMouseDownPos = mouse;
 			mouseIsDown = true;
-			// This uses the position from the previous frame, not the new press position.
-			blockerIndx = ConsumeGesture((IGestureHandler h) => h.BlockMouseDown(lastMousePos));
+			// This uses the new press position.
+			blockerIndx = ConsumeGesture((IGestureHandler h) => h.BlockMouseDown(mouse));
 
 			// A second press while waiting starts a double click, and Press is not sent.
 			if( waitingForDoubleClick ) {
