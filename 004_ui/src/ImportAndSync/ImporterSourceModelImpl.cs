@@ -125,6 +125,7 @@ namespace ImportAndSync {
 		public bool IsImport3dModelEditable 
 		{
 			get {
+				if(!IsEditable) return false;
 				switch((vim.HostApp.Id)import.cad_host_app_id) {
 				case vim.HostApp.Id.EIdFBX:
 				case vim.HostApp.Id.EIdIFC:
