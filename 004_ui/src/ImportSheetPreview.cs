@@ -121,6 +121,7 @@ public class ImportSheetPreview : MonoBehaviour
 	public void SetSheet(string path, int pageIndex, int rotation)
 	{
 		isCurrentSheetSetByPath = true;
+		sheetDocument = null;
 
 		currentSheetPath = path;
 		currentPagendex = pageIndex;
