@@ -108,9 +108,8 @@ public class IssueTrackerScreen : MonoBehaviour
     {
         selectedMarkups = mrkp;
         IsChangeMarkupOnNewCommnets = changeMarkupOnNewComments;
-        if (forceUpdate || (!silent && 
-                            this.currentHandler != null && 
-                            markupCommentGuid != commentGuid))
+        if (this.currentHandler != null && (forceUpdate || (!silent && 
+                            markupCommentGuid != commentGuid)))
         {
             currentHandler.HandleSelectedMarkupChanged();   
         }
