@@ -55,10 +55,16 @@ public class IssueTrackerToolbar : MonoBehaviour
 		e.setEnabled(false);
 
 		showAllIssues.clickCallback += HandleResetAllIssuesCallback;
-		// Subscriptions to singletons are never removed here, so the singletons keep this toolbar
-		// referenced after it is destroyed.
+		// Subscriptions to singletons are removed in OnDestroy, so the singletons do not keep this
+		// toolbar referenced after it is destroyed.
 		Singleton<MarkerFilers>.Instance.OnFilterValueChanged += HandleOnFilterValueChanged;
 		Singleton<Markers2>.Instance.OnPermissionsChanged += RefreshBtnsAccess;
+	}
+
+	void OnDestroy()
+	{
+		Singleton<MarkerFilers>.Instance.OnFilterValueChanged -= HandleOnFilterValueChanged;
+		Singleton<Markers2>.Instance.OnPermissionsChanged -= RefreshBtnsAccess;
 	}
 
 	private void HandleResetAllIssuesCallback()
