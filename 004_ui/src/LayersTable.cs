@@ -379,7 +379,7 @@ public class LayersTable : MonoBehaviour
         {
             // A null group counts as equal to anything that is default. IsDefault returns true for
             // null, so when both sides are null this also returns true.
-            return IsDefault(x) || IsDefault(y);
+            return IsDefault(x) && IsDefault(y);
         }
 
         // Если имена отличаются то разные.
