@@ -206,22 +206,25 @@ public class LegacySheetPreview : MonoBehaviour, IBasicSheetView
 																}
 																vim.SSheet sheetMeta = sheetDoc.sheet;
 
-																// Any previously open descriptor is closed before a
-																// new one is opened, so only one is held at a time.
+																// The new descriptor is opened first and any previously
+																// open one is closed only once that succeeds, so only
+																// one is held afterwards.
+																vim.TiledImage newDescriptor = vim.MiscFilesAPI.Instance.OpenTiledImage(sheetPath);
+
+																// If opening fails, the controller keeps whatever it
+																// showed before, and no warning check runs.
+																if(newDescriptor == null)
+																{
+																								return;
+																}
+
 																if (tiledImageDescriptor != null)
 																{
 																								tiledImageDescriptor.Close();
 																								tiledImageDescriptor = null;
 																}
 
-																tiledImageDescriptor = vim.MiscFilesAPI.Instance.OpenTiledImage(sheetPath);
-
-																// If opening fails, the controller keeps whatever it
-																// showed before, and no warning check runs.
-																if(tiledImageDescriptor == null)
-																{
-																								return;
-																}
+																tiledImageDescriptor = newDescriptor;
 
 																// Vector2.zero means "no stored position". A real
 																// position at the exact origin is therefore treated
