@@ -56,7 +56,7 @@ public class MPPolyline : MarkupShape
         PositionData data = pData as PositionData;
         if (data != null)
         {
-            SetPosition(data.vertices);
+            SetPosition(data.vertices.ToArray());
         }
     }
 
