@@ -17,6 +17,11 @@ public class MarkerDateElement : MonoBehaviour
         Daltalia.Localization.LocalizationImpl.Instance.OnLanguageWasChanged += RefreshDateLabel;
     }
 
+    private void OnDestroy()
+    {
+        Daltalia.Localization.LocalizationImpl.Instance.OnLanguageWasChanged -= RefreshDateLabel;
+    }
+
     public void Init(DateTime date)
     {
         initDate = date;
