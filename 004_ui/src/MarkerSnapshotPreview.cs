@@ -200,8 +200,11 @@ public class MarkerSnapshotPreview : MonoBehaviour
         ToggleBackgrounds(showImage: false);
     }
 
+    int downloadRequestId;
+
     public void Clear()
     {
+        downloadRequestId++;
         // Turns gestures off until the next texture has loaded.
         gestureEnableFlags.Set((int)eGestureEnableFlags.ImgLoaded, false, false);
         SetPreview(null);
@@ -223,7 +226,12 @@ public class MarkerSnapshotPreview : MonoBehaviour
 
         ToggleIndicator(true);
 
-        ProjectHelper.RequestToDownloadImage(path, true, FilterMode.Point, OnRequestComplete);
+        int requestId = downloadRequestId;
+        ProjectHelper.RequestToDownloadImage(path, true, FilterMode.Point, texture =>
+        {
+            if (requestId == downloadRequestId)
+                OnRequestComplete(texture);
+        });
     }
 
     void ToggleBackgrounds(bool showImage)
