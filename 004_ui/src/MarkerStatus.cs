@@ -26,6 +26,10 @@ public class MarkerStatus : MonoBehaviour {
         content = new GUIContent();
     }
 
+    void OnDestroy() {
+        Singleton<LocalizationImpl>.Instance.OnLanguageWasChanged -= HandleOnLanguageWasChanged;
+    }
+
     void HandleOnLanguageWasChanged() {
         // Before the first Refresh there is no status, so a language change has nothing to redraw.
         if (statusData != null) {
