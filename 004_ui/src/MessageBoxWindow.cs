@@ -131,6 +131,7 @@ public class MessageBoxWindow : MonoBehaviour {
         // string.Format runs only when args are given, so a message holding literal braces is safe
         // with no args.
         Message = (args != null && args.Length > 0) ? string.Format(message, args) : message;
+        if (Visible) Refresh();
         Visible = true;
     }
 
@@ -148,6 +149,7 @@ public class MessageBoxWindow : MonoBehaviour {
         this.State = MessageBoxState.error;
         callback = _callback;
         Message = (args != null && args.Length > 0) ? string.Format(message, args) : message;
+        if (Visible) Refresh();
         Visible = true;
     }
 
@@ -163,6 +165,7 @@ public class MessageBoxWindow : MonoBehaviour {
         // title, because they disable the cancel button.
         okButton.Title = titleOk;
         cancelButton.Title = titleCancel;
+        if (Visible) Refresh();
         Visible = true;
     }
 
