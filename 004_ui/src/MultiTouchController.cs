@@ -103,9 +103,9 @@ public class MultiTouchController : TouchController
 
         if(!controllerIsActive)
         {
-            // When inactive, only an Ended touch for a finger this controller already tracks gets
-            // through, so an active gesture can still finish.
-            if(touch.phase != TouchPhase.Ended)
+            // When inactive, only an Ended or Canceled touch for a finger this controller already
+            // tracks gets through, so an active gesture can still finish.
+            if(touch.phase != TouchPhase.Ended && touch.phase != TouchPhase.Canceled)
                 return;
             if(!touchIds.Contains(touch.fingerId))
                 return;
@@ -133,7 +133,7 @@ public class MultiTouchController : TouchController
                 {
                     if(idToTouch.ContainsKey(touch.fingerId))
                     {
-                        touchesEnded.Add(touch);
+                        touchesEnded.Add(idToTouch[touch.fingerId]);
                         updateEnded();
                     }
                 }
