@@ -172,6 +172,11 @@ public class OGGMaker
 			}
 			// The temp file stays open for the clip's streaming callbacks; StopAudioPlay closes
 			// it.
+			if (audioStream != null)
+			{
+				traking.GetComponent<AudioSource>().Stop();
+				audioStream.Close();
+			}
 			audioStream = File.OpenRead(text);
 			nAudioPosition = 0L;
 			traking.GetComponent<AudioSource>().clip = CreateClip(text, audioStream);
@@ -216,9 +221,9 @@ public class OGGMaker
 		try
 		{
 			AudioClip result = null;
-			// The sample count is file length / 2, while OnAudioRead consumes four bytes per
-			// sample.
-			result = AudioClip.Create(name, (int)stream.Length / 2, 1, 16000, true, OnAudioRead, OnAudioSetPosition);
+			// The sample count is file length / 4, matching the four bytes per sample that
+			// OnAudioRead consumes.
+			result = AudioClip.Create(name, (int)stream.Length / 4, 1, 16000, true, OnAudioRead, OnAudioSetPosition);
 			return result;
 		}
 		catch (Exception ex)
