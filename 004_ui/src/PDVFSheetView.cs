@@ -30,6 +30,8 @@ public class PDVFSheetView : MonoBehaviour, ISheetView, IVDPResizable
 		}
 
 		IEnumerator HideImageUntilRendered() {
+			if (docView == null)
+				yield break;
 			img.enabled = false;
 			yield return docView.WaitForRendered();
 			// The panel may have been hidden again while waiting. In that case the image stays
