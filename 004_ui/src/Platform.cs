@@ -59,7 +59,8 @@ public class Platform: MonoBehaviour
         get
         {
             string result = string.Empty;
-            platformCaches.TryGetValue (Application.platform, out result);
+            if (!platformCaches.TryGetValue (Application.platform, out result) || result == null)
+                result = Application.temporaryCachePath;
             return result;
         }
     }
@@ -949,6 +950,22 @@ public class Platform: MonoBehaviour
 
         var parser = new X509CertificateParser();
         var cert = parser.ReadCertificate(bytes);
+        try
+        {
+            cert.CheckValidity();
+        }
+        catch
+        {
+            return false;
+        }
+        if (chain != null)
+        {
+            foreach (var status in chain.ChainStatus)
+            {
+                if ((status.Status & X509ChainStatusFlags.Revoked) != 0)
+                    return false;
+            }
+        }
         foreach (var cert1 in intermediateCertificates)
         {
             try
