@@ -132,7 +132,7 @@ public class PolylineTabletMarkupCreationMode : MarkupCreationMode<MPPolyline>
 
 	public override void FinishDrag()
 	{
-		if (shape != null && 1 < points.Count && IsTransformedPointsClose(points[points.Count - 1], points[0], completeNearFirstPointThresholdSqr))
+		if (shape != null && ShowSnapWhenPointsCount <= points.Count && IsTransformedPointsClose(points[points.Count - 1], points[0], completeNearFirstPointThresholdSqr))
 		{
 			// The end point duplicates the start, so it is removed before completing.
 			points.RemoveAt(points.Count - 1);
