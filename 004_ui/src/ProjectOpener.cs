@@ -1422,7 +1422,7 @@ public sealed class ProjectOpener : MonoBehaviour
     }
 
     /// <summary>
-    /// Shows errors to the user. A bad storage path names the path of the loaded project. OK,
+    /// Shows errors to the user. A bad storage path names the path of the loaded project, if any. OK,
     /// WARNING, generic ERROR and CANCELED are not shown.
     /// </summary>
     private void showOperationResult()
@@ -1432,7 +1432,8 @@ public sealed class ProjectOpener : MonoBehaviour
         if(OperationResult.res == Result.ERROR_GC_PATH)
         {
             var info = OperationResult.info.Replace("{", "{{").Replace("}", "}}");
-            var message = NetworkHelper.ToMessage(OperationResult.res, ProjectTitle, LoadedProject.Instance.GetProjectReference().LocalStoragePath, info);
+            var storagePath = LoadedProject.Instance != null ? LoadedProject.Instance.GetProjectReference().LocalStoragePath : string.Empty;
+            var message = NetworkHelper.ToMessage(OperationResult.res, ProjectTitle, storagePath, info);
             Trace.Error(message);
         }
 		else if (OperationResult.res != Result.OK && OperationResult.res != Result.WARNING && OperationResult.res != Result.ERROR && OperationResult.res != Result.CANCELED)
