@@ -198,8 +198,8 @@ public class ProjectOptimizationTab : ui5.TabScreen
 	private void Subscribe( IProjectOptimizationModel model )
 	{
 		// Every model change redraws the tab and clears the shown warning or error text.
-		model.OnModelWasChanged += Refresh;
 		model.OnModelWasChanged += ClearTrace;
+		model.OnModelWasChanged += Refresh;
 	}
 	private void UnSubscribe( IProjectOptimizationModel model )
 	{
@@ -208,15 +208,12 @@ public class ProjectOptimizationTab : ui5.TabScreen
 	}
 
 	/// <summary>
-	/// Does nothing while hidden. An existing model is only subscribed again, not rebuilt.
+	/// Does nothing while hidden. An existing model is replaced by one built for the current project.
 	/// </summary>
 	private void Initialize()
 	{
 		if( !IsVisible ) return;
 
-		if( Model == null )
-			Model = new ProjectOptimizationModel( LoadedProject.Instance );
-		else
-			Subscribe( Model );
+		Model = new ProjectOptimizationModel( LoadedProject.Instance );
 	}
 }
