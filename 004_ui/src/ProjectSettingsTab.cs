@@ -132,6 +132,13 @@ public class ProjectSettingsTab : MonoBehaviour
 		testClose.onClick.AddListener(Close);
 	}
 
+    protected void OnDestroy()
+    {
+        LoadedProject.OnProjectWasChanged -= HandleLoadedProjectChanged;
+        LoadedProject.OnProjectPropertiesWereChanged -= HandleLoadedProjectChanged;
+        FullTeamController.Instance.OnFullTeamChanged -= HandleFullTeamChanged;
+    }
+
     private void Open()
 	{		
 		isVisible = true;
