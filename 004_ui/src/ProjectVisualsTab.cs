@@ -289,15 +289,8 @@ public class ProjectVisualsTab : TabScreen
 		{
 			return;
 		}
-		if (Model == null)
-		{
-			Model = new VisualTabModelImpl(LoadedProject.Instance);
-		}
-		else
-		{
-			// The model is kept but was unsubscribed on disappear, so handlers are attached again
-			// here.
-			Subscribe(Model);
-		}
+		// A held model belongs to the previous project, so it is replaced; the setter moves the
+		// handlers to the new model.
+		Model = new VisualTabModelImpl(LoadedProject.Instance);
 	}
 }
