@@ -106,6 +106,7 @@ public class ReportingMessageBox : MonoBehaviour
 		// Buttons past the current list are hidden, not destroyed, for reuse.
 		for( int i = currentNames.Count; i < elems.Count; ++i )
 		{
+			elems[ i ].CurrentState = ( int )ToggleButton.EState._default;
 			elems[ i ].enabled = false;
 		}
 		RenameItemsByOrder();
@@ -118,6 +119,7 @@ public class ReportingMessageBox : MonoBehaviour
 		// earlier Show's caller.
 		Action< int > action = ( int i ) => onIndexSelected( i );
 		action += ( int i ) => periodSelectedEvt -= action;
+		periodSelectedEvt = null;
 		periodSelectedEvt += action;
 	}
 
