@@ -367,31 +367,31 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
         backgroudUpdateProject = project;
         amazon.lib.RevisionControl.Request_BackgroungUpdateProject(project, res =>
         {
-            // A cancel may have cleared the project before the request finished. In that case,
-            // drop the progress here rather than queuing a main-thread action, so the waiting loop
-            // in Cancel_BackgroudUpdateProject can exit.
+            // The progress is dropped here, so the waiting loop in Cancel_BackgroudUpdateProject
+            // can exit. A cancel may have cleared the project before the request finished. In that
+            // case, no main-thread action is queued.
             lock (this)
             {
+                backgroudUpdateProjectProgress = null;
                 if (backgroudUpdateProject == null)
                 {
-                    backgroudUpdateProjectProgress = null;
                     return;
                 }
             }
             vim.MainThreadActions.Add(new Action(() =>
             {
                 // Applies the update only if this run was not cancelled or superseded, the request
-                // succeeded, and the same project is still the loaded one. Both fields are cleared
-                // in every case, so a later update can start.
-                if (backgroudUpdateProject == project && res.IsOk
+                // succeeded, and the same project is still the loaded one. The project field is
+                // cleared unless a newer update has started, so a later update can start.
+                if (backgroudUpdateProjectProgress == null && backgroudUpdateProject == project && res.IsOk
                     && aux.Singleton<ProjectOpener>.Instance != null
                     && LoadedProject.Instance == project)
                 {
                     project.Prj4_updateViewerRevizionBranch(true);
                     StartCoroutine(LoadedProject.OnProjectPropertiesWereChangedRequest());
                 }
-                backgroudUpdateProject = null;
-                backgroudUpdateProjectProgress = null;
+                if (backgroudUpdateProjectProgress == null)
+                    backgroudUpdateProject = null;
             }));
         }, backgroudUpdateProjectProgress);
     }
@@ -409,10 +409,9 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
             backgroudUpdateProject = null;
         }
         // Blocks the caller until the update callback clears the progress field. That clearing
-        // runs only through a queued main-thread action, or directly when the callback sees the
-        // project already cleared. Because backgroudUpdateProject is nulled above, the callback
-        // takes the direct path. Polling every 10 ms keeps a new update from starting while the
-        // old one is still winding down.
+        // runs directly in the callback, before any main-thread action is queued, so waiting on
+        // the main thread does not depend on queued actions. Polling every 10 ms keeps a new
+        // update from starting while the old one is still winding down.
         while (backgroudUpdateProjectProgress != null)
             System.Threading.Thread.Sleep(10);
     }
@@ -638,6 +637,7 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
             }
             catch (Exception e)
             {
+                IsCompleted = true;
                 Result = new amazon.lib.ResultInfo(amazon.lib.Result.InternalError, null, null);
                 Debug.LogException(e);
             }
