@@ -104,7 +104,7 @@ public class RulerSnapMode : RulerModeBase
                     Vector3 finalPoint;
                     // closestVertexIndex is only -1 if every distance is infinity or NaN, and then
                     // this test is false, so the index is never used as -1.
-                    if (minDistance < snappingDistance)
+                    if (minDistance < snappingDistance * snappingDistance)
                     {
 						selectedForDrag.SetColor(snappedColor);
                         finalPoint = vertices[closestVertexIndex];
