@@ -245,6 +245,7 @@ public sealed partial class SceneBuilder2 {
 			else {
 				if (IsNative) {
 					// The method waits until the native texture has been created from the buffer.
+					if (native == IntPtr.Zero) return;
 					if (native != IntPtr.Zero) {
 						TextureFormat format = TextureFormat.DXT1;
 						switch (def.format) {
