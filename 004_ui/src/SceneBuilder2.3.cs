@@ -184,9 +184,9 @@ public sealed partial class SceneBuilder2
             }
         }
         RaycastHit ph_hit;
-        // The physics cast always runs; it replaces the BVH result when it is nearer or equal, or
-        // when the BVH found nothing.
-        if (Physics.Raycast(ray, out ph_hit, distance, layerMask))
+        // When usePhysics is set, the physics cast runs; it replaces the BVH result when it is
+        // nearer or equal, or when the BVH found nothing.
+        if (usePhysics && Physics.Raycast(ray, out ph_hit, distance, layerMask))
         {
             if ((hit.obj == null) || (hit.distance >= ph_hit.distance))
             {
