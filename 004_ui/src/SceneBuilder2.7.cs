@@ -1197,9 +1197,14 @@ public sealed partial class SceneBuilder2
         {
             try
             {
-                // MemberwiseClone shares head, tail and freeEntryList with the source map, so the
-                // clone's nodes are spliced into the same sentinel pair the source uses.
+                // The clone gets its own head, tail and empty free list, so its nodes are spliced
+                // into a sentinel pair separate from the source's.
                 HashMapExt t = (HashMapExt)base.MemberwiseClone();
+                t.freeEntryList = null;
+                t.head = new Entry(_entryHash++, null, null, null);
+                t.tail = new Entry(0, null, null, null);
+                t.head.lNext = t.tail;
+                t.tail.lPrev = t.head;
                 t.table = new Entry[table.Length];
                 int i = table.Length;
                 while (i-- > 0)
