@@ -588,8 +588,7 @@ public sealed partial class SceneBuilder2
 			}
 			instanceMatrix = Extension.toUnity2(def.rotation, def.position, def.scale);
 			isCreated = true;
-			// The collider variant uses the signed scale, so a negative axis can make the object
-			// rejected as degenerate.
+			// The collider variant also uses the largest absolute axis scale.
 			layerMask = 1 << vim.ObjectDef.type2ObjectLayer(def.objectType);
 			return true;
 		}
@@ -755,11 +754,11 @@ public sealed partial class SceneBuilder2
 		public override bool PreCreate()
 		{
 			if(isCreated) return true;
-			float scale = def.scale.x;
-			if(scale < def.scale.y)
-				scale = def.scale.y;
-			if(scale < def.scale.z)
-				scale = def.scale.z;
+			float scale = Mathf.Abs(def.scale.x);
+			if(scale < Mathf.Abs(def.scale.y))
+				scale = Mathf.Abs(def.scale.y);
+			if(scale < Mathf.Abs(def.scale.z))
+				scale = Mathf.Abs(def.scale.z);
 			if(scale <= 0.00001f)
 			{
 				error = true;
@@ -781,7 +780,7 @@ public sealed partial class SceneBuilder2
 			instanceMatrix = Extension.toUnity2(def.rotation, def.position, def.scale);
 			instanceInverseMatrix = instanceMatrix.inverse;
 			isCreated = true;
-			// invScale is built from the largest signed axis, which PreCreate has already checked
+			// invScale is built from the largest absolute axis, which PreCreate has already checked
 			// is above 0.00001.
 			invScale = 1.0f / scale;
 			layerMask = 1 << vim.ObjectDef.type2ObjectLayer(def.objectType);
