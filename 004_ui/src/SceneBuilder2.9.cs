@@ -24,8 +24,7 @@ public sealed partial class SceneBuilder2
     	private Vector3[] _walk_bounds = new Vector3[2];
 
 		/// <summary>
-		/// When true, small single-part groups become ex node pairs; the planes query expects
-		/// false.
+		/// When true, small single-part groups become ex node pairs.
 		/// </summary>
 		public bool useExNode = true;
 
@@ -359,7 +358,7 @@ public sealed partial class SceneBuilder2
 		{
 			//choose to traverse all nodes, or try to early discard IF the 8 corner points are all inside or outside
 
-			walkStacklessQuantizedTreeNoEx(nodeCallback, planes, 0, m_curNodeIndex);
+			walkStacklessQuantizedTree(nodeCallback, planes, 0, m_curNodeIndex);
 
 		}
 
