@@ -67,7 +67,7 @@ public class SceneSheet : MonoBehaviour
 
         // Only vector sheets hold a link in VectorDocumentProcessor, so only they are closed by
         // name here.
-        if (currentSheetDoc.IsVector() && !string.IsNullOrEmpty(sheetName))
+        if (currentSheetDoc != null && currentSheetDoc.IsVector() && !string.IsNullOrEmpty(sheetName))
         {
             VectorDocumentProcessor.Instance.AsyncCloseDocument(sheetName, this);
         }
@@ -119,6 +119,10 @@ public class SceneSheet : MonoBehaviour
 
         allowRepositionSheet = value;
 
+        if (allowRepositionSheet && IsActive())
+        {
+            CreatePivotPointsForSheetReposition();
+        }
         if (!allowRepositionSheet)
         {
             if (pivotPoint1 != null)
@@ -205,6 +209,8 @@ public class SceneSheet : MonoBehaviour
     {
         string requestedSheetUUID = sheetDoc.UUID;
         string requestedPortId = port.Id;
+        lastRequestedSheetUUID = requestedSheetUUID;
+        lastRequestedPortId = requestedPortId;
         Action<string> openSheet = sheetPath =>
             {
                 if (!sheetDoc.IsVector())
@@ -249,7 +255,7 @@ public class SceneSheet : MonoBehaviour
 
                         // Another sheet or port was asked for after this load started, so this
                         // result is dropped and its link released.
-                        if (requestedSheetUUID != sheetDoc.UUID || requestedPortId != port.Id)
+                        if (requestedSheetUUID != lastRequestedSheetUUID || requestedPortId != lastRequestedPortId)
                         {
                             UnuseDocumentLink(sheetPath);
                             Debug.Log("SceneSheet: sheet loaded too late 2");
@@ -290,7 +296,7 @@ public class SceneSheet : MonoBehaviour
         Action<amazon.lib.ResultInfo, string> download = (result, sheetPath) =>
             {
                 // Content arrives asynchronously; a download for an outdated request is ignored.
-                if (requestedSheetUUID != sheetDoc.UUID || requestedPortId != port.Id)
+                if (requestedSheetUUID != lastRequestedSheetUUID || requestedPortId != lastRequestedPortId)
                 {
                     if (useDocumentLink)
                         UnuseDocumentLink(sheetPath);
@@ -1086,6 +1092,13 @@ public class SceneSheet : MonoBehaviour
     {
         if (tileParams.sceneObj != null)
         {
+            Material mask = zoom2sheetParams[tileParams.zoom].maskMaterial;
+            foreach (Renderer r in tileParams.sceneObj.GetComponentsInChildren<Renderer>(true))
+            {
+                if (r.sharedMaterial != null && r.sharedMaterial != mask)
+                    UnityEngine.Object.Destroy(r.sharedMaterial);
+            }
+            UnityEngine.Object.Destroy(tileParams.sceneObj.GetComponent<MeshFilter>().sharedMesh);
             UnityEngine.Object.Destroy(tileParams.sceneObj);
             tileParams.sceneObj = null;
         }
@@ -1332,6 +1345,8 @@ public class SceneSheet : MonoBehaviour
     private bool allowRepositionSheet;
 
     private string sheetName;
+    private string lastRequestedSheetUUID;
+    private string lastRequestedPortId;
     private int layerSectionCut;
 
     private float sectionDist = 0.0f;
