@@ -74,6 +74,12 @@ public class SettingsIgloo : MonoBehaviour {
         settings.OnIglooFollowRotationChanged += HandleIglooFollowRotationChanged;
         wideSettings.OnIglooWideChanged += HandleIglooWideChanged;
     }
+
+    void OnDestroy() {
+        settings.OnIglooControllerChanged -= OnControllerStateChanged;
+        settings.OnIglooFollowRotationChanged -= HandleIglooFollowRotationChanged;
+        wideSettings.OnIglooWideChanged -= HandleIglooWideChanged;
+    }
     
     /// <summary>
     /// Restores the defaults: wide on, follow-rotation off, viewer controller. Listeners refresh
