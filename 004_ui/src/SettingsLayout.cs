@@ -87,8 +87,8 @@ public class SettingsLayout : MonoBehaviour {
             }
         }
         // Spreads the leftover height over the gaps between enabled elements. With a single
-        // enabled element this divides by zero.
-        int groupMargin = (int)((contentHeight - sumHeight) / (countInList - 1));
+        // enabled element there is no gap, so the margin is zero.
+        int groupMargin = countInList == 1 ? 0 : (int)((contentHeight - sumHeight) / (countInList - 1));
         cont.itemsMargin.top = groupMargin;
     }
 }
