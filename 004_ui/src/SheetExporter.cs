@@ -113,14 +113,14 @@ public class SheetExporter : MonoBehaviour
         const int maxTextureSize = 4096;
 
         // Picks the first mip level whose padded grid fits. Example: tileSize 256 plus 2 * border
-        // 2 gives 260. Twenty columns give 5200, which is over 4096, so the next level with 10
-        // columns (2600) is used.
+        // 2 gives 260. Twenty columns give 20 * 256 + 4 = 5124, which is over 4096, so the next
+        // level with 10 columns (2564) is used.
         int zoom = 0;
         int columnsCount = tiledImage.mip[zoom].row[0].tileId.Count;
         int rowsCount = tiledImage.mip[zoom].row.Count;
         int tileSize = tiledImage.tileSize + 2 * tiledImage.borderSize;
-        int width = columnsCount * tileSize;
-        int height = rowsCount * tileSize;
+        int width = columnsCount * tiledImage.tileSize + 2 * tiledImage.borderSize;
+        int height = rowsCount * tiledImage.tileSize + 2 * tiledImage.borderSize;
         if (width > maxTextureSize || height > maxTextureSize)
         {
             zoom = 1;
@@ -128,8 +128,8 @@ public class SheetExporter : MonoBehaviour
             {
                 columnsCount = tiledImage.mip[zoom].row[0].tileId.Count;
                 rowsCount = tiledImage.mip[zoom].row.Count;
-                width = columnsCount * tileSize;
-                height = rowsCount * tileSize;
+                width = columnsCount * tiledImage.tileSize + 2 * tiledImage.borderSize;
+                height = rowsCount * tiledImage.tileSize + 2 * tiledImage.borderSize;
                 if (width <= maxTextureSize && height <= maxTextureSize)
                 {
                     break;
@@ -180,6 +180,10 @@ public class SheetExporter : MonoBehaviour
                     yield return exportingProgress;
                 }
                 streamCount += 1;
+                if (i == 0 && j == 0)
+                {
+                    finishedTiles = 0;
+                }
 
                 var tileID = tiledImage.mip[zoom].row[i].tileId[j];
                 // The names are swapped: rowIndex holds column j and columnIndex holds row i.
@@ -197,6 +201,9 @@ public class SheetExporter : MonoBehaviour
                     }
                     catch
                     {
+                        streamCount -= 1;
+                        finishedTiles = 0;
+                        currentState = state.idle;
                     }
                     numTasks -= 1;
                 };
@@ -280,6 +287,7 @@ public class SheetExporter : MonoBehaviour
     public void Cancel()
     {
         currentState = state.idle;
+        finishedTiles = 0;
     }
 
     private void DisposeTexture(Texture2D texture) {
