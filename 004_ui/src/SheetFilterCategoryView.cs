@@ -63,7 +63,7 @@ public class SheetFilterCategoryView : MonoBehaviour, IView5
         // The GameObject is renamed after the category on every refresh, because pooled views are
         // reused for different categories.
         this.name	= model.name;
-        this.nameText.text = model.name;
+        this.nameText.text = model.nameStr;
         expandCollapseButton.SetState(model.Expanded);
         countElement.text = model.selectedCount.ToString();
         // Refresh sets the toggle state first, so IsOn already reflects model.Expanded. The count
