@@ -67,6 +67,13 @@ public class SheetFilters2 : MonoBehaviour, FilterRequest<DocumentNode>
         LoadedProject.OnProjectWasChanged              += this.Instance_LoadedProjectChanged;
     }
 
+    private void OnDestroy()
+    {
+        Singleton<DocumentsTagsManager>.Instance.OnTagsChanged   -= this.RefershFilters;
+        amazon.lib.RevisionControl.OnSheetsUpdated     -= this.RefershFilters;
+        LoadedProject.OnProjectWasChanged              -= this.Instance_LoadedProjectChanged;
+    }
+
     private void Instance_LoadedProjectChanged(ralveto.Project obj)
     {
         this.RefershFilters();
