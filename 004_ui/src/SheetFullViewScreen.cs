@@ -1417,7 +1417,13 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
         if (marker.snapshot != null)
         {
             // Opens the editor only if both the snapshot path and the downloaded texture are
-            // present; otherwise nothing opens and isInNewIssueState stays true.
+            // present; otherwise the previous state is restored.
+            Action snapshotFailed = () =>
+            {
+                isInNewIssueState = false;
+                ToggleMarkersMode(true);
+                RefreshMarkups();
+            };
             vim.Marker.api.RequestSnapshot(marker, false,
                 (result, path) =>
                 {
@@ -1428,8 +1434,14 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
                             {
                                 if (texture != null)
                                     openEditGui(texture as Texture2D);
+                                else
+                                    snapshotFailed();
                             }
                             );
+                    }
+                    else
+                    {
+                        snapshotFailed();
                     }
                 },
                 null);
