@@ -55,8 +55,11 @@ sealed class StatisticsManager : MonoBehaviour
         currentTime = autoSendInterval;
 
         // The coroutine field blocks other sends until the session start finishes.
-        var session = StartSession(() => { coroutine = null; });
+        bool finished = false;
+        var session = StartSession(() => { coroutine = null; finished = true; });
         coroutine = StartCoroutine(session);
+        if (finished)
+            coroutine = null;
     }
     
     IEnumerator StartSession(System.Action finishAction)
@@ -95,12 +98,16 @@ sealed class StatisticsManager : MonoBehaviour
         if (!CanSendStatistic)
             return;
         
+        bool finished = false;
         var waitingForComplete = SendStatistic(() =>
         {
             currentTime = autoSendInterval;
             coroutine = null;
+            finished = true;
         });
         coroutine = StartCoroutine(waitingForComplete);
+        if (finished)
+            coroutine = null;
     }
     
     bool CanSendStatistic
@@ -152,12 +159,16 @@ sealed class StatisticsManager : MonoBehaviour
         
         if (currentTime < 0)
         {
+            bool finished = false;
             var waitingForComplete = SendStatistic(() =>
             {
                 currentTime = autoSendInterval;
                 coroutine = null;
+                finished = true;
             });
             coroutine = StartCoroutine(waitingForComplete);
+            if (finished)
+                coroutine = null;
         }
         return true;
     }
