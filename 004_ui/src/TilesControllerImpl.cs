@@ -577,7 +577,7 @@ public class TilesControllerImpl : iGUI.iGUICustomContainer {
         Vector2 newScaledCenterInImageCoords = coordinateHelper.ConvertScreenCoordsIntoImageCoords(toPosition);
         AlignRealImageBorders();
         // One level up doubles image coordinates, one level down halves them.
-        Vector2 normalizedPositionToTile = prevScaledCenterInImageCoords * ((delta > 0f) ? .5f : 2f);
+        Vector2 normalizedPositionToTile = prevScaledCenterInImageCoords * ((delta > 0f) ? 2f : .5f);
         MoveTiles(newScaledCenterInImageCoords - normalizedPositionToTile);
         EndMovingTiles();
         zooming = false;
