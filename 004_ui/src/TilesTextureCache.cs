@@ -79,10 +79,14 @@ public class TilesTextureCache : MonoBehaviour
 					using (stream)
 					{
 						if (stream == null)
+						{
+							DropPendingTexture(key);
 							return;
+						}
 
 						if (!stream.CanSeek)
                         {
+                            DropPendingTexture(key);
                             return;
 						}
 							
@@ -159,8 +163,8 @@ public class TilesTextureCache : MonoBehaviour
 			else
 			{
 				callbacksByID[key].Add(callback);
-				// A new user cancels a removal requested while the texture was still pending.
-				texturesForLateRemoval.Remove(key);
+				// A removal requested while the texture was still pending stays marked and is
+				// applied once loading finishes.
 			}
 			return;
 		}
@@ -194,6 +198,21 @@ public class TilesTextureCache : MonoBehaviour
 				FinishedLoadingTexture(key);
 			}
 			
+			// A texture whose key was dropped after allocation is released here.
+			if (texture != null && tempTextureHolder == texture && (!textureByID.ContainsKey(key) || !callbacksByID.ContainsKey(key)))
+			{
+				if (textureDeleters.Remove(key))
+				{
+					lock (memLock)
+					{
+						memUsage -= texture.width * texture.height * 4;
+					}
+				}
+				if (textureDeleter != null)
+					textureDeleter(texture);
+				else
+					Destroy(texture);
+			}
 			tempTextureHolder = null;
 			// Called even when the key was dropped, otherwise the queue would stall with
 			// waitingForTask left true.
@@ -203,9 +222,9 @@ public class TilesTextureCache : MonoBehaviour
 		texQueue.Enqueue(() => 
 		{
 			var haveMemoryCue = textureByID.ContainsKey(key) && callbacksByID.ContainsKey(key);
-			// Removal was requested before creation began, so the entry is dropped and creation
-			// skipped.
-			if (haveMemoryCue && texturesForLateRemoval.Contains(key))
+			// Removal was requested before creation began and nobody else waits, so the entry is
+			// dropped and creation skipped.
+			if (haveMemoryCue && texturesForLateRemoval.Contains(key) && callbacksByID[key].Count == 0)
 			{ 
 				textureByID.Remove(key);
 				callbacksByID.Remove(key);
@@ -255,6 +274,16 @@ public class TilesTextureCache : MonoBehaviour
 	{
 		if (textureUsage.ContainsKey(key))
 			textureUsage[key]--;
+	}
+
+	private void DropPendingTexture(string key)
+	{
+		if (textureByID.ContainsKey(key) && textureByID[key] == null)
+		{
+			textureByID.Remove(key);
+			callbacksByID.Remove(key);
+			texturesForLateRemoval.Remove(key);
+		}
 	}
 	
 	/// <summary>
