@@ -64,6 +64,7 @@ public class TooltipTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitH
    public void OnPointerExit(PointerEventData eventData)
    {
       StopRoutine();
+      HideTooltip();
    }
 
    private void StopRoutine()
