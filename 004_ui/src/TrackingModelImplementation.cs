@@ -254,9 +254,9 @@ public class TrackingModelImplementation : TrackingModel, IDisposable
 					byte[] bytes = File.ReadAllBytes(path);
 					string trakingFileSource = Encoding.UTF8.GetString(bytes);
 					SetFrames(trakingFileSource);
-					// The sound data is requested under the IMAGE content subtype, and
+					// The sound data is requested under the SOUND content subtype, and
 					// SerializeSound reads it back from there.
-					amazon.lib.RevisionControl.Prj4_RequestContent(presentTrack.Body, ContentSubtype.Image, onSoundLoaded);
+					amazon.lib.RevisionControl.Prj4_RequestContent(presentTrack.Body, ContentSubtype.Sound, onSoundLoaded);
 				}
 				catch (Exception exception)
 				{
@@ -281,9 +281,9 @@ public class TrackingModelImplementation : TrackingModel, IDisposable
 		}
 		try
 		{
-			using Stream stream = presentTrack.Body.GetStream(ContentSubtype.Image);
+			using Stream stream = presentTrack.Body.GetStream(ContentSubtype.Sound);
 			DebugConsole.Log("Serialize Sound to path: " + SoundFilePath);
-			using FileStream destination = File.OpenWrite(SoundFilePath);
+			using FileStream destination = File.Create(SoundFilePath);
 			StreamUtils.Copy(stream, destination, new byte[65536]);
 		}
 		catch (Exception ex)

@@ -21,9 +21,12 @@ namespace ui.Tests
 			{
 				string path = ViewerProject.Make();
 				// a track as the recorder writes it: the camera at x 0 and, two seconds later, at x 10
-				string frames = "{\"cameraStream\":[" + Frame(0, 0) + "," + Frame(2, 10) + "],\"soundFile\":\"\"}";
+				string frames = "{\"cameraStream\":[" + Frame(0, 0) + "," + Frame(2, 10) + "],\"soundFile\":\"walk.aac\"}";
+				byte[] sound = { 1, 2, 3, 4 };
 				using (Project project = Project.OpenOrCreateFolderStorage(path))
-					Assert.True(project.Prj4_AddTrack("Walk", new MemoryStream(Encoding.UTF8.GetBytes(frames)), new MemoryStream(new Texture2D(8, 8).EncodeToPNG()), null));
+					Assert.True(project.Prj4_AddTrack("Walk", new MemoryStream(Encoding.UTF8.GetBytes(frames)), new MemoryStream(new Texture2D(8, 8).EncodeToPNG()), new MemoryStream(sound)));
+				string cachedSound = Path.Combine(Singleton<Platform>.Instance.CachePath, "walk.aac");
+				File.WriteAllBytes(cachedSound, new byte[] { 9, 9, 9, 9, 9, 9, 9, 9 }); // an older track's longer sound
 				ViewerProject.Open(viewer, path);
 				Assert.True(viewer.FramesUntil(() => viewer.Log.Any(l => l.StartsWith("Scene loaded"))));
 
@@ -49,6 +52,7 @@ namespace ui.Tests
 				ViewerProject.Click(Parts.Get<ui.common.Element>(player, "bigPlayButton"));
 				viewer.Frames(60);
 				Assert.InRange(camera.position.x, 3f, 7f); // half way after one second
+				Assert.Equal(sound, File.ReadAllBytes(cachedSound)); // the track's sound replaces the whole cached file
 				viewer.Frames(90);
 				Assert.Equal(10f, camera.position.x, 3);
 
