@@ -452,6 +452,15 @@ public class TrianlgesHelper
         var s = (b * f - c * e) / denom;
         var t = (a * f - b * e) / denom;
 
+        // clamp s, then take the nearest t for it; if t needs clamping, take the nearest s again
+        s = Mathf.Clamp01(s);
+        t = (b * s + f) / c;
+        if (t < 0 || t > 1)
+        {
+            t = Mathf.Clamp01(t);
+            s = Mathf.Clamp01((b * t - e) / a);
+        }
+
         edgePt = e1 + Mathf.Clamp01(s) * u;         // == clamp(s, 0, 1)
         vertPt = v1 + Mathf.Clamp01(t) * v;         // == clamp(t, 0, 1)
         return ReplaceOutputIfCloser(ref output, edgePt, vertPt);
