@@ -318,9 +318,9 @@ public static bool IsVisible(this Transform transform)
         {
             if (_ignoreInput == value) return;
             _ignoreInput = value;
-            // EventSystems are looked up once and cached. Systems created later are not toggled,
-            // and a destroyed one stays in the cache.
-            if (_eventSystems == null) _eventSystems = GameObject.FindObjectsOfType<EventSystem>();
+            // EventSystems are looked up once and cached. Systems created later are not toggled
+            // until a cached one is destroyed, which makes the lookup run again.
+            if (_eventSystems == null || System.Array.Exists(_eventSystems, es => es == null)) _eventSystems = GameObject.FindObjectsOfType<EventSystem>();
             foreach (var s in _eventSystems)
                 s.enabled = !_ignoreInput;
             // Blocks iGUI input as well, not only uGUI. iGUIRoot.instance must exist when this
