@@ -29,6 +29,7 @@ public class UIMultiSelectList : FilteredScroll<TogglesListBuilder5, ToggleModel
 				it.Release();
 			});
 		items.Clear();
+		listBuilder.SetDirty();
 	}
 	
 	public void Add(IGotName data)
