@@ -23,11 +23,13 @@ public class UnityDispatcher:MonoBehaviour {
 
     public static void Invoke(Action action) {
         var done = false;
-        // The completion flag is set only after the action returns, so if the action throws,
-        // Invoke never returns.
+        // The completion flag is set once the action returns or throws.
         BeginInvoke(()=> {
-            action();
-            done = true;
+            try {
+                action();
+            } finally {
+                done = true;
+            }
         });
         // This blocks until the next LateUpdate. Calling it on the main thread deadlocks, because
         // LateUpdate can never run while the thread is waiting.
@@ -57,8 +59,14 @@ public class UnityDispatcher:MonoBehaviour {
         var isCoroutinePerformed = false;
         // The entry is added only once the coroutine starts and becomes true only when it ends, so
         // this waits for the whole coroutine. Entries are never removed.
-        while(!ActionsInProgreess.TryGetValue(coroutine, out isCoroutinePerformed) || !isCoroutinePerformed)
+        while(!TryGetPerformed(coroutine, out isCoroutinePerformed) || !isCoroutinePerformed)
             Thread.Sleep(0);
+    }
+
+    private static bool TryGetPerformed(IEnumerator coroutine, out bool performed) {
+        lock(coroutineLocker) {
+            return _actionsInProgreess.TryGetValue(coroutine, out performed);
+        }
     }
 
     private IEnumerator Coroutine(IEnumerator enumerator) {
@@ -66,9 +74,9 @@ public class UnityDispatcher:MonoBehaviour {
             ActionsInProgreess[enumerator] = false;
         }
         
-        // Each step is resumed at the end of a frame, whatever the inner enumerator yielded.
+        // Each step waits for what the inner enumerator yielded, or the end of the frame if it yielded null.
         while(enumerator.MoveNext())
-            yield return new WaitForEndOfFrame();
+            yield return enumerator.Current ?? new WaitForEndOfFrame();
 
         lock (coroutineLocker) {
             ActionsInProgreess[enumerator] = true;
