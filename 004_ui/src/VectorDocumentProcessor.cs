@@ -673,7 +673,14 @@ public sealed class VectorDocumentProcessor
             if (!resParse)
                 return;
             
-            RenderPreviewAndOCR(handle, path, pageIdx, rotation, result);
+            try
+            {
+                RenderPreviewAndOCR(handle, path, pageIdx, rotation, result);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("AsyncGetSheetPreview: {0}", e.ToString());
+            }
 
             DoCloseDocument(handle);
 
@@ -968,9 +975,11 @@ public sealed class VectorDocumentProcessor
             isBusy = true;
 
             TextureDataArg textureData = new TextureDataArg();
+            bool failed = false;
 
             processor.threadAddTask( () => {
-
+              try
+              {
                 Vector2 docSize = new Vector2();
                 IntPtr pageHandle = IntPtr.Zero;
                 processor.DoOpenPage(handle, sheet.PageNumber, ref pageHandle);
@@ -995,6 +1004,12 @@ public sealed class VectorDocumentProcessor
 				processor.DoRenderFullViewToImage(pageHandle, textureData.width, textureData.height, sheet.Rotation, textureData.buf, ref textureData.length);
 
                 processor.DoClosePage(pageHandle);
+              }
+              catch (Exception e)
+              {
+                  failed = true;
+                  Console.WriteLine("SheetFullViewRenderer: {0}", e.ToString());
+              }
             },
             ()=>{
                 VectorDocumentRenderedSheetDesc desc = new VectorDocumentRenderedSheetDesc();
@@ -1002,7 +1017,8 @@ public sealed class VectorDocumentProcessor
                 desc.imageSize = new Vector2(textureData.width, textureData.height);
                 desc.pixels = textureData.buf;
                 desc.length = textureData.length;
-                onFinishedSheet(desc);
+                if (!failed)
+                    onFinishedSheet(desc);
                 
                 doProgress();
                 isBusy = false;
@@ -1482,6 +1498,7 @@ public sealed class VectorDocumentProcessor
                     lastRenderedTextureInstId = texInstId;
                     lastRenderedMarkupTextureInstId = texInstId2;
                     readyForDoc |= 2;
+                    readyForMarkup |= 2;
                 }
             },
             ()=>{
