@@ -104,8 +104,8 @@ public class VideoTrackExporter : MonoBehaviour
 	
 	private void OnStart()
 	{
-		// A second start while already starting keeps the counters intact.
-		if (state == State.Start)
+		// A start while a session is already open keeps the counters intact.
+		if (state != State.IDLE)
 			return;
 
 		DebugConsole.Log("Start Exporting");
@@ -119,6 +119,8 @@ public class VideoTrackExporter : MonoBehaviour
 
 	public void StopExport()
 	{
+		StopAllCoroutines();
+		tracksExport.Clear();
 		this.Stop();
 	}
 
@@ -192,11 +194,11 @@ public class VideoTrackExporter : MonoBehaviour
 			DebugConsole.LogError("Avi was not able to create: " + e);
 		}
 
-		// A failed Init counts as one error and the queue moves on; a constructor exception leaves
-		// aviMaker null and the export continues.
-		if(this.aviMaker != null && !aviInited)
+		// A failed Init or a constructor exception counts as one error and the queue moves on.
+		if(!aviInited)
 		{
-			aviMaker.CloseAvi();
+			if (aviMaker != null)
+				aviMaker.CloseAvi();
 			aviMaker = null;
 			state = State.Waiting;
 			errorCount++;
