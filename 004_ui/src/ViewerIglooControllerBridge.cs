@@ -178,6 +178,17 @@ public class ViewerIglooControllerBridge : MonoBehaviour {
         UnityHelpers.OnCameraWasInitialized += CameraWasInitializedHandler;
     }
 
+    private void OnDestroy() {
+        if (!iglooModeIsActive) {
+            return;
+        }
+        wideSettings.OnIglooWideChanged -= HandleIglooWideChanged;
+        settings.OnIglooControllerChanged -= HandleControllerChange;
+        settings.OnIglooFollowRotationChanged -= HandleIglooFollowRotationChanged;
+        Singleton<FeaturesController>.Instance.CurrentStateChanged -= InstanceOnCurrentStateChanged;
+        UnityHelpers.OnCameraWasInitialized -= CameraWasInitializedHandler;
+    }
+
     private void Start() {
         if (iglooSpoutCamera != null) {
             // Runs only when the dome camera was created; the 3D switch is applied after a
@@ -303,6 +314,9 @@ public class ViewerIglooControllerBridge : MonoBehaviour {
     }
 
     public void CameraWasInitializedHandler(Vector3 position, Vector3 forward, Vector3 up) {
+        if (iglooSpoutCamera == null) {
+            return;
+        }
         var t = iglooSpoutCamera.transform;
         // Keeps the dome camera's own up and takes its heading from forward. Crossing twice makes
         // forward perpendicular to up.
