@@ -189,7 +189,7 @@ public class iGUIMarkerInfo : MonoBehaviour, iMarkerPanel
 
     public void Refresh(MarkerComponent comp)
     {
-        Refresh(comp);
+        SetSingleView(comp);
     }
 
     public void SetSingleView(MarkerComponent markerComp)
