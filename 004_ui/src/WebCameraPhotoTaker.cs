@@ -57,6 +57,16 @@ public class WebCameraPhotoTaker : MonoBehaviour {
 
     WebCamTexture wct;
 
+    bool fitPending;
+
+    void Update () {
+        // The camera texture only reports its real size once the first frame has arrived.
+        if (fitPending && wct != null && wct.didUpdateThisFrame) {
+            fitPending = false;
+            SetTexureAndFit (wct);
+        }
+    }
+
     Action<bool, Texture2D> onFinish;
 
     /// <summary>
@@ -123,6 +133,7 @@ public class WebCameraPhotoTaker : MonoBehaviour {
         wct.Play ();
 
         SetTexureAndFit (wct);
+        fitPending = true;
     }
 
     void OnUserClosed() {

@@ -426,6 +426,11 @@ namespace UnityEngine {
 
 		public bool isPlaying { get; private set; }
 
+		// No camera device gives frames here.
+		public bool didUpdateThisFrame {
+			get { return false; }
+		}
+
 		public void Play() {
 			isPlaying = true;
 		}
