@@ -189,9 +189,10 @@ namespace async
 				yield return asyncAction.Get();
 			}
 
-			Result = aux.Singleton<global::RevisionControl>.Instance.Result;
 			if (Result.IsOk == false)
 			{
+				// The copy failed, so the connections disabled above are enabled again.
+				DorviLin.ViewerMaster.instance.appShare.rpc.action("rpcOnEnableConnect", DorviLin.MsgArg.SerializeToBytes(new DorviLin.MsgArg { asBool = new DorviLin.MsgArgBool { val = true } }), DorviLin.ViewerMaster.instance.appShare);
 				if (Result.res != amazon.lib.Result.CancelledByUser)
 				{
 					// Braces are doubled because the text becomes part of a format string in
@@ -260,8 +261,8 @@ namespace async
 		{
 			Debug.LogFormat("ChangeWorkingFolder, OnErrorHandler decision: {0}, Result: {1}", decision, Result);
 
-			// Connections are re-enabled only here, because a successful run ends the application
-			// instead.
+			// A user break of a run that has not failed cancels the copy and re-enables the
+			// connections; a failed copy re-enables them itself, and a successful run ends the application.
 			if (Result.IsOk)
 			{
 				BreakSynchronization();
