@@ -74,6 +74,7 @@ namespace aux
                 // The rows are counted from the bottom, so an odd extra row goes from the top.
                 int cropY = Mathf.FloorToInt((need_height - targetHeight) / 2f);
                 var cropPx = tempTexture.GetPixels(cropX, cropY, targetWidth, targetHeight);
+                UnityEngine.Object.Destroy(tempTexture);
 
                 result = new Texture2D(targetWidth, targetHeight, src.format, false);
                 result.SetPixels(cropPx);
@@ -167,14 +168,14 @@ namespace aux
             if (src == null)
                 return null;
 
-            // Tall images keep targetHeight and wide or square ones keep targetWidth; the other
+            // Images taller than the box aspect keep targetHeight and the others keep targetWidth; the other
             // side is floored. For example, 600x800 at 300x300 gives width floor(300 / 1.333) =
             // 225.
             if (saveAspect)
             {
                 float AspectTargetHeight = (float)src.height / (float)src.width;
 
-                if (AspectTargetHeight > 1f)
+                if (AspectTargetHeight > (float)targetHeight / (float)targetWidth)
                 {
                     targetWidth = Mathf.FloorToInt(targetHeight / AspectTargetHeight);
                 }
