@@ -774,8 +774,8 @@ namespace aux
 		/// |ABGR| -> |ABGR|
 		/// </summary>
 		public static Color32 abgr2color(int color){
-			// Alpha and red both read the lowest byte.
-			byte a = (byte)((color >> 0) & 0xff);
+			// Alpha reads the highest byte and red the lowest byte.
+			byte a = (byte)((color >> 24) & 0xff);
 			byte b = (byte)((color >> 16) & 0xff);
 			byte g = (byte)((color >> 8) & 0xff);
 			byte r = (byte)((color & 0xff));   
@@ -784,7 +784,7 @@ namespace aux
 		}
 		
 		public static Color32 argb2color(int color){
-			byte a = (byte)((color >> 0) & 0xff);
+			byte a = (byte)((color >> 24) & 0xff);
 			byte r = (byte)((color >> 16) & 0xff);
 			byte g = (byte)((color >> 8) & 0xff);
 			byte b = (byte)((color & 0xff));   
