@@ -158,7 +158,8 @@ namespace collaboration
 
         void OnClose()
         {
-            objectsFilterView.TextField.Value = string.Empty;
+            if (objectsFilterView != null)
+                objectsFilterView.TextField.Value = string.Empty;
             FireClosed();
         }
 
@@ -267,11 +268,12 @@ namespace collaboration
         {
             UpdateEmptyMessage();
 
-            // With an empty scroll view, nothing is cleared at all, including the parked elements.
-            if (scrollView == null || scrollView.itemCount == 0)
+            // With an empty scroll view, only the parked elements are left to clear.
+            if (scrollView == null)
                 return;
 
-            scrollView.removeAll();
+            if (scrollView.itemCount > 0)
+                scrollView.removeAll();
 
             // Destroys the elements that failed the filter; elements in the scroll view are
             // handled by removeAll.
