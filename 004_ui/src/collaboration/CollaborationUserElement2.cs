@@ -53,7 +53,7 @@ namespace collaboration
 		public Color backgroundHaveSentRequestToSwap = Color.blue;
 		public Color backgroundDefaultColor = Color.white;
 
-		public Color defaultTextColor = new Color(76,76,76);
+		public Color defaultTextColor = new Color32(76,76,76,255);
 
 		Coroutine getUserInfoCoroutine;
 
@@ -161,7 +161,11 @@ namespace collaboration
 
 				// State is recomputed before UserChanged fires, so listeners see the new user's
 				// state.
-				State = DetermineState();
+				var newState = DetermineState();
+				if (State == newState)
+					UpdateUI();
+				else
+					State = newState;
 
 				if (UserChanged != null)
 					UserChanged(_user);
@@ -429,7 +433,9 @@ namespace collaboration
 				return;
 
 			var action = actionElements[state];
-			actionElements.ForEach(e => e.setEnabled(false));
+			actionElements.ForEach(e => { if (e != null) e.setEnabled(false); });
+			if (action == null)
+				return;
 			action.setEnabled(true);
 			// Unknown still shows its element but blocks interaction.
 			action.Blocked = State == StateEnum.Unknown;
