@@ -42,6 +42,23 @@ namespace ui.Tests
 		}
 
 		[Fact]
+		public void LayerItems_ALayerPickedWhileAnotherLoads_ListOnlyItsObjects()
+		{
+			InViewer.Run(viewer =>
+			{
+				Demo.OpenIn3d(viewer);
+				Parts.Click(viewer.Find<ui.screens.MainMenu>(), "objects");
+				viewer.Frames(30);
+				// the walls' list still loads when the doors' is asked for
+				LayersTable.Instance.layersStates.Single(l => l.Title == "Walls").View.titleButton.FireOnClick();
+				LayersTable.Instance.layersStates.Single(l => l.Title == "Doors").View.titleButton.FireOnClick();
+				viewer.Frames(30);
+				var items = Parts.Get<IList>(layers.LayerItemsWindow.Instance, "layerItems").Cast<CategoryItemWrapper>();
+				Assert.Equal(new[] { "Back Door", "Front Door" }, items.Select(i => i.Title).OrderBy(t => t));
+			});
+		}
+
+		[Fact]
 		public void Viewpoint_AddedGoneToMadeHomeAndDeleted()
 		{
 			InViewer.Run(viewer =>

@@ -73,6 +73,8 @@ namespace layers
 
         private iGUIElement parentHolder;
 
+        private Coroutine buildCoroutine;
+
         private Area cbSortHolder;
 
         public bool HasSelectedItem() { return selectedItemID != Guid.Empty; }
@@ -472,8 +474,13 @@ namespace layers
             this.activeLayerID = layerID;
             this.ActivateProgressIndicator();
 
+            if (this.buildCoroutine != null)
+            {
+                base.StopCoroutine(this.buildCoroutine);
+            }
+
             var coroutine = this.BuildList(this.activeLayerID, callback);
-            base.StartCoroutine(coroutine);
+            this.buildCoroutine = base.StartCoroutine(coroutine);
         }
 
         private void ClearAllItems()
@@ -483,8 +490,8 @@ namespace layers
         }
 
         /// <summary>
-        /// Several builds can overlap if this is started again before it finishes; each one clears
-        /// the list only at its start.
+        /// A build still running is stopped when another is started; each one clears the list only
+        /// at its start.
         /// </summary>
         private IEnumerator BuildList(int layerID, Action callback = null)
         {
