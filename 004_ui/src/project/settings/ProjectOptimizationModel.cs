@@ -217,7 +217,7 @@ namespace project.settings
 			// gets null.
 			bool dbWasChanged = this.Save();
 			
-			if (dbWasChanged)
+			if (dbWasChanged && DorviLin.ViewerMaster.instance != null)
 			{
 				threading.ralvetoAsyncProcess process = new threading.ralvetoAsyncProcess();
 				DorviLin.ViewerMaster.instance.LaunchEditorForApplyChanges(
@@ -233,6 +233,7 @@ namespace project.settings
 		{
 			EditorSceneSettingsLoaded();
 			IsChanged = false;
+			OnModelWasChanged();
 		}
 
 		void dbChanged()
@@ -360,6 +361,7 @@ namespace project.settings
 				if (!editorSceneSettings.TryGetValue("settings", out settings))
 				{
 					settings = new JsonData();
+					editorSceneSettings["settings"] = settings;
 				}
 				if (!settings.TryGetValue("compMethod", out settings_compMethod))
 				{
@@ -375,6 +377,7 @@ namespace project.settings
 				if (!editorSceneSettings.TryGetValue("lm_settings", out lm_settings))
 				{
 					lm_settings = new JsonData();
+					editorSceneSettings["lm_settings"] = lm_settings;
 				}
 				lm_settings.TryGetValue("lhOpt", out lm_settings_lhOpt);
 				lm_settings.TryGetValue("lCompMethod", out lm_settings_lCompMethod);
