@@ -43,7 +43,7 @@ namespace project.settings
         /// The cloud group is editable unless last-hope optimization is Off, and never for a local
         /// project.
         /// </summary>
-        public bool IsCloudCompresionGroupActive { get { return LastHopeOptimization != LastHopeOptimizationEnum.Off && !project.IsLocal; } }
+        public bool IsCloudCompresionGroupActive { get { return LastHopeOptimization != LastHopeOptimizationEnum.Off && project != null && !project.IsLocal; } }
 
         // ShouldTexturesAreOptimizedForDesctop
         public bool ShouldTexturesAreOptimizedForDesctop
