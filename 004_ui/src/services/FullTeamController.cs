@@ -130,9 +130,10 @@ namespace services
 				requestProject,
 				(res, answerProject, lst) =>
 				{
-					// An answer for a different bucket belongs to an earlier project request, so
-					// it is dropped without touching the team.
-					if ((requestProject == null || answerProject == null || !string.Equals(requestProject.BucketName, answerProject.BucketName)))
+					// An answer for a bucket other than the loaded project's belongs to an earlier
+					// project request, so it is dropped without touching the team.
+					ProjectReference currentProject = LoadedProject.Instance == null ? null : LoadedProject.Instance.GetProjectReference();
+					if ((currentProject == null || answerProject == null || !string.Equals(currentProject.BucketName, answerProject.BucketName)))
 					{
 						if (callback != null)
 							callback();
