@@ -587,7 +587,7 @@ namespace settings {
 					// and 130 times 65.8, but fails 200 times 65.8 (about 13162). The result is
 					// ordinal 4.
 					while ((int)_optimalQualityLevel < 5 &&
-						cpu > data * table[(int)_optimalQualityLevel + 1])
+						cpu > data * table[(int)_optimalQualityLevel])
 						++_optimalQualityLevel;
 
 					return _optimalQualityLevel;
