@@ -79,7 +79,10 @@ namespace ui.common
 				// Finishes the running animation first so the new one starts from the settled end
 				// position.
 				if (IsInTheProcessOfAnimation)
+				{
+					iTweeniGUI.Stop(gameObject);
 					AnimationEnd ();
+				}
 				_originalState = value;
 				Animate ();
 
@@ -156,11 +159,11 @@ namespace ui.common
 				return;
 			iTweeniGUI.Stop(gameObject);
 			IsInTheProcessOfAnimation = false;
-			if (HideInOriginalState && OriginalState)
-				Visible = false;
 			// An aborted run ends in the state it started from, so the flag is flipped back before
 			// snapping to the target.
 			_originalState = !_originalState;
+			if (HideInOriginalState && OriginalState)
+				Visible = false;
 			SetTarget();
 		}
 
