@@ -176,8 +176,8 @@ namespace ui.common
         }
 
         /// <summary>
-        /// Blocks every child area whenever this area stops being active. All() stops at the first
-        /// item that is not an Area, so any later children keep their state.
+        /// Blocks every child area whenever this area stops being active. Items that are not an
+        /// Area are skipped, so later children still get their state.
         /// </summary>
         protected virtual void Awake()
         {
@@ -187,7 +187,7 @@ namespace ui.common
                     var areaElement = element as Area;
                     if (areaElement == null)
                     {
-                        return false;
+                        return true;
                     }
 
                     areaElement.Blocked = !Active;
@@ -427,7 +427,7 @@ namespace ui.common
             this.scaledRect = iGUIUtil.scaleRect(this.rect, Vector2.zero, scaleFactor);
             this.scaledCenter = iGUIUtil.scalePoint(this.m_center, Vector2.zero, scaleFactor);
 
-            if (!isRectStatic)
+            if (!isRectStatic && root != null)
             {
                 var parentDiff = iGUIUtil.scalePoint(getXYDiff(), Vector2.zero, scaleFactor);
      
