@@ -30,10 +30,7 @@ namespace ui.common
                 HandleOnConnectionChanged(Web.LastConnected);
             }
 
-			Singleton<RevisionControl>.Instance.TicketChanged+=( ITicket ticket )=>
-			{
-				HandleOnUserChanged();
-			};
+			Singleton<RevisionControl>.Instance.TicketChanged+=HandleOnTicketChanged;
 
             HandleOnUserChanged();
         }
@@ -72,6 +69,18 @@ namespace ui.common
             {
                 Singleton<services.AccountController>.Instance.AvatarWasChanged -= UpdateAvatar;
             }
+        }
+        void OnDestroy ()
+        {
+            Web.OnConnectionChanged -= HandleOnConnectionChanged;
+            if (Singleton<RevisionControl>.Instance != null)
+            {
+                Singleton<RevisionControl>.Instance.TicketChanged -= HandleOnTicketChanged;
+            }
+        }
+        private void HandleOnTicketChanged( ITicket ticket )
+        {
+            HandleOnUserChanged();
         }
         private void UpdateAvatar( UnityEngine.Texture image )
         {
