@@ -13,6 +13,7 @@ namespace ui.common
 	{
 		private Area Container;
 		private bool _expanded;
+		private bool? expandedAtPress;
 		public event Action<bool> OnExpandedChanged;
 		
 		[SerializeField]
@@ -62,8 +63,9 @@ namespace ui.common
 			itemsGroup.Holder.OnExternalClick += () => StartCoroutine(FoldWithDelay());
 
 			itemsGroup.OnItemClicked += (item) => Expanded = false;
-			// The 0.2 s delay lets the outside-click fold run first, so a click on the expand
-			// button while the list is open does not fold it and then reopen it straight away.
+			// The 0.2 s delay lets the outside-click fold run first; the new state is taken at the
+			// press, so a click on the expand button while the list is open folds it and keeps it folded.
+			expandButton.onHot += () => expandedAtPress = Expanded;
 			expandButton.clickCallback += () => StartCoroutine(ToggleWithDelay(0.2f));
 			OnExpandedChanged += (expanded) => Refresh();
 		}
@@ -85,9 +87,11 @@ namespace ui.common
 
 		private IEnumerator ToggleWithDelay(float delay = 0.0f)
 		{
+			bool target = !(expandedAtPress ?? Expanded);
+			expandedAtPress = null;
 			yield return new WaitForSeconds(delay);
 
-			Expanded = !Expanded;
+			Expanded = target;
 		}
 
 		private IEnumerator FoldWithDelay()
