@@ -206,6 +206,12 @@ namespace ui.common
 			wasLocalizationSubscribed = false;
 		}
 
+		protected override void OnDestroy()
+		{
+			base.OnDestroy();
+			LocalizationUnSubscribe();
+		}
+
 		public Texture2D Image
 		{
 			get { return Style.normal.background; }
