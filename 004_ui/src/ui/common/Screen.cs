@@ -99,6 +99,7 @@ namespace ui.common
 			AnimationType = AnimationEnum.None;
 			Minimized = true;
 			AnimationType = originalAnimationType;
+			SetTarget();
 		}
 		
 		/// <summary>
