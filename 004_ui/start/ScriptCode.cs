@@ -196,12 +196,12 @@ namespace ViewerStart
 					if (code[i + 1].Op == OpCodes.Ldnull && Called(method, code[i + 2])?.Name == "op_Equality")
 						uses.Filled.Add(Field(method, code[i]));
 					string index = code[i + 1].Op.Name;
-					// array.Length - 1 as its last index reads one element at least; as a range (Mathf.Repeat(t, textures.Length - 1)), two
+					// array.Length - 1 as its last index reads one element at least, as a range two; array.Length as a range (Mathf.Repeat(t, textures.Length)), one
 					int last = code[i + 1].Op == OpCodes.Ldlen ? code.FindIndex(i + 2, Math.Min(2, code.Count - i - 2), c => c.Op != OpCodes.Conv_I4) : -1;
-					bool lastIndex = last > 0 && last + 1 < code.Count && code[last].Op == OpCodes.Ldc_I4_1 && code[last + 1].Op == OpCodes.Sub;
+					bool lastIndex = last > 0 && last + 1 < code.Count && (code[last].Op == OpCodes.Ldc_I4_1 && code[last + 1].Op == OpCodes.Sub || code[last].Op == OpCodes.Conv_R4 && Called(method, code[last + 1])?.Name == "Repeat");
 					if ((lastIndex || index.StartsWith("ldc.i4") && code[i + 2].Op.Name.StartsWith("ldelem")) && Field(method, code[i]) is FieldInfo array && array != null)
 					{
-						int at = lastIndex ? (last + 2 < code.Count && code[last + 2].Op.Name.StartsWith("ldelem") ? 0 : 1) : index == "ldc.i4" || index == "ldc.i4.s" ? code[i + 1].Operand : index == "ldc.i4.m1" ? -1 : index[index.Length - 1] - '0';
+						int at = lastIndex ? (code[last].Op == OpCodes.Conv_R4 || last + 2 < code.Count && code[last + 2].Op.Name.StartsWith("ldelem") ? 0 : 1) : index == "ldc.i4" || index == "ldc.i4.s" ? code[i + 1].Operand : index == "ldc.i4.m1" ? -1 : index[index.Length - 1] - '0';
 						int length;
 						uses.Lengths.TryGetValue(array, out length);
 						uses.Lengths[array] = Math.Max(length, at + 1);

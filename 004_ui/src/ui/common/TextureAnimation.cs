@@ -79,9 +79,9 @@ namespace ui.common
 		{
 			get
 			{
-				// The range is Length - 1, so the last texture is never chosen. Example: with 4
-				// textures, indices run from 0 to 3 only at the rounding edge, and mostly 0 to 2.
-				return Convert.ToInt32(Mathf.Repeat(Time.time * framesPerSecond, textures.Length - 1));
+				// The range is Length, so every texture gets an equal share of time. Example: with 4
+				// textures, indices run from 0 to 3.
+				return Mathf.FloorToInt(Mathf.Repeat(Time.time * framesPerSecond, textures.Length));
 			}
 		}
 	}
