@@ -67,6 +67,7 @@ namespace ui.common
 		[SerializeField] GUIStyle slider;
 		[SerializeField] GUIStyle thumb;
 		float dragStartValue;
+		float dragStartMouseOffset;
 		bool _isDraging;
 		public bool IsDragging
 		{
@@ -82,6 +83,7 @@ namespace ui.common
 				// The value is captured whenever the drag flag flips, on release as well as on
 				// grab. Drag offsets are always applied to the value held at that moment.
 				dragStartValue = Value;
+				dragStartMouseOffset = LocalMousePosition;
 			}
 		}
 	
@@ -111,9 +113,8 @@ namespace ui.common
 			}
 			// Marks the GUI as changed so that the surrounding iGUI pass sees this frame's edit.
 			GUI.changed = true;
-			float localOffset = LocalMousePosition;
-			// The offset is measured from the rect's vertical centre, not from the point where the
-			// drag started.
+			float localOffset = LocalMousePosition - dragStartMouseOffset;
+			// The offset is measured from the point where the drag started.
 			Value = Clamp(dragStartValue + localOffset / ValuesPerPixel());
 		}
 		
