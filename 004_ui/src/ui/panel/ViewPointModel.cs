@@ -115,6 +115,7 @@ namespace ui.panel
                 // Null is stored as an empty list, so later reads never see a null plane list.
                 if (value == null)
                 {
+                    FillNulls();
                     RawData.sections.planes = new List<SPlane>();
                     return;
                 }
