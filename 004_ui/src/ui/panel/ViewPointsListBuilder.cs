@@ -35,6 +35,13 @@ public sealed class ViewPointsListBuilder : AsynchronousListBuilder {
 	}
 
 	/// <summary>
+	/// OnDestroy is called when the component is destroyed.
+	/// </summary>
+	void OnDestroy() {
+		this.Disconnect();
+	}
+
+	/// <summary>
 	/// Connect this instance.
 	/// </summary>
 	public override void Connect () {
@@ -44,6 +51,7 @@ public sealed class ViewPointsListBuilder : AsynchronousListBuilder {
 		Singleton<ProjectManager>.Instance.Prj4_ChangedHomeViewPoint += this.ChangeHome;
 		// After a scene loads, the list is rebuilt before jumping to the home viewpoint.
 		Singleton<SceneLoader>.Instance.SceneLoaded += (scene) => {
+			if (this == null) return;
 			Build();
 			if (Controller.HomeViewPoint != null) {
 	    		Controller.HomeViewPoint.FireAction(EventModifiers.None, true);
@@ -58,7 +66,10 @@ public sealed class ViewPointsListBuilder : AsynchronousListBuilder {
 	/// Disconnect this instance.
 	/// </summary>
 	public override void Disconnect () {
-
+		Singleton<ProjectManager>.Instance.Prj4_AddedDocuments -= this.Add;
+		Singleton<ProjectManager>.Instance.Prj4_RemovedDocuments -= this.Remove;
+		Singleton<ProjectManager>.Instance.Prj4_ChangedDocuments -= this.Change;
+		Singleton<ProjectManager>.Instance.Prj4_ChangedHomeViewPoint -= this.ChangeHome;
 	}
 
 	/// <summary>
