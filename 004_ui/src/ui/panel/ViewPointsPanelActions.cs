@@ -148,6 +148,10 @@ namespace ui.panel
             {
                 DeactivateProgressIndicator();
                 Debug.LogException(ex);
+                var msg = string.Format(UserText.ErrorWhileAddingViepoint, model.Name);
+                Singleton<MessageBoxWindow>.Instance.ShowError(msg);
+                RemoveElement(model);
+                Refresh();
             }
         }
 
