@@ -381,6 +381,7 @@ namespace ui.screens
                 }
 
                 _loginCoroutine = value;
+                Refresh();
             }
         }
 
