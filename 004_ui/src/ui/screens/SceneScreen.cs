@@ -738,6 +738,10 @@ namespace ui.screens
             {
                 // Progress and modal screens minimize only after 0.3 s, so brief ones do not make
                 // the screen flicker. Any other state cancels the pending minimize.
+                if (minimizeEnumerator != null)
+                {
+                    StopCoroutine(minimizeEnumerator);
+                }
                 minimizeEnumerator = MinimizeWithDelay(0.3f);
                 StartCoroutine(minimizeEnumerator);
             }
