@@ -213,7 +213,7 @@ namespace ui.screens.gallery.mvc
 				
 				// A change of Kind can alter the filter result and the order, so both are redone;
 				// other changes only notify.
-				if(changes.Has(GalleryElementModel.ChangesEnum.Kind))
+				if(changes.Has(GalleryElementModel.ChangesEnum.Kind) && Find(model.Id) == model)
 				{
 					ApplyFilter(model);
 					ReorderElements();
