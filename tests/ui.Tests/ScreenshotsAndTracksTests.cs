@@ -43,6 +43,16 @@ namespace ui.Tests
 				var tracks = new List<ui.screens.gallery.mvc.GalleryElementModel>();
 				Singleton<ui.screens.gallery.mvc.VideoTracksScreen>.Instance.Controller.ForEach(tracks.Add);
 				Assert.Equal("Walk", tracks.Single().Title);
+				// select mode on and off leaves the tile in normal mode, and on again it is selectable again
+				var gallery = Singleton<ui.screens.gallery.mvc.VideoTracksScreen>.Instance;
+				var mode = ui.screens.gallery.mvc.GalleryElementModel.VisualStateEnum.InSelecionMode;
+				var selectable = ui.screens.gallery.mvc.GalleryElementModel.VisualStateEnum.Selectable;
+				Parts.Click(gallery, "selectButton");
+				Parts.Click(gallery, "selectButton");
+				Assert.Equal(selectable, tracks[0].VisualState & (mode | selectable));
+				Parts.Click(gallery, "selectButton");
+				Assert.Equal(mode | selectable, tracks[0].VisualState & (mode | selectable));
+				Parts.Click(gallery, "selectButton");
 				tracks[0].Action(); // what a double click on its tile does
 				viewer.Frames(30);
 				Assert.Equal(application.logic.ScreensEnum.TRACK_FULLVIEW_SCREEN, Singleton<application.logic.FeaturesController>.Instance.CurrentState);

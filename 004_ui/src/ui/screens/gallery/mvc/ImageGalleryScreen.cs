@@ -65,7 +65,7 @@ namespace ui.screens.gallery.mvc
 
         /// <summary>
         /// Also used to reapply the mode to every existing element; leaving select mode strips the
-        /// Selectable and Selected flags.
+        /// InSelecionMode and Selected flags.
         /// </summary>
         private void ElementWasAdded(GalleryElementModel model)
         {
@@ -73,7 +73,7 @@ namespace ui.screens.gallery.mvc
                 model.VisualState |= GalleryElementModel.VisualStateEnum.InSelecionMode;
             else
             {
-                model.VisualState &= ~GalleryElementModel.VisualStateEnum.Selectable;
+                model.VisualState &= ~GalleryElementModel.VisualStateEnum.InSelecionMode;
                 model.VisualState &= ~GalleryElementModel.VisualStateEnum.Selected;
             }
         }
@@ -286,8 +286,7 @@ namespace ui.screens.gallery.mvc
                 // left only when the count reaches zero.
                 Action<bool> actionResult = delegate(bool state)
                 {
-                    // The countdown starts at the selected count, not at the number actually
-                    // deleted, so when a delete fails it never reaches zero.
+                    // The countdown starts at the number of items actually deleted.
                     --count;
                     finalResult |= state;
                     if (0 != count)
@@ -298,6 +297,9 @@ namespace ui.screens.gallery.mvc
 
                     this.AreElementsInSelectMode = false; // revert
                 };
+                count = realDeletedItems.Count;
+                if (0 == count)
+                    this.AreElementsInSelectMode = false; // revert
                 foreach (GalleryElementModel item in realDeletedItems)
                 {
                     Controller.RemoveElement(item, false, actionResult);
