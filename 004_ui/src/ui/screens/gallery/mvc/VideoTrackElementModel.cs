@@ -152,9 +152,9 @@ namespace ui.screens.gallery.mvc
 
                 if (model == null)
                 {
-                    // Reports completion without stopping, so the exporter is still handed a null
-                    // model.
+                    // Reports completion and stops, so the exporter is never handed a null model.
                     yield return 1f;
+                    yield break;
                 }
 
                 // The handlers must be attached before AddMovie2Export, or early progress events
