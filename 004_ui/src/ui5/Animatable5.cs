@@ -90,6 +90,13 @@ namespace ui5
 					return;
 				}
 
+				if (value == AnimationStateEnum.ReadyToStart)
+				{
+					// A running animation is finished first, so its end callbacks fire before the
+					// new one starts.
+					AbortAnimation();
+				}
+
 				var oldState = AnimationStateSilent;
 				AnimationStateSilent = value;
 
@@ -100,9 +107,6 @@ namespace ui5
 
 				if (AnimationStateSilent == AnimationStateEnum.ReadyToStart)
 				{
-					// A running animation is finished first, so its end callbacks fire before the
-					// new one starts.
-					AbortAnimation();
 					Animate();
 				}
 			}
