@@ -46,7 +46,7 @@ namespace ui5
             var isRemoved = elements.Remove(item);
             if (isRemoved)
             {
-                UnityEngine.Object.Destroy(item);
+                UnityEngine.Object.Destroy(item.gameObject);
             }
             // Reindexes the remaining elements to 0..n-1 to close the gap.
             Rearrage();
