@@ -52,10 +52,18 @@ namespace ui5
             this.syncSchedulerViewController.Init();
             this.syncSchedulerViewController.OnBackgroundProcessWasStarted += ApplyChangesProcess;
 
-            LoadedProject.OnProjectPropertiesWereChanged += delegate(ralveto.Project project)
+            LoadedProject.OnProjectPropertiesWereChanged += OnProjectPropertiesChanged;
+        }
+
+        private void OnProjectPropertiesChanged(ralveto.Project project)
+        {
+            // A destroyed tab detaches itself from the static event.
+            if (this == null)
             {
-                this.Refresh();
-            };
+                LoadedProject.OnProjectPropertiesWereChanged -= OnProjectPropertiesChanged;
+                return;
+            }
+            this.Refresh();
         }
 
         protected override void Refresh()
