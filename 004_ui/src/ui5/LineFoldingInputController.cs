@@ -118,6 +118,9 @@ namespace ui5
 
     public void Refresh()
     {
+      if (rectTransform == null)
+        rectTransform = transform as RectTransform;
+
       if (!rectTransform.IsVisible())
         return;
 
