@@ -125,9 +125,9 @@ namespace ui5 {
 			}
 			levelNameElement.text = RightLevel == null ? string.Empty : RightLevel.HeaderModifieredName;
 
-			// Both save buttons need pending changes and a non-empty Header.Name.
-			saveElement.interactable = RightLevel != null && RightLevel.IsChanged && !string.IsNullOrEmpty(RightLevel.Header.Name);
-			saveAsElement.interactable = RightLevel != null && RightLevel.IsChanged && !string.IsNullOrEmpty(RightLevel.Header.Name);
+			// Both save buttons need pending changes and a non-empty pending name.
+			saveElement.interactable = RightLevel != null && RightLevel.IsChanged && !string.IsNullOrEmpty(RightLevel.HeaderModifieredName);
+			saveAsElement.interactable = RightLevel != null && RightLevel.IsChanged && !string.IsNullOrEmpty(RightLevel.HeaderModifieredName);
 
 			messageController.Refresh();
 			RefreshRightLevel();
