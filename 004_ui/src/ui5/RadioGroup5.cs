@@ -49,7 +49,7 @@ namespace ui5
             }
             Predicate<RadioGroupItem5> predicate = delegate(RadioGroupItem5 item)
             {
-                return item.Id == id;
+                return item != null && item.Id == id;
             };
             return elements.Find(predicate);
         }
@@ -130,6 +130,10 @@ namespace ui5
             for (int i = 0; i < elements.Count; i++)
             {
                 var element = elements[i];
+                if (element == null)
+                {
+                    continue;
+                }
                 element.Selected = (element == SelectedItem);
             }
         }
@@ -175,6 +179,10 @@ namespace ui5
         {
             for (int i = 0; i < elements.Count; ++i)
             {
+                if (elements[i] == null)
+                {
+                    continue;
+                }
                 elements[i].SiblingIndex = i;
             }
         }
