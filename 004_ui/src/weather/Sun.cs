@@ -82,7 +82,7 @@ namespace weather
 			// Approximates the lunar phase from a 30-day-month day count and a 29.53-day cycle;
 			// lun is the phase as a 0..1 fraction of the cycle.
 			var day = (Month * 30 + Day) / 29.53f;
-			var lun = Mathf.Floor(day) / 29.53f;
+			var lun = day - Mathf.Floor(day);
 
 			// The moon lags the sun by lun of a full turn, so at lun 0.5 it sits opposite the sun.
 			tm = 2 * Mathf.PI * (-lun + TimeOfDay / 24);
