@@ -177,7 +177,7 @@ namespace BribeRo
                                         {
                                             ResultInfo resInfoNetwork = new ResultInfo(Result.ERROR_NETWORK);
                                             SLog.Write("BribeRo: Sync error {0}", resInfoNetwork.ToString());
-                                            answer(RPC.Result.OK, resInfoNetwork, lockProgress, null);
+                                            vim.MainThreadActions.Add(() => answer(RPC.Result.OK, resInfoNetwork, lockProgress, null));
                                             return;
                                         }
 
@@ -194,7 +194,7 @@ namespace BribeRo
                                         if(!resInfoDownload.IsOk)
                                         {
                                             SLog.Write("BribeRo: WaitUpdateUserCapsInfo error {0}", resInfoDownload.ToString());
-                                            answer(RPC.Result.OK, resInfoDownload, lockProgress, null);
+                                            vim.MainThreadActions.Add(() => answer(RPC.Result.OK, resInfoDownload, lockProgress, null));
                                             return;
                                         }
 
@@ -205,7 +205,7 @@ namespace BribeRo
                                         if(!resInfoDownload.IsOk)
                                         {
                                             SLog.Write("BribeRo: GetAccessLevel error {0}", resInfoDownload.ToString());
-                                            answer(RPC.Result.OK, resInfoDownload, lockProgress, null);
+                                            vim.MainThreadActions.Add(() => answer(RPC.Result.OK, resInfoDownload, lockProgress, null));
                                             return;
                                         }
 
@@ -219,7 +219,7 @@ namespace BribeRo
 
                                             resInfoDownload = new ResultInfo(Result.ERROR_SUSPENDED, error_details);
                                             SLog.Write("BribeRo: Sync error {0}", resInfoDownload.ToString());
-                                            answer(RPC.Result.OK, resInfoDownload, lockProgress, null);
+                                            vim.MainThreadActions.Add(() => answer(RPC.Result.OK, resInfoDownload, lockProgress, null));
                                             return;
                                         }
 
@@ -256,7 +256,7 @@ namespace BribeRo
                                     catch(Exception ex3)
                                     {
                                         SLog.Write(ex3.ToString());
-                                        answer(RPC.Result.OK, new ResultInfo(Result.ERROR_INTERNAL, ex3.Message), lockProgress, null);
+                                        vim.MainThreadActions.Add(() => answer(RPC.Result.OK, new ResultInfo(Result.ERROR_INTERNAL, ex3.Message), lockProgress, null));
                                     }
                                 });
                             }
