@@ -1927,7 +1927,10 @@ namespace BribeRo
                                     // The raw data is released once it has been processed. Clashes
                                     // from the batch that were not requested have outic unset
                                     // here.
-                                    outic.m.data = null;
+                                    if (outic != null)
+                                    {
+                                        outic.m.data = null;
+                                    }
                                 }
                             }
                             tclashesFilterUpdate();
