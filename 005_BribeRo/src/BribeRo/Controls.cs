@@ -41,9 +41,10 @@ namespace BribeRo {
                 return;
 
             Inline newElement = (Inline)e.NewValue;
-            // A non-null value is appended to the inlines already present; only a null value
+            // A non-null value replaces the inlines already present; a null value
             // clears them.
             if (newElement != null) {      
+                textBlock.Inlines.Clear();
                 textBlock.Inlines.Add(newElement);
             }
             else {
