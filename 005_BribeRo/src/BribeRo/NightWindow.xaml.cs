@@ -881,7 +881,11 @@ namespace BribeRo {
 		private void onUpdateProgress(ProgressAsyncInterface _progressa) {
 			App.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => {
 				string msg;
-				float p = progressa.Get(out msg);
+				ProgressAsyncBase pa = progressa;
+				if (pa == null) {
+					return;
+				}
+				float p = pa.Get(out msg);
 				SLog.Write("progress: {0}", p);
 				if (p < 0.0f) {
 					p = 0.0f;
