@@ -387,11 +387,14 @@ namespace amazon.lib
             // All except 100 fisrt erros should be collapsed after the first 100
             string errorName = String.Format("{0} {1}", funcName, e == null ? string.Empty : e.Message);
 
-            if (errorList.Count < num)
+            lock (errorList)
             {
-                int count;
-                errorList.TryGetValue(errorName, out count);
-                errorList[errorName] = ++count;
+                if (errorList.Count < num)
+                {
+                    int count;
+                    errorList.TryGetValue(errorName, out count);
+                    errorList[errorName] = ++count;
+                }
             }
         }
 
