@@ -324,6 +324,8 @@ namespace vim
 			// A null or empty id selects the auto-detect entry. That entry has no id and takes the
 			// services of the first node.
 			if (string.IsNullOrEmpty(id)) {
+				if (auto == null)
+					return null;
 				return new ServerNode{
 					name = autoDetect,
 					services = auto.urls,
