@@ -105,7 +105,7 @@ namespace dwf
         {
             try
             {
-                var fstream = new FileStream(fileName, FileMode.Open);
+                var fstream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 
                 var zipped = false;
                 // Sized from headerDWF, 6 bytes, which is compared first.
