@@ -136,7 +136,8 @@ namespace dwf
                 // This also fires for an empty <Instance/>, since the base class sends its end
                 // right after its start.
                 case 2:
-                    writeHandler.OnObjectInstance(currentInstance.id, currentInstance.hashRenderableRef);
+                    if (currentInstance != null)
+                        writeHandler.OnObjectInstance(currentInstance.id, currentInstance.hashRenderableRef);
                     currentInstance = null;
                     break;
             }
