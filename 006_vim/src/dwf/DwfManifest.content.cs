@@ -620,21 +620,21 @@ namespace dwf
 					// Each container pushes one entry on unresolveds together with its entry on
 					// propertyContainer. Both stacks are popped together, so their tops always
 					// belong to the same element.
-					unresolveds.Push(string.Empty);
+					unresolveds.Push(reader.GetAttribute(DwfXml.Attribute_Refs) ?? string.Empty);
 					ent.ParseAttributes(reader, unresolveds.Peek());
 					propertyContainer.Push(ent);
 				}
 				else if (currentCollectionProvider == ProviderType.eProvideObjects && localName == DwfXml.Element_Object)
 				{
 					var obj = new DwfObject();
-					unresolveds.Push(string.Empty);
+					unresolveds.Push(reader.GetAttribute(DwfXml.Attribute_Refs) ?? string.Empty);
 					obj.ParseAttributes(reader, unresolveds.Peek());
 					propertyContainer.Push(obj);
 				}
 				else if (currentCollectionProvider == ProviderType.eProvideSharedProperties && localName == DwfXml.Element_Properties)
 				{
 					var prop = new DwfPropertySet();
-					unresolveds.Push(string.Empty);
+					unresolveds.Push(reader.GetAttribute(DwfXml.Attribute_Refs) ?? string.Empty);
 					prop.ParseAttributes(reader, unresolveds.Peek());
 					propertyContainer.Push(prop);
 				}
@@ -644,14 +644,14 @@ namespace dwf
 				if (currentCollectionProvider == ProviderType.eProvideObjects && localName == DwfXml.Element_Object)
 				{
 					var obj = new DwfObject();
-					unresolveds.Push(string.Empty);
+					unresolveds.Push(reader.GetAttribute(DwfXml.Attribute_Refs) ?? string.Empty);
 					obj.ParseAttributes(reader, unresolveds.Peek());
 					propertyContainer.Push(obj);
 				}
 				else if (localName == DwfXml.Element_Properties)
 				{
 					var prop = new DwfPropertySet();
-					unresolveds.Push(string.Empty);
+					unresolveds.Push(reader.GetAttribute(DwfXml.Attribute_Refs) ?? string.Empty);
 					prop.ParseAttributes(reader, unresolveds.Peek());
 					propertyContainer.Push(prop);
 				}
@@ -743,9 +743,9 @@ namespace dwf
 					propertyContainer.Pop();
 
 					// A nested property set is registered with its enclosing container by id hash
-					// before it is reported. The enclosing container must already be on the stack,
-					// or Peek throws on an empty stack.
-					propertyContainer.Peek().AddContainer(vim.Hash.Int(props.id));
+					// before it is reported, when an enclosing container is on the stack.
+					if (propertyContainer.Count > 0)
+						propertyContainer.Peek().AddContainer(vim.Hash.Int(props.id));
 
 					writeHandler.OnProperties(props.id, unresolveds.Peek(), props.properties, props.containers);
 
