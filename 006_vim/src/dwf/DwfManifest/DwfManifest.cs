@@ -73,7 +73,7 @@ namespace dwf.DwfManifest
 		public Interface[] Interfaces;
 		
 		/// <remarks/>
-		[System.Xml.Serialization.XmlArrayItemAttribute("AnyProperty", IsNullable=false)]
+		[System.Xml.Serialization.XmlArrayItemAttribute("Property", typeof(SimplePropertyContent), IsNullable=false)]
 		public AllPropertyContent[] Properties;
 		
 		/// <remarks/>
