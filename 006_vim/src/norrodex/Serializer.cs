@@ -213,7 +213,7 @@ namespace norrodex
         /// <summary>
         /// The Guid holds the 4 bytes of the file name's hash code, least significant byte first,
         /// and the other 12 bytes are zero. String.GetHashCode is not stable across processes or
-        /// platforms. Two names with the same hash make Add throw.
+        /// platforms. Textures whose names give the same hash collapse into the first one seen.
         /// </summary>
         private static void UpdateTexturesGUID(norrodex.scene.Scene scene)
         {
@@ -229,6 +229,7 @@ namespace norrodex
                 }
 
                 Guid guid = new Guid(guidbuf);
+                if (m_textures.ContainsKey(guid)) continue;
                 m_textures.Add(guid, texture);
             }
         }
@@ -302,13 +303,14 @@ namespace norrodex
         }
 
         /// <summary>
-        /// Texture lookup uses reference equality. A texture that is null or not registered gives
-        /// Guid.Empty, which marks "no map".
+        /// Texture lookup uses reference equality, then the file name, so textures that share a
+        /// file name point to the single stored entry. A texture that is null or not registered
+        /// gives Guid.Empty, which marks "no map".
         /// </summary>
         private static Guid GetTextureGuide(ralveto.scene.Texture texture)
         {
             foreach (KeyValuePair<Guid, Texture> kvp in m_textures)
-                if (kvp.Value == texture)
+                if (kvp.Value == texture || (texture != null && kvp.Value.FileName == texture.FileName))
                     return kvp.Key;
             return Guid.Empty;
         }
