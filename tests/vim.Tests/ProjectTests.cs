@@ -181,6 +181,30 @@ namespace vim.Tests
 				Assert.False(prj.Prj4_moveImportToViewer(new MoveImportToViewerArgs { import_revision_id = import.id }).IsOk);
 			}
 		}
+
+		[Fact]
+		public void RelativesOfAnObjectHoldAllItsChildren()
+		{
+			using (var dir = new TestDir())
+			using (var prj = Project.OpenOrCreateFolderStorage(dir.File("p.vimproj")))
+			{
+				var revision = prj.initProjectV4("P");
+				prj.Prj4_selectRevisonById(revision.id, false);
+				// the viewer scene's properties database: a group of twelve objects
+				var props = new Project.Scene(prj) { sceneId = "viewer" };
+				props.CreatePropsDB(null);
+				for (long id = 1; id <= 13; id++)
+					props.dbProps.Insert(new ObjectsInSceneHierarchy { EvvirelId = id, Properties = id, ParentObject = id == 1 ? 0 : 1, AuthoringToolId = "a-" + id });
+				props.dbProps.Commit();
+				props.dbProps.Dispose();
+				var location = ItemsLocation.CreateEmpty(2);
+				location.items[0].file_name = props.dbPath;
+				prj.sqliteConnection.Insert(new Content { uuid = Guid.NewGuid().ToString("N"), content_type = ContentType.v_scene_property, project_revision_id = revision.id, location = ItemsLocation.SerializeToBytes(location) });
+
+				using (var sceneProps = prj.Prj4_ViewerSceneOpenProps())
+					Assert.Equal(13, sceneProps.GetRelatives("a-1").Count);
+			}
+		}
 	}
 
 	[CollectionDefinition("viewer runtime", DisableParallelization = true)]

@@ -614,9 +614,8 @@ namespace ralveto
 
             private List<long> getHierarchyChilds(DBData dbData, long EvvirelId, ref int depth)
             {
-                // As in getPropertiesHier, depth counts every call across siblings, so large
-                // hierarchies are cut off after 11 calls and the subtrees visited later are
-                // dropped.
+                // depth counts nesting levels only, since each child receives its own copy, so
+                // hierarchies nested deeper than 11 levels are cut off below that level.
                 if (depth++ > 10)
                 {
                     Log.Write("getHierarchyChilds : recurse depth more than {0}, EvvirelId={1}", 10, EvvirelId);
@@ -640,7 +639,8 @@ namespace ralveto
 
                 foreach (var r in res)
                 {
-                    var l = getHierarchyChilds(dbData, r.EvvirelId, ref depth);
+                    int childDepth = depth;
+                    var l = getHierarchyChilds(dbData, r.EvvirelId, ref childDepth);
                     if (l != null)
                     {
                         lst.AddRange(l);
@@ -694,7 +694,8 @@ namespace ralveto
 
                 foreach (var r in res)
                 {
-                    var l = getRelatives(dbData, r.EvvirelId, ref depth);
+                    int childDepth = depth;
+                    var l = getRelatives(dbData, r.EvvirelId, ref childDepth);
                     if (l != null)
                     {
                         lst.AddRange(l);
