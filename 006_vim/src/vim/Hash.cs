@@ -106,13 +106,13 @@ namespace vim
 		}
 
 		/// <summary>
-		/// GetBuffer may be longer than the data, so only Length bytes are hashed. This assumes
-		/// Length fits in an int.
+		/// ToArray copies exactly the Length bytes of the stream, so only those bytes are hashed.
+		/// This assumes Length fits in an int.
 		/// </summary>
 		public static ulong Long(MemoryStream stream)
 		{
 			if (null == stream) return 0UL;
-			byte[] buff = stream.GetBuffer();
+			byte[] buff = stream.ToArray();
 			if (null == buff) return 0UL;
 			return incLong(0, buff, (int)stream.Length);
 		}
