@@ -51,9 +51,13 @@ namespace DorviLin
                 // below 2^31. For example, bytes 10 00 00 00 give 16.
                 size |= ((msg.buf[7] << 24) & 0x7f000000);
 
-                // With a zero size, msg.buf keeps the 8-byte header array, so an empty-body
-                // message arrives with an 8-byte buf, not an empty or null one.
-                if (size != 0)
+                // With a zero size, msg.buf is replaced by an empty array, so an empty-body
+                // message arrives with an empty buf, not the header.
+                if (size == 0)
+                {
+                    msg.buf = new byte[0];
+                }
+                else
                 {
                     msg.buf = new byte[size];
 

@@ -51,11 +51,11 @@ namespace DorviLin.Tests
 				Assert.Equal(new byte[] { 0xBE, 3, 4, 5 }, new[] { got.type, got.peer_id, got.src_peer_id, got.dest_peer_id });
 				Assert.Equal(body, got.buf);
 
-				// An empty body arrives as the 8-byte header buffer.
+				// An empty body arrives as an empty buffer, not the header.
 				var gotEmpty = new Router.Msg();
 				Assert.True(frame("read", client, ref gotEmpty));
 				Assert.Equal(0x3F, gotEmpty.type);
-				Assert.Equal(8, gotEmpty.buf.Length);
+				Assert.Empty(gotEmpty.buf);
 			}
 		}
 
