@@ -22,6 +22,11 @@ public class ArrowsSlaveVRCanves : MonoBehaviour
         aux.Singleton<NetworkControl>.Instance.Client.CameraShare_LocalUser_State += HandleCameraShareStateChange;
     }
 
+    private void OnDestroy()
+    {
+        aux.Singleton<NetworkControl>.Instance.Client.CameraShare_LocalUser_State -= HandleCameraShareStateChange;
+    }
+
     private void HandleCameraShareStateChange(NetworkUser.CameraShareState state)
     {
         ToggleActiveForCameraShare(state == NetworkUser.CameraShareState.Slave);
