@@ -21,6 +21,7 @@ public class EcoScoreDescription : MonoBehaviour
 
     private Description description;
     private bool visibled;
+    private string requestedUrl;
 
     public string EcoScoreUrl
     {
@@ -28,11 +29,13 @@ public class EcoScoreDescription : MonoBehaviour
         {
             if (!string.IsNullOrEmpty(value))
             {
+                requestedUrl = value;
                 if (description == null || value != description.id)
                     StartCoroutine(ProcessEcoScoreUrl(value));
             }
             else
             {
+                requestedUrl = null;
                 description = null;
             }
         }
@@ -100,6 +103,8 @@ public class EcoScoreDescription : MonoBehaviour
         using (WWW www = new WWW(url))
         {
             yield return www;
+            if (url != requestedUrl)
+                yield break;
             if (!string.IsNullOrEmpty(www.error))
             {
                 DebugConsole.Log("Get URL error: {0} {1}", url, www.error);
