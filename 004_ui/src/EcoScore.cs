@@ -55,10 +55,6 @@ public class EcoScore : MonoBehaviour
         }
     }
 
-    /// <summary>
-    /// If PareseURL returns null, reading textureUrl throws a NullReferenceException. The
-    /// UnityException handler does not catch that.
-    /// </summary>
     private IEnumerator ProcessEcoScoreUrl(string url)
     {
         using (WWW www = new WWW(url))
@@ -74,7 +70,7 @@ public class EcoScore : MonoBehaviour
             try
             {
                 description = PareseURL(www.text);
-                StartCoroutine(DownloadTexture(description.textureUrl));
+                if (description != null) StartCoroutine(DownloadTexture(description.textureUrl));
             }
             catch (UnityException exception)
             {
@@ -134,7 +130,7 @@ public class EcoScore : MonoBehaviour
 
     private static string ThumbUrl(LitJson.JsonData obj)
     {
-        if (obj == null || !obj.IsObject)
+        if (obj == null || !obj.IsObject || !((IDictionary)obj).Contains("images"))
             return string.Empty;
         LitJson.JsonData images = obj["images"];
         if (images == null || !images.IsArray || images.Count < 1)
@@ -142,7 +138,7 @@ public class EcoScore : MonoBehaviour
         LitJson.JsonData img = images[0];
         if (img == null || !img.IsObject)
             return string.Empty;
-        string thumb = (string)img["thumb"];
+        string thumb = StringProperty("thumb", img);
         if (string.IsNullOrEmpty(thumb))
             return string.Empty;
         //HTTPS is replaced, because could be "unable to create SSL/TLS secure channel" on some devices
@@ -153,10 +149,10 @@ public class EcoScore : MonoBehaviour
     {
         if (string.IsNullOrEmpty(name) || obj == null)
             return string.Empty;
+        if (!obj.IsObject || !((IDictionary)obj).Contains(name))
+            return string.Empty;
         LitJson.JsonData data = obj[name];
-        // This assumes the indexer returns a value for a missing key. If it throws instead,
-        // PareseURL catches only JsonException.
-        if (!data.IsString)
+        if (data == null || !data.IsString)
             return string.Empty;
         return (string)data;
     }
