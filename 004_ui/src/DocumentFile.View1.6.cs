@@ -36,9 +36,24 @@ public class DocumentFileItemView : DocumentItemView
         inputNameField.onValueChanged.AddListener(NameValueChangeHandler);
         // Editing waits a frame before checking focus, so moving between the name and description
         // fields does not end the rename.
-        inputNameField.onEndEdit.AddListener(((s) => StartCoroutine(CheckForRenameFinished())));
+        inputNameField.onEndEdit.AddListener(RenameEndEditHandler);
         inputDescField.onValueChanged.AddListener(DescValueChangeHandler);
-        inputDescField.onEndEdit.AddListener(((s) => StartCoroutine(CheckForRenameFinished())));
+        inputDescField.onEndEdit.AddListener(RenameEndEditHandler);
+    }
+
+    /// <summary>
+    /// An object inactive in the hierarchy cannot start the check, so the rename then ends at once.
+    /// </summary>
+    private void RenameEndEditHandler(string s)
+    {
+        if (gameObject.activeInHierarchy)
+        {
+            StartCoroutine(CheckForRenameFinished());
+        }
+        else
+        {
+            FireOnRenameFinished(inputNameField.text, inputDescField.text);
+        }
     }
 
     public void Refresh(DocumentFile data)
