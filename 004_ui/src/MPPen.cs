@@ -227,7 +227,7 @@ public class MPPen : MarkupShape
         PositionData data = pData as PositionData;
         if (data != null)
         {
-            SetPosition(data.vertices);
+            SetPosition(data.vertices.ToList());
         }
     }
 
@@ -243,8 +243,8 @@ public class MPPen : MarkupShape
         yMax = float.NegativeInfinity;
 
         renderShapeChanged = true;
-        // The list is kept, not copied. Later AddVertex or Move calls edit the caller's list,
-        // including a restored snapshot's.
+        // The list is kept, not copied. Later AddVertex or Move calls edit the caller's list; a
+        // restored snapshot passes a copy.
         this.vertices = vertices;
 
         foreach (Vector2 vertice in vertices)
