@@ -60,9 +60,16 @@ namespace ui5
       }
       protected virtual void Start()
       {
-         // The handler is never removed, so Refresh keeps being called for every project change
-         // after this object is gone.
-         LoadedProject.OnProjectPropertiesWereChanged += (project) => Refresh();
+         // Removed again in OnDestroy, so a destroyed tab is no longer refreshed.
+         LoadedProject.OnProjectPropertiesWereChanged += OnProjectPropertiesWereChanged;
+      }
+      protected virtual void OnDestroy()
+      {
+         LoadedProject.OnProjectPropertiesWereChanged -= OnProjectPropertiesWereChanged;
+      }
+      private void OnProjectPropertiesWereChanged(ralveto.Project project)
+      {
+         Refresh();
       }
 
       public virtual void ViewWillAppear()
