@@ -48,9 +48,9 @@ namespace ui
                 return;
             }
 
-            // Repeat over Length - 1 and rounding means the last texture is shown only briefly;
-            // one texture makes the range zero. At 0.5 fps each frame lasts two seconds.
-            var index = Convert.ToInt32(Mathf.Repeat(Time.time * framesPerSecond, textures.Length - 1));
+            // Repeat over Length gives every texture an equal share of time. At 0.5 fps each frame
+            // lasts two seconds.
+            var index = Mathf.FloorToInt(Mathf.Repeat(Time.time * framesPerSecond, textures.Length));
             if (currentIndex != index)
             {
                 currentIndex = index;
