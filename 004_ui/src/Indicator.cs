@@ -21,9 +21,9 @@ public class Indicator : MonoBehaviour {
 
 	// Update is called once per frame
 	void Update () {
-		// The range is Length - 1, so with textures a, b, c only indices 0 and 1 appear; at
+		// The range is Length, so with textures a, b, c the indices 0, 1 and 2 appear in turn; at
 		// frequency 0.5 the index changes every 2 seconds.
-		int index = System.Convert.ToInt32 (Mathf.Repeat (Time.time * frequency, textures.Length - 1));
+		int index = Mathf.FloorToInt (Mathf.Repeat (Time.time * frequency, textures.Length));
 		if (currentIndex != index) {
 			currentIndex = index;
 			setTexture(currentIndex);
