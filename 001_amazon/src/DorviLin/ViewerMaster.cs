@@ -322,9 +322,9 @@ namespace DorviLin
 							project = global::amazon.lib.RevisionControl.Update( projectReference, out result_info, out up_project, revision: revision, cancelProgress: null, HTTP: true );
 						}
 						if (project != null) {
-							// Projects whose version string sorts before "v4.00" by ordinal
-							// comparison are disposed and reported as NotFound.
-							if (String.Compare( project.Params.version, "v4.00" ) < 0) {
+							// Projects whose version is before "v4.00" are disposed and
+							// reported as NotFound.
+							if (ralveto.ProjectParams.CompareVersions( project.Params.version, "v4.00" ) < 0) {
 								project.Dispose( );
 								project = null;
 							}

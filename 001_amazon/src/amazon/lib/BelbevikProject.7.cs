@@ -774,10 +774,9 @@ namespace amazon.lib {
 					if (!readParamsFromDesc (revInfo.description, out revInfo.desc)) {
 						try {
 							revInfo.desc.projectVersion = (string)jdRev["project_version"];
-							// The old fields are read only for versions that sort before "v4.00"
-							// in a culture-sensitive string comparison. Any missing field throws,
-							// and the catch drops the fields that remain.
-							if (string.Compare(revInfo.desc.projectVersion, "v4.00") < 0) {
+							// The old fields are read only for versions before "v4.00". Any missing
+							// field throws, and the catch drops the fields that remain.
+							if (ralveto.ProjectParams.CompareVersions(revInfo.desc.projectVersion, "v4.00") < 0) {
 								JsonData jdSR = jdRev["sceneRevision"];						
 								if (jdSR != null){
 									revInfo.desc.vimedRevision = (int)jdSR;

@@ -759,10 +759,10 @@ namespace amazon.lib
             }
             if (Amazon.Util.UnityHelper.UnityRuntime)
             {
-                // The culture-sensitive string comparison treats an empty remote version, or one
-                // that sorts below the local version, as a scene changed outside the producer.
+                // An empty remote version, or one below the local version, is taken as a scene
+                // changed outside the producer.
                 if (string.IsNullOrEmpty(remoteHeader.revision.desc.projectVersion)
-                    || string.Compare(remoteHeader.revision.desc.projectVersion, project.Params.version) < 0
+                    || ralveto.ProjectParams.CompareVersions(remoteHeader.revision.desc.projectVersion, project.Params.version) < 0
                 ) {
                     ErrorMessage = "Local scene was changed. Unable to sync. You must sync project in producer before.";
                     return Result.CONFLICT_LOCAL;

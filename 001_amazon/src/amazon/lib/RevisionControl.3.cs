@@ -85,10 +85,10 @@ public static partial class RevisionControl {
         string[] ver_cur = ralveto.ProjectParams.ClassVersion.Split('.');
         string[] ver_rem = version.Split('.');
 
-        // Compares only the major component, ordinally as strings, so a project whose major part
-        // sorts after ours is refused while minor differences pass. Being a string compare, "10"
-        // sorts before "9"; a version with no dot has its whole text taken as the major part.
-        return (String.CompareOrdinal(ver_cur[0], ver_rem[0]) < 0) ? Result.ProjectVersionIncompatible : Result.Ok;
+        // Compares only the major component, by number, so a project whose major part is above
+        // ours is refused while minor differences pass; a version with no dot has its whole text
+        // taken as the major part.
+        return (ralveto.ProjectParams.CompareVersions(ver_cur[0], ver_rem[0]) < 0) ? Result.ProjectVersionIncompatible : Result.Ok;
     }
 
     private static Result UpdateScenes(amazon.lib.UpdateMode updateMode, BelbevikProject project, int revision, int localRevision, ref string author, ref DateTime date, BelbevikProgressArgs progress) {

@@ -25,9 +25,8 @@ namespace amazon.lib
 			if (!project.IsLocal)
 				return new ResultInfo(Result.InputError, "Project is cloud project");
 
-			// Ordinal string comparison of version text: "v4.00" and later pass, but it only works
-			// while versions keep the same "vN.NN" width.
-			if (string.Compare(project.Params.version, "v4.00") < 0)
+			// Versions "v4.00" and later pass.
+			if (ralveto.ProjectParams.CompareVersions(project.Params.version, "v4.00") < 0)
 				return new ResultInfo(Result.InputError, "Project old version");
 
 			// The upload works on a second project opened over the same folder; the caller's

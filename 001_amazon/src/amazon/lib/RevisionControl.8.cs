@@ -535,9 +535,8 @@ namespace amazon.lib
 							{
 								if (project != null && project.storage != null)
 								{
-									// The version is compared as an ordinal-style string, so only
-									// project folders at "v4.00" or later are listed.
-									if (project.Params != null && string.Compare(project.Params.version, "v4.00") >= 0)
+									// Only project folders at version "v4.00" or later are listed.
+									if (project.Params != null && ralveto.ProjectParams.CompareVersions(project.Params.version, "v4.00") >= 0)
 									{
 										// A cloud-bound project is hidden when no server region is
 										// known, or when its stored server node differs from the

@@ -901,9 +901,8 @@ namespace amazon.lib
 		static string getProjectVersionForSave(BelbevikProject project)
 		{
 			// In the viewer runtime, a project with an older version keeps that version when
-			// saved, so it is not raised to the class version. String comparison here is
-			// culture-based and not numeric.
-			if (UnityHelper.UnityRuntime && string.Compare(ralveto.ProjectParams.ClassVersion, project.Params.version) > 0)
+			// saved, so it is not raised to the class version.
+			if (UnityHelper.UnityRuntime && ralveto.ProjectParams.CompareVersions(ralveto.ProjectParams.ClassVersion, project.Params.version) > 0)
 				return project.Params.version;
 			return ralveto.ProjectParams.ClassVersion;
 		}

@@ -100,7 +100,7 @@ namespace amazon.lib
                 // local project
                 prj = ralveto.Project.Open(projectReference.FilePath, projectReference.BucketName);
             }
-            if (string.Compare(prj.Params.version, "v3.99") < 0)
+            if (ralveto.ProjectParams.CompareVersions(prj.Params.version, "v3.99") < 0)
             {
                 if (!convertProject2to4(prj, false, true).IsOk)
                 {
@@ -166,7 +166,7 @@ namespace amazon.lib
                         return new ResultInfo(Result.ErrorExceptionCaught, "Failed to open project");
                     }
                     int.TryParse(prj2.Params.revision, out var startRevision);
-                    if (string.Compare(prj2.Params.version, "v3.99") < 0)
+                    if (ralveto.ProjectParams.CompareVersions(prj2.Params.version, "v3.99") < 0)
                     {
                         var r2 = convertProject2to4(prj2, true, converViewer,
                             out projectDef,
