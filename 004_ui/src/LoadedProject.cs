@@ -106,11 +106,11 @@ public static class LoadedProject {
                 Singleton<RevisionControl>.Instance.Cancel_BackgroudUpdateProject();
             }
             vim.UserInfo.ProjectClose();
-            // The GC pass runs only when changes are allowed. The version check is a plain string
-            // comparison, so "v4.10" passes and "v3.90" does not.
+            // The GC pass runs only when changes are allowed. The version check compares by number,
+            // so "v4.10" and "v10.00" pass and "v3.90" does not.
             if ( !disableGC &&
                  !AllChangeOperationsDisabled() &&
-                 String.Compare( Instance.Params.version, "v4.00" ) >= 0 &&
+                 ralveto.ProjectParams.CompareVersions( Instance.Params.version, "v4.00" ) >= 0 &&
                  DorviLin.ViewerMaster.instance!=null &&
                  DorviLin.ViewerMaster.instance.IsEnableGC() ) {
                 Instance.Prj4_GC();

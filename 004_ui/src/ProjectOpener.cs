@@ -702,7 +702,7 @@ public sealed class ProjectOpener : MonoBehaviour
         // markers. All other loads give the sync step the whole bar.
         float loadingProgress = 1.0f;
         if (loadCacheOnly) loadingProgress = 0.25f;
-        else if ((revision != -1) && (String.Compare(version, "v4.00") < 0)) loadingProgress = 0.75f;
+        else if ((revision != -1) && (ralveto.ProjectParams.CompareVersions(version, "v4.00") < 0)) loadingProgress = 0.75f;
 
         using (RevisionControl.Instance.SyncV4(LoadedProject.Instance, reference, revision, version, true))
         {
@@ -931,7 +931,7 @@ public sealed class ProjectOpener : MonoBehaviour
 		Project project = null;
         // A specific revision older than v4.00 stored as a single file is detached into a
         // standalone local copy titled with the revision, and that copy is opened.
-        if ((revision != -1) && (String.Compare(RevisionControl.Instance.Project.Params.version, "v4.00") < 0))
+        if ((revision != -1) && (ralveto.ProjectParams.CompareVersions(RevisionControl.Instance.Project.Params.version, "v4.00") < 0))
         {
             if (!RevisionControl.Instance.Project.IsFolderStorage)
             {
@@ -1023,7 +1023,7 @@ public sealed class ProjectOpener : MonoBehaviour
     {
         var savedOperationTitle = OperationTitle;
         DetailInformation = String.Empty;
-		if (String.Compare(project.Params.version, "v3.99") < 0) {
+		if (ralveto.ProjectParams.CompareVersions(project.Params.version, "v3.99") < 0) {
             bool convertProject = false;
 
 			bool forceTo399 = false;
@@ -1207,7 +1207,7 @@ public sealed class ProjectOpener : MonoBehaviour
 
         project.Prj4_UpdateViewerBranchChanges();
 
-        LoadedProject.LoadedProjectIsReadOnly = revision != -1 || (String.Compare(project.Params.version, "v4.00") < 0);
+        LoadedProject.LoadedProjectIsReadOnly = revision != -1 || (ralveto.ProjectParams.CompareVersions(project.Params.version, "v4.00") < 0);
     }
 
     /// <summary>
@@ -1283,7 +1283,7 @@ public sealed class ProjectOpener : MonoBehaviour
         GC.Collect(); yield return 0; GC.Collect(); yield return 0;
 
         // new format projects
-        if (String.Compare(project.Params.version, "v2.02") >= 0)
+        if (ralveto.ProjectParams.CompareVersions(project.Params.version, "v2.02") >= 0)
         {
             float percentAdd = 0.0f;
             float percentMul = 1.0f;
@@ -1741,7 +1741,7 @@ public sealed class ProjectOpener : MonoBehaviour
         float progressScale = 1.0f;
 
         Project project37 = null;
-        if (String.Compare(version, "v4.00") < 0)
+        if (ralveto.ProjectParams.CompareVersions(version, "v4.00") < 0)
         {
             progressOffset = 0f;
             progressScale = 0.25f;
@@ -2012,7 +2012,7 @@ public sealed class ProjectOpener : MonoBehaviour
                 {
                 progressScale = 0.8f;
 
-                if (String.Compare(LoadedProject.Instance.Params.version, "v4.00") >= 0)  // не OLD формат
+                if (ralveto.ProjectParams.CompareVersions(LoadedProject.Instance.Params.version, "v4.00") >= 0)  // не OLD формат
                 {
                     RevisionControl.Instance.Cancel_BackgroudUpdateProject();
                     // новый формат, проверяем, что на сервере все файлы проекта/модели/сцены

@@ -174,7 +174,7 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
     public static string ProjectCachePath(string projectId, int revision = -1, string version = null)
     {
         string suffix = string.Empty;
-        if (revision != -1 && string.Compare(version, "v4.00") < 0)
+        if (revision != -1 && ralveto.ProjectParams.CompareVersions(version, "v4.00") < 0)
             suffix = string.Format(".revision.{0}", revision);
 
         string cachePath = aux.Singleton<Platform>.Instance.CachePath;
@@ -261,9 +261,8 @@ public sealed class RevisionControl : MonoBehaviour, IDisposable
 
         // Versions that compare lower than "v4.00" keep one cache file per revision. An existing
         // per-revision cache is returned right away with ProjectUpdated false and no sync.
-        // string.Compare is ordinal-insensitive culture comparison here, and a null version
-        // compares lower than any string, so null also takes this branch.
-        if (revision != -1 && string.Compare(version, "v4.00") < 0)
+        // A null version compares lower than any string, so null also takes this branch.
+        if (revision != -1 && ralveto.ProjectParams.CompareVersions(version, "v4.00") < 0)
         {
             ralveto.Project cached = ralveto.Project.OpenFolderStorageV3_99(ProjectCachePath(reference.BucketName, revision, version));
             if (cached.storage != null)

@@ -40,7 +40,7 @@ namespace async
             {
                 float progressScale = 0.8f;
                 // download project
-                if (String.Compare(loadedProject.Params.version, "v4.00") >= 0)
+                if (ralveto.ProjectParams.CompareVersions(loadedProject.Params.version, "v4.00") >= 0)
                 {
                     // прекращаем процесс обновления превью
                     RevisionControl.Instance.Cancel_BackgroudUpdateProject();

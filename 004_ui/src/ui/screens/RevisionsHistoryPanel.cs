@@ -244,9 +244,8 @@ namespace ui.screens
 			{
 				return;
 			}
-			// Versions are compared as ordinal strings; below "v4.00" making current is not
-			// allowed.
-			if (SelectedRevision == null || LatestRevision == null || String.Compare(LatestRevision.Version, "v4.00") < 0)
+			// Below version "v4.00" making current is not allowed.
+			if (SelectedRevision == null || LatestRevision == null || ralveto.ProjectParams.CompareVersions(LatestRevision.Version, "v4.00") < 0)
 			{
 				return;
 			}
@@ -299,7 +298,7 @@ namespace ui.screens
 				}
 				// From "v4.00" the current bucket and revision are used; older projects use the
 				// values saved before detaching.
-				if (String.Compare(prj.Params.version, "v4.00") >= 0)
+				if (ralveto.ProjectParams.CompareVersions(prj.Params.version, "v4.00") >= 0)
 				{
 					if (prj.Params.bucketName != Context.Id)
 					{
