@@ -74,7 +74,7 @@ namespace ralveto
 			}
 			if (main_revision != null)
 			{
-				if (string.Compare(main_revision.project_version, "v4.00") < 0)
+				if (ProjectParams.CompareVersions(main_revision.project_version, "v4.00") < 0)
 					return false;
 				if (main_revision.branch_type == branchType)
 					return true;
@@ -217,7 +217,7 @@ namespace ralveto
 			if (cur == null)
 				return new ResultInfo(Result.WrongParameters, null, null);
 			ResultInfo res;
-			if (string.Compare(cur.project_version, "v4.00") < 0)
+			if (ProjectParams.CompareVersions(cur.project_version, "v4.00") < 0)
 				res = try_transaction_commit(new RevisionVersionMarker { cur = cur, exclude_editor_content = exclude_editor_content, project = this }.markVersion);
 			else
 				res = try_transaction_commit((dbc) => {

@@ -382,7 +382,7 @@ namespace ralveto
 			if ( cur == null )
 				return r;
 
-			if ( string.Compare( cur.project_version , "v4.00" ) < 0 )
+			if ( ProjectParams.CompareVersions( cur.project_version , "v4.00" ) < 0 )
 				return try_transaction_commit((dbc) =>
 				{
 					if ( exclude_editor_content )

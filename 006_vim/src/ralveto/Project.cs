@@ -247,9 +247,8 @@ namespace ralveto
         #region Scene processing
         public bool IsFormat_1_5()
         {
-            // Ordinal string comparison, so versions must keep the "vN.NN" form; anything after
-            // "v2.01" uses the fixed scene name.
-            return string.Compare(Params.version, "v2.01") > 0;
+            // Anything after "v2.01" uses the fixed scene name.
+            return ProjectParams.CompareVersions(Params.version, "v2.01") > 0;
         }
 
         /// <summary>
@@ -455,7 +454,7 @@ namespace ralveto
                 storage = FolderStorage.Open(path);
 
                 ProjectParams params_ = Prj4_getProjectParams(bucketName);
-                if (string.Compare(params_.version, "v4.00") >= 0)
+                if (ProjectParams.CompareVersions(params_.version, "v4.00") >= 0)
                 {
                     ResultInfo okng = checkSchemaDB();
                     if (okng.IsSucceeded)
@@ -488,7 +487,7 @@ namespace ralveto
                 // being recreated; read-only skips the schema check.
                 if( !enableV3_99 )
                 {
-                    if (string.Compare(params_.version, "v4.00") >= 0)
+                    if (ProjectParams.CompareVersions(params_.version, "v4.00") >= 0)
                     {
                         if (readOnly)
                             return;

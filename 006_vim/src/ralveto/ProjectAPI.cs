@@ -140,7 +140,7 @@ namespace ralveto
 				{
 					var p = Prj4_getProjectParams(null);
 					// if old project data version => work with vpz project
-					if (string.Compare(p.version, "v4.00") < 0)
+					if (ProjectParams.CompareVersions(p.version, "v4.00") < 0)
 					{
 						data = null;
 						this.localParams=null;
