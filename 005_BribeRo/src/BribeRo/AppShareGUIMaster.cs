@@ -154,10 +154,9 @@ namespace BribeRo
                                     return;
                                 }
 
-                                // Versions are compared as ordinal strings, so "v4.00" and
-                                // anything sorting at or above it counts as already converted;
+                                // Versions "v4.00" and above count as already converted;
                                 // older projects go through convert.
-                                if(string.Compare(project.Params.version, "v4.00") >= 0)
+                                if(ralveto.ProjectParams.CompareVersions(project.Params.version, "v4.00") >= 0)
                                     answer(RPC.Result.OK, ResultInfo.Ok, lockProgress, project);
                                 else
                                     convert(project, lockProgress);
@@ -247,7 +246,7 @@ namespace BribeRo
                                             // viewer branch updated; a local project only goes
                                             // through the version check and skips the viewer
                                             // update.
-                                            if(string.Compare(project.Params.version, "v4.00") >= 0)
+                                            if(ralveto.ProjectParams.CompareVersions(project.Params.version, "v4.00") >= 0)
                                                 viewerUpdate(lockProgress, project);
                                             else
                                                 convert(project, lockProgress);

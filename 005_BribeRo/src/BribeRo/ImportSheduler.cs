@@ -150,7 +150,7 @@ namespace BribeRo
 					{
 						using (ralveto.Project project = ralveto.Project.OpenFolderStorage(di.FullName + ".vimproj", null, true))
 						{
-							if (project == null || project.storage == null || project.Params == null || string.Compare(project.Params.version, "v4.00") < 0)
+							if (project == null || project.storage == null || project.Params == null || ralveto.ProjectParams.CompareVersions(project.Params.version, "v4.00") < 0)
 								continue;
 							project.Prj4_selectViewerRevision();
 							foreach (ralveto.Project.Cad cad in project.Prj4_GetCads(null))

@@ -553,9 +553,8 @@ namespace BribeRo {
 								ralveto.Project project = ralveto.Project.OpenFolderStorage(fp + ".vimproj", null, false);
 								if (project != null && project.storage != null) {
 									using (project) {
-										// Ordinal comparison of version strings. Projects before
-										// v4.00 are skipped.
-										if (project.Params != null && string.Compare(project.Params.version,"v4.00") >= 0) {
+										// Projects before v4.00 are skipped.
+										if (project.Params != null && ralveto.ProjectParams.CompareVersions(project.Params.version,"v4.00") >= 0) {
 											project.Prj4_selectViewerRevision();
 											List<ralveto.Project.Cad> cads = project.Prj4_GetCads(null);
 											foreach (ralveto.Project.Cad cad in cads) {
