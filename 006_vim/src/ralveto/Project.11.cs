@@ -83,10 +83,12 @@ namespace ralveto
 
                     var qResp_curProj = project.queryDocumentContent(id, DocumentContentType.path, null);
                     // A new content row pointing at the old location is added to the current
-                    // project revision only when it differs from the current one. This keeps
-                    // history append-only: no existing row is changed.
-                    if (qResp.content_id != qResp_curProj.content_id)
+                    // project revision only when it differs from the current one. A row of the current
+                    // revision (such as a removal's empty path) is replaced, since of two rows in one
+                    // revision the query keeps the older.
+                    if (qResp_curProj == null || qResp.content_id != qResp_curProj.content_id)
                     {
+                        dbc.Execute("DELETE FROM DocumentContent WHERE document_id = ? AND type = ? AND project_revision_id = ?", id, ralveto.db.DocumentContentType.path, project.currentProjectRev.id);
                         dbc.Insert(new ralveto.db.DocumentContent()
                         {
                             uuid = Guid.NewGuid().ToString("N"),
@@ -98,8 +100,9 @@ namespace ralveto
                     }
 
                     var qBody_curProj = project.queryDocumentContent(id, ralveto.db.DocumentContentType.body, null);
-                    if (qBody.content_id != qBody_curProj.content_id)
+                    if (qBody_curProj == null || qBody.content_id != qBody_curProj.content_id)
                     {
+                        dbc.Execute("DELETE FROM DocumentContent WHERE document_id = ? AND type = ? AND project_revision_id = ?", id, ralveto.db.DocumentContentType.body, project.currentProjectRev.id);
                         dbc.Insert(new ralveto.db.DocumentContent()
                         {
                             uuid = Guid.NewGuid().ToString("N"),
