@@ -41,6 +41,7 @@ namespace ralveto {
                                 // Looked up against a null revision, so the document type comes
                                 // from the current lookup, not from cur.
                                 ralveto.db.Responce responce_body = this.vo.queryDocumentContent(item.document_id, item.type, (ralveto.db.ProjectRev)null);
+                                if (responce_body == null) { continue; }
                                 ralveto.db.DocumentType type = responce_body.document_type;
                                 if (type != ralveto.db.DocumentType.cad)
                                 {
