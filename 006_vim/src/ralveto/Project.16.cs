@@ -39,7 +39,7 @@ namespace ralveto
 						if( last_revision_id != 0 )
 						{
 							// First throws when last_revision_id names no row. The catch below
-							// then closes the database and still returns Ok.
+							// then closes the database and returns SQLError.
 							_currentProjectRev = dbc.Table<ralveto.db.ProjectRev>().Where( row => row.id == last_revision_id ).First();
 						}
 					}
@@ -49,6 +49,7 @@ namespace ralveto
 			}catch( Exception e )
 			{
 				db.Close();
+				return new amazon.lib.ResultInfo(amazon.lib.Result.SQLError, null, null );
 			}
 			return amazon.lib.ResultInfo.Ok;
 		}
@@ -83,13 +84,14 @@ namespace ralveto
 			}catch( Exception e )
 			{
 				db.Close();
+				return new amazon.lib.ResultInfo(amazon.lib.Result.SQLError, null, null );
 			}
 			return amazon.lib.ResultInfo.Ok;
 		}
 
 		/// <summary>
-		/// Writes the in-memory current revision back to its row. Errors close the database but
-		/// still return Ok.
+		/// Writes the in-memory current revision back to its row. Errors close the database and
+		/// return SQLError.
 		/// </summary>
 		public amazon.lib.ResultInfo Prj4_UpdateCurrentProjectRev()
 		{
@@ -103,6 +105,7 @@ namespace ralveto
 			catch( Exception e )
 			{
 				db.Close();
+				return new amazon.lib.ResultInfo(amazon.lib.Result.SQLError, null, null );
 			}
 			return amazon.lib.ResultInfo.Ok;
 		}
