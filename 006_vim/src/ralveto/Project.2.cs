@@ -233,8 +233,8 @@ namespace ralveto
             ProjectEntry sheetsEntry = GetEntry(sheetFilePath);
             // The descriptor is only removed if it really exists in the archive. If it is absent,
             // nothing happens.
-            if (noSheets && sheetsEntry != null) {
-                if (removeSheetDescItem(sheetMiscFilesList))
+            if (noSheets) {
+                if (sheetsEntry != null && removeSheetDescItem(sheetMiscFilesList))
                 {
                     changedParams = true;
                     result = Result.Ok;
@@ -554,15 +554,11 @@ namespace ralveto
             // Add link to zip file params
             // <list type="Track">  ..
             if (stream != null) {
-                // The caller may have read the stream already, so it is moved back to the start
-                // before saving.
-                stream.Position = 0;
-                saveItem(entryName, stream, date, disposeStream, fileType);
                 string firstFrame = null;
                 int durationMS = 0;
                 if (fileType == FileType.Track) {
-                    // The duration is read after the stream has been saved. Where disposeStream is
-                    // true, this runs on a stream that was handed over to be disposed.
+                    // The duration is read before the stream is saved, since saving may dispose
+                    // the stream when disposeStream is true.
                     durationMS = tryGetTrackDuration(stream, out firstFrame);
                     Log.Write("SaveTrack : durationMS: {0}", durationMS);
                     // A track is sent to the API under its given name, which serves as its id.
@@ -575,6 +571,10 @@ namespace ralveto
                         firstFrame = firstFrame,
                     };
                 }
+                // The caller may have read the stream already, so it is moved back to the start
+                // before saving.
+                stream.Position = 0;
+                saveItem(entryName, stream, date, disposeStream, fileType);
                 // add item to api
                 if (item != null && 
                     MiscFilesAPI.Instance.CurrentProjectReference() == this.GetProjectReference()) {
@@ -602,7 +602,7 @@ namespace ralveto
 
                 // set thumbnail extension. Thumbnails have to be jpg, so use Path.ChangeExtension only if .tga or .bmp thumbnails are in use
                 if (thumbnailExt != null)
-                    Utils.ChangeExtension(thumbName, thumbnailExt);
+                    thumbName = Utils.ChangeExtension(thumbName, thumbnailExt);
 
                 saveItem(thumbName, thumbnail, date, disposeStream, fileType);
             }
