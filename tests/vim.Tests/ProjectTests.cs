@@ -57,6 +57,21 @@ namespace vim.Tests
 			}
 		}
 
+		[Fact]
+		public void OpeningAnotherUsersMainRevisionKeepsItsAuthor()
+		{
+			using (var dir = new TestDir())
+			using (var prj = Project.OpenOrCreateFolderStorage(dir.File("p.vimproj")))
+			{
+				prj.initProjectV4("P");
+				var main = new ProjectRev { uuid = "r1", branch_type = ProjectBranchType.main, number = 1, author = "architect@example.com", project_version = "v4.00" };
+				prj.sqliteConnection.Insert(main);
+				// as the viewer opens the last main revision (ProjectOpener.selectRevison)
+				Assert.Equal(1, prj.Prj4_selectRevisonById(main.id, true));
+				Assert.Equal("architect@example.com", prj.sqliteConnection.Get<ProjectRev>(main.id).author);
+			}
+		}
+
 		/// <summary>A project of the cloud (as the cloud library's project is).</summary>
 		sealed class CloudProject : Project
 		{

@@ -530,8 +530,8 @@ namespace ralveto
 			if( _currentProjectRev != null && _currentProjectRev.id == project_revision_id ) {
 				if( fix_author ) {
 					// This check on the cached revision applies to non-main, non-cloud branches,
-					// while the database branch below applies to main or cloud; the two paths
-					// rewrite authorship under opposite conditions.
+					// as does the database branch below; both paths rewrite authorship under the
+					// same conditions.
 					bool is_author_changed = !String.Equals( _currentProjectRev.author, vim.UserInfo.CurrentUserEMail, StringComparison.InvariantCultureIgnoreCase ) &&
 													( _currentProjectRev.branch_type != ProjectBranchType.main &&
 													  _currentProjectRev.branch_type != ProjectBranchType.cloud );
@@ -560,8 +560,8 @@ namespace ralveto
 						project_revision_num = pr.number;
 
 						if( !String.Equals( pr.author, vim.UserInfo.CurrentUserEMail, StringComparison.InvariantCultureIgnoreCase ) && 
-							( pr.branch_type == ProjectBranchType.main ||
-							  pr.branch_type == ProjectBranchType.cloud ) ) {
+							( pr.branch_type != ProjectBranchType.main &&
+							  pr.branch_type != ProjectBranchType.cloud ) ) {
 							pr.author = vim.UserInfo.CurrentUserEMail;
 							dbc.Update( pr );
 						}
@@ -837,9 +837,9 @@ namespace ralveto
 		{
 			if( projectRev.branch_type == ProjectBranchType.main )
 				return ProjectBranchType.main;
-			// The branch type is taken from currentProjectRev, not from the projectRev argument,
-			// so a non-main revision passed in is filtered by the current revision's branch level.
-			return ( ProjectBranchType )( currentProjectRev.branch_type - 1 );
+			// The branch type is taken from the projectRev argument, so a non-main revision passed
+			// in is filtered by its own branch level.
+			return ( ProjectBranchType )( projectRev.branch_type - 1 );
 		}
 
 		protected List<Responce> queryDocuments( DocumentType type, DocumentContentType content_type, ProjectRev projectRev = null )
