@@ -1003,9 +1003,9 @@ namespace ralveto
 				}
 			}
 			catch(System.Exception e) { 
-				// A failed write is only logged. The database row is still inserted and points at
-				// a file that may be missing.
+				// A failed write is logged and no database row is inserted.
 				Log.Write("ERROR at Prj4_UpdateEditorSceneSettingsJson : [{0}]", e.Message);
+				return false;
 			}
 
 			vim.ItemLocation loc = Utils.LocalItemLocation(file_name, folderPath);
