@@ -43,6 +43,7 @@ namespace ralveto
                     {
                         dbc.Table<ralveto.db.Content>().Delete(row => (row.project_revision_id == currentProjectRev.id)
                                 && (row.content_type == ralveto.db.ContentType.e_settings_import));
+                        dbc.Insert(content);
                     }
                     else
                         updateLocationAndSubType(new Project.Scene.VisibilityMapMetric(desc), content);
@@ -797,6 +798,10 @@ namespace ralveto
                                         
                     return amazon.lib.ResultInfo.Ok;
                 });
+            if (!ri0.IsOk)
+            {
+                throw new InvalidOperationException("Failed to store sheet part");
+            }
         }
 
         /// <summary>
