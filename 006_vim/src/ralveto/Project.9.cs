@@ -404,7 +404,7 @@ namespace ralveto
             public override bool IsEmpty(int indx)
             {
                 // Only index 0 exists; any other index counts as empty.
-                return indx != 0 ? true : String.IsNullOrEmpty(location.file_name);
+                return indx != 0 ? true : (location == null || String.IsNullOrEmpty(location.file_name));
             }
             protected override String localPath(String path, String branchFolder = null)
             {
@@ -440,7 +440,7 @@ namespace ralveto
             /// </summary>
             public override String CloudPathByIndex(Int32 indx)
             {
-                return LocalPathByIndex(indx);
+                return LocalPathByIndex(indx, String.Empty);
             }
 
             public override vim.ItemLocation GetLocation(Int32 indx)
@@ -851,8 +851,7 @@ namespace ralveto
 
             /// <summary>
             /// Same copy-on-write rule as saveChangesDocumentContent, but for part content keyed by
-            /// part_id when querying. The inserted row's document_part_id is set from id, not
-            /// part_id.
+            /// part_id when querying. The inserted row's document_part_id is set from part_id.
             /// </summary>
             protected bool saveChangesDocumentPartContent(db.DocumentContentType content_type, db.Responce res)
             {
@@ -874,7 +873,7 @@ namespace ralveto
                             uuid = Guid.NewGuid().ToString("N"),
                                 type = content_type,
                                 sub_type = resp.sub_type,
-                                document_part_id = id,
+                                document_part_id = part_id,
                                 project_revision_id = project.currentProjectRev.id,
                                 location = res.location
                         };
