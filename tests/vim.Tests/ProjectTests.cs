@@ -278,4 +278,27 @@ namespace vim.Tests
 			}
 		}
 	}
+
+	public class ProjectSheetTests
+	{
+		[Fact]
+		public void UpdatedSheetShowsItsNewPage()
+		{
+			using (var dir = new TestDir())
+			using (var prj = Project.OpenOrCreateFolderStorage(dir.File("p.vimproj")))
+			{
+				string thumb = dir.File("thumb.png"), pdf = dir.File("plan.pdf");
+				File.WriteAllBytes(thumb, new byte[] { 1 });
+				File.WriteAllText(pdf, "%PDF-1.4\n%%EOF\n");
+				prj.initProjectV4("P");
+				prj.Prj4_selectViewerRevision();
+				string uuid = prj.Prj4_AddSheet(new List<string> { "Plans", "Roof" }, thumb, pdf, 0, "", 0).UUID;
+				Assert.True(prj.Prj4_GetSheet(uuid).Update(thumb, pdf, 3, "", 0));
+				Assert.Equal(3, prj.Prj4_GetSheet(uuid).PageNumber);
+				Assert.True(prj.Prj4_createRevisionBranch(ProjectBranchType.editor));
+				Assert.True(prj.Prj4_GetSheet(uuid).Update(thumb, pdf, 5, "", 0));
+				Assert.Equal(5, prj.Prj4_GetSheet(uuid).PageNumber);
+			}
+		}
+	}
 }

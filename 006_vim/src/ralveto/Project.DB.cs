@@ -703,7 +703,7 @@ namespace ralveto
                         // The body is rebuilt when either its sub type or stored bytes changed,
                         // since the body type is fixed at construction and needs a new content
                         // object.
-                        if (resBody.sub_type != body_sub_type() || !Utils.IsEquals(resBody.location, body_responce.location))
+                        if (body == null || resBody.sub_type != body_sub_type() || !Utils.IsEquals(resBody.location, body_responce.location))
                         {
                             changed |= DocumentChange.Field.Body;
                             new_body(resBody.sub_type);
@@ -935,11 +935,14 @@ namespace ralveto
                 {
                     var resp = project.try_transaction_commit((x) =>
                     {
-                        // The new body row carries no document or part id, so it is inserted
-                        // without a link to this sheet.
+                        // The new body row carries this sheet's part id, which links it to the
+                        // sheet; a body row of this revision is replaced, since of two rows in one
+                        // revision the query keeps the older.
+                        x.Execute("DELETE FROM DocumentPartContent WHERE document_part_id = ? AND type = ? AND project_revision_id = ?", part_id, DocumentContentType.body, project.currentProjectRev.id);
                         var b_content = new DocumentPartContent
                         {
                             uuid = Guid.NewGuid().ToString("N"),
+                            document_part_id = this.part_id,
                             project_revision_id = project.currentProjectRev.id,
                             type = DocumentContentType.body,
                             sub_type = sub_type,
@@ -954,9 +957,11 @@ namespace ralveto
                 {
                     var resp = project.try_transaction_commit((x) =>
                     {
+                        x.Execute("DELETE FROM DocumentContent WHERE document_id = ? AND type = ? AND project_revision_id = ?", id, DocumentContentType.body, project.currentProjectRev.id);
                         var b_content = new DocumentContent
                         {
                             uuid = Guid.NewGuid().ToString("N"),
+                            document_id = this.id,
                             project_revision_id = project.currentProjectRev.id,
                             type = DocumentContentType.body,
                             sub_type = sub_type,
