@@ -272,10 +272,10 @@ public partial class Project : IEnumerable<ProjectEntry>, IDisposable
 							var rev_main = dbc.Table<ralveto.db.ProjectRev>().Where(row => row.id == main_revision_id).FirstOrDefault();
 							if(rev_main != null) {
 								var responce_main = project.queryContent(ContentType.p_settings, rev_main);
-								var db_retrieved_main = dbc.Table<ralveto.db.Content>().Where(row => row.id == responce_main.content_id).First();
+								var db_retrieved_main = responce_main == null ? null : dbc.Table<ralveto.db.Content>().Where(row => row.id == responce_main.content_id).First();
 								// If the viewer edit now matches main again, the override row is
 								// deleted and the viewer-branch flag is worked out again.
-								if(Utils.IsEquals(db_retrieved_main.location, db_settings.location)) {
+								if(db_retrieved_main != null && Utils.IsEquals(db_retrieved_main.location, db_settings.location)) {
 									//mainと同じになる場合は削除
 									dbc.Delete(db_retrieved);
 									project.prj4_do_viewer_branch_changed(project.prj4_is_viewer_branch_changed());
