@@ -139,40 +139,17 @@ namespace ralveto
         }
 
         /// <summary>
-        /// Hash codes are case-sensitive while Equals ignores case and treats null like empty, so
-        /// keep this in mind when using it as a dictionary key.
+        /// Like Equals, hash codes ignore case and treat null like empty, so equal references
+        /// hash alike when used as a dictionary key.
         /// </summary>
         public override int GetHashCode()
         {
-            if (BucketName != null)
-            {
-                if (FilePath != null)
-                {
-                    return BucketName.GetHashCode() + FilePath.GetHashCode();                    
-                }
-                else
-                {
-                    return BucketName.GetHashCode();
-                }
-            }
-            else
-            {
-                if (FilePath != null)
-                {
-                    if (BucketName != null)
-                    {
-                        return BucketName.GetHashCode() + FilePath.GetHashCode();
-                    }
-                    else
-                    {
-                        return FilePath.GetHashCode();
-                    }
-                }
-                else
-                {
-                    return base.GetHashCode();
-                }
-            }
+            return HashPart(BucketName) + HashPart(FilePath);
+        }
+
+        private static int HashPart(string value)
+        {
+            return System.StringComparer.InvariantCultureIgnoreCase.GetHashCode(value ?? string.Empty);
         }
 
         /// <summary>
