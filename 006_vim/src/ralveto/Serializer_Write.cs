@@ -27,7 +27,7 @@ namespace ralveto
       {
         using (var stream = File.Open(file, FileMode.Create, FileAccess.Write, FileShare.Read))
         {
-          return Write(scene, stream);
+          return Write(scene, stream, true);
         }
       }
       catch (Exception ex)
