@@ -481,7 +481,9 @@ namespace ralveto
 		public bool CreateNewZIPWithFile(string entryName, string destinationZIP, Stream stream, bool disposeStream, DateTime? date, bool compress = true)
 		{
 			try {
-				CreateNewZIP(destinationZIP, date, compress);
+				if (!CreateNewZIP(destinationZIP, date, compress)) {
+					return false;
+				}
 				zFile.BeginUpdate();
 				// Starts an update that stays open until CommitUpdates. compress false stores the
 				// entry without compression.
@@ -577,6 +579,9 @@ namespace ralveto
 				Monitor.Exit(zFile.UpdateMonitor);
 			}
 			// No entry had the name, so it is added as new, outside the monitor.
+			if (stream == null && writeFunc == null) {
+				return false;
+			}
 			zFile.TryBeginUpdate();
 			zFile.Add(new MyStream(stream, disposeStream, writeFunc, getLength), entryName, compressionMethod);
 			return true;
