@@ -82,9 +82,13 @@ namespace ralveto.description
       // section adds its weight once.
       foreach (object step in readArray(reader, ParseTexture))
         yield return Progress += Convert.ToSingle(step) * 0.1f;
+      if (ForceCancel)
+        yield break;
 
       foreach (object step in readArray(reader, ParseLightMap))
         yield return Progress += Convert.ToSingle(step) * 0.1f;
+      if (ForceCancel)
+        yield break;
 
       // The environment sits between light maps and materials in the file; moving this call would
       // misread every later section.
@@ -93,15 +97,23 @@ namespace ralveto.description
 
       foreach (object step in readArray(reader, ParseMaterial))
         yield return Progress += Convert.ToSingle(step) * 0.1f;
+      if (ForceCancel)
+        yield break;
 
       foreach (object step in readArray(reader, ParseMesh))
         yield return Progress += Convert.ToSingle(step) * 0.1f;
+      if (ForceCancel)
+        yield break;
 
       foreach (object step in readArray(reader, ParseObject))
         yield return Progress += Convert.ToSingle(step) * 0.1f;
+      if (ForceCancel)
+        yield break;
 
       foreach (object step in readArray(reader, ParseLight))
         yield return Progress += Convert.ToSingle(step) * 0.2f;
+      if (ForceCancel)
+        yield break;
 
       if (finishParserHandler != null)
         finishParserHandler();
@@ -458,7 +470,7 @@ namespace ralveto.description
       int count = reader.ReadInt32();
       checkCount(reader, count, 1);
       var result = new byte[count];
-      reader.Read(result, 0, count);
+      readExact(reader, result, count);
       return result;
     }
 
@@ -469,8 +481,20 @@ namespace ralveto.description
       // Buffer only grows, so it is sized for the largest texture seen.
       if (commonArrayByte == null || count > commonArrayByte.Length)
         commonArrayByte = new byte[count];
-      reader.Read(commonArrayByte, 0, count);
+      readExact(reader, commonArrayByte, count);
       return commonArrayByte;
+    }
+
+    private static void readExact(BinaryReader reader, byte[] buffer, int count)
+    {
+      int offset = 0;
+      while (offset < count)
+      {
+        int n = reader.Read(buffer, offset, count - offset);
+        if (n <= 0)
+          throw new EndOfStreamException();
+        offset += n;
+      }
     }
 
     private IEnumerable readArray(BinaryReader reader, ElementDelegate handler)
