@@ -225,7 +225,7 @@ public class SViewPoints
 		
 		string formatted = " - {0} - {1} - {2}{3}";
 		if(!string.IsNullOrEmpty(sheetSetName))
-			formatted = " - " + sheetSetName + formatted;
+			formatted = " - " + sheetSetName.Replace("{", "{{").Replace("}", "}}") + formatted;
 		
 		return string.Format(formatted, SheetCategoryName, ralveto.Utils.GetValidFileName(s.number), ralveto.Utils.GetValidFileName(s.name), sheetExt );		
 	}
