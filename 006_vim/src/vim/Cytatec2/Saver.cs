@@ -736,12 +736,12 @@ namespace vim.Cytatec2
         protected void Fix_Z_Fighting()
         {
             double delta = 0.002f;
-            double min = double.MinValue;
-            double max = double.MaxValue;
+            double min = double.MaxValue;
+            double max = double.MinValue;
             for (int j = 0; j < Positions.Count / 3; j++)
             {
-                min = min > this.Positions[j * 3 + 1] ? min : this.Positions[j * 3 + 1];
-                max = max < this.Positions[j * 3 + 1] ? max : this.Positions[j * 3 + 1];
+                min = min < this.Positions[j * 3 + 1] ? min : this.Positions[j * 3 + 1];
+                max = max > this.Positions[j * 3 + 1] ? max : this.Positions[j * 3 + 1];
             }
             double flat_min = min - delta;
             double flat_max = max + delta;
@@ -759,6 +759,7 @@ namespace vim.Cytatec2
             if(ralveto.Utils.GlobalConfig.HasLogFlags(ralveto.Utils.GlobalConfig.LogFlag.Content))
                 amazon.lib.Log.Write("Offset for far mesh : {0}", vc);
             vOffset = vc;
+            ResetBBox();
             for (int index = 0; index < Positions.Count / 3; index++)
             {
                 Positions[index * 3] -= vOffset.x;
