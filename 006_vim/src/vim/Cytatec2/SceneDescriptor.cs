@@ -69,13 +69,13 @@ namespace vim.Cytatec2
                 case cytatec.Units.KILOMETERS: 
                     return 0.000304799990200;
                 case cytatec.Units.MICROINCHES: 
-                    return 12000;
+                    return 12000000;
                 case cytatec.Units.MICROMETERS: 
                     return 304799.990246400000;
                 case cytatec.Units.MILES: 
                     return 0.0001893939393939394;
                 case cytatec.Units.MILS: 
-                    return 0.00016457883369330455;
+                    return 12000;
                 default: 
                     return  1;
             }
