@@ -134,10 +134,13 @@ namespace vim.Cytatec2
         // Return a position in master's frame of reference of a vector expressed in this objects local frame of reference
         public cytatec.Vector3d TransformPoint(cytatec.Vector3d v)
         {
-            // A null rotation is treated as identity and the component's position is not added
-            // either, so the point comes back unchanged.
+            // A null rotation is treated as identity, so only the component's position is added.
             if (this.data.rotationD == null)
-                return v;
+            {
+                cytatec.Vector3d t = new cytatec.Vector3d();
+                t.set(v.x + this.data.position.x, v.y + this.data.position.y, v.z + this.data.position.z);
+                return t;
+            }
 
             cytatec.Vector3d ret=new cytatec.Vector3d();
             // Example: with identity rotation and position (1,2,3), v = (1,0,0) gives (2,2,3).
