@@ -69,6 +69,16 @@ namespace amazon.Tests
 			}
 		}
 
+		[Fact]
+		public void CreatedSceneFolderTakesTheSceneThatOpenReads()
+		{
+			// as the demo project does: the storage is created on the project's scene folder
+			var created = vim.FolderStorage.Create(Path.Combine(folder, vim.Storage.SceneDirName));
+			using (var stream = created.CreateEntry(vim.Storage.SceneFileName))
+				vim.SceneDef.Serialize(stream, created.sceneDef);
+			Assert.Equal(1, vim.FolderStorage.Open(folder).sceneDef.major_version);
+		}
+
 		// a revision of a scene's table: compressed, a line diff to the one before when storediff is set
 		static void putTable(IAmazonS3 client, int revision, byte[] data, bool storediff)
 		{

@@ -161,12 +161,14 @@ namespace vim
 
 		/// <summary>
 		/// Destructive: any existing folder at folderPath is deleted with its contents before being
-		/// recreated. scenePath is left unset here and branchPath stays null.
+		/// recreated. folderPath is the scene folder itself (Open's folderPath + SceneDirName), so
+		/// scenePath is empty here and branchPath stays null.
 		/// </summary>
 		public static FolderStorage Create(string folderPath)
 		{
 			var s = new FolderStorage();
 			s.folderPath = folderPath;
+			s.scenePath = "";
 			var sceneDef = s.sceneDef = new SceneDef();
 
 			if (Directory.Exists(folderPath))
