@@ -1461,9 +1461,9 @@ namespace vim {
 						
 					} else if(Math.Abs(watchers.Count - s.watchers.Count) == 1) {
 						// This branch is an addition: every server watcher must still be present
-						// locally, and the current user must be among the local ones.
+						// locally, and the one added must be the current user (local, not on the server).
 						if(watchers.Count > s.watchers.Count) {
-							if(watchersSet.Contains(UserInfo.CurrentUserEMail)) {
+							if(watchersSet.Contains(UserInfo.CurrentUserEMail) && s.watchers.IndexOf(UserInfo.CurrentUserEMail) < 0) {
 								isEnable = true;
 								foreach(var w in s.watchers)
 									if(!watchersSet.Contains(w)) {
@@ -1472,7 +1472,7 @@ namespace vim {
 									}
 							}
 						} else {
-							if(s.watchers.IndexOf(UserInfo.CurrentUserEMail) >= 0) {
+							if(s.watchers.IndexOf(UserInfo.CurrentUserEMail) >= 0 && watchers.IndexOf(UserInfo.CurrentUserEMail) < 0) {
 								isEnable = true;
 								foreach(var w in watchers)
 									if(s.watchers.IndexOf(w) < 0) {
