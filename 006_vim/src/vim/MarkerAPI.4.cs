@@ -443,7 +443,8 @@ namespace vim
                     {
                         if (close_zip_project)
                         {
-                            zip.project.Dispose();
+                            if (zip.project != null)
+                                zip.project.Dispose();
                             zip.project = null;
                         }
                     }
@@ -632,7 +633,8 @@ namespace vim
                     {
                         if (close_zip_project)
                         {
-                            zip.project.Dispose();
+                            if (zip.project != null)
+                                zip.project.Dispose();
                             zip.project = null;
                         }
                     }
