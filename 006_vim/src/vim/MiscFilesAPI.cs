@@ -854,7 +854,7 @@ namespace vim {
 					} catch (Exception e) {
 						Log.Write("GetSnapshotFile : {0}", e);
 					} finally {
-						if (bNewProjectOpen) {
+						if (bNewProjectOpen && z.project != null) {
 							z.project.Dispose();
 							z.project = null;
 						}
@@ -1697,6 +1697,7 @@ namespace vim {
 				this.uploadList = null;
 				return;
 			}
+			this.uploadStep(false);
 		}
 		/// <summary>
 		/// Sends the queued operations one at a time. Each completion triggers the next, so at most
@@ -2340,9 +2341,8 @@ namespace vim {
 							res = Result.UnexpectedError;
 						}
 					}
-					// The list is emptied only when the first caller passed a callback, because
-					// answer is the only thing tested here.
-					if (answer != null) {
+					// Every waiting callback is answered and the list is emptied.
+					if (s.requests[(int)subtype] != null) {
 						var list = s.requests[(int)subtype];
 						foreach (var cb in list) {
 							tryRequestItemAnswer(cb, res, full_path, item);
@@ -2356,7 +2356,7 @@ namespace vim {
 						if (item.type == Project.FileType.Sheets) {
 							cache.updateSheetCacheFileDate(s, subtype, ref full_path);
 						}
-					if (answer != null) {
+					if (s.requests[(int)subtype] != null) {
 						var list = s.requests[(int)subtype];
 						foreach (var cb in list) {
 							tryRequestItemAnswer(cb, res, full_path, item);
@@ -2934,11 +2934,14 @@ namespace vim {
 				SViewPoint vp = null;
 				ManualResetEvent eventVP = new ManualResetEvent(false);
 				Instance.RequestItem(item, MiscFilesAPI.ItemSubtype.View, (res3, path, item2) => {
-					eventVP.Set();
-					if (res3 == Result.Ok) {
-						using (var file = File.OpenRead(path)) {
-							vp = SViewPoint.Deserialize(file);
+					try {
+						if (res3 == Result.Ok) {
+							using (var file = File.OpenRead(path)) {
+								vp = SViewPoint.Deserialize(file);
+							}
 						}
+					} finally {
+						eventVP.Set();
 					}
 				});
 				if (eventVP != null) {
