@@ -46,6 +46,17 @@ namespace vim.Tests
 		}
 
 		[Fact]
+		public void DiffCommentWritesAMissingTagListAsAnEmptyArray()
+		{
+			var c = new SMarker.Comment { type = SMarker.Comment.CommentType.Differences, differences = SMarker.Field.Tags,
+				prev_marker = new SMarker.Diff(), new_marker = new SMarker.Diff { tags = new List<string> { "safety" } } };
+			var json = JsonMapper.ToObject(SMarker.ToJson(new List<SMarker.Comment> { c }, true));
+
+			Assert.True(json[0]["diff"]["tags"]["old"].IsArray);
+			Assert.Equal("safety", (string)json[0]["diff"]["tags"]["new"][0]);
+		}
+
+		[Fact]
 		public void FilterHidesClosedAndMatchesTitleText()
 		{
 			var open = NewMarker("Broken Door");

@@ -297,12 +297,12 @@ namespace vim {
                             if (c.prev_marker.lines != null)
                                 JsonMapper.ToJson (c.prev_marker.lines, w);
                             else
-                                w.Write ("[]");
+                                JsonMapper.ToJson (new List<Line> (), w);
                             w.WritePropertyName ("new");
                             if (c.new_marker.lines != null)
                                 JsonMapper.ToJson (c.new_marker.lines, w);
                             else
-                                w.Write ("[]");
+                                JsonMapper.ToJson (new List<Line> (), w);
                         }
                         w.WriteObjectEnd ();
                     }
@@ -349,12 +349,12 @@ namespace vim {
                             if (c.prev_marker.watchers != null)
                                 JsonMapper.ToJson (c.prev_marker.watchers, w);
                             else
-                                w.Write ("[]");
+                                JsonMapper.ToJson (new List<string> (), w);
                             w.WritePropertyName ("new");
                             if (c.new_marker.watchers != null)
                                 JsonMapper.ToJson (c.new_marker.watchers, w);
                             else
-                                w.Write ("[]");
+                                JsonMapper.ToJson (new List<string> (), w);
                         }
                         w.WriteObjectEnd ();
                     }
@@ -377,12 +377,12 @@ namespace vim {
                             if (c.prev_marker.tags != null)
                                 JsonMapper.ToJson (c.prev_marker.tags, w);
                             else
-                                w.Write ("[]");
+                                JsonMapper.ToJson (new List<string> (), w);
                             w.WritePropertyName ("new");
                             if (c.new_marker.tags != null)
                                 JsonMapper.ToJson (c.new_marker.tags, w);
                             else
-                                w.Write ("[]");
+                                JsonMapper.ToJson (new List<string> (), w);
                         }
                         w.WriteObjectEnd ();
                     }
