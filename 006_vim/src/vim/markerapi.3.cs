@@ -79,7 +79,7 @@ namespace vim
           Directory.CreateDirectory(folder_path);
         }
 
-        using (FileStream f = File.Open(path, FileMode.OpenOrCreate, FileAccess.Write))
+        using (FileStream f = File.Open(path, FileMode.Create, FileAccess.Write))
         {
           SProjectsLastAccess.Serialize(f, projectsLastAccess);
         }
@@ -256,6 +256,8 @@ namespace vim
         this.tags_changed = true;
         this.permissions_changed = true;
         this.changed = true;
+        bool prevSaveCacheId = bSaveCacheId;
+        SMarkerCacheId prevCacheId = this.cacheId;
         // Cleared so no "id" entry is written into the plain folder.
         bSaveCacheId = false;
         this.cacheId = null;
@@ -263,6 +265,8 @@ namespace vim
 
         // The zip storage is active again after the copy.
         this.storage = prevStorage;
+        this.cacheId = prevCacheId;
+        bSaveCacheId = prevSaveCacheId;
       }
 
       /// <summary>
