@@ -512,6 +512,7 @@ namespace vim {
                             operation.execute = false;
                             upload_ops.Remove(operation.in_marker.GUID);
                             endOperation(new amazon.lib.ResultInfo(amazon.lib.Result.IOError), operation);
+                            continue;
                         }
                     }
                 }
