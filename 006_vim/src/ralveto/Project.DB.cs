@@ -527,9 +527,9 @@ namespace ralveto
                         // written; a row from an older revision gets a new row in the current
                         // revision, while a row already in the current revision is overwritten in
                         // place, keeping at most one row per revision and type.
-                        if (path_resp.content_id != path_resp_last.content_id)
+                        if (path_resp_last == null || path_resp.content_id != path_resp_last.content_id)
                         {
-                            if (path_resp_last.project_revision_id != project.currentProjectRev.id)
+                            if (path_resp_last == null || path_resp_last.project_revision_id != project.currentProjectRev.id)
                             {
                                 dbc.Insert(new DocumentPartContent
                                 {
@@ -549,9 +549,9 @@ namespace ralveto
                         }
 
                         var body_resp_last = project.queryDocumentPartContent(part_id, DocumentContentType.body);
-                        if (body_resp.content_id != body_resp_last.content_id)
+                        if (body_resp_last == null || body_resp.content_id != body_resp_last.content_id)
                         {
-                            if (body_resp_last.project_revision_id != project.currentProjectRev.id)
+                            if (body_resp_last == null || body_resp_last.project_revision_id != project.currentProjectRev.id)
                             {
                                 dbc.Insert(new DocumentPartContent
                                 {
@@ -596,9 +596,9 @@ namespace ralveto
                         }
 
                         var path_resp_last = project.queryDocumentContent(id, DocumentContentType.path);
-                        if (path_resp.content_id != path_resp_last.content_id)
+                        if (path_resp_last == null || path_resp.content_id != path_resp_last.content_id)
                         {
-                            if (path_resp_last.project_revision_id != project.currentProjectRev.id)
+                            if (path_resp_last == null || path_resp_last.project_revision_id != project.currentProjectRev.id)
                             {
                                 dbc.Insert(new DocumentContent
                                 {
@@ -618,9 +618,9 @@ namespace ralveto
                         }
 
                         var body_resp_last = project.queryDocumentContent(id, DocumentContentType.body);
-                        if (body_resp.content_id != body_resp_last.content_id)
+                        if (body_resp_last == null || body_resp.content_id != body_resp_last.content_id)
                         {
-                            if (body_resp_last.project_revision_id != project.currentProjectRev.id)
+                            if (body_resp_last == null || body_resp_last.project_revision_id != project.currentProjectRev.id)
                             {
                                 dbc.Insert(new DocumentContent
                                 {
