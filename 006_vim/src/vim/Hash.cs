@@ -118,13 +118,13 @@ namespace vim
 		}
 
 		/// <summary>
-		/// Hashes the first len bytes, or the whole file when len is -1, continuing from the given
-		/// hash. An empty file or any I/O error yields 0, and the incoming hash is lost.
+		/// Hashes the first len bytes (at most the file's), or the whole file when len is -1, continuing
+		/// from the given hash. An empty or missing file or any I/O error yields 0, and the incoming hash is lost.
 		/// </summary>
 		public static ulong file(ulong hash, string fileSystemFullName, long len = -1, byte[] buff = null)
 		{
 			var fi = new FileInfo(fileSystemFullName);
-			var fsz = fi.Length;
+			var fsz = fi.Exists ? fi.Length : 0;
 			if (0 == fsz)
 				return 0;
 
@@ -143,9 +143,11 @@ namespace vim
 						int bytesToRead = bytes.Length;
 						if (bytesToRead > len)
 							bytesToRead = (int)len;
-						// The return value of Read is ignored, so a short read still hashes the
-						// whole chunk.
-						file.Read(bytes, 0, bytesToRead);
+						// Only the bytes that Read returns are hashed, and the end of the file
+						// ends the loop.
+						bytesToRead = file.Read(bytes, 0, bytesToRead);
+						if (0 == bytesToRead)
+							break;
 						hash = incLong(hash, bytes, bytesToRead);
 						len -= bytesToRead;
 					}

@@ -144,8 +144,8 @@ namespace project.settings
 			if (String.Compare(_waterMarkPath, _waterMarkPath0, true) == 0) {
 					return true;
 			}
-			if (String.IsNullOrEmpty(_waterMarkPath0)
-			    || String.IsNullOrEmpty(_waterMarkPath)) {
+			if (!File.Exists(_waterMarkPath0)
+			    || !File.Exists(_waterMarkPath)) {
 				return false;
 			}
 			try
