@@ -187,9 +187,12 @@ namespace amazon.lib {
 						if (ul > len) {
 							ul = len;
 						}
-						// The count returned by Read is not used, so a short read hashes stale
-						// bytes left in the buffer.
-						stream.Read(data, 0, ul);
+						// Only the bytes that Read returns are hashed, and the end of the file
+						// ends the loop.
+						ul = stream.Read(data, 0, ul);
+						if (ul == 0) {
+							break;
+						}
 						hash = incLong(hash, data, ul);
 						len -= ul;
 					}
