@@ -222,7 +222,7 @@ namespace ralveto
             /// </summary>
             public override string CloudPathByIndex(int indx)
             {
-                return LocalPathByIndex(indx, null);
+                return LocalPathByIndex(indx, string.Empty);
             }
 
             public override ItemLocation GetLocation(int indx)
