@@ -754,7 +754,7 @@ namespace ralveto
             public override string CloudPathByIndex(int indx)
             {
                 // The cloud path equals the local relative path without a branch folder.
-                return LocalPathByIndex(indx);
+                return LocalPathByIndex(indx, string.Empty);
             }
 
             public override int Pathes()
