@@ -96,7 +96,9 @@ namespace ralveto
 		{
 			var zipStorage = new ZipStorage();
 			zipStorage.zipManager = new ZipManager(Path.GetDirectoryName(destinationZIP));
-			zipStorage.zipManager.CreateNewZIP(destinationZIP, date, compress);
+			if (!zipStorage.zipManager.CreateNewZIP(destinationZIP, date, compress)) {
+				return null;
+			}
 			return zipStorage;
 		}
 
