@@ -72,6 +72,8 @@ namespace ralveto
 			try
 			{
 				CreateZIPStorage(destinationZIP, date, compress);
+				if (!IsOpened)
+					return false;
 				Add(stream, entryName);
 			}
 			catch (IOException e)
