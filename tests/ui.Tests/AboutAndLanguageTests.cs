@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ui.Tests
 {
-	/// <summary>Job 9 of the viewer: the about window, the navigation tutorial, the languages.</summary>
+	/// <summary>The about window, the navigation tutorial, the languages.</summary>
 	public class AboutAndLanguageTests
 	{
 		[Fact]

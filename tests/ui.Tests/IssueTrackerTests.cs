@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ui.Tests
 {
-	/// <summary>Job 1 of "issues, sheets, screenshots and tracks": the issue tracker on a project that holds issues.</summary>
+	/// <summary>The issue tracker on a project that holds issues.</summary>
 	public class IssueTrackerTests
 	{
 		[Fact]

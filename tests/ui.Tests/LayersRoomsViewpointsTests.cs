@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ui.Tests
 {
-	/// <summary>Job 7 of the viewer: layers, rooms, levels on the map, viewpoints.</summary>
+	/// <summary>Layers, rooms, levels on the map, viewpoints.</summary>
 	public class LayersRoomsViewpointsTests
 	{
 		[Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ui.Tests
 {
-	/// <summary>Jobs 5 and 6 of the viewer: the ruler and its modes, the section plane and the section box.</summary>
+	/// <summary>The ruler and its modes, the section plane and the section box.</summary>
 	public class MeasuringAndSectionsTests
 	{
 		[Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ui.Tests
 {
-	/// <summary>Job 3 of the viewer: 3D navigation in each mode, with the keys, the mouse and the wheel.</summary>
+	/// <summary>3D navigation in each mode, with the keys, the mouse and the wheel.</summary>
 	public class NavigationTests
 	{
 		[Fact]

@@ -4,7 +4,7 @@ using Xunit;
 namespace ui.Tests
 {
 	/// <summary>
-	/// Job 8 of "issues, sheets, screenshots and tracks", its local part: the notification view with a notification that
+	/// The notification view with a notification that
 	/// the code builds (NotificationBuilder; the cloud notifier, which sends them, is not here).
 	/// </summary>
 	public class NotificationsTests

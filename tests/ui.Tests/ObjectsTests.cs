@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ui.Tests
 {
-	/// <summary>Job 4 of the viewer: an object found in the layers list by its name is highlighted and its properties show.</summary>
+	/// <summary>An object found in the layers list by its name is highlighted and its properties show.</summary>
 	public class ObjectsTests
 	{
 		/// <summary>The rows the layers window lists: "layer:" and a layer's title, or an object's name.</summary>

@@ -4,7 +4,7 @@ using Xunit;
 namespace ui.Tests
 {
 	/// <summary>
-	/// Job 7 of "issues, sheets, screenshots and tracks", its local part: the top toolbar's project menus are wired; the
+	/// The top toolbar's project menus are wired; the
 	/// standalone build (IsBinaryConsolidated, no signed-in user) offers no project settings, so Apply is followed through
 	/// the code (its write of the settings is tested in vim.Tests EditorSettingsTests).
 	/// </summary>

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace ui.Tests
 {
-	/// <summary>Job 5 of "issues, sheets, screenshots and tracks": the main menu's screenshot, a video track's playback and export.</summary>
+	/// <summary>The main menu's screenshot, a video track's playback and export.</summary>
 	public class ScreenshotsAndTracksTests
 	{
 		[Fact]

@@ -8,7 +8,7 @@ using Xunit;
 namespace ui.Tests
 {
 	/// <summary>
-	/// Job 8 of the viewer: the preferences window and its transparency, and changed settings kept after a restart (the
+	/// The preferences window and its transparency, and changed settings kept after a restart (the
 	/// window's transparency is not: without a 3D scene, as at start, the window makes itself opaque and stores that).
 	/// </summary>
 	public class SettingsTests

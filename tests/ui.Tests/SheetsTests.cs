@@ -11,7 +11,7 @@ using Xunit;
 namespace ui.Tests
 {
 	/// <summary>
-	/// Jobs 3 and 4 of "issues, sheets, screenshots and tracks": the sheets gallery of a project with two PDF sheets
+	/// The sheets gallery of a project with two PDF sheets
 	/// (added with Prj4_AddSheet), and the file dialogs (the stand-in answers with EVVIREL_DIALOG_PATH).
 	/// </summary>
 	public class SheetsTests

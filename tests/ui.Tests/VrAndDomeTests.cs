@@ -6,7 +6,7 @@ using Xunit;
 namespace ui.Tests
 {
 	/// <summary>
-	/// Job 6 of "issues, sheets, screenshots and tracks": VR and the dome, switched on by the command line (read from
+	/// VR and the dome, switched on by the command line (read from
 	/// Environment.GetCommandLineArgs), so the viewer runs as its own program.
 	/// </summary>
 	public class VrAndDomeTests
