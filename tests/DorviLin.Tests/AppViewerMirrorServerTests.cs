@@ -4,7 +4,7 @@ using Xunit;
 namespace DorviLin.Tests
 {
 	/// <summary>
-	/// The service follows what the viewer posts (MsgViewer from 001 ViewerMaster): its window and
+	/// The service follows what the viewer posts (MsgViewer from ViewerMaster): its window and
 	/// the project it has open, which the service uses for imports and replays to later apps.
 	/// </summary>
 	public class AppViewerMirrorServerTests
