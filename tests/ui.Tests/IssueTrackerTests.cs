@@ -121,8 +121,7 @@ namespace ui.Tests
 
 		public static vim.Marker Issue(string title, vim.Marker.StatusEnum status = vim.Marker.StatusEnum.Open, vim.Marker.Clash clash = null)
 		{
-			var issue = new vim.Marker("ann@example.com", null, null, clash: clash) { Title = title, Status = status };
-			return issue;
+			return new vim.Marker("ann@example.com", null, null, clash: clash) { Title = title, Status = status };
 		}
 
 		/// <summary>Writes the issues, each with a comment, to the markers cache the viewer reads for the project.</summary>
