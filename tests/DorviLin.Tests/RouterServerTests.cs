@@ -83,13 +83,13 @@ namespace DorviLin.Tests
 			var seen = new List<Router.Msg>();
 			router.OnInputMsg += (peer, msg) => seen.Add(msg);
 
-			inputMsg(router, a, new Router.Msg { type = 0x3E | 0x80, dest_peer_id = 0, src_peer_id = 9 });
+			inputMsg(router, a, new Router.Msg { type = Router.Msg.TYPE_RPC | Router.Msg.TYPE_ROUTE_BIT, dest_peer_id = 0, src_peer_id = 9 });
 			Assert.Single(seen);
 			Assert.Equal(1, seen[0].src_peer_id);
 			Assert.Empty(b.written);
 
 			// Routed to a peer: delivered there, and the server does not see it.
-			inputMsg(router, a, new Router.Msg { type = 0x3E | 0x80, dest_peer_id = 2 });
+			inputMsg(router, a, new Router.Msg { type = Router.Msg.TYPE_RPC | Router.Msg.TYPE_ROUTE_BIT, dest_peer_id = 2 });
 			Assert.Single(seen);
 			Assert.Single(b.written);
 		}
@@ -109,7 +109,7 @@ namespace DorviLin.Tests
 			int seen = 0;
 			router.OnInputMsg += (peer, msg) => seen++;
 
-			inputMsg(router, a, new Router.Msg { type = 0x40 });
+			inputMsg(router, a, new Router.Msg { type = Router.Msg.TYPE_BROADCAST_BIT });
 			Assert.Empty(master.written);
 			Assert.Empty(a.written);
 			Assert.Single(b.written);
@@ -118,7 +118,7 @@ namespace DorviLin.Tests
 
 			// A plain frame goes to its destination only when that peer is connected.
 			c.connected = false;
-			inputMsg(router, a, new Router.Msg { type = 0, dest_peer_id = 3 });
+			inputMsg(router, a, new Router.Msg { type = Router.Msg.TYPE_DEFAULT, dest_peer_id = 3 });
 			Assert.Single(c.written);
 			Assert.Equal(2, seen);
 		}
