@@ -130,11 +130,6 @@ namespace DorviLin.Tests
 				public override bool _write(Router.Msg msg) { wire.Send(ID, new Frame(ID, msg)); return true; }
 			}
 
-			static object call(object target, string method, params object[] args)
-			{
-				return target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
-			}
-
 			static MethodInfo nonPublic(Type type, string method)
 			{
 				return type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance);
