@@ -355,18 +355,18 @@ namespace BribeRo {
 					buttonUnschedule.Visibility = Visibility.Hidden;
 				} else {
 					ImportSheduler sh = App.ShareGUI.importSheduler;
-					DateTime tim = sh.ImportMarkerDate();
+					DateTime from = sh.ImportMarkerDate();
 					bool isSkipped = sh.isSkipInPeriod(cur_cad);
-					DateTime tiend = sh.ImportEnd();
+					DateTime end = sh.ImportEnd();
 					// When the scheduler has no marker date, the calculation starts from now and
 					// no skip applies.
-					if (tim == DateTime.MinValue) {
-						tim = DateTime.Now;
+					if (from == DateTime.MinValue) {
+						from = DateTime.Now;
 						isSkipped = false;
 					}
 
 					bool excluded;
-					DateTime next = ImportSheduler.NextImportDateTime(cur_cad.import_local, tim, isSkipped, tiend, true, out excluded);
+					DateTime next = ImportSheduler.NextImportDateTime(cur_cad.import_local, from, isSkipped, end, true, out excluded);
 					if (next == DateTime.MinValue) {
 						InfoNextExport.Text = "Not scheduled";
 						buttonRun.Visibility = Visibility.Hidden;
@@ -519,7 +519,7 @@ namespace BribeRo {
 			import_cur_task = null;
 			cur_cad = null;
 			ui_tasks.Clear();
-			ImportSheduler isv = App.ShareGUI.importSheduler;
+			ImportSheduler sheduler = App.ShareGUI.importSheduler;
 			using (WorkingFolderDB db = new WorkingFolderDB()) {
 				DateTime from_date = DateTime.Now - new TimeSpan(7, 0, 0, 0);
 				db.try_transaction_rollback(delegate(SQLiteConnection dbc) {
@@ -560,11 +560,11 @@ namespace BribeRo {
 											foreach (ralveto.Project.Cad cad in cads) {
 												if (cad.import_local != null) {
 													DateTime dend = DateTime.Now + new TimeSpan(7, 0, 0, 0,0);
-													DateTime tim = isv.ImportMarkerDate();
-													bool isSkip = isv.isSkipInPeriod(cad);
-													DateTime tiend = isv.ImportEnd();
-													if (tim == DateTime.MinValue) {
-														tim = DateTime.Now;
+													DateTime from = sheduler.ImportMarkerDate();
+													bool isSkip = sheduler.isSkipInPeriod(cad);
+													DateTime end = sheduler.ImportEnd();
+													if (from == DateTime.MinValue) {
+														from = DateTime.Now;
 														isSkip = false;
 													}
 
@@ -573,34 +573,34 @@ namespace BribeRo {
                                                     // or passes the 7-day horizon.
                                                     for (int dx = 0; dx != 7; ++dx) {
 														bool excluded;
-														DateTime dt = ImportSheduler.NextImportDateTime(cad.import_local, tim, isSkip, tiend, false, out excluded);
+														DateTime dt = ImportSheduler.NextImportDateTime(cad.import_local, from, isSkip, end, false, out excluded);
 														if (dt == DateTime.MinValue || dt > dend) {
 															break;
 														}
-														UITask.Status sst = UITask.Status.Planned; 
+														UITask.Status taskStatus = UITask.Status.Planned; 
 														// The scheduler's skip flag applies only to the
 														// first occurrence. If that occurrence matches the
 														// running task by folder, uuid and time, it is shown
 														// as in progress.
 														if (isSkip) {
 															isSkip = false;
-															if (isv.CurrentTask != null && string.Equals(isv.CurrentTask.taskDefine.folderName, project.GetProjectReference().FolderName, StringComparison.InvariantCultureIgnoreCase) && string.Equals(isv.CurrentTask.taskDefine.cad_uuid, cad.external_uuid) && dt == isv.CurrentTask.taskDefine.date) {
-																sst = UITask.Status.Progress;
+															if (sheduler.CurrentTask != null && string.Equals(sheduler.CurrentTask.taskDefine.folderName, project.GetProjectReference().FolderName, StringComparison.InvariantCultureIgnoreCase) && string.Equals(sheduler.CurrentTask.taskDefine.cad_uuid, cad.external_uuid) && dt == sheduler.CurrentTask.taskDefine.date) {
+																taskStatus = UITask.Status.Progress;
 															}
 														}
 
 														// Moving the start one tick past the found time
 														// makes the next call return the following
 														// occurrence instead of the same one.
-														tim = dt + new TimeSpan(1);
-														if (sst == UITask.Status.Planned) {
+														from = dt + new TimeSpan(1);
+														if (taskStatus == UITask.Status.Planned) {
 															if (excluded) {
-																sst = UITask.Status.Exclude;
+																taskStatus = UITask.Status.Exclude;
 															} else if (dt < DateTime.Now) {
-																sst = UITask.Status.Delayed;
+																taskStatus = UITask.Status.Delayed;
 															}
 														}
-														UITask uit = new UITask(project, cad, dt, sst);
+														UITask uit = new UITask(project, cad, dt, taskStatus);
 														ui_tasks.Add(uit);
 														if (uit.status == UITask.Status.Progress) {
 															import_cur_task = uit;
@@ -622,12 +622,12 @@ namespace BribeRo {
 			}
 			// The running task was not matched to any scheduled occurrence, for example when it
 			// was started with Run now, so it is added as its own row.
-			if (isv.CurrentTask !=null && import_cur_task == null) {
+			if (sheduler.CurrentTask !=null && import_cur_task == null) {
 				try {
-					using (ralveto.Project project = ralveto.Project.OpenFolderStorage(ProjectReference.MakeFilePath(isv.CurrentTask.taskDefine.folderName), null, false)) {
+					using (ralveto.Project project = ralveto.Project.OpenFolderStorage(ProjectReference.MakeFilePath(sheduler.CurrentTask.taskDefine.folderName), null, false)) {
 						project.Prj4_selectViewerRevision();
-						ralveto.Project.Cad cad = project.Prj4_GetCad(isv.CurrentTask.taskDefine.cad_uuid, null);
-						var uit = new UITask(project, cad, isv.CurrentTask.taskDefine.date, UITask.Status.Progress);
+						ralveto.Project.Cad cad = project.Prj4_GetCad(sheduler.CurrentTask.taskDefine.cad_uuid, null);
+						var uit = new UITask(project, cad, sheduler.CurrentTask.taskDefine.date, UITask.Status.Progress);
 						import_cur_task = uit;
 						ui_tasks.Add(uit);
 					}
@@ -769,8 +769,8 @@ namespace BribeRo {
 				if (check_cur_cad()) {
 					DateTime skip_day = cur_task.date_day;
 					if (curTaskIsSkiped()) {
-						int nitm = cur_cad.import_local.days_exclude.Count;
-						for (int t = 0; t < nitm; ++t) {
+						int count = cur_cad.import_local.days_exclude.Count;
+						for (int t = 0; t < count; ++t) {
 							DateTime dt = new DateTime(cur_cad.import_local.days_exclude[t]);
 							if (dt == skip_day) {
 								cur_cad.import_local.days_exclude.RemoveAt(t);
@@ -1007,10 +1007,10 @@ namespace BribeRo {
 				}
 			}
 			if (!conv_ok) { 
-				TextChange tch = e.Changes.ElementAt(0);
-				int tln = tch.AddedLength;
-				int tps = tch.Offset;
-				tb.Text = tb.Text.Remove(tps, tln);
+				TextChange change = e.Changes.ElementAt(0);
+				int length = change.AddedLength;
+				int offset = change.Offset;
+				tb.Text = tb.Text.Remove(offset, length);
 			}
 			schedule_check();
 		}
@@ -1051,10 +1051,10 @@ namespace BribeRo {
 				}
 			}
 			if (!conv_ok) {
-				TextChange tch = e.Changes.ElementAt(0);
-				int tln = tch.AddedLength;
-				int tps = tch.Offset;
-				tb.Text = tb.Text.Remove(tps, tln);
+				TextChange change = e.Changes.ElementAt(0);
+				int length = change.AddedLength;
+				int offset = change.Offset;
+				tb.Text = tb.Text.Remove(offset, length);
 			}
 			schedule_check();
 		}
