@@ -1142,11 +1142,11 @@ namespace BribeRo
             List<string> propsCopy = new List<string>(props);
             // The dialog works with "intersect", which is the opposite of the stored clash_or
             // flag; cross is converted back when the dialog returns.
-            bool? intersepct       = !tclashes_filter.clash_or[(int)prop];
+            bool? intersect       = !tclashes_filter.clash_or[(int)prop];
             List<string> tags      = tclashes_filter.clash_lists[(int)prop];
             MarkersDialogTags mdt = tclashes_page_filter_tags;
             // tags is the live filter list, so the dialog edits the filter directly.
-            mdt.Init(propsCopy, tags, intersepct, false, (bool res, bool? cross) => {
+            mdt.Init(propsCopy, tags, intersect, false, (bool res, bool? cross) => {
                 tclashes_filter_begin_end(mdt, false);
                 if (res)
                 {
@@ -1232,33 +1232,33 @@ namespace BribeRo
                 return;
             }
 
-            List<string> clari = new List<string>(markersTeam.Count);
-            HashSet<string> seti = new HashSet<string>();
+            List<string> assignees = new List<string>(markersTeam.Count);
+            HashSet<string> assigneeSet = new HashSet<string>();
             foreach (ralveto.Project.TeamUser user in markersTeam)
             {
-                clari.Add(user.EMail);
-                if (!seti.Contains(user.EMail))
+                assignees.Add(user.EMail);
+                if (!assigneeSet.Contains(user.EMail))
                 {
-                    seti.Add(user.EMail);
+                    assigneeSet.Add(user.EMail);
                 }
             }
             foreach (UIClash uic in uiclashes)
             {
                 if (uic.ItemType == UIClash.ItemTypeEnum.Clash)
                 {
-                    string asw = uic.Assigned;
+                    string assignee = uic.Assigned;
                     // Adds assignees who are not in the team, so that filtering by them is still
                     // possible.
-                    if (!seti.Contains(asw))
+                    if (!assigneeSet.Contains(assignee))
                     {
-                        seti.Add(asw);
-                        clari.Add(asw);
+                        assigneeSet.Add(assignee);
+                        assignees.Add(assignee);
                     }
                 }
             }
 
             MarkersDialogWatchers mdw = tclashes_page_edit_watchers;
-            mdw.Init(clari, tclashes_filter.assigneds, false, (bool res) => {
+            mdw.Init(assignees, tclashes_filter.assigneds, false, (bool res) => {
                 tclashes_filter_begin_end(mdw, false);
                 if (res)
                 {
@@ -1368,22 +1368,22 @@ namespace BribeRo
                 {
                     snap = new vim.Marker.Snapshot(sm.snapshot);
                 }
-                List<vim.Marker.Selection> sells = null;
+                List<vim.Marker.Selection> selections = null;
                 if (sm.selections != null)
                 {
-                    sells = new List<vim.Marker.Selection>();
-                    foreach (vim.SMarker.Selection csell in sm.selections)
+                    selections = new List<vim.Marker.Selection>();
+                    foreach (vim.SMarker.Selection selection in sm.selections)
                     {
-                        sells.Add(new Marker.Selection(csell));
+                        selections.Add(new Marker.Selection(selection));
                     }
                 }
-                List<vim.Marker.Plane> sektplanes = null;
+                List<vim.Marker.Plane> sectionCuts = null;
                 if (sm.sectioncuts != null)
                 {
-                    sektplanes = new List<vim.Marker.Plane>();
-                    foreach (vim.SMarker.Plane cplane in sm.sectioncuts)
+                    sectionCuts = new List<vim.Marker.Plane>();
+                    foreach (vim.SMarker.Plane plane in sm.sectioncuts)
                     {
-                        sektplanes.Add(new vim.Marker.Plane(sm.version, cplane));
+                        sectionCuts.Add(new vim.Marker.Plane(sm.version, plane));
                     }
                 }
                 vim.Marker.Sheet sheet = null;
@@ -1397,7 +1397,7 @@ namespace BribeRo
                     clash = new vim.Marker.Clash(sm.clash, sm.selections);
                 }
 
-                vim.Marker m = new Marker(sm.GUID, sm.reporter, ct, snap, sells, sektplanes, sheet, clash, null);
+                vim.Marker m = new Marker(sm.GUID, sm.reporter, ct, snap, selections, sectionCuts, sheet, clash, null);
                 m.Assigned = sm.assigned;
                 m.Title    = sm.title;
                 m.Status   = (Marker.StatusEnum)sm.status;
@@ -1462,9 +1462,9 @@ namespace BribeRo
                 }
             }
             List<vim.ClashTest> tests = new List<ClashTest>();
-            foreach (KeyValuePair<string,vim.ClashTest> pai in test_map)
+            foreach (KeyValuePair<string,vim.ClashTest> pair in test_map)
             {
-                tests.Add(pai.Value);
+                tests.Add(pair.Value);
             }
             tests.Sort((vim.ClashTest x, vim.ClashTest y) =>
             {
@@ -1590,28 +1590,28 @@ namespace BribeRo
                 UIClash cur = clashes[i];
                 if (cur.ItemType == UIClash.ItemTypeEnum.Clash)
                 {                    
-                    UIClash onew = null;
-                    vim.Marker oldm = null;
+                    UIClash oldRow = null;
+                    vim.Marker oldMarker = null;
                     vim.Marker curm = null;
                     if (cur.loadedGUID != Guid.Empty)
                     {
                         curm = vim.Marker.api.GetLoaded(cur.loadedGUID);
                     }
-                    if (!uiclashMap.TryGetValue(cur.m.clash.guid, out onew))                    
+                    if (!uiclashMap.TryGetValue(cur.m.clash.guid, out oldRow))                    
                     {
-                        oldm = curm;
+                        oldMarker = curm;
                     }
                     else
                     {
-                        oldm = onew.m;                                                                        
+                        oldMarker = oldRow.m;                                                                        
                     }
-                    if (oldm != null)
+                    if (oldMarker != null)
                     {
                         // An assignee already on the previous row or marker takes precedence over
                         // the newly fetched one.
-                        if (!string.Equals(cur.Assigned, oldm.Assigned) && !string.IsNullOrEmpty(oldm.Assigned))
+                        if (!string.Equals(cur.Assigned, oldMarker.Assigned) && !string.IsNullOrEmpty(oldMarker.Assigned))
                         {
-                            cur.Assigned = oldm.Assigned;
+                            cur.Assigned = oldMarker.Assigned;
                         }
                         if (curm != null)
                         {
@@ -1695,9 +1695,9 @@ namespace BribeRo
                             cur.Assigned = UserInfo.CurrentUserEMail;
                         }
                     }
-                    if (onew != null)
+                    if (oldRow != null)
                     {
-                        cur.IsChecked = onew.IsChecked;
+                        cur.IsChecked = oldRow.IsChecked;
                     }
                 }
                 else if (cur.ItemType == UIClash.ItemTypeEnum.Test)
@@ -1874,23 +1874,23 @@ namespace BribeRo
 
                         if (lstUICurr.Count > 0)
                         {
-                            UIClash outic;
+                            UIClash requestedRow;
                             foreach (UIClash uic in lstUICurr)
                             {
                                 if (uic.ItemType == UIClash.ItemTypeEnum.Clash)
                                 {
-                                    if (_clashesMap.TryGetValue(uic.m.clash.guid, out outic))
+                                    if (_clashesMap.TryGetValue(uic.m.clash.guid, out requestedRow))
                                     {
                                         _clashesMap.Remove(uic.m.clash.guid);
                                         // The fetched marker replaces the row's marker, but the
                                         // assignee chosen in this window is kept.
-                                        string assigned  = outic.m.Assigned;
-                                        outic.m          = uic.m;
-                                        outic.m.Assigned = assigned;                                        
-                                        outic.m.Status   = vim.Marker.StatusEnum.NEW;
-                                        tclashes_prepareSnapshot(outic.m);
-                                        vim.Marker.api.Add(outic.m, vim.SMarkerOperation.Src.Clash);
-                                        vim.SMarker sm = outic.m.data as vim.SMarker;
+                                        string assigned  = requestedRow.m.Assigned;
+                                        requestedRow.m          = uic.m;
+                                        requestedRow.m.Assigned = assigned;                                        
+                                        requestedRow.m.Status   = vim.Marker.StatusEnum.NEW;
+                                        tclashes_prepareSnapshot(requestedRow.m);
+                                        vim.Marker.api.Add(requestedRow.m, vim.SMarkerOperation.Src.Clash);
+                                        vim.SMarker sm = requestedRow.m.data as vim.SMarker;
                                         if (sm.comments != null && sm.comments.Count > 0)
                                         {
                                             List<vim.Marker.Comment> lstcm = new List<Marker.Comment>(sm.comments.Count);
@@ -1899,7 +1899,7 @@ namespace BribeRo
                                                 Marker.TextComment newtextcm = new Marker.TextComment(vim.UserInfo.CurrentUserEMail, curcm.text);
                                                 lstcm.Add(newtextcm);
                                             }
-                                            vim.Marker.api.AddComments(outic.m, lstcm, vim.SMarkerOperation.Src.Clash);                                            
+                                            vim.Marker.api.AddComments(requestedRow.m, lstcm, vim.SMarkerOperation.Src.Clash);                                            
                                         }
                                         // ACTIVE and APPROVED are imported as NEW; RESOLVED and
                                         // REVIEWED are imported as RESOLVED.
@@ -1916,20 +1916,20 @@ namespace BribeRo
                                                 status = vim.Marker.StatusEnum.RESOLVED;
                                                 break;
                                         }
-                                        if (outic.m.Status != status)
+                                        if (requestedRow.m.Status != status)
                                         {
-                                            outic.m.Status = status;
-                                            vim.Marker.api.Change(outic.m, true);
+                                            requestedRow.m.Status = status;
+                                            vim.Marker.api.Change(requestedRow.m, true);
                                         }
-                                        outic.loadedGUID = outic.m.GUID;
-                                        outic.NotifyPropertyChanged("IsCheckedEnabled");
+                                        requestedRow.loadedGUID = requestedRow.m.GUID;
+                                        requestedRow.NotifyPropertyChanged("IsCheckedEnabled");
                                     }
                                     // The raw data is released once it has been processed. Clashes
-                                    // from the batch that were not requested have outic unset
+                                    // from the batch that were not requested have requestedRow unset
                                     // here.
-                                    if (outic != null)
+                                    if (requestedRow != null)
                                     {
-                                        outic.m.data = null;
+                                        requestedRow.m.data = null;
                                     }
                                 }
                             }
