@@ -46,8 +46,7 @@ namespace DorviLin
         {
             // The base calls this for every user, so the handlers below cast users to
             // NetworkUserExt with "as".
-            NetworkUserExt u = new NetworkUserExt(userId, firstName, lastName, avatarUrl, eMail);
-            return u;
+            return new NetworkUserExt(userId, firstName, lastName, avatarUrl, eMail);
         }
 
         /// <summary>
