@@ -1118,7 +1118,7 @@ namespace BribeRo
         /// </summary>
         public void completed() {
             if (progressa != null) {
-                ((ralveto.ProgressAsyncBase)progressa).update -= OnUpdate;
+                progressa.update -= OnUpdate;
                 progressa = null;
             }
         }
@@ -1150,7 +1150,7 @@ namespace BribeRo
         private void progress_cancel_Click(object sender, RoutedEventArgs e) {
             if(progressa != null) {
                 progressa.CancelRequest();
-                ((ralveto.ProgressAsyncBase)progressa).update -= OnUpdate;
+                progressa.update -= OnUpdate;
                 progressa = null;
             }
         }
