@@ -523,8 +523,8 @@ namespace BribeRo {
 			using (WorkingFolderDB db = new WorkingFolderDB()) {
 				DateTime from_date = DateTime.Now - new TimeSpan(7, 0, 0, 0);
 				db.try_transaction_rollback(delegate(SQLiteConnection dbc) {
-					// Only records of type 2 are listed here.
-					var tq = dbc.Table<ralveto.db.Import>().Where(row => (int)row.type == 2);
+					// Only records of ended tasks are listed here.
+					var tq = dbc.Table<ralveto.db.Import>().Where(row => row.type == ralveto.db.ImportRecordType.ended);
 					if (tq != null) {
 						foreach(ralveto.db.Import im in tq) {
 							if (im.date >= from_date) {
