@@ -51,8 +51,8 @@ namespace DorviLin
             MainThreadActions.Add(() =>
             {
                 msg += amazon.lib.Log.FullLog();
-                string idd = ralveto.Utils.GlobalConfig.DeviceId;
-                ralveto.ExceptionSubmit.Send("DorviLin UnhandledException", msg, "editor", RevisionControl.BuildNumber, idd, false); 
+                string deviceId = ralveto.Utils.GlobalConfig.DeviceId;
+                ralveto.ExceptionSubmit.Send("DorviLin UnhandledException", msg, "editor", RevisionControl.BuildNumber, deviceId, false); 
             });
 
             // Помечаем эксепшен как обработанный, что бы врапер приложения не закрыл все приложения

@@ -147,12 +147,12 @@ namespace DorviLin
                     // отправляем мастеру и зеркалам
                     foreach (AppServer app in apps)
                     {
-                        AppServer appS = app as AppServer;
+                        AppServer appServer = app as AppServer;
                         // Only mirrors and the share master receive the notice.
-                        if (appS is AppMirrorServer)
-                            (appS as AppMirrorServer).peer.write(mcMsg);
-                        else if (appS is AppShareMasterServer)
-                            (appS as AppShareMasterServer).peer.write(mcMsg);
+                        if (appServer is AppMirrorServer)
+                            (appServer as AppMirrorServer).peer.write(mcMsg);
+                        else if (appServer is AppShareMasterServer)
+                            (appServer as AppShareMasterServer).peer.write(mcMsg);
                     }
 
                     // закрываем соединения с другими приложениями

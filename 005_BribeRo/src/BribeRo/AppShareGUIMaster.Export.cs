@@ -69,24 +69,24 @@ namespace BribeRo {
 			void send_rpcRequestGetViews() {
 				appCad.rpc.request( "rpcRequestGetViews", null, ( Result res, byte[] data ) => {
 					MainThreadActions.Add( () => {
-						ExportNightViewsAndWorksets result__getViews = null;
+						ExportNightViewsAndWorksets views = null;
 						// A failed request or undeserializable payload leaves the views list null,
 						// and the options dialog is still shown with it.
 						if( res==Result.OK && data!=null )
 							try {
-								result__getViews=ExportNightViewsAndWorksets.Deserialize( data );
+								views=ExportNightViewsAndWorksets.Deserialize( data );
 							}
 							catch( Exception exp ) {
 								SLog.Write( exp.ToString() );
 							}
-						App.THIS.markersWindow.show_options( appCad, project.Title, moveImportToViewerArgs.import_local.export_params, result__getViews, enable3d, enable2d, enableView, ( bool? next_step, vim.ExportParams params1, bool renew ) => {
+						App.THIS.markersWindow.show_options( appCad, project.Title, moveImportToViewerArgs.import_local.export_params, views, enable3d, enable2d, enableView, ( bool? next_step, vim.ExportParams exportParams, bool renew ) => {
 							// Renew skips storing the dialog's parameters and reports (false,
 							// true) so the caller can restart the flow.
 							if( renew ) {
 								answer.Invoke( false, true );
 								return;
 							}
-							moveImportToViewerArgs.import_local.export_params=params1;
+							moveImportToViewerArgs.import_local.export_params=exportParams;
 							// Only the confirm path is deferred to a further main-thread pass;
 							// cancel (false) and close (null) answer at once.
 							if( next_step==true) {

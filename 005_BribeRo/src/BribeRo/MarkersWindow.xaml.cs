@@ -1906,13 +1906,13 @@ namespace BribeRo
                     return base.ToString();
                 }
             }
-            private bool ee;
+            private bool enabled;
             public bool _enabled {
                 get {
-                    return ee;
+                    return enabled;
                 }
                 set {
-                    ee = value;
+                    enabled = value;
                 }
             }
         }

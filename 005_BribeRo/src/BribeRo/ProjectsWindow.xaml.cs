@@ -428,8 +428,8 @@ namespace BribeRo
 			cvs.Source = this.projects;
 			this.lstProjects.ItemsSource = this.projects;
 
-			var viewsici = CollectionViewSource.GetDefaultView(lstProjects.ItemsSource) as ListCollectionView;
-			viewsici.Filter = lstProjects_Filter;
+			var view = CollectionViewSource.GetDefaultView(lstProjects.ItemsSource) as ListCollectionView;
+			view.Filter = lstProjects_Filter;
 			// Setting false then true forces the Checked handler to run even if the button was
 			// already checked, so the initial sort is applied.
 			lstProjects_recent.IsChecked = false;

@@ -50,9 +50,9 @@ namespace BribeRo
 		{
 			get
 			{
-				DateTime elast = vim.Marker.api.ProjectLastAccess(Reference);
-				if(elast != DateTime.MinValue)
-					return elast;
+				DateTime lastAccess = vim.Marker.api.ProjectLastAccess(Reference);
+				if(lastAccess != DateTime.MinValue)
+					return lastAccess;
 				
 				if(IsValidCache)
 					return CacheModified;

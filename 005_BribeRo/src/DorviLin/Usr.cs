@@ -349,11 +349,11 @@ namespace DorviLin
         /// </summary>
         public static byte[] getUtf8Bytes(string buf)
         {
-            byte[] array = Encoding.UTF8.GetBytes(buf);
-            byte[] array2 = new byte[array.Length + 1];
-            Array.Copy(array, array2, array.Length);
-            array2[array2.Length - 1] = 0;
-            return array2;
+            byte[] src = Encoding.UTF8.GetBytes(buf);
+            byte[] data = new byte[src.Length + 1];
+            Array.Copy(src, data, src.Length);
+            data[data.Length - 1] = 0;
+            return data;
         }
 
         public static void setRegistryValue(string valueName, string value)

@@ -30,29 +30,29 @@ namespace Evvirel
                 Assembly executingAssembly = Assembly.GetExecutingAssembly();
                 string cultureName = new AssemblyName(args.Name).CultureName;
                 string[] manifestResourceNames = executingAssembly.GetManifestResourceNames();
-                string str3 = null;
+                string resourceName = null;
                 // A request with no culture maps to the neutral resource, for example
                 // "Ns.Resources.LocResources.dll".
                 if (string.IsNullOrEmpty(cultureName))
                 {
-                    str3 = $"{namespaceName}.Resources.{name}.dll";
+                    resourceName = $"{namespaceName}.Resources.{name}.dll";
                 }
                 else
                 {
-                    str3 = $"{namespaceName}.Resources.{cultureName}.{name}.dll";
+                    resourceName = $"{namespaceName}.Resources.{cultureName}.{name}.dll";
                     // Resource names may hold the culture with an underscore instead of a hyphen,
                     // so "de-DE" is tried first and "de_DE" second.
-                    if (!manifestResourceNames.Contains<string>(str3))
+                    if (!manifestResourceNames.Contains<string>(resourceName))
                     {
                         cultureName = cultureName.Replace('-', '_');
-                        str3 = $"{namespaceName}.Resources.{cultureName}.{name}.dll";
-                        if (!manifestResourceNames.Contains<string>(str3))
+                        resourceName = $"{namespaceName}.Resources.{cultureName}.{name}.dll";
+                        if (!manifestResourceNames.Contains<string>(resourceName))
                         {
                             return null;
                         }
                     }
                 }
-                using (Stream stream = executingAssembly.GetManifestResourceStream(str3))
+                using (Stream stream = executingAssembly.GetManifestResourceStream(resourceName))
                 {
                     // The whole stream is read into one buffer so the assembly can be loaded from
                     // bytes.
