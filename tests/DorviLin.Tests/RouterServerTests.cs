@@ -7,7 +7,7 @@ using Xunit;
 namespace DorviLin.Tests
 {
 	/// <summary>
-	/// The router's frame format and its delivery rules (UserViewTable.cs). The pipe handshake
+	/// The router's frame format and its delivery rules (RouterServer.cs). The pipe handshake
 	/// needs Windows named pipes and user SIDs, so it is not run here.
 	/// </summary>
 	public class RouterServerTests

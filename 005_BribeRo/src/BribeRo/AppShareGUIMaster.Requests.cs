@@ -13,7 +13,7 @@ namespace BribeRo
 {
 	/// <summary>
 	/// The requests that the service forwards to this program (see 003_DorviLin AppServer.cs and
-	/// UserViewTable.cs) and the steps they share. Each request runs its steps on the main thread and
+	/// RouterServer.cs) and the steps they share. Each request runs its steps on the main thread and
 	/// answers once; a program launched for one request ends after it.
 	/// </summary>
 	public partial class AppShareGUIMaster : AppMasterClient
