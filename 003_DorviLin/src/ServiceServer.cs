@@ -140,19 +140,18 @@ namespace DorviLin
                     apps.Remove(peer.app);
 
                     // broadcast state disconnect apps
-                    MsgConnect mc = new MsgConnect() { config = peer.app.config, router_id = (Int32)peer.ID, connect = false, master = false };
+                    MsgConnect mc = new MsgConnect() { config = peer.app.config, router_id = peer.ID, connect = false, master = false };
                     // connect = false tells the receivers that this app has left.
                     Router.Msg mcMsg = new Router.Msg() { buf = MsgConnect.SerializeToBytes(mc), peer_id = peer.ID, dest_peer_id = peer.ID, type = MsgConnect.type };
 
                     // отправляем мастеру и зеркалам
                     foreach (AppServer app in apps)
                     {
-                        AppServer appServer = app as AppServer;
                         // Only mirrors and the share master receive the notice.
-                        if (appServer is AppMirrorServer)
-                            (appServer as AppMirrorServer).peer.write(mcMsg);
-                        else if (appServer is AppShareMasterServer)
-                            (appServer as AppShareMasterServer).peer.write(mcMsg);
+                        if (app is AppMirrorServer)
+                            (app as AppMirrorServer).peer.write(mcMsg);
+                        else if (app is AppShareMasterServer)
+                            (app as AppShareMasterServer).peer.write(mcMsg);
                     }
 
                     // закрываем соединения с другими приложениями
@@ -239,7 +238,7 @@ namespace DorviLin
                             peer.app = newApp;
 
                             // new application info
-                            MsgConnect mc = new MsgConnect() { config = msgConnect.config, router_id = (Int32)peer.ID, connect = true, master = true };
+                            MsgConnect mc = new MsgConnect() { config = msgConnect.config, router_id = peer.ID, connect = true, master = true };
                             // This first reply, with master = true, goes only to the new app as
                             // confirmation.
                             Router.Msg mcMsg = new Router.Msg() { buf = MsgConnect.SerializeToBytes(mc), peer_id = peer.ID, dest_peer_id = peer.ID, type = MsgConnect.type };
@@ -274,7 +273,7 @@ namespace DorviLin
                                 PeerToWrite.write(mcMsg);
 
                                 // новому приложению инфо о старых приложениях
-                                MsgConnect mc2 = new MsgConnect() { config = PeerToWrite.app.config, router_id = (Int32)PeerToWrite.ID, connect = true, master = false };
+                                MsgConnect mc2 = new MsgConnect() { config = PeerToWrite.app.config, router_id = PeerToWrite.ID, connect = true, master = false };
                                 // The new app gets one message per existing app, so it learns the
                                 // full set.
                                 Router.Msg mcMsg2 = new Router.Msg() { buf = MsgConnect.SerializeToBytes(mc2), peer_id = PeerToWrite.ID, type = MsgConnect.type };
