@@ -40,7 +40,7 @@ namespace DorviLin
             msg.peer_id = (byte)PeerID;
             // Bit 64 in the message type marks a broadcast. The message is sent to every router
             // peer except slot 0. Otherwise it goes only to the peer at dest_peer_id.
-            if ((msg.type & 64) != 0)
+            if ((msg.type & Router.Msg.TYPE_BROADCAST_BIT) != 0)
             {
                 var peers = ServiceServer.Singleton.router.peers;
                 // The loop starts at 1, so the peer in slot 0 never gets a broadcast.
@@ -123,7 +123,7 @@ namespace DorviLin
             base.OnInputMsg(from, msg);
             // Only messages whose low six type bits are zero are read as marker API payloads. Any
             // other message type is left to the base handler.
-            if ((msg.type & 0x3f) == 0)
+            if ((msg.type & Router.Msg.TYPE_MASK) == 0)
             {
                 try
                 {

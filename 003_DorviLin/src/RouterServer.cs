@@ -137,7 +137,7 @@ namespace DorviLin
         {
             msg.src_peer_id = peer.ID;
 
-            if ((msg.type & 128) != 0)
+            if ((msg.type & Router.Msg.TYPE_ROUTE_BIT) != 0)
             {
                 // Destination 0 means the frame is handled here, through OnInputMsg, and not
                 // forwarded.
@@ -167,7 +167,7 @@ namespace DorviLin
             }
             else
             {
-                if ((msg.type & 64) != 0)
+                if ((msg.type & Router.Msg.TYPE_BROADCAST_BIT) != 0)
                 {
                     // Broadcast starts at 1, so the master slot 0 is skipped, and the sender never
                     // gets its own frame back. Unlike the directed paths, connected is not checked
@@ -788,7 +788,7 @@ namespace DorviLin
 
             // Only frames whose low 6 type bits are all zero carry MsgViewer payloads. Decode
             // errors are logged and the frame is ignored.
-            if ((msg.type & 63) == 0)
+            if ((msg.type & Router.Msg.TYPE_MASK) == 0)
             {
                 try
                 {
