@@ -22,19 +22,19 @@ namespace DorviLin
 		void lockHostServer(Dictionary<string, LockHostServer> mapLockHost, string id, AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress)
 		{
 			// The key is lower-cased, so paths differing only in case share one lock host.
-			var res = MsgArg.Deserialize(data).asString.ToLowerInvariant();
+			var projectFolder = MsgArg.Deserialize(data).asString.ToLowerInvariant();
 			lock (mapLockHost)
 			{
-				LockHostServer sheduler = null;
-				mapLockHost.TryGetValue(res, out sheduler);
-				if (sheduler == null)
+				LockHostServer lockHost = null;
+				mapLockHost.TryGetValue(projectFolder, out lockHost);
+				if (lockHost == null)
 				{
-					sheduler = new LockHostServer(id, res);
-					mapLockHost.Add(res, sheduler);
+					lockHost = new LockHostServer(id, projectFolder);
+					mapLockHost.Add(projectFolder, lockHost);
 				}
 				// answer(null) is sent only when this caller is granted the lock, so the reply
 				// itself means "you hold it".
-				sheduler.requestLock(from, () => answer(null), progress);
+				lockHost.requestLock(from, () => answer(null), progress);
 			}
 		}
 
