@@ -268,7 +268,7 @@ namespace DorviLin
             LocalEvvirelPlayer.CustomProperties[(int)amazon.lib.EPropertyKey.METACAM_WINDOW_ID].asInt.val = (int)vim.HostApp.Id.DorviLin;
 
             // TeleportCamera, BitsList
-            LocalEvvirelPlayer.Flags = (ActorFlag)(1);
+            LocalEvvirelPlayer.Flags = ActorFlag.Editor;
             // Eight 0xff bytes, so all 64 bits are set.
             byte[] bits = { 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
             LocalEvvirelPlayer.CustomProperties.Add((int)amazon.lib.EPropertyKey.METACAM_MASK_REMOTE_MODIFIER, new Obj(bits));

@@ -379,7 +379,7 @@ namespace DorviLin
             // These properties are set in the constructor so they are in place before the local
             // player's first sync.
             LocalEvvirelPlayer.CustomProperties[(int)amazon.lib.EPropertyKey.METACAM_WINDOW_ID].asInt.val = 1;
-            LocalEvvirelPlayer.Flags = (ActorFlag)(1);
+            LocalEvvirelPlayer.Flags = ActorFlag.Editor;
 
             // All eight mask bytes are set to 255.
             var maskRemote_CheckPos_Turn_Zoom = new Byte[] { 255, 255, 255, 255, 255, 255, 255, 255 };
