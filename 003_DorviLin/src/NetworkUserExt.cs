@@ -40,7 +40,7 @@ namespace DorviLin
         /// </summary>
         public bool update(out LitJson.JsonData data)
         {
-            var r = false;
+            var isDirty = false;
             data = new LitJson.JsonData();
             
             if (string.IsNullOrEmpty(this.UserId))
@@ -52,28 +52,28 @@ namespace DorviLin
             {
                 _UserId = this.UserId;
                 data[userId] = this.UserId;
-                r = true;
+                isDirty = true;
             }
 
             if (_IsLocal != this.IsLocal)
             {
                 _IsLocal = this.IsLocal;
                 data[isLocal] = this.IsLocal;
-                r = true;
+                isDirty = true;
             }
 
             if (_FirstName != this.FirstName)
             {
                 _FirstName = this.FirstName;
                 data[firstName] = this.FirstName;
-                r = true;
+                isDirty = true;
             }
 
             if (_LastName != this.LastName)
             {
                 _LastName = this.LastName;
                 data[lastName] = this.LastName;
-                r = true;
+                isDirty = true;
             }
 
             if (_CameraShare_StatePrev != this.CameraShare_StatePrev)
@@ -81,14 +81,14 @@ namespace DorviLin
                 _CameraShare_StatePrev = this.CameraShare_StatePrev;
                 // Enums are sent as their integer values.
                 data[cameraShare_StatePrev] = (int)this.CameraShare_StatePrev;
-                r = true;
+                isDirty = true;
             }
 
             if (_CameraShare_State != this.CameraShare_State)
             {
                 _CameraShare_State = this.CameraShare_State;
                 data[cameraShare_State] = (int)this.CameraShare_State;
-                r = true;
+                isDirty = true;
             }
 
             // The master is compared by reference, so a different object for the same user still
@@ -97,31 +97,31 @@ namespace DorviLin
             {
                 _CameraShare_Master = this.CameraShare_Master;
                 data[cameraShare_Master] = (object)this.CameraShare_Master != null ? this.CameraShare_Master.UserId : "";
-                r = true;
+                isDirty = true;
             }
 
             if (_CameraShare_JoinRequests != this.CameraShare_JoinRequests)
             {
                 _CameraShare_JoinRequests = this.CameraShare_JoinRequests;
                 data[cameraShare_JoinRequests] = this.CameraShare_JoinRequests;
-                r = true;
+                isDirty = true;
             }
 
             if (_CameraShare_Slaves != this.CameraShare_Slaves)
             {
                 _CameraShare_Slaves = this.CameraShare_Slaves;
                 data[cameraShare_Slaves] = this.CameraShare_Slaves;
-                r = true;
+                isDirty = true;
             }
 
             if (_CameraShare_SwapRequest != this.CameraShare_SwapRequest)
             {
                 _CameraShare_SwapRequest = this.CameraShare_SwapRequest;
                 data[cameraShare_SwapRequest] = this.CameraShare_SwapRequest;
-                r = true;
+                isDirty = true;
             }
 
-            return r;
+            return isDirty;
         }
 
         public NetworkUserExt(string userId, string firstName, string lastName, string avatarUrl, string eMail) :
