@@ -309,9 +309,9 @@ namespace BribeRo
         {
             // Only deletes the current revision when it is an IMPORTED branch, so calling this
             // after the branch is gone or switched does nothing.
-            ralveto.db.ProjectRev o = project.currentProjectRev;
-            if(o != null && o.branch_type == ralveto.db.ProjectBranchType.IMPORTED)
-                project.Prj4_deleteBranch(o, true);
+            ralveto.db.ProjectRev rev = project.currentProjectRev;
+            if(rev != null && rev.branch_type == ralveto.db.ProjectBranchType.IMPORTED)
+                project.Prj4_deleteBranch(rev, true);
         }
         // **********************************************************************************
         // **********************************************************************************
@@ -321,9 +321,9 @@ namespace BribeRo
             // Database errors are logged and returned as null, the same as no link being found.
             try
             {
-                using(ralveto.WorkingFolderDB ff = new ralveto.WorkingFolderDB())
+                using(ralveto.WorkingFolderDB db = new ralveto.WorkingFolderDB())
                 {
-                    return ff.FindCadLink(cad_id, cad_file_path);
+                    return db.FindCadLink(cad_id, cad_file_path);
                 }
             }
             catch(Exception ex)
@@ -347,9 +347,9 @@ namespace BribeRo
             relink = null;
             try
             {
-                using(ralveto.WorkingFolderDB ff = new ralveto.WorkingFolderDB())
+                using(ralveto.WorkingFolderDB db = new ralveto.WorkingFolderDB())
                 {
-                    ff.UpdateCadLink(import, out relink);
+                    db.UpdateCadLink(import, out relink);
                 }
             }
             catch(Exception ex)
@@ -363,9 +363,9 @@ namespace BribeRo
         {
             try
             {
-                using(ralveto.WorkingFolderDB ff = new ralveto.WorkingFolderDB())
+                using(ralveto.WorkingFolderDB db = new ralveto.WorkingFolderDB())
                 {
-                    ff.DeleteCadLink(import);
+                    db.DeleteCadLink(import);
                 }
             }
             catch(Exception ex)
