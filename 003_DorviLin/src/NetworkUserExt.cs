@@ -93,10 +93,10 @@ namespace DorviLin
 
             // The master is compared by reference, so a different object for the same user still
             // counts as a change. A null master is sent as an empty string.
-            if ((object)_CameraShare_Master != (object)this.CameraShare_Master)
+            if (_CameraShare_Master != this.CameraShare_Master)
             {
                 _CameraShare_Master = this.CameraShare_Master;
-                data[cameraShare_Master] = (object)this.CameraShare_Master != null ? this.CameraShare_Master.UserId : "";
+                data[cameraShare_Master] = this.CameraShare_Master != null ? this.CameraShare_Master.UserId : "";
                 isDirty = true;
             }
 
