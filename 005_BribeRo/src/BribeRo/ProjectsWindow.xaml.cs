@@ -228,7 +228,7 @@ namespace BribeRo
 						e.Result = null;
 					}
 				};
-				var path2 = p.Reference.FilePath;
+				var filePath = p.Reference.FilePath;
 				backgroundWorker.RunWorkerCompleted += (sender, e) => {
 					// Completion runs on the UI thread; results for a window that is no longer
 					// current are dropped.
@@ -256,7 +256,7 @@ namespace BribeRo
 					}
 					catch {} // ignore exception
 				};
-				backgroundWorker.RunWorkerAsync(path2);
+				backgroundWorker.RunWorkerAsync(filePath);
 			}
 
 			return bitmapProjectPreviewErr;
