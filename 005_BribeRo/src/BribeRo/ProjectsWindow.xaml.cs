@@ -114,7 +114,6 @@ namespace BribeRo
 				int indx = projectsIndexOf(item.Reference);
 				if(indx >= 0)
 				{
-					var item0=projects[indx];
 					// Replacing the element raises a Replace notification so the row rebinds to
 					// the new data.
 					projects[indx] = new UIProjectItem(item);
