@@ -475,7 +475,7 @@ public class AdvancedCamera : MonoBehaviour {
 		//vFOV
 		var d1 = (max.x - min.x) / (2 * Mathf.Tan(hor_fOV * 0.5f));
 
-		var d2 = (max.y - min.y) / (2 * Mathf.Tan((float)vert_FOV * 0.5f));
+		var d2 = (max.y - min.y) / (2 * Mathf.Tan(vert_FOV * 0.5f));
 
 
 		// The camera is placed at the larger of the width-fit and height-fit distances. The
@@ -610,7 +610,7 @@ public class AdvancedCamera : MonoBehaviour {
 		if (value < 1) {float r = end / 2 * value * value * value + start;
 			return r;}
 		value -= 2;
-		return (float)(end / 2d * ((double)value * (double)value * value + 2)) + start;
+		return (float)(end / 2d * ((double)value * value * value + 2)) + start;
 	}
 
 
@@ -636,7 +636,7 @@ public class AdvancedCamera : MonoBehaviour {
 		//vFOV
 		var d1 = (max.z - min.z) / (2 * Mathf.Tan(hor_fOV * 0.5f));
 
-		var d2 = (max.y - min.y) / (2 * Mathf.Tan((float)vert_FOV * 0.5f));
+		var d2 = (max.y - min.y) / (2 * Mathf.Tan(vert_FOV * 0.5f));
 
 
 		var distance = Mathf.Min(Mathf.Max(d1, d2), Mathf.Max(0, controlledCamera.farClipPlane-maxSide) );

@@ -555,7 +555,7 @@ public partial class CreateSheetPortManager : MonoBehaviour, IGestureHandler, IV
 	public void OnResized()
 	{
 		img.Image = VectorDocumentProcessor.Instance.AcquireMarkupTexture();
-		img.setPositionAndSize(new Rect(0f, 0f, (float)img.Image.width, (float)img.Image.height));
+		img.setPositionAndSize(new Rect(0f, 0f, img.Image.width, img.Image.height));
 		if (shouldRenderOnChangeRect || shouldRenderOnResize)
 		{
 			bUpdateRender = true;

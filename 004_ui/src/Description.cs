@@ -612,7 +612,7 @@ public class Description : MonoBehaviour
 		float maxHeight = parentHolder.getAbsoluteRectNonScaled().height;
 
 		// Example: parent height 700 gives (700-81-96)/48 ≈ 10.9 rows before scrolling.
-		float maxElementCount = (maxHeight - menuHeight - toolBoxHeight) / (float)rowHeight;
+		float maxElementCount = (maxHeight - menuHeight - toolBoxHeight) / rowHeight;
 
 		if (elementCount > maxElementCount)
 		{

@@ -118,7 +118,7 @@ public class GUIMarkerEditWatchers : MonoBehaviour, iEditInfo, IToggleVisibilty
 
     void AddItem(TeamUser user)
     {
-        var control = (GameObject)Instantiate(watcherPrefab.gameObject);
+        var control = Instantiate(watcherPrefab.gameObject);
         control.transform.parent = watchersContainer.transform;
         // Named by its index, which matches the sorted position because user2control grows by one
         // per item.

@@ -96,7 +96,7 @@ public class GUIMarkerSelectUser : MonoBehaviour, iEditInfo, IToggleVisibilty
 
         foreach (var user in users)
         {
-            var control = (GameObject)Instantiate(assigneePrefab.gameObject);
+            var control = Instantiate(assigneePrefab.gameObject);
             control.transform.parent = assigneesContainer.transform;
             iGUIHelper.NameByOrder(control, toggleUsers.Count);
 
