@@ -607,8 +607,7 @@ public class AdvancedCamera : MonoBehaviour {
 	private static float easeInOutCubic(float start, float end, float value) {
 		value /= .5f;
 		end -= start;
-		if (value < 1) {float r = end / 2 * value * value * value + start;
-			return r;}
+		if (value < 1) {return end / 2 * value * value * value + start;}
 		value -= 2;
 		return (float)(end / 2d * ((double)value * value * value + 2)) + start;
 	}
@@ -695,8 +694,7 @@ public class AdvancedCamera : MonoBehaviour {
 	}
 
 	private float GetMaxSide(Vector3 min, Vector3 max) {
-		var maxSide = Mathf.Max(Mathf.Max((max.y - min.y), (max.x - min.x)), Mathf.Max((max.y - min.y), (max.z - min.z)));
-		return maxSide;
+		return Mathf.Max(Mathf.Max((max.y - min.y), (max.x - min.x)), Mathf.Max((max.y - min.y), (max.z - min.z)));
 	}
 
 	public void cameraFit() {

@@ -172,9 +172,7 @@ public class DocumentView
 
         Vector2 viewSize = new Vector2(aux.UnityHelpers.ui3ScreenWidth / initialSize.x, aux.UnityHelpers.ui3ScreenHeight / initialSize.y) / Zoom;
 
-        Rect uv = new Rect(viewPos - viewSize * 0.5f, viewSize);
-
-        return uv;
+        return new Rect(viewPos - viewSize * 0.5f, viewSize);
     }
 
     public float GetPointsWidth()

@@ -193,8 +193,7 @@ public class IglooCamera : MonoBehaviour {
 	{		
 		// Integer division means camera counts that do not divide 360 leave a gap. For example, 7
 		// cameras end up 51 degrees apart.
-		float _cameraRotationY = (360 / numberOfCameras) * (currentCam) + rotationOffset;
-		return _cameraRotationY;
+		return (360 / numberOfCameras) * (currentCam) + rotationOffset;
 	}
 	
 	public void fieldOfViewSet (IglooFieldOfView _iglooFieldOfView)

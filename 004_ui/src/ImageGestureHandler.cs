@@ -167,9 +167,7 @@ public class ImageGestureHandler : MonoBehaviour, IGestureHandler, IZoomButtonsH
 		// Both edges inside or both outside: no shift.
 		if ( Mathf.Sign(delta1) == Mathf.Sign(delta2) ) return 0f;
 		// need move image along X only @!!!!!
-		float delta = Mathf.Sign(delta1) * Mathf.Min( Mathf.Abs(delta1), Mathf.Abs(delta2) );
-
-		return delta;
+		return Mathf.Sign(delta1) * Mathf.Min( Mathf.Abs(delta1), Mathf.Abs(delta2) );
 	}
     /// <summary>
     /// Snaps any coordinate within plus or minus 2 to exactly -2, 0 or 2, following the sign of

@@ -77,14 +77,12 @@ public class LegacySheetView : MonoBehaviour, ISheetView
 
 								public bool ZoomGesture(Vector2 center, float value)
 								{
-																bool ret = sheetPreview.ZoomGesture(center, value);
-																return ret;
+																return sheetPreview.ZoomGesture(center, value);
 								}
 
 								public bool ZoomWheel(Vector2 center, float value)
 								{
-																bool ret = sheetPreview.ZoomWheel(center, value);
-																return ret;
+																return sheetPreview.ZoomWheel(center, value);
 								}
 
 								public bool Click(Vector2 mouse) { return sheetPreview.Click(mouse); }
@@ -105,8 +103,7 @@ public class LegacySheetView : MonoBehaviour, ISheetView
 
 								public bool DragStart(Vector2 mouseFrom, Vector2 delta)
 								{
-																bool ret = sheetPreview.DragStart(mouseFrom, delta);
-																return ret;
+																return sheetPreview.DragStart(mouseFrom, delta);
 								}
 
 								public void Drag(Vector2 mouse, Vector2 delta)

@@ -72,9 +72,7 @@ public class LocationService : MonoBehaviour
         Vector3 minAABB = bvh.m_bvhAabbMin;
         Vector3 maxAABB = bvh.m_bvhAabbMax;
 
-        Vector3 size = maxAABB - minAABB;
-
-        return size;
+        return maxAABB - minAABB;
     }
 
     IEnumerator StartTracking(Action<bool> onTrackingStarted)
