@@ -52,7 +52,7 @@ public class ListViewBuilder2<M, V> : MonoBehaviour where M: IViewModel5<V> wher
 	[SerializeField]
 	bool listIsDirty;
 
-	//Spacing for important elements of the list - VIMTT-1541
+	//Spacing for important elements of the list
 	[SerializeField]
 	protected int top = 0;
 	[SerializeField]
