@@ -24,8 +24,8 @@ public class DocumentView
 
     private Action<DocumentView> OnOpened;
 
-    private float minZoom = 0.25f;   // zoom out limit for navigation
-    private float maxZoom = 50f;    // zoom in limit for navigation
+    private float minZoom = defaultMinZoom;   // zoom out limit for navigation
+    private float maxZoom = defaultMaxZoom;    // zoom in limit for navigation
 
     private const float defaultMaxZoom = 50f;
     private const float defaultMinZoom = 0.25f;
