@@ -929,19 +929,19 @@ public class AdvancedCamera : MonoBehaviour {
 			// The 3D-mouse translation is 30 units/s, or 90 in helicopter mode. Helicopter mode
 			// moves in the rig's frame; the other modes move in the camera's frame.
 			var speed = (navigateSpaceWareMode == Navigation3dConnexionModeEnum.Helicopter ? 30f  * 3 : 30f) * Time.deltaTime;
-			var mvmd = new Vector3(speed * spaceWareMoveEvent.move.x, speed * spaceWareMoveEvent.move.y, speed * spaceWareMoveEvent.move.z);
+			var translation = new Vector3(speed * spaceWareMoveEvent.move.x, speed * spaceWareMoveEvent.move.y, speed * spaceWareMoveEvent.move.z);
 
 			if (navigateSpaceWareMode == Navigation3dConnexionModeEnum.Object)
-				mvmd *= -1;
+				translation *= -1;
 
 			if (navigateSpaceWareMode == Navigation3dConnexionModeEnum.Helicopter) {
-				mvmd = _transform.TransformDirection(mvmd);
+				translation = _transform.TransformDirection(translation);
 			}
 			else {
-				mvmd = _cameraTransform.TransformDirection(mvmd);
+				translation = _cameraTransform.TransformDirection(translation);
 			}
 
-			Move(mvmd);
+			Move(translation);
 		}
 
 		// The motor drives walking only. It is toggled only when its state disagrees with the fly
@@ -1125,10 +1125,10 @@ public class AdvancedCamera : MonoBehaviour {
 				}
 
 				// we want it to get linearly bigger when we zoom out
-				var mvmd = new Vector3(-mouseMove.pixelDelta.x * delX, -mouseMove.pixelDelta.y * delY, 0.0f);
+				var translation = new Vector3(-mouseMove.pixelDelta.x * delX, -mouseMove.pixelDelta.y * delY, 0.0f);
 
-				mvmd = _cameraTransform.TransformDirection(mvmd);
-				_transform.position += mvmd;
+				translation = _cameraTransform.TransformDirection(translation);
+				_transform.position += translation;
 				OnPositionChanged(_transform.position);
 			}
 		}
@@ -1163,9 +1163,9 @@ public class AdvancedCamera : MonoBehaviour {
 				forward = forward.normalized;
 
 
-				var mvmd = forward * normalizedMouseOffset.y * Time.deltaTime * 70.0f;
+				var translation = forward * normalizedMouseOffset.y * Time.deltaTime * 70.0f;
 
-				_transform.position += mvmd;
+				_transform.position += translation;
 				OnPositionChanged(_transform.position);
 			}
 			else if (navigateSubMode == SceneNavigationSubModeEnum.NavisMove) {
@@ -1184,19 +1184,19 @@ public class AdvancedCamera : MonoBehaviour {
 
 		if (spaceWareMoveEvent != null) {
 			var speed = (navigateSpaceWareMode == Navigation3dConnexionModeEnum.Helicopter ? 30f  * 3 : 30f) * Time.deltaTime;
-			var mvmd = new Vector3(speed * spaceWareMoveEvent.move.x, speed * spaceWareMoveEvent.move.y, speed * spaceWareMoveEvent.move.z);
+			var translation = new Vector3(speed * spaceWareMoveEvent.move.x, speed * spaceWareMoveEvent.move.y, speed * spaceWareMoveEvent.move.z);
 
 			if (navigateSpaceWareMode == Navigation3dConnexionModeEnum.Object)
-				mvmd *= -1;
+				translation *= -1;
 
 			if (navigateSpaceWareMode == Navigation3dConnexionModeEnum.Helicopter) {
-				mvmd = _transform.TransformDirection(mvmd);
+				translation = _transform.TransformDirection(translation);
 			}
 			else {
-				mvmd = _cameraTransform.TransformDirection(mvmd);
+				translation = _cameraTransform.TransformDirection(translation);
 			}
 
-			_transform.position += mvmd;
+			_transform.position += translation;
 			OnPositionChanged(_transform.position);
 		}
 	}

@@ -10,33 +10,33 @@ using aux;
 public class ApplicationQuitter : MonoBehaviour
 {
     public static ApplicationQuitter Instance { get { return aux.Singleton<ApplicationQuitter>.Instance; } }
-    private Action ctr = null;
+    private Action onQuit = null;
     public event Action OnQuit
     {
         add
         {
             // Lock-free subscribe: retry until no other thread replaced the delegate between the
             // read and the swap, so concurrent adds are never lost.
-            Action handler = ctr;
-            Action defaultHandler;
+            Action handler = onQuit;
+            Action expected;
             do
             {
-                defaultHandler = handler;
-                handler = System.Threading.Interlocked.CompareExchange(ref ctr, (Action) Delegate.Combine(defaultHandler, value), handler);
+                expected = handler;
+                handler = System.Threading.Interlocked.CompareExchange(ref onQuit, (Action) Delegate.Combine(expected, value), handler);
             }
-            while (handler != defaultHandler);
+            while (handler != expected);
         }
         remove
         {
             // Same compare-and-swap loop as add, so a concurrent add or remove is not overwritten.
-            Action handler = ctr;
-            Action defaultHandler;
+            Action handler = onQuit;
+            Action expected;
             do
             {
-                defaultHandler = handler;
-                handler = System.Threading.Interlocked.CompareExchange(ref ctr, (Action) Delegate.Remove(defaultHandler, value), handler);
+                expected = handler;
+                handler = System.Threading.Interlocked.CompareExchange(ref onQuit, (Action) Delegate.Remove(expected, value), handler);
             }
-            while (handler != defaultHandler);
+            while (handler != expected);
         }
     }
     /// <summary>
@@ -69,9 +69,9 @@ public class ApplicationQuitter : MonoBehaviour
             var question = string.Format(UserText.QuestionSaveProjetChanges, LoadedProject.Instance.Title);
             Trace.Confirmation(question, UserText.Sync, UserText.DontSync, Answer);
         }
-        else if (ctr != null)
+        else if (onQuit != null)
         {
-            ctr();
+            onQuit();
         }
     }
 

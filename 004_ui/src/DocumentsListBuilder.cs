@@ -222,12 +222,12 @@ public class DocumentsListBuilder : MonoBehaviour
 			// at least as wide as the viewport.
 			if (pos.x < sc1.viewport.rect.width - sc1.content.rect.width)
 			{
-				var xxx = sc1.content.anchoredPosition;
+				var clampedPos = sc1.content.anchoredPosition;
 				var max = sc1.viewport.rect.width - sc1.content.rect.width;
 				if (max <= 0)
 				{
-					xxx.x = max;
-					sc1.content.anchoredPosition = xxx;
+					clampedPos.x = max;
+					sc1.content.anchoredPosition = clampedPos;
 				}
 			}
 		}

@@ -215,14 +215,14 @@ public static class Extension
     /// </summary>
     public static UnityEngine.Vector3 transformSectionPlane(this UnityEngine.Matrix4x4 t, vim.SPlane plane, out float dist)
     {
-        Vector3 pvn = plane.normal.toUnity2();
-        Vector3 p = -pvn*plane.dist;
+        Vector3 normal = plane.normal.toUnity2();
+        Vector3 p = -normal*plane.dist;
         p = t.MultiplyPoint(p);
         // The normal goes through MultiplyVector, so it is not renormalised; a transform with
         // scale leaves it non-unit and scales the returned distance with it.
-        pvn = t.MultiplyVector(pvn);
-        dist = Vector3.Dot(-p, pvn);
-        return pvn;
+        normal = t.MultiplyVector(normal);
+        dist = Vector3.Dot(-p, normal);
+        return normal;
     }  
     
     /// <summary>
