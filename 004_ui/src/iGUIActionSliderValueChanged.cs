@@ -29,8 +29,8 @@ public class iGUIActionSliderValueChanged : iGUIAction {
             }
         } else if( caller is iGUIIntHorizontalSlider ) {
             var slider = caller as iGUIIntHorizontalSlider;
-            // Casts to float stop integer division from rounding every fraction down to 0.
-            float percent = Mathf.Max( 0, ( float ) ( slider.value - slider.min ) / ( float ) ( slider.max - slider.min ) );
+            // The cast to float stops integer division from rounding every fraction down to 0.
+            float percent = Mathf.Max( 0, ( float ) ( slider.value - slider.min ) / ( slider.max - slider.min ) );
             target.setWidth( percent );
             if( target.rect.width < 30 ) {
                 target.setWidth( 30 );
@@ -41,7 +41,7 @@ public class iGUIActionSliderValueChanged : iGUIAction {
             target.setHeight( percent );
         } else if( caller is iGUIIntVerticalSlider ) {
             var slider = caller as iGUIIntVerticalSlider;
-            float percent = Mathf.Max( 0, ( float ) ( slider.value - slider.min ) / ( float ) ( slider.max - slider.min ) );
+            float percent = Mathf.Max( 0, ( float ) ( slider.value - slider.min ) / ( slider.max - slider.min ) );
             target.setHeight( percent );
         }
     }
