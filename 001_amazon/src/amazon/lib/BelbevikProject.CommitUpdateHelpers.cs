@@ -7,7 +7,7 @@ using ralveto.db;
 
 namespace amazon.lib
 {
-    // Members the v4 commit and update paths (BelbevikProject.5/.6) call.
+    // Members the v4 commit and update paths (BelbevikProject.CommitV4 and .UpdateV4AndRequestContent) call.
     partial class BelbevikProject
     {
         private string lastError;

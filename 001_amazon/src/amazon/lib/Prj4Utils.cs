@@ -6,7 +6,7 @@ using vim;
 
 namespace amazon.lib
 {
-    // Helpers of the v4 commit, upload and update paths (BelbevikProject.4/.5/.6).
+    // Helpers of the v4 commit, upload and update paths (BelbevikProject.RightsCheckAndUploadQueue, .CommitV4, .UpdateV4AndRequestContent).
 
     internal static class Config
     {
