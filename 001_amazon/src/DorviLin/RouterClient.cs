@@ -69,16 +69,16 @@ namespace DorviLin
                 // the payload length as 4 little-endian bytes. A 300-byte payload gives 2C 01 00
                 // 00 in bytes 4 to 7.
                 byte[] header = new byte[8];
-                header[0] = (byte)((int)msg.type & 0xFF);
-                header[1] = (byte)((int)(msg.peer_id) & 0xFF);
-                header[2] = (byte)((int)(msg.src_peer_id) & 0xFF);
-                header[3] = (byte)((int)(msg.dest_peer_id) & 0xFF);
-                header[4] = (byte)((int)(length & (int)0xFF));
-                header[5] = (byte)((int)((length >> 8) & (int)0xFF));
-                header[6] = (byte)((int)((length >> 16) & (int)0xFF));
+                header[0] = (byte)(msg.type & 0xFF);
+                header[1] = (byte)(msg.peer_id & 0xFF);
+                header[2] = (byte)(msg.src_peer_id & 0xFF);
+                header[3] = (byte)(msg.dest_peer_id & 0xFF);
+                header[4] = (byte)(length & 0xFF);
+                header[5] = (byte)((length >> 8) & 0xFF);
+                header[6] = (byte)((length >> 16) & 0xFF);
                 // The top bit of the length is masked off, so a frame can carry at most 0x7FFFFFFF
                 // payload bytes, and read() applies the same mask.
-                header[7] = (byte)((int)((length >> 24) & (int)0x7F));
+                header[7] = (byte)((length >> 24) & 0x7F);
                 UInt32 written = 0;
                 if (!Utils.WriteFile(pipe_out, header, (UInt32)header.Length, ref written, IntPtr.Zero))
                 {
@@ -144,11 +144,11 @@ namespace DorviLin
                 msg.peer_id = msg.buf[1];
                 msg.src_peer_id = msg.buf[2];
                 msg.dest_peer_id = msg.buf[3];
-                int length = msg.buf[4] & (int)0xFF;
-                length |= (msg.buf[5] << 8) & (int)0xFF00;
-                length |= (msg.buf[6] << 16) & (int)0xFF0000;
+                int length = msg.buf[4] & 0xFF;
+                length |= (msg.buf[5] << 8) & 0xFF00;
+                length |= (msg.buf[6] << 16) & 0xFF0000;
                 // This mirrors the writer's 0x7F mask, so the decoded length is never negative.
-                length |= ((int)(msg.buf[7] << 24) & (int)0x7F000000);
+                length |= ((msg.buf[7] << 24) & 0x7F000000);
                 if (length != 0)
                 {
                     msg.buf = new byte[length];

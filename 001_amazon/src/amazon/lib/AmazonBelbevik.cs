@@ -37,7 +37,7 @@ namespace amazon.lib
 			Changes sectionChanges;
 			if (categoryMap == null || !categoryMap.TryGetValue(name, out sectionChanges))
 				return null;
-			var res = new HashSet<ulong>((IEqualityComparer<ulong>)vim.UInt64Comparer.Instance);
+			var res = new HashSet<ulong>(vim.UInt64Comparer.Instance);
 			var changes = sectionChanges == null ? null : sectionChanges.inserted;
 			if (changes == null)
 				return res;

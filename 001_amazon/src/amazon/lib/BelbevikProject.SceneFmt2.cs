@@ -81,7 +81,7 @@ namespace amazon.lib
                         inputHash = Hash.stream(0, sceneStream, buff);
                     }
 
-                    ulong outputHash = (ulong)Hash.file(0, tempSceneFilePath, -1, buff);
+                    ulong outputHash = Hash.file(0, tempSceneFilePath, -1, buff);
                     if (outputHash == inputHash)
                     {
                         return Result.NotModified;
@@ -666,7 +666,7 @@ namespace amazon.lib
                         EndDownloadFile(currentSceneResult);
 
                         _GetSceneFmt2_Inflate(temp, "scene" + currentRemoteRevision, buff);
-                        ulong remoteSceneCheckSum = (ulong)Hash.file(0, temp + "scene" + currentRemoteRevision, -1, buff);
+                        ulong remoteSceneCheckSum = Hash.file(0, temp + "scene" + currentRemoteRevision, -1, buff);
                         // If the local scene is identical to the remote one, nothing is uploaded.
                         if (remoteSceneCheckSum == fixerScene)
                         {
@@ -854,7 +854,7 @@ namespace amazon.lib
                 else
                 {
                     // Plain File blobs are hashed as written, and their ratio is fixed at 1.
-                    remoteBlobData.hash = (ulong)Hash.file(0, fileNamePrefix + remoteBlobData.path + fileNameSuffix, -1, buff);
+                    remoteBlobData.hash = Hash.file(0, fileNamePrefix + remoteBlobData.path + fileNameSuffix, -1, buff);
                     remoteBlobData.CompressedRatio = 1.0f;
                 }
             }

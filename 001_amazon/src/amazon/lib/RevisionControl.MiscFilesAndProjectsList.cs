@@ -315,7 +315,7 @@ public static partial class RevisionControl {
             // The running sum is capped at projectSize; with a size of 100 and revisions of 60 and
             // 70 the result is 100, not 130.
             if (computedSize < projectSize) {
-                computedSize += (long)revision.desc.size;
+                computedSize += revision.desc.size;
                 if (computedSize > projectSize) {
                     computedSize = projectSize;
                 }
@@ -383,7 +383,7 @@ public static partial class RevisionControl {
                 }
                 //-----------------------------------------------------------------------------------
                 if (progArgs != null) {
-                    (progArgs as BelbevikProgressArgs).SetValue(1);
+                    progArgs.SetValue(1);
                 }
             }
             List<ralveto.Project.MiscFileItem> vil = vim.MiscFilesAPI.Instance.GetAllLoaded(ralveto.Project.FileType.VIEWPOINT);

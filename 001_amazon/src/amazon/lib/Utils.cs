@@ -183,7 +183,7 @@ namespace amazon.lib
                                 prj2 as BelbevikProject, null, progress.Child(commit_step)
                             , true
                             );
-                            if ((int)r1.res == 0)
+                            if (r1.res == 0)
                             {
                                 prj2.Prj4_FixConvertCloudProject2to4();
                             }
@@ -366,7 +366,7 @@ namespace amazon.lib
                 }
                 prj4.Close();
                 // it is saved under VS, now try to open result project
-                if ((int)r.res == 0)
+                if (r.res == 0)
                 {
                     prj2.storage.Close();
                     prj2.storage = ralveto.FolderStorage.Open(p4Folder);
@@ -1476,7 +1476,7 @@ namespace amazon.lib
                         c = (int)rem;
                     }
 
-                    var ret = ss.Read(buff, 0, (int)c);
+                    var ret = ss.Read(buff, 0, c);
                     if (ret != c)
                     {
                         throw new IOException(string.Format("'{2}' : bytes readed({0}) != count required({1})",
@@ -1504,7 +1504,7 @@ namespace amazon.lib
                     c = (int)length;
                 }
 
-                var ret = from.Read(buff, 0, (int)c);
+                var ret = from.Read(buff, 0, c);
                 if (ret != c)
                 {
                     throw new IOException(string.Format("convertViewerSceneTo4_copy : bytes readed({0}) != count required({1})",
@@ -1638,7 +1638,7 @@ namespace amazon.lib
 
                     for (int i = 0; i < 3; ++i)
                     {
-                        w.Write((float)scales[i]);
+                        w.Write(scales[i]);
                     }
                     for (int i = 0; i < 3; ++i)
                     {
@@ -1795,7 +1795,7 @@ namespace amazon.lib
 
                     for (int i = 0; i < 3; ++i)
                     {
-                        w.Write((float)scales[i]);
+                        w.Write(scales[i]);
                     }
                     for (int i = 0; i < 3; ++i)
                     {
@@ -2123,7 +2123,7 @@ namespace amazon.lib
                                             project_revision_id, dbc, sheet, path
                                             );
                                     });
-                                    if ((int)r1.res != (int)Result.Ok)
+                                    if (r1.res != (int)Result.Ok)
                                     {
                                         dbc.Rollback();
                                         return r1;
@@ -2782,7 +2782,7 @@ namespace amazon.lib
                             if (s.ElapsedMilliseconds >= startLogAfter || p0 != lastProgressValue)
                             {
                                 lastProgressValue = p0;
-                                startLogAfter = (int)(15000); // trace every 15s
+                                startLogAfter = 15000; // trace every 15s
                                 if (s.ElapsedMilliseconds >= startLogAfter)
                                 {
                                     s.Reset();

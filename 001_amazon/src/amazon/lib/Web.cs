@@ -3572,7 +3572,7 @@ namespace amazon.lib
                 {
                     res = RevisionControl.Try(() => 
                         {
-                            var responseFromServer = (string)func.EndInvoke(ar);
+                            var responseFromServer = func.EndInvoke(ar);
                             return Result.OK;
                         }, "RequestDownloadStream", 1);
 
