@@ -262,8 +262,7 @@ namespace amazon.lib
 
 		static string getChunkData(Chunk chunk)
 		{
-			var str_data = LitJson.JsonMapper.ToJson(chunk);
-			return str_data;
+			return LitJson.JsonMapper.ToJson(chunk);
 		}
 
 		internal static string Serialize(Scene scene)
@@ -273,8 +272,7 @@ namespace amazon.lib
 			LitJson.JsonMapper.ToJson(scene, jsonWriterVim);
 			// These are the same characters GetChangedChunks trims, so serialized scenes compare
 			// alike.
-			var at_least_one_jsonline = jsonWriterVim.ToString().TrimEnd(spaces_and_zero_char);
-			return at_least_one_jsonline;
+			return jsonWriterVim.ToString().TrimEnd(spaces_and_zero_char);
 		}
 
 		internal static T Deserialize<T>(string str)

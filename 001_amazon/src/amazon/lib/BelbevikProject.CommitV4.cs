@@ -929,8 +929,7 @@ namespace amazon.lib {
         }
       }
 
-      var res2 = _updateV4(fromRevisionNum, toRevisionNum, progress, true);
-      return res2;
+      return _updateV4(fromRevisionNum, toRevisionNum, progress, true);
     }
 
     private void registerCloudContent(SQLiteConnection dbc, Project.IContent content) {

@@ -912,8 +912,7 @@ namespace amazon.lib {
 
 
 		internal static IDisposable Lock(string bucketName) {
-			var locker = new ProjectLocker(bucketName);
-			return locker;
+			return new ProjectLocker(bucketName);
 		}
 		internal static Result Unlock(string bucketName) {
 			Result result;

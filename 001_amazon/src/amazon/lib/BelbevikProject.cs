@@ -230,8 +230,7 @@ namespace amazon.lib
 				return Result.InternalError;
 			}
 
-			Result result = s3AsyncResult.EndInvoke();
-			return result;
+			return s3AsyncResult.EndInvoke();
 		}
 		#region Categories
 		private IDictionary<string, HashSet<ulong>> categoryChunks;

@@ -946,9 +946,7 @@ namespace amazon.lib
         }
         static Result MiscFilesDiff(int revA, int revB, IDictionary<string, ralveto.difference.Changes> categoryMap)
         {
-            var miscRes = Result.OK;
-
-            return miscRes;
+            return Result.OK;
         }
         static Result ScenesDiff(BelbevikProject project, int revA, int revB, ref IDictionary<string, ralveto.difference.Changes> categoryMap)
         {

@@ -33,8 +33,7 @@ namespace amazon.lib
             public static string GetCrashReportReqFileName()
             {
                 string commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                string res = Path.Combine(Path.Combine(commonAppData, HostApp.AppName), "crash_req.txt");
-                return res;
+                return Path.Combine(Path.Combine(commonAppData, HostApp.AppName), "crash_req.txt");
             }
 
             static object crashreportRequestLock = new object();
@@ -724,7 +723,7 @@ namespace amazon.lib
                     getTrackInfo(tracksData, Path.GetFileName(it.name), out durationSec, out firstFrame);
                 }
 
-                SMiscFileItem item = new SMiscFileItem()
+                return new SMiscFileItem()
                 {
                     belbevik_id = -1,
                     Title = Path.GetFileName(it.name),
@@ -740,8 +739,6 @@ namespace amazon.lib
                     durationSec = durationSec,
                     firstFrame = firstFrame
                 };
-
-                return item;
             }
 
             /// <summary>
@@ -786,7 +783,7 @@ namespace amazon.lib
 
                 int size = 120;
 
-                SMiscFileItem item = new SMiscFileItem()
+                return new SMiscFileItem()
                 {
                     belbevik_id = -1,
                     Title = sheetName,
@@ -798,8 +795,6 @@ namespace amazon.lib
 
                     created = it.date.ToUniversalTime()
                 };
-
-                return item;
             }
 
             /// <summary>
@@ -988,8 +983,7 @@ namespace amazon.lib
                     op.projectReference.BucketName);
                 // The server removal result is not checked; only the storage delete result is
                 // returned.
-                var ret = S3Sample.DeleteObjects(list);
-                return ret;
+                return S3Sample.DeleteObjects(list);
             }
 
             /// <summary>

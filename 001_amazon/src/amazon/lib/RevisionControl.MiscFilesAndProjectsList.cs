@@ -571,8 +571,7 @@ public static partial class RevisionControl {
         }
         res = tmp_res;
 
-        List<ralveto.Project.MiscFileItem> items = new List<ralveto.Project.MiscFileItem>(vim.MiscFilesAPI.Instance.GetAllLoaded(type));
-        return items;
+        return new List<ralveto.Project.MiscFileItem>(vim.MiscFilesAPI.Instance.GetAllLoaded(type));
     }
 
 

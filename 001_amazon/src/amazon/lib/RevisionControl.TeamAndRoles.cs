@@ -601,11 +601,10 @@ namespace amazon.lib {
                 }
                 return res;
             }, "doProjectTeamInvite");
-            ProjectTeamInviteResult ret = new ProjectTeamInviteResult() {
+            return new ProjectTeamInviteResult() {
                 res = resinfo,
                 messages = null
             };
-            return ret;
         }
         /// <summary>
         /// Builds one message from the users under `key`. `text1` goes before the names when

@@ -283,8 +283,7 @@ namespace amazon.lib
             {
                 lock (tickers)
                 {
-                    bool res = tickers.Remove(ticker);
-                    return res;
+                    return tickers.Remove(ticker);
                 }
             }
             bool endWaitCancel(Work work)
@@ -758,8 +757,7 @@ namespace amazon.lib
                     // error, and nothing is sent.
                     return new ResultInfo(Result.Ok_Continue);
                 }
-                var ansR = Web.Stats.TrackEvent(com);
-                return ansR;
+                return Web.Stats.TrackEvent(com);
             }
         }
 

@@ -1505,8 +1505,7 @@ namespace amazon.lib
 
             public Item CreateFor(objType t)
             {
-                Item res = new Item(progress, getStep(t), c[(int)t]);
-                return res;
+                return new Item(progress, getStep(t), c[(int)t]);
             }
 
             public class Item

@@ -2941,8 +2941,7 @@ namespace amazon.lib
                             }
                         }
                     }
-                    var r_save = saveViewerScene4(prj, useLossyCompression);
-                    return r_save;
+                    return saveViewerScene4(prj, useLossyCompression);
                 }, "saveViewerScene4");
                 if (r2.IsOk)
                 {

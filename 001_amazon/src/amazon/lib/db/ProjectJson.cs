@@ -112,14 +112,12 @@ namespace amazon.lib.db
         {
             // The integer type is cast straight to ContentType with no range check, so an unknown
             // server value becomes an undefined enum member instead of failing.
-            var res = new Content()
+            return new Content()
             {
                 uuid = uuid,
                 content_type = (ContentType)type,
                 location = UtilsJson.LocationToBytes(location),
             };
-
-            return res;
         }
     }
 
@@ -150,14 +148,12 @@ namespace amazon.lib.db
         {
             // The integer type is cast to DocumentType unchecked, and revision_uuid from the
             // server is not carried into Document.
-            var res = new Document()
+            return new Document()
             {
                 uuid = uuid,
                 external_uuid = external_uuid,
                 type = (DocumentType)type
             };
-
-            return res;
         }
     }
 
@@ -197,15 +193,13 @@ namespace amazon.lib.db
         {
             // type and subtype are cast unchecked, so values outside the enums pass through as
             // undefined members.
-            var res = new DocumentContent()
+            return new DocumentContent()
             {
                 uuid = uuid,
                 type = (DocumentContentType)type,
                 sub_type = (DocumentContentSubType)subtype,
                 location = UtilsJson.LocationToBytes(location),
             };
-
-            return res;
         }
     }
 
@@ -242,14 +236,12 @@ namespace amazon.lib.db
         public DocumentPart get()
         {
             // The type cast is unchecked and revision_uuid is dropped.
-            var res = new DocumentPart()
+            return new DocumentPart()
             {
                 uuid = uuid,
                 external_uuid = external_uuid,
                 type = (DocumentPartType)type
             };
-
-            return res;
         }
     }
 
@@ -288,15 +280,13 @@ namespace amazon.lib.db
         {
             // This reuses DocumentContentType and DocumentContentSubType, the same enums as
             // document content, so part content and document content share one numbering.
-            var res = new DocumentPartContent()
+            return new DocumentPartContent()
             {
                 uuid = uuid,
                 type = (DocumentContentType)type,
                 sub_type = (DocumentContentSubType)subtype,
                 location = UtilsJson.LocationToBytes(location),
             };
-
-            return res;
         }
     }
 
