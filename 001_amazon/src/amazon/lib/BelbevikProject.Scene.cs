@@ -567,7 +567,6 @@ namespace amazon.lib
             catch { }
             if (res2 == Result.Ok)
             {
-                string sssName = sceneRevision.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 string projectName = "scene";
                 GetScreenshotFunc s = getScreenShot;
                 ScreenshotInfo[] screenshots = s(projectName, null);
