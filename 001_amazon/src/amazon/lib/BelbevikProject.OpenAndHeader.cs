@@ -935,7 +935,7 @@ namespace amazon.lib {
 		}
 
 
-		void sd() {
+		void compressTaskDone() {
 			Log.Write("numCompressTasks {0}->{1}", uploadState.numCompressTasks, uploadState.numCompressTasks - 1);
 			// Decrements atomically because compress tasks finish on other threads. The logged
 			// values may already be stale by then.
@@ -947,7 +947,7 @@ namespace amazon.lib {
 		/// Deletes every diff branch row and stops at the first deletion that fails. Rows deleted
 		/// before that point stay deleted.
 		/// </summary>
-		private ResultInfo se(SQLiteConnection dbc) {
+		private ResultInfo deleteDiffBranches(SQLiteConnection dbc) {
 			var dr = dbc.Table<ralveto.db.ProjectRev>().Where(row=>row.branch_type == ralveto.db.ProjectBranchType.BRANCH_DIFF);
 			if (dr != null) {
 				foreach (var r in dr) {

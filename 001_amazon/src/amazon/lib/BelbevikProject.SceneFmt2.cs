@@ -610,8 +610,8 @@ namespace amazon.lib
                 {
                     currentBlobIndex = 0;
                     fs = _PutSceneFmt2_nextFile(false, null, temp, blobNameTexs_dxt, sceneDef_Destination, ref currentBlobIndex, out currentFileName, buff);
-                    var texs_adsf = srcSceneDef.textures_dxt;
-                    foreach (var item in texs_adsf)
+                    var texs_dxt = srcSceneDef.textures_dxt;
+                    foreach (var item in texs_dxt)
                     {
                         _PutSceneFmt2_entryCopy(fst, item.storage, fs, buff, sceneDef_Destination.Count - 1);
                         if (fs.Position > maxFileSize)
@@ -627,8 +627,8 @@ namespace amazon.lib
                 {
                     currentBlobIndex = 0;
                     fs = _PutSceneFmt2_nextFile(false, null, temp, blobNameTexs_pvrtc, sceneDef_Destination, ref currentBlobIndex, out currentFileName, buff);
-                    var texs_qwer = srcSceneDef.textures_pvrtc;
-                    foreach (var item in texs_qwer)
+                    var texs_pvrtc = srcSceneDef.textures_pvrtc;
+                    foreach (var item in texs_pvrtc)
                     {
                         _PutSceneFmt2_entryCopy(fst, item.storage, fs, buff, sceneDef_Destination.Count - 1);
                         if (fs.Position > maxFileSize)

@@ -453,14 +453,14 @@ namespace amazon.lib
         /// <summary>
         /// Cancellation is flagged only in the App and Player runtimes; other runtimes ignore it.
         /// </summary>
-        static void td()
+        static void setCanceled()
         {
             if (HostApp.runtime == HostApp.Runtime.App || HostApp.runtime == HostApp.Runtime.Player)
             {
                 BelbevikProgressArgs.Canceled = true;
             }
         }
-        static void ti()
+        static void resetScoreCounter()
         {
             ScoreCounter.Reset();
         }
