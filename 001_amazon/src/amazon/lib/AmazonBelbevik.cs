@@ -60,14 +60,14 @@ namespace amazon.lib
 		{
 			for (int index2 = line; index2 >= 0; --index2)
 			{
-				int iqi_chars_count = 2;
+				int prefix_chars_count = 2;
 				var str = strs[index2];
-				if (str.Length > iqi_chars_count + 1 && str[1] == '"')
+				if (str.Length > prefix_chars_count + 1 && str[1] == '"')
 				{
-					var pos2 = str.IndexOf('"', iqi_chars_count);
+					var pos2 = str.IndexOf('"', prefix_chars_count);
 					if (pos2 > 0)
 					{
-						cat = str.Substring(iqi_chars_count, pos2 - iqi_chars_count);
+						cat = str.Substring(prefix_chars_count, pos2 - prefix_chars_count);
 						return;
 					}
 				}

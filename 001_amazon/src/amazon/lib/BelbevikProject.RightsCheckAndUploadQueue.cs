@@ -335,9 +335,9 @@ namespace amazon.lib
                             item.progress.Increment (-item.progress.Value, null, false);
                             Log.Write ("Decrement progress to '{0}'", item.progress.Value);
                         }
-                        int millisleep = 1 << item.attempCount;
-                        Log.Write ("Sleeping {0}sec...", millisleep);
-                        Thread.Sleep (millisleep*1000);
+                        int sleepSeconds = 1 << item.attempCount;
+                        Log.Write ("Sleeping {0}sec...", sleepSeconds);
+                        Thread.Sleep (sleepSeconds*1000);
                         addToUpload (item);
                     } else {
                         uploadState.exception = e;

@@ -648,11 +648,11 @@ namespace amazon.lib
                     SceneDef.Serialize(fstemp, srcSceneDef);
                 }
 
-                ulong fixerScene;
-                float scenceRatio;
-                // fixerScene is the hash of the uncompressed scene. It is compared with the hash
+                ulong sceneHash;
+                float sceneRatio;
+                // sceneHash is the hash of the uncompressed scene. It is compared with the hash
                 // of the inflated remote scene below.
-                _PutSceneFmt2_deflate(temp, "scene", string.Empty, buff, out fixerScene, out scenceRatio);
+                _PutSceneFmt2_deflate(temp, "scene", string.Empty, buff, out sceneHash, out sceneRatio);
 
                 progress.SetValue(.15f);
                 //upload scene
@@ -668,7 +668,7 @@ namespace amazon.lib
                         _GetSceneFmt2_Inflate(temp, "scene" + currentRemoteRevision, buff);
                         ulong remoteSceneCheckSum = Hash.file(0, temp + "scene" + currentRemoteRevision, -1, buff);
                         // If the local scene is identical to the remote one, nothing is uploaded.
-                        if (remoteSceneCheckSum == fixerScene)
+                        if (remoteSceneCheckSum == sceneHash)
                         {
                             try { Directory.Delete(temp, true); }
                             catch { }
@@ -1089,9 +1089,9 @@ namespace amazon.lib
                     SceneDef.Serialize(fstemp, srcSceneDef);
                 }
 
-                ulong fixerScene;
-                float scenceRatio;
-                _PutSceneFmt2_deflate(output, "scene", extName, buff, out fixerScene, out scenceRatio);
+                ulong sceneHash;
+                float sceneRatio;
+                _PutSceneFmt2_deflate(output, "scene", extName, buff, out sceneHash, out sceneRatio);
             }
             catch
             {
