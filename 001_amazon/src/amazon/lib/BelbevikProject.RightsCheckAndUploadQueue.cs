@@ -274,7 +274,7 @@ namespace amazon.lib
                     }
 
                     // next uploading ?
-                    while (uploadState.currentUploadsSize < 100L * 1024 * 1024
+                    while (uploadState.currentUploadsSize < maxUploadQueueSize
                         && uploadState.uploadItemsQueue.Count > 0 && uploadState.numUploadTasks < uploadState.max_upload_tasks)
                     {
                         lock(uploadState.uploadItemsLock)
@@ -288,7 +288,7 @@ namespace amazon.lib
                                 return -1;
                             });
 
-                            long rest_size = 100L * 1024 * 1024 - uploadState.currentUploadsSize;
+                            long rest_size = maxUploadQueueSize - uploadState.currentUploadsSize;
                             foreach (var j in li_bigger)
                             {
                                 if (j.size <= rest_size || uploadState.currentUploadsSize == 0) {
@@ -322,10 +322,10 @@ namespace amazon.lib
 
                     if (retry)
                     {
-                        if (uploadState.max_upload_tasks > 1)
+                        if (uploadState.max_upload_tasks > minUploadTasks)
                         {
                             int new_mut = uploadState.max_upload_tasks/2;
-                            if (new_mut < 1) new_mut = 1;
+                            if (new_mut < minUploadTasks) new_mut = minUploadTasks;
                             Interlocked.Exchange (ref uploadState.max_upload_tasks, new_mut);
                             Log.Write ("maxUploadTasks {0}->{1}", uploadState.max_upload_tasks+1, uploadState.max_upload_tasks);
                         }
@@ -353,7 +353,7 @@ namespace amazon.lib
         void addToUpload (UploadItem item)
         {
             long size = uploadState.getUploadItemsSize ();
-            if (size < 100L * 1024 * 1024 && uploadState.numUploadTasks < uploadState.max_upload_tasks)
+            if (size < maxUploadQueueSize && uploadState.numUploadTasks < uploadState.max_upload_tasks)
                 startUploadItem (item);
             else {
                 lock (uploadState.uploadItemsLock)

@@ -79,7 +79,7 @@ namespace amazon.lib
             // Over 104857600 bytes (100 MiB), a projectGetAccess request is made after the upload,
             // and its result replaces a successful upload result in res. Smaller items report the
             // upload result.
-            if (size > 104857600L)
+            if (size > HUGE_SIZE)
             {
                 Result accessRes;
                 JsonData data = Web.Request(Web.Methods.projectGetAccess, out accessRes, Web.PROJECT_ID_TAG, Params.bucketName);
@@ -173,7 +173,7 @@ namespace amazon.lib
 
                     // Items of 100 MiB or less are not awaited here. PutScene's call to
                     // S3Sample.FinishAsyncWriteTasks comes before the temp files are deleted.
-                    if (size > 104857600L)
+                    if (size > HUGE_SIZE)
                     {
                         res = EndUploadFile(ar);
                         Result accessRes;
@@ -472,7 +472,7 @@ namespace amazon.lib
                     // followed by a projectGetAccess request. Because arVimed is set to null, the
                     // later merge step uses the res from this call and skips a second
                     // EndDownloadFile.
-                    if (info.size > 104857600L)
+                    if (info.size > HUGE_SIZE)
                     {
                         res = EndDownloadFile(arVimed);
                         arVimed = null;
