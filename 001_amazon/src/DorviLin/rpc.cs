@@ -105,7 +105,7 @@ namespace DorviLin
             var msgRPC = new MsgRPC() { code = MsgRPC.Code.request, marker = marker, method = method, data = data };
             var msg = new Router.Msg()
 			{
-                type = (byte)((byte)Router.Msg.Types.RPC | 0x80),
+                type = (byte)((byte)Router.Msg.Types.RPC | Router.Msg.TYPE_ROUTE_BIT),
 				buf = MsgRPC.SerializeToBytes(msgRPC),
 				dest_peer_id = (byte)target.PeerID
 			};
@@ -131,7 +131,7 @@ namespace DorviLin
             {
                 return new Router.Msg()
                 {
-                    type = (byte)((byte)Router.Msg.Types.RPC | 0x80),
+                    type = (byte)((byte)Router.Msg.Types.RPC | Router.Msg.TYPE_ROUTE_BIT),
                     buf = MsgRPC.SerializeToBytes(_msgRPC),
                     dest_peer_id = msg.src_peer_id
                 };
@@ -284,7 +284,7 @@ namespace DorviLin
             {
                 return new Router.Msg()
                 {
-                    type = (byte)((byte)Router.Msg.Types.RPC | 0x80),
+                    type = (byte)((byte)Router.Msg.Types.RPC | Router.Msg.TYPE_ROUTE_BIT),
                     buf = MsgRPC.SerializeToBytes(_msgRPC),
                     dest_peer_id = (byte)target.PeerID
                 };
@@ -370,7 +370,7 @@ namespace DorviLin
             {
                 return new Router.Msg()
                 {
-                    type = (byte)((byte)Router.Msg.Types.RPC | 0x80),
+                    type = (byte)((byte)Router.Msg.Types.RPC | Router.Msg.TYPE_ROUTE_BIT),
                     buf = MsgRPC.SerializeToBytes(_msgRPC),
                     dest_peer_id = msg.src_peer_id
                 };
