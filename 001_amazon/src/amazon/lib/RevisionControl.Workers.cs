@@ -506,28 +506,28 @@ namespace amazon.lib
 
         private sealed class NameMaker
         {
-            public string ss;
-            public int i;
+            public string names;
+            public int nameCount;
             public ChangesItemHolder itemHolder;
             public FileTypeHolder fileTypeHolder;
 
             /// <summary>
-            /// The counter i lives on the instance, so commas continue across successive groups. A
+            /// The counter nameCount lives on the instance, so commas continue across successive groups. A
             /// group's annotation is appended only when its list is non-empty.
             /// </summary>
             public void AppendNames(List<string> list, string sAnnot)
             {
                 if (list.Count != 0)
                 {
-                    this.ss += sAnnot;
+                    this.names += sAnnot;
                     foreach (string item in list)
                     {
-                        if (this.i > 0)
+                        if (this.nameCount > 0)
                         {
-                            this.ss += ',';
+                            this.names += ',';
                         }
-                        this.ss += ralveto.Project.MakeShortName(RevisionControl.extractName(item, this.fileTypeHolder.fileType), this.itemHolder.item.Key);
-                        this.i++;
+                        this.names += ralveto.Project.MakeShortName(RevisionControl.extractName(item, this.fileTypeHolder.fileType), this.itemHolder.item.Key);
+                        this.nameCount++;
                     }
                 }
             }
