@@ -529,19 +529,16 @@ namespace amazon.lib
                     {
                         if (S3Sample.settings.S3ServiceURL.StartsWith("oss", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            IAmazonS3 ossClient = new S3Sample.AliyunClient(user.Credentials, S3Sample.GetS3Config());
-                            return ossClient;
+                            return new S3Sample.AliyunClient(user.Credentials, S3Sample.GetS3Config());
                         }
                         else
                         {
-                            var s3Client = new Amazon.S3.AmazonS3Client(user.Credentials, S3Sample.GetS3Config());
-                            return s3Client;
+                            return new Amazon.S3.AmazonS3Client(user.Credentials, S3Sample.GetS3Config());
                         }                        
                     }
                     else
                     {
-                        var s3Client = new S3Sample.LocalClient(localStoragePath);
-                        return s3Client;
+                        return new S3Sample.LocalClient(localStoragePath);
                     }
                 }
 
