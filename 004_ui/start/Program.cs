@@ -197,10 +197,10 @@ namespace ViewerStart
 			return root;
 		}
 
-		/// <summary>The scene held its screens hidden, and the elements that scripts show as their Visible; each one shows itself when the state machine or its script does (Program.2.cs).</summary>
+		/// <summary>The scene held its screens hidden, and the elements that scripts show as their Visible; each one shows itself when the state machine or its script does (Program.HiddenScreensAndLoadReport.cs).</summary>
 		static partial void HideScreens(List<KeyValuePair<Component, int>> scripts);
 
-		/// <summary>The console tells when a scene is loaded (Program.2.cs).</summary>
+		/// <summary>The console tells when a scene is loaded (Program.HiddenScreensAndLoadReport.cs).</summary>
 		static partial void ReportSceneLoaded();
 
 		static Type FindScript(Assembly ui, string name)
