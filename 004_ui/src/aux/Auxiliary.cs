@@ -176,8 +176,7 @@ namespace aux
         public static string GetRoomName(SceneBuilder2.ObjectColliderMem room)
         {
             var roomDef = room.GetColliderDef();
-            var roomName = roomDef.name != null ? roomDef.name : string.Empty;
-            return roomName;
+            return roomDef.name != null ? roomDef.name : string.Empty;
         }
 
         public static bool IsPrimitive(Type type)

@@ -72,8 +72,7 @@ namespace ralveto
 				string shader = Application.platform == RuntimePlatform.Android || Application.platform == RuntimePlatform.IPhonePlayer
 								? "WaterSimpleViewer" : "Water4Viewer";
 
-				Material mat = Resources.Load(shader) as Material;
-				return mat;
+				return Resources.Load(shader) as Material;
 			}
 			Shader shd = null;
 			if (!shaderCache.TryGetValue(type, out shd) || shd == null)

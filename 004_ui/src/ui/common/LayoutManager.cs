@@ -104,8 +104,7 @@ namespace ui.common
 			/// </summary>
 			public int Compare(Area x, Area y)
 			{
-				var result = CompareImpl(y, x);
-				return result;
+				return CompareImpl(y, x);
 			}
 
 			int CompareImpl(Area x, Area y)

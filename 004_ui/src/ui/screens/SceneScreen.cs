@@ -110,8 +110,7 @@ namespace ui.screens
 
             markers2.OnPermissionsChanged += RefreshEditMarkupAccessability;
 
-            var gcim = GUICreateIssueMarkup.Instance;
-            gcim.OnVisibilityChanged += RefreshView;
+            GUICreateIssueMarkup.Instance.OnVisibilityChanged += RefreshView;
         }
 
         private void CloseFullscreen()
@@ -379,8 +378,7 @@ namespace ui.screens
             {
                 rightMargin = guiMarkers.VisiblePanelsCount() * 256;
             }
-            RectOffset mrg = new RectOffset(0, rightMargin, 0, 0);
-            markupToolbar.setMargin(mrg);
+            markupToolbar.setMargin(new RectOffset(0, rightMargin, 0, 0));
 
             markerLargePreview.SetMarginFromRight(rightMargin);
         }

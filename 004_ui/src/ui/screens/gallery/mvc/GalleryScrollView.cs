@@ -115,8 +115,7 @@ namespace ui.screens.gallery.mvc
 				return false;
 
 			// With no filter every non-null model passes.
-			var result = Filter == null || Filter.PassFilter(model);
-			return result;
+			return Filter == null || Filter.PassFilter(model);
 		}
 
 		private bool ApplyFilter(GalleryElementModel model)
@@ -350,14 +349,12 @@ namespace ui.screens.gallery.mvc
 		{
 			var model = Find(id);
 
-			var result = RemoveElement(model, false, null);
-			return result;
+			return RemoveElement(model, false, null);
 		}
 
 		public bool RemoveElement(GalleryElementModel model)
 		{
-			var result = RemoveElement(model, false, null);
-			return result;
+			return RemoveElement(model, false, null);
 		}
 
 		public bool RemoveElement(GalleryElementModel model, bool deosHideImmediately, Action<bool> finishAction)
@@ -392,8 +389,7 @@ namespace ui.screens.gallery.mvc
 				return model.Id == id;
 			};
 
-			var result = Index(match);
-			return result;
+			return Index(match);
 		}
 
 		public int Index(Predicate<GalleryElementModel> match)
@@ -530,8 +526,7 @@ namespace ui.screens.gallery.mvc
 		public bool FocusElement(string id)
 		{
 			var model = Find(id);
-			var result = FocusElement(model);
-			return result;
+			return FocusElement(model);
 		}
 		#endregion focus
 

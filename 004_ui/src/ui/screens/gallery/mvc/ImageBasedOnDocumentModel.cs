@@ -40,8 +40,7 @@ namespace ui.screens.gallery.mvc
 
             try
             {
-                var result = Document.Remove();
-                return result;
+                return Document.Remove();
             }
             catch (Exception e)
             {

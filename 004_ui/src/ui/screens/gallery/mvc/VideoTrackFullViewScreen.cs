@@ -619,15 +619,13 @@ namespace ui.screens.gallery.mvc
         private void OnDoneClick()
         {
             Restore();
-            FeaturesController fsmc = Singleton<FeaturesController>.Instance;
-            fsmc.RevertState();
+            Singleton<FeaturesController>.Instance.RevertState();
         }
 
         private void OnGalleryClick()
         {
             Restore();
-            FeaturesController fsmc = Singleton<FeaturesController>.Instance;
-            fsmc.CurrentState = ScreensEnum.TRACKS_GALLERY_SCREEN;
+            Singleton<FeaturesController>.Instance.CurrentState = ScreensEnum.TRACKS_GALLERY_SCREEN;
         }
 
         private void ReturnToScene()
