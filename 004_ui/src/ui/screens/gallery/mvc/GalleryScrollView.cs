@@ -983,13 +983,12 @@ namespace ui.screens.gallery.mvc
 		}
 		
 		/// <summary>
-		/// The constant 12 is the top margin and matches minVerticalSpace, e.g. row 2 starts at
+		/// The top margin is minVerticalSpace, e.g. row 2 starts at
 		/// 2*236 + 12 = 484.
 		/// </summary>
 		private static float yOfRow(int row)
 		{
-			var result = row * (itemHeight + minVerticalSpace) + 12;
-			return result;
+			return row * (itemHeight + minVerticalSpace) + minVerticalSpace;
 		}
 		
 		private const int minHorizontalSpace = 12;
