@@ -29,9 +29,9 @@ namespace DropDownList {
                         continue;
                     }
                     var item = CreateItem<iGUIListItem>();
-                    // The cast makes the check use Unity's object test, so a destroyed item is
+                    // The check uses Unity's object test, so a destroyed item is
                     // skipped as well as a null one.
-                    if ((UnityEngine.Object)item != null) {
+                    if (item != null) {
                         var name = ResolutionListBuilder.videoResolutionEnum2string(value);
                         // Ids start at 1 and count only items that were created, so an id need not
                         // match the enum's integer value.

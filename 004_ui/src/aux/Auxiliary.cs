@@ -352,7 +352,7 @@ namespace aux
             int b = (intCol >> 8) & 0xff;
             int a = intCol & 0xff;
 
-            return new UnityEngine.Color((float)r / 255f, (float)g / 255f, (float)b / 255f, (float)a / 255f);
+            return new UnityEngine.Color(r / 255f, g / 255f, b / 255f, a / 255f);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

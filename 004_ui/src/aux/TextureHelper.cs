@@ -21,12 +21,12 @@ namespace aux
 
             // Reduces to 1/targetWidth. For a target width of 4, columns sample u = 0, 0.25, 0.5,
             // 0.75.
-            float incX = (1.0f / (float)src.width) * ((float)src.width / (float)targetWidth);
-            float incY = (1.0f / (float)src.height) * ((float)src.height / (float)targetHeight);
+            float incX = (1.0f / src.width) * ((float)src.width / targetWidth);
+            float incY = (1.0f / src.height) * ((float)src.height / targetHeight);
             Color[] px = new Color[targetWidth * targetHeight];
             for (int i = 0; i < px.Length; ++i)
             {
-                px[i] = src.GetPixelBilinear(incX * ((float)i % (float)targetWidth), incY * (Mathf.Floor((float)i / (float)targetWidth)));
+                px[i] = src.GetPixelBilinear(incX * ((float)i % targetWidth), incY * (Mathf.Floor((float)i / targetWidth)));
             }
 
             Texture2D result = new Texture2D(targetWidth, targetHeight, src.format, false);
@@ -46,8 +46,8 @@ namespace aux
         {
             Texture2D result;
             // Aspects within 0.1 of each other are simply stretched to the target size.
-            float originAspect = (float)src.width / (float)src.height;
-            float targetAspect = (float)targetWidth / (float)targetHeight;
+            float originAspect = (float)src.width / src.height;
+            float targetAspect = (float)targetWidth / targetHeight;
             // video thumbnail size 128x80 aspect 1.6, support thumbnail size is 256x128 aspect 2.0
             if (Mathf.Abs(originAspect - targetAspect) > 0.1f)
             {
@@ -144,8 +144,8 @@ namespace aux
         /// </summary>
         public static void GetFitSize(int srcWidth, int srcHeight, int fitWidth, int fitHeight, out int scaledWidth, out int scaledHeight)
         {
-            float targetAspect = (float)fitWidth / (float)fitHeight;
-            float textureAspect = (float)srcWidth / (float)srcHeight;
+            float targetAspect = (float)fitWidth / fitHeight;
+            float textureAspect = (float)srcWidth / srcHeight;
             if (textureAspect >= targetAspect)
             {
                 scaledWidth = fitWidth;
@@ -173,9 +173,9 @@ namespace aux
             // 225.
             if (saveAspect)
             {
-                float AspectTargetHeight = (float)src.height / (float)src.width;
+                float AspectTargetHeight = (float)src.height / src.width;
 
-                if (AspectTargetHeight > (float)targetHeight / (float)targetWidth)
+                if (AspectTargetHeight > (float)targetHeight / targetWidth)
                 {
                     targetWidth = Mathf.FloorToInt(targetHeight / AspectTargetHeight);
                 }

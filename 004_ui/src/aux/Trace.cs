@@ -45,7 +45,7 @@ namespace aux
             // With no confirmation receiver subscribed, the message box is used and the
             // continue/cancel titles are dropped, since only the message is passed on.
             if (ConfermationReceiver == null)
-                MessageBoxWindow.Instance.ShowConfirmation(message, (Action<bool>)null);
+                MessageBoxWindow.Instance.ShowConfirmation(message, null);
             else
                 ConfermationReceiver(message, titleContinue, titleCancel, null);
         }

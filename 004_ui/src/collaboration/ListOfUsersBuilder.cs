@@ -45,7 +45,7 @@ namespace collaboration
 		{
 			if (itemPrefab == null || user == null)
 				return false;
-			var instance = Instantiate(itemPrefab) as GameObject;
+			var instance = Instantiate(itemPrefab);
 			var item = instance == null ? null : instance.GetComponent<CollaborationUserElement2>();
 			if (item == null)
 			{

@@ -604,7 +604,7 @@ namespace layers
         /// </summary>
         private void SynchronizeVisibleItems()
         {
-            var scrollPos = (float)scrollView.scrollPosition.y;
+            var scrollPos = scrollView.scrollPosition.y;
             this.itemPrefab.RecycleAll();
 
             var itemsAfterFilter = this.filter.PassFilter(this.layerItems);

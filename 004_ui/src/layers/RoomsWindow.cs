@@ -156,7 +156,7 @@ namespace layers
 			// Renders ten rows beyond what fits in the screen height, so scrolling between the 0.1
 			// s checks does not expose blank space.
 			maxItemCount = 10 + (int)((aux.UnityHelpers.ui3ScreenHeight) / itemHeight);
-			parentHolder = ((Transform)gameObject.transform.parent).GetComponent<iGUIContainer>();
+			parentHolder = gameObject.transform.parent.GetComponent<iGUIContainer>();
 			if (nestedItemPrefab != null)
 			{
 				nestedItemPrefab.CreatePool(30);				

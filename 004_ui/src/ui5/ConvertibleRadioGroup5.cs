@@ -19,7 +19,7 @@ namespace ui5
             {
                 return false;
             }
-            var obj = (RadioGroupTextItem5)UnityEngine.Object.Instantiate(itemPrefab);
+            var obj = UnityEngine.Object.Instantiate(itemPrefab);
             if (obj == null)
             {
                 return false;

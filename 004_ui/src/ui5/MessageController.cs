@@ -124,7 +124,7 @@ namespace ui5
 			lines.AddRange(messages);
 			while (views.Count < lines.Count)
 			{
-				var view = Instantiate(messageViewPrefab.gameObject) as GameObject;
+				var view = Instantiate(messageViewPrefab.gameObject);
 				view.transform.SetParent(messagesHolder == null ? transform : messagesHolder, false);
 				views.Add(view.GetComponent<MultilineMessageView>());
 			}

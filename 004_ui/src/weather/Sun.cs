@@ -15,7 +15,7 @@ namespace weather
 
 		public Sun(int Declin, int Month, int Day, int Hours, int Minutes, int Rotation)
 		{
-			this.SetAstronomic(Declin, Month, Day, (float)Hours + (float)Minutes / 60f, Rotation);
+			this.SetAstronomic(Declin, Month, Day, Hours + Minutes / 60f, Rotation);
 		}
 
 		public float Ambient { get; private set; }

@@ -431,7 +431,7 @@ namespace ui.common
             {
                 var parentDiff = iGUIUtil.scalePoint(getXYDiff(), Vector2.zero, scaleFactor);
      
-                var containerRect = ((iGUIElement)root).containerRect;
+                var containerRect = root.containerRect;
 
                 containerRect.x = -parentDiff.x / root.dpiScale;
                 containerRect.y = -parentDiff.y / root.dpiScale;

@@ -305,7 +305,7 @@ namespace ui.markup
 			lineTypeComboBox.Items.SelectedItemId = (int)(ModelInternal == null ? LineTypeEnum.None : ModelInternal.LineType);
 			endArrowheadTypeComboBox.Items.SelectedItemId = (int)(ModelInternal == null ? ArrowheadTypeEnum.None : ModelInternal.EndArrowheadType);
 			// ArrowheadSize is rounded up to a whole number, so 2.1 would display as 3.
-			arrowheadSizeInput.ValueSilent = ModelInternal == null ? 0 : (int)Mathf.CeilToInt(ModelInternal.ArrowheadSize);
+			arrowheadSizeInput.ValueSilent = ModelInternal == null ? 0 : Mathf.CeilToInt(ModelInternal.ArrowheadSize);
 		}
 
 		/// <summary>

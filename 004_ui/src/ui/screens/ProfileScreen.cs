@@ -384,7 +384,7 @@ namespace ui.screens
                              || (IsNullOrWhiteSpace(sLastname1) || sLastname1.Length < 2);
             bool b_avatar = !string.Equals(this.sAvatar, sNewAvatar);
             // Null means the opt-in did not change and is left out of the request.
-            bool? b_receiveEmails = receiveEmails != receiveEmailsTgl.IsOn ? (bool?)receiveEmailsTgl.IsOn : null;
+            bool? b_receiveEmails = receiveEmails != receiveEmailsTgl.IsOn ? receiveEmailsTgl.IsOn : null;
             if (!b_email && !b_firstname && !b_lastname && !b_avatar && !b_receiveEmails.HasValue)
                 return;
 

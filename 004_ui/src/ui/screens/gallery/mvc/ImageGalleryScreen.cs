@@ -158,7 +158,7 @@ namespace ui.screens.gallery.mvc
                             yield break;
 
                         ProgressScreen.Information = string.Format("{0} of {1}", i + 1, elements2Export.Length);
-                        float baseProgress = System.Convert.ToSingle(i) / (float)elements2Export.Length;
+                        float baseProgress = System.Convert.ToSingle(i) / elements2Export.Length;
                         yield return baseProgress;
 
                         {

@@ -446,7 +446,7 @@ namespace ui.screens.gallery.mvc
                 return;
             }
 
-            Statistics.AddStat(StatActionType.CreateVideoTrack, (IDictionary<string, string>)null);
+            Statistics.AddStat(StatActionType.CreateVideoTrack, null);
 
             bool result = Singleton<ProjectOpener>.Instance.Open(Project, true);
         }
