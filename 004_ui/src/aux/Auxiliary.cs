@@ -473,11 +473,11 @@ namespace aux
         }
 
         public static string FormatDuration(double seconds) {
-            var spzn  = TimeSpan.FromSeconds(seconds);
+            var duration  = TimeSpan.FromSeconds(seconds);
             // Once there is at least one hour, the output shows hours:minutes instead of
             // minutes:seconds. For example, 3725 seconds gives "01:02". Days are never shown.
-            var mins  =  spzn.Hours > 0 ? spzn.Hours : spzn.Minutes;
-            var secs  =  spzn.Hours > 0 ? spzn.Minutes : spzn.Seconds;
+            var mins  =  duration.Hours > 0 ? duration.Hours : duration.Minutes;
+            var secs  =  duration.Hours > 0 ? duration.Minutes : duration.Seconds;
             // TimeSpan components are negative for a negative input, so the format may print an
             // additional minus inside the fields.
             var minus = seconds < 0 ? "-" : string.Empty;

@@ -427,11 +427,11 @@ namespace ui.screens
 
         private void RefreshEditMarkupAccessability()
         {
-            // The button is passive when nothing is selected or the CreateMarkups operation is not
+            // The button is passive when nothing is selected or the EditMarkup operation is not
             // permitted for the selection.
-            bool markerecnt = guiMarkers.selectedVimMarker != null;
-            bool markupeditable = markerecnt && markers2.IsEnabled(vim.Marker.OP.EditMarkup, guiMarkers.selectedVimMarker);
-            var enable = markerecnt && markupeditable;
+            bool markerSelected = guiMarkers.selectedVimMarker != null;
+            bool markupEditable = markerSelected && markers2.IsEnabled(vim.Marker.OP.EditMarkup, guiMarkers.selectedVimMarker);
+            var enable = markerSelected && markupEditable;
             editMarkup.Passive = !enable;
         }
 
