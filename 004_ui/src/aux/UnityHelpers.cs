@@ -194,7 +194,7 @@ namespace aux
 			SetCameraTransformation (position, forward, up);
 		}
 
-		private static Action<Vector3, Vector3, Vector3> dco;
+		private static Action<Vector3, Vector3, Vector3> onCameraWasInitialized;
 
 		/// <summary>
 		/// Subscription uses a compare-exchange loop, so concurrent add or remove calls cannot lose
@@ -203,21 +203,21 @@ namespace aux
 		public static event System.Action<Vector3, Vector3, Vector3> OnCameraWasInitialized {
 			add {
 				System.Action<Vector3, Vector3, Vector3> comparand, newValue, orgValue;
-				orgValue = dco;
+				orgValue = onCameraWasInitialized;
 				do{
 					comparand = orgValue;
 					newValue = comparand + value;
-					orgValue = Interlocked.CompareExchange(ref dco, newValue, comparand);
+					orgValue = Interlocked.CompareExchange(ref onCameraWasInitialized, newValue, comparand);
 				}
 				while(orgValue != comparand);
 			}
 			remove {
 				System.Action<Vector3, Vector3, Vector3> comparand, newValue, orgValue;
-				orgValue = dco;
+				orgValue = onCameraWasInitialized;
 				do{
 					comparand = orgValue;
 					newValue = comparand - value;
-					orgValue = Interlocked.CompareExchange(ref dco, newValue, comparand);
+					orgValue = Interlocked.CompareExchange(ref onCameraWasInitialized, newValue, comparand);
 				}
 				while(orgValue != comparand);
 			}
@@ -226,8 +226,8 @@ namespace aux
 		public static void FierOnCameraWasInitialized (Vector3 position, Vector3 forward, Vector3 up) {
 			// Reads the field twice, so a handler removed between the check and the call can still
 			// run.
-			if (dco != null) {
-				dco (position, forward, up);
+			if (onCameraWasInitialized != null) {
+				onCameraWasInitialized (position, forward, up);
 			}
 		}
 
