@@ -313,19 +313,18 @@ namespace aux
 			forward.Normalize ();
 			up.Normalize ();
 
-			MouseLookAdvanced [] mlac = MouseLookAdvancedArray;
-			if (mlac == null) {
+			MouseLookAdvanced [] mouseLooks = MouseLookAdvancedArray;
+			if (mouseLooks == null) {
 				return;
 			}
-			foreach (MouseLookAdvanced mlav in mlac) {
+			foreach (MouseLookAdvanced mouseLook in mouseLooks) {
 
-				MouseLookAdvanced mla = mlav;
-				if (mla == null) {
+				if (mouseLook == null) {
 					continue;
 				}
 				// The yaw component takes only heading, and pitch and roll are zeroed. The pitch
 				// component below takes only the X angle.
-				if (mla.axes == MouseLookAdvanced.RotationAxes.MouseX) {
+				if (mouseLook.axes == MouseLookAdvanced.RotationAxes.MouseX) {
 					if (VRManager.VRForced) {
 						// Rotates forward by the difference between the camera's and this
 						// component's flat headings, so the yaw lines up with the VR camera.
@@ -333,7 +332,7 @@ namespace aux
 						var calcForward = cam3d.transform.forward;
 						calcForward.y = 0;
 
-						var componentForward = mla.gameObject.transform.forward;
+						var componentForward = mouseLook.gameObject.transform.forward;
 						componentForward.y = 0;
 
 						var quat = Quaternion.FromToRotation(calcForward, componentForward);
@@ -344,10 +343,10 @@ namespace aux
 					var controlEuler = Quaternion.LookRotation (forward, up).eulerAngles;
 					controlEuler.x = 0;
 					controlEuler.z = 0;
-					mla.transform.eulerAngles = controlEuler;
+					mouseLook.transform.eulerAngles = controlEuler;
 				}
-				else if (mla.axes == MouseLookAdvanced.RotationAxes.MouseY && !VRManager.VRForced) {
-					var controlEuler = mla.gameObject.transform.localEulerAngles;
+				else if (mouseLook.axes == MouseLookAdvanced.RotationAxes.MouseY && !VRManager.VRForced) {
+					var controlEuler = mouseLook.gameObject.transform.localEulerAngles;
 					
 					var dotUp = Vector3.Dot(up, Vector3.up);
 					var dotForward = Vector3.Dot(forward, Vector3.up);
@@ -358,10 +357,10 @@ namespace aux
 						controlEuler.x = controlEuler.x * -1.0f;
 					}
 
-					mla.transform.localEulerAngles = controlEuler;
+					mouseLook.transform.localEulerAngles = controlEuler;
 				}
 				
-				mla.ApplyTransform();
+				mouseLook.ApplyTransform();
 			}
 		}
 
