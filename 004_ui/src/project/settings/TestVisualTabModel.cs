@@ -60,17 +60,17 @@ namespace project.settings
 			}
 		}
 
-		private LineWidthEnum _linwWidth;
+		private LineWidthEnum _lineWidth;
 
 		public LineWidthEnum SketchModeLineWidth
 		{
-			get { return _linwWidth; }
+			get { return _lineWidth; }
 			set
 			{
-				if (_linwWidth == value) {
+				if (_lineWidth == value) {
 					return;
 				}
-				_linwWidth = value;
+				_lineWidth = value;
 				IsChanged = true;
 				FierOnModelWasChanged();
 			}

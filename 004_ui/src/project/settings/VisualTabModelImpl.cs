@@ -41,10 +41,10 @@ namespace project.settings
 			if (data == null) return;
 			JsonData datasettings;
 			if (data.TryGetValue("settings", out datasettings))
-			{   bool wmen;
+			{   bool watermarkEnabled;
 			    // The path is read only while the watermark is enabled; otherwise it is cleared
 			    // even if a path is stored.
-			    if (datasettings.TryGetValue("watermarkEnabled", out wmen) && wmen != false)
+			    if (datasettings.TryGetValue("watermarkEnabled", out watermarkEnabled) && watermarkEnabled != false)
 			    {
 			        datasettings.TryGetValue("watermarkPath", out _waterMarkPath);
 			    }
@@ -70,9 +70,9 @@ namespace project.settings
 					}
 					int.TryParse(hexnumber, NumberStyles.HexNumber, null, out _sketchModeColor );
 				}
-				bool tickline;
-				datasketchmode.TryGetValue( "bSketchThickLine", out tickline);
-				_linwWidth = tickline ? LineWidthEnum.Thick : LineWidthEnum.Thing;
+				bool thickLine;
+				datasketchmode.TryGetValue( "bSketchThickLine", out thickLine);
+				_lineWidth = thickLine ? LineWidthEnum.Thick : LineWidthEnum.Thing;
 				datasketchmode.TryGetValue( "bRetainBackground", out _doesRetainBackground);
 				datasketchmode.TryGetValue( "isRealtimeShadows", out _areShadowsActive);
 			}
@@ -81,7 +81,7 @@ namespace project.settings
 			_waterMarkPath0 = _waterMarkPath;
 			_isSketchModeActive0 = _isSketchModeActive;
 			_sketchModeColor0 = _sketchModeColor;
-			_linwWidth0 = _linwWidth;
+			_lineWidth0 = _lineWidth;
 			_doesRetainBackground0 = _doesRetainBackground;
 			_areShadowsActive0 = _areShadowsActive;
 		}
@@ -170,7 +170,7 @@ namespace project.settings
 				        _isSketchModeActive != _isSketchModeActive0 ||
 				        (_isSketchModeActive &&
 				         (_sketchModeColor != _sketchModeColor0 ||
-				          _linwWidth != _linwWidth0 ||
+				          _lineWidth != _lineWidth0 ||
 				          _doesRetainBackground != _doesRetainBackground0)));
 			}
 		}
@@ -268,17 +268,17 @@ namespace project.settings
 			}
 		}
 
-		private LineWidthEnum _linwWidth;
-		private LineWidthEnum _linwWidth0;
+		private LineWidthEnum _lineWidth;
+		private LineWidthEnum _lineWidth0;
 		public LineWidthEnum SketchModeLineWidth
 		{
-			get { return _linwWidth; }
+			get { return _lineWidth; }
 			set {
-				if (_linwWidth == value) {
+				if (_lineWidth == value) {
 					return;
 				}
 				if (isBusyDB) return;
-				_linwWidth = value;
+				_lineWidth = value;
 				IsChanged = SomethingChanges;
 				IsChangedBakingRequired = SomethingBakingChanges;
 				FierOnModelWasChanged();
@@ -376,7 +376,7 @@ namespace project.settings
 				// Stored as '#' plus at least six hex digits, e.g. 0x011637 gives "#011637".
 				var hexstring = "#" + _sketchModeColor.ToString("X06");
 				json["SketchColor"] = hexstring;
-				json["bSketchThickLine"] = _linwWidth == LineWidthEnum.Thick;
+				json["bSketchThickLine"] = _lineWidth == LineWidthEnum.Thick;
 				json["bRetainBackground"] = _doesRetainBackground;
 				json["isRealtimeShadows"] = _areShadowsActive;
 				projectdata["lm_settings"] = json;
