@@ -318,8 +318,7 @@ namespace ui.common
 			}
 			else
 			{
-				float swp;
-				style.CalcMinMaxWidth(content, out size.x, out swp);
+				style.CalcMinMaxWidth(content, out size.x, out _);
 				size.y = style.CalcHeight(content, size.x);
 			}
 
