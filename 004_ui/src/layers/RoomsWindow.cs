@@ -362,8 +362,8 @@ namespace layers
 
 		IEnumerator GetItems()
 		{
-			var sdef = SceneBuilder2.Instance.GetSceneDef();
-			var levels = sdef.levels;
+			var sceneDef = SceneBuilder2.Instance.GetSceneDef();
+			var levels = sceneDef.levels;
 			itemsByParentID = new List<CategoryItemWrapper>();
 
 			for (var j = 0; j < levels.Count; j++)

@@ -8,11 +8,11 @@ namespace threading {
     /// </summary>
     public sealed class AsyncProcessWithFinisher : IAsyncProcess {
         private readonly IAsyncProcess process;
-        private readonly Action<IAsyncProcess> finilizer;
+        private readonly Action<IAsyncProcess> finisher;
 
-        public AsyncProcessWithFinisher(IAsyncProcess process, Action<IAsyncProcess> finilizer) {
+        public AsyncProcessWithFinisher(IAsyncProcess process, Action<IAsyncProcess> finisher) {
             this.process = process;
-            this.finilizer = finilizer;
+            this.finisher = finisher;
         }
 
         public float Progress { get { return process.Progress; } }
@@ -27,7 +27,7 @@ namespace threading {
         /// still read the results. Disposal always happens.
         /// </summary>
         public void Dispose() {
-            if (process.IsCompleted && finilizer != null) finilizer(process);
+            if (process.IsCompleted && finisher != null) finisher(process);
             process.Dispose();
         }
         

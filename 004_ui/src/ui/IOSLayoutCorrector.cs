@@ -84,13 +84,13 @@ namespace ui
         {
             if (String.IsNullOrEmpty(arg))
                 return;
-            int ival = 0;
-            if (!Int32.TryParse(arg, out ival))
+            int keyboardHeight = 0;
+            if (!Int32.TryParse(arg, out keyboardHeight))
             {
                 Debug.LogError("Can't parse TouchScreenKeyboardHeight: " + arg);
                 return;
             }
-            TouchScreenKeyboardHeight = ival;
+            TouchScreenKeyboardHeight = keyboardHeight;
         }
 
         # region Points in screen linking

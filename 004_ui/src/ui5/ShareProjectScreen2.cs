@@ -250,17 +250,17 @@ namespace ui5
         {  
             // Members whose AccessRoleId matches no known right level are left out of the list.
             List<IRightLevelDescriptor> rights = ProjectRights.RightsS;
-            List<ralveto.Project.TeamUser> mebmers = new List<ralveto.Project.TeamUser>(); 
+            List<ralveto.Project.TeamUser> members = new List<ralveto.Project.TeamUser>(); 
             if (ProjectRights.Instance != null)
-                mebmers = ProjectRights.Instance.Team;
+                members = ProjectRights.Instance.Team;
             
             ralveto.Project.TeamUser owner = null;
             if (ProjectRights.Instance != null)
             	owner = ProjectRights.Instance.Owner;
 
             List<TeamUserWrapper> users = new List<TeamUserWrapper>();  
-            if (mebmers != null && rights != null)
-				foreach (var m in mebmers) 
+            if (members != null && rights != null)
+				foreach (var m in members) 
                 { 
                 	var user = m;
                     var right = rights.Find(r => r.Id == user.AccessRoleId);

@@ -92,7 +92,7 @@ namespace weather
 			var light_on_day = true;
 
 			// Peaks at 1 when lun is 0.5 and falls to 0 at lun 0 or 1.
-			var phace = 1.0f - 2.0f * Mathf.Abs(lun - 0.5f);
+			var phase = 1.0f - 2.0f * Mathf.Abs(lun - 0.5f);
 			var mlun = (ToMoon.z - 0.1f) * 7;
 
 			if (mlun < 0) mlun = 0;
@@ -100,7 +100,7 @@ namespace weather
 
 			// Night floor for Bright, from -1 up to about -0.88 when a bright moon is well above
 			// the horizon.
-			var bmin = -1 + 0.15f * (phace - 0.2f) * mlun;
+			var bmin = -1 + 0.15f * (phase - 0.2f) * mlun;
 			// Reaches 1 once the sun is about 0.14 above the horizon, so daylight saturates early.
 			Bright = (ToSun.z + 0.11f) * 4.0f;
 
@@ -111,7 +111,7 @@ namespace weather
 				{
 					// Moonlight replaces sunlight only when the moon is up and the phase is past
 					// 0.2; otherwise the dim sun setup is kept.
-					if (ToMoon.z > 0.1f && phace > 0.2f)
+					if (ToMoon.z > 0.1f && phase > 0.2f)
 						light_on_day = false;
 
 					Bright = bmin;
@@ -154,8 +154,8 @@ namespace weather
 			}
 			else
 			{
-				Color.r = 0.7f * phace;
-				Color.g = Color.b = phace;
+				Color.r = 0.7f * phase;
+				Color.g = Color.b = phase;
 
 				ToLight = ToMoon;
 			}

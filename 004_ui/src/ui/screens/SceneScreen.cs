@@ -715,10 +715,10 @@ namespace ui.screens
         /// </summary>
         protected override void ProcessStateChanging(ScreensEnum from, ScreensEnum to)
         {
-            bool mini = Minimized;
+            bool wasMinimized = Minimized;
             RefreshVisibility(to);
 
-            if (mini != Minimized && !Minimized && !opening)
+            if (wasMinimized != Minimized && !Minimized && !opening)
             {
                 bool drawSnapshot = SceneBuilder2.Instance == null;
                 Open(drawSnapshot);

@@ -93,8 +93,8 @@ namespace ui.screens.gallery.mvc
             Debug.Log("------------------------------\n request to build videotracks...");
             // Where is lazy, so the Add predicate, which inserts elements, runs only when Count()
             // enumerates it on the next line.
-            var videoes = tracks .Where( Add);
-            int videotracks = videoes.Count();
+            var added = tracks .Where( Add);
+            int videotracks = added.Count();
             // Existing tracks are skipped by Add, so a rebuild with nothing new never reorders or
             // refreshes.
             if(Controller.IsVisible && videotracks>0)
@@ -113,8 +113,8 @@ namespace ui.screens.gallery.mvc
         {
             // Count() forces the lazy Where, so every document passes through Add before the
             // check; reordering happens only if at least one track was inserted.
-            var videoes = items.Where(Add);
-            if (videoes.Count() > 0)
+            var added = items.Where(Add);
+            if (added.Count() > 0)
             {
                 Controller.ReorderElements();
                 Controller.Refresh();
@@ -124,8 +124,8 @@ namespace ui.screens.gallery.mvc
         {
             // Same lazy pattern: Remove runs during Count(), and the refresh happens only if some
             // element was actually removed.
-            var videoes = items.Where(Remove);
-            if (videoes.Count() > 0)
+            var removed = items.Where(Remove);
+            if (removed.Count() > 0)
             {
                 Controller.Refresh();
             }
