@@ -450,7 +450,7 @@ namespace ViewerStart
 			for (int i = 0; i < args.Length; i++)
 			{
 				Type p = parameters[i].ParameterType;
-				args[i] = p == typeof(int) ? (object)1 : p.IsValueType ? Activator.CreateInstance(p) : null;
+				args[i] = p == typeof(int) ? 1 : p.IsValueType ? Activator.CreateInstance(p) : null;
 			}
 			return best.Invoke(args);
 		}
