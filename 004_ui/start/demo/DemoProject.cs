@@ -85,10 +85,9 @@ namespace ViewerStart
 					foreach (int corner in new[] { 0, 1, 2, 0, 2, 3 })
 						writer.Write((ushort)faces[face + corner]);
 				writer.Flush();
-				long colliderLength = blob.Length;
 				scene.colliders.Add(new vim.ColliderDef
 				{
-					storage = new vim.StorageDef { blob_index = 0, offset = 0, lenght = colliderLength },
+					storage = new vim.StorageDef { blob_index = 0, offset = 0, lenght = blob.Length },
 					format = vim.ColliderDef.Format.UNCOMPRESSED,
 					surfaces = new List<vim.SurfaceColliderDef> { new vim.SurfaceColliderDef { indicesCount = faces.Length / 4 * 6 } },
 					verticesCount = 8,
