@@ -154,9 +154,9 @@ namespace project.settings
                         List<int> playersToClose = new List<int>();
                         foreach (var p in rvRoom.Players)
                         {
-                            var rvp = p.Value;
-                            if (!rvp.IsLocal)
-                                if (string.Equals(rvp.EMail, user.EMail, StringComparison.InvariantCultureIgnoreCase))
+                            var player = p.Value;
+                            if (!player.IsLocal)
+                                if (string.Equals(player.EMail, user.EMail, StringComparison.InvariantCultureIgnoreCase))
                                     playersToClose.Add(p.Key);
                         }
                         if (playersToClose.Count > 0)
