@@ -11,8 +11,8 @@ using Vector3 = UnityEngine.Vector3;
 // SceneBuilder2*.cs.
 public sealed partial class SceneBuilder2
 {
-    // Backing fields of the static events (SceneBuilder2.2.cs, SceneBuilder2.5.cs). MaterialMem
-    // raises cxs/cxt when its Unity material is replaced (SceneBuilder2.7.cs).
+    // Backing fields of the static events (SceneBuilder2.GeometryAndEvents.cs, SceneBuilder2.OpenAndClipping.cs). MaterialMem
+    // raises cxs/cxt when its Unity material is replaced (SceneBuilder2.MaterialMeshAndHashMap.cs).
     private static Action<Material> cxs;                                      // UnityMaterialCreated
     private static Action<Material> cxt;                                      // UnityMaterialDestroyed
     private static Action<Mesh> cxu;                                          // UnityMeshCreated

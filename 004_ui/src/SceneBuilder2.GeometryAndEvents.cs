@@ -160,7 +160,7 @@ public sealed partial class SceneBuilder2
        return m;
     }
 
-#if OLD_RAYCAST // older repeat of SceneBuilder2.RayCast (SceneBuilder2.9.cs); kept out of the build
+#if OLD_RAYCAST // older repeat of SceneBuilder2.RayCast (SceneBuilder2.QuantizedBvh.cs); kept out of the build
     struct RayCast
     {
         public int originalTriIndex;
@@ -878,7 +878,7 @@ public sealed partial class SceneBuilder2
 		return res.ToArray ();
     }
 
-#if OLD_RAYCAST // repeat of ClippingSegmentPlaneType (SceneBuilder2.10.cs); kept out of the build
+#if OLD_RAYCAST // repeat of ClippingSegmentPlaneType (SceneBuilder2.TextureMemAndTypes.cs); kept out of the build
     enum ClippingSegmentPlaneType
     {
         NO_CLIP,

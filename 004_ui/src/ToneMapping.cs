@@ -4,7 +4,7 @@ using UnityEngine;
 /// Tone mapping image effect on the 3D camera; SceneBuilder2 enables it when the ToneMapping
 /// setting is on. Maps the HDR image through the tonemapper shader with exposure dK
 /// (ScreenshotMaker sets dK to 1 while it renders and restores it after).
-/// Written from its callers (SceneBuilder2.6.cs, ScreenshotMaker.cs); the class is not in the tree.
+/// Written from its callers (SceneBuilder2.RenderAndUpdate.cs, ScreenshotMaker.cs); the class is not in the tree.
 /// </summary>
 [RequireComponent(typeof(Camera))]
 public class ToneMapping : MonoBehaviour
