@@ -12,19 +12,20 @@ using Vector3 = UnityEngine.Vector3;
 public sealed partial class SceneBuilder2
 {
     // Backing fields of the static events (SceneBuilder2.GeometryAndEvents.cs, SceneBuilder2.OpenAndClipping.cs). MaterialMem
-    // raises cxs/cxt when its Unity material is replaced (SceneBuilder2.MaterialMeshAndHashMap.cs).
-    private static Action<Material> cxs;                                      // UnityMaterialCreated
-    private static Action<Material> cxt;                                      // UnityMaterialDestroyed
-    private static Action<Mesh> cxu;                                          // UnityMeshCreated
-    private static Action<Mesh> cxv;                                          // UnityMeshDestroyed
-    private static Action<ObjectDef, Mesh, MaterialDef[], TextureDef[]> cxw;  // ObjectUpdatedByUnityMesh
-    private static Action<bool> cxx;                                          // ClippingChanging
-    private static Action cxy;                                                // ClippingModeChanged
+    // raises unityMaterialCreated/unityMaterialDestroyed when its Unity material is replaced
+    // (SceneBuilder2.MaterialMeshAndHashMap.cs).
+    private static Action<Material> unityMaterialCreated;
+    private static Action<Material> unityMaterialDestroyed;
+    private static Action<Mesh> unityMeshCreated;
+    private static Action<Mesh> unityMeshDestroyed;
+    private static Action<ObjectDef, Mesh, MaterialDef[], TextureDef[]> objectUpdatedByUnityMesh;
+    private static Action<bool> clippingChanging;
+    private static Action clippingModeChanged;
 
     // Names under which the LOD and object code raises the mesh events.
-    private static Action<Mesh> mesh_created { get { return cxu; } }
-    private static Action<Mesh> mesh_destroyed { get { return cxv; } }
-    private static Action<ObjectDef, Mesh, MaterialDef[], TextureDef[]> mesh_loaded { get { return cxw; } }
+    private static Action<Mesh> mesh_created { get { return unityMeshCreated; } }
+    private static Action<Mesh> mesh_destroyed { get { return unityMeshDestroyed; } }
+    private static Action<ObjectDef, Mesh, MaterialDef[], TextureDef[]> mesh_loaded { get { return objectUpdatedByUnityMesh; } }
 
     /// <summary>
     /// Layer key of an object for GetLayersObjectList: its semantic type when the scene has

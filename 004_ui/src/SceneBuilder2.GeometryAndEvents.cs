@@ -961,22 +961,22 @@ public sealed partial class SceneBuilder2
 			// This is a lock-free add: it retries CompareExchange until no other thread replaced
 			// the delegate between the read and the swap. The other events below use the same
 			// pattern.
-			System.Action<Material> current = cxs;
+			System.Action<Material> current = unityMaterialCreated;
 			System.Action<Material> previous;
 			do
 			{
 				previous = current;
-				current = System.Threading.Interlocked.CompareExchange(ref cxs, (System.Action<Material>)System.Delegate.Combine(previous, value), previous);
+				current = System.Threading.Interlocked.CompareExchange(ref unityMaterialCreated, (System.Action<Material>)System.Delegate.Combine(previous, value), previous);
 			} while (current != previous);
 		}
 		remove
 		{
-			System.Action<Material> current = cxs;
+			System.Action<Material> current = unityMaterialCreated;
 			System.Action<Material> previous;
 			do
 			{
 				previous = current;
-				current = System.Threading.Interlocked.CompareExchange(ref cxs, (System.Action<Material>)System.Delegate.Remove(previous, value), previous);
+				current = System.Threading.Interlocked.CompareExchange(ref unityMaterialCreated, (System.Action<Material>)System.Delegate.Remove(previous, value), previous);
 			} while (current != previous);
 		}
 	}
@@ -985,22 +985,22 @@ public sealed partial class SceneBuilder2
 	{
 		add
 		{
-			System.Action<Material> current = cxt;
+			System.Action<Material> current = unityMaterialDestroyed;
 			System.Action<Material> previous;
 			do
 			{
 				previous = current;
-				current = System.Threading.Interlocked.CompareExchange(ref cxt, (System.Action<Material>)System.Delegate.Combine(previous, value), previous);
+				current = System.Threading.Interlocked.CompareExchange(ref unityMaterialDestroyed, (System.Action<Material>)System.Delegate.Combine(previous, value), previous);
 			} while (current != previous);
 		}
 		remove
 		{
-			System.Action<Material> current = cxt;
+			System.Action<Material> current = unityMaterialDestroyed;
 			System.Action<Material> previous;
 			do
 			{
 				previous = current;
-				current = System.Threading.Interlocked.CompareExchange(ref cxt, (System.Action<Material>)System.Delegate.Remove(previous, value), previous);
+				current = System.Threading.Interlocked.CompareExchange(ref unityMaterialDestroyed, (System.Action<Material>)System.Delegate.Remove(previous, value), previous);
 			} while (current != previous);
 		}
 	}
@@ -1010,22 +1010,22 @@ public sealed partial class SceneBuilder2
 	{
 		add
 		{
-			System.Action<Mesh> current = cxu;
+			System.Action<Mesh> current = unityMeshCreated;
 			System.Action<Mesh> previous;
 			do
 			{
 				previous = current;
-				current = System.Threading.Interlocked.CompareExchange(ref cxu, (System.Action<Mesh>)System.Delegate.Combine(previous, value), previous);
+				current = System.Threading.Interlocked.CompareExchange(ref unityMeshCreated, (System.Action<Mesh>)System.Delegate.Combine(previous, value), previous);
 			} while (current != previous);
 		}
 		remove
 		{
-			System.Action<Mesh> current = cxu;
+			System.Action<Mesh> current = unityMeshCreated;
 			System.Action<Mesh> previous;
 			do
 			{
 				previous = current;
-				current = System.Threading.Interlocked.CompareExchange(ref cxu, (System.Action<Mesh>)System.Delegate.Remove(previous, value), previous);
+				current = System.Threading.Interlocked.CompareExchange(ref unityMeshCreated, (System.Action<Mesh>)System.Delegate.Remove(previous, value), previous);
 			} while (current != previous);
 		}
 	}
@@ -1034,22 +1034,22 @@ public sealed partial class SceneBuilder2
 	{
 		add
 		{
-			System.Action<Mesh> current = cxv;
+			System.Action<Mesh> current = unityMeshDestroyed;
 			System.Action<Mesh> previous;
 			do
 			{
 				previous = current;
-				current = System.Threading.Interlocked.CompareExchange(ref cxv, (System.Action<Mesh>)System.Delegate.Combine(previous, value), previous);
+				current = System.Threading.Interlocked.CompareExchange(ref unityMeshDestroyed, (System.Action<Mesh>)System.Delegate.Combine(previous, value), previous);
 			} while (current != previous);
 		}
 		remove
 		{
-			System.Action<Mesh> current = cxv;
+			System.Action<Mesh> current = unityMeshDestroyed;
 			System.Action<Mesh> previous;
 			do
 			{
 				previous = current;
-				current = System.Threading.Interlocked.CompareExchange(ref cxv, (System.Action<Mesh>)System.Delegate.Remove(previous, value), previous);
+				current = System.Threading.Interlocked.CompareExchange(ref unityMeshDestroyed, (System.Action<Mesh>)System.Delegate.Remove(previous, value), previous);
 			} while (current != previous);
 		}
 	}
@@ -1059,22 +1059,22 @@ public sealed partial class SceneBuilder2
 	{
 		add
 		{
-			System.Action<ObjectDef, Mesh, MaterialDef[], TextureDef[]> current = cxw;
+			System.Action<ObjectDef, Mesh, MaterialDef[], TextureDef[]> current = objectUpdatedByUnityMesh;
 			System.Action<ObjectDef, Mesh, MaterialDef[], TextureDef[]> previous;
 			do
 			{
 				previous = current;
-				current = System.Threading.Interlocked.CompareExchange(ref cxw, (System.Action<ObjectDef, Mesh, MaterialDef[], TextureDef[]>)System.Delegate.Combine(previous, value), previous);
+				current = System.Threading.Interlocked.CompareExchange(ref objectUpdatedByUnityMesh, (System.Action<ObjectDef, Mesh, MaterialDef[], TextureDef[]>)System.Delegate.Combine(previous, value), previous);
 			} while (current != previous);
 		}
 		remove
 		{
-			System.Action<ObjectDef, Mesh, MaterialDef[], TextureDef[]> current = cxw;
+			System.Action<ObjectDef, Mesh, MaterialDef[], TextureDef[]> current = objectUpdatedByUnityMesh;
 			System.Action<ObjectDef, Mesh, MaterialDef[], TextureDef[]> previous;
 			do
 			{
 				previous = current;
-				current = System.Threading.Interlocked.CompareExchange(ref cxw, (System.Action<ObjectDef, Mesh, MaterialDef[], TextureDef[]>)System.Delegate.Remove(previous, value), previous);
+				current = System.Threading.Interlocked.CompareExchange(ref objectUpdatedByUnityMesh, (System.Action<ObjectDef, Mesh, MaterialDef[], TextureDef[]>)System.Delegate.Remove(previous, value), previous);
 			} while (current != previous);
 		}
 	}

@@ -27,17 +27,17 @@ public sealed partial class SceneBuilder2
             get { return _instance; }
             set
             {
-                // Setting a new material calls cxt for the old one and cxs for the new one, when
+                // Setting a new material calls unityMaterialDestroyed for the old one and unityMaterialCreated for the new one, when
                 // those callbacks are set.
                 if (_instance == value) return;
-                if (_instance != null && SceneBuilder2.cxt != null)
+                if (_instance != null && SceneBuilder2.unityMaterialDestroyed != null)
                 {
-                    SceneBuilder2.cxt(_instance);
+                    SceneBuilder2.unityMaterialDestroyed(_instance);
                 }
                 _instance = value;     
-                if(_instance != null && SceneBuilder2.cxs != null)
+                if(_instance != null && SceneBuilder2.unityMaterialCreated != null)
                 {
-                    SceneBuilder2.cxs(_instance);
+                    SceneBuilder2.unityMaterialCreated(_instance);
                 }
             }
         }

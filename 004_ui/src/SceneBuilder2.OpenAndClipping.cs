@@ -583,13 +583,13 @@ public sealed partial class SceneBuilder2
 
     public static event Action<bool> ClippingChanging
     {
-        add { cxx = (Action<bool>)Delegate.Combine(cxx, value); }
-        remove { cxx = (Action<bool>)Delegate.Remove(cxx, value); }
+        add { clippingChanging = (Action<bool>)Delegate.Combine(clippingChanging, value); }
+        remove { clippingChanging = (Action<bool>)Delegate.Remove(clippingChanging, value); }
     }
     public static event Action ClippingModeChanged
     {
-        add { cxy = (Action)Delegate.Combine(cxy, value); }
-        remove { cxy = (Action)Delegate.Remove(cxy, value); }
+        add { clippingModeChanged = (Action)Delegate.Combine(clippingModeChanged, value); }
+        remove { clippingModeChanged = (Action)Delegate.Remove(clippingModeChanged, value); }
     }
     public bool Clipping
     {
@@ -634,10 +634,10 @@ public sealed partial class SceneBuilder2
     {
         // The event is raised before the early return, so a repeated enable still fires it.
         // Disable fires only when clipping was actually on.
-        if (!silently && cxx != null)
+        if (!silently && clippingChanging != null)
         {
-            if (enable) cxx(true);
-            else if (_clipping) cxx(false);
+            if (enable) clippingChanging(true);
+            else if (_clipping) clippingChanging(false);
         }
 
         if (_clipping == enable)
@@ -719,7 +719,7 @@ public sealed partial class SceneBuilder2
             ToggleWater(true);
         }
 
-        if (cxy != null) cxy();
+        if (clippingModeChanged != null) clippingModeChanged();
     }
     public void TurnOffClippingHighlight()
     {
@@ -821,9 +821,9 @@ public sealed partial class SceneBuilder2
         IsClippingCube = enabled;
         Shader.SetGlobalFloat("_IsCubeCut", enabled ? 1 : 0);
 
-        // cxy fires only when the cube state actually changes; a repeated call stays silent.
-        if (wasnot != IsClippingCube && cxy != null)
-            cxy();
+        // clippingModeChanged fires only when the cube state actually changes; a repeated call stays silent.
+        if (wasnot != IsClippingCube && clippingModeChanged != null)
+            clippingModeChanged();
     }
     public void SetMapClipping(float ylevel, bool silently = false)
     {
@@ -848,8 +848,8 @@ public sealed partial class SceneBuilder2
         IsSectionClipping = clip;
         Shader.SetGlobalFloat("_IsSectionCut", clip ? 1 : 0);
 
-        if (wasnot != IsSectionClipping && cxy != null)
-            cxy();
+        if (wasnot != IsSectionClipping && clippingModeChanged != null)
+            clippingModeChanged();
     }
     public void DisableSectionClipping(bool silently = false)
     {

@@ -141,7 +141,7 @@ public sealed partial class SceneBuilder2
 
 
 
-    private void cyb(ref QuantizedBvh.Node node, int subPart, int triangleIndex)
+    private void bvhCallbackObjectBounds(ref QuantizedBvh.Node node, int subPart, int triangleIndex)
     {
         // The object index is rebuilt from the BVH node's subpart (high 16 bits) and triangle
         // index. Out-of-range indices are ignored.
@@ -166,7 +166,7 @@ public sealed partial class SceneBuilder2
 
     }
 
-    private void cyc(ref QuantizedBvh.Node node, int subPart, int triangleIndex)
+    private void bvhCallbackColliderBounds(ref QuantizedBvh.Node node, int subPart, int triangleIndex)
     {
         int i = (subPart << 16) | (triangleIndex);
         if (i >= 0 && i < objectsColliderList.Count)
