@@ -817,12 +817,12 @@ public sealed partial class SceneBuilder2
     }
     private void ToggleCubeCut(bool enabled)
     {
-        var wasnot = IsClippingCube;
+        var wasClippingCube = IsClippingCube;
         IsClippingCube = enabled;
         Shader.SetGlobalFloat("_IsCubeCut", enabled ? 1 : 0);
 
         // clippingModeChanged fires only when the cube state actually changes; a repeated call stays silent.
-        if (wasnot != IsClippingCube && clippingModeChanged != null)
+        if (wasClippingCube != IsClippingCube && clippingModeChanged != null)
             clippingModeChanged();
     }
     public void SetMapClipping(float ylevel, bool silently = false)
@@ -844,11 +844,11 @@ public sealed partial class SceneBuilder2
     }
     private void SetSectionClipping(bool clip)
     {
-        var wasnot = IsSectionClipping;
+        var wasSectionClipping = IsSectionClipping;
         IsSectionClipping = clip;
         Shader.SetGlobalFloat("_IsSectionCut", clip ? 1 : 0);
 
-        if (wasnot != IsSectionClipping && clippingModeChanged != null)
+        if (wasSectionClipping != IsSectionClipping && clippingModeChanged != null)
             clippingModeChanged();
     }
     public void DisableSectionClipping(bool silently = false)
