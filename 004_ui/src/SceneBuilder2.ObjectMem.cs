@@ -565,14 +565,13 @@ public sealed partial class SceneBuilder2
 					bWater = true;
 					break;
 				}
-			var trw = typeof(WaterTile);
 			if(water)
 			{
 				var comps = new Type[]
 				{
 					typeof(MeshFilter),
 					typeof(MeshRenderer),
-					trw
+					typeof(WaterTile)
 				};
 				var go = new GameObject(string.Format("water_{0:00000}", mesh_index), comps);
 				go.transform.parent = Scene.vimRoot.transform;
