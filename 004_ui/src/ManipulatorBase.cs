@@ -244,7 +244,7 @@ public class ManipulatorBase : MonoBehaviour
 		glowPos.size = GlowPos.size * UnityHelpers.ui3Scale;
 
 		Rect drawJoystickPos = JoystickPos;
-		drawJoystickPos.position =  (Vector2)drawJoystickPos.center - JoystickPos.size*UnityHelpers.ui3Scale*0.5f;
+		drawJoystickPos.position =  drawJoystickPos.center - JoystickPos.size*UnityHelpers.ui3Scale*0.5f;
 		drawJoystickPos.size = JoystickPos.size * UnityHelpers.ui3Scale;
 
 		if(backTexture != null)

@@ -405,7 +405,7 @@ public class Markers2 : MonoBehaviour
 			List<Sheet> sheetDocs = new List<Sheet>();
 			for (int i = 0; i < sheets.Count; i++)
 			{
-				Sheet sheetDoc = allSheets.Find((Sheet sh) => ((Document)sh).UUID == sheets[i].UUID);
+				Sheet sheetDoc = allSheets.Find((Sheet sh) => sh.UUID == sheets[i].UUID);
 				if (sheetDoc != null)
 				{
 					sheetDocs.Add(sheetDoc);
@@ -414,7 +414,7 @@ public class Markers2 : MonoBehaviour
 			int selectedIndex = 0;
 			if (sheetFullViewScreen.Visible && sheetFullViewScreen.sheetDocument != null)
 			{
-				int currentIndex = sheetDocs.FindIndex((Sheet s) => ((Document)s).UUID == ((Document)sheetFullViewScreen.sheetDocument).UUID);
+				int currentIndex = sheetDocs.FindIndex((Sheet s) => s.UUID == sheetFullViewScreen.sheetDocument.UUID);
 				if (currentIndex >= 0)
 				{
 					selectedIndex = currentIndex;
@@ -426,7 +426,7 @@ public class Markers2 : MonoBehaviour
 				SheetFilterWarapper selected = n as SheetFilterWarapper;
 				if (selected != null)
 				{
-					IssueSheetCache.Sheet selectedSheet = sheets.Find((IssueSheetCache.Sheet sh) => sh.UUID == ((Document)selected.sheet).UUID);
+					IssueSheetCache.Sheet selectedSheet = sheets.Find((IssueSheetCache.Sheet sh) => sh.UUID == selected.sheet.UUID);
 					if (selectedSheet != null)
 					{
 						Singleton<ToggleIssueModes>.Instance.ToggleOn(ToggleIssueModes.Mode.Mode2D);
@@ -511,7 +511,7 @@ public class Markers2 : MonoBehaviour
 			}
 			if (issueGOBase != null)
 			{
-				((Component)issueGOBase).gameObject.layer = layerMarkers;
+				issueGOBase.gameObject.layer = layerMarkers;
 				issueGOBase.mcomp = markerComponent;
 				markerComponent.SetGameObject(issueGOBase);
 			}
@@ -542,7 +542,7 @@ public class Markers2 : MonoBehaviour
 		{
 			distance = 0f;
 		}
-		Transform transform = ((Component)camera).transform;
+		Transform transform = camera.transform;
 		return new CameraTransform(CameraTransform.CameraType.Perspective, aux.TypeHelper.ToMrkrV3(transform.position), aux.TypeHelper.ToMrkrV3(transform.forward), aux.TypeHelper.ToMrkrV3(transform.up), camera.fieldOfView, distance);
 	}
 
@@ -669,12 +669,12 @@ public class Markers2 : MonoBehaviour
 					// stays 0 when the sheet has no outline.
 					ratio = sheetSize.x / sheetSize.y;
 				}
-				sheet = new vim.Marker.Sheet(sSheet.name, sSheet.number, sSheet.id, sSheet.guid, aux.TypeHelper.ToMrkrV2(sheetData.viewCenter), sheetData.viewZoom, aux.TypeHelper.ToMrkrV2(sheetData.markerPosSheet), portId, default(vim.Marker.Vector3), is3d, ratio, ((Document)sheetDoc).UUID);
+				sheet = new vim.Marker.Sheet(sSheet.name, sSheet.number, sSheet.id, sSheet.guid, aux.TypeHelper.ToMrkrV2(sheetData.viewCenter), sheetData.viewZoom, aux.TypeHelper.ToMrkrV2(sheetData.markerPosSheet), portId, default(vim.Marker.Vector3), is3d, ratio, sheetDoc.UUID);
 			}
 			else
 			{
 				DebugLog("no SSheet");
-				sheet = new vim.Marker.Sheet(aux.ProjectHelper.Name(sheetDoc), "TODO number", 0, null, aux.TypeHelper.ToMrkrV2(sheetData.viewCenter), sheetData.viewZoom, aux.TypeHelper.ToMrkrV2(sheetData.markerPosSheet), portId, default(vim.Marker.Vector3), is3d, 1f, ((Document)sheetDoc).UUID);
+				sheet = new vim.Marker.Sheet(aux.ProjectHelper.Name(sheetDoc), "TODO number", 0, null, aux.TypeHelper.ToMrkrV2(sheetData.viewCenter), sheetData.viewZoom, aux.TypeHelper.ToMrkrV2(sheetData.markerPosSheet), portId, default(vim.Marker.Vector3), is3d, 1f, sheetDoc.UUID);
 			}
 		}
 		else if (smarker != null)
@@ -691,7 +691,7 @@ public class Markers2 : MonoBehaviour
 			bool is3d = true;
 			SSheet currentSSheet = sceneSheet.currentSSheet;
 			Vector2 sheetSize = SheetsHelper.GetSheetSize(currentSSheet);
-			sheet = new vim.Marker.Sheet(currentSSheet.name, currentSSheet.number, currentSSheet.id, currentSSheet.guid, aux.TypeHelper.ToMrkrV2(Vector2.zero), 0f, aux.TypeHelper.ToMrkrV2(Vector2.zero), sceneSheet.sheetPort.Id, aux.TypeHelper.ToMrkrV3(sceneSheet.GetSheetContainer().position), is3d, sheetSize.x / sheetSize.y, ((Document)sceneSheet.currentSheetDoc).UUID);
+			sheet = new vim.Marker.Sheet(currentSSheet.name, currentSSheet.number, currentSSheet.id, currentSSheet.guid, aux.TypeHelper.ToMrkrV2(Vector2.zero), 0f, aux.TypeHelper.ToMrkrV2(Vector2.zero), sceneSheet.sheetPort.Id, aux.TypeHelper.ToMrkrV3(sceneSheet.GetSheetContainer().position), is3d, sheetSize.x / sheetSize.y, sceneSheet.currentSheetDoc.UUID);
 		}
 		string userEmail = Singleton<AccountController>.Instance.UserEmail;
 		vim.Marker marker;
@@ -787,7 +787,7 @@ public class Markers2 : MonoBehaviour
 		{
 			return false;
 		}
-		Ray ray = new Ray(((Component)camera).transform.position, ((Component)camera).transform.forward);
+		Ray ray = new Ray(camera.transform.position, camera.transform.forward);
 		RaycastHit hitInfo;
 		// Tries a straight-ahead ray first, then 8 rays on a 20° cone, then 16 rays on a 45° cone.
 		// The first hit found wins and the rest are not cast.
@@ -818,8 +818,8 @@ public class Markers2 : MonoBehaviour
 		}
 		// tilt turns forward by angleDeg about the camera's right axis. The loop then spins that
 		// tilted ray around forward, at 360/raysCount steps; with 8 rays that is every 45°.
-		Quaternion tilt = Quaternion.AngleAxis(0f - angleDeg, ((Component)camera).transform.right);
-		Transform transform = ((Component)camera).transform;
+		Quaternion tilt = Quaternion.AngleAxis(0f - angleDeg, camera.transform.right);
+		Transform transform = camera.transform;
 		Vector3 forward = transform.forward;
 		Vector3 position = transform.position;
 		DebugLog(raysCount + " RaysInCone around " + forward);

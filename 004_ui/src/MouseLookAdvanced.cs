@@ -64,19 +64,19 @@ public class MouseLookAdvanced : MonoBehaviour
 	/// </summary>
 	public void InjectLookAxisByTouch(Vector2 delta)
 	{
-		this.touchDeltaAngles += delta * (float)this.commonSensitivity;
+		this.touchDeltaAngles += delta * this.commonSensitivity;
 	}
 
 	public void InjectLookAxisByKeyboard(Vector2 delta)
 	{
 		// Keyboard input is scaled twice, e.g. a delta of 1 with sensitivity 0.5 gives 1 * 0.5 *
 		// 0.18 = 0.09 degrees.
-		this.deltaAngles += delta * (float)this.commonSensitivity * this.keyboardRotationSensivity;
+		this.deltaAngles += delta * this.commonSensitivity * this.keyboardRotationSensivity;
 	}
 
 	public void InjectLookAxisByMouse(Vector2 delta)
 	{
-		this.deltaAngles += delta * (float)this.commonSensitivity;
+		this.deltaAngles += delta * this.commonSensitivity;
 	}
 
 	public void InjectSpaceWare(Vector2 delta)

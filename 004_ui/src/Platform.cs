@@ -552,7 +552,7 @@ public class Platform: MonoBehaviour
             int systemLanguageAsInt = (int) Application.systemLanguage;
             var systemLanguage = (settings.SupportedLanguageEnum) systemLanguageAsInt;
             return Enum.IsDefined(typeof (SupportedLanguageEnum), systemLanguage)
-                ? (SupportedLanguageEnum) systemLanguage
+                ? systemLanguage
                 : SupportedLanguageEnum.None;
 		}
 		catch (Exception ex)

@@ -274,9 +274,9 @@ public class Ruler : MonoBehaviour {
 		Singleton<SettingsService>.Instance.CurrentSettings.UnitsChanged += HandleUnitsChanged;
 
 
-		(snapMode as RulerSnapMode).Init(data);
-		(normalsMode as RulerNormalsMode).Init(data);
-		(twoObjMode as RulerTwoObjMode).Init(data);
+		snapMode.Init(data);
+		normalsMode.Init(data);
+		twoObjMode.Init(data);
 		
 	}
 

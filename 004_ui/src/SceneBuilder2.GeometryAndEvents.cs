@@ -422,7 +422,7 @@ public sealed partial class SceneBuilder2
 				{
 					minDistance = false;
 					minDistanceValue = pointToLine0_sqrDistance;
-					res = (Vector3)l0;
+					res = l0;
 				}
 			}
 		    
@@ -434,7 +434,7 @@ public sealed partial class SceneBuilder2
 				{
 					minDistance = false;
 					minDistanceValue = pointToLine1_sqrDistance;
-					res = (Vector3)l1;
+					res = l1;
 				}
 			}
 		    
@@ -446,7 +446,7 @@ public sealed partial class SceneBuilder2
 				{
 					minDistance = false;
 					minDistanceValue = pointToLine2_sqrDistance;
-					res = (Vector3)l2;
+					res = l2;
 				}
 			}
 		    
@@ -457,7 +457,7 @@ public sealed partial class SceneBuilder2
 				Vector3 normal = Vector3.Cross(edge0, edge1);
 				Vector3 dir = point - triangle0;
 				float temp = Vector3.Dot(normal, dir) / Vector3.Dot(normal, normal);
-				res = (Vector3)(point - normal * temp);
+				res = point - normal * temp;
 			}
 	    }
 

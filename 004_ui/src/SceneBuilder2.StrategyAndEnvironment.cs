@@ -793,10 +793,10 @@ public sealed partial class SceneBuilder2
         sun.type = LightType.Directional;
         weather.Sun weatherSun = new weather.Sun(
             environment.latitude,
-            (int)environment.month,
-            (int)environment.day,
-            (int)environment.hour,
-            (int)environment.minutes,
+            environment.month,
+            environment.day,
+            environment.hour,
+            environment.minutes,
             environment.rotation);
         sun.color = weatherSun.Color;
         sun.intensity = weatherSun.Bright * 0.5f; //multiple to 0.5 becouse we exceed directional light brightness

@@ -138,7 +138,7 @@ public class SettingsProjectThumbnail : MonoBehaviour
     private void SetTexture(Image img, Texture2D texture)
     {
         // The two images are never shown together: showing one hides the other and unloads both.
-        Image secondImg = img == fileSystemImg ? loadedSmallImg : (Image)fileSystemImg;
+        Image secondImg = img == fileSystemImg ? loadedSmallImg : fileSystemImg;
 
         secondImg.gameObject.SetActive(false);
 

@@ -487,7 +487,7 @@ public class TrianlgesHelper
             else if (t > 1)
                 t = 1;
             else projectionLiesOnSegment = true;
-            pointOnLine = line0 + (Vector3)(d * t);
+            pointOnLine = line0 + d * t;
         }
 
         return pointOnLine;
