@@ -41,12 +41,12 @@ public class NativeDialogs
         }
         // The delegate is kept in a static field so it stays alive while native code holds the
         // pointer. A delegate collected by the GC would leave the plugin calling a dead callback.
-        if (ddx == null) {
-            ddx = OnFileSelected;    
+        if (onFileSelectedDelegate == null) {
+            onFileSelectedDelegate = OnFileSelected;    
         }
         // Pass index rather than filter.Count. It equals the number of entries that were actually
         // copied into both arrays.
-        _openSelectFileDialog(ddx, filterNames, filterValues, index, allowMultiSelect, viewerWindowName);
+        _openSelectFileDialog(onFileSelectedDelegate, filterNames, filterValues, index, allowMultiSelect, viewerWindowName);
     }
 
     [DllImport("PCNativeDialogs", EntryPoint = "_openSaveFileDialog", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
@@ -71,12 +71,12 @@ public class NativeDialogs
         OnNativeDialogsVisibilityChanged(true);
         dialogIsActive = true;
         onFinishColorSelectingCallback = callback;
-        // The field is cached for the same reason as ddx: the native side keeps the pointer until
+        // The field is cached for the same reason as onFileSelectedDelegate: the native side keeps the pointer until
         // the picker closes.
-        if (ddy == null) {
-            ddy = OnColorSelected;    
+        if (onColorSelectedDelegate == null) {
+            onColorSelectedDelegate = OnColorSelected;    
         }
-        _openSystemColorPicker(ddy, viewerWindowName);
+        _openSystemColorPicker(onColorSelectedDelegate, viewerWindowName);
     }
 
     private delegate void ItemSelectedDelegate(int fileCount, [MarshalAs(UnmanagedType.LPArray,ArraySubType = UnmanagedType.LPWStr, SizeParamIndex = 0)]string[] filePaths, bool state);
@@ -96,7 +96,7 @@ public class NativeDialogs
     {
     }
 
-    private static LogDelegate ddz;
+    private static LogDelegate logHandlerDelegate;
     #endregion
     
     #region ColorSelectedDelegate
@@ -113,11 +113,11 @@ public class NativeDialogs
     }
     private delegate void ColorSelectedDelegate(bool approved, int color);
 
-    private static ColorSelectedDelegate ddy;
+    private static ColorSelectedDelegate onColorSelectedDelegate;
     #endregion
     
 #region ItemSaveSelectedDelegate
-    private static ItemSaveSelectedDelegate deb;
+    private static ItemSaveSelectedDelegate onSaveFileSelectedDelegate;
 
     [MonoPInvokeCallback(typeof(VideoSelectedDelegate))]
     static void OnSaveFileSelected(bool state, string path)
@@ -151,7 +151,7 @@ public class NativeDialogs
         OnNativeDialogsVisibilityChanged(false);
     }
 
-    private static ItemSelectedDelegate ddx;
+    private static ItemSelectedDelegate onFileSelectedDelegate;
     #endregion
     
     #region FolderSelectedDelegate
@@ -165,7 +165,7 @@ public class NativeDialogs
         onFinishFolderSelectingCallback(state, path);
         OnNativeDialogsVisibilityChanged(false);
     }
-    private static FolderSelectedDelegate dea;
+    private static FolderSelectedDelegate onFolderSelectedDelegate;
     #endregion
     
     #region VideoSelectedDelegate
@@ -186,7 +186,7 @@ public class NativeDialogs
         OnNativeDialogsVisibilityChanged(false);
     }
 
-    private static VideoSelectedDelegate dec;
+    private static VideoSelectedDelegate onVideoSelectedDelegate;
     #endregion
     
     private static Dictionary<string, int> resolutionIDByTitle;
@@ -238,14 +238,14 @@ public class NativeDialogs
         onFinishFolderSelectingCallback = callback;
         // The log callback is registered only for the folder dialog. The delegate is cached so it
         // outlives this call.
-        if (ddz == null) {
-            ddz = LogHandler; 
+        if (logHandlerDelegate == null) {
+            logHandlerDelegate = LogHandler; 
         }
-        SetLogCallback(ddz);
-        if (dea == null) {
-            dea = OnFolderSelected;
+        SetLogCallback(logHandlerDelegate);
+        if (onFolderSelectedDelegate == null) {
+            onFolderSelectedDelegate = OnFolderSelected;
         }
-        _openSelectFolderDialog(dea, viewerWindowName, defaultFolder);
+        _openSelectFolderDialog(onFolderSelectedDelegate, viewerWindowName, defaultFolder);
     }
     
     public static void OpenSaveFileDialog(Action<bool, string> callback, string tempName, string filter, string defaultExtension = null)
@@ -261,10 +261,10 @@ public class NativeDialogs
         {
             defaultExtension = string.Empty;
         }
-        if (deb == null) {
-            deb = OnSaveFileSelected;
+        if (onSaveFileSelectedDelegate == null) {
+            onSaveFileSelectedDelegate = OnSaveFileSelected;
         }
-        _openSaveFileDialog(deb, tempName, filter, defaultExtension, viewerWindowName);
+        _openSaveFileDialog(onSaveFileSelectedDelegate, tempName, filter, defaultExtension, viewerWindowName);
     }
 
     public static void OpenSaveVideoDialog(Action<bool, string> callback, string tempName, string filter, string defaultExtension = null) {
@@ -297,9 +297,9 @@ public class NativeDialogs
         // The order here must match resolutionIDByTitle, because the native dialog preselects by
         // index. The count 5 must equal the array length.
         string[] resolutions = new string[] { "640x360 (360p)", "854x480 (480p)", "960x540 (540p)", "1280x720 (720p)", "1920x1080 (1080p)" };
-        if (dec == null) {
-            dec = OnVideoSelected;
+        if (onVideoSelectedDelegate == null) {
+            onVideoSelectedDelegate = OnVideoSelected;
         }
-        _openSaveVideoDialog(dec, tempName, filter, selectedResolutionIndex, viewerWindowName, defaultExtension, resolutions, 5);
+        _openSaveVideoDialog(onVideoSelectedDelegate, tempName, filter, selectedResolutionIndex, viewerWindowName, defaultExtension, resolutions, 5);
     }
 }

@@ -224,7 +224,7 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
     /// Static and created once, so later Awake calls subscribe the same delegate instance rather
     /// than a fresh lambda.
     /// </summary>
-    static Action<ralveto.Project> ank;
+    static Action<ralveto.Project> resetLastSheetOnProjectChange;
 	protected override void Awake()
 	{
 		base.Awake();
@@ -247,14 +247,14 @@ public class SheetFullViewScreen : ui.common.Screen, ITHandler, ISheetControl, I
 
         Singleton<MarkerFilers>.Instance.OnSelectedSheetsChanged += HandleOnSelectedSheetsChanged; 
 
-        if (ank == null)
+        if (resetLastSheetOnProjectChange == null)
         {
-            ank = (proj) =>
+            resetLastSheetOnProjectChange = (proj) =>
             {
                 lastSheetUUID = string.Empty;
             };
         }
-        LoadedProject.OnProjectWasChanged += ank;
+        LoadedProject.OnProjectWasChanged += resetLastSheetOnProjectChange;
 
         issuesSheilds.OnMarkerClicked += issuesSheilds_OnMarkerClicked;
 

@@ -2156,12 +2156,12 @@ public sealed class VectorDocumentProcessor
 		// The thumbnail size used for sheet previews is fixed when the library starts.
 		int width = SheetThumbWidth;
 		int height = SheetThumbHeight;
-		if (crs == null)
+		if (clockTickDelegate == null)
 		{
-            crs = GetClockTick;
+            clockTickDelegate = GetClockTick;
         }
         // Library calls are queued to this thread, and Lib_Init and Lib_Deinit bracket them here.
-        Lib_Init(width, height, crs);
+        Lib_Init(width, height, clockTickDelegate);
         while (threadRun)
         {
 			threadStep();
@@ -2183,7 +2183,7 @@ public sealed class VectorDocumentProcessor
 	/// Kept in a static field so the delegate stays alive for as long as the native library holds
 	/// its function pointer.
 	/// </summary>
-	private static GetClockTickDelegate crs;
+	private static GetClockTickDelegate clockTickDelegate;
 
 	void threadStart()
     {
