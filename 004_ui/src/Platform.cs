@@ -833,30 +833,30 @@ public class Platform: MonoBehaviour
 
     private void checkResolution()
     {
-        var crosseryoRezi = new Resolution { width = 1024, height = 768 };
-        var resoAdaptoro = Screen.currentResolution;
+        var targetResolution = new Resolution { width = 1024, height = 768 };
+        var currentResolution = Screen.currentResolution;
 
-        if (resoAdaptoro.width == 0 || resoAdaptoro.height == 0)
+        if (currentResolution.width == 0 || currentResolution.height == 0)
         {
             Debug.Log("Unknown current resolution");
             return;
         }
 
-        var relationlo_pt1 = (float)resoAdaptoro.width / (float)crosseryoRezi.width;
-        var relationlo_pt2 = (float)resoAdaptoro.height / (float)crosseryoRezi.height;
-        var relationlo = (relationlo_pt1 > relationlo_pt2) ? relationlo_pt2 : relationlo_pt1;
-        if (Mathf.Abs(1 - relationlo) < 0.05f)
+        var widthRatio = (float)currentResolution.width / (float)targetResolution.width;
+        var heightRatio = (float)currentResolution.height / (float)targetResolution.height;
+        var ratio = (widthRatio > heightRatio) ? heightRatio : widthRatio;
+        if (Mathf.Abs(1 - ratio) < 0.05f)
         {
             return;
         }
 
-        var newResolutiono = new Resolution
+        var newResolution = new Resolution
         {
-            width = Mathf.RoundToInt(resoAdaptoro.width / relationlo),
-            height = Mathf.RoundToInt(resoAdaptoro.height / relationlo)
+            width = Mathf.RoundToInt(currentResolution.width / ratio),
+            height = Mathf.RoundToInt(currentResolution.height / ratio)
         };
-        Debug.Log(string.Format("Change resolution: {0}x{1} => {2}x{3}", resoAdaptoro.width, resoAdaptoro.height, newResolutiono.width, newResolutiono.height));
-        Screen.SetResolution(newResolutiono.width, newResolutiono.height, true);
+        Debug.Log(string.Format("Change resolution: {0}x{1} => {2}x{3}", currentResolution.width, currentResolution.height, newResolution.width, newResolution.height));
+        Screen.SetResolution(newResolution.width, newResolution.height, true);
 
         StartCoroutine(updateNewResolution());
     }
