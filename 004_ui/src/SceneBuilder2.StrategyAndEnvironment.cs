@@ -264,8 +264,8 @@ public sealed partial class SceneBuilder2
         bool do_x64_alloc = SceneBuilder_PtrSize() == 8;
         if (do_x64_alloc)
         {
-            _strategy_max_mem = cpuMem*1024L*1024L;
-            _strategy_min_mem = 1024L*1024L*600L;  // just in case 
+            _strategy_max_mem = cpuMem*MB;
+            _strategy_min_mem = 600*MB;  // just in case 
         }
         else
         {
@@ -287,11 +287,11 @@ public sealed partial class SceneBuilder2
         bool do_x64_alloc = SceneBuilder_PtrSize()==8;
         if (do_x64_alloc)
         {
-            strategy_max_mem_buf = 100*1024*1024;
+            strategy_max_mem_buf = 100*(int)MB;
         }
         else
         {
-            strategy_max_mem_buf = 50*1024*1024;
+            strategy_max_mem_buf = 50*(int)MB;
         }
         // The buffer gets one eighth extra above the limit, e.g. 100 MB + 12.5 MB on 64-bit.
         CycleBuf.Init(strategy_max_mem_buf + strategy_max_mem_buf/8);
@@ -346,7 +346,7 @@ public sealed partial class SceneBuilder2
                 if (cur_mem < strategy_cur_mem) cur_mem = strategy_cur_mem;
                 strategy_max_mem = cur_mem;
                 // Keeps min below max; if the max fell under the old min, min becomes max - 10 MB.
-                if (strategy_min_mem > strategy_max_mem) strategy_min_mem = strategy_max_mem - 10*1024*1024;
+                if (strategy_min_mem > strategy_max_mem) strategy_min_mem = strategy_max_mem - 10*MB;
                 strategyComputeRedGreenMem();
             }
         }
@@ -362,7 +362,7 @@ public sealed partial class SceneBuilder2
                 cur_mem = strategy_avegare_mem;
                 if (cur_mem < strategy_cur_mem) cur_mem = strategy_cur_mem;
                 strategy_max_mem = cur_mem;
-                if (strategy_min_mem > strategy_max_mem) strategy_min_mem = strategy_max_mem - 10*1024*1024;
+                if (strategy_min_mem > strategy_max_mem) strategy_min_mem = strategy_max_mem - 10*MB;
                 strategyComputeRedGreenMem();
             }
         }
@@ -394,7 +394,7 @@ public sealed partial class SceneBuilder2
             {
                 // Clamp the shift so min_mem never climbs past max_mem minus 10 MB; min and cur
                 // grow by the same amount, so the headroom between them stays the same.
-                if (strategy_min_mem + diff > strategy_max_mem - 10*1024*1024) diff = strategy_max_mem - 10*1024*1024 - strategy_min_mem;
+                if (strategy_min_mem + diff > strategy_max_mem - 10*MB) diff = strategy_max_mem - 10*MB - strategy_min_mem;
                 strategy_min_mem += diff;
                 strategy_cur_mem += diff;
                 strategyComputeRedGreenMem();
@@ -475,7 +475,7 @@ public sealed partial class SceneBuilder2
         strategy_min_mem += materials_size + reflected_light_probes;
         // Fixed costs larger than the whole budget are cut back to max - 10 MB, so the budget
         // check below still has a small range to work with.
-        if (strategy_min_mem > strategy_max_mem) strategy_min_mem = strategy_max_mem-10*1024*1024;
+        if (strategy_min_mem > strategy_max_mem) strategy_min_mem = strategy_max_mem-10*MB;
         strategy = Strategy.LoadAll;
         if (strategy_min_mem + textures_size + light_maps_size + meshes_size > strategy_max_mem)
         {

@@ -41,10 +41,10 @@ public sealed partial class SceneBuilder2
     private Strategy strategy_changes = Strategy.ALL_LODS;
     private Strategy strategy_thread_changes = Strategy.ALL_LODS;
     private object strategy_lock_mem = new object();
-    private long strategy_max_mem = 150 * 1024 * 1024;
-    private long strategy_red_mem = 100 * 1024 * 1024;
-    private long strategy_green_mem = 50 * 1024 * 1024;
-    private long strategy_min_mem = 1 * 1024 * 1024;
+    private long strategy_max_mem = 150 * MB;
+    private long strategy_red_mem = 100 * MB;
+    private long strategy_green_mem = 50 * MB;
+    private long strategy_min_mem = 1 * MB;
     private long strategy_cur_mem = 0;
     private long strategy_cur_mem_textures = 0;
     private long strategy_cur_mem_lightmaps = 0;
@@ -656,7 +656,7 @@ public sealed partial class SceneBuilder2
             totalSize += item.Value.blobSize;
 
         bool is64 = SceneBuilder_PtrSize() == 8;
-        if (!is64 && totalSize > 300L * 1024 * 1024)
+        if (!is64 && totalSize > 300 * MB)
             return;
 
         foreach (var item in fileMap)
