@@ -214,9 +214,7 @@ public class MPArrow : MarkupShape
 
     public override bool IsClicked(Vector2 pos)
     {
-        bool isClicked = aux.MarkupHelper.Math2d.IsPointNearLine(position, pos, lineThreshold);
-
-        return isClicked;
+        return aux.MarkupHelper.Math2d.IsPointNearLine(position, pos, lineThreshold);
     }
 
     private void ClearHandles()
@@ -256,8 +254,7 @@ public class MPArrow : MarkupShape
         vim.Marker.MarkupText text = null;
         List<vim.Marker.Vector2> points = null;
         // An arrow carries only stroke and arrow data; rect, fill, text and points stay null.
-        var markup = new vim.Marker.Markup( vim.Marker.MarkupType.Arrow, rect, fill, stroke, text, arrow, points );
-        return markup;
+        return new vim.Marker.Markup( vim.Marker.MarkupType.Arrow, rect, fill, stroke, text, arrow, points );
     }
 
     public override void UpdateRenderData(ref VectorDocumentProcessor.MarkupData data) {

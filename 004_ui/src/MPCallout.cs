@@ -501,9 +501,7 @@ public class MPCallout : MarkupShape
         // connector as an arrow from joint to end.
         List<vim.Marker.Vector2> li_points = null;
 
-        var mp = new Markup(Type.Callout, coModel, fillMrkr, strokeMrkr, text, arrowhead, li_points);
-
-        return mp;
+        return new Markup(Type.Callout, coModel, fillMrkr, strokeMrkr, text, arrowhead, li_points);
     }
 
     public override bool IsTextElement()

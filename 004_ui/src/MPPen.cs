@@ -218,8 +218,7 @@ public class MPPen : MarkupShape
 
     protected override IPositionData GetCurrentPositionData()
     {
-        var data = new PositionData(this.vertices);
-        return data;
+        return new PositionData(this.vertices);
     }
 
     public override void SetPositionFromData(IPositionData pData)
@@ -370,9 +369,7 @@ public class MPPen : MarkupShape
     public override Rect GetBounds()
     {
         // Width and height are the bound spans, e.g. xMin 2 and xMax 10 give width 8.
-        var rect = new Rect(xMin, yMin, xMax - xMin, yMax - yMin);
-
-        return rect;
+        return new Rect(xMin, yMin, xMax - xMin, yMax - yMin);
     }
 
     public override Markup Convert2Vim()
@@ -394,8 +391,7 @@ public class MPPen : MarkupShape
         }
 
 
-        var vimMarkup = new Markup(MarkupType.Pen, rect, fill, stroke, text, arrow, points);
-        return vimMarkup;
+        return new Markup(MarkupType.Pen, rect, fill, stroke, text, arrow, points);
     }
 
     public override void UpdateRenderData(ref VectorDocumentProcessor.MarkupData data)

@@ -47,8 +47,7 @@ public class MPPolyline : MarkupShape
     
     protected override IPositionData GetCurrentPositionData()
     {
-        var data = new PositionData(this.vertices);
-        return data;
+        return new PositionData(this.vertices);
     }
 
     public override void SetPositionFromData(IPositionData pData)
@@ -315,8 +314,7 @@ public class MPPolyline : MarkupShape
 
     public override Rect GetBounds()
     {
-        var rect = Math2d.CalculateAABB(polygon.vertices);
-        return rect;
+        return Math2d.CalculateAABB(polygon.vertices);
     }
 
     public override Markup Convert2Vim()
@@ -339,8 +337,7 @@ public class MPPolyline : MarkupShape
         }
 
 
-        var vimMarkup = new Markup(MarkupType.Polyline, rect, fill, stroke, text, arrow, points);
-        return vimMarkup;
+        return new Markup(MarkupType.Polyline, rect, fill, stroke, text, arrow, points);
     }
 
     public override void UpdateRenderData(ref VectorDocumentProcessor.MarkupData data)

@@ -554,8 +554,7 @@ public class MPRect : MarkupShape
 
 			MarkupType corresponding = type == eType.ELLIPSE ? MarkupType.Ellipse : type == eType.TEXT ? MarkupType.Text : MarkupType.Rect;
 
-			Markup res = new Markup(corresponding, rect, fill, stroke, mtext, arrow, extraPoints);
-			return res;
+			return new Markup(corresponding, rect, fill, stroke, mtext, arrow, extraPoints);
 		}
 	}
 

@@ -482,8 +482,7 @@ public class MarkerFilers : MonoBehaviour, FilterRequest<MarkerElement2> {
 	}
 
 	public string GetFiltersString() {
-		var sLoc = Singleton<LocalizationImpl>.Instance.Localize("There are no issues that match current filters.\n\n Try to change filter settings.");
-		return sLoc;
+		return Singleton<LocalizationImpl>.Instance.Localize("There are no issues that match current filters.\n\n Try to change filter settings.");
 	}
 
 	void HandleSelectedAssigneeChanged() {

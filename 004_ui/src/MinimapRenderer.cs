@@ -106,8 +106,6 @@ public class MinimapRenderer : MonoBehaviour {
         var curScale = minimapCamera.orthographicSize / scale1AtOrtosize;
 
         Vector3 scale = new Vector3(curScale, curScale, curScale);
-        Matrix4x4 matrix = Matrix4x4.TRS(position, rotation, scale);
-
-        return matrix;
+        return Matrix4x4.TRS(position, rotation, scale);
     }
 }

@@ -376,8 +376,7 @@ public class PDVFSheetView : MonoBehaviour, ISheetView, IVDPResizable
 
 			private Rect GetJustifiedImgRect()
 			{
-				Rect screenR = img.getAbsoluteRectNonScaled();
-				return screenR;
+				return img.getAbsoluteRectNonScaled();
 			}
 
 			private Vector2 GetJustifiedImgSize()

@@ -157,8 +157,7 @@ public sealed class ProjectOpener : MonoBehaviour
         if (item == null)
             return false;
 
-        var isOpening = Open(item.Title, item.Reference, revision, version, loadCacheOnly);
-        return isOpening;
+        return Open(item.Title, item.Reference, revision, version, loadCacheOnly);
     }
 
     /// <summary>
@@ -186,8 +185,7 @@ public sealed class ProjectOpener : MonoBehaviour
 
         // The revision shown to the user is one-based, so revision 0 is displayed as 1.
         ProjectTitle = revision == -1 ? title : string.Format(UserText.ProjectTitleAndRevision, title, revision + 1);
-        var isOpening = Open(reference, revision, version, loadCacheOnly);
-        return isOpening;
+        return Open(reference, revision, version, loadCacheOnly);
     }
 
     private bool TryOpenAgain(bool openCache)

@@ -701,9 +701,7 @@ public sealed partial class SceneBuilder2
                 sunGO = new GameObject(sunName, typeof(Light));
                 sunGO.transform.parent = Scene.vimRoot.transform;
             }
-            var parent = sunGO.GetComponent<UnityEngine.Light>();
-
-            return parent;
+            return sunGO.GetComponent<UnityEngine.Light>();
         }
     }
 

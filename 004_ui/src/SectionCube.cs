@@ -1062,8 +1062,7 @@ public class SectionCube : MonoBehaviour
 		MeshRenderer mrBorders = border.GetComponent<MeshRenderer>();
 		mrBorders.material.color = c;
 		
-		SectionPlane sPlane = new SectionPlane(g, mr, mrBorders);
-		return sPlane;
+		return new SectionPlane(g, mr, mrBorders);
     }
 
     #endregion

@@ -302,8 +302,7 @@ public class SheetMarkers : CommonSheetButtonsContainer
 		}		
 		if(markers.Count > 0)
 		{
-			var m = markers[0];
-			return m;
+			return markers[0];
 		}
 		return null;
 	}

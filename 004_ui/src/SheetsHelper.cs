@@ -203,9 +203,7 @@ public static class SheetsHelper {
     z = -z;
 
     Matrix4x4 mtx = GetViewportMatrix(sheetDoc, port);
-    Vector3 pos = mtx.MultiplyPoint(new Vector3((float)x, 0.0f, (float)z));
-
-    return pos;
+    return mtx.MultiplyPoint(new Vector3((float)x, 0.0f, (float)z));
   }
   public static Vector3 GetPortViewDir(Project.Sheet sheetDoc, SViewPort port) {
     Matrix4x4 mtx = GetViewportMatrix(sheetDoc, port);
@@ -383,8 +381,7 @@ public static class SheetsHelper {
   public static Vector2 TransformPortUV2SheetUV(SSheet sheet,SViewPort viewport, Vector2 portUV) {
     Rect sheetPortRect = SheetsHelper.GetPortRect(sheet,viewport);
 
-    Vector2 res = new Vector2(portUV.x * sheetPortRect.width + sheetPortRect.x, portUV.y * sheetPortRect.height + sheetPortRect.y);
-    return res;
+    return new Vector2(portUV.x * sheetPortRect.width + sheetPortRect.x, portUV.y * sheetPortRect.height + sheetPortRect.y);
   }
   private class PortSort {
     public SViewPort viewport;

@@ -142,8 +142,6 @@ public class TiledImageCoordinateHelper
         Vector2 multiplier = new Vector2(ImageWidth * (scale - 1) / 2, ImageHeight * (scale - 1) / 2);
         position -= multiplier;
         position.y = position.y + yOffset * scale;
-        Vector2 result = ScreenPosition - position;    
-        
-        return result;
+        return ScreenPosition - position;
     }
 }

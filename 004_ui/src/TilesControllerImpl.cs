@@ -229,8 +229,7 @@ public class TilesControllerImpl : iGUI.iGUICustomContainer {
         Vector2 bifteCenter = coordinateHelper.ConvertImageCoordsIntoScreenCoords(new Vector2(UnityHelpers.ui3ScreenWidth / 2, UnityHelpers.ui3ScreenHeight / 2), true);
         Vector2 upperLeftBiteCorner = new Vector2(bifteCenter.x - tiledImageDescriptor.borderSize, bifteCenter.y - tiledImageDescriptor.borderSize);
         Vector2 realImageOffset = new Vector2(imageWidth * Scale, imageHeigt * scale.y);
-        Vector3 result = new Vector3(upperLeftBiteCorner.x / realImageOffset.x, upperLeftBiteCorner.y / realImageOffset.y, realSize);
-        return result;
+        return new Vector3(upperLeftBiteCorner.x / realImageOffset.x, upperLeftBiteCorner.y / realImageOffset.y, realSize);
     }
 
     #endregion

@@ -507,26 +507,22 @@ public class EmptyTrackingModelImplementation : TrackingModel, IDisposable
 
 	public Frame GetFrame(int frameNumber)
 	{
-		Frame result = null;
-		return result;
+		return null;
 	}
 
 	public Frame GetFrame(double time)
 	{
-		Frame result = null;
-		return result;
+		return null;
 	}
 
 	public List<Frame> GetFrames()
 	{
-		List<Frame> result = null;
-		return result;
+		return null;
 	}
 
 	public Frame CalculateFrame(double time)
 	{
-		Frame result = null;
-		return result;
+		return null;
 	}
 
 	public void AddFrame(double framerate)

@@ -132,8 +132,7 @@ public class ViveControllersInput : MonoBehaviour
 
 	public Ray GetRayFromController()
 	{
-		Ray result = new Ray(this.raycastControllerTransform.position, this.raycastControllerTransform.forward);
-		return result;
+		return new Ray(this.raycastControllerTransform.position, this.raycastControllerTransform.forward);
 	}
 
 	private void RefreshControllersIndexes()
