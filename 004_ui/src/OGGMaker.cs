@@ -54,11 +54,11 @@ public class OGGMaker
 		{
 			b_LoadDllSucsess = true;
 			// The unmanaged string from StringToHGlobalAnsi is never released here.
-			nint nint_ = Marshal.StringToHGlobalAnsi(tempPath);
-			int num = av_vim_initA(nint_);
-			if (num < 0)
+			nint tempPathPtr = Marshal.StringToHGlobalAnsi(tempPath);
+			int returnCode = av_vim_initA(tempPathPtr);
+			if (returnCode < 0)
 			{
-				DebugConsole.LogError("Init audio failed return code: {0}, filenameA: {1}, ", num, tempPath);
+				DebugConsole.LogError("Init audio failed return code: {0}, filenameA: {1}, ", returnCode, tempPath);
 				return false;
 			}
 		}
@@ -145,10 +145,10 @@ public class OGGMaker
 			{
 				return false;
 			}
-			string text = Path.Combine(Path.GetTempPath(), sRawAudioName);
+			string rawAudioPath = Path.Combine(Path.GetTempPath(), sRawAudioName);
 			// Decoding is skipped when the same clip was decoded last time and its temp output
 			// still exists.
-			bool flag = sOriginalFileName != soundClip || !File.Exists(text);
+			bool flag = sOriginalFileName != soundClip || !File.Exists(rawAudioPath);
 			if (flag)
 			{
 				sOriginalFileName = soundClip;
@@ -160,15 +160,15 @@ public class OGGMaker
 					audioStream.Close();
 					audioStream = null;
 				}
-				nint nint_ = Marshal.StringToHGlobalAnsi(soundClip);
-				nint nint_2 = Marshal.StringToHGlobalAnsi(text);
-				int num = av_vim_AudioDecodeFileToFile(nint_, nint_2);
-				if (num < 0)
+				nint soundClipPtr = Marshal.StringToHGlobalAnsi(soundClip);
+				nint rawAudioPathPtr = Marshal.StringToHGlobalAnsi(rawAudioPath);
+				int returnCode = av_vim_AudioDecodeFileToFile(soundClipPtr, rawAudioPathPtr);
+				if (returnCode < 0)
 				{
-					Debug.LogError($"Audio decode of '{soundClip}' failed, return code: {num}");
+					Debug.LogError($"Audio decode of '{soundClip}' failed, return code: {returnCode}");
 					return false;
 				}
-				DebugConsole.Log("Decode audio to file: {0}", text);
+				DebugConsole.Log("Decode audio to file: {0}", rawAudioPath);
 			}
 			// The temp file stays open for the clip's streaming callbacks; StopAudioPlay closes
 			// it.
@@ -177,9 +177,9 @@ public class OGGMaker
 				traking.GetComponent<AudioSource>().Stop();
 				audioStream.Close();
 			}
-			audioStream = File.OpenRead(text);
+			audioStream = File.OpenRead(rawAudioPath);
 			nAudioPosition = 0L;
-			traking.GetComponent<AudioSource>().clip = CreateClip(text, audioStream);
+			traking.GetComponent<AudioSource>().clip = CreateClip(rawAudioPath, audioStream);
 			traking.GetComponent<AudioSource>().Play();
 		}
 		catch (Exception ex)
@@ -251,13 +251,13 @@ public class OGGMaker
 		{
 			return;
 		}
-		long num = nAudioPosition;
-		byte[] array = new byte[data.Length * 4];
-		long num2 = 0L;
-		long num3 = ((audioStream.Length - num <= array.Length) ? (audioStream.Length - num) : array.Length);
+		long position = nAudioPosition;
+		byte[] buffer = new byte[data.Length * 4];
+		long bytesRead = 0L;
+		long bytesToRead = ((audioStream.Length - position <= buffer.Length) ? (audioStream.Length - position) : buffer.Length);
 		// Any request that would run past the end of the file yields silence instead of a partial
 		// read.
-		if (num + data.Length * 4 > audioStream.Length)
+		if (position + data.Length * 4 > audioStream.Length)
 		{
 			for (int i = 0; i < data.Length; i++)
 			{
@@ -265,18 +265,18 @@ public class OGGMaker
 			}
 			return;
 		}
-		audioStream.Seek(num, SeekOrigin.Begin);
+		audioStream.Seek(position, SeekOrigin.Begin);
 		// Read may return fewer bytes than asked, so it loops until the whole chunk has been
 		// filled.
-		while (num2 < num3)
+		while (bytesRead < bytesToRead)
 		{
-			long num4 = num3 - num2;
-			num2 += audioStream.Read(array, (int)num2, (int)num4);
+			long remaining = bytesToRead - bytesRead;
+			bytesRead += audioStream.Read(buffer, (int)bytesRead, (int)remaining);
 		}
-		nAudioPosition += num2;
+		nAudioPosition += bytesRead;
 		for (int j = 0; j < data.Length; j++)
 		{
-			data[j] = 256f * BitConverter.ToSingle(array, j * 4);
+			data[j] = 256f * BitConverter.ToSingle(buffer, j * 4);
 		}
 	}
 
