@@ -148,8 +148,7 @@ public class OGGMaker
 			string rawAudioPath = Path.Combine(Path.GetTempPath(), sRawAudioName);
 			// Decoding is skipped when the same clip was decoded last time and its temp output
 			// still exists.
-			bool flag = sOriginalFileName != soundClip || !File.Exists(rawAudioPath);
-			if (flag)
+			if (sOriginalFileName != soundClip || !File.Exists(rawAudioPath))
 			{
 				sOriginalFileName = soundClip;
 				// Playback stops and the old stream closes before decoding, because the decoder
@@ -220,11 +219,9 @@ public class OGGMaker
 	{
 		try
 		{
-			AudioClip result = null;
 			// The sample count is file length / 4, matching the four bytes per sample that
 			// OnAudioRead consumes.
-			result = AudioClip.Create(name, (int)stream.Length / 4, 1, 16000, true, OnAudioRead, OnAudioSetPosition);
-			return result;
+			return AudioClip.Create(name, (int)stream.Length / 4, 1, 16000, true, OnAudioRead, OnAudioSetPosition);
 		}
 		catch (Exception ex)
 		{

@@ -411,10 +411,9 @@ public sealed partial class SceneBuilder2
                 !Singleton<SettingsService>.Instance.CurrentSettings.HDR ? RenderTextureFormat.Default : RenderTextureFormat.DefaultHDR,
                 RenderTextureReadWrite.Default, Math.Max(1, QualitySettings.antiAliasing));
 
-        bool b = Singleton<ScreenshotMaker>.Instance.RenderToTarget(backupTexture);
         // The frame is final only when it covered every object in the list; otherwise it is
         // partial and the time is noted, so renderUpdate can extend it after 2 seconds.
-        if (b)
+        if (Singleton<ScreenshotMaker>.Instance.RenderToTarget(backupTexture))
             if (screenShotRequestObjectsAll == screenShotRequestObjects)
             {
                 screenShotState = ScreenShotState.Exist;
