@@ -272,10 +272,10 @@ public class SheetMarkers : CommonSheetButtonsContainer
 		var marker = GetMarkerUnderMouse(mousepos);
 		if (marker != null)
 		{
-			var clashme = marker.comp;
-			guiMarkers.SelectMarker(clashme);
-			if(clashme.data.Camera != null)
-				markers2.OpenIn3D(clashme);
+			var markerComp = marker.comp;
+			guiMarkers.SelectMarker(markerComp);
+			if(markerComp.data.Camera != null)
+				markers2.OpenIn3D(markerComp);
 			return true;
 		}
 
