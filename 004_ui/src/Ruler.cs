@@ -609,7 +609,7 @@ public class Ruler : MonoBehaviour {
 	public static string GetDistanceText(float feet, LabelMode mode) {
 		feet = Mathf.Abs (feet);
 		if (Singleton<SettingsService>.Instance.CurrentSettings.Units == UnitsEnum.Meters) {
-			float meters = feet / 3.28084f;
+			float meters = feet / SceneBuilder2.METER;
 			if (mode == LabelMode.RULER) {
 				if (Mathf.Abs (meters - Mathf.RoundToInt (meters)) < 0.0019f) {
 					return string.Format ("{0:0} m", meters);
@@ -624,7 +624,7 @@ public class Ruler : MonoBehaviour {
 		}
 		if (Singleton<SettingsService>.Instance.CurrentSettings.Units == UnitsEnum.Millimeters) {
 			// Millimetres are truncated, not rounded; 1 ft gives 304 mm.
-			int mm = Mathf.FloorToInt (feet / 3.28084f * 1000f);
+			int mm = Mathf.FloorToInt (feet / SceneBuilder2.METER * 1000f);
 			return string.Format ("{0} mm", mm);
 		}
 		// Snaps values just under a whole foot up to it, e.g. 2.995 ft becomes 3 ft instead of 2'

@@ -32,7 +32,7 @@ public class VisibilityDistanceUpdater : MonoBehaviour {
 
     private void UpdateValue(float value) {
         // The value is taken as feet; 3.28084 ft per metre, so 100 ft shows "100.00 ft / 30.48 m".
-        info.label.text = string.Format( "{0:0.00} ft / {1:0.00} m", value, value / 3.28084f );
+        info.label.text = string.Format( "{0:0.00} ft / {1:0.00} m", value, value / SceneBuilder2.METER );
     }
 
 }
