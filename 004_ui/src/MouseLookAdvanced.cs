@@ -132,22 +132,22 @@ public class MouseLookAdvanced : MonoBehaviour
 			}
 			else
 			{
-				Vector3 zero = Vector3.zero;
+				Vector3 pivot = Vector3.zero;
 				if (Scene.vimRoot != null)
 				{
-					zero = Scene.vimRoot.navigatePivot;
+					pivot = Scene.vimRoot.navigatePivot;
 				}
 				// The pivot-to-camera offset is held in local space so that, after rotating, it
 				// can be turned back to world space and the camera placed on the orbit.
-				Vector3 vector = base.transform.position - zero;
-				vector = base.transform.InverseTransformDirection(vector);
+				Vector3 offset = base.transform.position - pivot;
+				offset = base.transform.InverseTransformDirection(offset);
 				if (this.axes == MouseLookAdvanced.RotationAxes.MouseX)
 				{
 					if (Mathf.Abs(this.deltaSpaceWare.x) > 0.001f)
 					{
 						base.transform.localRotation *= Quaternion.Euler(0f, this.deltaSpaceWare.x, 0f);
-						vector = base.transform.TransformDirection(vector);
-						this.advancedCamera.Move(zero + vector - base.transform.position);
+						offset = base.transform.TransformDirection(offset);
+						this.advancedCamera.Move(pivot + offset - base.transform.position);
 					}
 				}
 				else if (this.axes == MouseLookAdvanced.RotationAxes.MouseY && Mathf.Abs(this.deltaSpaceWare.y) > 0.001f)
@@ -169,10 +169,10 @@ public class MouseLookAdvanced : MonoBehaviour
 					}
 					this.rotationY = Mathf.Clamp(this.rotationY, this.minimumY, this.maximumY);
 					base.transform.localRotation = Quaternion.Euler(-this.rotationY, base.transform.localEulerAngles.y, 0f);
-					vector = base.transform.TransformDirection(vector);
-					Vector3 b = zero + vector;
-					b.y -= y;
-					this.advancedCamera.Move(b - this.advancedCamera.transform.position);
+					offset = base.transform.TransformDirection(offset);
+					Vector3 newPosition = pivot + offset;
+					newPosition.y -= y;
+					this.advancedCamera.Move(newPosition - this.advancedCamera.transform.position);
 				}
 				// Resyncs the cached targets with the transform so the smoothing below does not
 				// pull the camera back to the old orientation.
@@ -222,13 +222,13 @@ public class MouseLookAdvanced : MonoBehaviour
 	/// </summary>
 	private void UpdateNonGameMode()
 	{
-		Vector3 zero = Vector3.zero;
+		Vector3 pivot = Vector3.zero;
 		if (Scene.vimRoot != null)
 		{
-			zero = Scene.vimRoot.navigatePivot;
+			pivot = Scene.vimRoot.navigatePivot;
 		}
-		Vector3 vector = base.transform.position - zero;
-		vector = base.transform.InverseTransformDirection(vector);
+		Vector3 offset = base.transform.position - pivot;
+		offset = base.transform.InverseTransformDirection(offset);
 		if (this.deltaSpaceWare != Vector2.zero && (this.advancedCamera.navigateSpaceWareMode == settings.Navigation3dConnexionModeEnum.Camera || this.advancedCamera.navigateSpaceWareMode == settings.Navigation3dConnexionModeEnum.Target))
 		{
 			this.deltaAngles += this.deltaSpaceWare;
@@ -238,8 +238,8 @@ public class MouseLookAdvanced : MonoBehaviour
 			if (Mathf.Abs(this.deltaAngles.x) > 0.001f)
 			{
 				base.transform.localRotation *= Quaternion.Euler(0f, this.deltaAngles.x, 0f);
-				vector = base.transform.TransformDirection(vector);
-				base.transform.position = zero + vector;
+				offset = base.transform.TransformDirection(offset);
+				base.transform.position = pivot + offset;
 				if (Scene.vimRoot != null)
 				{
 					Scene.vimRoot.navigatePivot_trayStartAnimate();
@@ -269,10 +269,10 @@ public class MouseLookAdvanced : MonoBehaviour
 				}
 				this.rotationY = Mathf.Clamp(this.rotationY, this.minimumY, this.maximumY);
 				base.transform.localRotation = Quaternion.Euler(-this.rotationY, base.transform.localEulerAngles.y, 0f);
-				vector = base.transform.TransformDirection(vector);
-				Vector3 vector2 = zero + vector;
-				vector2.y -= y;
-				this.advancedCamera.transform.localPosition = vector2;
+				offset = base.transform.TransformDirection(offset);
+				Vector3 newPosition = pivot + offset;
+				newPosition.y -= y;
+				this.advancedCamera.transform.localPosition = newPosition;
 				if (Scene.vimRoot != null)
 				{
 					Scene.vimRoot.navigatePivot_trayStartAnimate();
