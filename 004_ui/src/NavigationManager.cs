@@ -68,27 +68,27 @@ public sealed class NavigationManager : MonoBehaviour
 	{
 		add
 		{
-			Action action4 = NavigationManager.IsThisNavigationModeWasChanged;
-			Action action;
+			Action current = NavigationManager.IsThisNavigationModeWasChanged;
+			Action previous;
 			do
 			{
-				action = action4;
+				previous = current;
 				// Lock-free subscription: retries the compare-exchange until no other thread has
 				// replaced the delegate between the read and the write.
-				action4 = Interlocked.CompareExchange(ref NavigationManager.IsThisNavigationModeWasChanged, (Action)System.Delegate.Combine(action, value), action4);
+				current = Interlocked.CompareExchange(ref NavigationManager.IsThisNavigationModeWasChanged, (Action)System.Delegate.Combine(previous, value), current);
 			}
-			while ((object)action4 != action);
+			while ((object)current != previous);
 		}
 		remove
 		{
-			Action action4 = NavigationManager.IsThisNavigationModeWasChanged;
-			Action action;
+			Action current = NavigationManager.IsThisNavigationModeWasChanged;
+			Action previous;
 			do
 			{
-				action = action4;
-				action4 = Interlocked.CompareExchange(ref NavigationManager.IsThisNavigationModeWasChanged, (Action)System.Delegate.Remove(action, value), action4);
+				previous = current;
+				current = Interlocked.CompareExchange(ref NavigationManager.IsThisNavigationModeWasChanged, (Action)System.Delegate.Remove(previous, value), current);
 			}
-			while ((object)action4 != action);
+			while ((object)current != previous);
 		}
 	}
 
@@ -116,25 +116,25 @@ public sealed class NavigationManager : MonoBehaviour
 	{
 		add
 		{
-			Action action4 = NavigationManager.SceneNavigationModeWasChanged;
-			Action action;
+			Action current = NavigationManager.SceneNavigationModeWasChanged;
+			Action previous;
 			do
 			{
-				action = action4;
-				action4 = Interlocked.CompareExchange(ref NavigationManager.SceneNavigationModeWasChanged, (Action)System.Delegate.Combine(action, value), action4);
+				previous = current;
+				current = Interlocked.CompareExchange(ref NavigationManager.SceneNavigationModeWasChanged, (Action)System.Delegate.Combine(previous, value), current);
 			}
-			while ((object)action4 != action);
+			while ((object)current != previous);
 		}
 		remove
 		{
-			Action action4 = NavigationManager.SceneNavigationModeWasChanged;
-			Action action;
+			Action current = NavigationManager.SceneNavigationModeWasChanged;
+			Action previous;
 			do
 			{
-				action = action4;
-				action4 = Interlocked.CompareExchange(ref NavigationManager.SceneNavigationModeWasChanged, (Action)System.Delegate.Remove(action, value), action4);
+				previous = current;
+				current = Interlocked.CompareExchange(ref NavigationManager.SceneNavigationModeWasChanged, (Action)System.Delegate.Remove(previous, value), current);
 			}
-			while ((object)action4 != action);
+			while ((object)current != previous);
 		}
 	}
 
