@@ -207,7 +207,7 @@ public class RoomsInScene5 : SceneRoomsBase
 										// sdist runs from 0 at 0.3 units from the centre to 1 at
 										// 35; the radius is not subtracted here, unlike
 										// RoomsInScene.
-										var sdist = Mathf.Clamp01 ((distTo - maxFontDist) / (35f - maxFontDist));
+										var sdist = Mathf.Clamp01 ((distTo - maxFontDist) / (detectionDist - maxFontDist));
 										// With the cubic curve, size falls fast near the camera;
 										// at sdist 0.5 t is 0.5, so the font is 6 + 49·0.125,
 										// about 12.

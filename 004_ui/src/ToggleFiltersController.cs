@@ -335,7 +335,7 @@ public class ToggleFiltersController : MonoBehaviour, IFilterSet
 		contentHidden = true;
 		// Collapses to header height and disables the crop only once the animation ends, so
 		// content stays visible while shrinking.
-		anim = StartCoroutine(AnimateCropHeight(48, 0, ()=> {
+		anim = StartCoroutine(AnimateCropHeight(headerHeight, 0, ()=> {
 			crop.setEnabled(false);
 		}));
 	}
