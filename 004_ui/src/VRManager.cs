@@ -34,20 +34,20 @@ public class VRManager : MonoBehaviour
 
 	public static bool HasCommandLineArg(string str)
 	{
-		bool b = false;
-		string[] ss = System.Environment.GetCommandLineArgs();
-		if (ss != null)
+		bool found = false;
+		string[] args = System.Environment.GetCommandLineArgs();
+		if (args != null)
 		{
-			foreach (string sss in ss)
+			foreach (string arg in args)
 			{
 				// Uses a substring match, so any argument that contains the flag counts.
-				if (sss.Contains(str))
+				if (arg.Contains(str))
 				{
-					b = true;
+					found = true;
 				}
 			}
 		}
-		return b;
+		return found;
 	}
 
 	void Awake()
