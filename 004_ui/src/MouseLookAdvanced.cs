@@ -188,15 +188,15 @@ public class MouseLookAdvanced : MonoBehaviour
 		if (this.axes == MouseLookAdvanced.RotationAxes.MouseX)
 		{
 			Camera camera3d = UnityHelpers.Camera3d;
-			Vector3 position = camera3d.transform.position;
+			Vector3 positionBefore = camera3d.transform.position;
 			// rotationX holds the target yaw, and the transform only approaches it through Smooth,
 			// which produces the inertia effect.
 			this.rotationX *= Quaternion.Euler(0f, delta.x * ((float)((!this.inversionX) ? 1 : -1)), 0f);
 			base.transform.localRotation = this.Smooth(base.transform.localRotation, this.rotationX);
 			// The 3D camera can be offset from this transform, so it is moved back by however far
 			// its position drifted during the rotation.
-			Vector3 position2 = camera3d.transform.position;
-			this.advancedCamera.Move(position - position2);
+			Vector3 positionAfter = camera3d.transform.position;
+			this.advancedCamera.Move(positionBefore - positionAfter);
 		}
 		else if (!VRManager.VRForced)
 		{
