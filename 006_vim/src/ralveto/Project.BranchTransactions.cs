@@ -10,13 +10,13 @@ using SQLite;
 
 namespace ralveto {
     public partial class Project : IEnumerable<ProjectEntry>, IDisposable {
-        private sealed partial class bv {
+        private sealed partial class BranchEmptyCheck {
             /// <summary>
             /// Decides whether the branch in cur holds any content; returns Ok in every path and
             /// only sets empty to true when every check below finds nothing, so callers must read
             /// empty rather than the result.
             /// </summary>
-            internal amazon.lib.ResultInfo vq (SQLite.SQLiteConnection dbc) {
+            internal amazon.lib.ResultInfo check (SQLite.SQLiteConnection dbc) {
                 SQLite.TableQuery<ralveto.db.Content> contents;
                 contents = dbc.Table<ralveto.db.Content>().Where(row => row.project_revision_id == cur.id);
                 if (contents != null && contents.Count() > 0) {
@@ -40,7 +40,7 @@ namespace ralveto {
                             {
                                 // Looked up against a null revision, so the document type comes
                                 // from the current lookup, not from cur.
-                                ralveto.db.Responce responce_body = this.vo.queryDocumentContent(item.document_id, item.type, (ralveto.db.ProjectRev)null);
+                                ralveto.db.Responce responce_body = this.project.queryDocumentContent(item.document_id, item.type, (ralveto.db.ProjectRev)null);
                                 if (responce_body == null) { continue; }
                                 ralveto.db.DocumentType type = responce_body.document_type;
                                 if (type != ralveto.db.DocumentType.cad)
@@ -66,17 +66,17 @@ namespace ralveto {
                 {
                     if (vim.HostApp.runtime == vim.HostApp.Runtime.Native || vim.HostApp.runtime == vim.HostApp.Runtime.Unity)
                     {
-                        List<ralveto.db.Responce> cadDocuments = this.vo.queryDocuments(ralveto.db.DocumentType.cad, ralveto.db.DocumentContentType.path, (ralveto.db.ProjectRev)null);
+                        List<ralveto.db.Responce> cadDocuments = this.project.queryDocuments(ralveto.db.DocumentType.cad, ralveto.db.DocumentContentType.path, (ralveto.db.ProjectRev)null);
                         if (cadDocuments != null)
                         {
                             foreach (ralveto.db.Responce item2 in cadDocuments)
                             {
                                 if (item2.location != null)
                                 {
-                                    ralveto.db.Responce responce_body2 = this.vo.queryDocumentContent(item2.id, ralveto.db.DocumentContentType.body, (ralveto.db.ProjectRev)null);
+                                    ralveto.db.Responce responce_body2 = this.project.queryDocumentContent(item2.id, ralveto.db.DocumentContentType.body, (ralveto.db.ProjectRev)null);
                                     if (responce_body2 != null && responce_body2.location != null)
                                     {
-                                        ralveto.Project.CadContent p = new ralveto.Project.CadContent(this.vo, responce_body2);
+                                        ralveto.Project.CadContent p = new ralveto.Project.CadContent(this.project, responce_body2);
                                         int pathes = p.Pathes();
                                         for (int i = 0; i < pathes; i++)
                                         {
@@ -111,12 +111,12 @@ namespace ralveto {
             }
         }
 
-        private sealed class bw {
+        private sealed class BranchRowsDeleter {
             internal ralveto.db.ProjectRev cur;
 
             internal bool deleteBranchRecord;
 
-            public bw() {
+            public BranchRowsDeleter() {
             }
 
             /// <summary>
@@ -124,7 +124,7 @@ namespace ralveto {
             /// documents created in cur, part content, then parts created in cur. Each delete goes
             /// by primary key, one row at a time.
             /// </summary>
-            internal amazon.lib.ResultInfo vr(SQLite.SQLiteConnection dbc)
+            internal amazon.lib.ResultInfo delete(SQLite.SQLiteConnection dbc)
             {
                 SQLite.TableQuery<ralveto.db.Content> contents;
                 contents = dbc.Table<ralveto.db.Content>().Where(row => row.project_revision_id == cur.id);
@@ -180,12 +180,12 @@ namespace ralveto {
                 return amazon.lib.ResultInfo.Ok;
             }
         }
-        private sealed class bx {
+        private sealed class BranchTypeDeleter {
             internal ralveto.db.ProjectBranchType branchType;
 
-            internal Project vs;
+            internal Project project;
 
-            public bx() {
+            public BranchTypeDeleter() {
             }
 
             /// <summary>
@@ -193,7 +193,7 @@ namespace ralveto {
             /// well. It stops at the first failure and reports SQLError; branches already removed
             /// stay removed.
             /// </summary>
-            internal amazon.lib.ResultInfo vt(SQLite.SQLiteConnection dbc)
+            internal amazon.lib.ResultInfo deleteAll(SQLite.SQLiteConnection dbc)
             {
                 SQLite.TableQuery<ralveto.db.ProjectRev> branches;
                 branches = dbc.Table<ralveto.db.ProjectRev>().Where(row => row.branch_type == branchType);
@@ -202,7 +202,7 @@ namespace ralveto {
                 {
                     foreach (ralveto.db.ProjectRev item in branches)
                     {
-                        if (!this.vs.Prj4_deleteBranch(item, true))
+                        if (!this.project.Prj4_deleteBranch(item, true))
                         {
                             return new amazon.lib.ResultInfo(amazon.lib.Result.SQLError, null, null);
                         }
@@ -215,58 +215,58 @@ namespace ralveto {
         /// State shared while content is moved out of cur into the branch folder; the nested
         /// classes carry per-row state for that move.
         /// </summary>
-        private sealed class bz {
+        private sealed class BranchContentMove {
             internal ralveto.db.ProjectRev cur;
 
             internal List<ralveto.Project.IContent> move_contents;
 
             internal string branch_folder;
 
-            internal Project vu;
+            internal Project project;
 
-            public bz() {
+            public BranchContentMove() {
             }
 
-            internal sealed class fg
+            internal sealed class MainRevisionScope
             {
                 internal ralveto.db.ProjectRev main_rev;
 
-                internal ralveto.Project.bz abk;
+                internal ralveto.Project.BranchContentMove move;
 
-                public fg()
+                public MainRevisionScope()
                 {
                 }
             }
-            internal sealed class fh
+            internal sealed class ContentRowScope
             {
                 internal ralveto.db.Content item;
 
-                internal ralveto.Project.bz abl;
+                internal ralveto.Project.BranchContentMove move;
 
-                internal ralveto.Project.bz.fg abm;
+                internal ralveto.Project.BranchContentMove.MainRevisionScope mainRevision;
             }
-            internal sealed class fi
+            internal sealed class DocumentContentRowScope
             {
                 internal ralveto.db.DocumentContent item;
 
-                internal ralveto.Project.bz abn;
+                internal ralveto.Project.BranchContentMove move;
 
-                internal ralveto.Project.bz.fg abo;
+                internal ralveto.Project.BranchContentMove.MainRevisionScope mainRevision;
             }
-            internal sealed class fj
+            internal sealed class PartContentRowScope
             {
                 internal ralveto.db.DocumentPartContent item;
 
-                internal ralveto.Project.bz abp;
+                internal ralveto.Project.BranchContentMove move;
 
-                internal ralveto.Project.bz.fg abq;
+                internal ralveto.Project.BranchContentMove.MainRevisionScope mainRevision;
             }
         }
         /// <summary>
         /// State for moving content between branches from and to, collecting the changed documents
         /// and the views, sheets and tracks added.
         /// </summary>
-        private sealed class ca {
+        private sealed class BranchContentTransfer {
             internal Dictionary<string, IDocument> changes;
 
             internal MoveImportToViewerArgs moveImportToViewerArgs;
@@ -291,83 +291,83 @@ namespace ralveto {
 
             internal string from_folder;
 
-            internal Project vw;
+            internal Project project;
 
-            public ca() {
+            public BranchContentTransfer() {
             }
 
             /// <summary>
             /// Records uuid in changes once, and only when changes exists and the document is held
             /// in documents_cache; a duplicate or an uncached uuid is skipped.
             /// </summary>
-            internal void vx(string uuid)
+            internal void addChange(string uuid)
             {
                 IDocument item;
 
                 if ((this.changes != null) && (!this.changes.ContainsKey(uuid)) &&
-                    this.vw.documents_cache.TryGetValue(uuid, out item))
+                    this.project.documents_cache.TryGetValue(uuid, out item))
                 {
                     this.changes.Add(uuid, item);
                 }
             }
-            internal sealed class fk
+            internal sealed class DocumentContentScope
             {
                 internal ralveto.db.DocumentContent c;
 
-                public fk()
+                public DocumentContentScope()
                 {
                 }
             }
-            internal sealed class fl
+            internal sealed class DocumentScope
             {
                 internal ralveto.db.Document _doc;
 
-                internal ralveto.Project.ca.fk abr;
+                internal ralveto.Project.BranchContentTransfer.DocumentContentScope contentScope;
             }
 
-            internal sealed class fm
+            internal sealed class ContentRowScope
             {
                 internal ralveto.db.Content item;
 
-                internal ralveto.Project.ca abs;
+                internal ralveto.Project.BranchContentTransfer transfer;
             }
-            internal sealed class fn
+            internal sealed class DocumentContentRowScope
             {
                 internal ralveto.db.DocumentContent item;
 
-                internal ralveto.Project.ca abt;
+                internal ralveto.Project.BranchContentTransfer transfer;
             }
-            internal sealed class fo
+            internal sealed class ResponceBodyScope
             {
                 internal ralveto.db.Responce responce_body;
 
-                internal ralveto.Project.ca abu;
+                internal ralveto.Project.BranchContentTransfer transfer;
             }
 
-            internal sealed class fp
+            internal sealed class PartContentRowScope
             {
                 internal ralveto.db.DocumentPartContent item;
 
-                internal ralveto.Project.ca abv;
+                internal ralveto.Project.BranchContentTransfer transfer;
             }
         }
-        private sealed class cb {
+        private sealed class ImportToViewerMove {
             internal vim.MoveImportToViewerArgs moveImportToViewerArgs;
 
             internal ralveto.db.ProjectRev from;
 
             internal ralveto.db.ProjectRev to;
 
-            internal Project vz;
+            internal Project project;
 
-            public cb() {
+            public ImportToViewerMove() {
             }
 
             /// <summary>
             /// Loads the import revision named in moveImportToViewerArgs; First throws when no row
             /// has that id.
             /// </summary>
-            internal amazon.lib.ResultInfo wa(SQLite.SQLiteConnection dbc)
+            internal amazon.lib.ResultInfo loadImportRevision(SQLite.SQLiteConnection dbc)
             {
                 this.from = dbc.Table<ralveto.db.ProjectRev>().Where(row => row.id == moveImportToViewerArgs.import_revision_id).First();
                 return amazon.lib.ResultInfo.Ok;
@@ -377,12 +377,12 @@ namespace ralveto {
             /// Finds the viewer branch, creating it when there is none, then reads it again so to
             /// holds the stored row. If creation fails, to stays null and SQLError is returned.
             /// </summary>
-            internal amazon.lib.ResultInfo wb(SQLite.SQLiteConnection dbc)
+            internal amazon.lib.ResultInfo findOrCreateViewerBranch(SQLite.SQLiteConnection dbc)
             {
                 this.to = dbc.Table<ralveto.db.ProjectRev>().Where(row => row.branch_type == ralveto.db.ProjectBranchType.viewer).FirstOrDefault();
                 if (this.to == null)
                 {
-                    if (!this.vz.Prj4_createRevisionBranch(ralveto.db.ProjectBranchType.viewer, false, true))
+                    if (!this.project.Prj4_createRevisionBranch(ralveto.db.ProjectBranchType.viewer, false, true))
                     {
                         return new amazon.lib.ResultInfo(amazon.lib.Result.SQLError, null, null);
                     }
@@ -391,7 +391,7 @@ namespace ralveto {
                 return amazon.lib.ResultInfo.Ok;
             }
         }
-        private sealed partial class cc {
+        private sealed partial class RevisionRestore {
             /// <summary>
             /// Revision number used together with cur.
             /// </summary>
@@ -399,9 +399,9 @@ namespace ralveto {
 
             internal ralveto.db.ProjectRev cur;
 
-            internal Project wc;
+            internal Project project;
 
-            public cc() {
+            public RevisionRestore() {
             }
         }
     }

@@ -26,32 +26,32 @@ namespace ralveto
 		public IProjectExternalInterface externalInterface;
 
 		// cached query of queryLastRevision
-		private Func<SQLiteConnection, Responce> np;
+		private Func<SQLiteConnection, Responce> lastRevisionQuery;
 
-		private sealed partial class bv
+		private sealed partial class BranchEmptyCheck
 		{
-			internal Project vo;
+			internal Project project;
 			internal ProjectRev cur;
 			internal bool empty;
 			internal bool no_sync_vimed;
 		}
 
-		partial class ds
+		partial class PartRemover
 		{
-			internal Project yt;
+			internal Project project;
 			internal int part_id;
 			internal IDocument idoc;
 		}
 
-		/// <summary>A branch is empty when none of its revision rows holds content (see bv.vq).</summary>
+		/// <summary>A branch is empty when none of its revision rows holds content (see BranchEmptyCheck.check).</summary>
 		bool Prj4_IsEmptyBranch(ProjectRev cur)
 		{
 			if (cur.branch_type == ProjectBranchType.none)
 				return true;
 			if (IsLocal && cur.branch_type == ProjectBranchType.viewer)
 				return true;
-			var q = new bv { vo = this, cur = cur, no_sync_vimed = Prj4_ProjectSettings().no_sync_vimed == 1 };
-			try_transaction_rollback(q.vq);
+			var q = new BranchEmptyCheck { project = this, cur = cur, no_sync_vimed = Prj4_ProjectSettings().no_sync_vimed == 1 };
+			try_transaction_rollback(q.check);
 			return q.empty;
 		}
 
@@ -116,12 +116,12 @@ namespace ralveto
 			return res.IsOk;
 		}
 
-		/// <summary>Deletes the rows of a branch revision (see bw.vr) and, after the commit, its folder.</summary>
+		/// <summary>Deletes the rows of a branch revision (see BranchRowsDeleter.delete) and, after the commit, its folder.</summary>
 		public bool Prj4_deleteBranch(ProjectRev cur, bool deleteBranchRecord = true)
 		{
 			if (cur == null || cur.branch_type == ProjectBranchType.none)
 				return true;
-			var r = try_transaction_commit(new bw { cur = cur, deleteBranchRecord = deleteBranchRecord }.vr);
+			var r = try_transaction_commit(new BranchRowsDeleter { cur = cur, deleteBranchRecord = deleteBranchRecord }.delete);
 			if (!r.IsOk)
 				return false;
 			if (!string.IsNullOrEmpty(cur.branch_folder))
@@ -142,16 +142,16 @@ namespace ralveto
 
 		public bool Prj4_deleteBranches(ProjectBranchType branchType)
 		{
-			return try_transaction_commit(new bx { branchType = branchType, vs = this }.vt).IsOk;
+			return try_transaction_commit(new BranchTypeDeleter { branchType = branchType, project = this }.deleteAll).IsOk;
 		}
 
-		/// <summary>Makes the viewer revision show the editor revision rev_number again (see cc.replaceCurrentRevision).</summary>
+		/// <summary>Makes the viewer revision show the editor revision rev_number again (see RevisionRestore.replaceCurrentRevision).</summary>
 		public ResultInfo prj4_restore_revision(int rev_number)
 		{
 			var cur = _currentProjectRev;
 			if (cur == null || cur.branch_type != ProjectBranchType.viewer)
 				return new ResultInfo(Result.WrongParameters, null, null);
-			return try_transaction_commit(new cc { rev_number = rev_number, cur = cur, wc = this }.replaceCurrentRevision);
+			return try_transaction_commit(new RevisionRestore { rev_number = rev_number, cur = cur, project = this }.replaceCurrentRevision);
 		}
 
 		/// <summary>Copies the contents of the viewer revision of another project into this project's viewer revision.</summary>
@@ -230,10 +230,10 @@ namespace ralveto
 			return res;
 		}
 
-		/// <summary>Gives every row of the project a new uuid (see nu).</summary>
+		/// <summary>Gives every row of the project a new uuid (see renameGuids).</summary>
 		public void Prj4_RenameGuids()
 		{
-			try_transaction_commit(nu);
+			try_transaction_commit(renameGuids);
 		}
 
 		/// <summary>
@@ -272,19 +272,19 @@ namespace ralveto
 
 		/// <summary>
 		/// Moves what an import revision holds (contents, documents and their files) into the viewer revision, made when
-		/// missing (see cb), and then deletes the import branch.
+		/// missing (see ImportToViewerMove), and then deletes the import branch.
 		/// </summary>
 		public ResultInfo Prj4_moveImportToViewer(MoveImportToViewerArgs moveImportToViewerArgs)
 		{
 			if (moveImportToViewerArgs == null)
 				return new ResultInfo(Result.WrongParameters, null, null);
-			var q = new cb { moveImportToViewerArgs = moveImportToViewerArgs, vz = this };
-			var res = try_transaction_rollback(q.wa);
+			var q = new ImportToViewerMove { moveImportToViewerArgs = moveImportToViewerArgs, project = this };
+			var res = try_transaction_rollback(q.loadImportRevision);
 			if (!res.IsOk)
 				return res;
 			if (q.from.branch_type != ProjectBranchType.import)
 				return new ResultInfo(Result.WrongParameters, null, null);
-			res = try_transaction_commit(q.wb);
+			res = try_transaction_commit(q.findOrCreateViewerBranch);
 			if (!res.IsOk)
 				return res;
 			var from = q.from;
@@ -376,7 +376,7 @@ namespace ralveto
 
 		protected ResultInfo removeDocumentPart(SQLiteConnection dbc, int part_id, IDocument idoc)
 		{
-			return new ds { yt = this, part_id = part_id, idoc = idoc }.RemovePart(dbc);
+			return new PartRemover { project = this, part_id = part_id, idoc = idoc }.RemovePart(dbc);
 		}
 
 		/// <summary>Calls action for every content of the current revision (the newest row of each content type).</summary>

@@ -378,9 +378,9 @@ namespace ralveto
                 // in-memory location changed.
                 this.location.items[indx] = location;
 
-                return project.try_transaction_commit(oh).res == Result.Ok;
+                return project.try_transaction_commit(updateContentLocation).res == Result.Ok;
             }
-            private ResultInfo oh(SQLiteConnection dbc)
+            private ResultInfo updateContentLocation(SQLiteConnection dbc)
             {
                 // Reading responce re-serializes the current location and sheet, so the row gets
                 // the up-to-date bytes.

@@ -738,7 +738,7 @@ namespace ralveto {
    // enviro плагина
    //  должны касаться всех типов ревизий проекта, но, возможно, не всех версиях плагина
    //
-   private ResultInfo nu( SQLiteConnection dbc ) {
+   private ResultInfo renameGuids( SQLiteConnection dbc ) {
      //
      // ревизия проекта
      //

@@ -793,9 +793,9 @@ namespace ralveto
 
 		protected Responce queryLastRevision()
 		{
-			// The query delegate is built once and kept in np for later calls.
-			if( np == null )
-				np = delegate ( SQLiteConnection dbc ) {
+			// The query delegate is built once and kept in lastRevisionQuery for later calls.
+			if( lastRevisionQuery == null )
+				lastRevisionQuery = delegate ( SQLiteConnection dbc ) {
 					// Only main rows are matched, so adding branch_type to the number does not
 					// change which row is the maximum; SQLite returns the id, author and created
 					// of the row holding the max.
@@ -805,7 +805,7 @@ namespace ralveto
 					return null;
 				};
 			
-			return query_try( np );
+			return query_try( lastRevisionQuery );
 		}
 
 		protected List<Responce> queryRevisions( int after )

@@ -10,7 +10,7 @@ namespace ralveto
 {
     public partial class Project : IEnumerable<ProjectEntry>, IDisposable
     {
-        private sealed partial class cc
+        private sealed partial class RevisionRestore
         {
             /// <summary>
             /// Makes the current revision `cur` match the editor revision numbered `rev_number`. It
@@ -27,14 +27,14 @@ namespace ralveto
             ).First();
                 // The branch must be deleted before any row is written. On failure this returns
                 // `SQLError` and leaves the database untouched.
-                if (wc.Prj4_deleteBranch(cur, false) == false)
+                if (project.Prj4_deleteBranch(cur, false) == false)
                 {
                     return new ResultInfo(Result.SQLError, null, null);
                 }
 
                 // The last revision id comes from the project properties. A missing revision row
                 // ends the call with `UnexpectedError` before anything further is changed.
-                int last_revision_id = wc.Prj4_PropAsInt(ralveto.db.ProjectPropType.last_revision_id);
+                int last_revision_id = project.Prj4_PropAsInt(ralveto.db.ProjectPropType.last_revision_id);
                 ralveto.db.ProjectRev to = dbc.Table<ralveto.db.ProjectRev>().Where(
                     row => (row.id == last_revision_id)).FirstOrDefault();
                 if (to == null)
@@ -62,8 +62,8 @@ namespace ralveto
 
                 // A null revision asks about what the current revision resolves to. Passing `from`
                 // asks about the chosen editor revision.
-                Responce fromParam = wc.queryContent(ralveto.db.ContentType.v_scene_definition, null);
-                Responce toParam = wc.queryContent(ralveto.db.ContentType.v_scene_definition, from);
+                Responce fromParam = project.queryContent(ralveto.db.ContentType.v_scene_definition, null);
+                Responce toParam = project.queryContent(ralveto.db.ContentType.v_scene_definition, from);
                 // When the chosen revision has no scene definition, an empty one is recorded only
                 // if the current revision has one. Content types 0 to 6 are then left alone.
                 if ((toParam == null) || (toParam.location == null))
@@ -85,10 +85,10 @@ namespace ralveto
                     // definition. Type 7 is never visited in this method.
                     for (int idx = 0; idx < 7; idx++)
                     {
-                        toParam = wc.queryContent((ralveto.db.ContentType)idx, from);
+                        toParam = project.queryContent((ralveto.db.ContentType)idx, from);
                         if (toParam == null) { continue; }
 
-                        fromParam = wc.queryContent((ralveto.db.ContentType)idx, null);
+                        fromParam = project.queryContent((ralveto.db.ContentType)idx, null);
                         // Equal revision ids mean both lookups resolve to the same row, so
                         // inserting again would only duplicate it.
                         if (toParam.project_revision_id == fromParam.project_revision_id) { continue; }
@@ -108,9 +108,9 @@ namespace ralveto
                 // same blank-or-copy rule applies.
                 for (int ide = 8; ide < 14; ide++)
                 {
-                    fromParam = wc.queryContent((ralveto.db.ContentType)ide, null);
+                    fromParam = project.queryContent((ralveto.db.ContentType)ide, null);
 
-                    toParam = wc.queryContent((ralveto.db.ContentType)ide, from);
+                    toParam = project.queryContent((ralveto.db.ContentType)ide, from);
                     // The chosen revision lacks this type. A location-less row is inserted only to
                     // hide a value the current revision still shows.
                     if ((toParam == null) || (toParam.location == null))
@@ -151,10 +151,10 @@ namespace ralveto
                     // blanked.
                     if (doc.type != DocumentType.cad)
                     {
-                        resp_path = wc.queryDocumentContent(doc.id, DocumentContentType.path, from);
+                        resp_path = project.queryDocumentContent(doc.id, DocumentContentType.path, from);
                         if ((resp_path == null) || (resp_path.location == null))
                         {
-                            Responce resp_path_from = wc.queryDocumentContent(doc.id, DocumentContentType.path, null);
+                            Responce resp_path_from = project.queryDocumentContent(doc.id, DocumentContentType.path, null);
                             if ((resp_path_from != null) && (resp_path_from.location != null))
                             {
                                 ralveto.db.DocumentContent content = new ralveto.db.DocumentContent()
@@ -174,8 +174,8 @@ namespace ralveto
                     // by one.
                     for (int idx = 0; idx < 6; idx++)
                     {
-                        Responce res2_path = wc.queryDocumentContent(doc.id, (DocumentContentType)idx, null);
-                        resp_path = wc.queryDocumentContent(doc.id, (DocumentContentType)idx, from);
+                        Responce res2_path = project.queryDocumentContent(doc.id, (DocumentContentType)idx, null);
+                        resp_path = project.queryDocumentContent(doc.id, (DocumentContentType)idx, from);
                         if ((resp_path == null) || (resp_path.location == null))
                         {
                             if ((res2_path != null) && (res2_path.location != null))
@@ -219,10 +219,10 @@ namespace ralveto
                     var list2 = dbc.Table<ralveto.db.DocumentPart>();
                     foreach (ralveto.db.DocumentPart doc in list2)
                     {
-                        Responce resp_path = wc.queryDocumentPartContent(doc.id, DocumentContentType.path, from);
+                        Responce resp_path = project.queryDocumentPartContent(doc.id, DocumentContentType.path, from);
                         if ((resp_path == null) || (resp_path.location == null))
                         {
-                            Responce res2_path = wc.queryDocumentPartContent(doc.id, DocumentContentType.path, null);
+                            Responce res2_path = project.queryDocumentPartContent(doc.id, DocumentContentType.path, null);
                             if ((res2_path != null) && (res2_path.location != null))
                             {
                                 ralveto.db.DocumentPartContent content = new ralveto.db.DocumentPartContent()
@@ -239,8 +239,8 @@ namespace ralveto
                         }
                         for (int idx = 0; idx < 6; idx++)
                         {
-                            Responce res2_path = wc.queryDocumentPartContent(doc.id, (DocumentContentType)idx, null);
-                            resp_path = wc.queryDocumentPartContent(doc.id, (DocumentContentType)idx, from);
+                            Responce res2_path = project.queryDocumentPartContent(doc.id, (DocumentContentType)idx, null);
+                            resp_path = project.queryDocumentPartContent(doc.id, (DocumentContentType)idx, from);
 
                             if ((resp_path == null) || (resp_path.location == null))
                             {
@@ -608,7 +608,7 @@ namespace ralveto
             }
         }
 
-        private sealed partial class cm
+        private sealed partial class PropBlobReader
         {
             internal ralveto.db.ProjectPropType type;
             internal byte[] res;

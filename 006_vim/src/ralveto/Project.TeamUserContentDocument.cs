@@ -457,9 +457,9 @@ namespace ralveto
                 if (indx != 0)
                     return false;
                 this.location = location;
-                return project.try_transaction_commit(nx).IsOk;
+                return project.try_transaction_commit(updateContentLocation).IsOk;
             }
-            private ResultInfo nx(SQLite.SQLiteConnection dbc)
+            private ResultInfo updateContentLocation(SQLite.SQLiteConnection dbc)
             {
                 db.Responce res = responce;
                 var content = dbc.Table<db.Content>().Where(row => row.id == content_id).First();
@@ -713,7 +713,7 @@ namespace ralveto
             {
                 if (project.currentProjectRev.branch_type != db.ProjectBranchType.viewer)
                     return false;
-                ResultInfo resInfo = project.try_transaction_commit(ny);
+                ResultInfo resInfo = project.try_transaction_commit(deleteRevisionDocumentContents);
                 if (resInfo.IsOk)
                     UpdateAfterSynk();
                 return resInfo.IsOk;
@@ -724,7 +724,7 @@ namespace ralveto
             /// revision, so after commit the document falls back to rows from earlier revisions.
             /// Rows of other revisions are left untouched.
             /// </summary>
-            private ResultInfo ny(SQLite.SQLiteConnection dbc)
+            private ResultInfo deleteRevisionDocumentContents(SQLite.SQLiteConnection dbc)
             {
                 /* Удаление данных по объекту в ревизии */
                 var col_con = dbc.Table<db.DocumentContent>().Where((row) => row.document_id == this.id && row.project_revision_id == this.project.currentProjectRev.id);

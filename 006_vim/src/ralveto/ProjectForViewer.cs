@@ -12,7 +12,7 @@ namespace ralveto
 {
 public partial class Project : IEnumerable<ProjectEntry>, IDisposable
 {
-	partial class ds
+	partial class PartRemover
 	{
 		/// <summary>
 		/// Removes a part only as seen from the current revision. A part created in this revision
@@ -23,7 +23,7 @@ public partial class Project : IEnumerable<ProjectEntry>, IDisposable
 		{
 
 			ralveto.db.DocumentPart doc_part = dbc.Table<ralveto.db.DocumentPart>().Where(row => row.id == this.part_id).First();
-			var cur = yt.currentProjectRev;
+			var cur = project.currentProjectRev;
 			// The part was created in the current revision, so no earlier revision refers to it
 			// and its rows can be deleted.
 			if(doc_part.created_project_revision_id == cur.id) {
@@ -43,7 +43,7 @@ public partial class Project : IEnumerable<ProjectEntry>, IDisposable
 			}
 			else {
 				//更新
-				var responce = yt.queryDocumentPartContent(part_id, ralveto.db.DocumentContentType.path, null);
+				var responce = project.queryDocumentPartContent(part_id, ralveto.db.DocumentContentType.path, null);
 				// With no path content at all nothing is recorded for an older part, and only the
 				// cache entry below is dropped.
 				if(responce != null) {
@@ -91,7 +91,7 @@ public partial class Project : IEnumerable<ProjectEntry>, IDisposable
 			}
 			// Runs after the database changes on both branches, so the cache never keeps a part
 			// that the current revision has dropped.
-			yt.documentsCacheRemove(doc_part.external_uuid, idoc, true);
+			project.documentsCacheRemove(doc_part.external_uuid, idoc, true);
 			return amazon.lib.ResultInfo.Ok;
 		}
 	}
@@ -382,12 +382,12 @@ public partial class Project : IEnumerable<ProjectEntry>, IDisposable
 			return amazon.lib.ResultInfo.Ok;
 		}
 	}
-	partial class ef
+	partial class CadCreation
 	{
 		public ralveto.db.Responce path_responce;
 		public Project.Cad cad;
 		public ProjectRev projectRev;
-		public Project zt;
+		public Project project;
 	}
 }
 }
