@@ -5,7 +5,7 @@ using System.Linq;
 using amazon.lib;
 using IO = System.IO;
 
-// Branch and revision management of Project, moved from Project.3.cs: written against another database schema
+// Branch and revision management of Project, moved from Project.ParamsAndTransactions.cs: written against another database schema
 // (Document.name/location/branch_id, ProjectRev.local_version, db.SavedView, ...); left out of the build.
 namespace ralveto
 {
