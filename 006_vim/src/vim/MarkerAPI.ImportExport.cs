@@ -371,17 +371,15 @@ namespace vim
                             // A minimal marker with only the GUID is enough for the Delete branch,
                             // which looks up the loaded instance by GUID. The operation is marked
                             // Remote, so no local-operation event is raised for this removal.
-                            SMarker _sm = new SMarker();
-                            _sm.GUID = mr.GUID;
-                            SMarker sm = _sm;
+                            SMarker sm = new SMarker();
+                            sm.GUID = mr.GUID;
                             sm.update_guid();
-                            SMarkerOperation _del = new SMarkerOperation();
-                            _del.projectReference = projectReference;
-                            _del.code = SMarkerOperation.Code.Delete;
-                            _del.in_marker = sm;
-                            _del.src = SMarkerOperation.Src.Remote;
-                            _del.delete_not_available = true;
-                            SMarkerOperation del = _del;
+                            SMarkerOperation del = new SMarkerOperation();
+                            del.projectReference = projectReference;
+                            del.code = SMarkerOperation.Code.Delete;
+                            del.in_marker = sm;
+                            del.src = SMarkerOperation.Src.Remote;
+                            del.delete_not_available = true;
                             // This re-enters endOperation for the same project and raises pw for
                             // the removed marker.
                             endOperation(amazon.lib.ResultInfo.Ok, del);
@@ -421,15 +419,13 @@ namespace vim
                         // and adds the marker there.
                         if (cloaded)
                         {
-                            SMarker _sm = new SMarker();
-                            _sm.GUID = mr.GUID;
-                            SMarker sm = _sm;
+                            SMarker sm = new SMarker();
+                            sm.GUID = mr.GUID;
                             sm.update_guid();
-                            SMarkerOperation _get = new SMarkerOperation();
-                            _get.projectReference = projectReference;
-                            _get.code = SMarkerOperation.Code.Get;
-                            _get.in_marker = sm;
-                            SMarkerOperation get = _get;
+                            SMarkerOperation get = new SMarkerOperation();
+                            get.projectReference = projectReference;
+                            get.code = SMarkerOperation.Code.Get;
+                            get.in_marker = sm;
                             beginOperation(get);
                         }
                     }
