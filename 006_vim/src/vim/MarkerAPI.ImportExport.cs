@@ -380,7 +380,7 @@ namespace vim
                             del.in_marker = sm;
                             del.src = SMarkerOperation.Src.Remote;
                             del.delete_not_available = true;
-                            // This re-enters endOperation for the same project and raises pw for
+                            // This re-enters endOperation for the same project and raises OnMarkerDeleted for
                             // the removed marker.
                             endOperation(amazon.lib.ResultInfo.Ok, del);
                         }
