@@ -706,9 +706,9 @@ namespace ralveto
 
 			// Each flag or list is read and reset before its handler runs. A change raised inside
 			// the handler is therefore kept for the next pass rather than wiped out.
-			bool ecs = _editorSettingsChanged;
+			bool editorSettingsChanged = _editorSettingsChanged;
 			_editorSettingsChanged = false;
-			if(ecs && OnEditorSettingsChanged != null)
+			if(editorSettingsChanged && OnEditorSettingsChanged != null)
 				OnEditorSettingsChanged();
 
 			bool vscs = _viewerSceneChanged;
@@ -716,9 +716,9 @@ namespace ralveto
 			if(vscs && OnViewerSceneChanged != null)
 				OnViewerSceneChanged();
 
-			bool dcvh = _documentsCacheHomeViewPointChanged;
+			bool homeViewPointChanged = _documentsCacheHomeViewPointChanged;
 			_documentsCacheHomeViewPointChanged = false;
-			if(dcvh && OnHomeViewPointChanged != null)
+			if(homeViewPointChanged && OnHomeViewPointChanged != null)
 				OnHomeViewPointChanged(Prj4_HomeViewPoint);
 
 			// Removals are reported before additions, and changes are reported last.

@@ -404,7 +404,7 @@ namespace ralveto
         {
             ResultInfo result = try_transaction_commit((dbc) =>
             {
-                ResultInfo okng = new ResultInfo();
+                ResultInfo schemaCheck = new ResultInfo();
 
                 // CloudFileFingerprint
                 if (isExistTableCloudFileFingerprint(dbc))
@@ -425,10 +425,10 @@ namespace ralveto
                     ResultInfo ok = content.checkDB(dbc);
                     if (!ok.IsSucceeded)
                         amazon.lib.Log.Write("FATAL error: {0} is broken", new object[] { content });
-                    okng.Merge(ok);
+                    schemaCheck.Merge(ok);
                 });
 
-                return okng;
+                return schemaCheck;
             });
 
             if (!result.IsSucceeded)
@@ -456,8 +456,8 @@ namespace ralveto
                 ProjectParams params_ = Prj4_getProjectParams(bucketName);
                 if (ProjectParams.CompareVersions(params_.version, "v4.00") >= 0)
                 {
-                    ResultInfo okng = checkSchemaDB();
-                    if (okng.IsSucceeded)
+                    ResultInfo schemaCheck = checkSchemaDB();
+                    if (schemaCheck.IsSucceeded)
                         return;
                 }
 
@@ -491,8 +491,8 @@ namespace ralveto
                     {
                         if (readOnly)
                             return;
-                        ResultInfo okng = checkSchemaDB();
-                        if (okng.IsSucceeded)
+                        ResultInfo schemaCheck = checkSchemaDB();
+                        if (schemaCheck.IsSucceeded)
                             return;
                     }
 

@@ -426,7 +426,7 @@ namespace vim
               {
                 // Directory names that are not GUIDs throw here and are skipped, which keeps other
                 // folders out of the marker list.
-                Guid dfg = new Guid(f);
+                Guid markerGuid = new Guid(f);
                 using (Stream stream = this.storage.OpenEntry(f + "/marker"))
                 {
                   if (stream != null)

@@ -213,7 +213,7 @@ namespace vim
                 if (op.in_marker != null)
                     mr = GetLoaded(op.in_marker.GUID);
                 List<Marker.Comment> cmnts = null;
-                Marker.Field mrc = Marker.Field.None;
+                Marker.Field changedFields = Marker.Field.None;
                 if (mr == null && (op.code == SMarkerOperation.Code.Add || op.code == SMarkerOperation.Code.Get))
                 {
                     mr = new Marker(op.in_marker, true, false, false, false);
@@ -262,8 +262,8 @@ namespace vim
                             // A remote change carries its data in in_marker, while a local one is
                             // already applied to mr. The changed-field mask collects both sources
                             // for the pv event.
-                            if (op.src == SMarkerOperation.Src.Remote) mrc |= mr.from(op.in_marker, true, false, false, false);
-                            if (op.out_marker != null) mrc |= mr.from(op.out_marker, true, false, false, false);
+                            if (op.src == SMarkerOperation.Src.Remote) changedFields |= mr.from(op.in_marker, true, false, false, false);
+                            if (op.out_marker != null) changedFields |= mr.from(op.out_marker, true, false, false, false);
                             mr.isPosted = !cache.existLogMarkerChange(mr.GUID);
                             if (addTags(mr.Tags) && enable_events && OnTagsChanged != null)
                             {
@@ -313,7 +313,7 @@ namespace vim
                                 }
                                 break;
                             case SMarkerOperation.Code.Change:
-                                if (enable_events && OnMarkerChanged != null) OnMarkerChanged(mr, mrc);
+                                if (enable_events && OnMarkerChanged != null) OnMarkerChanged(mr, changedFields);
                                 break;
                             case SMarkerOperation.Code.Delete:
                                 if (enable_events && OnMarkerDeleted != null) OnMarkerDeleted(mr);
@@ -390,34 +390,34 @@ namespace vim
                         // The marker is not loaded. A temporary object is filled only to read the
                         // changed fields; it is never added to the maps.
                         mr = new Marker(null, null, null, null, null, null, null, null);
-                        mrc |= mr.from(op.in_marker, true, false, false, false);
-                        if (op.out_marker != null) mrc |= mr.from(op.out_marker, true, false, false, false);
-                        bool cloaded = false;
-                        if ((mrc & Marker.Field.Visibility) != 0)
+                        changedFields |= mr.from(op.in_marker, true, false, false, false);
+                        if (op.out_marker != null) changedFields |= mr.from(op.out_marker, true, false, false, false);
+                        bool becameRelevant = false;
+                        if ((changedFields & Marker.Field.Visibility) != 0)
                         {
                             // A private issue becomes relevant when the user may view public
                             // issues. This follows the check exactly as written.
-                            if (public_allow && mr.Visibility == Marker.VisibilityEnum.Watchers) cloaded = true;
+                            if (public_allow && mr.Visibility == Marker.VisibilityEnum.Watchers) becameRelevant = true;
                         }
-                        if ((mrc & Marker.Field.Assigned) != 0)
+                        if ((changedFields & Marker.Field.Assigned) != 0)
                         {
                             // The assigned and watcher checks compare e-mails case-sensitively,
                             // unlike the unread counting, which ignores case.
-                            if (string.Equals(mr.Assigned, cr_uemail)) cloaded = true;
+                            if (string.Equals(mr.Assigned, cr_uemail)) becameRelevant = true;
                         }
-                        if ((mrc & Marker.Field.Watchers) != 0)
+                        if ((changedFields & Marker.Field.Watchers) != 0)
                         {
                             foreach (string w in mr.Watchers)
                                 if (string.Equals(w, cr_uemail))
                                 {
-                                    cloaded = true;
+                                    becameRelevant = true;
                                     break;
                                 }
                         }
                         // The Get goes through beginOperation, so it is queued in the cache and,
                         // for cloud projects, uploaded. Its result later arrives at endOperation
                         // and adds the marker there.
-                        if (cloaded)
+                        if (becameRelevant)
                         {
                             SMarker sm = new SMarker();
                             sm.GUID = mr.GUID;

@@ -256,10 +256,10 @@ public class SViewPoints
 				string slideFile = !string.IsNullOrEmpty(v.owningSourceId) ? 
 					System.IO.Path.GetFileNameWithoutExtension(v.owningSourceId) : sourceId; // Source id of cad data
 				
-				ralveto.Project.ViewPoint vinpro = prj.Prj4_GetViewPoint(v.guid, null); // View point with this GUID already exist in project
+				ralveto.Project.ViewPoint existingViewPoint = prj.Prj4_GetViewPoint(v.guid, null); // View point with this GUID already exist in project
 				List<string> path = 
-					vinpro != null && vinpro.path != null ?
-					vinpro.path : 
+					existingViewPoint != null && existingViewPoint.path != null ?
+					existingViewPoint.path : 
 					new List<string>(2) {slideFile, vpname} 
 				;
 				v.name = vpname;
