@@ -40,7 +40,7 @@ namespace ralveto {
                             {
                                 // Looked up against a null revision, so the document type comes
                                 // from the current lookup, not from cur.
-                                ralveto.db.Responce responce_body = this.project.queryDocumentContent(item.document_id, item.type, (ralveto.db.ProjectRev)null);
+                                ralveto.db.Responce responce_body = this.project.queryDocumentContent(item.document_id, item.type, null);
                                 if (responce_body == null) { continue; }
                                 ralveto.db.DocumentType type = responce_body.document_type;
                                 if (type != ralveto.db.DocumentType.cad)
@@ -66,14 +66,14 @@ namespace ralveto {
                 {
                     if (vim.HostApp.runtime == vim.HostApp.Runtime.Native || vim.HostApp.runtime == vim.HostApp.Runtime.Unity)
                     {
-                        List<ralveto.db.Responce> cadDocuments = this.project.queryDocuments(ralveto.db.DocumentType.cad, ralveto.db.DocumentContentType.path, (ralveto.db.ProjectRev)null);
+                        List<ralveto.db.Responce> cadDocuments = this.project.queryDocuments(ralveto.db.DocumentType.cad, ralveto.db.DocumentContentType.path, null);
                         if (cadDocuments != null)
                         {
                             foreach (ralveto.db.Responce item2 in cadDocuments)
                             {
                                 if (item2.location != null)
                                 {
-                                    ralveto.db.Responce responce_body2 = this.project.queryDocumentContent(item2.id, ralveto.db.DocumentContentType.body, (ralveto.db.ProjectRev)null);
+                                    ralveto.db.Responce responce_body2 = this.project.queryDocumentContent(item2.id, ralveto.db.DocumentContentType.body, null);
                                     if (responce_body2 != null && responce_body2.location != null)
                                     {
                                         ralveto.Project.CadContent p = new ralveto.Project.CadContent(this.project, responce_body2);
@@ -175,7 +175,7 @@ namespace ralveto {
                 // caller empty a branch and reuse it.
                 if (this.deleteBranchRecord)
                 {
-                    dbc.Delete<ralveto.db.ProjectRev>((object)this.cur.id);
+                    dbc.Delete<ralveto.db.ProjectRev>(this.cur.id);
                 }
                 return amazon.lib.ResultInfo.Ok;
             }
