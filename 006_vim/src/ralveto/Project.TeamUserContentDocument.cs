@@ -108,7 +108,7 @@ namespace ralveto
             public bool Suspended { get; private set; }
             public vim.UserInfo.UserRole Role { get; private set; }
             public int AccessRoleId { get; private set; }
-            public bool IsOwner {get{return AccessLevel == 4;}}
+            public bool IsOwner {get{return AccessLevel == (int)AccessLevelEnum.Owner;}}
             public bool InProjectTeam {get{return AccessRoleId != 0;}}
 
 

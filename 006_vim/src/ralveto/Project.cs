@@ -606,7 +606,7 @@ namespace ralveto
                     }
 
                     List<string> listFiles = mfg.items;
-                    if (mfg.type == ItemsInfo[2].Dir)                                                // Screenshot
+                    if (mfg.type == ItemsInfo[(int)FileType.Screenshot].Dir)
                     {
                         listFiles = new List<string>();
 
@@ -708,11 +708,11 @@ namespace ralveto
 
                     // Views are left out of the change set here, though HasViewerChanges still
                     // includes them.
-                    if (mfg.type == ItemsInfo[7].Dir)          // Views
+                    if (mfg.type == ItemsInfo[(int)FileType.Views].Dir)
                         continue;
 
                     List<string> listFiles = mfg.items;
-                    if (mfg.type == ItemsInfo[2].Dir)          // Screenshot
+                    if (mfg.type == ItemsInfo[(int)FileType.Screenshot].Dir)
                     {
                         listFiles = new List<string>();
 
@@ -877,8 +877,8 @@ namespace ralveto
 
                     // Both names read the same directory, so the two lookups below clear one list
                     // twice; the second is a no-op.
-                    string dirGuidScreenshot = ItemsInfo[2].Dir;
-                    string dirScreenshot = ItemsInfo[2].Dir;
+                    string dirGuidScreenshot = ItemsInfo[(int)FileType.Screenshot].Dir;
+                    string dirScreenshot = ItemsInfo[(int)FileType.Screenshot].Dir;
                     DiffInfo vclScreenshot;
                     if( diffFiles.TryGetValue(dirGuidScreenshot, out vclScreenshot) )
                         vclScreenshot.projectVims.Clear();
