@@ -101,20 +101,20 @@ namespace vim
         /// </summary>
         public static SPermission DeserializeLength(global::System.IO.Stream stream, int length, ref SPermission instance)
         {
-            long num1 = stream.Position + (long)length;
+            long limit = stream.Position + (long)length;
             while (true)
             {
-                if (stream.Position >= num1)
+                if (stream.Position >= limit)
                 {
-                    if (stream.Position != num1)
+                    if (stream.Position != limit)
                         throw new global::System.InvalidOperationException("Read past max limit");
                     else
                         break;
                 }
-                int num2 = stream.ReadByte();
-                if (num2 == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     throw new global::System.IO.EndOfStreamException();
-                switch ((byte)num2)
+                switch ((byte)keyByte)
                 {
                     case 8:
                         instance.author = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
@@ -126,7 +126,7 @@ namespace vim
                         instance.user = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
                         continue;
                     default:
-                        global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num2, stream);
+                        global::SilentOrbit.ProtocolBuffers.Key key = global::SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         if (key.Field == 0U)
                             throw new global::System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
                         global::SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);

@@ -137,14 +137,14 @@ namespace vim
     {
       BinaryReader br = new BinaryReader(stream);
       instance.rotation = SViewPort.ViewportRotation.None;
-      uint num1 = ProtocolParser.ReadUInt32(stream);
-      long num2 = stream.Position + (long) num1;
-      while (stream.Position < num2)
+      uint length = ProtocolParser.ReadUInt32(stream);
+      long limit = stream.Position + (long) length;
+      while (stream.Position < limit)
       {
-        int num3 = stream.ReadByte();
-        if (num3 == -1)
+        int keyByte = stream.ReadByte();
+        if (keyByte == -1)
           throw new EndOfStreamException();
-        switch (num3)
+        switch (keyByte)
         {
           case 26:
             Vector3Serializer.DeserializeLengthDelimited(stream, ref instance.boxMin);
@@ -171,14 +171,14 @@ namespace vim
             instance.Id = ProtocolParser.ReadString(stream);
             continue;
         }
-        Key key = ProtocolParser.ReadKey((byte) num3, stream);
+        Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
         if (key.Field == 0U)
           throw new IOException("Invalid field id: 0, something went wrong in the stream");
         ProtocolParser.SkipKey(stream, key);
       }
       // A nested read that overran the limit leaves Position past it. That case is rejected rather
       // than returned.
-      if (stream.Position == num2)
+      if (stream.Position == limit)
         return instance;
       throw new InvalidOperationException("Read past max limit");
     }
@@ -191,13 +191,13 @@ namespace vim
     {
       BinaryReader br = new BinaryReader(stream);
       instance.rotation = SViewPort.ViewportRotation.None;
-      long num1 = stream.Position + (long) length;
-      while (stream.Position < num1)
+      long limit = stream.Position + (long) length;
+      while (stream.Position < limit)
       {
-        int num2 = stream.ReadByte();
-        if (num2 == -1)
+        int keyByte = stream.ReadByte();
+        if (keyByte == -1)
           throw new EndOfStreamException();
-        switch (num2)
+        switch (keyByte)
         {
           case 26:
             Vector3Serializer.DeserializeLengthDelimited(stream, ref instance.boxMin);
@@ -224,12 +224,12 @@ namespace vim
             instance.Id = ProtocolParser.ReadString(stream);
             continue;
         }
-        Key key = ProtocolParser.ReadKey((byte) num2, stream);
+        Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
         if (key.Field == 0U)
           throw new IOException("Invalid field id: 0, something went wrong in the stream");
         ProtocolParser.SkipKey(stream, key);
       }
-      if (stream.Position == num1)
+      if (stream.Position == limit)
         return instance;
       throw new InvalidOperationException("Read past max limit");
     }
