@@ -1181,15 +1181,15 @@ namespace ralveto
 				return false;
 			}
 
-			JsonData xlm_settingsNode;
+			JsonData lm_settingsNode;
 
-			if (!jsonItem.TryGetValue("lm_settings", out xlm_settingsNode)) {
+			if (!jsonItem.TryGetValue("lm_settings", out lm_settingsNode)) {
 				return false;
 			}
 
 			bool makeColls;
 
-			if (!xlm_settingsNode.TryGetValue("MakeColls", out makeColls)) {
+			if (!lm_settingsNode.TryGetValue("MakeColls", out makeColls)) {
 				return false;
 			}
 
@@ -1205,15 +1205,15 @@ namespace ralveto
 				return false;
 			}
 
-			JsonData xlm_settingsNode;
+			JsonData lm_settingsNode;
 
-			if (!jsonItem.TryGetValue("lm_settings", out xlm_settingsNode)) {
+			if (!jsonItem.TryGetValue("lm_settings", out lm_settingsNode)) {
 				return false;
 			}
 
 			bool isRealtimeShadows;
 
-			if (!xlm_settingsNode.TryGetValue("isRealtimeShadows", out isRealtimeShadows)) {
+			if (!lm_settingsNode.TryGetValue("isRealtimeShadows", out isRealtimeShadows)) {
 				return false;
 			}
 

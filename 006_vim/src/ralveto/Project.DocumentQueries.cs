@@ -711,9 +711,9 @@ namespace ralveto
 			if(editorSettingsChanged && OnEditorSettingsChanged != null)
 				OnEditorSettingsChanged();
 
-			bool vscs = _viewerSceneChanged;
+			bool viewerSceneChanged = _viewerSceneChanged;
 			_viewerSceneChanged = false;
-			if(vscs && OnViewerSceneChanged != null)
+			if(viewerSceneChanged && OnViewerSceneChanged != null)
 				OnViewerSceneChanged();
 
 			bool homeViewPointChanged = _documentsCacheHomeViewPointChanged;

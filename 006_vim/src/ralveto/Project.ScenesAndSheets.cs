@@ -85,9 +85,9 @@ namespace ralveto
         public void Prj4_GC() {
             amazon.lib.ResultInfo rez =
                 try_transaction_commit((dbc) => {
-                        var xxx = dbc.Table<ralveto.db.ProjectRev>().Where(row => ( row.branch_type != db.ProjectBranchType.main && row.branch_type != db.ProjectBranchType.viewer));
-                        if (xxx != null) {
-                             foreach (var item in xxx) {
+                        var otherBranches = dbc.Table<ralveto.db.ProjectRev>().Where(row => ( row.branch_type != db.ProjectBranchType.main && row.branch_type != db.ProjectBranchType.viewer));
+                        if (otherBranches != null) {
+                             foreach (var item in otherBranches) {
                                 // One failed branch delete aborts the whole transaction with
                                 // SQLError, and the file sweep below is then skipped.
                                 if (!Prj4_deleteBranch(item, true)) {
