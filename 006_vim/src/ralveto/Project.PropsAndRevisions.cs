@@ -812,8 +812,7 @@ namespace ralveto
 		{
 			return query_try( delegate ( SQLiteConnection dbc ) {
 				// Returns main revisions numbered strictly above after, in ascending order.
-				var r0 = dbc.Query<Responce>( "SELECT pr.number AS number, pr.id AS id, pr.author AS author, pr.created AS created FROM ProjectRev pr WHERE pr.branch_type == ? AND pr.number > ?ORDER BY pr.number", ProjectBranchType.main, after );
-				return r0;
+				return dbc.Query<Responce>( "SELECT pr.number AS number, pr.id AS id, pr.author AS author, pr.created AS created FROM ProjectRev pr WHERE pr.branch_type == ? AND pr.number > ?ORDER BY pr.number", ProjectBranchType.main, after );
 			} );
 		}
 
@@ -849,8 +848,7 @@ namespace ralveto
 					projectRev = this.currentProjectRev;
 				// Grouped by document, so each document yields its newest content row visible from
 				// the revision; documents with no content of this type in range are left out.
-				List<Responce> r = dbc.Query<Responce>( "SELECT max(pr.number + pr.branch_type) AS number, pr.id AS project_revision_id, pr.branch_folder AS branch_folder, pr.author AS author, pr.created AS created, d.id AS id, d.uuid AS uuid, d.external_uuid AS external_uuid, d.created_project_revision_id AS created_project_revision_id, dc.id AS content_id, dc.location AS location  FROM DocumentContent dc INNER JOIN Document d ON dc.document_id == d.id INNER JOIN ProjectRev pr ON dc.project_revision_id == pr.id WHERE (pr.branch_type <= ? OR pr.id == ?) AND pr.number <= ? AND d.type == ? AND dc.type == ? GROUP BY d.id",  query_branch_type( projectRev ), projectRev.id, projectRev.number, type, content_type );
-				return r;
+				return dbc.Query<Responce>( "SELECT max(pr.number + pr.branch_type) AS number, pr.id AS project_revision_id, pr.branch_folder AS branch_folder, pr.author AS author, pr.created AS created, d.id AS id, d.uuid AS uuid, d.external_uuid AS external_uuid, d.created_project_revision_id AS created_project_revision_id, dc.id AS content_id, dc.location AS location  FROM DocumentContent dc INNER JOIN Document d ON dc.document_id == d.id INNER JOIN ProjectRev pr ON dc.project_revision_id == pr.id WHERE (pr.branch_type <= ? OR pr.id == ?) AND pr.number <= ? AND d.type == ? AND dc.type == ? GROUP BY d.id",  query_branch_type( projectRev ), projectRev.id, projectRev.number, type, content_type );
 			} );
 		}
 

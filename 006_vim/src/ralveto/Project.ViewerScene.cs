@@ -355,8 +355,7 @@ namespace ralveto
                         // dropped, while a missing value or group string yields null. A null Value
                         // is later treated as a request to remove the property.
                         const string q = "SELECT pv.Guid as Guid, dgr.Value as 'Group', dk.Value as Key, dv.Value as Value FROM UserPropertyKeysValues pv Inner join StringsDictionary dk on dk.Id = pv.KeyId Left join StringsDictionary dv on dv.Id = pv.ValueId Left join StringsDictionary dgr on dgr.Id = pv.GroupKeyId";
-                        var res = db.Query<UserPropertyKeysValues>(q);
-                        return res;
+                        return db.Query<UserPropertyKeysValues>(q);
                     }
                 }
                 catch (Exception ex)

@@ -47,8 +47,7 @@ namespace ralveto
 			if (this.storage == null)
 				return null;
 
-			var stream = this.storage.OpenEntry(fileName);
-			return stream;
+			return this.storage.OpenEntry(fileName);
 		}
 		
 		/// <summary>

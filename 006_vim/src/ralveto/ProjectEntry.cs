@@ -18,8 +18,7 @@ namespace ralveto
         /// </summary>
         public object Clone()
         {
-            var result = (ProjectEntry)MemberwiseClone();
-            return result;
+            return (ProjectEntry)MemberwiseClone();
         }
     };
 }

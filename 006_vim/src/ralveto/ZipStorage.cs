@@ -22,8 +22,7 @@ namespace ralveto
 
         public override Stream OpenEntry(string path) {
 			DateTime date;
-			var stream = zipManager.GetFileStream(path, out date);
-			return stream;
+			return zipManager.GetFileStream(path, out date);
 		}
 
 		public override object UpdateMonitor {

@@ -744,8 +744,7 @@ namespace vim {
 					return s.getName(subtype);
 				} else {
 					bool previewFlag = !((int)subtype != (int)(ItemSubtype.Preview));
-					string res = Project.MakeItemPath(ft, s.Id, previewFlag);
-					return res;
+					return Project.MakeItemPath(ft, s.Id, previewFlag);
 				}
 			}
 			/// <summary>
@@ -758,8 +757,7 @@ namespace vim {
 				string path = System.IO.Path.Combine(s.Id, subtype.ToString());
 				if (s.type == SMiscFileItem.TypeEnum.Sheet)
 					path += s.created.ToBinary();
-				string res = Project.MakePath(Project.getFileType(s.type), path);
-				return res;
+				return Project.MakePath(Project.getFileType(s.type), path);
 			}
 			/// <summary>
 			/// Absolute cache path for an item file, or null when there is no such storage or when
