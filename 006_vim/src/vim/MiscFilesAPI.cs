@@ -752,7 +752,7 @@ namespace vim {
 			/// folder&gt;/&lt;id&gt;/&lt;subtype&gt;. Sheets also append created.ToBinary(), so a
 			/// new sheet version gets a new file name.
 			/// </summary>
-			static string getLocalPath2(SMiscFileItem s, ItemSubtype subtype) {
+			static string getCachePath(SMiscFileItem s, ItemSubtype subtype) {
 				Project.FileType ft = Project.getFileType(s.type);
 				string path = System.IO.Path.Combine(s.Id, subtype.ToString());
 				if (s.type == SMiscFileItem.TypeEnum.Sheet)
@@ -764,7 +764,7 @@ namespace vim {
 			/// the path would leave the cache folder.
 			/// </summary>
 			internal string getItemFullPath(SMiscFileItem s, ItemSubtype subtype) {
-				string item_path_rel = getLocalPath2(s, subtype);
+				string item_path_rel = getCachePath(s, subtype);
 				if (string.IsNullOrEmpty(item_path_rel))
 					return null;
 				if (this.storage is FolderStorage) {
@@ -896,11 +896,11 @@ namespace vim {
 				MemoryStream stream = new MemoryStream();
 				SViewPoint.Serialize(stream, s.viewpoint);
 				if (this.storage is FolderStorage) {
-					string item_path = getLocalPath2(s, MiscFilesAPI.ItemSubtype.View);
+					string item_path = getCachePath(s, MiscFilesAPI.ItemSubtype.View);
 					this.storage.ReplaceEntry(item_path, stream);
 				} else
 					if (this.storage is ZipStorage) {
-						string item_path = getLocalPath2(s, MiscFilesAPI.ItemSubtype.View);
+						string item_path = getCachePath(s, MiscFilesAPI.ItemSubtype.View);
 						string base_path = FolderStorage.folder_path + "/" + cacheId.guid;
 						item_path = base_path + '/' + item_path;
 						if (!IsPathInside(base_path, item_path)) {
@@ -918,7 +918,7 @@ namespace vim {
 			protected internal void deleteViewpoint(SMiscFileItem s) {
 				if (s.type != SMiscFileItem.TypeEnum.Viewpoint)
 					return;
-				string item_path = getLocalPath2(s, MiscFilesAPI.ItemSubtype.View);
+				string item_path = getCachePath(s, MiscFilesAPI.ItemSubtype.View);
 				if (this.storage is FolderStorage) {
 					this.storage.DeleteDir(item_path);
 				} else {
