@@ -743,7 +743,7 @@ namespace vim {
 				if (SMiscFileItem.IsValidPreviewUrl(s.previewImageLink)) {
 					return s.getName(subtype);
 				} else {
-					bool previewFlag = !((int)subtype != (int)(ItemSubtype.Preview));
+					bool previewFlag = subtype == ItemSubtype.Preview;
 					return Project.MakeItemPath(ft, s.Id, previewFlag);
 				}
 			}
