@@ -694,7 +694,7 @@ namespace ralveto {
    // добавляем также объекты для проверки изменения данных с мобильных устройств
    //
    private static void
-   nq( SQLiteConnection dbc, IContent content ) {
+   recordMobileCopyFingerprints( SQLiteConnection dbc, IContent content ) {
     if( content == null )
       return;
     int           len = content.Pathes();

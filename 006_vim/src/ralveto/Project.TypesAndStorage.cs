@@ -407,7 +407,7 @@ namespace ralveto
 
             s.dbc.CreateTable<DocumentPartContent>();
 
-            // CloudFileFingerprint is made where the first fingerprint is recorded (nq): the schema check refuses the
+            // CloudFileFingerprint is made where the first fingerprint is recorded (recordMobileCopyFingerprints): the schema check refuses the
             // table without rows
 
             s.dbc.CreateTable<CloudContent>();

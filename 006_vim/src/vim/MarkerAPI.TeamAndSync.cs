@@ -134,9 +134,9 @@ namespace vim {
         /// </summary>
         private void deleteUnVisibility(bool fire_events) {
             var delmark = new List<Marker>();
-            bool vv = IsEnable(null, Marker.OP.ViewPublicIssue);
+            bool public_allow = IsEnable(null, Marker.OP.ViewPublicIssue);
             foreach (var it in markersList) {
-                if (!it.isAvailable(vv)) delmark.Add(it);
+                if (!it.isAvailable(public_allow)) delmark.Add(it);
             }
             foreach (var m in delmark) {
                 markersMap.Remove(m.GUID);
@@ -147,7 +147,7 @@ namespace vim {
                 }
                 delClash(m, fire_events);
             }
-            cache.updateVisibility(vv);
+            cache.updateVisibility(public_allow);
         }
 
         /// <summary>
