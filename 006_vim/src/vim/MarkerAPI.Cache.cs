@@ -352,7 +352,7 @@ namespace vim
         {
           return this.changed;
         }
-        // The pq callback runs only when the value actually changes, so repeated sets do not raise
+        // The OnCacheChanged callback runs only when the value actually changes, so repeated sets do not raise
         // it again.
         set
         {
@@ -759,7 +759,7 @@ namespace vim
           {
             this.storage.CommitUpdates();
           }
-          // Cleared through the property so the pq callback sees the saved state.
+          // Cleared through the property so the OnCacheChanged callback sees the saved state.
           this.Changed = false;
         }
       }
@@ -864,7 +864,7 @@ namespace vim
         this.log.Clear();
         this.log_changed = false;
 
-        // Set through the property so the pq callback hears of the reset.
+        // Set through the property so the OnCacheChanged callback hears of the reset.
         this.Changed = false;
         this.tags_changed = false;
         this.permissions_changed = false;

@@ -261,7 +261,7 @@ namespace vim
                         case SMarkerOperation.Code.Change:
                             // A remote change carries its data in in_marker, while a local one is
                             // already applied to mr. The changed-field mask collects both sources
-                            // for the pv event.
+                            // for the OnMarkerChanged event.
                             if (op.src == SMarkerOperation.Src.Remote) changedFields |= mr.from(op.in_marker, true, false, false, false);
                             if (op.out_marker != null) changedFields |= mr.from(op.out_marker, true, false, false, false);
                             mr.isPosted = !cache.existLogMarkerChange(mr.GUID);
@@ -732,7 +732,7 @@ namespace vim
                 case SMarkerOperation.Code.Add:
                     if (op.in_marker != null)
                     {
-                        // An added marker is announced here with pu, separately from what Add
+                        // An added marker is announced here with OnMarkersAdded, separately from what Add
                         // itself does.
                         Marker mr = new Marker(op.in_marker, false, false, false, false);
                         Add(mr, op.src);

@@ -329,7 +329,7 @@ namespace vim {
         }
         /// <summary>
         /// Reference-counts each clash property value over all loaded markers; the first clash
-        /// marker raises pm, and pl fires when a property gains a value the list did not have.
+        /// marker raises OnClashesExistChanged, and OnClashPropChanged fires when a property gains a value the list did not have.
         /// </summary>
         private void addClash(Marker m) {
             if (!m.IsExistClash()) return;
@@ -365,7 +365,7 @@ namespace vim {
             }
         }
         /// <summary>
-        /// Undoes addClash: a value leaves its list when its count reaches zero, and pm fires when
+        /// Undoes addClash: a value leaves its list when its count reaches zero, and OnClashesExistChanged fires when
         /// the last clash marker goes away.
         /// </summary>
         private void delClash(Marker m, bool fire_events=true) {
@@ -425,7 +425,7 @@ namespace vim {
         }
 
         /// <summary>
-        /// Raises pt only when the uploading state actually flips.
+        /// Raises OnUploading only when the uploading state actually flips.
         /// </summary>
         private void doTryUploadingEvent(bool _uploading) {
             if (uploading == _uploading) return;
