@@ -322,7 +322,7 @@ namespace vim {
         /// </summary>
         public List<string> GetClashProps(Marker.ClashProp prop) {
             int i = (int) prop;
-            if (i < 0 || i >= 7) {
+            if (i < 0 || i >= (int)Marker.ClashProp.Num) {
                 return new List<string>();
             }
             return clashPropsLists[i];
@@ -340,7 +340,7 @@ namespace vim {
                     catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
                 }
             }
-            for (int i=0; i<7; i++) {
+            for (int i=0; i<(int)Marker.ClashProp.Num; i++) {
                 var add_values = m.getClashPropList((Marker.ClashProp) i);
                 if (add_values == null || add_values.Count == 0) continue;
                 bool new_common_values = false;
@@ -377,7 +377,7 @@ namespace vim {
                     catch (System.Exception e) { amazon.lib.Log.Write("{0}", e.ToString()); }
                 }
             }
-            for (int i=0; i<7; i++) {
+            for (int i=0; i<(int)Marker.ClashProp.Num; i++) {
                 var del_values = m.getClashPropList((Marker.ClashProp) i);
                 if (del_values == null || del_values.Count == 0) continue;
                 bool clear_props = false;

@@ -85,10 +85,10 @@ namespace vim
 			OnMarkerDeleted += background_delete_marker;
 
 			// clash properties
-			clashPropsLists = new List<string>[7];
-			clashPropsCounts = new Dictionary<string, int>[7];
+			clashPropsLists = new List<string>[(int)Marker.ClashProp.Num];
+			clashPropsCounts = new Dictionary<string, int>[(int)Marker.ClashProp.Num];
 
-			for(int i = 0; i < 7; i++)
+			for(int i = 0; i < (int)Marker.ClashProp.Num; i++)
 			{
 				clashPropsLists[i] = new List<string>();
 				clashPropsCounts[i] = new Dictionary<string, int>();
