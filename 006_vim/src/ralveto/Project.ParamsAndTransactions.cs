@@ -357,9 +357,9 @@ namespace ralveto
 			{
 				if ( doc.type == ralveto.db.DocumentType.cad )
 				{
-						for (var c = 0 ; c < 6 ; c++ )
+						for (var c = 0 ; c < (int)ralveto.db.DocumentContentType.SIZE ; c++ )
 						{
-							if ( c == 5 || c == 0 )
+							if ( c == (int)ralveto.db.DocumentContentType.path || c == (int)ralveto.db.DocumentContentType.link )
 								continue;
 							var old_cont = queryDocumentContent (doc.id ,(ralveto.db.DocumentContentType)c);
 						if ( old_cont != null )

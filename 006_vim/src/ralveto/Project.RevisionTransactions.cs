@@ -83,7 +83,7 @@ namespace ralveto
                 {
                     // Content types 0 to 6 are handled only when the chosen revision has a scene
                     // definition. Type 7 is never visited in this method.
-                    for (int idx = 0; idx < 7; idx++)
+                    for (int idx = 0; idx < (int)ralveto.db.ContentType.v_scene_SIZE; idx++)
                     {
                         toParam = project.queryContent((ralveto.db.ContentType)idx, from);
                         if (toParam == null) { continue; }
@@ -106,7 +106,7 @@ namespace ralveto
 
                 // Content types 8 to 13 are handled whether or not a scene definition exists. The
                 // same blank-or-copy rule applies.
-                for (int ide = 8; ide < 14; ide++)
+                for (int ide = (int)ralveto.db.ContentType.scene_desc; ide < (int)ralveto.db.ContentType.SIZE; ide++)
                 {
                     fromParam = project.queryContent((ralveto.db.ContentType)ide, null);
 
@@ -172,7 +172,7 @@ namespace ralveto
                     }
                     // Document content types 0 to 5, including the path itself, are compared one
                     // by one.
-                    for (int idx = 0; idx < 6; idx++)
+                    for (int idx = 0; idx < (int)DocumentContentType.SIZE; idx++)
                     {
                         Responce res2_path = project.queryDocumentContent(doc.id, (DocumentContentType)idx, null);
                         resp_path = project.queryDocumentContent(doc.id, (DocumentContentType)idx, from);
@@ -237,7 +237,7 @@ namespace ralveto
                             }
                             continue;
                         }
-                        for (int idx = 0; idx < 6; idx++)
+                        for (int idx = 0; idx < (int)DocumentContentType.SIZE; idx++)
                         {
                             Responce res2_path = project.queryDocumentPartContent(doc.id, (DocumentContentType)idx, null);
                             resp_path = project.queryDocumentPartContent(doc.id, (DocumentContentType)idx, from);
@@ -306,7 +306,7 @@ namespace ralveto
             internal ResultInfo collectContents(SQLiteConnection dbc)
             {
                 /*1.*/
-                for (int idx = 0; idx < 14; idx++)
+                for (int idx = 0; idx < (int)ralveto.db.ContentType.SIZE; idx++)
                 {
 
                     Responce resp = from.queryContent((ralveto.db.ContentType)idx, from_rev);
@@ -332,7 +332,7 @@ namespace ralveto
                     {
                         if (doc.location == null) { continue; }
 
-                        for (int ii = 0; ii < 6; ii++)
+                        for (int ii = 0; ii < (int)DocumentContentType.SIZE; ii++)
                         {
                             Responce resp = from.queryDocumentContent(doc.id, (DocumentContentType)ii, from_rev);
                             if ((resp == null) || (resp.location == null)) { continue; }
@@ -357,7 +357,7 @@ namespace ralveto
                     {
                         if (doc.location == null) { continue; }
 
-                        for (int ii = 0; ii < 6; ii++)
+                        for (int ii = 0; ii < (int)DocumentContentType.SIZE; ii++)
                         {
                             Responce resp = from.queryDocumentPartContent(doc.part_id, (DocumentContentType)ii, from_rev);
                             if ((resp == null) || (resp.location == null)) { continue; }
@@ -462,7 +462,7 @@ namespace ralveto
 
             internal ResultInfo clearAll(SQLiteConnection dbc)
             {
-                for (int i = 0; i < 14; i++)
+                for (int i = 0; i < (int)ralveto.db.ContentType.SIZE; i++)
                 {
                     // A null revision means the contents the current revision resolves to.
                     Responce resp = project.queryContent((ralveto.db.ContentType)i, null);
@@ -483,7 +483,7 @@ namespace ralveto
                     // other content.
                     if ((resp_path != null) && (resp_path.location != null))
                     {
-                        for (int i = 0; i < 6; i++)
+                        for (int i = 0; i < (int)ralveto.db.DocumentContentType.SIZE; i++)
                         {
                             Responce resp = project.queryDocumentContent(doc.id, (ralveto.db.DocumentContentType)i, null);
                             if ((resp != null) && (resp.location != null))
@@ -503,7 +503,7 @@ namespace ralveto
                     Responce resp_path = project.queryDocumentPartContent(part.id, ralveto.db.DocumentContentType.path, null);
                     if ((resp_path != null) && (resp_path.location != null))
                     {
-                        for (int i = 0; i < 6; i++)
+                        for (int i = 0; i < (int)ralveto.db.DocumentContentType.SIZE; i++)
                         {
                             Responce resp = project.queryDocumentPartContent(part.id, (ralveto.db.DocumentContentType)i, null);
                             if ((resp != null) && (resp.location != null))
