@@ -305,7 +305,7 @@ namespace ralveto
             /// </summary>
             internal ResultInfo collectContents(SQLiteConnection dbc)
             {
-                /*1.*/
+                // Project contents of every content type.
                 for (int idx = 0; idx < (int)ralveto.db.ContentType.SIZE; idx++)
                 {
 
@@ -320,7 +320,7 @@ namespace ralveto
                         copy_contents.Add(_content);
                     }
                 }
-                /*3.*/
+                // Documents, each with its contents.
                 for (int i = 0; i < 4; i++)
                 {
                     List<Responce> doc_list = from.queryDocuments((ralveto.db.DocumentType)i,
@@ -346,7 +346,7 @@ namespace ralveto
                         }
                     }
                 }
-                /*4.*/
+                // Document parts, each with its contents.
                 for (int i = 0; i < 2; i++)
                 {
                     List<Responce> doc_list = from.queryDocumentParts((ralveto.db.DocumentPartType)i,
