@@ -18,7 +18,7 @@ namespace ralveto.db
         v_scene_SIZE,
 
         /// <summary>
-        /// Numbering continues after v_scene_SIZE, so scene_desc has the same value as
+        /// Numbering continues after v_scene_SIZE, so scene_desc is one more than
         /// v_scene_SIZE.
         /// </summary>
         scene_desc,
