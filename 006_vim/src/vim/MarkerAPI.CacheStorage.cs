@@ -733,10 +733,9 @@ namespace vim
                 else
                 {
                     //compare permissions
-                    var allNoChanged = false;
-                    // Scans all 36 permission entries and stops at the first one whose author,
-                    // assigned or user flag differs. Despite its name, allNoChanged is true when
-                    // something differs.
+                    var anyChanged = false;
+                    // Scans all 36 permission entries and stops at the first one whose
+                    // author, assigned or user flag differs; anyChanged is then true.
                     for (var i = 0; i < 36; i++)
                     {
                         var r_old = permissions.ops[i];
@@ -747,14 +746,14 @@ namespace vim
                             r_old.user != r_new.user
                             )
                         {
-                            allNoChanged = true;
+                            anyChanged = true;
                             break;
                         }
                     }
 
                     // If none of the 36 entries differ, the stored permissions are kept and
                     // nothing is flagged as changed.
-                    if (!allNoChanged)
+                    if (!anyChanged)
                     {
                         //no changed
                         return false;
