@@ -734,9 +734,9 @@ namespace vim
                 {
                     //compare permissions
                     var anyChanged = false;
-                    // Scans all 36 permission entries and stops at the first one whose
+                    // Scans all Marker.OP.SIZE permission entries and stops at the first one whose
                     // author, assigned or user flag differs; anyChanged is then true.
-                    for (var i = 0; i < 36; i++)
+                    for (var i = 0; i < (int)Marker.OP.SIZE; i++)
                     {
                         var r_old = permissions.ops[i];
                         var r_new = p.ops[i];
@@ -751,7 +751,7 @@ namespace vim
                         }
                     }
 
-                    // If none of the 36 entries differ, the stored permissions are kept and
+                    // If none of the entries differ, the stored permissions are kept and
                     // nothing is flagged as changed.
                     if (!anyChanged)
                     {
@@ -761,10 +761,10 @@ namespace vim
 
                     //compare visible flag
                     {
-                        // Only entry 21 decides isViewPublicChanged. A change in any other entry
-                        // still replaces the permissions but leaves this flag false.
-                        var r_old = permissions.ops[21];
-                        var r_new = p.ops[21];
+                        // Only the ViewPublicIssue entry decides isViewPublicChanged. A change in any
+                        // other entry still replaces the permissions but leaves this flag false.
+                        var r_old = permissions.ops[(int)Marker.OP.ViewPublicIssue];
+                        var r_new = p.ops[(int)Marker.OP.ViewPublicIssue];
                         isViewPublicChanged = (
                             r_old.author != r_new.author ||
                             r_old.assigned != r_new.assigned ||
