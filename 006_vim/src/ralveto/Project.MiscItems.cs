@@ -647,7 +647,7 @@ namespace ralveto
         /// Returns the archive's own entry stream, not a copy. With bOnlyDate, only the date is
         /// filled in and null is returned.
         /// </summary>
-        public System.IO.Stream GetItemStream2(string name, out DateTime date, FileType fileType = FileType.Unknown, bool bOnlyDate = false)
+        public System.IO.Stream GetItemStream(string name, out DateTime date, FileType fileType = FileType.Unknown, bool bOnlyDate = false)
         {            
             date = new DateTime();
 
@@ -670,14 +670,14 @@ namespace ralveto
             }
             catch (System.IO.IOException exc)
             {
-                Log.Write("GetItemStream2 : {0}", exc.Message);
+                Log.Write("GetItemStream : {0}", exc.Message);
             }
 
             return null;
         }
 
         /// <summary>
-        /// Same as GetItemStream2, but it returns a memory copy, so the result does not depend on
+        /// Same as GetItemStream, but it returns a memory copy, so the result does not depend on
         /// the archive staying open.
         /// </summary>
         public MemoryStream GetItemStreamCopy(string name, out DateTime date, FileType fileType = FileType.Unknown, bool bOnlyDate = false)

@@ -634,7 +634,7 @@ namespace ralveto
 				if (type == FileType.Track)
 				{
 					DateTime date;
-					Stream trackStream = GetItemStream2(guid, out date, type);
+					Stream trackStream = GetItemStream(guid, out date, type);
 					try
 					{
 						if (trackStream != null)

@@ -283,7 +283,7 @@ namespace amazon.lib
                         var p2_sheet_desc = ralveto.Project.MakePath(ralveto.Project.FileType.sheet, vim.SSheet.SHEETS_DESC_FILE);
                         DateTime p2sheet_desc_time;
                         vim.SSheets sheets = null;
-                        using (var st = prj2.GetItemStream2(p2_sheet_desc, out p2sheet_desc_time, ralveto.Project.FileType.unknown, false))
+                        using (var st = prj2.GetItemStream(p2_sheet_desc, out p2sheet_desc_time, ralveto.Project.FileType.unknown, false))
                         {
                             if (st != null)
                             {
@@ -1994,12 +1994,12 @@ namespace amazon.lib
             // copy sheet
             {
                 p2ItemPath = ralveto.Project.MakeItemPath(type, sheetDesc.id.ToString(), false);
-                body_in = prj2.GetItemStream2(p2ItemPath, out p2localtime, ralveto.Project.FileType.unknown, false);
+                body_in = prj2.GetItemStream(p2ItemPath, out p2localtime, ralveto.Project.FileType.unknown, false);
                 // retry for old name
                 if (body_in == null)
                 {
                     p2ItemPath = ralveto.Project.MakePath(type, sheetDesc.id.ToString());
-                    body_in = prj2.GetItemStream2(p2ItemPath, out p2localtime, ralveto.Project.FileType.unknown, false);
+                    body_in = prj2.GetItemStream(p2ItemPath, out p2localtime, ralveto.Project.FileType.unknown, false);
                 }
 
                 {
@@ -2110,7 +2110,7 @@ namespace amazon.lib
                             // load sheet descriptions
                             var sheetDescPath = ralveto.Project.MakePath(ralveto.Project.FileType.sheet, vim.SSheet.SHEETS_DESC_FILE);
                             var r0 = new ResultInfo();
-                            using (var st = prj2.GetItemStream2(sheetDescPath, out lastModified, ralveto.Project.FileType.unknown, false))
+                            using (var st = prj2.GetItemStream(sheetDescPath, out lastModified, ralveto.Project.FileType.unknown, false))
                             {
                                 if (st != null)
                                 {
@@ -2179,7 +2179,7 @@ namespace amazon.lib
                             }
                             else
                             {
-                                src = prj2.GetItemStream2(p2path, out lastModified, type, false);
+                                src = prj2.GetItemStream(p2path, out lastModified, type, false);
                                 src_preview = prj2.GetPreviewStream(p2path, type);
                             }
 
@@ -2233,7 +2233,7 @@ namespace amazon.lib
                                             if (!src.CanSeek)
                                             {
                                                 src.Dispose();
-                                                src = prj2.GetItemStream2(p2path, out lastModified, type, false);
+                                                src = prj2.GetItemStream(p2path, out lastModified, type, false);
                                             }
                                             string tmp1;
                                             loc.durationMS = ralveto.Project.tryGetTrackDuration(src, out tmp1);
@@ -2243,7 +2243,7 @@ namespace amazon.lib
                                             {
                                                 src.Dispose();
                                             }
-                                            src = prj2.GetItemStream2(p2path, out lastModified, ralveto.Project.FileType.track_meta, false);
+                                            src = prj2.GetItemStream(p2path, out lastModified, ralveto.Project.FileType.track_meta, false);
                                             copyItem(src, p4Folder, loc.file_name, ralveto.Project.FileType.track_meta, false);
                                             content1.location = vim.TrackLocation.SerializeToBytes(loc);
                                             break;
