@@ -262,14 +262,14 @@ namespace vim
 				{
 					while(true)
 					{
-						int num = stream.ReadByte();
-						if(num == -1)
+						int keyByte = stream.ReadByte();
+						if(keyByte == -1)
 						{
 							break;
 						}
 
 						SilentOrbit.ProtocolBuffers.Key key;
-						switch(num)
+						switch(keyByte)
 						{
 							case 10:
 							{
@@ -286,7 +286,7 @@ namespace vim
 								// An unknown key is decoded in full, including a multi-byte
 								// varint, and its payload is skipped. Data written with extra
 								// fields still loads.
-								key = ProtocolParser.ReadKey((byte)num, stream);
+								key = ProtocolParser.ReadKey((byte)keyByte, stream);
 								uint field = key.Field;
 								// Field number 0 never occurs in a valid encoding, so it means the
 								// reader has lost its place in the data.
@@ -325,15 +325,15 @@ namespace vim
 							}
 							throw new InvalidOperationException("Read past max limit");
 						}
-						int num = stream.ReadByte();
-						if(num == -1)
+						int keyByte = stream.ReadByte();
+						if(keyByte == -1)
 						{
 							// The stream ran out before the declared length was reached.
 							throw new EndOfStreamException();
 						}
 
 						SilentOrbit.ProtocolBuffers.Key key;
-						switch(num)
+						switch(keyByte)
 						{
 							case 10:
 							{
@@ -347,7 +347,7 @@ namespace vim
 							}
 							default:
 							{
-								key = ProtocolParser.ReadKey((byte)num, stream);
+								key = ProtocolParser.ReadKey((byte)keyByte, stream);
 								uint field = key.Field;
 								if(field == 0u)
 								{
@@ -380,14 +380,14 @@ namespace vim
 							}
 							throw new InvalidOperationException("Read past max limit");
 						}
-						int num = stream.ReadByte();
-						if(num == -1)
+						int keyByte = stream.ReadByte();
+						if(keyByte == -1)
 						{
 							throw new EndOfStreamException();
 						}
 
 						SilentOrbit.ProtocolBuffers.Key key;
-						switch(num)
+						switch(keyByte)
 						{
 							case 10:
 							{
@@ -401,7 +401,7 @@ namespace vim
 							}
 							default:
 							{
-								key = ProtocolParser.ReadKey((byte)num, stream);
+								key = ProtocolParser.ReadKey((byte)keyByte, stream);
 								uint field = key.Field;
 								if(field == 0u)
 								{
@@ -507,14 +507,14 @@ namespace vim
 			{
 				while(true)
 				{
-					int num = stream.ReadByte();
-					if(num == -1)
+					int keyByte = stream.ReadByte();
+					if(keyByte == -1)
 					{
 						break;
 					}
 
 					SilentOrbit.ProtocolBuffers.Key key;
-					switch(num)
+					switch(keyByte)
 					{
 						case 10:
 						{
@@ -523,7 +523,7 @@ namespace vim
 						}
 						default:
 						{
-							key = ProtocolParser.ReadKey((byte)num, stream);
+							key = ProtocolParser.ReadKey((byte)keyByte, stream);
 							uint field = key.Field;
 							if(field == 0u)
 							{
@@ -553,14 +553,14 @@ namespace vim
 						}
 						throw new InvalidOperationException("Read past max limit");
 					}
-					int num = stream.ReadByte();
-					if(num == -1)
+					int keyByte = stream.ReadByte();
+					if(keyByte == -1)
 					{
 						throw new EndOfStreamException();
 					}
 
 					SilentOrbit.ProtocolBuffers.Key key;
-					switch(num)
+					switch(keyByte)
 					{
 						case 10:
 						{
@@ -569,7 +569,7 @@ namespace vim
 						}
 						default:
 						{
-							key = ProtocolParser.ReadKey((byte)num, stream);
+							key = ProtocolParser.ReadKey((byte)keyByte, stream);
 							uint field = key.Field;
 							if(field == 0u)
 							{
@@ -598,14 +598,14 @@ namespace vim
 						}
 						throw new InvalidOperationException("Read past max limit");
 					}
-					int num = stream.ReadByte();
-					if(num == -1)
+					int keyByte = stream.ReadByte();
+					if(keyByte == -1)
 					{
 						throw new EndOfStreamException();
 					}
 
 					SilentOrbit.ProtocolBuffers.Key key;
-					switch(num)
+					switch(keyByte)
 					{
 						case 10:
 						{
@@ -614,7 +614,7 @@ namespace vim
 						}
 						default:
 						{
-							key = ProtocolParser.ReadKey((byte)num, stream);
+							key = ProtocolParser.ReadKey((byte)keyByte, stream);
 							uint field = key.Field;
 							if(field == 0u)
 							{
@@ -803,14 +803,14 @@ namespace vim
 				BinaryReader reader = new BinaryReader(stream);
 				while(true)
 				{
-					int num = stream.ReadByte();
-					if(num == -1)
+					int keyByte = stream.ReadByte();
+					if(keyByte == -1)
 					{
 						break;
 					}
 
 					SilentOrbit.ProtocolBuffers.Key key;
-					switch(num)
+					switch(keyByte)
 					{
 						case 10:
 						{
@@ -875,7 +875,7 @@ namespace vim
 						}
 						default:
 						{
-							key = ProtocolParser.ReadKey((byte)num, stream);
+							key = ProtocolParser.ReadKey((byte)keyByte, stream);
 							uint field = key.Field;
 							if(field == 0u)
 							{
@@ -908,14 +908,14 @@ namespace vim
 						}
 						throw new InvalidOperationException("Read past max limit");
 					}
-					int num = stream.ReadByte();
-					if(num == -1)
+					int keyByte = stream.ReadByte();
+					if(keyByte == -1)
 					{
 						throw new EndOfStreamException();
 					}
 
 					SilentOrbit.ProtocolBuffers.Key key;
-					switch(num)
+					switch(keyByte)
 					{
 						case 10:
 						{
@@ -974,7 +974,7 @@ namespace vim
 						}
 						default:
 						{
-							key = ProtocolParser.ReadKey((byte)num, stream);
+							key = ProtocolParser.ReadKey((byte)keyByte, stream);
 							uint field = key.Field;
 							if(field == 0u)
 							{
@@ -1004,14 +1004,14 @@ namespace vim
 						}
 						throw new InvalidOperationException("Read past max limit");
 					}
-					int num = stream.ReadByte();
-					if(num == -1)
+					int keyByte = stream.ReadByte();
+					if(keyByte == -1)
 					{
 						throw new EndOfStreamException();
 					}
 
 					SilentOrbit.ProtocolBuffers.Key key;
-					switch(num)
+					switch(keyByte)
 					{
 						case 10:
 						{
@@ -1070,7 +1070,7 @@ namespace vim
 						}
 						default:
 						{
-							key = ProtocolParser.ReadKey((byte)num, stream);
+							key = ProtocolParser.ReadKey((byte)keyByte, stream);
 							uint field = key.Field;
 							if(field == 0u)
 							{

@@ -91,16 +91,16 @@ namespace vim {
             break;
           else
             throw new global::System.InvalidOperationException("Read past max limit");
-        int num = stream.ReadByte();
-        if (num == -1)
+        int keyByte = stream.ReadByte();
+        if (keyByte == -1)
           throw new global::System.IO.EndOfStreamException();
-        var key = (byte)num;
+        var key = (byte)keyByte;
         switch (key) {
           case 10:
             instance.tags.Add(SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream));
             continue;
           default:
-            var key1 = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+            var key1 = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
             if (key1.Field == 0)
               throw new global::System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
             SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key1);

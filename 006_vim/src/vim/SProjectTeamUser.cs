@@ -166,11 +166,11 @@ namespace vim {
             break;
           else
             throw new global::System.InvalidOperationException("Read past max limit");
-        int num = stream.ReadByte();
+        int keyByte = stream.ReadByte();
         // Ending before the limit means the record was cut short.
-        if (num == -1)
+        if (keyByte == -1)
           throw new global::System.IO.EndOfStreamException();
-        var key = (byte)num;
+        var key = (byte)keyByte;
         switch (key) {
           case 8:
             instance.id = (int)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
@@ -200,7 +200,7 @@ namespace vim {
             instance.suspended = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadBool(stream);
             continue;
           default:
-            var key1 = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)num, stream);
+            var key1 = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
             if (key1.Field == 0)
               throw new global::System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
             SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key1);

@@ -82,10 +82,10 @@ namespace vim
       instance.rotation = SViewPort.ViewportRotation.None;
       while (true)
       {
-        int num = stream.ReadByte();
-        if (num == -1)
+        int keyByte = stream.ReadByte();
+        if (keyByte == -1)
           break;
-        switch (num)
+        switch (keyByte)
         {
           case 26:
             Vector3Serializer.DeserializeLengthDelimited(stream, ref instance.boxMin);
@@ -119,7 +119,7 @@ namespace vim
         }
         // Any other byte is decoded as a full key, which may span more bytes, and its value is
         // skipped. This lets newer writers add fields that this reader ignores.
-        Key key = ProtocolParser.ReadKey((byte) num, stream);
+        Key key = ProtocolParser.ReadKey((byte) keyByte, stream);
         // Field number 0 never appears in valid data, so reaching it means the reader has lost its
         // place in the stream.
         if (key.Field == 0U)

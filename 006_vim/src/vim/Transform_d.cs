@@ -71,10 +71,10 @@ namespace vim
 		{
 			while (true)
 			{
-				int num = stream.ReadByte();
-				if (num != -1)
+				int keyByte = stream.ReadByte();
+				if (keyByte != -1)
 				{
-					switch (num)
+					switch (keyByte)
 					{
 						case 10:
                             // An existing vector is overwritten in place. Another holder of the
@@ -105,7 +105,7 @@ namespace vim
 					}
 					// Unknown keys are decoded and skipped, so extra fields in the data are
 					// tolerated.
-					var key = ProtocolParser.ReadKey((byte)num, stream);
+					var key = ProtocolParser.ReadKey((byte)keyByte, stream);
 					if (key.Field == 0)
 						throw new IOException("Invalid field id: 0, something went wrong in the stream");
 					ProtocolParser.SkipKey(stream, key);
@@ -128,10 +128,10 @@ namespace vim
             long limit = stream.Position + length;
             while (stream.Position < limit)
             {
-                int num = stream.ReadByte();
-                if (num != -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte != -1)
                 {
-                    switch (num)
+                    switch (keyByte)
                     {
 						case 10:
                             if (instance.BasisX == null)
@@ -158,7 +158,7 @@ namespace vim
                                 Vector3d.DeserializeLengthDelimited(stream, instance.Orig);
 							continue;
                     }
-                    var key = ProtocolParser.ReadKey((byte)num, stream);
+                    var key = ProtocolParser.ReadKey((byte)keyByte, stream);
                     if (key.Field == 0)
                         throw new IOException("Invalid field id: 0, something went wrong in the stream");
                     ProtocolParser.SkipKey(stream, key);
@@ -179,10 +179,10 @@ namespace vim
             long limit = stream.Position + length;
             while (stream.Position < limit)
             {
-                int num = stream.ReadByte();
-                if (num != -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte != -1)
                 {
-                    switch (num)
+                    switch (keyByte)
                     {
 						case 10:
                             if (instance.BasisX == null)
@@ -209,7 +209,7 @@ namespace vim
                                 Vector3d.DeserializeLengthDelimited(stream, instance.Orig);
 							continue;
                     }
-                    var key = ProtocolParser.ReadKey((byte)num, stream);
+                    var key = ProtocolParser.ReadKey((byte)keyByte, stream);
                     if (key.Field == 0)
                         throw new IOException("Invalid field id: 0, something went wrong in the stream");
                     ProtocolParser.SkipKey(stream, key);
