@@ -70,11 +70,11 @@ namespace vim
                 instance.operations = new List<SMiscFileOperation>();
             while (true)
             {
-                int v = stream.ReadByte();
-                if (v == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     break;
                 SilentOrbit.ProtocolBuffers.Key key;
-                switch (v)
+                switch (keyByte)
                 {
                     // Tag byte 10 is field 1 with wire type 2 (1 << 3 | 2), a length-prefixed
                     // nested operation.
@@ -84,7 +84,7 @@ namespace vim
                     default:
                         // Unknown fields are skipped rather than rejected, so data written with
                         // extra fields still loads.
-                        key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)v, stream);
+                        key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         // A field number of 0 never appears in valid data, so it means the stream
                         // is misaligned or corrupt.
                         if (key.Field == 0)
@@ -114,19 +114,19 @@ namespace vim
                         break;
                     throw new InvalidOperationException("Read past max limit");
                 }
-                int v = stream.ReadByte();
+                int keyByte = stream.ReadByte();
                 // Unlike the unbounded reader, running out of bytes before the limit is an error
                 // here.
-                if (v == -1)
+                if (keyByte == -1)
                     throw new EndOfStreamException();
                 SilentOrbit.ProtocolBuffers.Key key;
-                switch (v)
+                switch (keyByte)
                 {
                     case 10:
                         instance.operations.Add(SMiscFileOperation.DeserializeLengthDelimited(stream));
                         continue;
                     default:
-                        key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)v, stream);
+                        key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         if (key.Field == 0)
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
@@ -151,17 +151,17 @@ namespace vim
                         break;
                     throw new InvalidOperationException("Read past max limit");
                 }
-                int v = stream.ReadByte();
-                if (v == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     throw new EndOfStreamException();
                 SilentOrbit.ProtocolBuffers.Key key;
-                switch (v)
+                switch (keyByte)
                 {
                     case 10:
                         instance.operations.Add(SMiscFileOperation.DeserializeLengthDelimited(stream));
                         continue;
                     default:
-                        key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)v, stream);
+                        key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         if (key.Field == 0)
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
@@ -485,11 +485,11 @@ namespace vim
             instance.belbevik_id = -1;
             while (true)
             {
-                int v = stream.ReadByte();
-                if (v == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     break;
                 SilentOrbit.ProtocolBuffers.Key key;
-                switch (v)
+                switch (keyByte)
                 {
                     case 10:
                         instance.Id = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
@@ -528,7 +528,7 @@ namespace vim
                         instance.soundLink = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
                         continue;
                     default:
-                        key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)v, stream);
+                        key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         if (key.Field == 0)
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
@@ -552,11 +552,11 @@ namespace vim
                         break;
                     throw new InvalidOperationException("Read past max limit");
                 }
-                int v = stream.ReadByte();
-                if (v == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     throw new EndOfStreamException();
                 SilentOrbit.ProtocolBuffers.Key key;
-                switch (v)
+                switch (keyByte)
                 {
                     case 10:
                         instance.Id = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
@@ -589,7 +589,7 @@ namespace vim
                         instance.soundLink = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
                         continue;
                     default:
-                        key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)v, stream);
+                        key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         if (key.Field == 0)
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);
@@ -612,11 +612,11 @@ namespace vim
                         break;
                     throw new InvalidOperationException("Read past max limit");
                 }
-                int v = stream.ReadByte();
-                if (v == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     throw new EndOfStreamException();
                 SilentOrbit.ProtocolBuffers.Key key;
-                switch (v)
+                switch (keyByte)
                 {
                     case 10:
                         instance.Id = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
@@ -649,7 +649,7 @@ namespace vim
                         instance.soundLink = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadString(stream);
                         continue;
                     default:
-                        key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)v, stream);
+                        key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
                         if (key.Field == 0)
                             throw new IOException("Invalid field id: 0, something went wrong in the stream");
                         SilentOrbit.ProtocolBuffers.ProtocolParser.SkipKey(stream, key);

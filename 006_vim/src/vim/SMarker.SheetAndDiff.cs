@@ -22,16 +22,16 @@ public partial class SMarker {
 				// Each tag byte is (field number << 3) | wire type. For example, 10 = field 1 with
 				// wire type 2 (length-prefixed), 24 = field 3 with wire type 0 (varint), and 53 =
 				// field 6 with wire type 5 (fixed 32-bit).
-				int n = stream.ReadByte();
+				int keyByte = stream.ReadByte();
 
 				// At the top level, running out of bytes is the normal end of the message, not an
 				// error.
-				if (n == -1)
+				if (keyByte == -1)
 					break;
 				
 				// Only single-byte tags are matched here, which means field numbers 1 to 15.
 				// Larger tags and unknown fields fall through to the generic key reader below.
-				switch (n)
+				switch (keyByte)
 				{
 					case 10:
 						instance.name = ProtocolParser.ReadString(stream);
@@ -78,7 +78,7 @@ public partial class SMarker {
 				// Unknown fields are skipped according to their wire type, so newer files still
 				// load. Field 0 is never valid, and seeing it means the reader has lost its place
 				// in the stream.
-				var key = ProtocolParser.ReadKey((byte)n, stream);
+				var key = ProtocolParser.ReadKey((byte)keyByte, stream);
 				if (key.Field == 0)
 					throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
 				ProtocolParser.SkipKey(stream, key);
@@ -105,13 +105,13 @@ public partial class SMarker {
 					else
 						throw new System.InvalidOperationException("Read past max limit");
 				}
-				int n = stream.ReadByte();
+				int keyByte = stream.ReadByte();
 				// Inside a length-bounded message, the stream ending early is an error, unlike in
 				// the unbounded Deserialize.
-				if (n == -1)
+				if (keyByte == -1)
 					throw new System.IO.EndOfStreamException();
 				
-				switch (n)
+				switch (keyByte)
 				{
 					case 10:
 						instance.name = ProtocolParser.ReadString(stream);
@@ -151,7 +151,7 @@ public partial class SMarker {
 						continue;
 				}
 				
-				var key = ProtocolParser.ReadKey((byte)n, stream);
+				var key = ProtocolParser.ReadKey((byte)keyByte, stream);
 				if (key.Field == 0)
 					throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
 				ProtocolParser.SkipKey(stream, key);
@@ -176,11 +176,11 @@ public partial class SMarker {
 					else
 						throw new System.InvalidOperationException("Read past max limit");
 				}
-				int n = stream.ReadByte();
-				if (n == -1)
+				int keyByte = stream.ReadByte();
+				if (keyByte == -1)
 					throw new System.IO.EndOfStreamException();
 				
-				switch (n)
+				switch (keyByte)
 				{
 					case 10:
 						instance.name = ProtocolParser.ReadString(stream);
@@ -220,7 +220,7 @@ public partial class SMarker {
 						continue;
 				}
 				
-				var key = ProtocolParser.ReadKey((byte)n, stream);
+				var key = ProtocolParser.ReadKey((byte)keyByte, stream);
 				if (key.Field == 0)
 					throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
 				ProtocolParser.SkipKey(stream, key);
@@ -437,11 +437,11 @@ public static SMarker.Diff Deserialize(System.IO.Stream stream, SMarker.Diff ins
 		instance.markups = new System.Collections.Generic.List<SMarker.Markup>();
 	while (true)
 	{
-		int n = stream.ReadByte();
-		if (n == -1)
+		int keyByte = stream.ReadByte();
+		if (keyByte == -1)
 			break;
 		
-		switch (n)
+		switch (keyByte)
 		{
 			case 10:
 				instance.reporter = ProtocolParser.ReadString(stream);
@@ -480,7 +480,7 @@ public static SMarker.Diff Deserialize(System.IO.Stream stream, SMarker.Diff ins
 			continue;
 		}
 		
-		var key = ProtocolParser.ReadKey((byte)n, stream);
+		var key = ProtocolParser.ReadKey((byte)keyByte, stream);
 		if (key.Field == 0)
 			throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
 		ProtocolParser.SkipKey(stream, key);
@@ -513,11 +513,11 @@ public static SMarker.Diff DeserializeLengthDelimited(System.IO.Stream stream, S
 			else
 				throw new System.InvalidOperationException("Read past max limit");
 		}
-		int n = stream.ReadByte();
-		if (n == -1)
+		int keyByte = stream.ReadByte();
+		if (keyByte == -1)
 			throw new System.IO.EndOfStreamException();
 		
-		switch (n)
+		switch (keyByte)
 		{
 			case 10:
 				instance.reporter = ProtocolParser.ReadString(stream);
@@ -551,7 +551,7 @@ public static SMarker.Diff DeserializeLengthDelimited(System.IO.Stream stream, S
 			continue;
 		}
 		
-		var key = ProtocolParser.ReadKey((byte)n, stream);
+		var key = ProtocolParser.ReadKey((byte)keyByte, stream);
 		if (key.Field == 0)
 			throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
 		ProtocolParser.SkipKey(stream, key);
@@ -581,11 +581,11 @@ public static SMarker.Diff DeserializeLength(System.IO.Stream stream, int length
 			else
 				throw new System.InvalidOperationException("Read past max limit");
 		}
-		int n = stream.ReadByte();
-		if (n == -1)
+		int keyByte = stream.ReadByte();
+		if (keyByte == -1)
 			throw new System.IO.EndOfStreamException();
 		
-		switch (n)
+		switch (keyByte)
 		{
 			case 10:
 				instance.reporter = ProtocolParser.ReadString(stream);
@@ -619,7 +619,7 @@ public static SMarker.Diff DeserializeLength(System.IO.Stream stream, int length
 			continue;
 		}
 		
-		var key = ProtocolParser.ReadKey((byte)n, stream);
+		var key = ProtocolParser.ReadKey((byte)keyByte, stream);
 		if (key.Field == 0)
 			throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
 		ProtocolParser.SkipKey(stream, key);
@@ -769,11 +769,11 @@ public static SMarker.MarkupRect Deserialize(System.IO.Stream stream, SMarker.Ma
 	System.IO.BinaryReader br = new System.IO.BinaryReader(stream);
 	while (true)
 	{
-		int n = stream.ReadByte();
-		if (n == -1)
+		int keyByte = stream.ReadByte();
+		if (keyByte == -1)
 			break;
 		
-		switch (n)
+		switch (keyByte)
 		{
 			case 10:
 				SMarker.Vector2.DeserializeLengthDelimited(stream, ref instance.center);
@@ -787,7 +787,7 @@ public static SMarker.MarkupRect Deserialize(System.IO.Stream stream, SMarker.Ma
 			continue;
 		}
 		
-		var key = ProtocolParser.ReadKey((byte)n, stream);
+		var key = ProtocolParser.ReadKey((byte)keyByte, stream);
 		if (key.Field == 0)
 			throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
 		ProtocolParser.SkipKey(stream, key);
@@ -812,11 +812,11 @@ public static SMarker.MarkupRect DeserializeLengthDelimited(System.IO.Stream str
 			else
 				throw new System.InvalidOperationException("Read past max limit");
 		}
-		int n = stream.ReadByte();
-		if (n == -1)
+		int keyByte = stream.ReadByte();
+		if (keyByte == -1)
 			throw new System.IO.EndOfStreamException();
 		
-		switch (n)
+		switch (keyByte)
 		{
 			case 10:
 				SMarker.Vector2.DeserializeLengthDelimited(stream, ref instance.center);
@@ -829,7 +829,7 @@ public static SMarker.MarkupRect DeserializeLengthDelimited(System.IO.Stream str
 			continue;
 		}
 		
-		var key = ProtocolParser.ReadKey((byte)n, stream);
+		var key = ProtocolParser.ReadKey((byte)keyByte, stream);
 		if (key.Field == 0)
 			throw new System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
 		ProtocolParser.SkipKey(stream, key);

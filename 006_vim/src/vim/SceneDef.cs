@@ -161,15 +161,15 @@ namespace vim
             // terminator.
             while (true)
             {
-                int n = stream.ReadByte();
-                if (n == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     break;
 
                 // Fast path for one-byte keys. A byte is (field << 3) | wire type. For example, 8
                 // = field 1 varint, 26 = field 3 length-delimited, and 122 = field 15
                 // length-delimited. A known field with an unexpected wire type produces a
                 // different byte and falls through to the default branch.
-                switch (n)
+                switch (keyByte)
                 {
                     case 8:
                     {
@@ -285,8 +285,8 @@ namespace vim
                     {
                         // Field numbers 16 and above need a multi-byte varint key. For example,
                         // field 16 length-delimited is 130,1. ReadKey decodes the remaining bytes,
-                        // using n as the first byte.
-                        Key key = ProtocolParser.ReadKey((byte)n, stream);
+                        // using keyByte as the first byte.
+                        Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                         switch (key.Field)
                         {
                             case 0:
@@ -401,13 +401,13 @@ namespace vim
                     else
                         throw new InvalidOperationException("Read past max limit");
                 }
-                int n = stream.ReadByte();
+                int keyByte = stream.ReadByte();
                 // Inside a framed message, the stream ending before the limit means the data is
                 // truncated.
-                if (n == -1)
+                if (keyByte == -1)
                     throw new EndOfStreamException();
 
-                switch (n)
+                switch (keyByte)
                 {
                     case 8:
                     {
@@ -510,7 +510,7 @@ namespace vim
 
                     default:
                     {
-                        Key key = ProtocolParser.ReadKey((byte)n, stream);
+                        Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                         switch (key.Field)
                         {
                             case 0:
@@ -611,11 +611,11 @@ namespace vim
                     else
                         throw new InvalidOperationException("Read past max limit");
                 }
-                int n = stream.ReadByte();
-                if (n == -1)
+                int keyByte = stream.ReadByte();
+                if (keyByte == -1)
                     throw new EndOfStreamException();
 
-                switch (n)
+                switch (keyByte)
                 {
                     case 8:
                     {
@@ -718,7 +718,7 @@ namespace vim
 
                     default:
                     {
-                        Key key = ProtocolParser.ReadKey((byte)n, stream);
+                        Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                         switch (key.Field)
                         {
                             case 0:

@@ -59,11 +59,11 @@ namespace vim
 				// Each key 10 = (1 << 3) | 2 is field 1, length-delimited, and fits in one byte.
 				// The raw byte is matched first; other values go to ReadKey, which also handles
 				// multi-byte keys.
-				int fieldNumber = stream.ReadByte();
-				if (fieldNumber == -1)
+				int keyByte = stream.ReadByte();
+				if (keyByte == -1)
 					break;
 				
-				switch(fieldNumber)
+				switch(keyByte)
 				{
 					case 10:
 						// A repeated field 1 is merged into the existing project_location rather
@@ -76,7 +76,7 @@ namespace vim
 
 				    default:
     				{
-    				    var key = ProtocolParser.ReadKey((byte)fieldNumber, stream);
+    				    var key = ProtocolParser.ReadKey((byte)keyByte, stream);
     				    // Field 0 is never valid in protocol buffers, so it means the reader has
     				    // fallen out of step with the data; going on would misread everything
     				    // after.
@@ -100,9 +100,9 @@ namespace vim
 			limit += stream.Position;
 			while(stream.Position < limit)
 			{
-				int fieldNumber = stream.ReadByte();
+				int keyByte = stream.ReadByte();
 				
-				switch(fieldNumber)
+				switch(keyByte)
 				{
 				    // A stream ending before limit means the prefix claimed more bytes than exist,
 				    // so this is an error rather than a normal end.
@@ -117,7 +117,7 @@ namespace vim
 
 				    default:
     				{
-    				    var key = ProtocolParser.ReadKey((byte)fieldNumber, stream);
+    				    var key = ProtocolParser.ReadKey((byte)keyByte, stream);
     				    if (key.Field == 0)
     				        throw new global::System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
     				    ProtocolParser.SkipKey(stream, key);
@@ -141,9 +141,9 @@ namespace vim
 			var limit = stream.Position + length;
 			while(stream.Position < limit)
 			{
-				int fieldNumber = stream.ReadByte();
+				int keyByte = stream.ReadByte();
 				
-				switch(fieldNumber)
+				switch(keyByte)
 				{
 				    case -1:
 				        throw new System.IO.EndOfStreamException();
@@ -156,7 +156,7 @@ namespace vim
 
 				    default:
     				{
-    				    var key = ProtocolParser.ReadKey((byte)fieldNumber, stream);
+    				    var key = ProtocolParser.ReadKey((byte)keyByte, stream);
     				    if (key.Field == 0)
     				        throw new global::System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
     				    ProtocolParser.SkipKey(stream, key);
@@ -268,11 +268,11 @@ namespace vim
 			
 			while (true)
 			{
-				int fieldNumber = stream.ReadByte();
-				if (fieldNumber == -1)
+				int keyByte = stream.ReadByte();
+				if (keyByte == -1)
 					break;
 				
-				switch(fieldNumber)
+				switch(keyByte)
 				{
 					case 10:
 						instance.scenes.Add(CadVimedScene.DeserializeLengthDelimited(stream));
@@ -315,7 +315,7 @@ namespace vim
 
 				    default:
     				{
-    				    var key = ProtocolParser.ReadKey((byte)fieldNumber, stream);
+    				    var key = ProtocolParser.ReadKey((byte)keyByte, stream);
     				    if (key.Field == 0)
     				        throw new global::System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
     				    ProtocolParser.SkipKey(stream, key);
@@ -335,9 +335,9 @@ namespace vim
 			limit += stream.Position;
 			while(stream.Position < limit)
 			{
-				int fieldNumber = stream.ReadByte();
+				int keyByte = stream.ReadByte();
 				
-				switch(fieldNumber)
+				switch(keyByte)
 				{
 				    case -1:
 				        throw new System.IO.EndOfStreamException();
@@ -377,7 +377,7 @@ namespace vim
 
 				    default:
     				{
-    				    var key = ProtocolParser.ReadKey((byte)fieldNumber, stream);
+    				    var key = ProtocolParser.ReadKey((byte)keyByte, stream);
     				    if (key.Field == 0)
     				        throw new global::System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
     				    ProtocolParser.SkipKey(stream, key);
@@ -397,9 +397,9 @@ namespace vim
 			var limit = stream.Position + length;
 			while(stream.Position < limit)
 			{
-				int fieldNumber = stream.ReadByte();
+				int keyByte = stream.ReadByte();
 				
-				switch(fieldNumber)
+				switch(keyByte)
 				{
 				    case -1:
 				        throw new System.IO.EndOfStreamException();
@@ -439,7 +439,7 @@ namespace vim
 
 				    default:
     				{
-    				    var key = ProtocolParser.ReadKey((byte)fieldNumber, stream);
+    				    var key = ProtocolParser.ReadKey((byte)keyByte, stream);
     				    if (key.Field == 0)
     				        throw new global::System.IO.IOException("Invalid field id: 0, something went wrong in the stream");
     				    ProtocolParser.SkipKey(stream, key);
