@@ -2268,15 +2268,15 @@ namespace vim {
 			}
 			string full_path;
 			var s = cache.Get(item.Key);
-			bool flag;
+			bool cacheFileFresh;
 			if (cache.GetItemFile(s, subtype, out full_path)) {
-				flag = true;
+				cacheFileFresh = true;
 				if (item.type == Project.FileType.Sheets) {
 					if (item.dateCreated > getCacheFileTime(full_path)) {
-						flag = false;
+						cacheFileFresh = false;
 					}
 				}
-				if (flag) {
+				if (cacheFileFresh) {
 					tryRequestItemAnswer(answer, Result.Ok, full_path, item);
 					return;
 				}
