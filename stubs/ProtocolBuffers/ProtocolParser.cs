@@ -1,4 +1,4 @@
-// Stand-in for the SilentOrbit ProtocolBuffers runtime (ProtocolParser, Key) that the generated classes call; Wire stays in 006_vim/src/SilentOrbit/ProtocolBuffers/Wire.cs.
+// Stand-in for the SilentOrbit ProtocolBuffers runtime (ProtocolParser, Key) that the generated classes call; Wire stays in vim/src/SilentOrbit/ProtocolBuffers/Wire.cs.
 using System;
 using System.IO;
 using System.Text;

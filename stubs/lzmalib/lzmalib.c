@@ -1,4 +1,4 @@
-/* Stand-in for the native library "lzmalib" that 006_vim/src/ralveto/LZMA.cs calls: LZMA2 compress and
+/* Stand-in for the native library "lzmalib" that vim/src/ralveto/LZMA.cs calls: LZMA2 compress and
  * uncompress between two open file descriptors, done by liblzma.
  * File layout: one byte of LZMA2 properties (the dictionary size), then the raw LZMA2 stream with its end marker.
  * Return codes are those of LZMA.cs's LzmaResult. liblzma's raw LZMA2 encoder runs on one thread, so the

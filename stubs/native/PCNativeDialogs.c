@@ -1,4 +1,4 @@
-/* Stand-in for the native library PCNativeDialogs (the system file, folder, save and colour dialogs, 004_ui/src NativeDialogs.cs).
+/* Stand-in for the native library PCNativeDialogs (the system file, folder, save and colour dialogs, ui/src NativeDialogs.cs).
    Plain stand-in: no windowing system here. Each file, folder, save or video dialog closes at once with the path named by the
    environment variable EVVIREL_DIALOG_PATH (as if the user had picked it), or as cancelled (state false) when it is unset or
    empty. The colour picker always answers cancelled. */

@@ -1,4 +1,4 @@
-/* Stand-in for the native library PDFRenderPlugin (the vector sheet renderer, 004_ui/src VectorDocumentProcessor.cs).
+/* Stand-in for the native library PDFRenderPlugin (the vector sheet renderer, ui/src VectorDocumentProcessor.cs).
    Plain stand-in: no renderer here. The library starts and stops, fonts load, and a document cannot be parsed
    (ErrorWhileProcessing), which VectorDocumentProcessor reports as a failed parse; calls that need a parsed document fail. */
 #include <stdint.h>

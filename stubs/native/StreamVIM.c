@@ -1,4 +1,4 @@
-/* Stand-in for the native library StreamVIM (the viewer's mesh, texture, collider and BVH loader, 004_ui/src SceneBuilder2*.cs).
+/* Stand-in for the native library StreamVIM (the viewer's mesh, texture, collider and BVH loader, ui/src SceneBuilder2*.cs).
    Plain stand-in: no renderer or native loader here. Every load reports failure or nothing, which SceneBuilder2 handles
    (it falls back to its managed readers or marks the item as an error); the scene itself is still built. */
 #include <stdint.h>

@@ -1,4 +1,4 @@
-/* Stand-in for the native library codec (the video and audio encoder, 004_ui/src AVIMaker.cs and OGGMaker.cs).
+/* Stand-in for the native library codec (the video and audio encoder, ui/src AVIMaker.cs and OGGMaker.cs).
    Plain stand-in: no encoder here. Every start, encode and decode returns -1, which the callers log and report as a failure. */
 #include <stdint.h>
 

@@ -1025,7 +1025,7 @@ namespace vim
 			form_itwo,
 			archline_xp,
 			planner_import,
-			// names the viewer (004_ui) and BribeRo (005) use
+			// names the viewer (ui) and BribeRo use
 			unknown = Unknown,
 			EVVIREL_CLOUD_VIEWER_APP = Viewer,
 			EIdRevit = Revit,

@@ -438,7 +438,7 @@ namespace vim {
 			ArchiveProject,
 			
 			SIZE,
-			// rights the viewer (004_ui) checks that the server's list has no place for: granted only
+			// rights the viewer (ui) checks that the server's list has no place for: granted only
 			// where the server sends them (their index is past SIZE) or on a local project
 			PROJECT_DATA_VIEW,
 			PROJECT_VRENDER_SETTINGS_VIEW,
@@ -450,13 +450,13 @@ namespace vim {
 			PUBLIC_EXPORT,
 			DOWNLOAD_TO_MARKER,
 			CHECKIN,
-			// rights the cloud library (001_amazon) checks before a commit
+			// rights the cloud library (amazon) checks before a commit
 			SHEETS_REMOVE = Edit2d,
 			CADS_REMOVE = Edit3d,
 			TRACKS_REMOVE = EditVideotracks,
 			VIEWPOINTS_REMOVE = EditViewpoints,
 			VIEWER_SCENE_PROP = ControlSyncVimed,
-			// names the viewer (004_ui) and BribeRo (005) use
+			// names the viewer (ui) and BribeRo use
 			CREATE = CreateMarker,
 			TAG_CREATE = CreateTag,
 			CREATE_COMMENT = CreateComment,

@@ -371,7 +371,7 @@ namespace vim
       ChangeBatch = 9,
       Deleting = 10,
       ForceDeletingMarker = 11,
-      // names the cloud library (001_amazon) uses
+      // names the cloud library (amazon) uses
       add = Add,
       delete = Delete,
       list = GetChanges,

@@ -39,7 +39,7 @@ namespace ralveto.db
         m_scene_import = scene_desc_import,
         m_scene_description = scene_desc,
         e_settings_import = SIZE + 1,
-        // names the cloud library (001_amazon) uses
+        // names the cloud library (amazon) uses
         viewer_properties = v_scene_property,
         viewer_blob_generic = v_scene_items,
         viewer_blob_textures = v_scene_texs,
@@ -52,7 +52,7 @@ namespace ralveto.db
         viewer_watermark = e_watermark,
         document_preview = thumb,
         settings = p_settings,
-        editorscene = e_settings, // names the viewer (004_ui) uses
+        editorscene = e_settings, // names the viewer (ui) uses
         EditorSceneSettings = e_settings,
         watermarkimage = e_watermark,
         scene_3_19 = SIZE + 2, // the scene kept from before 3.19
@@ -152,7 +152,7 @@ namespace ralveto.db
         hasChanges,
         VIEWER_SCENE_CHANGED,
         VIEWPOINTS_REMOVED,
-        // names the cloud library (001_amazon) uses
+        // names the cloud library (amazon) uses
         BuketName = bucket_name,
         AWS_Bucket_Name = bucket_name,
         bucketName = bucket_name,

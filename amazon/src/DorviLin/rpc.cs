@@ -25,7 +25,7 @@ namespace DorviLin
             //Поймано исключение при вызове метода
             Exception = -4, 
 
-            //results the handlers give (005_BribeRo): the user declined, the operation failed
+            //results the handlers give (BribeRo): the user declined, the operation failed
             Cancel = -5,
             Error = -6,
         }

@@ -18,7 +18,7 @@ namespace amazon.lib
     /// </summary>
     public enum Result
     {
-        // codes of the viewer (004_ui), DorviLin (003) and BribeRo (005) with no older equal
+        // codes of the viewer (ui), DorviLin and BribeRo with no older equal
         NetSrvError_UserNotConfirmed = -101,
         NOT_CONFIRMED = NetSrvError_UserNotConfirmed,
         ResOust = NetSrvError_UserNotConfirmed,
@@ -50,7 +50,7 @@ namespace amazon.lib
         EZAborted = -76,
         ProcessUnknown = -75,
         SuperExceededSpace = -74,
-        // codes of the cloud library with no older equal (001_amazon)
+        // codes of the cloud library with no older equal (amazon)
         SecurityError = -73,
         InvalidUser = -72,
         LoginRequredShowLoginDialog = -71,

@@ -12,7 +12,7 @@ using vim;
 namespace BribeRo
 {
 	/// <summary>
-	/// The requests that the service forwards to this program (see 003_DorviLin AppServer.cs and
+	/// The requests that the service forwards to this program (see DorviLin AppServer.cs and
 	/// RouterServer.cs) and the steps they share. Each request runs its steps on the main thread and
 	/// answers once; a program launched for one request ends after it.
 	/// </summary>
@@ -679,7 +679,7 @@ namespace BribeRo
 		}
 
 		// **********************************************************************************
-		// uploader for the viewer (001 AppViewerMaster)
+		// uploader for the viewer (amazon AppViewerMaster)
 
 		public void rpcRequestUploaderStart(AppCommon from, byte[] data, Action<byte[]> answer)
 		{

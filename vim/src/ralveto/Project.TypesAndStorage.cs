@@ -98,7 +98,7 @@ namespace ralveto
             Views,
             Scene = VimTable,
             File = Views + 1, // misc file entry, a JSON item named by its title
-            // names the cloud library (001_amazon) uses
+            // names the cloud library (amazon) uses
             None = Unknown,
             unknown = Unknown,
             Settings = Unknown, // named by its whole path
@@ -125,7 +125,7 @@ namespace ralveto
             VIEWPOINT = Views,
             view = Views,
             FileType_ViewPoint = Views,
-            kMisc = Screenshot, // the viewer (004_ui) asks screenshot titles with it
+            kMisc = Screenshot, // the viewer (ui) asks screenshot titles with it
         }
 
         public delegate ralveto.difference.Changes GetChangesDelegate(IEnumerable lst1, IEnumerable lst2);
@@ -179,7 +179,7 @@ namespace ralveto
             none = Preview,
             SmallPreview = Preview,
             THUMBNAIL = Preview,
-            kSMALL = Preview, // names the viewer (004_ui) uses
+            kSMALL = Preview, // names the viewer (ui) uses
             kNORMAL = Image,
             Original = Sheet,
             sheets = Sheet,

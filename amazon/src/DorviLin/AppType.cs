@@ -23,7 +23,7 @@ namespace DorviLin
         , ImportFBX
         , ImportIFC
         , Rhino
-        // types named since by the service (003) and the service GUI (005)
+        // types named since by the service (DorviLin) and the service GUI (BribeRo)
         , BimTracking
         , BimTrackingWithOfflineSupport
         , BluBeam
