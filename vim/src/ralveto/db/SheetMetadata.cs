@@ -33,7 +33,7 @@ namespace ralveto.db
         /// </summary>
         SIZE, //latest for project meta
         /// <summary>
-        /// Shares its value with v_scene_SIZE and scene_desc.
+        /// Shares its value with v_scene_SIZE, one less than scene_desc.
         /// </summary>
         scene_desc_import = v_scene_SIZE, //overlaped name for SDK
         m_scene_import = scene_desc_import,
