@@ -57,29 +57,29 @@ public class SheetImportElementModel : ViewModelBase<SheetImportElementView>
             // Lock-free add: combine with the current list and publish only if no other thread
             // swapped it in between, otherwise retry with the newer list. The same pattern repeats
             // for every event below.
-            Action action;
-            Action action2 = this.OnEditAction;
+            Action previous;
+            Action current = this.OnEditAction;
             do
             {
-                action = action2;
-                Action value2 = (Action)Delegate.Combine(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<Action>(ref this.OnEditAction, value2, action);
+                previous = current;
+                Action updated = (Action)Delegate.Combine(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<Action>(ref this.OnEditAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
         remove
         {
-            Action action;
-            Action action2 = this.OnEditAction;
+            Action previous;
+            Action current = this.OnEditAction;
             do
             {
-                action = action2;
+                previous = current;
                 // Removing a handler that was never added leaves the list unchanged; since the
                 // empty starting lambda is never removed, the field stays non-null.
-                Action value2 = (Action)Delegate.Remove(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<Action>(ref this.OnEditAction, value2, action);
+                Action updated = (Action)Delegate.Remove(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<Action>(ref this.OnEditAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
     }
 
@@ -89,27 +89,27 @@ public class SheetImportElementModel : ViewModelBase<SheetImportElementView>
     {
         add
         {
-            Action<string, string> action;
-            Action<string, string> action2 = this.OnEditConfirmAction;
+            Action<string, string> previous;
+            Action<string, string> current = this.OnEditConfirmAction;
             do
             {
-                action = action2;
-                Action<string, string> value2 = (Action<string, string>)Delegate.Combine(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<Action<string, string>>(ref this.OnEditConfirmAction, value2, action);
+                previous = current;
+                Action<string, string> updated = (Action<string, string>)Delegate.Combine(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<Action<string, string>>(ref this.OnEditConfirmAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
         remove
         {
-            Action<string, string> action;
-            Action<string, string> action2 = this.OnEditConfirmAction;
+            Action<string, string> previous;
+            Action<string, string> current = this.OnEditConfirmAction;
             do
             {
-                action = action2;
-                Action<string, string> value2 = (Action<string, string>)Delegate.Remove(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<Action<string, string>>(ref this.OnEditConfirmAction, value2, action);
+                previous = current;
+                Action<string, string> updated = (Action<string, string>)Delegate.Remove(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<Action<string, string>>(ref this.OnEditConfirmAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
     }
 
@@ -121,27 +121,27 @@ public class SheetImportElementModel : ViewModelBase<SheetImportElementView>
     {
         add
         {
-            System.Action action;
-            System.Action action2 = this.OnEditCancelAction;
+            System.Action previous;
+            System.Action current = this.OnEditCancelAction;
             do
             {
-                action = action2;
-                System.Action value2 = (System.Action)Delegate.Combine(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnEditCancelAction, value2, action);
+                previous = current;
+                System.Action updated = (System.Action)Delegate.Combine(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnEditCancelAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
         remove
         {
-            System.Action action;
-            System.Action action2 = this.OnEditCancelAction;
+            System.Action previous;
+            System.Action current = this.OnEditCancelAction;
             do
             {
-                action = action2;
-                System.Action value2 = (System.Action)Delegate.Remove(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnEditCancelAction, value2, action);
+                previous = current;
+                System.Action updated = (System.Action)Delegate.Remove(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnEditCancelAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
     }
     
@@ -153,27 +153,27 @@ public class SheetImportElementModel : ViewModelBase<SheetImportElementView>
     {
         add
         {
-            System.Action action;
-            System.Action action2 = this.OnConnectClickedAction;
+            System.Action previous;
+            System.Action current = this.OnConnectClickedAction;
             do
             {
-                action = action2;
-                System.Action value2 = (System.Action)Delegate.Combine(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnConnectClickedAction, value2, action);
+                previous = current;
+                System.Action updated = (System.Action)Delegate.Combine(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnConnectClickedAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
         remove
         {
-            System.Action action;
-            System.Action action2 = this.OnConnectClickedAction;
+            System.Action previous;
+            System.Action current = this.OnConnectClickedAction;
             do
             {
-                action = action2;
-                System.Action value2 = (System.Action)Delegate.Remove(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnConnectClickedAction, value2, action);
+                previous = current;
+                System.Action updated = (System.Action)Delegate.Remove(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnConnectClickedAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
     }
     
@@ -185,27 +185,27 @@ public class SheetImportElementModel : ViewModelBase<SheetImportElementView>
     {
         add
         {
-            System.Action action;
-            System.Action action2 = this.OnDisconnectClickedAction;
+            System.Action previous;
+            System.Action current = this.OnDisconnectClickedAction;
             do
             {
-                action = action2;
-                System.Action value2 = (System.Action)Delegate.Combine(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnDisconnectClickedAction, value2, action);
+                previous = current;
+                System.Action updated = (System.Action)Delegate.Combine(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnDisconnectClickedAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
         remove
         {
-            System.Action action;
-            System.Action action2 = this.OnDisconnectClickedAction;
+            System.Action previous;
+            System.Action current = this.OnDisconnectClickedAction;
             do
             {
-                action = action2;
-                System.Action value2 = (System.Action)Delegate.Remove(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnDisconnectClickedAction, value2, action);
+                previous = current;
+                System.Action updated = (System.Action)Delegate.Remove(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnDisconnectClickedAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
     }
     
@@ -217,27 +217,27 @@ public class SheetImportElementModel : ViewModelBase<SheetImportElementView>
     {
         add
         {
-            System.Action action;
-            System.Action action2 = this.OnExcludeClickedAction;
+            System.Action previous;
+            System.Action current = this.OnExcludeClickedAction;
             do
             {
-                action = action2;
-                System.Action value2 = (System.Action)Delegate.Combine(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnExcludeClickedAction, value2, action);
+                previous = current;
+                System.Action updated = (System.Action)Delegate.Combine(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnExcludeClickedAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
         remove
         {
-            System.Action action;
-            System.Action action2 = this.OnExcludeClickedAction;
+            System.Action previous;
+            System.Action current = this.OnExcludeClickedAction;
             do
             {
-                action = action2;
-                System.Action value2 = (System.Action)Delegate.Remove(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnExcludeClickedAction, value2, action);
+                previous = current;
+                System.Action updated = (System.Action)Delegate.Remove(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnExcludeClickedAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
     }
 
@@ -249,27 +249,27 @@ public class SheetImportElementModel : ViewModelBase<SheetImportElementView>
     {
         add
         {
-            System.Action action;
-            System.Action action2 = this.OnIncludeClickedAction;
+            System.Action previous;
+            System.Action current = this.OnIncludeClickedAction;
             do
             {
-                action = action2;
-                System.Action value2 = (System.Action)Delegate.Combine(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnIncludeClickedAction, value2, action);
+                previous = current;
+                System.Action updated = (System.Action)Delegate.Combine(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnIncludeClickedAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
         remove
         {
-            System.Action action;
-            System.Action action2 = this.OnIncludeClickedAction;
+            System.Action previous;
+            System.Action current = this.OnIncludeClickedAction;
             do
             {
-                action = action2;
-                System.Action value2 = (System.Action)Delegate.Remove(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnIncludeClickedAction, value2, action);
+                previous = current;
+                System.Action updated = (System.Action)Delegate.Remove(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnIncludeClickedAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
     }
 
@@ -281,27 +281,27 @@ public class SheetImportElementModel : ViewModelBase<SheetImportElementView>
     {
         add
         {
-            System.Action action;
-            System.Action action2 = this.OnNewPreviewClickedAction;
+            System.Action previous;
+            System.Action current = this.OnNewPreviewClickedAction;
             do
             {
-                action = action2;
-                System.Action value2 = (System.Action)Delegate.Combine(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnNewPreviewClickedAction, value2, action);
+                previous = current;
+                System.Action updated = (System.Action)Delegate.Combine(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnNewPreviewClickedAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
         remove
         {
-            System.Action action;
-            System.Action action2 = this.OnNewPreviewClickedAction;
+            System.Action previous;
+            System.Action current = this.OnNewPreviewClickedAction;
             do
             {
-                action = action2;
-                System.Action value2 = (System.Action)Delegate.Remove(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnNewPreviewClickedAction, value2, action);
+                previous = current;
+                System.Action updated = (System.Action)Delegate.Remove(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnNewPreviewClickedAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
     }
 
@@ -313,27 +313,27 @@ public class SheetImportElementModel : ViewModelBase<SheetImportElementView>
     {
         add
         {
-            System.Action action;
-            System.Action action2 = this.OnOldPreviewClickedAction;
+            System.Action previous;
+            System.Action current = this.OnOldPreviewClickedAction;
             do
             {
-                action = action2;
-                System.Action value2 = (System.Action)Delegate.Combine(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnOldPreviewClickedAction, value2, action);
+                previous = current;
+                System.Action updated = (System.Action)Delegate.Combine(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnOldPreviewClickedAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
         remove
         {
-            System.Action action;
-            System.Action action2 = this.OnOldPreviewClickedAction;
+            System.Action previous;
+            System.Action current = this.OnOldPreviewClickedAction;
             do
             {
-                action = action2;
-                System.Action value2 = (System.Action)Delegate.Remove(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnOldPreviewClickedAction, value2, action);
+                previous = current;
+                System.Action updated = (System.Action)Delegate.Remove(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnOldPreviewClickedAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
     }
 
@@ -345,27 +345,27 @@ public class SheetImportElementModel : ViewModelBase<SheetImportElementView>
     {
         add
         {
-            System.Action action;
-            System.Action action2 = this.OnRotateClickedAction;
+            System.Action previous;
+            System.Action current = this.OnRotateClickedAction;
             do
             {
-                action = action2;
-                System.Action value2 = (System.Action)Delegate.Combine(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnRotateClickedAction, value2, action);
+                previous = current;
+                System.Action updated = (System.Action)Delegate.Combine(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnRotateClickedAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
         remove
         {
-            System.Action action;
-            System.Action action2 = this.OnRotateClickedAction;
+            System.Action previous;
+            System.Action current = this.OnRotateClickedAction;
             do
             {
-                action = action2;
-                System.Action value2 = (System.Action)Delegate.Remove(action, value);
-                action2 = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnRotateClickedAction, value2, action);
+                previous = current;
+                System.Action updated = (System.Action)Delegate.Remove(previous, value);
+                current = System.Threading.Interlocked.CompareExchange<System.Action>(ref this.OnRotateClickedAction, updated, previous);
             }
-            while (action2 != action);
+            while (current != previous);
         }
     }
 
