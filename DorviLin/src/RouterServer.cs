@@ -482,6 +482,7 @@ namespace DorviLin
 
                 () =>
                 {
+                    System.IO.Pipes.NamedPipeServerStream pipe = null;
                     try
                     {
                         var ps = new System.IO.Pipes.PipeSecurity();
@@ -491,7 +492,7 @@ namespace DorviLin
                             System.Security.AccessControl.AccessControlType.Allow);
                         ps.SetAccessRule(par);
 
-                        pipe_next_client = new System.IO.Pipes.NamedPipeServerStream(PIPE_NAME,
+                        pipe = pipe_next_client = new System.IO.Pipes.NamedPipeServerStream(PIPE_NAME,
                                 System.IO.Pipes.PipeDirection.InOut,
                                 System.IO.Pipes.NamedPipeServerStream.MaxAllowedServerInstances,
                                 System.IO.Pipes.PipeTransmissionMode.Byte,
@@ -503,18 +504,18 @@ namespace DorviLin
                         {
                             // Wait for a client to connect
 
-                            pipe_next_client.WaitForConnection();
+                            pipe.WaitForConnection();
 
                             // A byte must be read before RunAsClient, because the client's token
                             // can only be impersonated after it has written to the pipe.
-                            pipe_next_client.ReadByte();
+                            pipe.ReadByte();
 
                             // Read the request from the client. Once the client has
                             // written to the pipe its security token will be available.
 
                             string user = null;
                             
-                            pipe_next_client.RunAsClient(
+                            pipe.RunAsClient(
                                 delegate ()
                                 {
                                     user = WindowsIdentity.GetCurrent().User.Value;
@@ -541,8 +542,8 @@ namespace DorviLin
 
                                 // Waits for the client to read the reply before disconnecting.
                                 // Otherwise the reply could be discarded.
-                                pipe_next_client.WaitForPipeDrain();
-                                pipe_next_client.Disconnect();
+                                pipe.WaitForPipeDrain();
+                                pipe.Disconnect();
 
                                 counter++;
                             }
@@ -550,7 +551,7 @@ namespace DorviLin
                             {
                                 // Rejected clients, wrong user or connect disabled, are dropped
                                 // without a reply. The counter is not advanced.
-                                pipe_next_client.Disconnect();
+                                pipe.Disconnect();
                             }
                         }
                     }
@@ -560,9 +561,14 @@ namespace DorviLin
                     }
                     finally
                     {
-                        thread = null;
+                        // After a restart the fields hold the new accept thread and its pipe; they are
+                        // left to it.
+                        if (thread == System.Threading.Thread.CurrentThread)
+                        {
+                            thread = null;
+                        }
 
-                        if (pipe_next_client != null)
+                        if (pipe_next_client != null && pipe_next_client == pipe)
                         {
                             try {
                                 var stream = pipe_next_client;
