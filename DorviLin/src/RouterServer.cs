@@ -537,7 +537,7 @@ namespace DorviLin
 
                                     var msg = new Msg();
                                     msg.buf = ms.ToArray();
-                                    write(pipe_next_client, msg);
+                                    write(pipe, msg);
                                 }
 
                                 // Waits for the client to read the reply before disconnecting.
