@@ -506,52 +506,63 @@ namespace DorviLin
 
                             pipe.WaitForConnection();
 
-                            // A byte must be read before RunAsClient, because the client's token
-                            // can only be impersonated after it has written to the pipe.
-                            pipe.ReadByte();
+                            try
+                            {
+                                // A byte must be read before RunAsClient, because the client's token
+                                // can only be impersonated after it has written to the pipe.
+                                pipe.ReadByte();
 
-                            // Read the request from the client. Once the client has
-                            // written to the pipe its security token will be available.
+                                // Read the request from the client. Once the client has
+                                // written to the pipe its security token will be available.
 
-                            string user = null;
+                                string user = null;
                             
-                            pipe.RunAsClient(
-                                delegate ()
-                                {
-                                    user = WindowsIdentity.GetCurrent().User.Value;
-                                });
+                                pipe.RunAsClient(
+                                    delegate ()
+                                    {
+                                        user = WindowsIdentity.GetCurrent().User.Value;
+                                    });
         
-                            if (string.Equals(host_user, user) && enable_connect)
-                            {
-                                // Data pipes are created before the reply, so they exist by the
-                                // time the client opens PIPE_NAME+"in"/"out"+counter.
-                                nextClient(counter);
-
-                                using (var ms = new MemoryStream())
+                                if (string.Equals(host_user, user) && enable_connect)
                                 {
-                                    // The reply body is the decimal pipe number in ASCII. For
-                                    // example, counter 7 gives the single byte '7'.
-                                    var writer = new StreamWriter(ms, Encoding.ASCII);
-                                    writer.Write(counter.ToString());
-                                    writer.Flush();
+                                    // Data pipes are created before the reply, so they exist by the
+                                    // time the client opens PIPE_NAME+"in"/"out"+counter.
+                                    nextClient(counter);
 
-                                    var msg = new Msg();
-                                    msg.buf = ms.ToArray();
-                                    write(pipe, msg);
+                                    using (var ms = new MemoryStream())
+                                    {
+                                        // The reply body is the decimal pipe number in ASCII. For
+                                        // example, counter 7 gives the single byte '7'.
+                                        var writer = new StreamWriter(ms, Encoding.ASCII);
+                                        writer.Write(counter.ToString());
+                                        writer.Flush();
+
+                                        var msg = new Msg();
+                                        msg.buf = ms.ToArray();
+                                        write(pipe, msg);
+                                    }
+
+                                    // Waits for the client to read the reply before disconnecting.
+                                    // Otherwise the reply could be discarded.
+                                    pipe.WaitForPipeDrain();
+                                    pipe.Disconnect();
+
+                                    counter++;
                                 }
-
-                                // Waits for the client to read the reply before disconnecting.
-                                // Otherwise the reply could be discarded.
-                                pipe.WaitForPipeDrain();
-                                pipe.Disconnect();
-
-                                counter++;
+                                else
+                                {
+                                    // Rejected clients, wrong user or connect disabled, are dropped
+                                    // without a reply. The counter is not advanced.
+                                    pipe.Disconnect();
+                                }
                             }
-                            else
+                            catch (IOException e)
                             {
-                                // Rejected clients, wrong user or connect disabled, are dropped
-                                // without a reply. The counter is not advanced.
-                                pipe.Disconnect();
+                                // A client that leaves before its byte or before the reply drains
+                                // breaks only its own connection: the pipe is disconnected and waits
+                                // for the next client.
+                                SLog.Error("{0}", e.ToString());
+                                try { pipe.Disconnect(); } catch { }
                             }
                         }
                     }
