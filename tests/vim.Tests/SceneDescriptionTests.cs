@@ -64,6 +64,50 @@ namespace vim.Tests
 		}
 
 		[Fact]
+		public void DesignFileObjectsGetTheirSharedPropertySets()
+		{
+			using (var dir = new TestDir())
+			{
+				const string manifest = "<Manifest xmlns=\"DWF-Manifest:6.0\" version=\"6.0\"><Contents><Content href=\"content.xml\" mime=\"text/xml\"/></Contents></Manifest>";
+				const string content = "<Content version=\"6.0\"><SharedProperties>"
+					+ "<Properties id=\"doorType\"><Property category=\"Identity\" name=\"Family\" value=\"Door\"/><Property category=\"Identity\" name=\"Type\" value=\"D1\"/></Properties>"
+					+ "<Properties id=\"doorSize\"><Property category=\"Dimensions\" name=\"Width\" value=\"900\"/></Properties>"
+					+ "</SharedProperties><Objects>"
+					+ "<Object id=\"door1\" refs=\"doorType doorSize\"/>"
+					+ "<Object id=\"door2\" refs=\"doorType\"/>"
+					+ "<Object id=\"door3\" refs=\"doorType\"><Property category=\"Identity\" name=\"Name\" value=\"Door 3\"/></Object>"
+					+ "</Objects></Content>";
+				using (var file = File.Create(dir.File("doors.dwf")))
+				{
+					var header = System.Text.Encoding.ASCII.GetBytes("(DWF V06.00)");
+					file.Write(header, 0, header.Length);
+					using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(file))
+					{
+						foreach (var entry in new[] { new[] { "manifest.xml", manifest }, new[] { "content.xml", content } })
+						{
+							zip.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry(entry[0]) { CompressionMethod = ICSharpCode.SharpZipLib.Zip.CompressionMethod.Stored });
+							var bytes = System.Text.Encoding.UTF8.GetBytes(entry[1]);
+							zip.Write(bytes, 0, bytes.Length);
+						}
+					}
+				}
+
+				var writer = new dwf.ObjectDBWriter(dir.File("props.db"));
+				Assert.True(writer.IsValid);
+				new dwf.DWFPackage(dir.File("doors.dwf")).ParseAllObjectDefinitions(writer);
+
+				using (var db = new SQLite.SQLiteConnection(dir.File("props.db"), true))
+				{
+					System.Func<string, string[]> namesOf = id => db.Table<ralveto.db.PropertyKeysValues>().ToList().Where(r => r.Id == Hash.Int(id))
+						.Select(r => db.Find<ralveto.db.StringsDictionary>(r.KeyId).Value).OrderBy(n => n).ToArray();
+					Assert.Equal(new[] { "Family", "Type", "Width" }, namesOf("door1"));
+					Assert.Equal(new[] { "Family", "Type" }, namesOf("door2"));
+					Assert.Equal(new[] { "Family", "Name", "Type" }, namesOf("door3"));
+				}
+			}
+		}
+
+		[Fact]
 		public void ParserRejectsDataWithoutTheSignature()
 		{
 			var parser = new D.Parser();

@@ -25,16 +25,16 @@ namespace dwf {
             public List<PropertiesContainer> refs;
 
             /// <summary>
-            /// Adds properties that match neither the category nor the name of an existing one.
-            /// With no list yet, the incoming list is adopted by reference, so later merges grow
-            /// the caller's list too.
+            /// Adds each property unless an existing one has both its category and its name.
+            /// With no list yet, a copy of the incoming list is taken, so later merges leave the
+            /// caller's list as it is.
             /// </summary>
             public void MergeProperties(List<IDefinedProperty> otherProperties) 
             {
                 
                 if (this.properties == null) 
                 {
-                    this.properties = otherProperties;
+                    this.properties = new List<IDefinedProperty>(otherProperties);
                     return;
                 }
 
@@ -49,7 +49,7 @@ namespace dwf {
                     {
                         IDefinedProperty existingProp = this.properties[pi];
                         //- if new one contains an uncommon prop with an equivalent common prop object then ignore
-                        if (existingProp.HashCategory == newProp.HashCategory || existingProp.HashName == newProp.HashName) 
+                        if (existingProp.HashCategory == newProp.HashCategory && existingProp.HashName == newProp.HashName) 
                         {
                             anyFound = true;
                             break;
