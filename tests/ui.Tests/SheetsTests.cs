@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using aux;
+using Daltalia.Localization;
 using ralveto;
 using UnityEngine;
 using Xunit;
@@ -23,6 +24,17 @@ namespace ui.Tests
 			{
 				DocumentsGallery gallery = OpenGallery(viewer);
 				Assert.Equal("Ground floor, Roof", Shown(gallery));
+
+				// in a language that translates them, the filter panel's overlay values show their translation
+				LocalizationImpl.Instance.Language("German").dictionary[UserText.HasOverlayKey] = "Mit Overlay";
+				SettingsService.Instance.CurrentSettings.CurrentLanguage = settings.SupportedLanguageEnum.German;
+				ViewerProject.Click(Parts.Get<ui5.ButtonToggle5>(gallery, "toggleFiltersBtn"));
+				viewer.Frames(5);
+				var overlay = UnityEngine.Object.FindObjectsOfType<SheetFilterCategoryView>().Single(view => view.name == UserText.OverlayFilterKey);
+				ViewerProject.Click(Parts.Get<ui5.ButtonToggle5>(overlay, "expandCollapseButton"));
+				viewer.Frames(20);
+				Assert.Equal("Mit Overlay, No Overlay", string.Join(", ", UnityEngine.Object.FindObjectsOfType<SheetFilterItemView>()
+					.Select(view => Parts.Get<UnityEngine.UI.Text>(view, "nameText").text).OrderBy(text => text)));
 
 				gallery.filterInput.TextField.ActivateInputField();
 				viewer.Type("roof");

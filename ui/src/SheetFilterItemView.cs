@@ -35,12 +35,12 @@ public class SheetFilterItemView : MonoBehaviour, IView5
 
 	/// <summary>
 	/// The GameObject name gets three leading spaces, presumably to indent items under their
-	/// category, while the label shows the raw name.
+	/// category, while the label shows the displayed (possibly localized) name.
 	/// </summary>
 	public void Refresh(SheetFilterItemModel model)
 	{
 		this.name	= "   " + model.name;
-		this.nameText.text = model.name;
+		this.nameText.text = model.nameStr;
 
 		this.toggle.SetState(model.state);
 	}
