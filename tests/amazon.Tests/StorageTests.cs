@@ -114,6 +114,29 @@ namespace amazon.Tests
 			Assert.Equal("[\n1,\n5,\n4\n]", rebuilt);
 			// the local text (revision 1) stays the caller's, for its comparison with the rebuilt one
 			Assert.Equal("[\n1,\n2,\n3\n]", local);
+
+			// revision 4 replaces the first line by one that lacks a comma: no line break lies before
+			// the error to mend, so the rebuild fails instead of trying again for ever
+			diff = new MemoryStream();
+			using (var w = new BinaryWriter(diff, Encoding.UTF8, true))
+			{
+				foreach (int n in new[] { 1, 1, 1, 0, 0 })
+					w.Write(n);
+				w.Write("[0 7,");
+			}
+			using (IAmazonS3 client = new S3Sample.LocalClient(folder))
+				putTable(client, 4, diff.ToArray(), true);
+			Exception failed = null;
+			var rebuild = new System.Threading.Thread(() => S3Sample.Process(null, () =>
+			{
+				string none = null;
+				try { BelbevikProject.getRemoteVimTable("s/vimTable", 4, 1, ref none, new BelbevikProgressArgs("test")); }
+				catch (Exception e) { failed = e; }
+				return ResultInfo.Ok;
+			}, folder, S3Sample.ProcessFlags.ConnectS3, "test")) { IsBackground = true };
+			rebuild.Start();
+			Assert.True(rebuild.Join(10000), "the rebuild of revision 4 ended");
+			Assert.IsType<LitJson.JsonException>(failed);
 		}
 	}
 }

@@ -1309,8 +1309,8 @@ namespace amazon.lib
         /// Repairs JSON text by adding or removing one line break at a time until LitJson parses
         /// it. Each failed parse walks back from the error position to the nearest newline or
         /// carriage return. If the reader expected a comma there, one is inserted; otherwise that
-        /// break character is removed. If no break lies before the error, the text is unchanged and
-        /// the loop parses the same text again.
+        /// break character is removed. If no break lies before the error, the parse error is
+        /// thrown.
         /// </summary>
         static string fixJsonTextAfterMerge(string text)
         {
@@ -1347,6 +1347,8 @@ namespace amazon.lib
                             break;
                         }
                     }
+                    if (pos == 0)
+                        throw;
                     continue;
                 }
 
