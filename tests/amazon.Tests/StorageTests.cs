@@ -138,5 +138,30 @@ namespace amazon.Tests
 			Assert.True(rebuild.Join(10000), "the rebuild of revision 4 ended");
 			Assert.IsType<LitJson.JsonException>(failed);
 		}
+
+		[Fact]
+		public void DownloadedItemsAreReadableWhereALocalCopyIsKept()
+		{
+			var storage = Path.Combine(folder, "storage");
+			using (IAmazonS3 client = new S3Sample.LocalClient(storage))
+			{
+				put(client, "notes.txt", "notes");
+				put(client, "plan.txt", "plan");
+			}
+			using (var project = BelbevikProject.Create(Path.Combine(folder, "house.vzp"), "p9"))
+			{
+				project.SaveItem("notes.txt", new MemoryStream(Encoding.UTF8.GetBytes("notes")));
+				project.FlushAndSave();
+				MemoryStream[] items = null;
+				Result res = Result.ERROR_ABORT;
+				S3Sample.Process(null, () =>
+				{
+					items = project.DownloadItems(new[] { "notes.txt", "plan.txt" }, out res);
+					return ResultInfo.Ok;
+				}, storage, S3Sample.ProcessFlags.ConnectS3, "test");
+				Assert.Equal(Result.Ok, res);
+				Assert.Equal(new[] { "notes", "plan" }, items.Select(s => new StreamReader(s).ReadToEnd()).ToArray());
+			}
+		}
 	}
 }

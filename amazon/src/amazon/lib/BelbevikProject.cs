@@ -399,7 +399,7 @@ namespace amazon.lib
 					DateTime updated;
 					MemoryStream mem = GetItemStreamCopy(entryName, out updated, fileType, false);
 					// If there is no local copy, the downloaded stream is used and the local store
-					// is flushed. Otherwise both streams are disposed and the disposed local copy
+					// is flushed. Otherwise the downloaded stream is disposed and the local copy
 					// is what goes into the slot.
 					if (mem == null)
 					{
@@ -408,7 +408,6 @@ namespace amazon.lib
 					}
 					else
 					{
-						mem.Dispose();
 						if (memoryStream != null)
 							memoryStream.Dispose();
 					}
