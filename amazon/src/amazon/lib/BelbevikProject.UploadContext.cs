@@ -140,13 +140,13 @@ namespace amazon.lib {
 				MiscFileItem projectY = LitJson.JsonMapper.ToObject<MiscFileItem>(y);
 
 				// Two screenshot entries count as equal when their titles match. GetHashCode uses
-				// the whole string, so matching titles with different JSON give different hash
-				// codes.
+				// the title too, so matching titles give the same hash code.
 				return projectX.title == projectY.title;
 			}
 
 			public override int GetHashCode(string obj) {
-				return obj.GetHashCode();
+				string title = LitJson.JsonMapper.ToObject<MiscFileItem>(obj).title;
+				return title == null ? 0 : title.GetHashCode();
 			}
 
 		}
