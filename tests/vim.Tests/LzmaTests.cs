@@ -34,6 +34,40 @@ namespace vim.Tests
 		}
 
 		[Fact]
+		public void CancellingAQueuedCompressionAnswersAtOnceAndWritesNothing()
+		{
+			using (var dir = new TestDir())
+			using (var firstRunning = new ManualResetEvent(false))
+			using (var release = new ManualResetEvent(false))
+			using (var firstDone = new ManualResetEvent(false))
+			using (var secondDone = new ManualResetEvent(false))
+			{
+				var data = new byte[1 << 20];
+				new System.Random(1).NextBytes(data);
+				File.WriteAllBytes(dir.File("big.vim"), data);
+				File.WriteAllText(dir.File("small.vim"), "wall 1 level 0");
+				amazon.lib.ResultInfo firstResult = amazon.lib.ResultInfo.Ok, secondResult = amazon.lib.ResultInfo.Ok;
+
+				// The first compression reports progress and holds there, so the second one waits in the queue.
+				var first = new ProgressAsync(p => { firstRunning.Set(); release.WaitOne(); }, false);
+				LZMA.RequestLzma2Compress(dir.File("big.vim"), dir.File("big.lzma"), r => { firstResult = r; firstDone.Set(); }, first);
+				Assert.True(firstRunning.WaitOne(10000));
+				var second = new ProgressAsync(null, false);
+				LZMA.RequestLzma2Compress(dir.File("small.vim"), dir.File("small.lzma"), r => { secondResult = r; secondDone.Set(); }, second);
+				second.CancelRequest();
+				bool secondAnsweredWhileQueued = secondDone.WaitOne(5000);
+				release.Set();
+				Assert.True(firstDone.WaitOne(20000));
+				Assert.True(secondDone.WaitOne(20000));
+
+				Assert.True(secondAnsweredWhileQueued);
+				Assert.Equal(amazon.lib.Result.UserCancel, secondResult.res);
+				Assert.False(File.Exists(dir.File("small.lzma")));
+				Assert.True(firstResult.IsOk);
+			}
+		}
+
+		[Fact]
 		public void UncompressingAFileThatIsNotLzmaFails()
 		{
 			using (var dir = new TestDir())

@@ -125,8 +125,13 @@ namespace ralveto
                 // behind others.
                 ThreadPool.QueueUserWorkItem(_state => {
                     // Setting compressProgress marks the task as started, so a later cancel
-                    // request cannot also finish it.
-                    task.compressProgress = task.compressProgressEvent;
+                    // request cannot also finish it; a task cancelled before it starts is not run.
+                    lock (complessTasks)
+                    {
+                        if (task.compressProgress != null)
+                            return;
+                        task.compressProgress = task.compressProgressEvent;
+                    }
                     task.doAnswer(task.exec());
                 });
             }
@@ -293,8 +298,8 @@ namespace ralveto
 
             private void cancelRequestListener()
             {
-                // Returns at once if the flag is already set when the listener fires.
-                if (progress.isCancelRequest())
+                // Returns at once if no cancel has been requested.
+                if (!progress.isCancelRequest())
                     return;
                 lock (complessTasks)
                 {
