@@ -73,8 +73,8 @@ namespace vim.Cytatec2
 
         #region IVIMEXP Object
         /// <summary>
-        /// data.props is replaced with an empty list every time, so entries in Props are not
-        /// carried into the saved component.
+        /// data.props is rebuilt from Props every time, so the saved component carries the
+        /// current entries.
         /// </summary>
         public bool Save(BinaryWriter writer, cytatec.SceneDef sceneDef)
         {
@@ -84,6 +84,8 @@ namespace vim.Cytatec2
                 // which append to the same list.
                 if (sceneDef.components == null) sceneDef.components = new List<cytatec.Component>();
                 data.props = new List<cytatec.EntryUIntUInt>();
+                foreach (var kv in Props)
+                    data.props.Add(new cytatec.EntryUIntUInt() { group = kv.Value.Group, key = kv.Value.Key, value = kv.Value.Value });
                 sceneDef.components.Add(this.data);
             }
             catch (Exception) { return false; }
