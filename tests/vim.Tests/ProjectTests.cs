@@ -198,6 +198,34 @@ namespace vim.Tests
 		}
 
 		[Fact]
+		public void RestoredEditorRevisionShowsItsSceneInTheViewer()
+		{
+			using (var dir = new TestDir())
+			using (var prj = Project.OpenOrCreateFolderStorage(dir.File("p.vimproj")))
+			{
+				prj.initProjectV4("P");
+				var dbc = prj.sqliteConnection;
+				// as a sync leaves it: main revision 1 is the last one, an editor revision 1 holds a scene and a thumbnail
+				var main = new ProjectRev { uuid = "m1", branch_type = ProjectBranchType.main, number = 1, project_version = "v4.00" };
+				dbc.Insert(main);
+				dbc.Update(new ProjectProp { id = ProjectPropType.last_revision_id, asInt = main.id });
+				var editor = new ProjectRev { uuid = "e1", branch_type = ProjectBranchType.editor, number = 1, project_version = "v4.00" };
+				dbc.Insert(editor);
+				var scene = ItemsLocation.CreateEmpty(1);
+				scene.items[0].file_name = "scene.vim";
+				dbc.Insert(new Content { uuid = "s", content_type = ContentType.v_scene_definition, project_revision_id = editor.id, location = ItemsLocation.SerializeToBytes(scene) });
+				dbc.Insert(new Content { uuid = "t", content_type = ContentType.thumb, project_revision_id = editor.id, location = ItemsLocation.SerializeToBytes(ItemsLocation.CreateEmpty(1)) });
+				prj.Prj4_selectViewerRevision();
+				Assert.False(prj.Prj4_IsExistViewerScene());
+
+				Assert.True(prj.prj4_restore_revision(1).IsOk);
+				Assert.Equal("scene.vim", prj.Prj4_ViewerScene_DefinitionLocalFileName());
+				var viewer = prj.currentProjectRev.id;
+				Assert.Equal(1, dbc.Table<Content>().Where(c => c.project_revision_id == viewer && c.content_type == ContentType.thumb).Count());
+			}
+		}
+
+		[Fact]
 		public void RelativesOfAnObjectHoldAllItsChildren()
 		{
 			using (var dir = new TestDir())

@@ -91,7 +91,7 @@ namespace ralveto
                         fromParam = project.queryContent((ralveto.db.ContentType)idx, null);
                         // Equal revision ids mean both lookups resolve to the same row, so
                         // inserting again would only duplicate it.
-                        if (toParam.project_revision_id == fromParam.project_revision_id) { continue; }
+                        if ((fromParam != null) && (toParam.project_revision_id == fromParam.project_revision_id)) { continue; }
 
                         ralveto.db.Content content = new ralveto.db.Content()
                         {
@@ -129,7 +129,7 @@ namespace ralveto
                     }
 
                     // Same source row on both sides, so no override is needed.
-                    if (fromParam.project_revision_id == toParam.project_revision_id) { continue; }
+                    if ((fromParam != null) && (fromParam.project_revision_id == toParam.project_revision_id)) { continue; }
 
                     ralveto.db.Content content2 = new ralveto.db.Content()
                     {
