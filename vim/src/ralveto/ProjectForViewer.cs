@@ -354,6 +354,7 @@ public partial class Project : IEnumerable<ProjectEntry>, IDisposable
 					uuid = Guid.NewGuid().ToString("N"),
 					project_revision_id = cur.id,
 					content_type = ralveto.db.ContentType.v_scene_definition,
+					location = responce.location,
 				};
 				dbc.Insert(content);
 				return amazon.lib.ResultInfo.Ok;
