@@ -1328,10 +1328,11 @@ namespace ralveto
 					// Encodes the target branch as a negative id. For example, to.branch_id 4
 					// gives -5. This never collides with a real positive id, and the two updates
 					// below use it to re-tag the moved rows.
+					var	from_branch_id = from.branch_id;
 					from.branch_id = -1 - to.branch_id;
 					dbc.Execute("update ProjectRev set " 
 						+ ralveto.db.GetFieldValueSql ( from ,(uint)ralveto.db.ProjectFieldType.branch_id_t )
-						+ " where branch_id = ?" ,from.branch_id );
+						+ " where branch_id = ?" ,from_branch_id );
 					// Rows with number 0 are left out, so only numbered revision rows take the new
 					// branch type.
 					dbc.Execute("update " + ralveto.db.GetTable( from ) + " set " 
