@@ -1591,7 +1591,7 @@ namespace ralveto
 				foreach (var idRest in restore_doc_ids )
 					dbc.Execute("delete from document where id = ?;" ,idRest );
 
-				dbc.Execute("delete from projectrev where local_version <= ?;" ,rev_number );
+				dbc.Execute("delete from projectrev where number <= ?;" ,rev_number );
 
 				return	new amazon.lib.ResultInfo	( amazon.lib.Result.OK ,null);
 			});
