@@ -61,6 +61,47 @@ namespace vim.Tests
 		}
 
 		[Fact]
+		public void RemoteChangeFetchesAnUnloadedIssueOnlyWhenItTurnsPublic()
+		{
+			using (var dir = new TestDir())
+			{
+				MarkerAPI.Cache.FolderStorage.folder_path = dir.Path;
+				var reference = new ProjectReference(null, dir.File("site.vimproj"));
+				var api = Marker.api;
+				Assert.True(api.OpenProject(reference, null, false, true, false).IsOk);
+				System.Func<Marker> annsPrivateIssue = () => {
+					var s = new SMarker { GUID = System.Guid.NewGuid(), author = "ann@example.com", reporter = "ann@example.com", assigned = "ann@example.com",
+						watchers = new List<string> { "ann@example.com" }, visibility = SMarker.VisibilityEnum.Watchers, t_visibility = System.DateTime.UtcNow };
+					s.update_guid();
+					return new Marker(s, false, true, true);
+				};
+				var turnsPublic = annsPrivateIssue();
+				var staysPrivate = annsPrivateIssue();
+				api.Add(turnsPublic);
+				api.Add(staysPrivate);
+				api.FlushCache(null, true);
+				api.CloseProject();
+
+				// Private issues of another user are not loaded; a remote change of their visibility decides whether to fetch them.
+				Assert.True(api.OpenProject(reference, null, false, true, false).IsOk);
+				Assert.Null(api.GetLoaded(turnsPublic.GUID));
+				Assert.Null(api.GetLoaded(staysPrivate.GUID));
+				foreach (var change in new[] { new { m = turnsPublic, v = SMarker.VisibilityEnum.All }, new { m = staysPrivate, v = SMarker.VisibilityEnum.Watchers } })
+				{
+					var sm = new SMarker { GUID = change.m.GUID, visibility = change.v, t_visibility = System.DateTime.UtcNow.AddMinutes(1) };
+					sm.update_guid();
+					api.RemoteMarkerOperation(new SMarkerOperation { code = SMarkerOperation.Code.Change, in_marker = sm });
+				}
+				var fetched = new List<System.Guid>();
+				foreach (var op in api.getCache().getLogChanges())
+					if (op.code == SMarkerOperation.Code.Get)
+						fetched.Add(op.in_marker.GUID);
+				Assert.Equal(new List<System.Guid> { turnsPublic.GUID }, fetched);
+				api.CloseProject();
+			}
+		}
+
+		[Fact]
 		public void ProjectLocationMovesPointsBetweenWorldAndLocal()
 		{
 			var api = Marker.api;

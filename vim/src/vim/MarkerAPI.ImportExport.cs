@@ -395,9 +395,9 @@ namespace vim
                         bool becameRelevant = false;
                         if ((changedFields & Marker.Field.Visibility) != 0)
                         {
-                            // A private issue becomes relevant when the user may view public
-                            // issues. This follows the check exactly as written.
-                            if (public_allow && mr.Visibility == Marker.VisibilityEnum.Watchers) becameRelevant = true;
+                            // A public issue becomes relevant when the user may view public
+                            // issues.
+                            if (public_allow && mr.Visibility == Marker.VisibilityEnum.All) becameRelevant = true;
                         }
                         if ((changedFields & Marker.Field.Assigned) != 0)
                         {
