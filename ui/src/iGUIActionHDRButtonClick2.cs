@@ -24,6 +24,8 @@ public class iGUIActionHDRButtonClick2: iGUIAction
         {
             owner.Passive = !enabled;
         });
+
+        owner.Passive = !SettingsService.Instance.CurrentSettings.HDRAllowed;
     }
 
     /// <summary>
