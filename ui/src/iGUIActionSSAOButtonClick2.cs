@@ -24,6 +24,8 @@ public class iGUIActionSSAOButtonClick2: iGUIAction
         {
             owner.Passive = !enabled;
         });
+
+        owner.Passive = !SettingsService.Instance.CurrentSettings.SSAOChangable;
     }
 
     private void Update()
