@@ -13,6 +13,9 @@ namespace ui.Tests
 		{
 			InViewer.Run(viewer =>
 			{
+				// a scene whose collision plane is a floor one unit below the camera's start (its three points)
+				var plane = viewer.Find<AdvancedCamera>().collisionPlane;
+				plane.p1.y = plane.p2.y = plane.p3.y = -1;
 				// the mode picked in the navigation mode question is kept
 				Demo.OpenIn3d(viewer, NavigationModeEnum.Naviswork);
 				Assert.Equal(NavigationModeEnum.Naviswork, SettingsService.Instance.CurrentSettings.NavigationMode);
@@ -35,6 +38,9 @@ namespace ui.Tests
 							viewer.Press(key, 20);
 							Assert.NotEqual(step, pose());
 						}
+						// flying down (Q) through the floor puts the camera back on it
+						viewer.Press(KeyCode.Q, 60);
+						Assert.InRange(rig.position.y, -1.01f, -0.99f);
 					}
 
 					before = pose();

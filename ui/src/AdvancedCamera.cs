@@ -1061,9 +1061,9 @@ public class AdvancedCamera : MonoBehaviour {
 			var side = _collisionPlane.GetSide(_transform.position);
 
 			if (side != _collisionSide) {
-				// GetDistanceToPoint is signed, so the normal is flipped according to the original
-				// side so that the push always points back toward that side.
-				var normal = _collisionSide ? _collisionPlane.normal : -_collisionPlane.normal;
+				// GetDistanceToPoint is signed (positive on the normal's side), so the reversed normal
+				// times it always points back toward the original side.
+				var normal = -_collisionPlane.normal;
 				if (SceneBuilder2.Instance != null) {
 					_characterController2.Move(normal * _collisionPlane.GetDistanceToPoint(_transform.position));
 				}
