@@ -473,7 +473,7 @@ public class AdvancedCamera : MonoBehaviour {
 		var hor_fOV = GetCameraHorisontalFOV_RAD();
 
 		//vFOV
-		var d1 = (max.x - min.x) / (2 * Mathf.Tan(hor_fOV * 0.5f));
+		var d1 = (max.z - min.z) / (2 * Mathf.Tan(hor_fOV * 0.5f));
 
 		var d2 = (max.y - min.y) / (2 * Mathf.Tan(vert_FOV * 0.5f));
 
@@ -633,7 +633,7 @@ public class AdvancedCamera : MonoBehaviour {
 		var hor_fOV = GetCameraHorisontalFOV_RAD();
 
 		//vFOV
-		var d1 = (max.z - min.z) / (2 * Mathf.Tan(hor_fOV * 0.5f));
+		var d1 = (max.x - min.x) / (2 * Mathf.Tan(hor_fOV * 0.5f));
 
 		var d2 = (max.y - min.y) / (2 * Mathf.Tan(vert_FOV * 0.5f));
 
