@@ -162,6 +162,15 @@ public abstract class Scene : MonoBehaviour
 
 	protected virtual void OnDestroy()
 	{
+		InteractiveProvider provider = (InteractiveProvider)FindObjectOfType(typeof(InteractiveProvider));
+		if (provider != null)
+		{
+			provider.DoubleTap -= InteractWithSceneTap;
+			provider.HoldTap -= InteractWithSceneTap;
+			provider.SingleTap -= Escape;
+		}
+		Events.Unsubscribe<GamepadButtonsHolded>(OnGamepadButtonsHolded);
+
 		if (singleton<SceneLoader>() != null && singleton<SceneLoader>().SceneClosed != null)
 		{
 			singleton<SceneLoader>().SceneClosed(sceneName);
