@@ -386,12 +386,12 @@ namespace ralveto
 							dbc.Update(currentProjectRev );
 						}
 					}
-					// Stores the merged count as a negative local_version. For example,
-					// local_version 2 with 3 merged revisions gives -5.
-					currentProjectRev.local_version = -(currentProjectRev.local_version + rev_list.Count);
-					dbc.Update(currentProjectRev );
-					amazon.lib.Log.Write(currentProjectRev.local_version.ToString() );
 				}
+				// Stores the merged count as a negative local_version. For example,
+				// local_version 2 with 3 merged revisions gives -5.
+				currentProjectRev.local_version = -(currentProjectRev.local_version + rev_list.Count);
+				dbc.Update(currentProjectRev );
+				amazon.lib.Log.Write(currentProjectRev.local_version.ToString() );
 				return	new amazon.lib.ResultInfo	( amazon.lib.Result.OK ,null );
 			} ).IsOk )
 				return	false;
