@@ -347,7 +347,8 @@ namespace ralveto
 								}
 
 								// Scans upward from entry 3 until the first index that cannot be
-								// opened, so counter ends at the first free slot. A byte counter
+								// opened, so counter ends at the first free slot, where the asset
+								// entries are written one after another. A byte counter
 								// wraps after 255.
 								byte	counter = 2;
 								for (; ; )
@@ -358,8 +359,8 @@ namespace ralveto
 								if ( zip.entries.TryOpen(ProjectZip.assetGuidID,System.IO.FileAccess.Read ) )
 								{
 									foreach (var	a in dbc.Table<ralveto.db.DocumentContent>().Where(dc => dc.content_type == ralveto.db.DocumentContentType.asset ))
-									if ( zip.entries.TryOpen( ++counter ,System.IO.FileAccess.Read ) )
-										ProjectZip.EntryCreate(zip.entries.Root ,counter ,a.location ,(int)DeflateCompression.BestSpeed );
+									if ( ! zip.entries.TryOpen( counter ,System.IO.FileAccess.Read ) )
+										ProjectZip.EntryCreate(zip.entries.Root ,counter++ ,a.location ,(int)DeflateCompression.BestSpeed );
 								}                               
 
 								zip.entries.Commit( (int)DeflateCompression.BestSpeed );
