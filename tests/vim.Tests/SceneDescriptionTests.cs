@@ -26,6 +26,7 @@ namespace vim.Tests
 			lod.Vertices = new List<Vector3> { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) };
 			lod.Normals = new List<Vector3> { new Vector3(0, 0, 1), new Vector3(0, 0, 1), new Vector3(0, 0, 1) };
 			lod.Surfaces.Add(new S.Surface { Material = material, Indices = new List<int> { 0, 1, 2 } });
+			lod.Surfaces.Add(new S.Surface { Indices = new List<int> { 0, 2, 1 } });
 			var mesh = new S.Mesh { Id = 1 };
 			mesh.Lods.Add(lod);
 			scene.Meshes.Add(mesh);
@@ -45,12 +46,14 @@ namespace vim.Tests
 			var lods = new List<D.Lod>();
 			var objects = new List<D.Object>();
 			var lights = new List<D.Light>();
+			var surfaces = new List<D.Surface>();
 			var parser = new D.Parser {
 				materialHandler = materials.Add,
 				meshHandler = meshes.Add,
 				lodHandler = lods.Add,
 				objectHandler = objects.Add,
 				lightHandler = lights.Add,
+				surfaceHandler = surfaces.Add,
 			};
 			var steps = parser.Parse(stream.ToArray()).ToList();
 
@@ -58,6 +61,7 @@ namespace vim.Tests
 			Assert.Equal("Concrete", Assert.Single(materials).name);
 			Assert.Single(meshes);
 			Assert.Equal(3, Assert.Single(lods).vertices.Length);
+			Assert.Equal(new[] { 1, -1 }, surfaces.Select(s => s.materialId));
 			var obj = Assert.Single(objects);
 			Assert.Equal(6f, obj.position.z);
 			Assert.Equal(-1f, Assert.Single(lights).direction.z);

@@ -248,8 +248,8 @@ namespace ralveto
     private static void Write(Surface value, BinaryWriter writer)
     {
       Write(value.Indices, writer);
-      // Each surface needs a non-null material here; the builder can leave it null.
-      Write(value.Material.Id, writer);
+      // The builder can leave the material null; that is written as -1, which it reads back as null.
+      Write(value.Material == null ? -1 : value.Material.Id, writer);
       Write(value.Square, writer);
       Write(value.Volume, writer);
     }
