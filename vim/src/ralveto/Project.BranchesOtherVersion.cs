@@ -814,7 +814,7 @@ namespace ralveto
 				homeBeforeSync = this.Prj4_HomeViewPoint;
 			}
 
-			Action<string>	addChangedDocument = (name ) => { if ( changes != null && ! string.IsNullOrEmpty( name ) ) changes[ name ] = null; };
+			Action<string>	addChangedDocument = (name ) => { if ( changes != null && ! string.IsNullOrEmpty( name ) ) changes[ name ] = new Project.IDocument ( Prj4_GetDoc( name: name ) ); };
 
 			List<ralveto.IContent> move_contents = new List<IContent> ();
 
