@@ -914,7 +914,7 @@ namespace ralveto
 												case vim.Arg.OpCod.TRACK_JOIN:
 													opViewerSceneSetString(name: cadName ,key: vim.OpKeys.track_active ,value: s);
 													viewerSceneChanged = true;
-													track_added.Add(s );
+													track_added?.Add(s );
 													
 													break;
 												case vim.Arg.OpCod.HOME_VP:
