@@ -840,7 +840,7 @@ namespace ralveto
 											switch ( arg.opCod )
 											{
 												case vim.Arg.OpCod.TEXT_COLOR:
-													opViewerSceneSetDouble( name: cadName ,key: vim.OpKeys.textSize ,value: val );
+													opViewerSceneSetDouble( name: cadName ,key: vim.OpKeys.textColor ,value: val );
 													break;
 												default:
 													break;
