@@ -1851,7 +1851,7 @@ namespace ralveto
 
 				if ( ! IO.File.Exists( new_file ) )
 				{
-					if ( ! IO.File.Exists(old_file ) && search != null )
+					if ( IO.File.Exists(old_file ) && search != null )
 					{
 						using (var inStream = new StreamFromFile ( new_file ,IO.FileMode.OpenOrCreate ,IO.FileAccess.Read ,showProgress: null ) )
 						using (var zStream = new StreamFromFile( old_file ) )
