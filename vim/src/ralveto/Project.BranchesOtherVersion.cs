@@ -1863,8 +1863,8 @@ namespace ralveto
 								var folderPath = IO.Path.GetDirectoryName( new_file );
 								if ( ! IO.Directory.Exists( folderPath ) )
 									IO.Directory.CreateDirectory(folderPath );
-								var outstream = new StreamFromFile( new_file );
-								zStream.CopyTo( outstream );
+								using (var outstream = new StreamFromFile( new_file ) )
+									zStream.CopyTo( outstream );
 						}
 					}
 					else
