@@ -99,6 +99,7 @@ namespace vim.Tests
 				var writer = new dwf.ObjectDBWriter(dir.File("props.db"));
 				Assert.True(writer.IsValid);
 				new dwf.DWFPackage(dir.File("doors.dwf")).ParseAllObjectDefinitions(writer);
+				Assert.Throws<FileNotFoundException>(() => new dwf.DWFPackage(dir.File("missing.dwf")));
 
 				using (var db = new SQLite.SQLiteConnection(dir.File("props.db"), true))
 				{

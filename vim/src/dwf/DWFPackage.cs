@@ -214,9 +214,9 @@ namespace dwf
             }
             catch (Exception ex)
             {
-                // Failures are printed, not rethrown. The package is left with whatever entry
-                // names were collected, possibly none.
+                // Failures are printed, then rethrown, so no half-built package reaches the caller.
                 System.Console.Write(ex.ToString());
+                throw;
             }
         }
 
