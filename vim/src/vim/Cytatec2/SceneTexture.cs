@@ -80,7 +80,7 @@ namespace vim.Cytatec2
                     }
                 }
             }
-            catch (Exception) { return false; }
+            catch (Exception) { sceneDef.textures.Remove(this.data); return false; }
             return true;
         }
         #endregion
