@@ -163,5 +163,19 @@ namespace amazon.Tests
 				Assert.Equal(new[] { "notes", "plan" }, items.Select(s => new StreamReader(s).ReadToEnd()).ToArray());
 			}
 		}
+
+		[Fact]
+		public void FailedWatermarkUploadIsReported()
+		{
+			Directory.CreateDirectory(folder);
+			using (var project = BelbevikProject.Create(Path.Combine(folder, "house.vzp"), "p9"))
+			{
+				project.SaveItem("watermark", new MemoryStream(Encoding.UTF8.GetBytes("mark")));
+				project.FlushAndSave();
+				// no storage is connected, so the upload fails
+				var changes = new BelbevikProject.Changes { flags = BelbevikProject.SceneChangedFlags.Watermark };
+				Assert.Equal(Result.NoConnections, project.PutScene(ref changes, DateTime.Now, 1, null, new BelbevikProgressArgs("test")));
+			}
+		}
 	}
 }

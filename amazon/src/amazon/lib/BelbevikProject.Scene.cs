@@ -114,9 +114,9 @@ namespace amazon.lib
         }
 
         /// <summary>
-        /// Synchronous counterpart of PutSingleItem2. Only uploads over 100 MiB are actually
-        /// awaited here. For smaller items ar is returned still pending and res is reported as Ok
-        /// at once.
+        /// Synchronous counterpart of PutSingleItem2: the upload is awaited and res reports its
+        /// result. Over 100 MiB a projectGetAccess request follows and its result replaces a
+        /// successful upload result.
         /// </summary>
         internal bool PutSingleItem(string filename, out long crc, string sRevision,  BelbevikProgressArgs progress,
             out IAsyncResult ar, ref Result res, ref List<string> tmpFileNames)
@@ -171,8 +171,8 @@ namespace amazon.lib
                         tmpFileNames.Add(tmpFile);
                     }
 
-                    // Items of 100 MiB or less are not awaited here. PutScene's call to
-                    // S3Sample.FinishAsyncWriteTasks comes before the temp files are deleted.
+                    // Every item is awaited here, so its result is known before PutScene stores
+                    // its CRC and deletes the temp files.
                     if (size > HUGE_SIZE)
                     {
                         res = EndUploadFile(ar);
@@ -186,7 +186,7 @@ namespace amazon.lib
                     }
                     else
                     {
-                        res = Result.Ok;
+                        res = EndUploadFile(ar);
                     }
                     return true;
                 }
