@@ -512,7 +512,7 @@ namespace amazon.lib
                                     "Update vobject set changes=changes+1, cload_hash={0}, cload_size={1}, cload_mtime={2}, cload_flags={3}",
                                     hash_col, loc.cloud_size, cloud_mtime, loc.cloud_flags);
 
-                                sql += string.Format(" where id={0}", it.c.content.content_id);
+                                sql += string.Format(" where id={0}", j.content.content_id);
 
                                 Vars.SqlNonQuery (db, sql);
                             }
