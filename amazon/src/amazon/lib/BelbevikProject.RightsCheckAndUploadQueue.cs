@@ -270,7 +270,12 @@ namespace amazon.lib
                                    ralveto.Utils.MillisecToString (item.sw.ElapsedMilliseconds),
                                    Log.appendSizeString(null, item.size), res);
 
-                        postUploadFunc (item);
+                        var postRes = postUploadFunc (item);
+                        if (!postRes.IsSucceeded)
+                        {
+                            uploadState.uploadRes = postRes.res;
+                            return;
+                        }
                     }
 
                     // next uploading ?
@@ -530,7 +535,8 @@ namespace amazon.lib
                             ralveto.Utils.TryDeleteFile (it.localCPath);
                         }
                     }
-                } catch {
+                } catch (Exception e) {
+                    return new ResultInfo (Result.EXCEPTION, e.Message);
                 } finally {
                     Interlocked.Decrement (ref uploadState.numProcessedItems);
                 }
