@@ -974,9 +974,14 @@ namespace DorviLin
                                 MsgArg.SerializeToBytes(arg),
                                 delegate(RPC.Result res, byte[] _data)
                                 {
-                                    // The answer is Ok whatever result the export request
-                                    // returned.
-                                    answer(resInfoToMsgArg(amazon.lib.ResultInfo.Ok));
+                                    if (res == RPC.Result.OK)
+                                    {
+                                        answer(_data);
+                                    }
+                                    else
+                                    {
+                                        answer(resInfoToMsgArg(new amazon.lib.ResultInfo(amazon.lib.Result.AccessDenied, "rpc error", null)));
+                                    }
                                 }
                                 );
                         });

@@ -95,6 +95,48 @@ namespace DorviLin.Tests
 			}
 		}
 
+		/// <summary>The service GUI's side of an import's export: the user cancels it.</summary>
+		public class GuiExport : AppMasterClient
+		{
+			public GuiExport() : base(new AppConfig { type = AppType.ShareGUI }) { }
+
+			public void rpcRequestExport(AppCommon from, byte[] data, System.Action<byte[]> answer)
+			{
+				answer(MsgArg.SerializeToBytes(new MsgArg { asInt = new MsgArgInt { val = (int)Result.Cancel } }));
+			}
+		}
+
+		[Fact]
+		public void ImportIsAnsweredWithTheGuiExportResult()
+		{
+			using (var programs = new LocalPrograms())
+			{
+				programs.Service.Install(@"CADs\ImportFBX", "Location");
+				programs.Service.Install("Service", "LocationGUI");
+				var viewer = programs.Start(startViewer);
+				viewer.Run(() =>
+				{
+					var master = ServiceClient.Singleton.appMaster;
+					master.PostBroadcast(MsgViewer.SerializeToBytes(new MsgViewer { code = MsgViewer.Code.ProjectOpened, projectRef = new ProjectRef { bucketName = "bucket-1", filePath = "/work/House.vimproj" } }), 0);
+					master.rpc.request(master.appShare, "rpcRequestImport", MsgArg.SerializeToBytes(new MsgArg { asString = "House.fbx" }), (res, data) => Program.Note("import", MsgArg.Deserialize(data).asInt.val));
+				});
+				// the importer opens the file, then the service hands the export to the GUI
+				programs.Launched(() =>
+				{
+					ServiceClient.Singleton.Init(new AppMasterClient(new AppConfig { type = AppType.ImportFBX }));
+					ServiceClient.Singleton.Begin(30, false);
+				}).Run(() => ServiceClient.Singleton.appMaster.PostBroadcast(vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi { code = vim.SMarkerApi.Code.OnDocumentOpened, file_name = "House.fbx" }), 0));
+				programs.Launched(() =>
+				{
+					ServiceClient.Singleton.Init(new GuiExport());
+					ServiceClient.Singleton.Begin(30, false);
+				});
+				// the viewer learns that the export was cancelled
+				Assert.True(viewer.Until(() => Program.Noted("import") != null));
+				Assert.Equal((int)Result.Cancel, viewer.Get(() => Program.Noted("import")));
+			}
+		}
+
 		[Fact]
 		public void SharedLocationPathIsCheckedByTheService()
 		{
